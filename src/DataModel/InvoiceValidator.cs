@@ -1,0 +1,226 @@
+using System;
+using System.Xml;
+using System.Xml.Linq;
+using System.Xml.XPath;
+
+namespace Validation
+{
+	internal sealed partial class InvoiceValidator
+	{
+		private void ValidateComplementNodes()
+		{
+			string code = "";
+			string unitCode = "";
+			string unitPriceText = "";
+			string amountText = "";
+			decimal quantity;
+			string quantityText;
+			decimal unitPrice;
+			int quantityDecimals = 0;
+			int unitPriceDecimals = 0;
+			int amountDecimals = 0;
+			decimal lowerBound = 0m;
+			decimal upperBound = 0m;
+			decimal quantityTolerance = 0m;
+			decimal priceTolerance = 0m;
+			decimal epsilon = 0m;
+			string discount = null;
+			CatalogRepository.SplitPart splitPart = CatalogRepository.SplitPart.Unset;
+			CatalogRepository.Direction firstDirection = CatalogRepository.Direction.None;
+			CatalogRepository.Direction secondDirection = CatalogRepository.Direction.None;
+			bool complementPresent = false;
+			bool hasExpressionMatch;
+			XElement element;
+			string settingValue;
+			bool hasSettingNode;
+			string relatedCode;
+			string taxObject;
+
+			foreach (XmlNode node in document.DocumentElement.SelectNodes(StringTable.GetString2(280798), namespaceManager))
+			{
+				code = node.Attributes[StringTable.GetString2(112184)].Value;
+				unitCode = node.Attributes[StringTable.GetString2(112228)].Value;
+				quantityText = node.Attributes[StringTable.GetString2(112211)].Value;
+				quantity = Convert.ToDecimal(node.Attributes[StringTable.GetString2(112211)].Value);
+				quantityDecimals = GetSecondPartLength(quantityText);
+				unitPriceText = node.Attributes[StringTable.GetString2(112251)].Value;
+				unitPrice = Convert.ToDecimal(node.Attributes[StringTable.GetString2(112251)].Value);
+				unitPriceDecimals = GetSecondPartLength(unitPriceText);
+				amountText = node.Attributes[StringTable.GetString2(112152)].Value;
+				amountDecimals = GetSecondPartLength(amountText);
+
+				quantityTolerance = Convert.ToDecimal(Math.Pow(10d, quantityDecimals * -1));
+				priceTolerance = Convert.ToDecimal(Math.Pow(10d, unitPriceDecimals * -1));
+				epsilon = Convert.ToDecimal(Math.Pow(10d, -12d));
+				lowerBound = (quantity - quantityTolerance / 2m) * (unitPrice - priceTolerance / 2m);
+				upperBound = (quantity + quantityTolerance / 2m - epsilon) * (unitPrice + priceTolerance / 2m - epsilon);
+				lowerBound = TruncateDecimal(lowerBound, amountDecimals);
+				upperBound = CeilingDecimal(upperBound, amountDecimals);
+
+				discount = node.Attributes[StringTable.GetString2(111842)] != null
+					? node.Attributes[StringTable.GetString2(111842)].Value
+					: null;
+
+				hasExpressionMatch = false;
+				element = XElementConverter.ToXElement(node);
+				xpathResult = element.XPathEvaluate(StringTable.GetString2(292429), namespaceManager);
+				hasExpressionMatch = xpathResult != null && Convert.ToInt16(xpathResult) > 0;
+
+				if (!checker.RecordExists(CatalogRepository.CatalogTable.Table13, code))
+				{
+					report += BuildLabel(StringTable.GetString2(331520), string.Format(StringTable.GetString2(292700), code));
+				}
+				else
+				{
+					CatalogRepository.ResolvedKind kind = checker.ResolveKind(code, ref splitPart);
+					switch (kind)
+					{
+						case CatalogRepository.ResolvedKind.None:
+							report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(331539), code));
+							break;
+						case CatalogRepository.ResolvedKind.First:
+							complementPresent = document.DocumentElement.SelectNodes(StringTable.GetString2(293087), namespaceManager).Count > 0;
+							break;
+						case CatalogRepository.ResolvedKind.Second:
+							complementPresent = document.DocumentElement.SelectNodes(StringTable.GetString2(293200), namespaceManager).Count > 0;
+							break;
+						case CatalogRepository.ResolvedKind.Third:
+							complementPresent = document.DocumentElement.SelectNodes(StringTable.GetString2(293303), namespaceManager).Count > 0;
+							break;
+						case CatalogRepository.ResolvedKind.Fourth:
+							complementPresent = node.SelectNodes(StringTable.GetString2(293404), namespaceManager).Count > 0;
+							break;
+						case CatalogRepository.ResolvedKind.Fifth:
+							complementPresent = document.DocumentElement.SelectNodes(StringTable.GetString2(293497), namespaceManager).Count > 0;
+							break;
+						case CatalogRepository.ResolvedKind.Unknown:
+							break;
+					}
+
+					if ((int)kind != 0 && (int)kind != 1 && (int)splitPart == 1 && !complementPresent)
+					{
+						report += BuildLabel(StringTable.GetString2(331747), string.Format(StringTable.GetString2(293650), Enum.GetName(typeof(TaxCatalog.cfdiComplementos), kind), code));
+					}
+
+					if (!checker.ResolveDirections(code, ref firstDirection, ref secondDirection))
+					{
+						report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(331766), code));
+					}
+					else
+					{
+						if ((int)firstDirection == 1 && node.SelectNodes(StringTable.GetString2(294010), namespaceManager).Count == 0)
+						{
+							report += BuildLabel(StringTable.GetString2(331968), string.Format(StringTable.GetString2(294154), code));
+						}
+
+						if ((int)secondDirection == 2 && node.SelectNodes(StringTable.GetString2(294344), namespaceManager).Count > 0)
+						{
+							report += BuildLabel(StringTable.GetString2(331968), string.Format(StringTable.GetString2(294469), code));
+						}
+					}
+
+					if (hasExpressionMatch)
+					{
+						if (code == StringTable.GetString2(294655))
+						{
+							settingValue = document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
+							hasSettingNode = document.DocumentElement.SelectSingleNode(StringTable.GetString2(326466), namespaceManager) != null;
+							if (settingValue != StringTable.GetString2(133969) || !hasSettingNode)
+							{
+								report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(331987), code));
+							}
+						}
+						else if (!checker.IsRegistered(code))
+						{
+							report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(332231), code));
+						}
+
+						if (node.SelectNodes(StringTable.GetString2(332435), namespaceManager).Count > 0)
+						{
+							relatedCode = node.SelectSingleNode(StringTable.GetString2(332435), namespaceManager).Attributes[StringTable.GetString2(113032)].Value;
+							if (!checker.IsActive(relatedCode))
+							{
+								report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(332480), relatedCode));
+							}
+						}
+					}
+				}
+
+				if (!checker.RecordExists(CatalogRepository.CatalogTable.Table14, unitCode))
+				{
+					report += BuildLabel(StringTable.GetString2(332758), string.Format(StringTable.GetString2(295143), unitCode));
+				}
+
+				if ((int)mode == 0 || (int)mode == 1 || (int)mode == 4)
+				{
+					if (!(Convert.ToDecimal(unitPriceText) > 0m))
+					{
+						report += BuildLabel(StringTable.GetString2(332777), string.Format(StringTable.GetString2(332796), unitPriceText));
+					}
+				}
+
+				if ((int)mode == 3 && Convert.ToDecimal(unitPriceText) != 0m)
+				{
+					report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(333046), unitPriceText));
+				}
+
+				if (!(lowerBound <= Convert.ToDecimal(amountText) && Convert.ToDecimal(amountText) <= upperBound))
+				{
+					report += BuildLabel(StringTable.GetString2(333296), string.Format(StringTable.GetString2(333315), amountText, lowerBound, upperBound));
+				}
+
+				if (discount != null)
+				{
+					if (!IsSecondPartWithinLimit(discount, amountDecimals))
+					{
+						report += BuildLabel(StringTable.GetString2(333529), string.Format(StringTable.GetString2(333548), discount, amountDecimals));
+					}
+
+					if (Convert.ToDecimal(discount) > Convert.ToDecimal(amountText))
+					{
+						report += BuildLabel(StringTable.GetString2(333806), string.Format(StringTable.GetString2(296128), discount, amountText));
+					}
+				}
+
+				taxObject = GetAttributeValue(node, StringTable.GetString2(112845));
+				if (!checker.RecordExists(CatalogRepository.CatalogTable.Table15, taxObject))
+				{
+					report += BuildLabel(StringTable.GetString2(331520), string.Format(StringTable.GetString2(333825), taxObject));
+				}
+
+				if (taxObject != null)
+				{
+					if (taxObject == StringTable.GetString2(62341))
+					{
+						if (node[StringTable.GetString2(282635)] == null)
+						{
+							report += BuildLabel(StringTable.GetString2(333967), string.Format(StringTable.GetString2(333986), taxObject));
+						}
+					}
+					else if (taxObject == StringTable.GetString2(62336)
+						|| taxObject == StringTable.GetString2(62346)
+						|| taxObject == StringTable.GetString2(100664))
+					{
+						if (node[StringTable.GetString2(282635)] != null)
+						{
+							report += BuildLabel(StringTable.GetString2(334130), string.Format(StringTable.GetString2(334149), taxObject));
+						}
+					}
+				}
+
+				if (node[StringTable.GetString2(282635)] != null
+					&& node.SelectNodes(StringTable.GetString2(296270), namespaceManager).Count == 0
+					&& node.SelectNodes(StringTable.GetString2(296361), namespaceManager).Count == 0)
+				{
+					report += BuildLabel(StringTable.GetString2(334303), string.Format(StringTable.GetString2(296477), ""));
+				}
+
+				ValidateQuantityDetails(node, quantityDecimals);
+				ValidateNodeDetails(node);
+				CheckEntryReferences(node);
+				ValidateEntries(node, true);
+				ValidateAmounts(node);
+			}
+		}
+	}
+}

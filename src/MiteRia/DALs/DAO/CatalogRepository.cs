@@ -1,0 +1,1145 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using System.Data;
+using MySql.Data.MySqlClient;
+using System.Text.RegularExpressions;
+using MiteRia.DAL;
+
+namespace Validation
+{
+    internal sealed class CatalogRepository
+    {
+        public enum LookupMode
+        {
+            Primary = 0,
+            Secondary = 1
+        }
+        private Dictionary<CatalogTable, descripcionTablasCatSAT40> catalogTables;
+        public enum CatalogTable
+        {
+            Table01 = 0,
+            Table02 = 1,
+            Table03 = 2,
+            Table04 = 3,
+            Table05 = 4,
+            Table06 = 5,
+            Table07 = 6,
+            Table08 = 7,
+            Table09 = 8,
+            Table10 = 9,
+            Table11 = 10,
+            Table12 = 11,
+            Table13 = 12,
+            Table14 = 13,
+            Table15 = 14,
+            Table16 = 15,
+            Table17 = 16,
+            Table18 = 17,
+            Table19 = 18,
+            Table20 = 19,
+            Table21 = 20,
+            Table22 = 21,
+            Table23 = 22,
+            Table24 = 23,
+            Table25 = 24,
+            Table26 = 25,
+        }
+
+        private string connectionString = "";
+        private DateTime validationDate = DateTime.Now.Date;
+        public CatalogRepository(string connectionStr, DateTime pFechaValidar)
+        {
+            if(string.IsNullOrEmpty(connectionStr))
+            {
+                throw new Exception("Conexion invalida");
+            }
+            connectionString = connectionStr;
+            validationDate = pFechaValidar;
+            LoadCatalogTables();
+        }
+        private void LoadCatalogTables()
+        {
+            catalogTables =
+                new Dictionary<CatalogTable, descripcionTablasCatSAT40>();
+            catalogTables.Add(CatalogTable.Table01,
+                new descripcionTablasCatSAT40("c_UnidadAduana", "c_UnidadAduana", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table02,
+                new descripcionTablasCatSAT40("c_RegimenAduanero", "c_RegimenAduanero", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table03,
+                new descripcionTablasCatSAT40("c_PedimentoAduana", "patente", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table04,
+                new descripcionTablasCatSAT40("c_FormaPago", "c_FormaPago", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table05,
+                new descripcionTablasCatSAT40("c_TipoDeComprobante", "c_TipoDeComprobante", "descripcion",
+                                              true));
+            catalogTables.Add(CatalogTable.Table06,
+                new descripcionTablasCatSAT40("c_NumPedimentoAduana", "clave", "clave", true));
+            catalogTables.Add(CatalogTable.Table07,
+                new descripcionTablasCatSAT40("c_ClavePedimentoAduana", "c_PedimentoAduana", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table08,
+                new descripcionTablasCatSAT40("c_UsoCFDI", "c_UsoCFDI", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table09,
+                new descripcionTablasCatSAT40("c_TipoRelacion", "c_TipoRelacion", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table10,
+                new descripcionTablasCatSAT40("c_ClaveUnidad", "c_ClaveUnidad", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table11,
+                new descripcionTablasCatSAT40("c_Impuesto", "c_Impuesto", "descripcion", false));
+            catalogTables.Add(CatalogTable.Table12,
+                new descripcionTablasCatSAT40("c_TipoFigura", "c_TipoFigura", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table13,
+                new descripcionTablasCatSAT40("c_TipoFactor", "c_TipoFactor", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table14,
+                new descripcionTablasCatSAT40("c_TipoDeComprobante", "c_TipoDeComprobante", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table15,
+                new descripcionTablasCatSAT40("c_TasaOCuota", "c_TasaOCuota", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table16,
+                new descripcionTablasCatSAT40("c_TipoRelacion", "c_TipoRelacion", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table17,
+                new descripcionTablasCatSAT40("c_RiesgosPolizaSeguro", "c_RiesgosPolizaSeguro", "c_RiesgosPolizaSeguro", true));
+            catalogTables.Add(CatalogTable.Table18,
+                new descripcionTablasCatSAT40("c_PeriodoDePago", "c_FormaPago", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table19,
+                new descripcionTablasCatSAT40("c_CveTipoPedimento", "c_CveTipoPedimento", "c_CveTipoPedimento", true));
+            catalogTables.Add(CatalogTable.Table20,
+                new descripcionTablasCatSAT40("c_TasaOCuota", "c_TasaOCuota", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table21,
+                new descripcionTablasCatSAT40("c_TipoPersona", "c_TipoPersona", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table22,
+                new descripcionTablasCatSAT40("c_ClaveProdServ", "c_ClaveProdServ", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table23,
+                new descripcionTablasCatSAT40("c_ClaveUnidadPeso", "c_ClaveUnidadPeso", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table24,
+                new descripcionTablasCatSAT40("c_ClaveUnidadPeso", "c_ClaveUnidadPeso", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table25,
+                new descripcionTablasCatSAT40("c_ClaveUnidadPeso", "c_ClaveUnidadPeso", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table26,
+                new descripcionTablasCatSAT40("c_ClaveUnidadPeso", "c_ClaveUnidadPeso", "descripcion", true));
+        }
+        public bool RecordExists(CatalogTable enumCatalog,
+                                                   string claveAValidar)
+        {
+            descripcionTablasCatSAT40 recordTablaCatSAT = null;
+            if (!catalogTables.TryGetValue(enumCatalog, out recordTablaCatSAT))
+            {
+                return false;
+            }
+            const string queryTemplate = "SELECT COUNT(*) FROM {0} WHERE {1} = ?clave{2};";
+
+            string tableName = recordTablaCatSAT.tableName;
+            string keyField = recordTablaCatSAT.keyField;
+            bool checkValidity = recordTablaCatSAT.checkValidity;
+            string validity = string.Empty;
+            if (checkValidity)
+            {
+                validity = " AND fecha_inicio_de_vigencia <= ?Fecha and (fecha_fin_de_vigencia is null or fecha_fin_de_vigencia >= ?Fecha)";
+            }
+            string query = string.Format(queryTemplate, tableName, keyField, validity);
+            MySqlParameter[] parameters;
+            if (checkValidity)
+            {
+                parameters = new MySqlParameter[]
+                                                     {
+                                                         new MySqlParameter("?clave", claveAValidar),
+                                                         new MySqlParameter("?Fecha", validationDate.Date)
+                                                     };
+            }
+            else
+            { 
+                parameters = new MySqlParameter[]
+                                                      {
+                                                          new MySqlParameter("?clave", claveAValidar)
+                                                      };
+
+            }
+            object result = ExecuteScalar(query, CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                return Convert.ToInt16(result) > 0;
+            }
+            return false;
+        }
+        public string GetDescription(CatalogTable enumCatalog,
+                                                         string claveAValidar)
+        {
+            descripcionTablasCatSAT40 recordTablaCatSAT = null;
+            if (!catalogTables.TryGetValue(enumCatalog, out recordTablaCatSAT))
+            {
+                return "";
+            }
+            string regresar = "";
+            string commandStr = string.Format("SELECT {0} FROM {1} WHERE {2} = ?clave;",
+                                              recordTablaCatSAT.descriptionField,
+                                              recordTablaCatSAT.tableName, recordTablaCatSAT.keyField);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                     {
+                                                                         new MySqlParameter("?clave", claveAValidar),
+                                                                     };
+            object result = ExecuteScalar(commandStr, CommandType.Text,
+                                                                                          parameters);
+            if ((result != null) && (!(result is DBNull)) &&
+                (!string.IsNullOrEmpty(result.ToString())))
+            {
+                regresar = result.ToString();
+            }
+            return regresar;
+        }
+        public short GetSequenceNumber(string recordCode)
+        {
+            const string query =
+                "SELECT COUNT(*) AS cantidad FROM c_UnidadAduana WHERE c_UnidadAduana = ?code AND ( fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha));";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?code", recordCode),
+                                                                       new MySqlParameter("?Fecha",
+                                                                                          validationDate.
+                                                                                              Date)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result == null)
+            {
+                return -1;
+            }
+            return Convert.ToInt16(result);
+        }
+        public decimal GetTaxRate(string claveAduana, ref decimal suma, ref decimal tipoCambio)
+        {
+            tipoCambio = 0;
+            suma = 0;
+            decimal baseValue = 0;
+            decimal percentage = 0;
+            bool found = false;
+            string query = "SELECT * FROM c_PedimentoAduana WHERE clave = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?clave", claveAduana),
+                                                                       new MySqlParameter("?Fecha",
+                                                                                          validationDate.
+                                                                                              Date)
+                                                                   };
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (var command = new MySqlCommand(query, connection))
+                {
+                    command.CommandType = CommandType.Text;
+                    command.Parameters.AddRange(parameters);
+                    connection.Open();
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (reader.HasRows)
+                        {
+                            reader.Read();
+                            baseValue = reader.GetDecimal("suma_valor");
+
+                            percentage =
+                                reader.GetDecimal("tipo_cambio");
+                            found = true;
+                        }
+                    }
+                }
+            }
+            if (found)
+            {
+                suma =
+                    baseValue*
+                    (decimal.One + percentage/Convert.ToDecimal(100));
+                tipoCambio = baseValue*
+                       (decimal.One - percentage/Convert.ToDecimal(100));
+                if (tipoCambio < decimal.Zero)
+                {
+                    tipoCambio = decimal.Zero;
+                }
+            }
+
+            return baseValue;
+        }
+        public decimal GetAmountRange(string numeroPedimento, ref decimal suma, ref decimal tipoCambio)
+        {
+            decimal baseValue = 0;
+            suma = 0;
+            tipoCambio = 0;
+            const string query = "SELECT suma_valor,tipo_cambio,moneda FROM c_numpedimentoaduana WHERE clave = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            MySqlParameter[] parameters = new MySqlParameter[]
+            {
+                new MySqlParameter("?clave", numeroPedimento),
+                new MySqlParameter("?Fecha",validationDate.Date)
+            };
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (var command = new MySqlCommand(query, connection))
+                {
+                    command.CommandType = CommandType.Text;
+                    command.Parameters.AddRange(parameters);
+                    connection.Open();
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (reader.HasRows)
+                        {
+                            reader.Read();
+                            baseValue = reader.GetDecimal("suma_valor");
+
+                            suma = (Convert.IsDBNull(reader["tipo_cambio"])
+                                              ? 0
+                                              : reader.GetDecimal("tipo_cambio"));
+
+                            tipoCambio = (Convert.IsDBNull(reader["moneda"])
+                                        ? 0
+                                        : reader.GetDecimal("moneda"));
+                        }
+                    }
+                }
+            }
+            return baseValue;
+        }
+        public bool IsActive(string pedimentoNumero)
+        {
+            string query =
+                "SELECT COUNT(*) AS cantidad FROM c_patenteaduana WHERE patentecodigo = ?patente;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?patente", pedimentoNumero)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                short count = Convert.ToInt16(result);
+                if (count >= 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool HasCode(string impCodigo, LookupMode enumImpTR)
+        {
+            const string queryTemplate = "SELECT COUNT(*) AS cantidad FROM c_Impuesto WHERE c_Impuesto = ?codigo AND {0} = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            string column = "";
+            switch (enumImpTR)
+            {
+                case LookupMode.Primary:
+                    {
+                        column = "Traslado";
+                    }
+                    break;
+                case LookupMode.Secondary:
+                    {
+                        column = "Retencion";
+                    }
+                    break;
+            }
+            string query = string.Format(queryTemplate, column);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?codigo", impCodigo),
+                                                                       new MySqlParameter("?Fecha",
+                                                                                          validationDate.
+                                                                                              Date)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                return Convert.ToInt16(result) > 0;
+            }
+            return false;
+        }
+        public bool MatchesPattern(string value, string clave, ref string pattern)
+        {
+            string found = "";
+            string query = StringTable.GetString2(77044);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?clave", clave),
+                                                                       new MySqlParameter("?Fecha", validationDate.Date)
+                                                                   };
+            object result = ExecuteScalar(query, CommandType.Text, parameters);
+            if ((result == null) || (result == DBNull.Value) || string.IsNullOrEmpty(result.ToString().Trim()))
+            {
+                found = "";
+            }
+            else
+            {
+                found = result.ToString();
+            }
+            pattern = found;
+            if (found == "")
+            {
+                return true;
+            }
+            return Regex.IsMatch(value, string.Format(StringTable.GetString2(77420), found));
+        }
+        public bool ExistsWithKey(string impCodigo, LookupMode enumImpTR, string filter)
+        {
+            string queryTemplate = StringTable.GetString2(77431);
+            string column;
+            if (enumImpTR == LookupMode.Primary)
+            {
+                column = "Traslado";
+            }
+            else
+            {
+                column = "Retencion";
+            }
+            string query = string.Format(queryTemplate, column, filter);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?codigo", impCodigo),
+                                                                       new MySqlParameter("?Fecha", validationDate.Date)
+                                                                   };
+            object result = ExecuteScalar(query, CommandType.Text, parameters);
+            if (result != null)
+            {
+                return Convert.ToInt16(result) > 0;
+            }
+            return false;
+        }
+        public bool IsRegistered(string clave)
+        {
+            string query = StringTable.GetString2(79331);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?clave", clave)
+                                                                   };
+            object result = ExecuteScalar(query, CommandType.Text, parameters);
+            if (result != null)
+            {
+                short count = Convert.ToInt16(result);
+                if (count >= 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool HasSegment(string impCodigo, Segment enumImpTR)
+        {
+            const string queryTemplate = "SELECT COUNT(*) AS cantidad FROM c_Impuesto WHERE c_Impuesto = ?codigo AND {0} = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            string column = "";
+            switch (enumImpTR)
+            {
+                case Segment.Start:
+                    {
+                        column = "Traslado";
+                    }
+                    break;
+                case Segment.End:
+                    {
+                        column = "Retencion";
+                    }
+                    break;
+            }
+            string query = string.Format(queryTemplate, column);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?codigo", impCodigo),
+                                                                       new MySqlParameter("?Fecha",
+                                                                                          validationDate.
+                                                                                              Date)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                if (Convert.ToInt16(result) > 0)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool ExistsForPair(string pedimentoClave, string formaPagoActual,
+                                                      string formaPagoRequiere)
+        {
+            const string query =
+                "SELECT COUNT(*) AS cantidad FROM c_FormaPago WHERE c_FormaPago = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND clavepedante = ?codigoPedimento AND clavepedeq = ?codigoRequiere;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?codigoActual", formaPagoActual),
+                                                                       new MySqlParameter("?codigoRequiere", formaPagoRequiere),
+                                                                       new MySqlParameter("?codigoPedimento", pedimentoClave),
+                                                                       new MySqlParameter("?Fecha",
+                                                                                          validationDate.
+                                                                                              Date)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                short count = Convert.ToInt16(result);
+                if (count >= 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool TryGetAmounts(string codigoRiesgo, string pedimentoClave, ref decimal minimo, ref decimal maximo)
+        {
+            bool regresar = false;
+            string query = "SELECT minimo,maximo FROM c_riesgospolizaseguro WHERE c_RiesgosPolizaSeguro = ?CodigoRiesgo AND clavepedrs = ?ClavePedimento AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?CodigoRiesgo", codigoRiesgo),
+                                                                       new MySqlParameter("?ClavePedimento", pedimentoClave),
+                                                                       new MySqlParameter("?Fecha",validationDate.
+                                                                                              Date)
+                                                                   };
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (var command = new MySqlCommand(query, connection))
+                {
+                    command.CommandType = CommandType.Text;
+                    command.Parameters.AddRange(parameters);
+                    connection.Open();
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (reader.HasRows)
+                        {
+                            reader.Read();
+                            minimo =Convert.IsDBNull(reader["minimo"]) ? 0 : reader.GetDecimal("minimo");
+                            maximo = Convert.IsDBNull(reader["maximo"]) ? 0 : reader.GetDecimal("maximo");
+                            regresar = true;
+                        }
+                    }
+                }
+            }
+            
+
+            return regresar;
+        }
+        public bool HasMatchingPair(string pedimentoClave, string periodoActual,
+                                                      string periodoRequiere)
+        {
+            const string query =
+                "SELECT COUNT(*) AS cantidad FROM c_FormaPago WHERE c_FormaPago = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND clavepedante = ?codigoPedimento AND clavepedeq = ?codigoRequiere;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?codigoActual", periodoActual),
+                                                                       new MySqlParameter("?codigoRequiere", periodoRequiere),
+                                                                       new MySqlParameter("?codigoPedimento", pedimentoClave),
+                                                                       new MySqlParameter("?Fecha",
+                                                                                          validationDate.
+                                                                                              Date)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                short count = Convert.ToInt16(result);
+                if (count >= 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool TryGetAmounts2(string pedimentoClave, string cveTipoPedimento, ref decimal minimo, ref decimal maximo)
+        {
+            bool regresar = false;
+            string query = "Select tolerancia_inferior, tolerancia_superior from  c_pedimentoaduana where clave = ?ClavePedimento and c_CveTipoPedimento = ?CveTipoPedimento and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?ClavePedimento", pedimentoClave),
+                                                                       new MySqlParameter("?CveTipoPedimento", cveTipoPedimento),
+                                                                       new MySqlParameter("?Fecha",validationDate.Date)
+                                                                   };
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (var command = new MySqlCommand(query, connection))
+                {
+                    command.CommandType = CommandType.Text;
+                    command.Parameters.AddRange(parameters);
+                    connection.Open();
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (reader.HasRows)
+                        {
+                            reader.Read();
+                            minimo =Convert.IsDBNull(reader["tolerancia_inferior"]) ? 0 : reader.GetDecimal("tolerancia_inferior");
+                            maximo = Convert.IsDBNull(reader["tolerancia_superior"]) ? 0 : reader.GetDecimal("tolerancia_superior");
+                            regresar = true;
+                        }
+                    }
+                }
+            }
+            return regresar;
+        }
+        public bool TryGetCount(string pedimentoClave, string productoCodigo, string pedimentoAduanaOrigen, ref int cantidadAduana)
+        {
+            const string query = "SELECT cantidadaduana FROM c_camarasclaves WHERE idUnidadProdServXidUnidadAduana = ?IdProduto AND claveaduanaor = ?PedimentoAduanaOrigen AND idClaveNomenAduana = ?PedimentoClave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?PedimentoClave", pedimentoClave),
+                                                                       new MySqlParameter("?PedimentoAduanaOrigen", pedimentoAduanaOrigen),
+                                                                       new MySqlParameter("?IdProduto", productoCodigo),
+                                                                       new MySqlParameter("?Fecha",
+                                                                                          validationDate.
+                                                                                              Date)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                if (Convert.ToInt32(result) > 0)
+                {
+                    cantidadAduana = Convert.ToInt32(result);
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool HasEntries(string clavePedimento)
+        {
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_pedimentoaduana WHERE Clave = ?Clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND tolerancia_superior > 0;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?Clave", clavePedimento),
+                                                                       new MySqlParameter("?Fecha",validationDate.Date)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                short count = Convert.ToInt16(result);
+                if (count >= 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool ExistsByCode(string numeroPedimento, string codigoRegimen)
+        {
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_nompedimentoaduana WHERE clave = ?Clave AND regimenes LIKE concat('%',?Regimen,'%');";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?Clave", numeroPedimento),
+                                                                       new MySqlParameter("?Regimen", codigoRegimen)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                return Convert.ToInt16(result) > 0;
+            }
+            return false;
+        }
+        public bool HasNonZeroCode(string clavePedimento, string cveTipoPedimento)
+        {
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_CveTipoPedimento WHERE c_CveTipoPedimento = ?CveTipoPedimento AND c_PedimentoAduana = ?ClavePedimento;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?ClavePedimento", clavePedimento),
+                                                                       new MySqlParameter("?CveTipoPedimento", cveTipoPedimento)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                short count = Convert.ToInt16(result);
+                if (count >= 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool ContainsCode(string clavePedimento, string cveTipoPedimento)
+        {
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_CveTipoPedimento WHERE c_CveTipoPedimento = ?CveTipoPedimento AND (c_PedimentoAduana = ?ClavePedimento OR c_PedimentoAduana IS NULL);";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?CveTipoPedimento", cveTipoPedimento),
+                                                                       new MySqlParameter("?CveTipoPedimento", cveTipoPedimento),
+                                                                       new MySqlParameter("?ClavePedimento", clavePedimento)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                short count = Convert.ToInt16(result);
+                if (count >= 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public bool ExistsWithFilters(string claveaduana, string impCodigo, string tipoFactor, string tipo)
+        {
+            string query = "SELECT COUNT(*) AS cantidad FROM c_patenteaduana WHERE patentecodigo = ?ClaveAduana AND (impCodigo = 000 OR impCodigo = ?Impcodigo)  ";
+            if (!string.IsNullOrEmpty(tipoFactor))
+            {
+                query += " AND TipoFactor = ?TipoFactor";
+            }
+            if (!string.IsNullOrEmpty(tipo))
+            {
+                query += " AND Tipo = ?Tipo";
+            }
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?ClaveAduana", claveaduana),
+                                                                       new MySqlParameter("?Impcodigo", impCodigo),
+                                                                       new MySqlParameter("?TipoFactor", tipoFactor),
+                                                                       new MySqlParameter("?Tipo", tipo),
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                if (Convert.ToInt16(result) > 0)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public string GetStringValue3(string productoAduana, string codigoSatAduana)
+        {
+            string regresar = "";
+            const string query = "SELECT c_descripcioncorta FROM Altasat_UP_UpA WHERE c_clave = ?ClaveSat AND c_ClaveU = ?IdProdServUnidadAduana;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?ClaveSat", codigoSatAduana),
+                                                                       new MySqlParameter("?IdProdServUnidadAduana", productoAduana)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                regresar = Convert.ToString(result);
+            }
+            return regresar;
+        }
+        public string GetStringValue2(string productoAduana, string codigoSatAduana)
+        {
+            string regresar = "";
+            const string query = "SELECT c_descripcioncorta FROM Altasat_UP_UpA WHERE c_clave = ?ClaveSat AND c_ClaveU = ?IdProdServUnidadAduana;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?ClaveSat", codigoSatAduana),
+                                                                       new MySqlParameter("?IdProdServUnidadAduana", productoAduana)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                regresar = Convert.ToString(result);
+            }
+            return regresar;
+        }
+        public string GetStringValue(string productoAduana, string codigoSatAduana)
+        {
+            string regresar = "";
+            const string query = "SELECT C_DESCRIPCIONCORTA FROM altasat_up_upa WHERE c_grupoprodserv like concat('___-',?C_GRUPOPRODSERV,'-___') AND c_unidadaduana = ?C_UNIDADADUANA;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?C_GRUPOPRODSERV", codigoSatAduana),
+                                                                       new MySqlParameter("?C_UNIDADADUANA", productoAduana)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                regresar = Convert.ToString(result);
+            }
+            return regresar;
+        }
+        public void LoadNames(string pedimentoClave, ref string firstChars, ref string lastChars)
+        {
+            string first = null;
+            string last = null;
+            const string query =
+                "SELECT primer_carac, ultimos_2carac FROM c_NumPedimentoAduana WHERE clave = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            MySqlParameter[] parameters = new MySqlParameter[]
+            {
+                new MySqlParameter("?clave", pedimentoClave),
+                new MySqlParameter("?Fecha",validationDate.Date)
+            };
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (
+                    var command = new MySqlCommand(query, connection))
+                {
+                    command.CommandType = CommandType.Text;
+                    command.Parameters.AddRange(parameters);
+                    connection.Open();
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (reader.HasRows)
+                        {
+                            reader.Read();
+                            if (!string.IsNullOrEmpty(reader.GetString("primer_carac")))
+                            {
+                                if (
+                                    reader.GetString("primer_carac").Equals(
+                                        "SI") ||
+                                    reader.GetString("primer_carac").Equals(
+                                        "Si"))
+                                {
+                                    first = null;
+                                }
+                                else
+                                {
+                                    first =
+                                        reader.GetString("primer_carac");
+                                }
+                            }
+                            if (!string.IsNullOrEmpty(reader.GetString("ultimos_2carac")))
+                            {
+                                if (
+                                    reader.GetString("ultimos_2carac").Equals(
+                                        "SI") ||
+                                    reader.GetString("ultimos_2carac").Equals(
+                                        "Si"))
+                                {
+                                    last = null;
+                                }
+                                else
+                                {
+                                    last =
+                                        reader.GetString("ultimos_2carac");
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            lastChars = last;
+            firstChars = first;
+        }
+        public enum ResolvedKind
+        {
+            None = 0, Unknown = 1,
+            First = 2, Second = 3,
+            Third = 4, Fourth = 5,
+            Fifth = 6
+        }
+        public enum Segment
+        {
+            Start = 0,
+            End = 1
+        }
+        public enum SplitPart
+        {
+            Unset = 0,
+            Set = 1,
+
+        }
+        public enum Direction
+        {
+            None = 0,
+            Left = 1,
+            Right = 2
+        }
+        public ResolvedKind ResolveKind(string pedimentoClave, ref SplitPart enumSentido)
+        {
+            object result;
+            string code = "";
+            ResolvedKind reotno = ResolvedKind.Unknown;
+            const string query = "SELECT naturaleza FROM c_NomPedimentoAduana WHERE clave = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha)";
+            MySqlParameter[] parameters = new MySqlParameter[]
+            {
+                new MySqlParameter("?clave", pedimentoClave),
+                new MySqlParameter("?Fecha",validationDate.Date)
+            };
+            result = ExecuteScalar(query, CommandType.Text, parameters);
+            if (result == null)
+            {
+                enumSentido = SplitPart.Unset;
+                return ResolvedKind.None;
+            }
+            else
+            {
+                if ((result is DBNull) || (string.IsNullOrEmpty(result.ToString().Trim())))
+                {
+                    enumSentido = SplitPart.Unset;
+                    return ResolvedKind.Unknown;
+                }
+                else
+                {
+                    string[] parts = Convert.ToString(result).Split(new char[] { ':' });
+                    if (parts.Length == 2)
+                    {
+                        enumSentido = SplitPart.Unset;
+                        code = parts[1];
+                    }
+                    else
+                    {
+                        enumSentido = SplitPart.Set;
+                        code = parts[0];
+                    }
+
+                    switch (code)
+                    {
+                        case "A1":
+                            {
+                                reotno = ResolvedKind.First;
+                                break;
+                            }
+                        case "A3":
+                            {
+                                reotno = ResolvedKind.Fifth;
+                                break;
+                            }
+                        case "A5":
+                            {
+                                reotno = ResolvedKind.Second;
+                                break;
+                            }
+                        case "A6":
+                            {
+                                reotno = ResolvedKind.Third;
+                                break;
+                            }
+                        case "CT":
+                            {
+                                reotno = ResolvedKind.Fourth;
+                                break;
+                            }
+                        default:
+                            {
+                                throw new Exception("Naturaleza " + code);
+                            }
+                    }
+                }
+            }
+            return reotno;
+        }
+        public bool ResolveDirections(string patenteCodigo, ref Direction enumTmpContiene, ref Direction enumOcns)
+        {
+            bool regresar = false;
+            const string query = "SELECT optContieneEn, OptReqOCNS FROM c_patenteaduana WHERE patentecodigo = ?PatenteCodigo AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            string stringContiene = "";
+            string stringOCNS = "";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?PatenteCodigo", patenteCodigo),
+                                                                       new MySqlParameter("?Fecha",
+                                                                                          validationDate.
+                                                                                              Date)
+                                                                   };
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (
+                    var command = new MySqlCommand(query, connection))
+                {
+                    command.CommandType = CommandType.Text;
+                    command.Parameters.AddRange(parameters);
+                    connection.Open();
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (reader.HasRows)
+                        {
+                            reader.Read();
+                            stringContiene = (Convert.IsDBNull(reader["optContieneEn"])
+                                                  ? ""
+                                                  : reader.GetString("optContieneEn").Trim()
+                                                        .ToUpper());
+                            stringOCNS = (Convert.IsDBNull(reader["OptReqOCNS"])
+                                              ? ""
+                                              : reader.GetString("OptReqOCNS").Trim().ToUpper());
+                            regresar = true;
+                        }
+                    }
+                }
+            }
+            if (regresar)
+            {
+
+                switch (stringContiene)
+                {
+                    case "SI":
+                        {
+                            enumTmpContiene = Direction.None;
+                            break;
+                        }
+                    case "NO":
+                        {
+                            enumTmpContiene = Direction.Left;
+                            break;
+                        }
+                    default:
+                        {
+                            if (stringContiene == StringTable.GetString2(6))
+                            {
+                                enumTmpContiene = Direction.Left;
+                            }
+                            else
+                            {
+                                regresar = false;
+                            }
+                            break;
+                        }
+                }
+                switch (stringOCNS)
+                {
+                    case "SI":
+                        {
+                            enumOcns = Direction.None;
+                            break;
+                        }
+                    default:
+                        {
+                            if (stringOCNS == StringTable.GetString2(11))
+                            {
+                                enumOcns = Direction.Right;
+                            }
+                            else
+                            {
+                                regresar = false;
+                            }
+                            break;
+                        }
+                }
+            }
+            return regresar;
+        }
+        public bool HasDefaultFlag(string clave)
+        {
+            string query = StringTable.GetString2(86212);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?clave", clave),
+                                                                       new MySqlParameter("?Fecha", validationDate.Date)
+                                                                   };
+            object result = ExecuteScalar(query, CommandType.Text, parameters);
+            if (result != null)
+            {
+                short count = Convert.ToInt16(result);
+                if (count >= 1)
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        public decimal GetTaxRate(string clave)
+        {
+            decimal baseValue = 0;
+            string query = StringTable.GetString2(86746);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?clave", clave)
+                                                                   };
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (var command = new MySqlCommand(query, connection))
+                {
+                    command.CommandType = CommandType.Text;
+                    command.Parameters.AddRange(parameters);
+                    connection.Open();
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (reader.HasRows)
+                        {
+                            reader.Read();
+                            baseValue = reader.GetDecimal("suma_valor");
+                        }
+                    }
+                }
+            }
+            return baseValue;
+        }
+        public bool ExistsWithValue(string clavePedimento, string tipo)
+        {
+
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_nompedimentoaduana nom WHERE nom.Clave = ?Clave and nom.Tipo = ?Tipo;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?Clave", clavePedimento),
+                                                                       new MySqlParameter("?Tipo", tipo)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                return Convert.ToInt16(result) > 0;
+            }
+            return false;
+        }
+        public bool IsPresent(string clavePedimento, string tipo)
+        {
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_nompedimentoaduana nom WHERE nom.Clave = ?Clave and nom.Tipo = ?Tipo and nom.tolerancia_superior > 0;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?Clave", clavePedimento),
+                                                                       new MySqlParameter("?Tipo", tipo)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result != null)
+            {
+                return Convert.ToInt16(result) > 0;
+            }
+            return false;
+        }
+        public decimal? GetOptionalAmount(string clavePedimento, string tipo)
+        {
+            const string query = "Select direccion_porcentual from c_nompedimentoaduana nom where nom.Clave = ?Clave and nom.Tipo = ?Tipo";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                                   {
+                                                                       new MySqlParameter("?Clave", clavePedimento),
+                                                                       new MySqlParameter("?Tipo", tipo)
+                                                                   };
+            object result = ExecuteScalar(query,
+                                                                                          CommandType.Text,
+                                                                                          parameters);
+            if (result == null)
+            {
+                return null;
+            }
+            if (result == DBNull.Value)
+            {
+                return null;
+            }
+            return Convert.ToDecimal(result);
+        }
+        private object ExecuteScalar(string commandText,
+                                                CommandType commandType,
+                                                MySqlParameter[] commandParameters)
+        {
+            object result = null;
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (var command = new MySqlCommand(commandText, connection))
+                {
+                    command.CommandType = commandType;
+                    if (commandParameters != null)
+                        command.Parameters.AddRange(commandParameters);
+                    connection.Open();
+                    try
+                    {
+                        result = command.ExecuteScalar();
+                    }
+                    catch (Exception)
+                    {
+                        result = null;
+                    }
+                }
+            }
+            return result;
+        }
+    }
+}

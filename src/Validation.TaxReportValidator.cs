@@ -1,0 +1,577 @@
+using System;
+using System.Linq;
+using System.Xml.Linq;
+using System.Collections.Generic;
+using System.Threading;
+using System.Collections;
+using System.Xml;
+using System.Xml.XPath;
+
+namespace Validation
+{
+    internal sealed class TaxReportValidator
+    {
+        private bool useTruncation;
+
+        private XmlDocument xmlDoc;
+        private XDocument xDoc;
+
+        private enum CalcMode
+        {
+            Legacy = 0,
+            Manual = 1,
+            Standard = 2
+        } private CalcMode calcMode = CalcMode.Standard;
+
+        private XmlNamespaceManager namespaceManager;
+
+        private TaxCatalog catalog;
+        private CatalogRepository repository;
+
+        internal static readonly string LineBreak = Environment.NewLine;
+        private string roundingLabel = "";
+        private object evalResult;
+        private string errors = "";
+        private int periodYear;
+        private XNamespace documentNamespace = StringTable.GetString2(71663);
+        private XNamespace componentNamespace = StringTable.GetString2(63514);
+
+        private MidpointRounding midpointRounding = MidpointRounding.AwayFromZero;
+
+        public TaxReportValidator(XmlDocument xmlDocument, string connectionString, MidpointRounding rounding = MidpointRounding.AwayFromZero)
+        {
+            roundingLabel = calcMode == CalcMode.Standard ? StringTable.GetString2(129770) : calcMode == CalcMode.Legacy ? StringTable.GetString2(125728) : StringTable.GetString2(125707);
+
+            midpointRounding = rounding;
+
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(StringTable.GetString2(16), false);
+
+            errors = "";
+
+            if (xmlDocument == null || xmlDocument.InnerXml.Length == 0 || String.IsNullOrEmpty(connectionString))
+                throw new Exception(StringTable.GetString2(151796));
+
+            catalog = new TaxCatalog(connectionString, Convert.ToDateTime(xmlDocument.DocumentElement.Attributes[StringTable.GetString2(117292)].Value));
+            repository = new CatalogRepository(connectionString, Convert.ToDateTime(xmlDocument.DocumentElement.Attributes[StringTable.GetString2(117292)].Value));
+
+            xmlDoc = xmlDocument;
+            xDoc = XDocument.Load(new XmlNodeReader(xmlDoc));
+            InitNamespaces();
+        }
+
+        private void InitNamespaces()
+        {
+            namespaceManager = new XmlNamespaceManager(xmlDoc.NameTable);
+            namespaceManager.AddNamespace(StringTable.GetString2(63351), StringTable.GetString2(71663));
+            namespaceManager.AddNamespace(StringTable.GetString2(63467), StringTable.GetString2(63514));
+            namespaceManager.AddNamespace(StringTable.GetString2(106934), StringTable.GetString2(107390));
+        }
+
+        private string FormatError(string code, string message)
+        {
+            if (message.EndsWith(StringTable.GetString2(110087)))
+                message = message.TrimEnd('.');
+
+            return string.Format(StringTable.GetString2(122677), code, message, LineBreak);
+        }
+
+        public bool TryValidate(ref string errorMessage)
+        {
+            errors = "";
+
+            ValidateDocumentType();
+            ValidateInvoiceType();
+            ValidatePeriod();
+            ValidateSummary();
+
+            if (xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager) != null)
+            {
+                ValidateTaxDetails();
+            }
+
+            errorMessage = errors;
+
+            return errors == "";
+        }
+
+        private void ValidateTaxDetails()
+        {
+            XmlNode xmlNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager);
+
+            string currencyID = xmlNode.Attributes[StringTable.GetString2(112789)].Value;
+
+            XElement xmlXEle = XElementConverter.ToXElement(xmlNode);
+
+            evalResult = xmlXEle.XPathEvaluate(StringTable.GetString2(122704), namespaceManager);
+            int calculationSequenceNumeric = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            decimal headerTaxAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(122878)].Value);
+            decimal taxableAmount = xmlXEle.Element(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(132529)).Value)).Sum();
+            decimal taxTotal = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(122965)].Value);
+            decimal sumHeaderTaxAmount = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123002))
+                .Where(a => (string)a.Attribute(StringTable.GetString2(112093)) == StringTable.GetString2(62341)).Select(a => (decimal)a.Attribute(StringTable.GetString2(112152))).Sum();
+            evalResult = xmlXEle.XPathEvaluate(StringTable.GetString2(123065), namespaceManager);
+            int exceptionCode = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            decimal item_TaxamountNet = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123351)].Value);
+            decimal item_TaxamountOver = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123384)].Value);
+            decimal item_TaxamountIngirim = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123417)].Value);
+            decimal returnAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123466)].Value);
+            decimal calculatedheaderTaxAmount = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123515))
+               .Select(a => (decimal)a.Attribute(StringTable.GetString2(112152))).Sum();
+            evalResult = xmlXEle.XPathEvaluate(StringTable.GetString2(123554), namespaceManager);
+            int taxtypecode_6 = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            decimal taxtypecode_7 = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123828))
+                .Select(a => (decimal)a.Attribute(StringTable.GetString2(136216))).Sum();
+            evalResult = xDoc.XPathEvaluate(StringTable.GetString2(123879), namespaceManager);
+            decimal taxTamount_8 = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
+            evalResult = xDoc.XPathEvaluate(StringTable.GetString2(124097), namespaceManager);
+            decimal payableAmount_9 = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
+            evalResult = xDoc.XPathEvaluate(StringTable.GetString2(124315), namespaceManager);
+            int isscheckExemp = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            evalResult = xmlXEle.XPathEvaluate(StringTable.GetString2(124517), namespaceManager);
+            decimal isscheckExempAmount = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
+            string invTypeCode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(124867), namespaceManager).Attributes[StringTable.GetString2(108837)].Value;
+
+            if (!catalog.RecordExists(TaxCatalog.CatalogField33.Currency, currencyID))
+                errors += FormatError(StringTable.GetString2(124958), string.Format(StringTable.GetString2(124971), currencyID));
+
+            if (Convert.ToInt32(xmlNode.Attributes[StringTable.GetString2(125090)].Value) != calculationSequenceNumeric)
+                errors += FormatError(StringTable.GetString2(125105), string.Format(StringTable.GetString2(125118), xmlNode.Attributes[StringTable.GetString2(125090)].Value, calculationSequenceNumeric));
+
+            if (headerTaxAmount != (useTruncation ? TruncateDecimal(taxableAmount, 2) : RoundDecimal(taxableAmount, 2, midpointRounding)))
+                errors += FormatError(StringTable.GetString2(125336), string.Format(StringTable.GetString2(125349), headerTaxAmount, (useTruncation ? TruncateDecimal(taxableAmount, 2) : RoundDecimal(taxableAmount, 2, midpointRounding)), useTruncation ? StringTable.GetString2(125728) : StringTable.GetString2(125707)));
+
+            if (exceptionCode > 0)
+            {
+                if (taxTotal != sumHeaderTaxAmount)
+                    errors += FormatError(StringTable.GetString2(125745), string.Format(StringTable.GetString2(125758), taxTotal, TruncateDecimal(sumHeaderTaxAmount, 2)));
+            }
+            else if (xmlNode.Attributes[StringTable.GetString2(122965)].Value != StringTable.GetString2(126204))
+                errors += FormatError(StringTable.GetString2(125745), string.Format(StringTable.GetString2(126213), xmlNode.Attributes[StringTable.GetString2(122965)].Value));
+
+            if (exceptionCode > 0)
+            {
+                if (item_TaxamountNet != taxTamount_8)
+                    errors += FormatError(StringTable.GetString2(126647), string.Format(StringTable.GetString2(126660), xmlNode.Attributes[StringTable.GetString2(123351)].Value, taxTamount_8));
+            }
+            else if (xmlNode.Attributes[StringTable.GetString2(123351)].Value != StringTable.GetString2(126204))
+                errors += FormatError(StringTable.GetString2(126647), string.Format(StringTable.GetString2(127164), xmlNode.Attributes[StringTable.GetString2(123351)].Value));
+
+            if (isscheckExemp > 0)
+            {
+                if (item_TaxamountOver != payableAmount_9)
+                    errors += FormatError(StringTable.GetString2(127656), string.Format(StringTable.GetString2(127669), item_TaxamountOver, payableAmount_9));
+            }
+            else if (xmlNode.Attributes[StringTable.GetString2(123384)].Value != StringTable.GetString2(126204))
+                errors += FormatError(StringTable.GetString2(127656), string.Format(StringTable.GetString2(128135), xmlNode.Attributes[StringTable.GetString2(123384)].Value));
+
+            decimal calc_PayableAmount = taxTotal - isscheckExempAmount - item_TaxamountNet;
+            calc_PayableAmount = calcMode == CalcMode.Standard ? calc_PayableAmount : calcMode == CalcMode.Legacy ? TruncateDecimal(calc_PayableAmount, 2) : RoundDecimal(calc_PayableAmount, 2, midpointRounding);
+
+            if (item_TaxamountIngirim != calc_PayableAmount)
+                errors += FormatError(StringTable.GetString2(128589), string.Format(StringTable.GetString2(128602), item_TaxamountIngirim, taxTotal, isscheckExempAmount, item_TaxamountNet, calc_PayableAmount));
+
+            if (invTypeCode == StringTable.GetString2(65740) && (xmlNode.Attributes[StringTable.GetString2(123417)].Value != StringTable.GetString2(126204)))
+                errors += FormatError(StringTable.GetString2(129256), string.Format(StringTable.GetString2(129269), xmlNode.Attributes[StringTable.GetString2(123417)].Value));
+
+            decimal expectedReturnAmount = calcMode == CalcMode.Standard ? calculatedheaderTaxAmount : calcMode == CalcMode.Legacy ? TruncateDecimal(calculatedheaderTaxAmount, 2) : RoundDecimal(calculatedheaderTaxAmount, 2, midpointRounding);
+
+            if (returnAmount != expectedReturnAmount)
+                errors += FormatError(StringTable.GetString2(129439), string.Format(StringTable.GetString2(129452), returnAmount, expectedReturnAmount, roundingLabel));
+
+            if (taxtypecode_6 > 0)
+            {
+                if (xmlNode.Attributes[StringTable.GetString2(129787)] == null)
+                    errors += FormatError(StringTable.GetString2(129854), string.Format(StringTable.GetString2(129867), taxtypecode_6));
+                else
+                {
+                    taxtypecode_7 = calcMode == CalcMode.Standard ? taxtypecode_7 : calcMode == CalcMode.Legacy ? TruncateDecimal(taxtypecode_7, 2) : RoundDecimal(taxtypecode_7, 2, midpointRounding);
+
+                    if (Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(129787)].Value) != taxtypecode_7)
+                        errors += FormatError(StringTable.GetString2(129854), string.Format(StringTable.GetString2(130617), xmlNode.Attributes[StringTable.GetString2(129787)].Value, taxtypecode_7, roundingLabel));
+                }
+            }
+            else if (xmlNode.Attributes[StringTable.GetString2(129787)] != null)
+                errors += FormatError(StringTable.GetString2(129854), string.Format(StringTable.GetString2(131201), ""));
+
+            List<string> notaxs = new List<string>();
+            foreach (XmlNode item in xmlNode.FirstChild.ChildNodes)
+            {
+                ValidateLine(item, ref notaxs);
+            }
+
+            if (notaxs.Count > 1)
+                errors += FormatError(StringTable.GetString2(131951), string.Format(StringTable.GetString2(131964), string.Join(StringTable.GetString2(132180), notaxs.ToArray())));
+        }
+
+        private void ValidateLine(XmlNode line, ref List<string> taxNames)
+        {
+            XmlNode taxtypecode_Node = line[StringTable.GetString2(132185)];
+            XmlNode item_N = line[StringTable.GetString2(132296)];
+            DateTime currencyDate = Convert.ToDateTime(line.Attributes[StringTable.GetString2(132395)].Value);
+            int invoicedate_month = Convert.ToInt32(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(132414), namespaceManager).Attributes[StringTable.GetString2(132503)].Value);
+            int invoicedate_monthEnd = Convert.ToInt32(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(132414), namespaceManager).Attributes[StringTable.GetString2(132516)].Value);
+            decimal item_TaxamountNet = Convert.ToDecimal(line.Attributes[StringTable.GetString2(132529)].Value);
+            decimal item_Rate_Portion = 0;
+
+            if (taxtypecode_Node != null)
+                item_Rate_Portion = Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(112427)].Value);
+
+            if (!catalog.RecordExists(TaxCatalog.CatalogField33.TaxType, line.Attributes[StringTable.GetString2(132562)].Value))
+                errors += FormatError(StringTable.GetString2(132589), string.Format(StringTable.GetString2(132602), line.Attributes[StringTable.GetString2(132562)].Value));
+
+            if (!catalog.RecordExists(TaxCatalog.CatalogField33.TaxName, line.Attributes[StringTable.GetString2(132836)].Value))
+                errors += FormatError(StringTable.GetString2(132857), string.Format(StringTable.GetString2(132870), line.Attributes[StringTable.GetString2(132836)].Value));
+
+            if (!taxNames.Contains(line.Attributes[StringTable.GetString2(132836)].Value))
+                taxNames.Add(line.Attributes[StringTable.GetString2(132836)].Value);
+
+            if (catalog.HasSubCodes(line.Attributes[StringTable.GetString2(132836)].Value))
+            {
+                if (line.Attributes[StringTable.GetString2(133076)] == null)
+                    errors += FormatError(StringTable.GetString2(133097), string.Format(StringTable.GetString2(133110), line.Attributes[StringTable.GetString2(132836)].Value));
+                else if (!catalog.SubCodeExists(line.Attributes[StringTable.GetString2(132836)].Value, line.Attributes[StringTable.GetString2(133076)].Value))
+                    errors += FormatError(StringTable.GetString2(133097), string.Format(StringTable.GetString2(133386), line.Attributes[StringTable.GetString2(133076)].Value, line.Attributes[StringTable.GetString2(132836)].Value));
+            }
+            else if (line.Attributes[StringTable.GetString2(133076)] != null)
+                errors += FormatError(StringTable.GetString2(133097), string.Format(StringTable.GetString2(133634), line.Attributes[StringTable.GetString2(133076)].Value, line.Attributes[StringTable.GetString2(132836)].Value));
+
+            if (line.Attributes[StringTable.GetString2(133928)] != null && (line.Attributes[StringTable.GetString2(133928)].Value == StringTable.GetString2(133969) || line.Attributes[StringTable.GetString2(133928)].Value == StringTable.GetString2(133996)))
+                errors += FormatError(StringTable.GetString2(134023), string.Format(StringTable.GetString2(134036), line.Attributes[StringTable.GetString2(133928)].Value));
+
+            if (currencyDate.Month != invoicedate_month || currencyDate.Month != invoicedate_monthEnd || currencyDate.Year != periodYear)
+                errors += FormatError(StringTable.GetString2(134312), string.Format(StringTable.GetString2(134325), line.Attributes[StringTable.GetString2(132395)].Value, periodYear, invoicedate_month, invoicedate_monthEnd));
+
+            if (line.Attributes[StringTable.GetString2(132562)].Value == StringTable.GetString2(134683))
+            {
+                if (taxtypecode_Node != null)
+                    errors += FormatError(StringTable.GetString2(134688), string.Format(StringTable.GetString2(134701), ""));
+            }
+            else if (taxtypecode_Node == null)
+                errors += FormatError(StringTable.GetString2(134688), string.Format(StringTable.GetString2(134701), ""));
+
+            if (taxtypecode_Node != null && item_Rate_Portion != item_TaxamountNet)
+                errors += FormatError(StringTable.GetString2(135061), string.Format(StringTable.GetString2(135074), item_Rate_Portion, item_TaxamountNet));
+
+            if (taxtypecode_Node != null)
+            {
+                decimal item_Taxamount = 0;
+                string troLog = "";
+                if (useTruncation)
+                {
+                    item_Taxamount = TruncateDecimal(item_Rate_Portion * Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(135340)].Value), 6);
+                    troLog = StringTable.GetString2(125728);
+                }
+                else
+                {
+                    item_Taxamount = RoundDecimal(item_Rate_Portion * Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(135340)].Value), 6, midpointRounding);
+                    troLog = StringTable.GetString2(125707);
+                }
+
+                if (Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(112152)].Value) != item_Taxamount)
+                    errors += FormatError(StringTable.GetString2(135359), string.Format(StringTable.GetString2(135372), taxtypecode_Node.Attributes[StringTable.GetString2(112152)].Value, item_Taxamount, troLog));
+            }
+
+            if (item_N != null)
+            {
+                if (!catalog.RecordExists(TaxCatalog.CatalogField33.Unit, item_N.Attributes[StringTable.GetString2(135900)].Value))
+                    errors += FormatError(StringTable.GetString2(135961), string.Format(StringTable.GetString2(135974), item_N.Attributes[StringTable.GetString2(135900)].Value));
+
+                if (Convert.ToDecimal(item_N.Attributes[StringTable.GetString2(136216)].Value) <= 1.00M)
+                    errors += FormatError(StringTable.GetString2(136237), string.Format(StringTable.GetString2(136250), item_N.Attributes[StringTable.GetString2(136216)].Value));
+            }
+
+            if (line.Attributes[StringTable.GetString2(132562)].Value == StringTable.GetString2(134683))
+            {
+                if (line[StringTable.GetString2(136361)] != null)
+                    errors += FormatError(StringTable.GetString2(136448), string.Format(StringTable.GetString2(136461), ""));
+            }
+            else if (line[StringTable.GetString2(136361)] == null)
+                errors += FormatError(StringTable.GetString2(136448), string.Format(StringTable.GetString2(136777), line.Attributes[StringTable.GetString2(132562)].Value));
+
+            if (line[StringTable.GetString2(136361)] != null && Convert.ToDecimal(line[StringTable.GetString2(136361)].Attributes[StringTable.GetString2(112152)].Value) <= 0)
+                errors += FormatError(StringTable.GetString2(137135), string.Format(StringTable.GetString2(137148), line[StringTable.GetString2(136361)].Attributes[StringTable.GetString2(112152)].Value));
+        }
+
+        public DateTime GetMonthEnd(DateTime date)
+        {
+            return new DateTime(date.Year, date.Month, DateTime.DaysInMonth(date.Year, date.Month));
+        }
+
+        private void ValidateSummary()
+        {
+            XmlNode xmlNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(137316), namespaceManager);
+            decimal monetaryAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(108925)].Value);
+            decimal payAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137405)].Value);
+            string lineExtensionAmountCurrencyID = xmlNode.Attributes[StringTable.GetString2(137430)].Value;
+            decimal headerTaxAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137457)].Value);
+            decimal currencyRate = Convert.ToDecimal(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager).Attributes[StringTable.GetString2(122878)].Value);
+            var headerTaxAmount_Control = xDoc.Element(documentNamespace + StringTable.GetString2(108960)).Element(documentNamespace + StringTable.GetString2(108910)).Elements(documentNamespace + StringTable.GetString2(137480)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(140859)).Value)).Sum();
+            evalResult = xDoc.XPathEvaluate(string.Format(StringTable.GetString2(137505), StringTable.GetString2(67438)), namespaceManager);
+            int countNoteCancel = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            evalResult = xDoc.XPathEvaluate(string.Format(StringTable.GetString2(137505), StringTable.GetString2(67445)), namespaceManager);
+            int countNotePositive = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            string note = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(137705), namespaceManager).Attributes[StringTable.GetString2(108828)].Value;
+            decimal orderReferenceAmountSum = 0;
+            int orderReferenceCount = xmlDoc.DocumentElement.SelectNodes(StringTable.GetString2(137794), namespaceManager).Count;
+            if (orderReferenceCount > 0)
+                orderReferenceAmountSum = xDoc.Element(documentNamespace + StringTable.GetString2(108960)).Element(documentNamespace + StringTable.GetString2(107506)).Element(componentNamespace + StringTable.GetString2(138274)).Element(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123002)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(112152)).Value)).Sum();
+
+            bool additionalDocumentReferenceNode;
+            if (xmlDoc.DocumentElement.SelectNodes(StringTable.GetString2(138339), namespaceManager).Count == 1 && xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(138339), namespaceManager).Attributes[StringTable.GetString2(108883)] != null)
+                additionalDocumentReferenceNode = true;
+            else
+                additionalDocumentReferenceNode = false;
+
+            if (monetaryAmount != currencyRate)
+                errors += FormatError(StringTable.GetString2(138477), string.Format(StringTable.GetString2(138490), monetaryAmount, currencyRate));
+
+            if (payAmount != monetaryAmount)
+                errors += FormatError(StringTable.GetString2(138722), string.Format(StringTable.GetString2(138735), payAmount, monetaryAmount));
+
+            if (!lineExtensionAmountCurrencyID.Equals(StringTable.GetString2(126204)))
+                errors += FormatError(StringTable.GetString2(138937), string.Format(StringTable.GetString2(138950), lineExtensionAmountCurrencyID));
+
+            if (headerTaxAmount != headerTaxAmount_Control)
+                errors += FormatError(StringTable.GetString2(139077), string.Format(StringTable.GetString2(139090), headerTaxAmount, headerTaxAmount_Control));
+
+            if (note.Length == 13 && countNoteCancel != 0)
+                errors += FormatError(StringTable.GetString2(139328), string.Format(StringTable.GetString2(139341), countNoteCancel));
+
+            switch (countNotePositive)
+            {
+                case 0:
+                    if (orderReferenceAmountSum > 0)
+                        errors += FormatError(StringTable.GetString2(139669), string.Format(StringTable.GetString2(139682), countNotePositive));
+
+                    break;
+                case 1:
+                    if (orderReferenceAmountSum == 0)
+                        errors += FormatError(StringTable.GetString2(140052), string.Format(StringTable.GetString2(140065), countNotePositive));
+                    break;
+                default:
+                    break;
+            }
+
+            if (countNoteCancel > 1 || countNotePositive > 1)
+                errors += FormatError(StringTable.GetString2(140451), string.Format(StringTable.GetString2(140464), countNoteCancel, countNotePositive));
+
+            if (additionalDocumentReferenceNode && countNotePositive != 1)
+                errors += FormatError(StringTable.GetString2(140672), string.Format(StringTable.GetString2(140685), countNotePositive));
+
+            foreach (XmlNode item in xmlNode.ChildNodes)
+            {
+                ValidateAllowance(item, monetaryAmount);
+            }
+        }
+
+        private void ValidateAllowance(XmlNode allowanceNode, decimal summaryAmount)
+        {
+            decimal monetaryAmount;
+            monetaryAmount = new decimal();
+            decimal allowPrice = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(140859)].Value);
+
+            decimal allowPrice_Bottom = 0;
+            XmlNode documentElement = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager);
+            XElement xmlLine = XElementConverter.ToXElement(documentElement);
+            allowPrice_Bottom = xmlLine.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926))
+               .Where(a => (string)a.Attribute(StringTable.GetString2(132562)) == StringTable.GetString2(62336)).Select(a => (decimal)a.Attribute(StringTable.GetString2(132529))).Sum();
+            decimal sumAmount_KDV = 0;
+            sumAmount_KDV = xmlLine.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Where(a => (string)a.Attribute(StringTable.GetString2(132562)) != StringTable.GetString2(62336)).Elements(componentNamespace + StringTable.GetString2(123002))
+                .Select(a => (decimal)a.Attribute(StringTable.GetString2(112152))).Sum();
+
+            IEnumerable<string> taxNamesHNK = xmlLine.Element(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Select(a => a.Attribute(StringTable.GetString2(132836)).Value);
+            string taxNameHNK = taxNamesHNK.FirstOrDefault();
+
+            string allowanceChargeRate = "";
+            string allowanceChargeRateValue = "";
+            XmlNode nodeAllowanceRates = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(140876), namespaceManager);
+            if (nodeAllowanceRates != null)
+                allowanceChargeRate = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(140876), namespaceManager).Attributes[StringTable.GetString2(108869)].Value;
+            XmlNode nodeAdditionalDocumentReferenceNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(138339), namespaceManager);
+            if (nodeAdditionalDocumentReferenceNode != null)
+                allowanceChargeRateValue = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(138339), namespaceManager).Attributes[StringTable.GetString2(108883)].Value;
+
+            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141033)] != null)
+            {
+                monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
+                string lineAllowanceAmountSign = allowanceNode.Attributes[StringTable.GetString2(141010)].Value;
+                if (lineAllowanceAmountSign == StringTable.GetString2(67438))
+                {
+                    if (monetaryAmount != TruncateDecimal(summaryAmount - allowPrice_Bottom, 2))
+                        errors += FormatError(StringTable.GetString2(141048), string.Format(StringTable.GetString2(141061), monetaryAmount, TruncateDecimal(summaryAmount - allowPrice_Bottom, 2)));
+                }
+                else if (lineAllowanceAmountSign == StringTable.GetString2(67445))
+                {
+                    if (monetaryAmount != TruncateDecimal(sumAmount_KDV, 2))
+                        errors += FormatError(StringTable.GetString2(141657), string.Format(StringTable.GetString2(141670), monetaryAmount, TruncateDecimal(sumAmount_KDV, 2)));
+                }
+            }
+
+            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141033)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67445) && !String.IsNullOrEmpty(allowanceChargeRate) && allowanceChargeRate != StringTable.GetString2(133969))
+            {
+                monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
+                if (allowPrice != TruncateDecimal(monetaryAmount * 0.50M, 2))
+                    errors += FormatError(StringTable.GetString2(142270), string.Format(StringTable.GetString2(142283), allowPrice, TruncateDecimal(monetaryAmount * 0.50M, 2), allowanceChargeRate));
+            }
+
+            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67438) && !String.IsNullOrEmpty(taxNameHNK))
+            {
+                if (allowanceNode.Attributes[StringTable.GetString2(141033)] == null)
+                    errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(142722), allowPrice, taxNameHNK, periodYear));
+                else
+                {
+                    monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
+                    decimal? optionalRate = repository.GetOptionalAmount(taxNameHNK, periodYear.ToString());
+                    if (optionalRate.HasValue && allowPrice != TruncateDecimal(monetaryAmount * optionalRate.Value, 2))
+                        errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(143478), allowPrice, monetaryAmount, optionalRate, taxNameHNK, periodYear));
+                }
+            }
+
+            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141033)] != null)
+            {
+                monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
+                string allowanceSign = allowanceNode.Attributes[StringTable.GetString2(141010)].Value;
+                if (allowanceSign == StringTable.GetString2(67445))
+                {
+                    if (allowanceChargeRate == StringTable.GetString2(133969) && allowPrice != TruncateDecimal(monetaryAmount, 2))
+                        errors += FormatError(StringTable.GetString2(144244), string.Format(StringTable.GetString2(144257), allowPrice, TruncateDecimal(monetaryAmount, 2)));
+                }
+                else if (allowanceSign == StringTable.GetString2(67438))
+                {
+                    if (allowanceChargeRate == StringTable.GetString2(133969) && allowPrice != TruncateDecimal(monetaryAmount * 0.20M, 2))
+                        errors += FormatError(StringTable.GetString2(144637), string.Format(StringTable.GetString2(144650), allowPrice, TruncateDecimal(monetaryAmount * 0.20M, 2)));
+                }
+            }
+
+            if (!String.IsNullOrEmpty(allowanceChargeRateValue) && (taxNameHNK == StringTable.GetString2(145056) || taxNameHNK == StringTable.GetString2(145061) || taxNameHNK == StringTable.GetString2(134683)))
+            {
+                if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67445) && allowanceNode.Attributes[StringTable.GetString2(141033)] != null)
+                {
+                    monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
+                    if (allowPrice != TruncateDecimal(monetaryAmount, 2))
+                        errors += FormatError(StringTable.GetString2(145066), string.Format(StringTable.GetString2(145079), allowPrice, TruncateDecimal(monetaryAmount, 2)));
+                }
+                else if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67438) && allowanceNode.Attributes[StringTable.GetString2(141033)] != null)
+                {
+                    monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
+                    if (allowPrice != TruncateDecimal(monetaryAmount, 2))
+                        errors += FormatError(StringTable.GetString2(145363), StringTable.GetString2(145376));
+                }
+            }
+
+            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67438))
+            {
+                if (string.IsNullOrEmpty(taxNameHNK) || taxNameHNK == StringTable.GetString2(145056) || taxNameHNK == StringTable.GetString2(145061) || taxNameHNK == StringTable.GetString2(134683))
+                    errors += FormatError(StringTable.GetString2(125105), string.Format(StringTable.GetString2(145522), taxNameHNK));
+
+                if (!string.IsNullOrEmpty(allowanceChargeRateValue))
+                    errors += FormatError(StringTable.GetString2(145656), string.Format(StringTable.GetString2(145669), allowanceChargeRateValue));
+            }
+        }
+
+        private void ValidateRateAmount(decimal amount, string rateCode, decimal baseAmount, string taxName)
+        {
+            decimal rate = 0;
+            if (rateCode != StringTable.GetString2(145776))
+            {
+                if (catalog.TryGetRate(baseAmount, rateCode, periodYear, taxName, ref rate))
+                {
+                    decimal expectedAmount = TruncateDecimal(baseAmount * rate, 2);
+                    if (amount != expectedAmount)
+                        errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(145781), amount, taxName, rateCode, expectedAmount, baseAmount, rate));
+                }
+                else
+                    errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(147083), ""));
+                return;
+            }
+
+            string documentDate = "";
+            if (xmlDoc.DocumentElement.HasAttribute(StringTable.GetString2(148277)))
+                documentDate = xmlDoc.DocumentElement.Attributes[StringTable.GetString2(148277)].Value;
+
+            if (!DateFormatValidator.IsValid(documentDate))
+            {
+                errors += FormatError(StringTable.GetString2(145066), string.Format(StringTable.GetString2(148294), documentDate));
+                return;
+            }
+
+            int dateNumber = Convert.ToInt32(documentDate.Replace(StringTable.GetString2(15699), "").Replace(StringTable.GetString2(148608), ""));
+            if (catalog.TryGetRateForDate(baseAmount, periodYear, dateNumber, taxName, ref rate))
+            {
+                decimal expectedAmount = TruncateDecimal(baseAmount * rate, 2);
+                if (amount != expectedAmount)
+                    errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(148611), amount, dateNumber, expectedAmount, baseAmount, rate));
+            }
+            else
+                errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(147083), ""));
+        }
+
+        private void ValidatePeriod()
+        {
+            XmlNode periodNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(132414), namespaceManager);
+            int monthFrom = Convert.ToInt32(periodNode.Attributes[StringTable.GetString2(132503)].Value);
+            int monthTo = Convert.ToInt32(periodNode.Attributes[StringTable.GetString2(132516)].Value);
+            periodYear = Convert.ToInt32(periodNode.Attributes[StringTable.GetString2(149901)].Value);
+
+            if (monthTo != monthFrom)
+                errors += FormatError(StringTable.GetString2(149920), string.Format(StringTable.GetString2(149933), monthTo, monthFrom));
+
+            int documentYear = Convert.ToDateTime(xmlDoc.DocumentElement.Attributes[StringTable.GetString2(117292)].Value).Year;
+            if (periodYear <= 2018 || periodYear > documentYear)
+                errors += FormatError(StringTable.GetString2(150091), string.Format(StringTable.GetString2(150104), periodYear, documentYear));
+        }
+
+        private void ValidateInvoiceType()
+        {
+            XmlNode typeNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(124867), namespaceManager);
+
+            if (typeNode.Attributes[StringTable.GetString2(108837)].Value.Equals(StringTable.GetString2(64971)))
+            {
+                if (typeNode[StringTable.GetString2(150354)].Attributes[StringTable.GetString2(108869)].Value == StringTable.GetString2(150395))
+                    errors += FormatError(StringTable.GetString2(150422), string.Format(StringTable.GetString2(150435), typeNode[StringTable.GetString2(150354)].Attributes[StringTable.GetString2(108869)].Value));
+            }
+            else if (typeNode[StringTable.GetString2(150683)].Attributes[StringTable.GetString2(108883)] == null || string.IsNullOrEmpty(typeNode[StringTable.GetString2(150683)].Attributes[StringTable.GetString2(108883)].Value))
+                errors += FormatError(StringTable.GetString2(150728), string.Format(StringTable.GetString2(150741), ""));
+        }
+
+        private void ValidateDocumentType()
+        {
+            int taxNodeCount = xmlDoc.DocumentElement.SelectNodes(StringTable.GetString2(63679), namespaceManager).Count;
+
+            if (xmlDoc.DocumentElement.Attributes[StringTable.GetString2(63660)].Value == StringTable.GetString2(63891))
+            {
+                if (taxNodeCount != 1)
+                    errors += FormatError(StringTable.GetString2(150919), string.Format(StringTable.GetString2(150932), taxNodeCount));
+                return;
+            }
+
+            errors += FormatError(StringTable.GetString2(150919), string.Format(StringTable.GetString2(151214), xmlDoc.DocumentElement.Attributes[StringTable.GetString2(63660)].Value));
+
+            if (taxNodeCount > 0)
+                errors += FormatError(StringTable.GetString2(150919), string.Format(StringTable.GetString2(151432), xmlDoc.DocumentElement.Attributes[StringTable.GetString2(63660)].Value));
+        }
+
+        private static decimal TruncateDecimal(decimal value, int decimals)
+        {
+            decimal result = 0;
+            if (decimals < 0)
+                throw new ArgumentOutOfRangeException(StringTable.GetString2(113405));
+
+            if (value != 0)
+            {
+                decimal factor = (decimal)Math.Pow(10d, decimals);
+                result = Math.Truncate(factor * value) / factor;
+            }
+
+            return result;
+        }
+
+        private static decimal RoundDecimal(decimal value, int decimals, MidpointRounding rounding)
+        {
+            if (decimals < 0)
+                throw new ArgumentOutOfRangeException(StringTable.GetString2(113405));
+
+            return Math.Round(value, decimals, rounding);
+        }
+    }
+}

@@ -1,0 +1,188 @@
+using System;
+using System.Xml;
+
+namespace Validation
+{
+    internal sealed partial class XmlRuleValidator
+    {
+        private void ValidateNumericAttributes(
+            System.Xml.XmlNode taxNode,
+            System.Xml.XmlNode parentNode
+        )
+        {
+            var amountText = taxNode.Attributes[StringTable.GetString2(530130)].Value;
+            var amount = Convert.ToDecimal(amountText);
+            if (amount <= 0)
+            {
+                report += FormatEntry(StringTable.GetString2(532183), string.Format(StringTable.GetString2(532200), amount));
+            }
+
+            var taxCode = taxNode.Attributes[StringTable.GetString2(530328)].Value;
+            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+                Table16, taxCode))
+            {
+                report += FormatEntry(StringTable.GetString2(532366), string.Format(StringTable.GetString2(532383), taxCode));
+            }
+
+            var factorType = taxNode.Attributes[StringTable.GetString2(530994)].Value;
+            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+                Table17, factorType))
+            {
+                report += FormatEntry(StringTable.GetString2(532599), string.Format(StringTable.GetString2(532616), factorType));
+            }
+
+            if (factorType == StringTable.GetString2(112832))
+            {
+                if (taxNode.Attributes[StringTable.GetString2(531493)] != null || taxNode.Attributes[StringTable.GetString2(531861)] != null)
+                {
+                    report += FormatEntry(StringTable.GetString2(532840), string.Format(StringTable.GetString2(532857),
+                        factorType, taxNode.Attributes[StringTable.GetString2(531493)] == null
+                                       ? StringTable.GetString2(175359)
+                                       : taxNode.Attributes[StringTable.GetString2(531493)].Value, taxNode.Attributes[StringTable.GetString2(531861)] == null
+                                                                                                      ? StringTable.GetString2(175359)
+                                                                                                      : taxNode.Attributes[StringTable.GetString2(531861)].Value));
+                }
+            }
+            else if (factorType == StringTable.GetString2(72438) || factorType == StringTable.GetString2(303111))
+            {
+                if (taxNode.Attributes[StringTable.GetString2(531493)] == null || taxNode.Attributes[StringTable.GetString2(531861)] == null)
+                {
+                    report += FormatEntry(StringTable.GetString2(533127), string.Format(StringTable.GetString2(533144),
+                        factorType, taxNode.Attributes[StringTable.GetString2(531493)] == null
+                                       ? StringTable.GetString2(175359)
+                                       : taxNode.Attributes[StringTable.GetString2(531493)].Value, taxNode.Attributes[StringTable.GetString2(531861)] == null
+                                                                                                      ? StringTable.GetString2(175359)
+                                                                                                      : taxNode.Attributes[StringTable.GetString2(531861)].Value));
+                }
+            }
+
+            var rate = new decimal(0);
+            if (taxNode.Attributes[StringTable.GetString2(531493)] != null)
+            {
+                var rateText = taxNode.Attributes[StringTable.GetString2(531493)].Value;
+                rate = Convert.ToDecimal(taxNode.Attributes[StringTable.GetString2(531493)].Value);
+                if (!RuleEvaluator.ExistsForPair(rateText, taxCode, factorType))
+                {
+                    var maxRate = new decimal(0);
+                    var minRate = new decimal(0);
+                    if (!RuleEvaluator.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate))
+                    {
+                        report += FormatEntry(StringTable.GetString2(533474), string.Format(StringTable.GetString2(533491),
+                                                                                            rateText, minRate, maxRate, taxCode));
+                    }
+                    else if (minRate > rate || rate > maxRate)
+                    {
+                        report += FormatEntry(StringTable.GetString2(533474), string.Format(StringTable.GetString2(533491),
+                                                                                            rateText, minRate, maxRate, taxCode));
+                    }
+                }
+            }
+
+            string importText;
+            decimal importValue;
+            if (taxNode.Attributes[StringTable.GetString2(531861)] != null)
+            {
+                importText = taxNode.Attributes[StringTable.GetString2(531861)].Value;
+                importValue = Convert.ToDecimal(taxNode.Attributes[StringTable.GetString2(531861)].Value);
+                var amountDecimals = CountDecimalPlaces(amountText);
+                var importDecimals = CountDecimalPlaces(importText);
+                var epsilon = Convert.ToDecimal(Math.Pow(10, -12));
+                var unit = Convert.ToDecimal(Math.Pow(10, amountDecimals * -1));
+                var lowerBound = TruncateDecimal((amount - unit / 2) * rate, importDecimals);
+                var upperBound = CeilingDecimal((amount + unit / 2 - epsilon) * rate, importDecimals);
+
+                if (importValue < lowerBound || importValue > upperBound)
+                {
+                    report += FormatEntry(StringTable.GetString2(533815), string.Format(StringTable.GetString2(533832),
+                        importValue, lowerBound, upperBound, taxCode));
+                }
+            }
+
+            object result = null;
+            var element = XElementConverter.ToXElement(parentNode);
+            var path = string.Format(StringTable.GetString2(534116), taxCode, factorType);
+            if (factorType != StringTable.GetString2(112832))
+            {
+                if (taxNode.Attributes[StringTable.GetString2(531493)] != null)
+                {
+                    path += string.Format(StringTable.GetString2(534203), taxNode.Attributes[StringTable.GetString2(531493)].Value);
+                }
+            }
+
+            result = System.Xml.XPath.Extensions.XPathEvaluate(
+                element,
+                string.Format(StringTable.GetString2(534254), path),
+                namespaceManager);
+            if (result == null || Convert.ToInt16(result) == 0)
+            {
+                report += FormatEntry(StringTable.GetString2(500521), string.Format(StringTable.GetString2(534390),
+                    taxCode, factorType, taxNode.Attributes[StringTable.GetString2(531493)] == null
+                                             ? StringTable.GetString2(175359)
+                                             : taxNode.Attributes[StringTable.GetString2(531493)].Value));
+            }
+        }
+
+        private void ValidateSumOfChildren(
+            System.Xml.XmlNode totalNode,
+            System.Xml.XmlNodeList children
+        )
+        {
+            var taxCode = totalNode.Attributes[StringTable.GetString2(534706)].Value;
+            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+                Table16, taxCode))
+            {
+                report += FormatEntry(StringTable.GetString2(534725), string.Format(StringTable.GetString2(534742), taxCode));
+            }
+
+            var declaredTotal = Convert.ToDecimal(totalNode.Attributes[StringTable.GetString2(534884)].Value);
+            var totalDecimals = CountDecimalPlaces(totalNode.Attributes[StringTable.GetString2(534884)].Value);
+            decimal? sum = null;
+            foreach (System.Xml.XmlNode child in children)
+            {
+                var element = XElementConverter.ToXElement(child);
+                object result = null;
+                var quantity = new decimal(1);
+                if (child.Attributes[StringTable.GetString2(525138)] != null)
+                {
+                    quantity = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
+                }
+
+                result = System.Xml.XPath.Extensions.XPathEvaluate(
+                    element,
+                    StringTable.GetString2(534901) + taxCode +
+                    StringTable.GetString2(535069),
+                    namespaceManager);
+                if (Convert.ToInt16(result) <= 0)
+                {
+                    continue;
+                }
+
+                result = System.Xml.XPath.Extensions.XPathEvaluate(
+                    element,
+                    StringTable.GetString2(535098) + taxCode +
+                    StringTable.GetString2(535069),
+                    namespaceManager);
+                if (!sum.HasValue)
+                    sum = 0;
+                sum = sum + Convert.ToDecimal(result) / quantity;
+            }
+
+            if (sum != null)
+            {
+                sum = MiteRia.Utils.csRedondeosYTruncados.CustomRound_5A9_RoundHalfUp(
+                    sum.Value, totalDecimals);
+                if (declaredTotal != sum.Value)
+                {
+                    report += FormatEntry(StringTable.GetString2(535262), string.Format(StringTable.GetString2(535279),
+                                                                                        declaredTotal, sum.Value,
+                                                                                        taxCode));
+                }
+            }
+            else
+            {
+                report += FormatEntry(StringTable.GetString2(535262), string.Format(StringTable.GetString2(535749),
+                                                                                    declaredTotal, taxCode));
+            }
+        }
+    }
+}
