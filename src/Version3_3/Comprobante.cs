@@ -753,14 +753,14 @@ namespace MiteRia.Version3_3
 			{
 				if (Version == StringTable.GetString2(7602))
 				{
-					if (!DataValidator.IsValidNombreEmisor(nombre))
+					if (!DataValidator.IsValidName(nombre))
 					{
 						throw new System.Exception(string.Format(StringTable.GetString2(8277), nombre, Version));
 					}
 				}
 				else if (Version == StringTable.GetString2(7609))
 				{
-					if (!DataValidator.IsValidNombreEmisor40(nombre))
+					if (!DataValidator.IsValidName(nombre))
 					{
 						throw new System.Exception(string.Format(StringTable.GetString2(8277), nombre, Version));
 					}
@@ -802,14 +802,14 @@ namespace MiteRia.Version3_3
 			{
 				if (Version == StringTable.GetString2(7602))
 				{
-					if (!DataValidator.IsValidNombreReceptor(nombre))
+					if (!DataValidator.IsValidName(nombre))
 					{
 						throw new System.Exception(string.Format(StringTable.GetString2(8656), nombre, Version));
 					}
 				}
 				else if (Version == StringTable.GetString2(7609))
 				{
-					if (!DataValidator.IsValidNombreReceptor40(nombre))
+					if (!DataValidator.IsValidName(nombre))
 					{
 						throw new System.Exception(string.Format(StringTable.GetString2(8656), nombre, Version));
 					}

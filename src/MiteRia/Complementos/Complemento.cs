@@ -214,7 +214,7 @@ byte[] pSelloPago)
             //Verifica la asignación del elemento CtaBeneficiario....
             if (!string.IsNullOrEmpty(pCtaBeneficiario))
             {
-                if (!DataValidator.IsValidBeneficiaryAccount(pCtaBeneficiario))
+                if (!DataValidator.IsValidOrderingAccount(pCtaBeneficiario))
                     throw new Exception(string.Format("El valor de la variable 'pCtaBeneficiario' es inválido. {0}", pCtaBeneficiario));
                 p.CtaBeneficiario = pCtaBeneficiario;
             }
@@ -278,7 +278,7 @@ string pObjetoImpDR)
             //Verifica la asignación del elemento Serie....
             if (!string.IsNullOrEmpty(pSerie))
             {
-                if (!DataValidator.IsValidSeries(pSerie))
+                if (!DataValidator.IsValidSerie(pSerie))
                     throw new Exception(string.Format("El valor de la variable 'pSerie' es inválido. {0}", pSerie));
                 dr.Serie = pSerie;
             }

@@ -124,26 +124,26 @@ namespace MiteRia.ValidacionesRetenciones
             }
             if (cert != null)
             {
-                strNumCertRef = CertificateHelper.getNoSerie(cert);
+                strNumCertRef = CertificateHelper.GetSerialNumbers(cert);
                 if (strNumCertRef == "" || strNumCertRef != this._xml.DocumentElement.Attributes[StringTable.GetString2(111763)].Value.ToString())
                 {
                     this._strMsgError += getError(StringTable.GetString2(153824), string.Format(StringTable.GetString2(154085), strNumCertRef, this._xml.DocumentElement.Attributes[StringTable.GetString2(111763)].Value));
                 }
-                if (!CertificateHelper.esEntreFechas(cert, dtRetFecha))
+                if (!CertificateHelper.IsValidAt(cert, dtRetFecha))
                 {
                     this._strMsgError += getError(StringTable.GetString2(153824), string.Format(StringTable.GetString2(154449), dtRetFecha));
                 }
-                if (!CertificateHelper.findRFCenCertificado(cert, strRfcEmisor, ref strValorBuscado))
+                if (!CertificateHelper.CheckTransactionNumber(cert, strRfcEmisor, ref strValorBuscado))
                 {
                     this._strMsgError += getError(StringTable.GetString2(153824), string.Format(StringTable.GetString2(154695), strRfcEmisor, strValorBuscado));
                 }
-                if (CertificateHelper.getEstatus(cert) != CertificateHelper.CertificateStatus.Valid)
+                if (CertificateHelper.GetKeyUsageStatus(cert) != CertificateHelper.CertificateStatus.Valid)
                 {
                     this._strMsgError += getError(StringTable.GetString2(153824), string.Format(StringTable.GetString2(154919), ""));
                 }
             }
 
-            if (!DateFormatValidator.esFormatoValido(this._xml.DocumentElement.Attributes[StringTable.GetString2(117292)].Value))
+            if (!DataValidator.IsValidTimestamp(this._xml.DocumentElement.Attributes[StringTable.GetString2(117292)].Value))
             {
                 this._strMsgError += getError(StringTable.GetString2(155173), string.Format(StringTable.GetString2(155194), this._xml.DocumentElement.Attributes[StringTable.GetString2(1619)].Value, StringTable.GetString2(155321)));
             }

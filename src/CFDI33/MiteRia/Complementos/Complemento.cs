@@ -50,7 +50,7 @@ namespace MiteRia.Complementos
 
             Pagos20.PagosPagoDoctoRelacionadoImpuestosDRRetencionDR retDR = new Pagos20.PagosPagoDoctoRelacionadoImpuestosDRRetencionDR();
 
-            if (!DataValidator.EsDecimal(pBaseDR.ToString()))
+            if (!DataValidator.IsValidDecimal(pBaseDR.ToString()))
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pBaseDR));
 
             if (pBaseDR < 0.000001M)
@@ -79,7 +79,7 @@ namespace MiteRia.Complementos
 
             retDR.TasaOCuotaDR = decimal.Parse(pTasaOCuotaDR.ToString("0.######"));
 
-            if (!DataValidator.EsDecimal(pImporteDR.ToString()))
+            if (!DataValidator.IsValidDecimal(pImporteDR.ToString()))
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pImporteDR));
 
             retDR.ImporteDR = pImporteDR;
@@ -110,7 +110,7 @@ namespace MiteRia.Complementos
 
             Pagos20.PagosPagoDoctoRelacionadoImpuestosDRTrasladoDR trasDR = new Pagos20.PagosPagoDoctoRelacionadoImpuestosDRTrasladoDR();
 
-            if (!DataValidator.EsDecimal(pBaseDR.ToString()))
+            if (!DataValidator.IsValidDecimal(pBaseDR.ToString()))
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pBaseDR));
 
             if (pBaseDR < 0.000001M)
@@ -145,7 +145,7 @@ namespace MiteRia.Complementos
 
             if (pImporteDR.HasValue)
             {
-                if (!DataValidator.EsDecimal(pImporteDR.ToString()))
+                if (!DataValidator.IsValidDecimal(pImporteDR.ToString()))
                     throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pImporteDR));
 
                 trasDR.ImporteDR = pImporteDR.Value;
@@ -178,7 +178,7 @@ namespace MiteRia.Complementos
 
             retP.ImpuestoP = pImpuestoP;
 
-            if (!DataValidator.EsDecimal(ImporteP.ToString()))
+            if (!DataValidator.IsValidDecimal(ImporteP.ToString()))
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, ImporteP));
 
             retP.ImporteP = ImporteP;
@@ -207,7 +207,7 @@ namespace MiteRia.Complementos
 
             Pagos20.PagosPagoImpuestosPTrasladoP trasP = new Pagos20.PagosPagoImpuestosPTrasladoP();
 
-            if (!DataValidator.EsDecimal(pBaseP.ToString()))
+            if (!DataValidator.IsValidDecimal(pBaseP.ToString()))
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pBaseP));
 
             if (pBaseP < 0M)
@@ -242,7 +242,7 @@ namespace MiteRia.Complementos
 
             if (pImporteP.HasValue)
             {
-                if (!DataValidator.EsDecimal(pImporteP.ToString()))
+                if (!DataValidator.IsValidDecimal(pImporteP.ToString()))
                     throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pImporteP));
 
                 trasP.ImporteP = pImporteP.Value;

@@ -632,7 +632,7 @@ namespace Validation
                         }
 
                         if (Convert.ToDecimal(detailNode.Attributes[StringTable.GetString2(112251)].Value) >= 0m
-                            && DataValidator.IsAmount(detailNode.Attributes[StringTable.GetString2(112251)].Value))
+                            && DataValidator.IsValidAmount(detailNode.Attributes[StringTable.GetString2(112251)].Value))
                         {
                             if (sequence >= 0 && getDecimalPlaces(detailNode.Attributes[StringTable.GetString2(112251)].Value) > sequence)
                                 res += createStringValidateResult(StringTable.GetString2(374754), string.Format(StringTable.GetString2(425673), detailNode.Attributes[StringTable.GetString2(112251)].Value));

@@ -85,7 +85,7 @@ namespace MiteRia.ClasesRetenciones
         {
 
 
-            if (!CertificateChecks.IsValidCertificate(pRutaCert, "Test"))
+            if (!CertificateChecks.IsValid(pRutaCert, "Test"))
                 throw new Exception(string.Format("Ruta del certificado [{0}] no válida.", pRutaCert));
 
             Comprobante10 = new Retenciones();
@@ -99,8 +99,8 @@ namespace MiteRia.ClasesRetenciones
 
 
             Comprobante10.Sello = "";
-            Comprobante10.NumCert = CertificateHelper.ObtenerNoCertificadoDeCertificado(pRutaCert);
-            Comprobante10.Cert = CertificateHelper.ObtenerCertificado(pRutaCert);
+            Comprobante10.NumCert = CertificateHelper.GetCertificateNumber(pRutaCert);
+            Comprobante10.Cert = CertificateHelper.GetCertificateContent(pRutaCert);
             Comprobante10.Version = "1.0";
             if (pFechaExp < new DateTime(2014, 01, 01))
                 throw new Exception("La fecha de emisión debe ser anterior al año 2014");
@@ -544,7 +544,7 @@ namespace MiteRia.ClasesRetenciones
 
         public void Reten20_Define_Retenciones(string pRutaCert, string pFolioInt, DateTime pFechaExp, string pLugarExpRetenc, string pCveRetenc, string pDescRetenc)
         {
-            if (!CertificateChecks.IsValidCertificate(pRutaCert, "Test"))
+            if (!CertificateChecks.IsValid(pRutaCert, "Test"))
                 throw new Exception(string.Format("Ruta del certificado [{0}] no válida.", pRutaCert));
 
             Comprobante20 = new MiteRia.ClasesRetenciones.Ver20.Retenciones();
@@ -557,8 +557,8 @@ namespace MiteRia.ClasesRetenciones
                 Comprobante20.FolioInt = pFolioInt;
             }
             Comprobante20.Sello = "";
-            Comprobante20.NoCertificado = CertificateHelper.ObtenerNoCertificadoDeCertificado(pRutaCert);
-            Comprobante20.Certificado = CertificateHelper.ObtenerCertificado(pRutaCert);
+            Comprobante20.NoCertificado = CertificateHelper.GetCertificateNumber(pRutaCert);
+            Comprobante20.Certificado = CertificateHelper.GetCertificateContent(pRutaCert);
             Comprobante20.Version = "2.0";
             Comprobante20.FechaExp = new DateTime(pFechaExp.Year, pFechaExp.Month, pFechaExp.Day, pFechaExp.Hour, pFechaExp.Minute, pFechaExp.Second);
 
@@ -659,7 +659,7 @@ namespace MiteRia.ClasesRetenciones
 
             if (!string.IsNullOrEmpty(pCurpR))
             {
-                if (!DataValidator.IsValidCurp20(pCurpR))
+                if (!DataValidator.IsValidCurp(pCurpR))
                     throw new Exception(string.Format("El CURP: [{0}] asignado al Receptor no cumple con el patrón solucionado al SAT!", pCurpR));
                 rpn.CurpR = pCurpR;
             }
@@ -734,29 +734,29 @@ namespace MiteRia.ClasesRetenciones
             Comprobante20.Totales = null;
             Ver20.RetencionesTotales rt = new Ver20.RetencionesTotales();
 
-            if (!DataValidator.IsValidAmount20(pMontoTotOperacion.ToString()))
+            if (!DataValidator.IsValidAmount(pMontoTotOperacion.ToString()))
                 throw new Exception(string.Format("El monto total de la operación [{0}] excede el número de decimales permitido (6).",
                                                     pMontoTotOperacion));
             rt.MontoTotOperacion = pMontoTotOperacion;
 
-            if (!DataValidator.IsValidAmount20(pMontoTotGrav.ToString()))
+            if (!DataValidator.IsValidAmount(pMontoTotGrav.ToString()))
                 throw new Exception(string.Format("El monto total gravado [{0}] excede el número de decimales permitido (6).",
                                                     pMontoTotGrav));
             rt.MontoTotGrav = pMontoTotGrav;
 
-            if (!DataValidator.IsValidAmount20(pMontoTotExent.ToString()))
+            if (!DataValidator.IsValidAmount(pMontoTotExent.ToString()))
                 throw new Exception(string.Format("El monto total exento [{0}] excede el número de decimales permitido (6).",
                                                     pMontoTotExent));
             rt.MontoTotExent = pMontoTotExent;
 
-            if (!DataValidator.IsValidAmount20(pMontoTotRet.ToString()))
+            if (!DataValidator.IsValidAmount(pMontoTotRet.ToString()))
                 throw new Exception(string.Format("El monto total retenido [{0}] excede el número de decimales permitido (6).",
                                                     pMontoTotRet));
             rt.MontoTotRet = pMontoTotRet;
 
             if (pUtilidadBimestral != null)
             {
-                if (!DataValidator.IsValidAmount20(pUtilidadBimestral.Value.ToString()))
+                if (!DataValidator.IsValidAmount(pUtilidadBimestral.Value.ToString()))
                     throw new Exception(string.Format("El monto del UtilidadBimestral [{0}] excede el número de decimales permitido (6).",
                                                         pUtilidadBimestral.Value));
 
@@ -765,7 +765,7 @@ namespace MiteRia.ClasesRetenciones
             }
             if (pISRCorrespondiente != null)
             {
-                if (!DataValidator.IsValidAmount20(pISRCorrespondiente.Value.ToString()))
+                if (!DataValidator.IsValidAmount(pISRCorrespondiente.Value.ToString()))
                     throw new Exception(string.Format("El monto del ISRCorrespondiente [{0}] excede el número de decimales permitido (6).",
                                                         pISRCorrespondiente.Value));
 
@@ -789,7 +789,7 @@ namespace MiteRia.ClasesRetenciones
 
             if (pBaseRet != null)
             {
-                if (!DataValidator.IsValidAmount20(pBaseRet.Value.ToString()))
+                if (!DataValidator.IsValidAmount(pBaseRet.Value.ToString()))
                     throw new Exception(string.Format("El impuesto de la base de la retención [{0}] excede el número de decimales permitido (6).",
                                                 pBaseRet.Value));
                 imp.BaseRet = pBaseRet.Value;
@@ -808,7 +808,7 @@ namespace MiteRia.ClasesRetenciones
                 }     
             }
 
-            if (!DataValidator.IsValidAmount20(pMontoRet.ToString()))
+            if (!DataValidator.IsValidAmount(pMontoRet.ToString()))
                 throw new Exception(string.Format("El monto de la retención [{0}] excede el número de decimales permitido (6).",
                                                     pMontoRet));
             imp.MontoRet = pMontoRet;
@@ -1044,7 +1044,7 @@ namespace MiteRia.ClasesRetenciones
 
             if (!string.IsNullOrEmpty(pRFCTerceroAutorizado))
             {
-                if(!DataValidator.IsValidThirdPartyRfc(pRFCTerceroAutorizado))
+                if(!DataValidator.IsValidRfc(pRFCTerceroAutorizado))
                     throw new ArgumentException(string.Format("[{0}] no es un valor válido.", pRFCTerceroAutorizado),
                                                     "pRFCTerceroAutorizado");
                 lServicioDetalle.RFCTerceroAutorizado = pRFCTerceroAutorizado;
@@ -1116,7 +1116,7 @@ namespace MiteRia.ClasesRetenciones
 
             if (pBase != null)
             {
-                if(!DateFormatValidator.HasValidDecimals(pBase.Value.ToString()))
+                if(!DataValidator.IsValidAmount(pBase.Value.ToString()))
                         throw new ArgumentException(string.Format("[{0}] no es un valor válido.",
                                                                     pBase.Value), "pComServ_Base");
                 if (pBase.Value < 0.000001m)
@@ -1153,7 +1153,7 @@ namespace MiteRia.ClasesRetenciones
             ServiciosPlataformasTecnologicasDetallesDelServicioImpuestosTrasladadosdelServicio impTrasServicio =
                             new ServiciosPlataformasTecnologicasDetallesDelServicioImpuestosTrasladadosdelServicio();
 
-            if (!DateFormatValidator.HasValidBaseDecimals(pBase.ToString()))
+            if (!DataValidator.IsValidAmount(pBase.ToString()))
                 throw new ArgumentException(string.Format("[{0}] no es un valor válido.",
                                                             pBase), "pImpTras_Base");
             if (pBase < 0.000001m)

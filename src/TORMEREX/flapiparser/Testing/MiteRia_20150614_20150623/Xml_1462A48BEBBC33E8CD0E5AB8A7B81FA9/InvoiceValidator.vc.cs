@@ -225,7 +225,7 @@ namespace Validation {
             }
             if (summe != null)
             {
-                if (!DataValidator.IsDecimal(summe))
+                if (!DataValidator.IsValidDecimal(summe))
                     report += BuildLabel(
                         StringTable.GetString2(322949)
                         , string.Format(StringTable.GetString2(313734), summe, StringTable.GetString2(322968)));
