@@ -542,7 +542,7 @@ namespace Validation
                     if (lcRespuesta.CodigoError == StringTable.GetString2(734))
                     {
                         Console.WriteLine(string.Format(StringTable.GetString2(105818), DateTime.Now));
-                        string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.c2242cc12b9ec1d2d0966f35ff467280d(), StringTable.GetString2(105895)));
+                        string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(105895)));
                         Console.WriteLine(string.Format(StringTable.GetString2(105960), DateTime.Now));
 
                         if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))
@@ -876,11 +876,11 @@ namespace Validation
             string lcPathTemporal = "";
             if (lcVersion == StringTable.GetString2(7602))
             {
-                lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.c2242cc12b9ec1d2d0966f35ff467280d(), StringTable.GetString2(105895)));
+                lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(105895)));
             }
             else if (lcVersion == StringTable.GetString2(7609))
             {
-                lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.c2242cc12b9ec1d2d0966f35ff467280d(), StringTable.GetString2(108037)));
+                lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(108037)));
             }
             else
             {
@@ -1108,7 +1108,7 @@ namespace Validation
                     if (lcRespuesta.CodigoError == StringTable.GetString2(734))
                     {
                         Console.WriteLine(string.Format(StringTable.GetString2(105818), DateTime.Now));
-                        string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.c2242cc12b9ec1d2d0966f35ff467280d(), StringTable.GetString2(108662)));
+                        string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(108662)));
                         Console.WriteLine(string.Format(StringTable.GetString2(105960), DateTime.Now));
 
                         if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))
@@ -1414,7 +1414,7 @@ namespace Validation
                 return null;
             }
 
-            string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, DatosDocumento, System.IO.Path.Combine(XmlHelper.c2242cc12b9ec1d2d0966f35ff467280d(), StringTable.GetString2(109512)));
+            string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, DatosDocumento, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(109512)));
             if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))
             {
                 MensajeError = StringTable.GetString2(108102);

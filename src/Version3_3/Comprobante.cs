@@ -1696,7 +1696,7 @@ namespace MiteRia.Version3_3
 				}
 
 				Console.WriteLine(string.Format(StringTable.GetString2(16234), DateTime.Now));
-				if (!XmlHelper.ValidateSchema40(xmlDocument, ref strError, strPathSchema))
+				if (!XmlHelper.ValidateSchema(xmlDocument, ref strError, strPathSchema))
 				{
 					returnXML.errorGeneracionXML(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionXSD, StringTable.GetString2(13774) + strError);
 					return returnXML;

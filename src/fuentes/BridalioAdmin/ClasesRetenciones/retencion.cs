@@ -349,7 +349,7 @@ namespace MiteRia.ClasesRetenciones
 
             #endregion
 
-            string archivoXsd = Path.Combine(XmlHelper.ObtenerExecutablePathXSD(), "RetencionPagoV1.xsd");
+            string archivoXsd = Path.Combine(XmlHelper.GetLocalPath(), "RetencionPagoV1.xsd");
 
             List<namespaces> nsAllNameSpaces = new List<namespaces>();
 
@@ -392,7 +392,7 @@ namespace MiteRia.ClasesRetenciones
 
                 lRaizXML = "";
                 // Valida el documento obtenido contra el xsd del sat
-                if (!XmlHelper.ValidarContraXsd(lDocumento, ref lRaizXML, archivoXsd))
+                if (!XmlHelper.ValidateSchema(lDocumento, ref lRaizXML, archivoXsd))
                 {
                     lReturnXML.ErrorDetalle = StringTable.GetString2(13774) + lRaizXML;
                     lReturnXML.IsXMLCreated = false;
@@ -877,7 +877,7 @@ namespace MiteRia.ClasesRetenciones
 
             MiteRia.ClasesRetenciones.Ver20.UtilsXMLRetenciones20 utilsXML = new MiteRia.ClasesRetenciones.Ver20.UtilsXMLRetenciones20();
 
-            string archivoXsd = Path.Combine(XmlHelper.ObtenerExecutablePathXSD(), "RetencionesPagos20.xsd");
+            string archivoXsd = Path.Combine(XmlHelper.GetLocalPath(), "RetencionesPagos20.xsd");
 
             List<namespaces> nsAllNameSpaces = new List<namespaces>();
             MiteRia.Returns.ReturnXML lReturnXML = new ReturnXML();
@@ -1220,7 +1220,7 @@ namespace MiteRia.ClasesRetenciones
             }
 
             ReturnXmlComplemento lReturnXmlComplemento = new ReturnXmlComplemento();
-            XmlElement elemento = XmlHelper.SerializaAObjetoXML(this.PlatformServices,
+            XmlElement elemento = XmlHelper.CreaComplementoXmlFromObject(this.PlatformServices,
                                         nsPlataformasTecnologicas10.Prefijo,
                                         nsPlataformasTecnologicas10.UrlNS,
                                         typeof(ServiciosPlataformasTecnologicas),
