@@ -64,44 +64,44 @@ namespace Validation
             catalogTables =
                 new Dictionary<CatalogTable, descripcionTablasCatSAT40>();
             catalogTables.Add(CatalogTable.Table01,
-                new descripcionTablasCatSAT40("c_UnidadAduana", "c_UnidadAduana", "descripcion", true));
-            catalogTables.Add(CatalogTable.Table02,
-                new descripcionTablasCatSAT40("c_RegimenAduanero", "c_RegimenAduanero", "descripcion", true));
-            catalogTables.Add(CatalogTable.Table03,
-                new descripcionTablasCatSAT40("c_PedimentoAduana", "patente", "descripcion", true));
-            catalogTables.Add(CatalogTable.Table04,
                 new descripcionTablasCatSAT40("c_FormaPago", "c_FormaPago", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table02,
+                new descripcionTablasCatSAT40("c_Moneda", "c_Moneda", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table03,
+                new descripcionTablasCatSAT40("c_TipoDeComprobante", "c_TipoDeComprobante", "descripcion", true));
+            catalogTables.Add(CatalogTable.Table04,
+                new descripcionTablasCatSAT40("c_Exportacion", "c_Exportacion", "descripcion", true));
             catalogTables.Add(CatalogTable.Table05,
-                new descripcionTablasCatSAT40("c_TipoDeComprobante", "c_TipoDeComprobante", "descripcion",
+                new descripcionTablasCatSAT40("c_MetodoPago", "c_MetodoPago", "descripcion",
                                               true));
             catalogTables.Add(CatalogTable.Table06,
-                new descripcionTablasCatSAT40("c_NumPedimentoAduana", "clave", "clave", true));
+                new descripcionTablasCatSAT40("c_CodigoPostal", "c_CodigoPostal", "descripcion", true));
             catalogTables.Add(CatalogTable.Table07,
-                new descripcionTablasCatSAT40("c_ClavePedimentoAduana", "c_PedimentoAduana", "descripcion", true));
+                new descripcionTablasCatSAT40("c_Periodicidad", "c_Periodicidad", "descripcion", true));
             catalogTables.Add(CatalogTable.Table08,
-                new descripcionTablasCatSAT40("c_UsoCFDI", "c_UsoCFDI", "descripcion", true));
+                new descripcionTablasCatSAT40("c_Meses", "c_Meses", "descripcion", true));
             catalogTables.Add(CatalogTable.Table09,
                 new descripcionTablasCatSAT40("c_TipoRelacion", "c_TipoRelacion", "descripcion", true));
             catalogTables.Add(CatalogTable.Table10,
-                new descripcionTablasCatSAT40("c_ClaveUnidad", "c_ClaveUnidad", "descripcion", true));
+                new descripcionTablasCatSAT40("c_RegimenFiscal", "c_RegimenFiscal", "descripcion", true));
             catalogTables.Add(CatalogTable.Table11,
-                new descripcionTablasCatSAT40("c_Impuesto", "c_Impuesto", "descripcion", false));
+                new descripcionTablasCatSAT40("c_Pais", "c_Pais", "descripcion", true));
             catalogTables.Add(CatalogTable.Table12,
-                new descripcionTablasCatSAT40("c_TipoFigura", "c_TipoFigura", "descripcion", true));
+                new descripcionTablasCatSAT40("c_UsoCFDI", "c_UsoCFDI", "descripcion", true));
             catalogTables.Add(CatalogTable.Table13,
-                new descripcionTablasCatSAT40("c_TipoFactor", "c_TipoFactor", "descripcion", true));
+                new descripcionTablasCatSAT40("c_ClaveProdServ", "c_ClaveProdServ", "descripcion", true));
             catalogTables.Add(CatalogTable.Table14,
-                new descripcionTablasCatSAT40("c_TipoDeComprobante", "c_TipoDeComprobante", "descripcion", true));
+                new descripcionTablasCatSAT40("c_ClaveUnidad", "c_ClaveUnidad", "descripcion", true));
             catalogTables.Add(CatalogTable.Table15,
-                new descripcionTablasCatSAT40("c_TasaOCuota", "c_TasaOCuota", "descripcion", true));
+                new descripcionTablasCatSAT40("c_ObjetoImp", "c_ObjetoImp", "descripcion", true));
             catalogTables.Add(CatalogTable.Table16,
-                new descripcionTablasCatSAT40("c_TipoRelacion", "c_TipoRelacion", "descripcion", true));
+                new descripcionTablasCatSAT40("c_Impuesto", "c_Impuesto", "descripcion", false));
             catalogTables.Add(CatalogTable.Table17,
-                new descripcionTablasCatSAT40("c_RiesgosPolizaSeguro", "c_RiesgosPolizaSeguro", "c_RiesgosPolizaSeguro", true));
+                new descripcionTablasCatSAT40("c_TipoFactor", "c_TipoFactor", "descripcion", true));
             catalogTables.Add(CatalogTable.Table18,
-                new descripcionTablasCatSAT40("c_PeriodoDePago", "c_FormaPago", "descripcion", true));
+                new descripcionTablasCatSAT40("c_Aduana", "c_Aduana", "descripcion", true));
             catalogTables.Add(CatalogTable.Table19,
-                new descripcionTablasCatSAT40("c_CveTipoPedimento", "c_CveTipoPedimento", "c_CveTipoPedimento", true));
+                new descripcionTablasCatSAT40("c_PatenteAduanal", "c_PatenteAduanal", "descripcion", true));
             catalogTables.Add(CatalogTable.Table20,
                 new descripcionTablasCatSAT40("c_TasaOCuota", "c_TasaOCuota", "descripcion", true));
             catalogTables.Add(CatalogTable.Table21,
@@ -109,13 +109,13 @@ namespace Validation
             catalogTables.Add(CatalogTable.Table22,
                 new descripcionTablasCatSAT40("c_ClaveProdServ", "c_ClaveProdServ", "descripcion", true));
             catalogTables.Add(CatalogTable.Table23,
-                new descripcionTablasCatSAT40("c_ClaveUnidadPeso", "c_ClaveUnidadPeso", "descripcion", true));
+                new descripcionTablasCatSAT40("c_CveRetenc", "c_CveRetenc", "descripcion", true));
             catalogTables.Add(CatalogTable.Table24,
-                new descripcionTablasCatSAT40("c_ClaveUnidadPeso", "c_ClaveUnidadPeso", "descripcion", true));
+                new descripcionTablasCatSAT40("c_Periodo", "c_Periodo", "descripcion", true));
             catalogTables.Add(CatalogTable.Table25,
-                new descripcionTablasCatSAT40("c_ClaveUnidadPeso", "c_ClaveUnidadPeso", "descripcion", true));
+                new descripcionTablasCatSAT40("c_Ejercicio", "c_Ejercicio", "descripcion", true));
             catalogTables.Add(CatalogTable.Table26,
-                new descripcionTablasCatSAT40("c_ClaveUnidadPeso", "c_ClaveUnidadPeso", "descripcion", true));
+                new descripcionTablasCatSAT40("c_TipoPagoRet", "c_TipoPagoRet", "descripcion", true));
         }
         public bool RecordExists(CatalogTable enumCatalog,
                                                    string claveAValidar)
@@ -189,7 +189,7 @@ namespace Validation
         public short GetSequenceNumber(string recordCode)
         {
             const string query =
-                "SELECT COUNT(*) AS cantidad FROM c_UnidadAduana WHERE c_UnidadAduana = ?code AND ( fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha));";
+                "SELECT decimales AS cantidad FROM c_Moneda WHERE c_Moneda = ?code AND ( fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha));";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?code", recordCode),
@@ -213,7 +213,7 @@ namespace Validation
             decimal baseValue = 0;
             decimal percentage = 0;
             bool found = false;
-            string query = "SELECT * FROM c_PedimentoAduana WHERE clave = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            string query = "SELECT tipo_cambio AS suma_valor, porcentaje_variacion AS tipo_cambio FROM c_Moneda WHERE c_Moneda = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?clave", claveAduana),
@@ -262,7 +262,7 @@ namespace Validation
             decimal baseValue = 0;
             suma = 0;
             tipoCambio = 0;
-            const string query = "SELECT suma_valor,tipo_cambio,moneda FROM c_numpedimentoaduana WHERE clave = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            const string query = "SELECT valor_maximo AS suma_valor, valor_maximo_ns AS tipo_cambio, valor_maximo_nds AS moneda FROM c_TipoDeComprobante WHERE c_TipoDeComprobante = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
             {
                 new MySqlParameter("?clave", numeroPedimento),
@@ -298,7 +298,7 @@ namespace Validation
         public bool IsActive(string pedimentoNumero)
         {
             string query =
-                "SELECT COUNT(*) AS cantidad FROM c_patenteaduana WHERE patentecodigo = ?patente;";
+                "SELECT COUNT(*) AS cantidad FROM c_CodigoPostal WHERE c_CodigoPostal = ?patente AND estimulo_franja_fronteriza = 1;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?patente", pedimentoNumero)
@@ -318,18 +318,18 @@ namespace Validation
         }
         public bool HasCode(string impCodigo, LookupMode enumImpTR)
         {
-            const string queryTemplate = "SELECT COUNT(*) AS cantidad FROM c_Impuesto WHERE c_Impuesto = ?codigo AND {0} = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            const string queryTemplate = "SELECT COUNT(*) AS cantidad FROM c_RegimenFiscal WHERE c_RegimenFiscal = ?codigo AND {0} = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             string column = "";
             switch (enumImpTR)
             {
                 case LookupMode.Primary:
                     {
-                        column = "Traslado";
+                        column = "fisica";
                     }
                     break;
                 case LookupMode.Secondary:
                     {
-                        column = "Retencion";
+                        column = "moral";
                     }
                     break;
             }
@@ -381,11 +381,11 @@ namespace Validation
             string column;
             if (enumImpTR == LookupMode.Primary)
             {
-                column = "Traslado";
+                column = "fisica";
             }
             else
             {
-                column = "Retencion";
+                column = "moral";
             }
             string query = string.Format(queryTemplate, column, filter);
             MySqlParameter[] parameters = new MySqlParameter[]
@@ -459,7 +459,7 @@ namespace Validation
                                                       string formaPagoRequiere)
         {
             const string query =
-                "SELECT COUNT(*) AS cantidad FROM c_FormaPago WHERE c_FormaPago = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND clavepedante = ?codigoPedimento AND clavepedeq = ?codigoRequiere;";
+                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?codigoActual", formaPagoActual),
@@ -485,7 +485,7 @@ namespace Validation
         public bool TryGetAmounts(string codigoRiesgo, string pedimentoClave, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
-            string query = "SELECT minimo,maximo FROM c_riesgospolizaseguro WHERE c_RiesgosPolizaSeguro = ?CodigoRiesgo AND clavepedrs = ?ClavePedimento AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            string query = "SELECT c_TasaOCuota AS minimo, valor_maximo AS maximo FROM c_TasaOCuota WHERE impuesto = ?CodigoRiesgo AND factor = ?ClavePedimento AND rango_o_fijo = 'Rango' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?CodigoRiesgo", codigoRiesgo),
@@ -520,7 +520,7 @@ namespace Validation
                                                       string periodoRequiere)
         {
             const string query =
-                "SELECT COUNT(*) AS cantidad FROM c_FormaPago WHERE c_FormaPago = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND clavepedante = ?codigoPedimento AND clavepedeq = ?codigoRequiere;";
+                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?codigoActual", periodoActual),
@@ -546,7 +546,7 @@ namespace Validation
         public bool TryGetAmounts2(string pedimentoClave, string cveTipoPedimento, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
-            string query = "Select tolerancia_inferior, tolerancia_superior from  c_pedimentoaduana where clave = ?ClavePedimento and c_CveTipoPedimento = ?CveTipoPedimento and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            string query = "Select c_TasaOCuota AS tolerancia_inferior, valor_maximo AS tolerancia_superior from  c_TasaOCuota where impuesto = ?ClavePedimento and factor = ?CveTipoPedimento and rango_o_fijo = 'Rango' and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?ClavePedimento", pedimentoClave),
@@ -576,7 +576,7 @@ namespace Validation
         }
         public bool TryGetCount(string pedimentoClave, string productoCodigo, string pedimentoAduanaOrigen, ref int cantidadAduana)
         {
-            const string query = "SELECT cantidadaduana FROM c_camarasclaves WHERE idUnidadProdServXidUnidadAduana = ?IdProduto AND claveaduanaor = ?PedimentoAduanaOrigen AND idClaveNomenAduana = ?PedimentoClave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            const string query = "SELECT cantidad FROM c_NumPedimentoAduana WHERE patente = ?IdProduto AND ejercicio = ?PedimentoAduanaOrigen AND c_Aduana = ?PedimentoClave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?PedimentoClave", pedimentoClave),
@@ -601,7 +601,7 @@ namespace Validation
         }
         public bool HasEntries(string clavePedimento)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_pedimentoaduana WHERE Clave = ?Clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND tolerancia_superior > 0;";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Estado WHERE c_Estado = ?Clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_Pais = 'MEX';";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?Clave", clavePedimento),
@@ -622,7 +622,7 @@ namespace Validation
         }
         public bool ExistsByCode(string numeroPedimento, string codigoRegimen)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_nompedimentoaduana WHERE clave = ?Clave AND regimenes LIKE concat('%',?Regimen,'%');";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Localidad WHERE c_Localidad = ?Clave AND c_Estado = ?Regimen;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?Clave", numeroPedimento),
@@ -639,7 +639,7 @@ namespace Validation
         }
         public bool HasNonZeroCode(string clavePedimento, string cveTipoPedimento)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_CveTipoPedimento WHERE c_CveTipoPedimento = ?CveTipoPedimento AND c_PedimentoAduana = ?ClavePedimento;";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Municipio WHERE c_Estado = ?CveTipoPedimento AND c_Municipio = ?ClavePedimento;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?ClavePedimento", clavePedimento),
@@ -660,10 +660,9 @@ namespace Validation
         }
         public bool ContainsCode(string clavePedimento, string cveTipoPedimento)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_CveTipoPedimento WHERE c_CveTipoPedimento = ?CveTipoPedimento AND (c_PedimentoAduana = ?ClavePedimento OR c_PedimentoAduana IS NULL);";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Estado WHERE c_Pais = ?CveTipoPedimento AND (c_Estado = ?ClavePedimento OR c_Estado IS NULL);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?CveTipoPedimento", cveTipoPedimento),
                                                                        new MySqlParameter("?CveTipoPedimento", cveTipoPedimento),
                                                                        new MySqlParameter("?ClavePedimento", clavePedimento)
                                                                    };
@@ -682,14 +681,14 @@ namespace Validation
         }
         public bool ExistsWithFilters(string claveaduana, string impCodigo, string tipoFactor, string tipo)
         {
-            string query = "SELECT COUNT(*) AS cantidad FROM c_patenteaduana WHERE patentecodigo = ?ClaveAduana AND (impCodigo = 000 OR impCodigo = ?Impcodigo)  ";
+            string query = "SELECT COUNT(*) AS cantidad FROM c_CodigoPostal WHERE c_CodigoPostal = ?ClaveAduana AND c_Estado = ?Impcodigo  ";
             if (!string.IsNullOrEmpty(tipoFactor))
             {
-                query += " AND TipoFactor = ?TipoFactor";
+                query += " AND c_Municipio = ?TipoFactor";
             }
             if (!string.IsNullOrEmpty(tipo))
             {
-                query += " AND Tipo = ?Tipo";
+                query += " AND c_Localidad = ?Tipo";
             }
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
@@ -769,7 +768,7 @@ namespace Validation
             string first = null;
             string last = null;
             const string query =
-                "SELECT primer_carac, ultimos_2carac FROM c_NumPedimentoAduana WHERE clave = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+                "SELECT patron_cuenta_ordenante AS primer_carac, patron_cuenta_beneficiaria AS ultimos_2carac FROM c_FormaPago WHERE c_FormaPago = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
             {
                 new MySqlParameter("?clave", pedimentoClave),
@@ -856,7 +855,7 @@ namespace Validation
             object result;
             string code = "";
             ResolvedKind reotno = ResolvedKind.Unknown;
-            const string query = "SELECT naturaleza FROM c_NomPedimentoAduana WHERE clave = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha)";
+            const string query = "SELECT complemento_que_debe_incluir FROM c_ClaveProdServ WHERE c_ClaveProdServ = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha)";
             MySqlParameter[] parameters = new MySqlParameter[]
             {
                 new MySqlParameter("?clave", pedimentoClave),
@@ -928,7 +927,7 @@ namespace Validation
         public bool ResolveDirections(string patenteCodigo, ref Direction enumTmpContiene, ref Direction enumOcns)
         {
             bool regresar = false;
-            const string query = "SELECT optContieneEn, OptReqOCNS FROM c_patenteaduana WHERE patentecodigo = ?PatenteCodigo AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            const string query = "SELECT incluir_iva_trasladado AS optContieneEn, incluir_ieps_trasladado AS OptReqOCNS FROM c_ClaveProdServ WHERE c_ClaveProdServ = ?PatenteCodigo AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             string stringContiene = "";
             string stringOCNS = "";
             MySqlParameter[] parameters = new MySqlParameter[]
@@ -1063,7 +1062,7 @@ namespace Validation
         public bool ExistsWithValue(string clavePedimento, string tipo)
         {
 
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_nompedimentoaduana nom WHERE nom.Clave = ?Clave and nom.Tipo = ?Tipo;";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Colonia nom WHERE nom.c_Colonia = ?Clave and nom.c_CodigoPostal = ?Tipo;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?Clave", clavePedimento),
@@ -1080,7 +1079,7 @@ namespace Validation
         }
         public bool IsPresent(string clavePedimento, string tipo)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_nompedimentoaduana nom WHERE nom.Clave = ?Clave and nom.Tipo = ?Tipo and nom.tolerancia_superior > 0;";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_TipoPagoRet nom WHERE nom.c_TipoPagoRet = ?Clave and (nom.impuesto = ?Tipo or ?Tipo = '');";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?Clave", clavePedimento),

@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using MySql.Data.MySqlClient;
+
+namespace Validation
+{
+    internal sealed class TaxCatalog
+    {
+        public enum CatalogField33
+        {
+            FormaPago,
+            Table02,
+            TipoDeComprobante,
+            MetodoPago,
+            Table06,
+            TipoRelacion,
+            Table10,
+            UsoCFDI,
+            Table11,
+            ClaveProdServ,
+            ClaveUnidad,
+            Impuesto,
+            TipoFactor,
+            TipoCadenaPago,
+            Code,
+            Primary,
+            Secondary,
+            Bank,
+            ContractType,
+            DeductionType,
+            IncapacityType,
+            JobRiskType,
+            OtherPaymentType,
+            OvertimeType,
+            PaymentFrequency,
+            PerceptionType,
+            RegimeType,
+            ResourceOrigin,
+            WorkdayType,
+            Currency,
+            TaxType,
+            TaxName,
+            Unit,
+            SAT_c_CveRetenc,
+            SAT_c_Periodicidad_Servicio,
+            SAT_c_FormaPago,
+            SAT_c_Tipo_De_Servicio,
+            SAT_c_Sub_Tipo_De_Servicio,
+            SAT_c_EntidadDondePaga
+        }
+        private Dictionary<CatalogField33, string> catalogTables;
+        private string connectionString = "";
+        private DateTime validationDate = DateTime.Now.Date;
+        public TaxCatalog(string connectionStr, DateTime pFechaValidar)
+        {
+            if (string.IsNullOrEmpty(connectionStr))
+            {
+                throw new Exception("Conexion invalida");
+            }
+            connectionString = connectionStr;
+            validationDate = pFechaValidar;
+            LoadCatalogTables();
+        }
+        private void LoadCatalogTables()
+        {
+            catalogTables = new Dictionary<CatalogField33, string>();
+            catalogTables.Add(CatalogField33.FormaPago, "c_FormaPago");
+            catalogTables.Add(CatalogField33.Table02, "c_Moneda");
+            catalogTables.Add(CatalogField33.TipoDeComprobante, "c_TipoDeComprobante");
+            catalogTables.Add(CatalogField33.MetodoPago, "c_MetodoPago");
+            catalogTables.Add(CatalogField33.Table06, "c_CodigoPostal");
+            catalogTables.Add(CatalogField33.TipoRelacion, "c_TipoRelacion");
+            catalogTables.Add(CatalogField33.Table10, "c_RegimenFiscal");
+            catalogTables.Add(CatalogField33.UsoCFDI, "c_UsoCFDI");
+            catalogTables.Add(CatalogField33.Table11, "c_Pais");
+            catalogTables.Add(CatalogField33.ClaveProdServ, "c_ClaveProdServ");
+            catalogTables.Add(CatalogField33.ClaveUnidad, "c_ClaveUnidad");
+            catalogTables.Add(CatalogField33.Impuesto, "c_Impuesto");
+            catalogTables.Add(CatalogField33.TipoFactor, "c_TipoFactor");
+            catalogTables.Add(CatalogField33.TipoCadenaPago, "c_TipoCadenaPago");
+            catalogTables.Add(CatalogField33.Code, "c_Pais");
+            catalogTables.Add(CatalogField33.Primary, "c_INCOTERM");
+            catalogTables.Add(CatalogField33.Secondary, "c_UnidadAduana");
+            catalogTables.Add(CatalogField33.Bank, "c_Banco");
+            catalogTables.Add(CatalogField33.ContractType, "c_TipoContrato");
+            catalogTables.Add(CatalogField33.DeductionType, "c_TipoDeduccion");
+            catalogTables.Add(CatalogField33.IncapacityType, "c_TipoIncapacidad");
+            catalogTables.Add(CatalogField33.JobRiskType, "c_RiesgoPuesto");
+            catalogTables.Add(CatalogField33.OtherPaymentType, "c_TipoOtroPago");
+            catalogTables.Add(CatalogField33.OvertimeType, "c_TipoHoras");
+            catalogTables.Add(CatalogField33.PaymentFrequency, "c_PeriodicidadPago");
+            catalogTables.Add(CatalogField33.PerceptionType, "c_TipoPercepcion");
+            catalogTables.Add(CatalogField33.RegimeType, "c_TipoRegimen");
+            catalogTables.Add(CatalogField33.ResourceOrigin, "c_OrigenRecurso");
+            catalogTables.Add(CatalogField33.WorkdayType, "c_TipoJornada");
+            catalogTables.Add(CatalogField33.Currency, "c_PeriodicidadServicio");
+            catalogTables.Add(CatalogField33.TaxType, "c_FormaPagoServ");
+            catalogTables.Add(CatalogField33.TaxName, "c_TipoDeServ");
+            catalogTables.Add(CatalogField33.Unit, "c_EntidadesFederativas");
+            catalogTables.Add(CatalogField33.SAT_c_CveRetenc, "c_CveRetenc");
+            catalogTables.Add(CatalogField33.SAT_c_Periodicidad_Servicio, "c_PeriodicidadServicio");
+            catalogTables.Add(CatalogField33.SAT_c_FormaPago, "c_FormaPagoServ");
+            catalogTables.Add(CatalogField33.SAT_c_Tipo_De_Servicio, "c_TipoDeServ");
+            catalogTables.Add(CatalogField33.SAT_c_Sub_Tipo_De_Servicio, "c_SubTipoServ");
+            catalogTables.Add(CatalogField33.SAT_c_EntidadDondePaga, "c_EntidadesFederativas");
+        }
+        public bool RecordExists(CatalogField33 enumCatalog, string claveAValidar)
+        {
+            string tableName = null;
+            if (!catalogTables.TryGetValue(enumCatalog, out tableName))
+            {
+                return false;
+            }
+            string query = string.Format(
+                "SELECT COUNT(*) FROM {0} WHERE {0} = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
+                tableName);
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                 {
+                                                     new MySqlParameter("?clave", claveAValidar),
+                                                     new MySqlParameter("?Fecha", validationDate.Date)
+                                                 };
+            object result = ExecuteScalar(query, CommandType.Text, parameters);
+            if (result != null)
+            {
+                return Convert.ToInt16(result) > 0;
+            }
+            return false;
+        }
+        private object ExecuteScalar(string commandText, CommandType commandType, MySqlParameter[] commandParameters)
+        {
+            object result = null;
+            using (var connection = new MySqlConnection(connectionString))
+            {
+                using (var command = new MySqlCommand(commandText, connection))
+                {
+                    command.CommandType = commandType;
+                    if (commandParameters != null)
+                        command.Parameters.AddRange(commandParameters);
+                    connection.Open();
+                    try
+                    {
+                        result = command.ExecuteScalar();
+                    }
+                    catch (Exception)
+                    {
+                        result = null;
+                    }
+                }
+            }
+            return result;
+        }
+    }
+}
