@@ -660,7 +660,7 @@ namespace Validation
         }
         public bool ContainsCode(string clavePedimento, string cveTipoPedimento)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_Estado WHERE c_Pais = ?CveTipoPedimento AND (c_Estado = ?ClavePedimento OR c_Estado IS NULL);";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Estado WHERE c_Pais = ?CveTipoPedimento AND c_Estado = ?ClavePedimento;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?CveTipoPedimento", cveTipoPedimento),
