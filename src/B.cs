@@ -4,8 +4,8 @@ namespace Validation {
 		private System.Xml.XmlDocument document;
 		private System.Xml.Linq.XDocument parsedDocument;
 		private System.Xml.XmlNamespaceManager namespaces;
-		private CaseSensitiveComparer caseSensitiveComparer;
-		private CaseInsensitiveComparer caseInsensitiveComparer;
+		private TaxCatalog caseSensitiveComparer;
+		private CatalogRepository caseInsensitiveComparer;
 		private string documentName;
 		private bool hasSectionNode;
 		private bool hasHeader;
@@ -38,8 +38,8 @@ namespace Validation {
 				this.format = AttributeTextFormatter.ValidationMode.Ignore;
 				throw new System.Exception( StringTable.GetString2( 232275 ) );
 			}
-			this.caseSensitiveComparer = new CaseSensitiveComparer( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
-			this.caseInsensitiveComparer = new CaseInsensitiveComparer( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
+			this.caseSensitiveComparer = new TaxCatalog( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
+			this.caseInsensitiveComparer = new CatalogRepository( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
 			this.document = xmlDocument;
 			this.parsedDocument = System.Xml.Linq.XDocument.Load( new System.Xml.XmlNodeReader(
 				this.document ) );
@@ -86,6 +86,12 @@ namespace Validation {
 			this.RunSecondCheck();
 			this.ValidateTotals();
 			this.RenderDocument();
+		}
+		private void RunFirstCheck() {
+			throw new System.NotImplementedException( "Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)" );
+		}
+		private void RunSecondCheck() {
+			throw new System.NotImplementedException( "Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)" );
 		}
 	}
 }

@@ -184,5 +184,32 @@ namespace Validation
                                                                                     declaredTotal, taxCode));
             }
         }
+
+        private static int CountDecimalPlaces(string value)
+        {
+            return DataValidator.CountDecimals(value);
+        }
+
+        private static bool HasMaxDecimalPlaces(string value, int decimals)
+        {
+            return CountDecimalPlaces(value) <= decimals;
+        }
+
+        private static decimal TruncateDecimal(decimal value, int decimals)
+        {
+            decimal factor = (decimal)Math.Pow(10, decimals);
+            return Math.Truncate(value * factor) / factor;
+        }
+
+        private static decimal CeilingDecimal(decimal value, int decimals)
+        {
+            decimal factor = (decimal)Math.Pow(10, decimals);
+            return Math.Ceiling(value * factor) / factor;
+        }
+
+        private void ValidateWithholdingNode(XmlNode taxNode, XmlNodeList relatedDocuments, System.Xml.Linq.XElement paymentNode, bool hasTransferTotals)
+        {
+            throw new NotImplementedException("Job: payment receipt with the Pagos 2.0 complement (Complemento.PAGOS20_* → generaXml → XmlRuleValidator)");
+        }
     }
 }

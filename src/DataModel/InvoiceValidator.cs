@@ -222,5 +222,15 @@ namespace Validation
 				ValidateAmounts(node);
 			}
 		}
+
+		private void ValidateQuantityDetails(XmlNode node, int quantityDecimals)
+		{
+			throw new NotImplementedException("Job: check a CFDI 4.0 against the SAT rule matrix (InvoiceValidator via generaXml)");
+		}
+
+		private void ValidateNodeDetails(XmlNode node)
+		{
+			throw new NotImplementedException("Job: check a CFDI 4.0 against the SAT rule matrix (InvoiceValidator via generaXml)");
+		}
 	}
 }

@@ -122,5 +122,10 @@ namespace Validation
                 ValidateChildNode(item);
             }
         }
+
+        private void ValidateChildNode(XmlNode node)
+        {
+            throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
+        }
     }
 }

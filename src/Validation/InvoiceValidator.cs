@@ -260,5 +260,10 @@ namespace Validation
 			this.RunFinalChecks();
 			this.Validate();
 		}
+
+		private void RunFinalChecks()
+		{
+			throw new NotImplementedException( "Job: check a CFDI 4.0 against the SAT rule matrix (InvoiceValidator via generaXml)" );
+		}
 	}
 }

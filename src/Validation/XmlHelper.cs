@@ -250,5 +250,50 @@ namespace Validation
                 return base.GetEntity(absoluteUri, role, ofObjectToReturn);
             }
         }
+
+        public static MiteRia.Returns.ReturnXML CheckXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.Version3_3.Comprobante comprobante)
+        {
+            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+        }
+
+        public static MiteRia.Returns.ReturnXML ProcessXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.Version3_3.Comprobante comprobante)
+        {
+            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+        }
+
+        public static string cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref string error, XmlDocument documento, string rutaXslt)
+        {
+            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+        }
+
+        public static string cdbdd5ba6d3b0e06f683baa4b8f9283d1(XmlNode timbre, ref string error)
+        {
+            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+        }
+
+        public static bool c015d1e8ed5467ff3b0ba5d74240bd077(string sello, string cadenaOriginal, string certificado)
+        {
+            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+        }
+
+        public static bool c50178509444adca8eb5a325848859f33(string sello, string cadenaOriginal, string certificado)
+        {
+            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+        }
+
+        public static void c6eef7a979c8127ff64be3f6e0cdf5c75(ref XmlDocument documento)
+        {
+            throw new NotImplementedException("Jobs: stamp a CFDI with the PAC, recover a stamp, global invoice — and the stand-in PAC in stubs/");
+        }
+
+        public static MiteRia.Returns.ReturnXML sellaRetencion(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Retenciones retenciones)
+        {
+            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+        }
+
+        public static MiteRia.Returns.ReturnXML sellaRetencion20(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Ver20.Retenciones retenciones)
+        {
+            throw new NotImplementedException("Job: Retenciones 2.0 — build, generate with the SAT rules, seal; and ValidaRetenciones20");
+        }
     }
 }

@@ -1471,7 +1471,7 @@ namespace MiteRia.Version3_3
 			try
 			{
 				Console.WriteLine(string.Format(StringTable.GetString2(12862), DateTime.Now));
-				XmlDocument oXmlDocument = XmlBuilder33.Build(this, ref strError, lsNamespaces);
+				XmlDocument oXmlDocument = CfdiXmlBuilder.BuildXmlDocument(this, new MiteRia.Version4_0.InformacionCfdi40(), ref strError, lsNamespaces);
 				Console.WriteLine(string.Format(StringTable.GetString2(12915), DateTime.Now));
 
 				if (oXmlDocument == null)
@@ -1519,9 +1519,9 @@ namespace MiteRia.Version3_3
 					{
 						strError = "";
 
-						SatRulesValidator33 oValidarNodos = new SatRulesValidator33(oXmlDocument, tipoComprobante, redondeo);
+						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, tipoComprobante, redondeo);
 						Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
-						if (!oValidarNodos.Validate(ref strError))
+						if (!oValidarNodos.TryProcess(ref strError))
 						{
 							Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
 							returnXML.errorGeneracionXML(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionReglasSAT, StringTable.GetString2(13942) + Environment.NewLine + strError);
@@ -1550,7 +1550,7 @@ namespace MiteRia.Version3_3
 							bool existeNodoNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
 							if (lsDocumentosRelacionados)
 							{
-								var valido = new ConceptsValidator33(oXmlDocument, tipoComprobante);
+								var valido = new ReportValidator(oXmlDocument, tipoComprobante);
 								strError = "";
 								if (valido.Validate(ref strError))
 								{
@@ -1564,7 +1564,7 @@ namespace MiteRia.Version3_3
 							}
 							if (lsPagosRelacionados)
 							{
-								ComplementValidator33 oValidarPagos = new ComplementValidator33(oXmlDocument, tipoComprobante);
+								XmlDocumentValidator oValidarPagos = new XmlDocumentValidator(oXmlDocument, tipoComprobante);
 								strError = "";
 								Console.WriteLine(string.Format(StringTable.GetString2(15401), DateTime.Now));
 								if (oValidarPagos.Validate(ref strError))
@@ -1581,7 +1581,7 @@ namespace MiteRia.Version3_3
 							}
 							if (exiteLeyendasFiscales || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
 							{
-								AttributeValidator33 oValidarLeyendasF = new AttributeValidator33(oXmlDocument, tipoComprobante, redondeo);
+								XmlRuleValidator oValidarLeyendasF = new XmlRuleValidator(oXmlDocument, tipoComprobante, redondeo);
 								strError = "";
 								if (oValidarLeyendasF.Validate(ref strError))
 								{
@@ -1595,9 +1595,9 @@ namespace MiteRia.Version3_3
 							}
 							if (existeConsentimientoNomina)
 							{
-								PaymentsValidator33 consentimiento = new PaymentsValidator33(oXmlDocument, tipoComprobante, redondeo);
+								AttributeTextFormatter consentimiento = new AttributeTextFormatter(oXmlDocument, tipoComprobante, redondeo);
 								strError = "";
-								if (consentimiento.Validate(ref strError))
+								if (consentimiento.ExtractText(ref strError))
 								{
 									validaConsentimiento = true;
 								}

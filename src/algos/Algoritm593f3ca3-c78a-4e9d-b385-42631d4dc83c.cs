@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace Validation
 {
-    internal sealed class InvoiceValidator
+    internal sealed partial class InvoiceValidator
     {
         enum ReportKind
         {
@@ -11,18 +11,11 @@ namespace Validation
             Option3 = 2,
             Option4 = 3,
             Option5 = 4,
-
+            Global = Option1,
+            Default = Option3,
+            SSP_PL_Contracting = Option4,
+            SSP_PL_AdhocPayment = Option5,
         }
-
-        InvoiceValidator.ReportKind mode;
-
-        short lineNumber;
-
-        CatalogRepository checker;
-
-        System.MidpointRounding midpointRounding;
-
-        internal static readonly string Label;
 
         decimal ComputeAmount(bool first, bool second, bool third)
         {

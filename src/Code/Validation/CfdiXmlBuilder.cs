@@ -604,5 +604,10 @@ namespace Validation
 				xmlConcepto.Add(new XAttribute(nombreConcepto, valorConcepto));
 			}
 		}
+
+        private static XElement GenerateComprobanteConceptoParte(ComprobanteConceptoParte[] partes)
+        {
+            throw new NotImplementedException("Job: build a CFDI 4.0 and generate its XML (CFDI40.generaXml without the rule matrix)");
+        }
 	}
 }

@@ -2,13 +2,28 @@ using System;
 using System.Reflection;
 using System.Xml.Serialization;
 using MiteRia.Complementos.Pagos20;
-using MiteRia.Complementos.DivisasDof;
 using Validation;
 
 namespace MiteRia.Complementos
 {
     public sealed partial class Complemento
     {
+        private MiteRia.Complementos.Pagos20.Pagos pagos;
+        private cartaporte10.CartaPorte CartaPorteDoc = new cartaporte10.CartaPorte();
+        private CatalogRepository catalogs;
+        private TaxCatalog paymentChainCatalog;
+        private MiteRia.Utils.namespaces namespaces = new MiteRia.Utils.namespaces("pago20", "http://www.sat.gob.mx/Pagos20", "http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd");
+        private MiteRia.Utils.namespaces xmlNamespaces = new MiteRia.Utils.namespaces("donat", "http://www.sat.gob.mx/donat", "http://www.sat.gob.mx/sitio_internet/cfd/donat/donat11.xsd");
+
+        public Complemento(string connString, DateTime pFecha)
+        {
+            if (!string.IsNullOrEmpty(connString))
+            {
+                catalogs = new CatalogRepository(connString, pFecha);
+                paymentChainCatalog = new TaxCatalog(connString, pFecha);
+            }
+        }
+
         #region Complemento PAGOS20...
 
         public void PAGOS20_SET_Pagos(

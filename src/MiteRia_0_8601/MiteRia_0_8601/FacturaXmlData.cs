@@ -112,7 +112,7 @@ namespace Validation
 
         private void ValidateIncapacity(XmlNode incapacity)
         {
-            if (!taxCatalog.RecordExists(CatalogField33.IncapacityType, incapacity.Attributes[StringTable.GetString2(431930)].Value))
+            if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.IncapacityType, incapacity.Attributes[StringTable.GetString2(431930)].Value))
             {
                 errors += FormatError(StringTable.GetString2(468754), string.Format(StringTable.GetString2(469642), incapacity.Attributes[StringTable.GetString2(431930)].Value));
             }
@@ -121,7 +121,7 @@ namespace Validation
         private void ValidateOtherPayment(XmlNode otherPayment, DateTime paymentDate, decimal paidDays)
         {
             string paymentType = otherPayment.Attributes[StringTable.GetString2(432198)].Value;
-            if (!taxCatalog.RecordExists(CatalogField33.OtherPaymentType, paymentType))
+            if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.OtherPaymentType, paymentType))
             {
                 errors += FormatError(StringTable.GetString2(469910), string.Format(StringTable.GetString2(469921), paymentType));
             }
@@ -267,7 +267,7 @@ namespace Validation
 
         private void ValidateDeduction(XmlNode deduction)
         {
-            if (!taxCatalog.RecordExists(CatalogField33.DeductionType, deduction.Attributes[StringTable.GetString2(437528)].Value))
+            if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.DeductionType, deduction.Attributes[StringTable.GetString2(437528)].Value))
             {
                 errors += FormatError(StringTable.GetString2(474220), string.Format(StringTable.GetString2(474231), deduction.Attributes[StringTable.GetString2(437528)].Value));
             }
@@ -425,7 +425,7 @@ namespace Validation
 
         private void ValidateOvertime(XmlNode overtime)
         {
-            if (!taxCatalog.RecordExists(CatalogField33.OvertimeType, overtime.Attributes[StringTable.GetString2(447707)].Value))
+            if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.OvertimeType, overtime.Attributes[StringTable.GetString2(447707)].Value))
             {
                 errors += FormatError(StringTable.GetString2(477835), string.Format(StringTable.GetString2(477846), overtime.Attributes[StringTable.GetString2(447707)].Value));
             }
@@ -439,7 +439,7 @@ namespace Validation
                 errors += FormatError(StringTable.GetString2(478106), string.Format(StringTable.GetString2(478117), amount));
             }
             string perceptionType = perception.Attributes[StringTable.GetString2(448246)].Value;
-            if (!taxCatalog.RecordExists(CatalogField33.PerceptionType, perceptionType))
+            if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.PerceptionType, perceptionType))
             {
                 errors += FormatError(StringTable.GetString2(480843), string.Format(StringTable.GetString2(450746), perceptionType));
                 return;
@@ -577,13 +577,13 @@ namespace Validation
                 result = otherPaymentsElement.XPathEvaluate(StringTable.GetString2(451371), namespaceManager);
                 hasThirdKind = result != null && Convert.ToInt16(result) > 0;
             }
-            if (!taxCatalog.RecordExists(CatalogField33.ContractType, receiver.Attributes[StringTable.GetString2(451466)].Value))
+            if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.ContractType, receiver.Attributes[StringTable.GetString2(451466)].Value))
             {
                 errors += FormatError(StringTable.GetString2(480854), string.Format(StringTable.GetString2(451504), receiver.Attributes[StringTable.GetString2(451466)].Value));
             }
             if (receiverNode.HasAttribute(StringTable.GetString2(451720)))
             {
-                if (!taxCatalog.RecordExists(CatalogField33.WorkdayType, receiver.Attributes[StringTable.GetString2(451720)].Value))
+                if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.WorkdayType, receiver.Attributes[StringTable.GetString2(451720)].Value))
                 {
                     errors += FormatError(StringTable.GetString2(480865), string.Format(StringTable.GetString2(451756), receiver.Attributes[StringTable.GetString2(451720)].Value));
                 }
@@ -628,7 +628,7 @@ namespace Validation
                 }
             }
             string regime = receiver.Attributes[StringTable.GetString2(453432)].Value;
-            if (taxCatalog.RecordExists(CatalogField33.RegimeType, regime))
+            if (taxCatalog.RecordExists(TaxCatalog.CatalogField33.RegimeType, regime))
             {
                 string contractType = receiver.Attributes[StringTable.GetString2(451466)].Value;
                 if (Array.IndexOf<string>(array, contractType) > -1)
@@ -674,18 +674,18 @@ namespace Validation
             }
             if (receiverNode.HasAttribute(StringTable.GetString2(455188)))
             {
-                if (!taxCatalog.RecordExists(CatalogField33.JobRiskType, receiver.Attributes[StringTable.GetString2(455188)].Value))
+                if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.JobRiskType, receiver.Attributes[StringTable.GetString2(455188)].Value))
                 {
                     errors += FormatError(StringTable.GetString2(482220), string.Format(StringTable.GetString2(455226), receiver.Attributes[StringTable.GetString2(455188)].Value));
                 }
             }
-            if (!taxCatalog.RecordExists(CatalogField33.PaymentFrequency, receiver.Attributes[StringTable.GetString2(455442)].Value))
+            if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.PaymentFrequency, receiver.Attributes[StringTable.GetString2(455442)].Value))
             {
                 errors += FormatError(StringTable.GetString2(482231), string.Format(StringTable.GetString2(455488), receiver.Attributes[StringTable.GetString2(455442)].Value));
             }
             if (receiverNode.HasAttribute(StringTable.GetString2(455720)))
             {
-                if (!taxCatalog.RecordExists(CatalogField33.Bank, receiver.Attributes[StringTable.GetString2(455720)].Value))
+                if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.Bank, receiver.Attributes[StringTable.GetString2(455720)].Value))
                 {
                     errors += FormatError(StringTable.GetString2(482242), string.Format(StringTable.GetString2(455744), receiver.Attributes[StringTable.GetString2(455720)].Value));
                 }
@@ -851,7 +851,7 @@ namespace Validation
             }
             if (resourceEntity != null)
             {
-                if (taxCatalog.RecordExists(CatalogField33.ResourceOrigin, resourceEntity.Attributes[StringTable.GetString2(458223)].Value))
+                if (taxCatalog.RecordExists(TaxCatalog.CatalogField33.ResourceOrigin, resourceEntity.Attributes[StringTable.GetString2(458223)].Value))
                 {
                     if (resourceEntity.Attributes[StringTable.GetString2(458223)].Value == StringTable.GetString2(458250))
                     {

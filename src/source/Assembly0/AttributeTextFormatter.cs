@@ -53,11 +53,11 @@ namespace Validation
                 XNamespace pN;
                 switch (this.format)
                 {
-                    case ValidationMode.Legacy:
+                    case ValidationMode.Warn:
                         pN = StringTable.GetString2(13558);
                         break;
 
-                    case ValidationMode.Current:
+                    case ValidationMode.Fail:
                         pN = StringTable.GetString2(16179);
                         break;
 
@@ -134,6 +134,16 @@ namespace Validation
         private object XPathExtensions(XmlNode node, string expression)
         {
             return System.Xml.XPath.Extensions.XPathEvaluate(XElementConverter.ToXElement(node), expression, this.namespaces);
+        }
+
+        private void ProcessChildNode(XmlNode node)
+        {
+            throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
+        }
+
+        private void CheckSectionNode(XmlNode section, XmlNode documentElement)
+        {
+            throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
         }
     }
 }

@@ -4,20 +4,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Xml.XPath;
 using System.Xml.Schema;
-using CFDv33Lib;
 using MiteRia.Returns;
 using MiteRia.Utils;
-using MiteRia.Complementos.Nomina12;
-using MiteRia.Complementos.Nomina11;
 using System.ServiceModel;
-using MiteRia.Complementos.Pagos10;
-using MiteRia.Complementos.TimbreFiscalDigital;
-using MiteRia.Complementos.InstEducativa;
-using MiteRia.Complementos.DivisasPM12;
 using MiteRia.Complementos.Pagos20;
 using System.Runtime.CompilerServices;
 using MiteRia.Complementos.Donat11;
-using MiteRia.Complementos.Divisas11;
 using Validation;
 
 
