@@ -87,5 +87,11 @@ namespace Validation {
 			this.ValidateTotals();
 			this.RenderDocument();
 		}
+		private void RunFirstCheck() {
+			throw new System.NotImplementedException( "Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)" );
+		}
+		private void RunSecondCheck() {
+			throw new System.NotImplementedException( "Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)" );
+		}
 	}
 }
