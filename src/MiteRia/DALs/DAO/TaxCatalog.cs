@@ -49,6 +49,17 @@ namespace Validation
             SAT_c_Sub_Tipo_De_Servicio,
             SAT_c_EntidadDondePaga
         }
+        /// <summary>
+        /// Complemento que exige una ClaveProdServ; sus valores son los de CatalogRepository.ResolvedKind.
+        /// </summary>
+        public enum cfdiComplementos
+        {
+            A1 = 2,
+            A5 = 3,
+            A6 = 4,
+            CT = 5,
+            A3 = 6
+        }
         private Dictionary<CatalogField33, string> catalogTables;
         private string connectionString = "";
         private DateTime validationDate = DateTime.Now.Date;
@@ -149,6 +160,98 @@ namespace Validation
                 }
             }
             return result;
+        }
+        public bool Contains(CatalogField33 enumCatalog, string claveAValidar)
+        {
+            string tableName = null;
+            if (!catalogTables.TryGetValue(enumCatalog, out tableName))
+            {
+                return false;
+            }
+            string query = string.Format("SELECT COUNT(*) FROM {0} WHERE {0} = ?clave;", tableName);
+            object result = ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?clave", claveAValidar) });
+            return result != null && Convert.ToInt16(result) > 0;
+        }
+
+        // Domicilios: los mismos catálogos de estados, municipios, localidades, colonias y códigos postales que CatalogRepository.
+        private CatalogRepository Domicilios
+        {
+            get { return new CatalogRepository(connectionString, validationDate); }
+        }
+
+        public bool ExistsWithValue(string colonia, string codigoPostal)
+        {
+            return Domicilios.ExistsWithValue(colonia, codigoPostal);
+        }
+
+        public bool ExistsByCode(string localidad, string estado)
+        {
+            return Domicilios.ExistsByCode(localidad, estado);
+        }
+
+        public bool HasNonZeroCode(string municipio, string estado)
+        {
+            return Domicilios.HasNonZeroCode(municipio, estado);
+        }
+
+        public bool ContainsCode(string estado, string pais)
+        {
+            return Domicilios.ContainsCode(estado, pais);
+        }
+
+        public bool ExistsWithFilters(string codigoPostal, string estado, string municipio, string localidad)
+        {
+            return Domicilios.ExistsWithFilters(codigoPostal, estado, municipio, localidad);
+        }
+
+        public string Resolve(string clave)
+        {
+            throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
+        }
+
+        public bool IsCodeValid(string numRegIdTrib, string pais)
+        {
+            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+        }
+
+        public bool MatchesPattern(string numRegIdTrib, string pais, ref string patron)
+        {
+            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+        }
+
+        public bool MatchesRule(string codigoPostal, string pais, ref string patron)
+        {
+            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+        }
+
+        public bool IsValidAt(string fraccionArancelaria, DateTime fecha)
+        {
+            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+        }
+
+        public bool IsCompatible(string unidadAduana, string fraccionArancelaria)
+        {
+            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+        }
+
+        public bool HasSubCodes(string tipoDeServ)
+        {
+            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+        }
+
+        public bool SubCodeExists(string tipoDeServ, string subTipServ)
+        {
+            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+        }
+
+        public bool TryGetRate(decimal baseImporte, string clave, int ejercicio, string impuesto, ref decimal tasa)
+        {
+            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+        }
+
+        public bool TryGetRateForDate(decimal baseImporte, int ejercicio, int fecha, string impuesto, ref decimal tasa)
+        {
+            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
         }
     }
 }
