@@ -344,6 +344,7 @@ namespace Validation
             { 156057, "13" },
             { 156067, "06" },
             { 163245, "null" },
+            { 164383, "terceros" }, // B.cs RegisterNamespaces: the call is split over two lines
             { 164400, "http://www.sat.gob.mx/terceros" },
             { 165167, "I" },
             { 165170, "CP101" },
