@@ -58,3 +58,7 @@ INSERT IGNORE INTO c_Estado (c_Estado, c_Pais, descripcion, fecha_inicio_de_vige
 INSERT IGNORE INTO c_Municipio (c_Municipio, c_Estado, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('001', 'AGU', 'Aguascalientes', '2017-01-01', NULL);
 INSERT IGNORE INTO c_Localidad (c_Localidad, c_Estado, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'AGU', 'Aguascalientes', '2017-01-01', NULL);
 INSERT IGNORE INTO c_Colonia (c_Colonia, c_CodigoPostal, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('0001', '20000', 'Zona Centro', '2017-01-01', NULL);
+INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Diario', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('04', 'Mensual', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Enero', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('12', 'Diciembre', '2022-01-01', NULL);

@@ -1453,7 +1453,7 @@ namespace MiteRia.Version3_3
 		public void AddNamespace(MiteRia.Utils.namespaces oNS)
 		{
 			lsNamespaces.Add(oNS);
-			this.schemaLocation +=  oNS.SchemaLocation;
+			this.schemaLocation += " " + oNS.SchemaLocation;
 		}
 
 		public List<MiteRia.Utils.namespaces> GetNamespaces()

@@ -95,6 +95,16 @@ namespace MiteRia.Version3_3
 
 	internal sealed class ComprobanteConceptoParte
 	{
+		[XmlElement("InformacionAduanera")] public ComprobanteConceptoInformacionAduanera[] InformacionAduanera { get; set; }
+		[XmlAttribute] public string ClaveProdServ { get; set; }
+		[XmlAttribute] public string NoIdentificacion { get; set; }
+		[XmlAttribute] public decimal Cantidad { get; set; }
+		[XmlAttribute] public string Unidad { get; set; }
+		[XmlAttribute] public string Descripcion { get; set; }
+		[XmlAttribute] public decimal ValorUnitario { get; set; }
+		[XmlIgnore] public bool ValorUnitarioSpecified { get; set; }
+		[XmlAttribute] public decimal Importe { get; set; }
+		[XmlIgnore] public bool ImporteSpecified { get; set; }
 	}
 
 	internal sealed class ComprobanteImpuestos

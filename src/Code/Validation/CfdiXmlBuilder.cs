@@ -69,8 +69,8 @@ namespace Validation
             
             XName comprobanteComplemento_craft = xmlnsNsCfdi40 + "Comprobante";
             XElement comprobanteComplemento = new XElement(comprobanteComplemento_craft, new object[2] {
-                new XAttribute(XNamespace.Xmlns + "xsd", nsCfdi40),
-                new XAttribute(XNamespace.Xmlns + "cfdi", nsCfdiExport)
+                new XAttribute(XNamespace.Xmlns + "cfdi", nsCfdi40),
+                new XAttribute(XNamespace.Xmlns + "xsi", XmlSchema.InstanceNamespace)
             });
 
             HashSet<namespaces> lsNamepacecs = new HashSet<namespaces>(lsNamespaces);
@@ -80,7 +80,7 @@ namespace Validation
 
             string schemaLocation = comprobante.schemaLocation;
             schemaLocation = schemaLocation.Replace("http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd", "http://www.sat.gob.mx/cfd/4 http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd");                
-            comprobanteComplemento.Add(new XAttribute(xmlnsNsCfdiExport + "schemaLocation", schemaLocation));
+            comprobanteComplemento.Add(new XAttribute((XNamespace)XmlSchema.InstanceNamespace + "schemaLocation", schemaLocation));
 
 
             //COMPROBANTE
@@ -414,7 +414,7 @@ namespace Validation
 
 			if (concepto_craft.Parte != null)
 			{
-				GenerateComprobanteConceptoParte(concepto_craft.Parte);
+				concepto.Add(GenerateComprobanteConceptoParte(concepto_craft.Parte));
 			}
 
             return concepto;
@@ -605,9 +605,37 @@ namespace Validation
 			}
 		}
 
-        private static XElement GenerateComprobanteConceptoParte(ComprobanteConceptoParte[] partes)
+        private static List<XElement> GenerateComprobanteConceptoParte(ComprobanteConceptoParte[] partes)
         {
-            throw new NotImplementedException("Job: build a CFDI 4.0 and generate its XML (CFDI40.generaXml without the rule matrix)");
+            List<XElement> lsPartes = new List<XElement>();
+            foreach (ComprobanteConceptoParte parte_craft in partes)
+            {
+                if (parte_craft == null) { continue; }
+
+                XElement parte = new XElement(xmlnsNsCfdi40 + "Parte");
+                asignaValorConcepto(ref parte, "ClaveProdServ", parte_craft.ClaveProdServ);
+                asignaValorConcepto(ref parte, "NoIdentificacion", parte_craft.NoIdentificacion);
+                asignaValorConcepto(ref parte, "Cantidad", parte_craft.Cantidad.ToString(CultureInfo.InvariantCulture));
+                asignaValorConcepto(ref parte, "Unidad", parte_craft.Unidad);
+                asignaValorConcepto(ref parte, "Descripcion", parte_craft.Descripcion);
+                if (parte_craft.ValorUnitarioSpecified)
+                {
+                    asignaValorConcepto(ref parte, "ValorUnitario", parte_craft.ValorUnitario.ToString(CultureInfo.InvariantCulture));
+                }
+                if (parte_craft.ImporteSpecified)
+                {
+                    asignaValorConcepto(ref parte, "Importe", parte_craft.Importe.ToString(CultureInfo.InvariantCulture));
+                }
+                if (parte_craft.InformacionAduanera != null)
+                {
+                    foreach (ComprobanteConceptoInformacionAduanera informacionAduanera_craft in parte_craft.InformacionAduanera)
+                    {
+                        parte.Add(GenerateInfoAduanera(informacionAduanera_craft));
+                    }
+                }
+                lsPartes.Add(parte);
+            }
+            return lsPartes;
         }
 	}
 }
