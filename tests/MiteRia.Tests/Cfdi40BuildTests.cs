@@ -3,6 +3,7 @@ using System.IO;
 using System.Xml;
 using System.Xml.Schema;
 using MiteRia.Returns;
+using MiteRia.Utils;
 using MiteRia.Version4_0;
 using Xunit;
 using static MiteRia.csEnums;
@@ -57,19 +58,24 @@ namespace MiteRia.Tests
     public class Cfdi40BuildTests
     {
         private const string NsCfdi = "http://www.sat.gob.mx/cfd/4";
-        private const string XsdFile = "cfdv40.xsd";
+        private const string NsPagos = "http://www.sat.gob.mx/Pagos20";
+        private const string XsdFile = "cfdv40_esquema.xsd";
 
         [Fact]
         public void GeneraXml_IngresoInvoice_IsCreatedAndValidAgainstTheShippedXsd()
         {
-            ReturnXML result = SampleInvoice.Build(TestEnv.ConnectionString).generaXml(TestEnv.ConnectionString, false);
+            CFDI40 cfdi = SampleInvoice.Build(TestEnv.ConnectionString);
+            cfdi.addNamespace(new namespaces("pago20", NsPagos, NsPagos + " http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd"));
+            ReturnXML result = cfdi.generaXml(TestEnv.ConnectionString, false);
 
             Assert.True(result.IsXMLCreated, result.ErrorDetalle);
             XmlElement root = result.XML.DocumentElement;
             Assert.Equal("cfdi:Comprobante", root.Name);
             Assert.Equal(NsCfdi, root.NamespaceURI);
             Assert.Equal("4.0", root.GetAttribute("Version"));
-            Assert.Equal(NsCfdi + " http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd", root.GetAttribute("schemaLocation", XmlSchema.InstanceNamespace));
+            Assert.Equal(NsCfdi + " http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd " + NsPagos + " http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd",
+                root.GetAttribute("schemaLocation", XmlSchema.InstanceNamespace));
+            Assert.Equal(NsPagos, root.GetAttribute("xmlns:pago20"));
             Assert.Equal("2000.00", root.GetAttribute("SubTotal"));
             Assert.Equal("2060.00", root.GetAttribute("Total"));
             Assert.Equal("01", root.GetAttribute("Exportacion"));

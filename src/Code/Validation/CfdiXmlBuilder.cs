@@ -79,7 +79,7 @@ namespace Validation
             }            
 
             string schemaLocation = comprobante.schemaLocation;
-            schemaLocation = schemaLocation.Replace("http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd", "http://www.sat.gob.mx/cfd/4 http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd");                
+            schemaLocation = schemaLocation.Replace("http://www.sat.gob.mx/cfd/3 http://www.sat.gob.mx/sitio_internet/cfd/3/cfdv33.xsd", "http://www.sat.gob.mx/cfd/4 http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd");                
             comprobanteComplemento.Add(new XAttribute((XNamespace)XmlSchema.InstanceNamespace + "schemaLocation", schemaLocation));
 
 
