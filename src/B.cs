@@ -88,10 +88,54 @@ namespace Validation {
 			this.RenderDocument();
 		}
 		private void RunFirstCheck() {
-			throw new System.NotImplementedException( "Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)" );
+			System.Xml.XmlNode cartaPorte = this.document.DocumentElement.SelectSingleNode( StringTable.GetString2( 232389 ), this.namespaces );
+			bool internacional = cartaPorte.Attributes[ "TranspInternac" ] != null && cartaPorte.Attributes[ "TranspInternac" ].Value == "Sí";
+			foreach ( string name in new string[] { "EntradaSalidaMerc", "PaisOrigenDestino", "ViaEntradaSalida" } ) {
+				if ( internacional && cartaPorte.Attributes[ name ] == null ) {
+					this.errors += this.FormatMessage( "CP129", string.Format( "El atributo CartaPorte.{0} debe registrarse, ya que el atributo TranspInternac tiene el valor Sí.", name ) );
+				} else if ( !internacional && cartaPorte.Attributes[ name ] != null ) {
+					this.errors += this.FormatMessage( "CP130", string.Format( "El atributo CartaPorte.{0} ({1}) no debe registrarse, ya que el atributo TranspInternac no tiene el valor Sí.", name, cartaPorte.Attributes[ name ].Value ) );
+				}
+			}
 		}
 		private void RunSecondCheck() {
-			throw new System.NotImplementedException( "Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)" );
+			System.Xml.XmlNode cartaPorte = this.document.DocumentElement.SelectSingleNode( StringTable.GetString2( 232389 ), this.namespaces );
+			System.Xml.XmlNode ubicaciones = cartaPorte.SelectSingleNode( "./cartaporte20:Ubicaciones", this.namespaces );
+			int origenes = 0;
+			int destinos = 0;
+			foreach ( System.Xml.XmlNode ubicacion in ubicaciones.SelectNodes( "./cartaporte20:Ubicacion", this.namespaces ) ) {
+				string tipo = ubicacion.Attributes[ StringTable.GetString2( 247205 ) ].Value;
+				if ( tipo == StringTable.GetString2( 247232 ) ) {
+					destinos++;
+				} else if ( tipo == "Origen" ) {
+					origenes++;
+				}
+				System.Xml.XmlAttribute numRegIdTrib = ubicacion.Attributes[ "NumRegIdTrib" ];
+				System.Xml.XmlAttribute residencia = ubicacion.Attributes[ "ResidenciaFiscal" ];
+				if ( ( numRegIdTrib != null ) != ( residencia != null ) ) {
+					this.errors += this.FormatMessage( "CP132", string.Format( "Los atributos Ubicacion.NumRegIdTrib ({0}) y Ubicacion.ResidenciaFiscal ({1}) deben registrarse juntos, cuando el remitente o destinatario reside en el extranjero.", numRegIdTrib != null ? numRegIdTrib.Value : "", residencia != null ? residencia.Value : "" ) );
+				}
+				System.Xml.XmlNode domicilio = ubicacion.SelectSingleNode( "./cartaporte20:Domicilio", this.namespaces );
+				if ( domicilio != null ) {
+					this.ProcessNode( domicilio );
+				}
+			}
+			if ( origenes == 0 || destinos == 0 ) {
+				this.errors += this.FormatMessage( "CP131", string.Format( "El nodo Ubicaciones debe contener al menos un nodo Ubicacion con TipoUbicacion Origen y uno con TipoUbicacion Destino; se registraron {0} de origen y {1} de destino.", origenes, destinos ) );
+			}
+			if ( cartaPorte.Attributes[ "TotalDistRec" ] != null ) {
+				if ( isTotalRow == null ) {
+					isTotalRow = new System.Func<System.Xml.Linq.XElement,bool>( IsActive );
+				}
+				if ( amountSelector == null ) {
+					amountSelector = new System.Func<System.Xml.Linq.XElement,decimal>( ParseValue );
+				}
+				System.Collections.Generic.IEnumerable<System.Xml.Linq.XElement> destinosConDistancia = System.Linq.Enumerable.Where( XElementConverter.ToXElement( ubicaciones ).Elements( System.Xml.Linq.XName.Get( "Ubicacion", StringTable.GetString2( 14462 ) ) ), isTotalRow );
+				decimal suma = System.Linq.Enumerable.Sum( System.Linq.Enumerable.Select( destinosConDistancia, amountSelector ) );
+				if ( System.Convert.ToDecimal( cartaPorte.Attributes[ "TotalDistRec" ].Value ) != suma ) {
+					this.errors += this.FormatMessage( "CP133", string.Format( "El valor del atributo CartaPorte.TotalDistRec ({0}) no es igual a la suma de los valores del atributo DistanciaRecorrida de los nodos Ubicacion de tipo Destino ({1}).", cartaPorte.Attributes[ "TotalDistRec" ].Value, suma ) );
+				}
+			}
 		}
 	}
 }

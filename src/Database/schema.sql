@@ -263,6 +263,16 @@ CREATE TABLE c_Colonia (
     PRIMARY KEY (c_Colonia, c_CodigoPostal)
 );
 
+-- Carta Porte. contenedor: 1 cuando el tipo de servicio ferroviario lleva nodos Contenedor en cada carro.
+DROP TABLE IF EXISTS c_TipoDeServicio;
+CREATE TABLE c_TipoDeServicio (
+    c_TipoDeServicio VARCHAR(4) NOT NULL PRIMARY KEY,
+    descripcion VARCHAR(255) NOT NULL DEFAULT '',
+    contenedor TINYINT NOT NULL DEFAULT 0,
+    fecha_inicio_de_vigencia DATE NOT NULL,
+    fecha_fin_de_vigencia DATE NULL
+);
+
 DROP TABLE IF EXISTS c_CveRetenc;
 CREATE TABLE c_CveRetenc (
     c_CveRetenc VARCHAR(2) NOT NULL PRIMARY KEY,

@@ -55,6 +55,12 @@ INSERT IGNORE INTO c_TasaOCuota (rango_o_fijo, c_TasaOCuota, valor_maximo, impue
 INSERT IGNORE INTO c_TasaOCuota (rango_o_fijo, c_TasaOCuota, valor_maximo, impuesto, factor, traslado, retencion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('Rango', 0.000000, 0.350000, '001', 'Tasa', 'No', 'Sí', '2017-01-01', NULL);
 INSERT IGNORE INTO c_Estado (c_Estado, c_Pais, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('AGU', 'MEX', 'Aguascalientes', '2017-01-01', NULL);
 INSERT IGNORE INTO c_Estado (c_Estado, c_Pais, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('TX', 'USA', 'Texas', '2017-01-01', NULL);
+INSERT IGNORE INTO c_Estado (c_Estado, c_Pais, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('CMX', 'MEX', 'Ciudad de México', '2017-01-01', NULL);
+INSERT IGNORE INTO c_Municipio (c_Municipio, c_Estado, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('015', 'CMX', 'Cuauhtémoc', '2017-01-01', NULL);
+INSERT IGNORE INTO c_TipoDeServicio (c_TipoDeServicio, descripcion, contenedor, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('TS01', 'Carros Ferroviarios', 0, '2021-06-01', NULL);
+INSERT IGNORE INTO c_TipoDeServicio (c_TipoDeServicio, descripcion, contenedor, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('TS02', 'Carros Ferroviarios intermodal', 1, '2021-06-01', NULL);
+INSERT IGNORE INTO c_TipoDeServicio (c_TipoDeServicio, descripcion, contenedor, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('TS03', 'Tren unitario de carros ferroviarios', 0, '2021-06-01', NULL);
+INSERT IGNORE INTO c_TipoDeServicio (c_TipoDeServicio, descripcion, contenedor, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('TS04', 'Tren unitario Intermodal', 1, '2021-06-01', NULL);
 INSERT IGNORE INTO c_Municipio (c_Municipio, c_Estado, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('001', 'AGU', 'Aguascalientes', '2017-01-01', NULL);
 INSERT IGNORE INTO c_Localidad (c_Localidad, c_Estado, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'AGU', 'Aguascalientes', '2017-01-01', NULL);
 INSERT IGNORE INTO c_Colonia (c_Colonia, c_CodigoPostal, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('0001', '20000', 'Zona Centro', '2017-01-01', NULL);

@@ -20,12 +20,12 @@ namespace Validation
             string secondValue = second != null ? second.Value : "";
             string codeValue = code != null ? code.Value : "";
 
-            if ((first != null) == (second != null))
+            if (first != null && second != null)
             {
                 errors += FormatMessage(StringTable.GetString2(191245), string.Format(StringTable.GetString2(267030), firstValue, secondValue));
             }
 
-            if ((first != null) == (second != null))
+            if (first == null && second == null)
             {
                 errors += FormatMessage(StringTable.GetString2(191707), string.Format(StringTable.GetString2(267488), firstValue, secondValue));
             }
@@ -125,7 +125,58 @@ namespace Validation
 
         private void ValidateChildNode(XmlNode node)
         {
-            throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
+            if (node.NodeType != XmlNodeType.Element)
+            {
+                return;
+            }
+
+            string tipoFigura = node.Attributes["TipoFigura"] != null ? node.Attributes["TipoFigura"].Value : "";
+            XmlAttribute rfc = node.Attributes["RFCFigura"];
+            XmlAttribute numRegIdTrib = node.Attributes["NumRegIdTribFigura"];
+            XmlAttribute residencia = node.Attributes["ResidenciaFiscalFigura"];
+
+            if (Array.IndexOf(new string[] { "01", "02", "03", "04" }, tipoFigura) < 0)
+            {
+                errors += FormatMessage("CP142", string.Format("El valor del atributo FiguraTransporte.TiposFigura.TipoFigura ({0}) no es una clave del catálogo c_FiguraTransporte.", tipoFigura));
+            }
+
+            if (rfc == null && numRegIdTrib == null)
+            {
+                errors += FormatMessage("CP143", string.Format("Debe registrarse el atributo RFCFigura o el atributo NumRegIdTribFigura del nodo TiposFigura de tipo {0}, que identifica a la figura de transporte.", tipoFigura));
+            }
+
+            bool residenciaInvalida;
+            if (numRegIdTrib != null)
+            {
+                residenciaInvalida = residencia == null
+                    || residencia.Value == StringTable.GetString2(175765)
+                    || !caseSensitiveComparer.Contains(TaxCatalog.CatalogField33.Code, residencia.Value);
+            }
+            else
+            {
+                residenciaInvalida = residencia != null;
+            }
+
+            if (residenciaInvalida)
+            {
+                errors += FormatMessage("CP144", string.Format("El valor del atributo TiposFigura.ResidenciaFiscalFigura ({0}) no es válido: debe registrarse con una clave del catálogo c_Pais distinta de MEX cuando existe el atributo NumRegIdTribFigura ({1}), y no debe registrarse en otro caso.", residencia != null ? residencia.Value : "", numRegIdTrib != null ? numRegIdTrib.Value : ""));
+            }
+
+            if (tipoFigura == "01" && node.Attributes["NumLicencia"] == null)
+            {
+                errors += FormatMessage("CP145", string.Format("El atributo TiposFigura.NumLicencia debe registrarse, ya que el atributo TipoFigura tiene el valor {0} (Operador).", tipoFigura));
+            }
+
+            if ((tipoFigura == "02" || tipoFigura == "03") && node.SelectSingleNode("./cartaporte20:PartesTransporte", namespaces) == null)
+            {
+                errors += FormatMessage("CP146", string.Format("El nodo TiposFigura.PartesTransporte debe existir, ya que el atributo TipoFigura tiene el valor {0} (Propietario o Arrendador).", tipoFigura));
+            }
+
+            XmlNode domicilio = node.SelectSingleNode("./cartaporte20:Domicilio", namespaces);
+            if (domicilio != null)
+            {
+                ProcessNode(domicilio);
+            }
         }
     }
 }

@@ -138,12 +138,78 @@ namespace Validation
 
         private void ProcessChildNode(XmlNode node)
         {
-            throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
+            XmlNode cartaPorte = node.ParentNode.ParentNode;
+            string claveUnidad = node.Attributes["ClaveUnidad"].Value;
+            bool existe;
+            switch (this.format)
+            {
+                case ValidationMode.Warn:
+                    existe = this.caseSensitiveComparer.RecordExists(TaxCatalog.CatalogField33.ClaveUnidad, claveUnidad);
+                    break;
+
+                case ValidationMode.Fail:
+                    existe = this.caseInsensitiveComparer.RecordExists(CatalogRepository.CatalogTable.Table14, claveUnidad);
+                    break;
+
+                default:
+                    throw new NotSupportedException();
+            }
+            if (!existe)
+            {
+                this.errors = this.errors + this.FormatMessage("CP137", string.Format("El valor del atributo Mercancia.ClaveUnidad ({0}) no existe en el catálogo c_ClaveUnidad.", claveUnidad));
+            }
+            bool peligroso = (node.Attributes["MaterialPeligroso"] != null) && (node.Attributes["MaterialPeligroso"].Value == "Sí");
+            foreach (string name in new string[] { "CveMaterialPeligroso", "Embalaje" })
+            {
+                if (peligroso && (node.Attributes[name] == null))
+                {
+                    this.errors = this.errors + this.FormatMessage("CP138", string.Format("El atributo Mercancia.{0} debe registrarse, ya que el atributo MaterialPeligroso tiene el valor Sí.", name));
+                }
+                else if (!peligroso && (node.Attributes[name] != null))
+                {
+                    this.errors = this.errors + this.FormatMessage("CP138", string.Format("El atributo Mercancia.{0} ({1}) no debe registrarse, ya que el atributo MaterialPeligroso no tiene el valor Sí.", name, node.Attributes[name].Value));
+                }
+            }
+            if (node.SelectNodes("./cartaporte20:CantidadTransporta", this.namespaces).Count > 0)
+            {
+                object result = XPathExtensions(node, "sum(./cartaporte20:CantidadTransporta/@Cantidad)");
+                decimal cantidadTransporta = (result != null) ? Convert.ToDecimal(result) : 0m;
+                if (Convert.ToDecimal(node.Attributes["Cantidad"].Value) != cantidadTransporta)
+                {
+                    this.errors = this.errors + this.FormatMessage("CP139", string.Format("El valor del atributo Mercancia.Cantidad ({0}) no es igual a la suma de los valores del atributo Cantidad de sus nodos CantidadTransporta ({1}).", node.Attributes["Cantidad"].Value, cantidadTransporta));
+                }
+            }
+            if (this.hasFooter && (node.SelectSingleNode("./cartaporte20:DetalleMercancia", this.namespaces) == null))
+            {
+                this.errors = this.errors + this.FormatMessage("CP140", string.Format("El nodo Mercancia.DetalleMercancia debe existir en la mercancía {0}, pues existe el nodo TransporteMaritimo.", node.Attributes["BienesTransp"].Value));
+            }
+            if ((cartaPorte.Attributes["TranspInternac"] != null) && (cartaPorte.Attributes["TranspInternac"].Value == "Sí") && (node.Attributes["FraccionArancelaria"] == null))
+            {
+                this.errors = this.errors + this.FormatMessage("CP141", string.Format("El atributo Mercancia.FraccionArancelaria debe registrarse en la mercancía {0}, ya que el atributo CartaPorte.TranspInternac tiene el valor Sí.", node.Attributes["BienesTransp"].Value));
+            }
         }
 
         private void CheckSectionNode(XmlNode section, XmlNode documentElement)
         {
-            throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
+            if (documentElement.Attributes["TotalDistRec"] == null)
+            {
+                this.errors = this.errors + this.FormatMessage("CP134", "El atributo CartaPorte.TotalDistRec debe registrarse, ya que existe el nodo Autotransporte.");
+            }
+            foreach (XmlNode ubicacion in documentElement.SelectNodes("./cartaporte20:Ubicaciones/cartaporte20:Ubicacion", this.namespaces))
+            {
+                if ((ubicacion.Attributes[StringTable.GetString2(247205)].Value == StringTable.GetString2(247232)) && (ubicacion.Attributes[StringTable.GetString2(176461)] == null))
+                {
+                    this.errors = this.errors + this.FormatMessage("CP135", string.Format("El atributo Ubicacion.DistanciaRecorrida debe registrarse en la ubicación de destino {0}, ya que existe el nodo Autotransporte.", (ubicacion.Attributes["IDUbicacion"] != null) ? ubicacion.Attributes["IDUbicacion"].Value : ""));
+                }
+            }
+            if (section.ParentNode.SelectNodes("./cartaporte20:Mercancia[@MaterialPeligroso = 'Sí']", this.namespaces).Count > 0)
+            {
+                XmlNode seguros = section.SelectSingleNode("./cartaporte20:Seguros", this.namespaces);
+                if ((seguros == null) || (seguros.Attributes["AseguraMedAmbiente"] == null) || (seguros.Attributes["PolizaMedAmbiente"] == null))
+                {
+                    this.errors = this.errors + this.FormatMessage("CP136", "Los atributos Seguros.AseguraMedAmbiente y Seguros.PolizaMedAmbiente del nodo Autotransporte deben registrarse, ya que existe una mercancía con el atributo MaterialPeligroso igual a Sí.");
+                }
+            }
         }
     }
 }

@@ -237,6 +237,31 @@ namespace MiteRia.Complementos
             return ret;
         }
 
+        public Returns.ReturnXmlComplemento CP10_generaComplemento()
+        {
+            string error = "";
+
+            if (CartaPorteDoc == null)
+                throw new Exception(string.Format(StringTable.GetString2(47668), ""));
+
+            if (CartaPorteDoc.FiguraTransporte == null)
+                throw new Exception(string.Format(StringTable.GetString2(48632), ""));
+
+            Returns.ReturnXmlComplemento ret = new Returns.ReturnXmlComplemento();
+            XmlElement nodeCP = XmlHelper.CreaComplementoXmlFromObject(CartaPorteDoc, "cartaporte", "http://www.sat.gob.mx/CartaPorte", typeof(cartaporte10.CartaPorte), ref error);
+            if (nodeCP == null)
+            {
+                ret.ErrorDetalle = error;
+                ret.IsXmlComplementoCreated = false;
+                return ret;
+            }
+
+            ret.IsXmlComplementoCreated = true;
+            ret.XMLComplemento = nodeCP;
+
+            return ret;
+        }
+
         private void AddPago(Complementos.Pagos20.PagosPago p)
         {
             Complementos.Pagos20.PagosPago[] __ = pagos.Pago;

@@ -298,7 +298,7 @@ namespace MiteRia.Complementos
             }
             catch (Exception ex)
             {
-                throw new Exception(string.Format("" + ex.Message));
+                throw new Exception(ex.Message);
             }
         }
         public enum Nomina12_pSiNoNoEspecificado

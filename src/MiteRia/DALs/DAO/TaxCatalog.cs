@@ -204,9 +204,12 @@ namespace Validation
             return Domicilios.ExistsWithFilters(codigoPostal, estado, municipio, localidad);
         }
 
+        // Carta Porte: la columna Contenedor del catálogo c_TipoDeServicio ("1" si el servicio ferroviario lleva contenedores).
         public string Resolve(string clave)
         {
-            throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
+            string query = "SELECT contenedor FROM c_TipoDeServicio WHERE c_TipoDeServicio = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            object result = ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?clave", clave), new MySqlParameter("?Fecha", validationDate.Date) });
+            return result == null || result is DBNull ? "" : Convert.ToInt32(result).ToString();
         }
 
         public bool IsCodeValid(string numRegIdTrib, string pais)
