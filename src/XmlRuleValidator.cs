@@ -209,7 +209,95 @@ namespace Validation
 
         private void ValidateWithholdingNode(XmlNode taxNode, XmlNodeList relatedDocuments, System.Xml.Linq.XElement paymentNode, bool hasTransferTotals)
         {
-            throw new NotImplementedException("Job: payment receipt with the Pagos 2.0 complement (Complemento.PAGOS20_* → generaXml → XmlRuleValidator)");
+            var taxCode = taxNode.Attributes[StringTable.GetString2(534706)].Value;
+            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+                Table16, taxCode))
+            {
+                report += FormatEntry(StringTable.GetString2(534725), string.Format(StringTable.GetString2(534742), taxCode));
+            }
+
+            var factorType = taxNode.Attributes[@"TipoFactorP"].Value;
+            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+                Table17, factorType))
+            {
+                report += FormatEntry(@"CRP20269", string.Format(@"El campo TipoFactorP del nodo TrasladoP no coincide con un valor del catálogo c_TipoFactor, se registró: {0}.", factorType));
+            }
+
+            var rateAttribute = taxNode.Attributes[@"TasaOCuotaP"];
+            var importAttribute = taxNode.Attributes[StringTable.GetString2(534884)];
+            if (factorType == StringTable.GetString2(112832)
+                    ? rateAttribute != null || importAttribute != null
+                    : rateAttribute == null || importAttribute == null)
+            {
+                report += FormatEntry(@"CRP20270", string.Format(@"Si el campo TipoFactorP es Exento no se deben registrar los campos TasaOCuotaP ({1}) ni ImporteP ({2}); si es {0}, se deben registrar ambos.",
+                    factorType, rateAttribute == null ? StringTable.GetString2(175359) : rateAttribute.Value, importAttribute == null ? StringTable.GetString2(175359) : importAttribute.Value));
+            }
+
+            var filter = string.Format(StringTable.GetString2(534116), taxCode, factorType);
+            var filterDR = string.Format(@"./@ImpuestoDR='{0}' and ./@TipoFactorDR='{1}'", taxCode, factorType);
+            if (rateAttribute != null)
+            {
+                filter += string.Format(StringTable.GetString2(534203), rateAttribute.Value);
+                filterDR += string.Format(@" and ./@TasaOCuotaDR='{0}'", rateAttribute.Value);
+            }
+
+            object result = System.Xml.XPath.Extensions.XPathEvaluate(paymentNode, string.Format(StringTable.GetString2(534254), filter), namespaceManager);
+            if (Convert.ToInt16(result) > 1)
+            {
+                report += FormatEntry(@"CRP20271", string.Format(@"Solo puede existir un nodo TrasladoP por cada combinación de ImpuestoP ({0}), TipoFactorP ({1}) y TasaOCuotaP en el nodo Pago, se registraron {2}.", taxCode, factorType, result));
+            }
+
+            if (taxCode == StringTable.GetString2(67445) && factorType != StringTable.GetString2(112832) && !hasTransferTotals)
+            {
+                report += FormatEntry(@"CRP20272", string.Format(@"Debe expresarse alguno de los campos TotalTrasladosImpuestoIVA16, TotalTrasladosImpuestoIVA8 o TotalTrasladosImpuestoIVA0 en Totales.{0}", ""));
+            }
+
+            decimal? baseSum = null;
+            decimal importSum = 0;
+            var path = @".//pago20:ImpuestosDR/pago20:TrasladosDR/pago20:TrasladoDR[" + filterDR + @"]";
+            foreach (System.Xml.XmlNode child in relatedDocuments)
+            {
+                var element = XElementConverter.ToXElement(child);
+                var quantity = new decimal(1);
+                if (child.Attributes[StringTable.GetString2(525138)] != null)
+                {
+                    quantity = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
+                }
+
+                result = System.Xml.XPath.Extensions.XPathEvaluate(element, @"count(" + path + @")", namespaceManager);
+                if (Convert.ToInt16(result) <= 0)
+                {
+                    continue;
+                }
+
+                baseSum = baseSum.GetValueOrDefault() + Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@BaseDR)", namespaceManager)) / quantity;
+                if (importAttribute != null)
+                {
+                    importSum += Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@ImporteDR)", namespaceManager)) / quantity;
+                }
+            }
+
+            if (baseSum == null)
+            {
+                report += FormatEntry(@"CRP20273", string.Format(@"El nodo TrasladoP con ImpuestoP {0} y TipoFactorP {1} no corresponde a ningún traslado de los documentos relacionados.", taxCode, factorType));
+                return;
+            }
+
+            var declaredBase = taxNode.Attributes[@"BaseP"].Value;
+            var roundedBase = MiteRia.Utils.csRedondeosYTruncados.CustomRound_5A9_RoundHalfUp(baseSum.Value, CountDecimalPlaces(declaredBase));
+            if (Convert.ToDecimal(declaredBase) != roundedBase)
+            {
+                report += FormatEntry(@"CRP20274", string.Format(@"El valor del campo BaseP ({0}) del nodo TrasladoP no coincide con el redondeo de la suma de los campos BaseDR divididos entre el campo EquivalenciaDR de los traslados de los documentos relacionados ({1}) para el impuesto {2}.", declaredBase, roundedBase, taxCode));
+            }
+
+            if (importAttribute != null)
+            {
+                var roundedImport = MiteRia.Utils.csRedondeosYTruncados.CustomRound_5A9_RoundHalfUp(importSum, CountDecimalPlaces(importAttribute.Value));
+                if (Convert.ToDecimal(importAttribute.Value) != roundedImport)
+                {
+                    report += FormatEntry(@"CRP20275", string.Format(@"El valor del campo ImporteP ({0}) del nodo TrasladoP no coincide con el redondeo de la suma de los campos ImporteDR divididos entre el campo EquivalenciaDR de los traslados de los documentos relacionados ({1}) para el impuesto {2}.", importAttribute.Value, roundedImport, taxCode));
+                }
+            }
         }
     }
 }

@@ -250,7 +250,7 @@ namespace Validation
                             evaluation = System.Xml.XPath.Extensions.XPathEvaluate(element, StringTable.GetString2(526596), (System.Xml.IXmlNamespaceResolver)namespaceManager);
                             thirdCount = ((evaluation == null) ? 0 : System.Convert.ToInt16(evaluation));
 
-                            if (firstCount > 1 || secondCount > 1 || thirdCount <= 1)
+                            if (firstCount > 1 || secondCount > 1 || thirdCount > 1)
                             {
                                 report += FormatEntry(StringTable.GetString2(526768), string.Format(StringTable.GetString2(290354), (object)secondCount, (object)thirdCount, (object)firstCount));
                             }

@@ -62,3 +62,4 @@ INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_
 INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('04', 'Mensual', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Enero', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('12', 'Diciembre', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoCadenaPago (c_TipoCadenaPago, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'SPEI', '2017-01-01', NULL);

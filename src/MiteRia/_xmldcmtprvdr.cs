@@ -24,7 +24,7 @@ namespace Validation
 			report = "";
 			if (!(_doc == null || _doc.InnerXml.Length == 0 || string.IsNullOrEmpty(cadpasswd)))
 			{
-				if (_doc.DocumentElement.HasAttribute(@"rfc") && _doc.DocumentElement.Attributes[@"rfc"].Value.Equals(StringTable.GetString2(7609)))
+				if (_doc.DocumentElement.HasAttribute(StringTable.GetString2(32464)) && _doc.DocumentElement.Attributes[StringTable.GetString2(32464)].Value.Equals(StringTable.GetString2(7609)))
 				{
 					documentKind = StringTable.GetString2(7609);
 				}
@@ -32,8 +32,8 @@ namespace Validation
 				{
 					throw new Exception(@"El rfc del emisor dnstq ydr del xml no es el mismo.");
 				}
-				firstRecord = new TaxCatalog(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[@"fecha"].Value));
-				RuleEvaluator = new CatalogRepository(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[@"fecha"].Value));
+				firstRecord = new TaxCatalog(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
+				RuleEvaluator = new CatalogRepository(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
 				document = _doc;
 				linqDocument = XDocument.Load(new XmlNodeReader(document));
 				RegisterNamespaces();
@@ -70,8 +70,7 @@ namespace Validation
 			namespaceManager = new XmlNamespaceManager(document.NameTable);
 			namespaceManager.AddNamespace(@"cfdi", @"http://www.sat.gob.mx/cfd/4");
 			namespaceManager.AddNamespace(@"xsi", @"http://www.w3.org/2001/XMLSchema-instance");
-			namespaceManager.AddNamespace(@"signature", @"http://www.signer.example/CertificadoDigital");
-			namespaceManager.AddNamespace(@"http://www.w3.org/2000/09/xmldsig#", @"http://www.w3.org/2000/09/xmldsig#");
+			namespaceManager.AddNamespace(StringTable.GetString2(16416), StringTable.GetString2(16429));
 		}
 		private string report = "";
 
@@ -104,11 +103,6 @@ namespace Validation
 			if (!version.Equals(@"4.0"))
 			{
 				report += FormatEntry(@"Error de version del xml", string.Format(@"La version del xml no es la correcta, se recibio: {0}, se esperaba: 4.0", version));
-			}
-			string folio = document.DocumentElement.Attributes[@"Folio"].Value;
-			if (!folio.Equals(""))
-			{
-				report += FormatEntry(@"Error en el folio del xml", string.Format(@"El folio del xml no es 0, se recibió {0}", folio));
 			}
 			if (document.DocumentElement.Attributes[StringTable.GetString2(111825)].Value != StringTable.GetString2(198564))
 			{

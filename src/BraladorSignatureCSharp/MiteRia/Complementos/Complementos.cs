@@ -231,7 +231,7 @@ namespace MiteRia.Complementos
             //validar el nodo
             bool isValid = XmlHelper.validateXmlNodeWithXSD(ref nodeCP, StringTable.GetString2(16129), StringTable.GetString2(16154));
 
-            ret.IsXmlComplementoCreated = true;
+            ret.IsXmlComplementoCreated = isValid;
             ret.XMLComplemento = nodeCP;
 
             return ret;

@@ -69,7 +69,7 @@ namespace MiteRia.Complementos
             if (pTasaOCuotaDR < 0M)
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pTasaOCuotaDR));
 
-            retDR.TasaOCuotaDR = decimal.Parse(pTasaOCuotaDR.ToString("0.######"));
+            retDR.TasaOCuotaDR = decimal.Parse(pTasaOCuotaDR.ToString("0.000000"));
 
             if (!DataValidator.IsValidDecimal(pImporteDR.ToString()))
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pImporteDR));
@@ -131,7 +131,7 @@ namespace MiteRia.Complementos
                 if (pTasaOCuotaDR.Value < 0M)
                     throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pTasaOCuotaDR.Value));
 
-                trasDR.TasaOCuotaDR = decimal.Parse(pTasaOCuotaDR.Value.ToString("0.######"));
+                trasDR.TasaOCuotaDR = decimal.Parse(pTasaOCuotaDR.Value.ToString("0.000000"));
                 trasDR.TasaOCuotaDRSpecified = true;
             }
 
@@ -228,7 +228,7 @@ namespace MiteRia.Complementos
                 if (pTasaOCuotaP.Value < 0M)
                     throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pTasaOCuotaP.Value));
 
-                trasP.TasaOCuotaP = decimal.Parse(pTasaOCuotaP.Value.ToString("0.######"));
+                trasP.TasaOCuotaP = decimal.Parse(pTasaOCuotaP.Value.ToString("0.000000"));
                 trasP.TasaOCuotaPSpecified = true;
             }
 
