@@ -30,7 +30,7 @@ namespace Validation
 				}
 				else
 				{
-					throw new Exception(@"El rfc del emisor dnstq ydr del xml no es el mismo.");
+					throw new Exception(StringTable.GetString2(232275));
 				}
 				firstRecord = new TaxCatalog(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
 				RuleEvaluator = new CatalogRepository(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
