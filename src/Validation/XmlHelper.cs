@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
+using System.Xml.Xsl;
 using MiteRia.Utils;
 
 namespace Validation
@@ -251,34 +255,189 @@ namespace Validation
             }
         }
 
+        /// <summary>
+        /// Sella el comprobante (CFDI 4.0 o 3.3, según su Version) con el certificado de sello digital del emisor:
+        /// asigna NoCertificado y Certificado, calcula la cadena original con la transformación del SAT y la firma
+        /// SHA-256 con RSA usando la llave privada; el resultado, en base64, va en Sello.
+        /// </summary>
+        /// <param name="xml">Comprobante a sellar; no se modifica, el sellado se devuelve en ReturnXML.XML.</param>
+        /// <param name="rutaCert">Ruta del certificado (.cer).</param>
+        /// <param name="rutaKey">Ruta de la llave privada (.key, PKCS#8 DER cifrada).</param>
+        /// <param name="pwdCert">Contraseña de la llave privada.</param>
+        /// <param name="asignaFechaEmisionActual">Asigna a Fecha la fecha y hora actuales antes de sellar.</param>
+        /// <param name="validaXsds">Valida el comprobante sellado contra su esquema XSD.</param>
+        /// <param name="comprobante">Recibe la Fecha, NoCertificado, Certificado y Sello del comprobante sellado.</param>
         public static MiteRia.Returns.ReturnXML CheckXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.Version3_3.Comprobante comprobante)
         {
-            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+            MiteRia.Returns.ReturnXML returnXML = new MiteRia.Returns.ReturnXML();
+            MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML errorSello = MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML.ErrorConstruccionXML;
+            try
+            {
+                XmlDocument documento = (XmlDocument)xml.Clone();
+                XmlElement raiz = documento.DocumentElement;
+                string version = raiz.GetAttribute("Version");
+                int idXslt, idXsd;
+                if (version == "4.0")
+                {
+                    idXslt = 108037;
+                    idXsd = 16029;
+                }
+                else if (version == "3.3")
+                {
+                    idXslt = 105895;
+                    idXsd = 12825;
+                }
+                else
+                {
+                    returnXML.errorGeneracionXML(errorSello, string.Format("La versión del comprobante ({0}) no se puede sellar.", version));
+                    return returnXML;
+                }
+
+                using (X509Certificate2 cert = X509CertificateLoader.LoadCertificateFromFile(rutaCert))
+                using (RSA llave = RSA.Create())
+                {
+                    try
+                    {
+                        llave.ImportEncryptedPkcs8PrivateKey(pwdCert, File.ReadAllBytes(rutaKey), out _);
+                    }
+                    catch (CryptographicException ex)
+                    {
+                        returnXML.errorGeneracionXML(errorSello, "No fue posible abrir la llave privada con la contraseña indicada: " + ex.Message);
+                        return returnXML;
+                    }
+
+                    string noCertificado = CertificateHelper.GetSerialNumbers(cert);
+                    using (RSA llavePublica = cert.GetRSAPublicKey())
+                    {
+                        if (llavePublica == null || !llavePublica.ExportSubjectPublicKeyInfo().AsSpan().SequenceEqual(llave.ExportSubjectPublicKeyInfo()))
+                        {
+                            returnXML.errorGeneracionXML(errorSello, string.Format("La llave privada no corresponde al certificado {0}.", noCertificado));
+                            return returnXML;
+                        }
+                    }
+
+                    if (asignaFechaEmisionActual)
+                        raiz.SetAttribute("Fecha", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
+                    DateTime fecha = DateTime.ParseExact(raiz.GetAttribute("Fecha"), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                    if (!CertificateHelper.IsValidAt(cert, fecha))
+                    {
+                        returnXML.errorGeneracionXML(errorSello, string.Format("El certificado {0} no está vigente en la fecha del comprobante ({1:s}): vigente del {2:s} al {3:s}.", noCertificado, fecha, cert.NotBefore, cert.NotAfter));
+                        return returnXML;
+                    }
+
+                    XmlElement emisor = (XmlElement)documento.GetElementsByTagName("Emisor", raiz.NamespaceURI)[0];
+                    string rfcEmisor = emisor == null ? "" : emisor.GetAttribute("Rfc");
+                    string rfcCertificado = "";
+                    if (!CertificateHelper.CheckTransactionNumber(cert, rfcEmisor, ref rfcCertificado))
+                    {
+                        returnXML.errorGeneracionXML(errorSello, string.Format("El RFC del emisor ({0}) no corresponde al del certificado {1} ({2}).", rfcEmisor, noCertificado, rfcCertificado));
+                        return returnXML;
+                    }
+
+                    raiz.SetAttribute("NoCertificado", noCertificado);
+                    raiz.SetAttribute("Certificado", Convert.ToBase64String(cert.RawData));
+
+                    string error = "";
+                    string cadenaOriginal = cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, documento, Path.Combine(GetLocalPath(), StringTable.GetString2(idXslt)));
+                    if (cadenaOriginal == "" || cadenaOriginal == "|||")
+                    {
+                        returnXML.errorGeneracionXML(errorSello, "No fue posible obtener la cadena original del comprobante. " + error);
+                        return returnXML;
+                    }
+
+                    raiz.SetAttribute("Sello", Convert.ToBase64String(llave.SignData(Encoding.UTF8.GetBytes(cadenaOriginal), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
+
+                    if (comprobante != null)
+                    {
+                        comprobante.Fecha = fecha;
+                        comprobante.NoCertificado = noCertificado;
+                        comprobante.Certificado = raiz.GetAttribute("Certificado");
+                        comprobante.Sello = raiz.GetAttribute("Sello");
+                    }
+
+                    returnXML.XML = documento;
+                    returnXML.IsXMLCreated = true;
+
+                    if (validaXsds && !ValidateSchema(documento, ref error, Path.Combine(GetLocalPath(), StringTable.GetString2(idXsd))))
+                        returnXML.errorGeneracionXML(MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML.ErrorValidacionXSD, "El comprobante sellado no es válido contra el esquema XSD: " + error);
+                }
+            }
+            catch (Exception ex)
+            {
+                returnXML.errorGeneracionXML(MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML.Excepcion, ex.Message);
+            }
+            return returnXML;
         }
 
-        public static MiteRia.Returns.ReturnXML ProcessXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.Version3_3.Comprobante comprobante)
-        {
-            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
-        }
-
+        /// <summary>
+        /// Cadena original del documento: el resultado de aplicarle la transformación XSLT del SAT.
+        /// Un documento que la transformación no reconoce da |||; un error, cadena vacía y su texto en error.
+        /// </summary>
+        /// <param name="error">Texto del error cuando no se pudo aplicar la transformación.</param>
+        /// <param name="documento">Documento Xml.</param>
+        /// <param name="rutaXslt">Ruta de la transformación XSLT de la cadena original.</param>
         public static string cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref string error, XmlDocument documento, string rutaXslt)
         {
-            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+            try
+            {
+                XslCompiledTransform transformacion = new XslCompiledTransform();
+                transformacion.Load(rutaXslt);
+                using (StringWriter salida = new StringWriter())
+                {
+                    transformacion.Transform(documento, null, salida);
+                    return salida.ToString();
+                }
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+                return "";
+            }
         }
 
+        /// <summary>
+        /// Cadena original del complemento de certificación digital del SAT (TimbreFiscalDigital 1.1).
+        /// </summary>
+        /// <param name="timbre">Nodo tfd:TimbreFiscalDigital.</param>
+        /// <param name="error">Texto del error cuando no se pudo obtener.</param>
         public static string cdbdd5ba6d3b0e06f683baa4b8f9283d1(XmlNode timbre, ref string error)
         {
-            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+            if (timbre == null)
+            {
+                error = "El documento no tiene el nodo TimbreFiscalDigital.";
+                return "";
+            }
+
+            XmlDocument documento = new XmlDocument();
+            documento.AppendChild(documento.ImportNode(timbre, true));
+            return cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, documento, Path.Combine(GetLocalPath(), "cadenaoriginal_TFD_1_1.xslt"));
         }
 
+        /// <summary>
+        /// Indica si el sello (base64) es la firma SHA-256 con RSA de la cadena original hecha con la llave del certificado (base64 DER).
+        /// </summary>
         public static bool c015d1e8ed5467ff3b0ba5d74240bd077(string sello, string cadenaOriginal, string certificado)
         {
-            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+            try
+            {
+                using (X509Certificate2 cert = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(certificado)))
+                using (RSA llavePublica = cert.GetRSAPublicKey())
+                {
+                    return llavePublica != null && llavePublica.VerifyData(Encoding.UTF8.GetBytes(cadenaOriginal), Convert.FromBase64String(sello), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
+        /// <summary>
+        /// Indica si el sello del documento de Retenciones corresponde a su cadena original: la misma revisión que la del CFDI.
+        /// </summary>
         public static bool c50178509444adca8eb5a325848859f33(string sello, string cadenaOriginal, string certificado)
         {
-            throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
+            return c015d1e8ed5467ff3b0ba5d74240bd077(sello, cadenaOriginal, certificado);
         }
 
         public static void c6eef7a979c8127ff64be3f6e0cdf5c75(ref XmlDocument documento)

@@ -1826,7 +1826,7 @@ namespace MiteRia.Version3_3
 
 		public ReturnXML ValidateXmlDocument(XmlDocument iXMLDocument, string usuarioPAC, string passwordPAC, string iCertificado, bool bTimbradoProductivo, bool bGenerarPDF, ref Comprobante oComprobante33)
 		{
-			return XmlHelper.ProcessXmlDocument(iXMLDocument, usuarioPAC, passwordPAC, iCertificado, bTimbradoProductivo, bGenerarPDF, ref oComprobante33);
+			return XmlHelper.CheckXmlDocument(iXMLDocument, usuarioPAC, passwordPAC, iCertificado, bTimbradoProductivo, bGenerarPDF, ref oComprobante33);
 		}
 
 		public ReturnXML CheckXmlDocument(XmlDocument iXMLDocument, string userSecret, string secretKey, string iCertificado, bool bTimbradoProductivo, bool bGenerarPDF, ref Comprobante oComprobante33)
