@@ -6,6 +6,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Xsl;
 using MiteRia.Returns;
+using MiteRia.Version4_0;
 using Validation;
 using Xunit;
 
@@ -58,8 +59,11 @@ namespace MiteRia.Tests
         [Fact]
         public void SealedInvoiceVerifiesWithTheCertificate()
         {
-            MiteRia.Version3_3.Comprobante comprobante = null;
-            ReturnXML r = XmlHelper.CheckXmlDocument(Factura(), TestEnv.CerPath, TestEnv.KeyPath, TestEnv.KeyPassword, true, false, ref comprobante);
+            CFDI40 cfdi = SampleInvoice.Build(TestEnv.ConnectionString);
+            ReturnXML xml = cfdi.generaXml(TestEnv.ConnectionString, false);
+            Assert.True(xml.IsXMLCreated, xml.ErrorDetalle);
+
+            ReturnXML r = cfdi.sellaComprobante(xml.XML, TestEnv.CerPath, TestEnv.KeyPath, TestEnv.KeyPassword, true, true);
 
             Assert.True(r.IsXMLCreated, r.ErrorDetalle);
             XmlElement raiz = r.XML.DocumentElement;
@@ -71,7 +75,7 @@ namespace MiteRia.Tests
             {
                 Assert.Equal(Convert.ToBase64String(cert.RawData), raiz.GetAttribute("Certificado"));
                 string cadena = Cadena(r.XML, "cadenaoriginal_cfdi_4_0_sat.xslt");
-                Assert.StartsWith("||4.0|A|101|", cadena);
+                Assert.StartsWith("||4.0|A|1001|", cadena);
                 Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes(cadena), Convert.FromBase64String(raiz.GetAttribute("Sello")), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
             }
         }
