@@ -225,12 +225,114 @@ namespace Validation
 
 		private void ValidateQuantityDetails(XmlNode node, int quantityDecimals)
 		{
-			throw new NotImplementedException("Job: check a CFDI 4.0 against the SAT rule matrix (InvoiceValidator via generaXml)");
+			string taxCode;
+			string factorType;
+			string rateText;
+			decimal minRate = 0m;
+			decimal maxRate = 0m;
+			decimal lowerBound = 0m;
+			decimal upperBound = 0m;
+
+			foreach (XmlNode tax in node.SelectNodes(StringTable.GetString2(296270), namespaceManager))
+			{
+				taxCode = GetAttributeValue(tax, StringTable.GetString2(112093));
+				factorType = GetAttributeValue(tax, StringTable.GetString2(112110));
+				rateText = GetAttributeValue(tax, StringTable.GetString2(112131));
+
+				if (!(Convert.ToDecimal(GetAttributeValue(tax, StringTable.GetString2(112427))) > 0m))
+				{
+					report += BuildLabel("CFDI40TRB", string.Format("El valor del campo Base que corresponde a Traslado debe ser mayor que cero, se registró: {0}.", GetAttributeValue(tax, StringTable.GetString2(112427))));
+				}
+
+				if (!checker.HasSegment(taxCode, CatalogRepository.Segment.Start))
+				{
+					report += BuildLabel("CFDI40TRI", string.Format("El valor del campo Impuesto ({0}) que corresponde a Traslado no contiene un valor del catálogo c_Impuesto que admita traslado.", taxCode));
+				}
+
+				if (factorType == StringTable.GetString2(112832))
+				{
+					if (rateText != null || HasAttribute(tax, StringTable.GetString2(112152)))
+					{
+						report += BuildLabel("CFDI40TRE", string.Format("Si el valor registrado en el campo TipoFactor que corresponde a Traslado es {0}, no se deben registrar los campos TasaOCuota ni Importe.", factorType));
+					}
+					continue;
+				}
+
+				if (rateText == null || !HasAttribute(tax, StringTable.GetString2(112152)))
+				{
+					report += BuildLabel("CFDI40TRT", string.Format("Si el valor registrado en el campo TipoFactor que corresponde a Traslado es {0}, es obligatorio registrar los campos TasaOCuota e Importe.", factorType));
+					continue;
+				}
+
+				if (!checker.ExistsForPair(rateText, taxCode, factorType)
+					&& !(checker.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate) && minRate <= Convert.ToDecimal(rateText) && Convert.ToDecimal(rateText) <= maxRate))
+				{
+					report += BuildLabel("CFDI40TRC", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a Traslado no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType));
+				}
+
+				if (!IsTaxAmountWithinBounds(tax, ref lowerBound, ref upperBound))
+				{
+					report += BuildLabel("CFDI40TRL", string.Format("El valor del campo Importe ({0}) que corresponde a Traslado no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound));
+				}
+			}
 		}
 
 		private void ValidateNodeDetails(XmlNode node)
 		{
-			throw new NotImplementedException("Job: check a CFDI 4.0 against the SAT rule matrix (InvoiceValidator via generaXml)");
+			string taxCode;
+			string factorType;
+			string rateText;
+			decimal minRate = 0m;
+			decimal maxRate = 0m;
+			decimal lowerBound = 0m;
+			decimal upperBound = 0m;
+
+			foreach (XmlNode tax in node.SelectNodes(StringTable.GetString2(296361), namespaceManager))
+			{
+				taxCode = GetAttributeValue(tax, StringTable.GetString2(112093));
+				factorType = GetAttributeValue(tax, StringTable.GetString2(112110));
+				rateText = GetAttributeValue(tax, StringTable.GetString2(112131));
+
+				if (!(Convert.ToDecimal(GetAttributeValue(tax, StringTable.GetString2(112427))) > 0m))
+				{
+					report += BuildLabel("CFDI40REB", string.Format("El valor del campo Base que corresponde a Retención debe ser mayor que cero, se registró: {0}.", GetAttributeValue(tax, StringTable.GetString2(112427))));
+				}
+
+				if (!checker.HasSegment(taxCode, CatalogRepository.Segment.End))
+				{
+					report += BuildLabel("CFDI40REI", string.Format("El valor del campo Impuesto ({0}) que corresponde a Retención no contiene un valor del catálogo c_Impuesto que admita retención.", taxCode));
+				}
+
+				if (factorType == StringTable.GetString2(112832))
+				{
+					report += BuildLabel("CFDI40REE", string.Format("El valor del campo TipoFactor que corresponde a Retención debe ser distinto de {0}.", factorType));
+					continue;
+				}
+
+				if (!checker.HasMatchingPair(rateText, taxCode, factorType)
+					&& !(checker.TryGetAmounts2(taxCode, factorType, ref minRate, ref maxRate) && minRate <= Convert.ToDecimal(rateText) && Convert.ToDecimal(rateText) <= maxRate))
+				{
+					report += BuildLabel("CFDI40REC", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a Retención no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType));
+				}
+
+				if (!IsTaxAmountWithinBounds(tax, ref lowerBound, ref upperBound))
+				{
+					report += BuildLabel("CFDI40REL", string.Format("El valor del campo Importe ({0}) que corresponde a Retención no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound));
+				}
+			}
+		}
+
+		private bool IsTaxAmountWithinBounds(XmlNode tax, ref decimal lowerBound, ref decimal upperBound)
+		{
+			string baseText = tax.Attributes[StringTable.GetString2(112427)].Value;
+			string amountText = tax.Attributes[StringTable.GetString2(112152)].Value;
+			decimal rate = Convert.ToDecimal(tax.Attributes[StringTable.GetString2(112131)].Value);
+			decimal baseTolerance = Convert.ToDecimal(Math.Pow(10d, GetSecondPartLength(baseText) * -1));
+			decimal epsilon = Convert.ToDecimal(Math.Pow(10d, -12d));
+
+			lowerBound = TruncateDecimal((Convert.ToDecimal(baseText) - baseTolerance / 2m) * rate, GetSecondPartLength(amountText));
+			upperBound = CeilingDecimal((Convert.ToDecimal(baseText) + baseTolerance / 2m - epsilon) * rate, GetSecondPartLength(amountText));
+			return lowerBound <= Convert.ToDecimal(amountText) && Convert.ToDecimal(amountText) <= upperBound;
 		}
 	}
 }

@@ -56,7 +56,7 @@ namespace Validation
 
 				if ( this.hasPrimaryNodes )
 				{
-					if ( item[ StringTable.GetString2( 112396 ) ] != null )
+					if ( item.Attributes[ StringTable.GetString2( 112396 ) ] != null )
 						this.report += BuildLabel( isPrimary ? StringTable.GetString2( 335739 ) : StringTable.GetString2( 335720 ), string.Format(
 							StringTable.GetString2( 297398 ), isPrimary ? "" : StringTable.GetString2( 297586 ), id
 						) );
@@ -101,8 +101,8 @@ namespace Validation
 			{
 				string id = item.Attributes[ StringTable.GetString2( 112184 ) ].Value;
 
-				string quantityText = item.Attributes[ StringTable.GetString2( 112251 ) ].Value;
-				decimal quantity = Convert.ToDecimal( item.Attributes[ StringTable.GetString2( 112251 ) ].Value );
+				string quantityText = item.Attributes[ StringTable.GetString2( 112211 ) ].Value;
+				decimal quantity = Convert.ToDecimal( item.Attributes[ StringTable.GetString2( 112211 ) ].Value );
 
 				int quantityDigits = GetSecondPartLength( quantityText );
 				decimal quantityTolerance = Convert.ToDecimal( Math.Pow( 10, quantityDigits * -1 ) );
@@ -263,7 +263,45 @@ namespace Validation
 
 		private void RunFinalChecks()
 		{
-			throw new NotImplementedException( "Job: check a CFDI 4.0 against the SAT rule matrix (InvoiceValidator via generaXml)" );
+			XmlNodeList items = document
+				.DocumentElement.SelectNodes( "/cfdi:Comprobante/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion", namespaceManager );
+
+			if ( items.Count > 0
+				&& document.DocumentElement.SelectSingleNode( StringTable.GetString2( 283490 ), namespaceManager ).Attributes[ StringTable.GetString2( 111976 ) ] == null )
+				this.report += BuildLabel( "CFDI40RTT", string.Format(
+				    "Debe existir el campo TotalImpuestosRetenidos cuando existe el nodo Retenciones.{0}", ""
+				) );
+
+			foreach ( XmlNode item in items )
+			{
+				string taxCode = GetAttributeValue( item, StringTable.GetString2( 112093 ) );
+				string amountText = GetAttributeValue( item, StringTable.GetString2( 112152 ) );
+
+				if ( false == this.checker.HasSegment( taxCode, CatalogRepository.Segment.End ) )
+					this.report += BuildLabel( "CFDI40RTI", string.Format(
+					    "El valor del campo Impuesto ({0}) que corresponde a Retención no contiene un valor del catálogo c_Impuesto que admita retención.", taxCode
+					) );
+
+				object result = linqDocument.XPathEvaluate( string.Format(
+					"count(/cfdi:Comprobante/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion[@Impuesto='{0}'])", taxCode ), namespaceManager );
+				if ( null != result && Convert.ToInt32( result ) > 1 )
+					this.report += BuildLabel( "CFDI40RTD", string.Format(
+					    "Debe haber sólo un registro de Retención por cada tipo de impuesto retenido, el impuesto {0} se registró {1} veces.", taxCode, result
+					) );
+
+				if ( !IsSecondPartWithinPrecision( amountText ) )
+					this.report += BuildLabel( "CFDI40RTP", string.Format(
+					    "El valor del campo Importe ({0}) que corresponde a Retención excede la cantidad de decimales que soporta la moneda {1} ({2}).", amountText, this.fileName, this.lineNumber
+					) );
+
+				result = linqDocument.XPathEvaluate( string.Format(
+					"sum(/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion[@Impuesto='{0}']/@Importe)", taxCode ), namespaceManager );
+				decimal total = RoundValue( null != result ? Convert.ToDecimal( result ) : new decimal() );
+				if ( Convert.ToDecimal( amountText ) != total )
+					this.report += BuildLabel( "CFDI40RTS", string.Format(
+					    "El valor del campo Importe ({0}) que corresponde a Retención no es igual a la suma de los importes de las retenciones del impuesto {1} registradas en los conceptos ({2}).", amountText, taxCode, total
+					) );
+			}
 		}
 	}
 }

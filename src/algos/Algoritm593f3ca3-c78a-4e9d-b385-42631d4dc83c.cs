@@ -11,7 +11,7 @@ namespace Validation
             Option3 = 2,
             Option4 = 3,
             Option5 = 4,
-            Global = Option1,
+            Global = Option5,
             Default = Option3,
             SSP_PL_Contracting = Option4,
             SSP_PL_AdhocPayment = Option5,

@@ -58,7 +58,7 @@ namespace Validation {
             }
             if ((xmlDocument.DocumentElement.Attributes[StringTable.GetString2(32464)].Value != StringTable.GetString2(7609))) {
                 throw new System.Exception((StringTable.GetString2(339106) 
-                                + (xmlDocument.DocumentElement.Attributes[StringTable.GetString2(320178)].Value + StringTable.GetString2(232954))));
+                                + (xmlDocument.DocumentElement.Attributes[StringTable.GetString2(32464)].Value + StringTable.GetString2(232954))));
             }
             this.checker = new CatalogRepository(connectionString, System.Convert.ToDateTime(xmlDocument.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
             this.document = xmlDocument;

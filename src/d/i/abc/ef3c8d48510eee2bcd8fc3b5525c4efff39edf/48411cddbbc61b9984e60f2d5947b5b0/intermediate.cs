@@ -68,6 +68,7 @@ namespace Validation {
                } else {
                   if (!HasAttribute(context.Node, StringTable.GetString2(112131)) || !HasAttribute(context.Node, StringTable.GetString2(112152))) {
                      report += BuildLabel(StringTable.GetString2(337165), string.Format(StringTable.GetString2(337446), matcher.ExpectedValue));
+                     if (!HasAttribute(context.Node, StringTable.GetString2(112131))) continue;
                   }
                }
 
@@ -116,7 +117,7 @@ namespace Validation {
                   }
                }
 
-               if (null != (context.Node.Attributes[StringTable.GetString2(112152)])) {
+               if (null != (context.Node.Attributes[StringTable.GetString2(112152)]) && null != (context.Node.Attributes[StringTable.GetString2(112131)])) {
                   if (!IsSecondPartWithinPrecision(context.Node.Attributes[StringTable.GetString2(112152)].Value)) {
                      report += BuildLabel(StringTable.GetString2(339041), string.Format(StringTable.GetString2(287388), context.Node.Attributes[StringTable.GetString2(112152)].Value, fileName, lineNumber, attributeFilter.ExpectedName));
                   }
