@@ -958,7 +958,6 @@ namespace Validation
             { 319800, "La precisión no puede ser menor a 0" },
             { 319871, "El documento XML o la cadena de conexión está vacía." },
             { 319976, "El comprobante no tiene el atributo Version, no es posible determinar la versión del CFDI a validar." },
-            { 320178, "version" },
             { 320193, "/cfdi:Comprobante/cfdi:Complemento/pago20:Pagos" },
             { 320288, "{0:0.000000}" },
             { 320313, "CFDI40101" },

@@ -241,38 +241,38 @@ namespace Validation
 
 				if (!(Convert.ToDecimal(GetAttributeValue(tax, StringTable.GetString2(112427))) > 0m))
 				{
-					report += BuildLabel("CFDI40TRB", string.Format("El valor del campo Base que corresponde a Traslado debe ser mayor que cero, se registró: {0}.", GetAttributeValue(tax, StringTable.GetString2(112427))));
+					report += BuildLabel("CFDI40175", string.Format("El valor del campo Base que corresponde a Traslado debe ser mayor que cero, se registró: {0}.", GetAttributeValue(tax, StringTable.GetString2(112427))));
 				}
 
 				if (!checker.HasSegment(taxCode, CatalogRepository.Segment.Start))
 				{
-					report += BuildLabel("CFDI40TRI", string.Format("El valor del campo Impuesto ({0}) que corresponde a Traslado no contiene un valor del catálogo c_Impuesto que admita traslado.", taxCode));
+					report += BuildLabel("CFDI40176", string.Format("El valor del campo Impuesto ({0}) que corresponde a Traslado no contiene un valor del catálogo c_Impuesto que admita traslado.", taxCode));
 				}
 
 				if (factorType == StringTable.GetString2(112832))
 				{
 					if (rateText != null || HasAttribute(tax, StringTable.GetString2(112152)))
 					{
-						report += BuildLabel("CFDI40TRE", string.Format("Si el valor registrado en el campo TipoFactor que corresponde a Traslado es {0}, no se deben registrar los campos TasaOCuota ni Importe.", factorType));
+						report += BuildLabel("CFDI40177", string.Format("Si el valor registrado en el campo TipoFactor que corresponde a Traslado es {0}, no se deben registrar los campos TasaOCuota ni Importe.", factorType));
 					}
 					continue;
 				}
 
 				if (rateText == null || !HasAttribute(tax, StringTable.GetString2(112152)))
 				{
-					report += BuildLabel("CFDI40TRT", string.Format("Si el valor registrado en el campo TipoFactor que corresponde a Traslado es {0}, es obligatorio registrar los campos TasaOCuota e Importe.", factorType));
+					report += BuildLabel("CFDI40178", string.Format("Si el valor registrado en el campo TipoFactor que corresponde a Traslado es {0}, es obligatorio registrar los campos TasaOCuota e Importe.", factorType));
 					continue;
 				}
 
 				if (!checker.ExistsForPair(rateText, taxCode, factorType)
 					&& !(checker.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate) && minRate <= Convert.ToDecimal(rateText) && Convert.ToDecimal(rateText) <= maxRate))
 				{
-					report += BuildLabel("CFDI40TRC", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a Traslado no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType));
+					report += BuildLabel("CFDI40179", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a Traslado no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType));
 				}
 
 				if (!IsTaxAmountWithinBounds(tax, ref lowerBound, ref upperBound))
 				{
-					report += BuildLabel("CFDI40TRL", string.Format("El valor del campo Importe ({0}) que corresponde a Traslado no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound));
+					report += BuildLabel("CFDI40180", string.Format("El valor del campo Importe ({0}) que corresponde a Traslado no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound));
 				}
 			}
 		}
@@ -295,29 +295,29 @@ namespace Validation
 
 				if (!(Convert.ToDecimal(GetAttributeValue(tax, StringTable.GetString2(112427))) > 0m))
 				{
-					report += BuildLabel("CFDI40REB", string.Format("El valor del campo Base que corresponde a Retención debe ser mayor que cero, se registró: {0}.", GetAttributeValue(tax, StringTable.GetString2(112427))));
+					report += BuildLabel("CFDI40181", string.Format("El valor del campo Base que corresponde a Retención debe ser mayor que cero, se registró: {0}.", GetAttributeValue(tax, StringTable.GetString2(112427))));
 				}
 
 				if (!checker.HasSegment(taxCode, CatalogRepository.Segment.End))
 				{
-					report += BuildLabel("CFDI40REI", string.Format("El valor del campo Impuesto ({0}) que corresponde a Retención no contiene un valor del catálogo c_Impuesto que admita retención.", taxCode));
+					report += BuildLabel("CFDI40182", string.Format("El valor del campo Impuesto ({0}) que corresponde a Retención no contiene un valor del catálogo c_Impuesto que admita retención.", taxCode));
 				}
 
 				if (factorType == StringTable.GetString2(112832))
 				{
-					report += BuildLabel("CFDI40REE", string.Format("El valor del campo TipoFactor que corresponde a Retención debe ser distinto de {0}.", factorType));
+					report += BuildLabel("CFDI40183", string.Format("El valor del campo TipoFactor que corresponde a Retención debe ser distinto de {0}.", factorType));
 					continue;
 				}
 
 				if (!checker.HasMatchingPair(rateText, taxCode, factorType)
 					&& !(checker.TryGetAmounts2(taxCode, factorType, ref minRate, ref maxRate) && minRate <= Convert.ToDecimal(rateText) && Convert.ToDecimal(rateText) <= maxRate))
 				{
-					report += BuildLabel("CFDI40REC", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a Retención no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType));
+					report += BuildLabel("CFDI40184", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a Retención no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType));
 				}
 
 				if (!IsTaxAmountWithinBounds(tax, ref lowerBound, ref upperBound))
 				{
-					report += BuildLabel("CFDI40REL", string.Format("El valor del campo Importe ({0}) que corresponde a Retención no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound));
+					report += BuildLabel("CFDI40185", string.Format("El valor del campo Importe ({0}) que corresponde a Retención no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound));
 				}
 			}
 		}

@@ -268,7 +268,7 @@ namespace Validation
 
 			if ( items.Count > 0
 				&& document.DocumentElement.SelectSingleNode( StringTable.GetString2( 283490 ), namespaceManager ).Attributes[ StringTable.GetString2( 111976 ) ] == null )
-				this.report += BuildLabel( "CFDI40RTT", string.Format(
+				this.report += BuildLabel( "CFDI40205", string.Format(
 				    "Debe existir el campo TotalImpuestosRetenidos cuando existe el nodo Retenciones.{0}", ""
 				) );
 
@@ -278,19 +278,19 @@ namespace Validation
 				string amountText = GetAttributeValue( item, StringTable.GetString2( 112152 ) );
 
 				if ( false == this.checker.HasSegment( taxCode, CatalogRepository.Segment.End ) )
-					this.report += BuildLabel( "CFDI40RTI", string.Format(
+					this.report += BuildLabel( "CFDI40206", string.Format(
 					    "El valor del campo Impuesto ({0}) que corresponde a Retención no contiene un valor del catálogo c_Impuesto que admita retención.", taxCode
 					) );
 
 				object result = linqDocument.XPathEvaluate( string.Format(
 					"count(/cfdi:Comprobante/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion[@Impuesto='{0}'])", taxCode ), namespaceManager );
 				if ( null != result && Convert.ToInt32( result ) > 1 )
-					this.report += BuildLabel( "CFDI40RTD", string.Format(
+					this.report += BuildLabel( "CFDI40207", string.Format(
 					    "Debe haber sólo un registro de Retención por cada tipo de impuesto retenido, el impuesto {0} se registró {1} veces.", taxCode, result
 					) );
 
 				if ( !IsSecondPartWithinPrecision( amountText ) )
-					this.report += BuildLabel( "CFDI40RTP", string.Format(
+					this.report += BuildLabel( "CFDI40208", string.Format(
 					    "El valor del campo Importe ({0}) que corresponde a Retención excede la cantidad de decimales que soporta la moneda {1} ({2}).", amountText, this.fileName, this.lineNumber
 					) );
 
@@ -298,7 +298,7 @@ namespace Validation
 					"sum(/cfdi:Comprobante/cfdi:Conceptos/cfdi:Concepto/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion[@Impuesto='{0}']/@Importe)", taxCode ), namespaceManager );
 				decimal total = RoundValue( null != result ? Convert.ToDecimal( result ) : new decimal() );
 				if ( Convert.ToDecimal( amountText ) != total )
-					this.report += BuildLabel( "CFDI40RTS", string.Format(
+					this.report += BuildLabel( "CFDI40209", string.Format(
 					    "El valor del campo Importe ({0}) que corresponde a Retención no es igual a la suma de los importes de las retenciones del impuesto {1} registradas en los conceptos ({2}).", amountText, taxCode, total
 					) );
 			}

@@ -74,6 +74,10 @@ namespace Validation {
             this.namespaceManager.AddNamespace(StringTable.GetString2(14147), StringTable.GetString2(14164));
             this.namespaceManager.AddNamespace(StringTable.GetString2(14055), StringTable.GetString2(14066));
             this.namespaceManager.AddNamespace(StringTable.GetString2(16416), StringTable.GetString2(16429));
+            this.namespaceManager.AddNamespace("aerolineas", "http://www.sat.gob.mx/aerolineas");
+            this.namespaceManager.AddNamespace("donat", "http://www.sat.gob.mx/donat");
+            this.namespaceManager.AddNamespace("iedu", "http://www.sat.gob.mx/iedu");
+            this.namespaceManager.AddNamespace("obrasarte", "http://www.sat.gob.mx/arteantiguedades");
         }
         
         public bool TryProcess(ref string result) {

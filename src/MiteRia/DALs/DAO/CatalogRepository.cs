@@ -459,7 +459,7 @@ namespace Validation
                                                       string formaPagoRequiere)
         {
             const string query =
-                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere;";
+                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere AND traslado = 'Si';";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?codigoActual", formaPagoActual),
@@ -485,7 +485,7 @@ namespace Validation
         public bool TryGetAmounts(string codigoRiesgo, string pedimentoClave, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
-            string query = "SELECT c_TasaOCuota AS minimo, valor_maximo AS maximo FROM c_TasaOCuota WHERE impuesto = ?CodigoRiesgo AND factor = ?ClavePedimento AND rango_o_fijo = 'Rango' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            string query = "SELECT c_TasaOCuota AS minimo, valor_maximo AS maximo FROM c_TasaOCuota WHERE impuesto = ?CodigoRiesgo AND factor = ?ClavePedimento AND rango_o_fijo = 'Rango' AND traslado = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?CodigoRiesgo", codigoRiesgo),
@@ -520,7 +520,7 @@ namespace Validation
                                                       string periodoRequiere)
         {
             const string query =
-                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere;";
+                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere AND retencion = 'Si';";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?codigoActual", periodoActual),
@@ -546,7 +546,7 @@ namespace Validation
         public bool TryGetAmounts2(string pedimentoClave, string cveTipoPedimento, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
-            string query = "Select c_TasaOCuota AS tolerancia_inferior, valor_maximo AS tolerancia_superior from  c_TasaOCuota where impuesto = ?ClavePedimento and factor = ?CveTipoPedimento and rango_o_fijo = 'Rango' and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            string query = "Select c_TasaOCuota AS tolerancia_inferior, valor_maximo AS tolerancia_superior from  c_TasaOCuota where impuesto = ?ClavePedimento and factor = ?CveTipoPedimento and rango_o_fijo = 'Rango' and retencion = 'Si' and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?ClavePedimento", pedimentoClave),

@@ -54,11 +54,11 @@ namespace Validation
         /// </summary>
         public enum cfdiComplementos
         {
-            A1 = 2,
-            A5 = 3,
-            A6 = 4,
-            CT = 5,
-            A3 = 6
+            Aerolineas = 2,
+            Donatarias = 3,
+            Nomina = 4,
+            InstitucionesEducativasPrivadas = 5,
+            ObrasDeArteYAntiguedades = 6
         }
         private Dictionary<CatalogField33, string> catalogTables;
         private string connectionString = "";
