@@ -62,3 +62,13 @@ INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_
 INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('04', 'Mensual', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Enero', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('12', 'Diciembre', '2022-01-01', NULL);
+INSERT IGNORE INTO c_CveRetenc (c_CveRetenc, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('25', 'Otro tipo de retenciones', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Periodo (c_Periodo, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Enero', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Periodo (c_Periodo, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('12', 'Diciembre', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Ejercicio (c_Ejercicio, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('2025', '2025', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Pago definitivo IVA', '002', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('02', 'Pago definitivo ISR', '001', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('03', 'Pago definitivo IEPS', '003', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('04', 'Pago provisional IVA', '002', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('05', 'Pago provisional ISR', '001', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('06', 'Pago provisional IEPS', '003', '2022-01-01', NULL);

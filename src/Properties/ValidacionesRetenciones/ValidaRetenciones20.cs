@@ -145,11 +145,11 @@ namespace MiteRia.ValidacionesRetenciones
 
             if (!DataValidator.IsValidTimestamp(this._xml.DocumentElement.Attributes[StringTable.GetString2(117292)].Value))
             {
-                this._strMsgError += getError(StringTable.GetString2(155173), string.Format(StringTable.GetString2(155194), this._xml.DocumentElement.Attributes[StringTable.GetString2(1619)].Value, StringTable.GetString2(155321)));
+                this._strMsgError += getError(StringTable.GetString2(155173), string.Format(StringTable.GetString2(155194), this._xml.DocumentElement.Attributes[StringTable.GetString2(117292)].Value, StringTable.GetString2(155321)));
             }
             if (!this._catsTablasRel.RecordExists(CatalogRepository.CatalogTable.Table06, this._xml.DocumentElement.Attributes[StringTable.GetString2(155519)].Value))
             {
-                this._strMsgError += getError(StringTable.GetString2(155548), string.Format(StringTable.GetString2(155569), this._xml.DocumentElement.Attributes[StringTable.GetString2(111882)].Value));
+                this._strMsgError += getError(StringTable.GetString2(155548), string.Format(StringTable.GetString2(155569), this._xml.DocumentElement.Attributes[StringTable.GetString2(155519)].Value));
             }
             if (!this._catsTablasRel.RecordExists(CatalogRepository.CatalogTable.Table23, strCveRetenc))
             {

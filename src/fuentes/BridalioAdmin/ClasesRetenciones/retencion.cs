@@ -25,7 +25,7 @@ namespace MiteRia.ClasesRetenciones
         private ServiceEndpoints.EndpointEnvironment gCURLTimbrado = ServiceEndpoints.EndpointEnvironment.Local;
 
         private namespaces nsInternog10 = new namespaces("io", "http://www.timbrado.example/resources/catalogos/retenciones/internog10.xsd", "http://tempuri.org/internog10");
-        private namespaces nsInternog20 = new namespaces("io", "http://www.timbrado.example/resources/retenciones20/catalogos/internog20.xsd", "http://tempuri.org/internog20");
+        private namespaces nsInternog20 = new namespaces("retenciones", "http://www.sat.gob.mx/esquemas/retencionpago/2", "http://www.sat.gob.mx/esquemas/retencionpago/2/retencionpagov2.xsd");
         private List<namespaces> nsAdicionales = new List<namespaces>();
         
 
@@ -850,7 +850,7 @@ namespace MiteRia.ClasesRetenciones
         public void Reten20_AddNamespace(namespaces ns)
         {
             nsAdicionales.Add(ns);
-            Comprobante20.schemaLocation = Comprobante20.schemaLocation + ns.SchemaLocation;
+            Comprobante20.schemaLocation = Comprobante20.schemaLocation + " " + ns.SchemaLocation;
         }
 
         public ReturnXML Reten20_GeneraXML(bool aplicaValidacionesMatrizSat = true, MidpointRounding pTipoRedondeo = MidpointRounding.AwayFromZero)
