@@ -269,29 +269,54 @@ namespace Validation
         /// <param name="comprobante">Recibe la Fecha, NoCertificado, Certificado y Sello del comprobante sellado.</param>
         public static MiteRia.Returns.ReturnXML CheckXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.Version3_3.Comprobante comprobante)
         {
+            string version = xml == null || xml.DocumentElement == null ? "" : xml.DocumentElement.GetAttribute("Version");
+            int idXslt, idXsd;
+            if (version == "4.0")
+            {
+                idXslt = 108037;
+                idXsd = 16029;
+            }
+            else if (version == "3.3")
+            {
+                idXslt = 105895;
+                idXsd = 12825;
+            }
+            else
+            {
+                MiteRia.Returns.ReturnXML returnXML = new MiteRia.Returns.ReturnXML();
+                returnXML.errorGeneracionXML(MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML.ErrorConstruccionXML, string.Format("La versión del comprobante ({0}) no se puede sellar.", version));
+                return returnXML;
+            }
+
+            MiteRia.Returns.ReturnXML sellado = SellaDocumento(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, "Fecha", "Rfc", StringTable.GetString2(idXslt), StringTable.GetString2(idXsd));
+            if (sellado.XML != null && comprobante != null)
+            {
+                XmlElement raiz = sellado.XML.DocumentElement;
+                comprobante.Fecha = DateTime.ParseExact(raiz.GetAttribute("Fecha"), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                comprobante.NoCertificado = raiz.GetAttribute("NoCertificado");
+                comprobante.Certificado = raiz.GetAttribute("Certificado");
+                comprobante.Sello = raiz.GetAttribute("Sello");
+            }
+            return sellado;
+        }
+
+        /// <summary>
+        /// Sella el documento (CFDI o Retenciones) con el certificado de sello digital del emisor: asigna NoCertificado
+        /// y Certificado, calcula la cadena original con la transformación XSLT y la firma SHA-256 con RSA usando
+        /// la llave privada; el resultado, en base64, va en Sello.
+        /// </summary>
+        /// <param name="atributoFecha">Atributo de la raíz con la fecha del documento (Fecha, FechaExp).</param>
+        /// <param name="atributoRfc">Atributo del nodo Emisor con el RFC del emisor (Rfc, RfcE).</param>
+        /// <param name="archivoXslt">Archivo de la transformación de la cadena original en GetLocalPath().</param>
+        /// <param name="archivoXsd">Archivo del esquema XSD en GetLocalPath().</param>
+        private static MiteRia.Returns.ReturnXML SellaDocumento(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, string atributoFecha, string atributoRfc, string archivoXslt, string archivoXsd)
+        {
             MiteRia.Returns.ReturnXML returnXML = new MiteRia.Returns.ReturnXML();
             MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML errorSello = MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML.ErrorConstruccionXML;
             try
             {
                 XmlDocument documento = (XmlDocument)xml.Clone();
                 XmlElement raiz = documento.DocumentElement;
-                string version = raiz.GetAttribute("Version");
-                int idXslt, idXsd;
-                if (version == "4.0")
-                {
-                    idXslt = 108037;
-                    idXsd = 16029;
-                }
-                else if (version == "3.3")
-                {
-                    idXslt = 105895;
-                    idXsd = 12825;
-                }
-                else
-                {
-                    returnXML.errorGeneracionXML(errorSello, string.Format("La versión del comprobante ({0}) no se puede sellar.", version));
-                    return returnXML;
-                }
 
                 using (X509Certificate2 cert = X509CertificateLoader.LoadCertificateFromFile(rutaCert))
                 using (RSA llave = RSA.Create())
@@ -317,8 +342,8 @@ namespace Validation
                     }
 
                     if (asignaFechaEmisionActual)
-                        raiz.SetAttribute("Fecha", DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
-                    DateTime fecha = DateTime.ParseExact(raiz.GetAttribute("Fecha"), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                        raiz.SetAttribute(atributoFecha, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
+                    DateTime fecha = DateTime.ParseExact(raiz.GetAttribute(atributoFecha), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
                     if (!CertificateHelper.IsValidAt(cert, fecha))
                     {
                         returnXML.errorGeneracionXML(errorSello, string.Format("El certificado {0} no está vigente en la fecha del comprobante ({1:s}): vigente del {2:s} al {3:s}.", noCertificado, fecha, cert.NotBefore, cert.NotAfter));
@@ -326,7 +351,7 @@ namespace Validation
                     }
 
                     XmlElement emisor = (XmlElement)documento.GetElementsByTagName("Emisor", raiz.NamespaceURI)[0];
-                    string rfcEmisor = emisor == null ? "" : emisor.GetAttribute("Rfc");
+                    string rfcEmisor = emisor == null ? "" : emisor.GetAttribute(atributoRfc);
                     string rfcCertificado = "";
                     if (!CertificateHelper.CheckTransactionNumber(cert, rfcEmisor, ref rfcCertificado))
                     {
@@ -338,7 +363,7 @@ namespace Validation
                     raiz.SetAttribute("Certificado", Convert.ToBase64String(cert.RawData));
 
                     string error = "";
-                    string cadenaOriginal = cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, documento, Path.Combine(GetLocalPath(), StringTable.GetString2(idXslt)));
+                    string cadenaOriginal = cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, documento, Path.Combine(GetLocalPath(), archivoXslt));
                     if (cadenaOriginal == "" || cadenaOriginal == "|||")
                     {
                         returnXML.errorGeneracionXML(errorSello, "No fue posible obtener la cadena original del comprobante. " + error);
@@ -347,18 +372,10 @@ namespace Validation
 
                     raiz.SetAttribute("Sello", Convert.ToBase64String(llave.SignData(Encoding.UTF8.GetBytes(cadenaOriginal), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)));
 
-                    if (comprobante != null)
-                    {
-                        comprobante.Fecha = fecha;
-                        comprobante.NoCertificado = noCertificado;
-                        comprobante.Certificado = raiz.GetAttribute("Certificado");
-                        comprobante.Sello = raiz.GetAttribute("Sello");
-                    }
-
                     returnXML.XML = documento;
                     returnXML.IsXMLCreated = true;
 
-                    if (validaXsds && !ValidateSchema(documento, ref error, Path.Combine(GetLocalPath(), StringTable.GetString2(idXsd))))
+                    if (validaXsds && !ValidateSchema(documento, ref error, Path.Combine(GetLocalPath(), archivoXsd)))
                         returnXML.errorGeneracionXML(MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML.ErrorValidacionXSD, "El comprobante sellado no es válido contra el esquema XSD: " + error);
                 }
             }
@@ -450,9 +467,22 @@ namespace Validation
             throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
         }
 
+        /// <summary>
+        /// Sella el comprobante de Retenciones 2.0 con el certificado de sello digital del emisor, como CheckXmlDocument el CFDI.
+        /// </summary>
+        /// <param name="retenciones">Recibe la FechaExp, NoCertificado, Certificado y Sello del comprobante sellado.</param>
         public static MiteRia.Returns.ReturnXML sellaRetencion20(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Ver20.Retenciones retenciones)
         {
-            throw new NotImplementedException("Job: Retenciones 2.0 — build, generate with the SAT rules, seal; and ValidaRetenciones20");
+            MiteRia.Returns.ReturnXML sellado = SellaDocumento(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, "FechaExp", "RfcE", StringTable.GetString2(108662), "RetencionesPagos20.xsd");
+            if (sellado.XML != null && retenciones != null)
+            {
+                XmlElement raiz = sellado.XML.DocumentElement;
+                retenciones.FechaExp = DateTime.ParseExact(raiz.GetAttribute("FechaExp"), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                retenciones.NoCertificado = raiz.GetAttribute("NoCertificado");
+                retenciones.Certificado = raiz.GetAttribute("Certificado");
+                retenciones.Sello = raiz.GetAttribute("Sello");
+            }
+            return sellado;
         }
     }
 }
