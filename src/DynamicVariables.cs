@@ -18,6 +18,17 @@ namespace Validation
         internal const string SerialCertifDevServiceUrl = "https://devcfdi.pac-provider.example/cfdipac/server_WS/WSSerieCertif.php?wsdl";
         internal const string SerialCertifLocalUrl = "http://192.168.16.101/cfdipac/server_WS/WSSerieCertif.php?wsdldl";
 
+        /// <summary>
+        /// Con la variable de entorno MITERIA_PAC_URL (url base, p. ej. http://127.0.0.1:8080), las url del PAC de pruebas internas
+        /// (http://192.168.16.251:8080/...) van a esa url base; sin ella, la url queda como está.
+        /// </summary>
+        internal static string UrlPacLocal(string url)
+        {
+            const string lcBaseLocal = "http://192.168.16.251:8080/";
+            string lcBase = url.StartsWith(lcBaseLocal, System.StringComparison.Ordinal) ? System.Environment.GetEnvironmentVariable("MITERIA_PAC_URL") : null;
+            return string.IsNullOrEmpty(lcBase) ? url : lcBase.TrimEnd('/') + url.Substring(lcBaseLocal.Length - 1);
+        }
+
         public enum EndpointEnvironment : int
         {
             Production = 0,

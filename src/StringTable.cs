@@ -782,7 +782,7 @@ namespace Validation
 
         public static string GetString2(int id)
         {
-            return strings[id];
+            return ServiceEndpoints.UrlPacLocal(strings[id]);
         }
     }
 }

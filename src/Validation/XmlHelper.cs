@@ -281,9 +281,13 @@ namespace Validation
             throw new NotImplementedException("Job: seal a CFDI 4.0 with the issuer's CSD (CFDI40.sellaComprobante)");
         }
 
+        /// <summary>
+        /// Deja en el comprobante timbrado la declaración Xml de los documentos que se generan (versión 1.0, UTF-8),
+        /// en lugar de la que trae del PAC (standalone="no").
+        /// </summary>
         public static void c6eef7a979c8127ff64be3f6e0cdf5c75(ref XmlDocument documento)
         {
-            throw new NotImplementedException("Jobs: stamp a CFDI with the PAC, recover a stamp, global invoice — and the stand-in PAC in stubs/");
+            ValidarDocumentoXSD(ref documento, Constantes.XmlVersion, Constantes.XmlEncoding);
         }
 
         public static MiteRia.Returns.ReturnXML sellaRetencion(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Retenciones retenciones)
