@@ -159,7 +159,8 @@ namespace MiteRia.Tests
             Assert.False(catalogs.HasMatchingPair("0.160000", "002", "Cuota"));
 
             decimal minimo = -1, maximo = -1;
-            Assert.True(catalogs.TryGetAmounts("001", "Tasa", ref minimo, ref maximo));
+            Assert.False(catalogs.TryGetAmounts("001", "Tasa", ref minimo, ref maximo));
+            Assert.True(catalogs.TryGetAmounts2("001", "Tasa", ref minimo, ref maximo));
             Assert.Equal(0m, minimo);
             Assert.Equal(0.35m, maximo);
             Assert.True(catalogs.TryGetAmounts2("002", "Tasa", ref minimo, ref maximo));
