@@ -268,9 +268,7 @@ namespace Validation
 
 			if ( items.Count > 0
 				&& document.DocumentElement.SelectSingleNode( StringTable.GetString2( 283490 ), namespaceManager ).Attributes[ StringTable.GetString2( 111976 ) ] == null )
-				this.report += BuildLabel( "CFDI40205", string.Format(
-				    "Debe existir el campo TotalImpuestosRetenidos cuando existe el nodo Retenciones.{0}", ""
-				) );
+				this.report += BuildLabel( "CFDI40205", "Debe existir el campo TotalImpuestosRetenidos cuando existe el nodo Retenciones." );
 
 			foreach ( XmlNode item in items )
 			{
