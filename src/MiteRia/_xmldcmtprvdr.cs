@@ -30,7 +30,7 @@ namespace Validation
 				}
 				else
 				{
-					throw new Exception(StringTable.GetString2(232275));
+					throw new Exception(@"El rfc del emisor dnstq ydr del xml no es el mismo.");
 				}
 				firstRecord = new TaxCatalog(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
 				RuleEvaluator = new CatalogRepository(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
@@ -103,6 +103,11 @@ namespace Validation
 			if (!version.Equals(@"4.0"))
 			{
 				report += FormatEntry(@"Error de version del xml", string.Format(@"La version del xml no es la correcta, se recibio: {0}, se esperaba: 4.0", version));
+			}
+			string folio = document.DocumentElement.HasAttribute(@"Folio") ? document.DocumentElement.Attributes[@"Folio"].Value : "";
+			if (!folio.Equals(""))
+			{
+				report += FormatEntry(@"Error en el folio del xml", string.Format(@"El folio del xml no es 0, se recibió {0}", folio));
 			}
 			if (document.DocumentElement.Attributes[StringTable.GetString2(111825)].Value != StringTable.GetString2(198564))
 			{
