@@ -24,6 +24,7 @@ INSERT IGNORE INTO c_TipoRelacion (c_TipoRelacion, descripcion, fecha_inicio_de_
 INSERT IGNORE INTO c_RegimenFiscal (c_RegimenFiscal, descripcion, fisica, moral, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('601', 'General de Ley Personas Morales', 'No', 'Sí', '2016-11-12', NULL);
 INSERT IGNORE INTO c_RegimenFiscal (c_RegimenFiscal, descripcion, fisica, moral, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('605', 'Sueldos y Salarios e Ingresos Asimilados a Salarios', 'Sí', 'No', '2016-11-12', NULL);
 INSERT IGNORE INTO c_RegimenFiscal (c_RegimenFiscal, descripcion, fisica, moral, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('612', 'Personas Físicas con Actividades Empresariales y Profesionales', 'Sí', 'No', '2016-11-12', NULL);
+INSERT IGNORE INTO c_RegimenFiscal (c_RegimenFiscal, descripcion, fisica, moral, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('616', 'Sin obligaciones fiscales', 'Sí', 'No', '2016-11-12', NULL);
 INSERT IGNORE INTO c_RegimenFiscal (c_RegimenFiscal, descripcion, fisica, moral, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('626', 'Régimen Simplificado de Confianza', 'Sí', 'Sí', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Pais (c_Pais, descripcion, formato_de_reg_identidad_tributaria, agrupaciones, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('MEX', 'México', NULL, NULL, '2017-01-01', NULL);
 INSERT IGNORE INTO c_Pais (c_Pais, descripcion, formato_de_reg_identidad_tributaria, agrupaciones, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('USA', 'Estados Unidos (los)', '[0-9]{9}', 'TLCAN', '2017-01-01', NULL);
@@ -68,3 +69,14 @@ INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_
 INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('04', 'Mensual', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Enero', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('12', 'Diciembre', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoCadenaPago (c_TipoCadenaPago, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'SPEI', '2017-01-01', NULL);
+INSERT IGNORE INTO c_CveRetenc (c_CveRetenc, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('25', 'Otro tipo de retenciones', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Periodo (c_Periodo, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Enero', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Periodo (c_Periodo, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('12', 'Diciembre', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Ejercicio (c_Ejercicio, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('2025', '2025', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Pago definitivo IVA', '002', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('02', 'Pago definitivo ISR', '001', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('03', 'Pago definitivo IEPS', '003', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('04', 'Pago provisional IVA', '002', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('05', 'Pago provisional ISR', '001', '2022-01-01', NULL);
+INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('06', 'Pago provisional IEPS', '003', '2022-01-01', NULL);
