@@ -73,9 +73,16 @@ namespace MiteRia.Tests
     public class CartaPorteDonatTests
     {
         [Fact]
-        public void GeneraXml_TrasladoWithValidCartaPorte_PassesTheRules()
+        public void GeneraXml_TrasladoWithValidCartaPorte_PassesTheSatRules()
         {
-            Assert.Equal("", SampleTraslado.Errores(SampleTraslado.CartaPorte()));
+            ReturnXML result = SampleTraslado.Build(TestEnv.ConnectionString, SampleTraslado.CartaPorte()).generaXml(TestEnv.ConnectionString, true);
+
+            Assert.True(result.IsXMLCreated, result.ErrorDetalle);
+            XmlNamespaceManager ns = new XmlNamespaceManager(result.XML.NameTable);
+            ns.AddNamespace("cfdi", "http://www.sat.gob.mx/cfd/4");
+            ns.AddNamespace("cartaporte20", SampleTraslado.NsCartaPorte20);
+            Assert.Equal("T", result.XML.DocumentElement.GetAttribute("TipoDeComprobante"));
+            Assert.Equal("120", result.XML.SelectSingleNode("/cfdi:Comprobante/cfdi:Complemento/cartaporte20:CartaPorte/@TotalDistRec", ns).Value);
         }
 
         [Fact]
@@ -133,8 +140,11 @@ namespace MiteRia.Tests
             string subTotal = SampleTraslado.Errores(SampleTraslado.CartaPorte(), 100.00m);
             Assert.Contains("CP101 - El valor del atributo Comprobante.SubTotal (100.00)", subTotal);
 
-            string peso = SampleTraslado.Errores(SampleTraslado.CartaPorte("450.000"));
-            Assert.Contains("CP127 - El valor del atributo Mercancias.PesoBrutoTotal (450.000) no es igual a la suma de los valores indicados en el atributo PesoEnKg de todos los nodos Mercancia (500)", peso);
+            // Through generaXml with the SAT rules: the rule matrix passes it on, the Carta Porte check reports it.
+            ReturnXML peso = SampleTraslado.Build(TestEnv.ConnectionString, SampleTraslado.CartaPorte("450.000")).generaXml(TestEnv.ConnectionString, true);
+            Assert.False(peso.IsXMLCreated);
+            Assert.Contains("Errores en la validación del complemento Carta Porte del CFDI:" + Environment.NewLine
+                + "CP127 - El valor del atributo Mercancias.PesoBrutoTotal (450.000) no es igual a la suma de los valores indicados en el atributo PesoEnKg de todos los nodos Mercancia (500)", peso.ErrorDetalle);
 
             // Cuauhtémoc (015) is a municipio of Ciudad de México, not of Aguascalientes.
             string municipio = SampleTraslado.Errores(SampleTraslado.CartaPorte(domicilioOrigen: SampleTraslado.DomicilioOrigen.Replace("Municipio=\"001\"", "Municipio=\"015\"")));
