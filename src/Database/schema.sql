@@ -331,12 +331,38 @@ CREATE TABLE c_TipoDeServ (
     fecha_fin_de_vigencia DATE NULL
 );
 
+-- tipo_de_serv: la clave de c_TipoDeServ a la que pertenece el subtipo (TaxCatalog.HasSubCodes, SubCodeExists).
 DROP TABLE IF EXISTS c_SubTipoServ;
 CREATE TABLE c_SubTipoServ (
     c_SubTipoServ VARCHAR(10) NOT NULL PRIMARY KEY,
+    tipo_de_serv VARCHAR(10) NOT NULL,
     descripcion VARCHAR(255) NOT NULL DEFAULT '',
     fecha_inicio_de_vigencia DATE NOT NULL,
     fecha_fin_de_vigencia DATE NULL
+);
+
+-- Tasas de retención de ISR por tipo de servicio de plataformas tecnológicas (TaxCatalog.TryGetRate,
+-- TryGetRateForDate): por clave de tasa, ejercicio y rango del importe base; la vigencia acota la fecha.
+DROP TABLE IF EXISTS c_TasaRetencionServ;
+CREATE TABLE c_TasaRetencionServ (
+    c_TipoDeServ VARCHAR(10) NOT NULL,
+    clave VARCHAR(10) NOT NULL,
+    ejercicio INT NOT NULL,
+    limite_inferior DECIMAL(18,2) NOT NULL,
+    limite_superior DECIMAL(18,2) NULL,
+    tasa DECIMAL(10,6) NOT NULL,
+    fecha_inicio_de_vigencia DATE NOT NULL,
+    fecha_fin_de_vigencia DATE NULL
+);
+
+-- Tasa de retención de ISR del tipo de servicio (Clave = c_TipoDeServ) en el ejercicio (Tipo), que lee
+-- CatalogRepository.GetOptionalAmount para TaxReportValidator (LISR art. 113-A): direccion_porcentual es la tasa.
+DROP TABLE IF EXISTS c_nompedimentoaduana;
+CREATE TABLE c_nompedimentoaduana (
+    Clave VARCHAR(10) NOT NULL,
+    Tipo VARCHAR(4) NOT NULL,
+    direccion_porcentual DECIMAL(10,6) NOT NULL,
+    PRIMARY KEY (Clave, Tipo)
 );
 
 DROP TABLE IF EXISTS c_EntidadesFederativas;

@@ -64,6 +64,7 @@ INSERT IGNORE INTO c_Periodicidad (c_Periodicidad, descripcion, fecha_inicio_de_
 INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Enero', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Meses (c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('12', 'Diciembre', '2022-01-01', NULL);
 INSERT IGNORE INTO c_CveRetenc (c_CveRetenc, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('25', 'Otro tipo de retenciones', '2022-01-01', NULL);
+INSERT IGNORE INTO c_CveRetenc (c_CveRetenc, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('26', 'Servicios mediante Plataformas Tecnológicas', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Periodo (c_Periodo, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Enero', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Periodo (c_Periodo, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('12', 'Diciembre', '2022-01-01', NULL);
 INSERT IGNORE INTO c_Ejercicio (c_Ejercicio, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('2025', '2025', '2022-01-01', NULL);
@@ -73,3 +74,9 @@ INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_in
 INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('04', 'Pago provisional IVA', '002', '2022-01-01', NULL);
 INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('05', 'Pago provisional ISR', '001', '2022-01-01', NULL);
 INSERT IGNORE INTO c_TipoPagoRet (c_TipoPagoRet, descripcion, impuesto, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('06', 'Pago provisional IEPS', '003', '2022-01-01', NULL);
+INSERT IGNORE INTO c_PeriodicidadServicio (c_PeriodicidadServicio, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('04', 'Mensual', '2020-06-01', NULL);
+INSERT IGNORE INTO c_FormaPagoServ (c_FormaPagoServ, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('03', 'Transferencia electrónica de fondos', '2020-06-01', NULL);
+INSERT IGNORE INTO c_TipoDeServ (c_TipoDeServ, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', 'Prestación de servicios de transporte terrestre de pasajeros y de entrega de bienes', '2020-06-01', NULL);
+INSERT IGNORE INTO c_SubTipoServ (c_SubTipoServ, tipo_de_serv, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('01', '01', 'Transporte terrestre de pasajeros', '2020-06-01', NULL);
+INSERT IGNORE INTO c_SubTipoServ (c_SubTipoServ, tipo_de_serv, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('02', '01', 'Entrega de bienes', '2020-06-01', NULL);
+INSERT IGNORE INTO c_nompedimentoaduana (Clave, Tipo, direccion_porcentual) VALUES ('01', '2025', 0.021000);

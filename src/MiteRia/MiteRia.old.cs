@@ -1108,7 +1108,7 @@ namespace Validation
                     if (lcRespuesta.CodigoError == StringTable.GetString2(734))
                     {
                         Console.WriteLine(string.Format(StringTable.GetString2(105818), DateTime.Now));
-                        string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(108662)));
+                        string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
                         Console.WriteLine(string.Format(StringTable.GetString2(105960), DateTime.Now));
 
                         if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))

@@ -288,7 +288,7 @@ namespace Validation
                 return returnXML;
             }
 
-            MiteRia.Returns.ReturnXML sellado = SellaDocumento(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, "Fecha", "Rfc", StringTable.GetString2(idXslt), StringTable.GetString2(idXsd));
+            MiteRia.Returns.ReturnXML sellado = SellaDocumento(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, "Fecha", "Rfc", "NoCertificado", "Certificado", StringTable.GetString2(idXslt), StringTable.GetString2(idXsd));
             if (sellado.XML != null && comprobante != null)
             {
                 XmlElement raiz = sellado.XML.DocumentElement;
@@ -301,15 +301,17 @@ namespace Validation
         }
 
         /// <summary>
-        /// Sella el documento (CFDI o Retenciones) con el certificado de sello digital del emisor: asigna NoCertificado
-        /// y Certificado, calcula la cadena original con la transformación XSLT y la firma SHA-256 con RSA usando
+        /// Sella el documento (CFDI o Retenciones) con el certificado de sello digital del emisor: asigna el número
+        /// y el contenido del certificado, calcula la cadena original con la transformación XSLT y la firma SHA-256 con RSA usando
         /// la llave privada; el resultado, en base64, va en Sello.
         /// </summary>
         /// <param name="atributoFecha">Atributo de la raíz con la fecha del documento (Fecha, FechaExp).</param>
-        /// <param name="atributoRfc">Atributo del nodo Emisor con el RFC del emisor (Rfc, RfcE).</param>
+        /// <param name="atributoRfc">Atributo del nodo Emisor con el RFC del emisor (Rfc, RfcE, RFCEmisor).</param>
+        /// <param name="atributoNoCertificado">Atributo de la raíz con el número del certificado (NoCertificado, NumCert).</param>
+        /// <param name="atributoCertificado">Atributo de la raíz con el certificado en base64 (Certificado, Cert).</param>
         /// <param name="archivoXslt">Archivo de la transformación de la cadena original en GetLocalPath().</param>
         /// <param name="archivoXsd">Archivo del esquema XSD en GetLocalPath().</param>
-        private static MiteRia.Returns.ReturnXML SellaDocumento(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, string atributoFecha, string atributoRfc, string archivoXslt, string archivoXsd)
+        private static MiteRia.Returns.ReturnXML SellaDocumento(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, string atributoFecha, string atributoRfc, string atributoNoCertificado, string atributoCertificado, string archivoXslt, string archivoXsd)
         {
             MiteRia.Returns.ReturnXML returnXML = new MiteRia.Returns.ReturnXML();
             MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML errorSello = MiteRia.Returns.ReturnXML.tipoErrorGeneracionXML.ErrorConstruccionXML;
@@ -343,7 +345,7 @@ namespace Validation
 
                     if (asignaFechaEmisionActual)
                         raiz.SetAttribute(atributoFecha, DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture));
-                    DateTime fecha = DateTime.ParseExact(raiz.GetAttribute(atributoFecha), "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
+                    DateTime fecha = XmlConvert.ToDateTime(raiz.GetAttribute(atributoFecha), XmlDateTimeSerializationMode.Unspecified);
                     if (!CertificateHelper.IsValidAt(cert, fecha))
                     {
                         returnXML.errorGeneracionXML(errorSello, string.Format("El certificado {0} no está vigente en la fecha del comprobante ({1:s}): vigente del {2:s} al {3:s}.", noCertificado, fecha, cert.NotBefore, cert.NotAfter));
@@ -359,8 +361,8 @@ namespace Validation
                         return returnXML;
                     }
 
-                    raiz.SetAttribute("NoCertificado", noCertificado);
-                    raiz.SetAttribute("Certificado", Convert.ToBase64String(cert.RawData));
+                    raiz.SetAttribute(atributoNoCertificado, noCertificado);
+                    raiz.SetAttribute(atributoCertificado, Convert.ToBase64String(cert.RawData));
 
                     string error = "";
                     string cadenaOriginal = cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, documento, Path.Combine(GetLocalPath(), archivoXslt));
@@ -466,9 +468,22 @@ namespace Validation
             ValidarDocumentoXSD(ref documento, Constantes.XmlVersion, Constantes.XmlEncoding);
         }
 
+        /// <summary>
+        /// Sella el comprobante de Retenciones 1.0 con el certificado de sello digital del emisor, como CheckXmlDocument el CFDI.
+        /// </summary>
+        /// <param name="retenciones">Recibe la FechaExp, NumCert, Cert y Sello del comprobante sellado.</param>
         public static MiteRia.Returns.ReturnXML sellaRetencion(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Retenciones retenciones)
         {
-            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+            MiteRia.Returns.ReturnXML sellado = SellaDocumento(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, "FechaExp", "RFCEmisor", "NumCert", "Cert", StringTable.GetString2(109512), "RetencionPagoV1.xsd");
+            if (sellado.XML != null && retenciones != null)
+            {
+                XmlElement raiz = sellado.XML.DocumentElement;
+                retenciones.FechaExp = XmlConvert.ToDateTime(raiz.GetAttribute("FechaExp"), XmlDateTimeSerializationMode.RoundtripKind);
+                retenciones.NumCert = raiz.GetAttribute("NumCert");
+                retenciones.Cert = raiz.GetAttribute("Cert");
+                retenciones.Sello = raiz.GetAttribute("Sello");
+            }
+            return sellado;
         }
 
         /// <summary>
@@ -477,7 +492,7 @@ namespace Validation
         /// <param name="retenciones">Recibe la FechaExp, NoCertificado, Certificado y Sello del comprobante sellado.</param>
         public static MiteRia.Returns.ReturnXML sellaRetencion20(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Ver20.Retenciones retenciones)
         {
-            MiteRia.Returns.ReturnXML sellado = SellaDocumento(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, "FechaExp", "RfcE", StringTable.GetString2(108662), "RetencionesPagos20.xsd");
+            MiteRia.Returns.ReturnXML sellado = SellaDocumento(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, "FechaExp", "RfcE", "NoCertificado", "Certificado", StringTable.GetString2(108662), "RetencionesPagos20.xsd");
             if (sellado.XML != null && retenciones != null)
             {
                 XmlElement raiz = sellado.XML.DocumentElement;

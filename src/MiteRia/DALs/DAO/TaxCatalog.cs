@@ -236,22 +236,58 @@ namespace Validation
 
         public bool HasSubCodes(string tipoDeServ)
         {
-            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+            const string query = "SELECT COUNT(*) FROM c_SubTipoServ WHERE tipo_de_serv = ?tipo AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            object result = ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?tipo", tipoDeServ), new MySqlParameter("?Fecha", validationDate.Date) });
+            return result != null && Convert.ToInt16(result) > 0;
         }
 
         public bool SubCodeExists(string tipoDeServ, string subTipServ)
         {
-            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+            const string query = "SELECT COUNT(*) FROM c_SubTipoServ WHERE c_SubTipoServ = ?clave AND tipo_de_serv = ?tipo AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                 {
+                                                     new MySqlParameter("?clave", subTipServ),
+                                                     new MySqlParameter("?tipo", tipoDeServ),
+                                                     new MySqlParameter("?Fecha", validationDate.Date)
+                                                 };
+            object result = ExecuteScalar(query, CommandType.Text, parameters);
+            return result != null && Convert.ToInt16(result) > 0;
         }
 
+        // Tasa de retención del tipo de servicio (impuesto) para la clave de tasa, el ejercicio y el importe base.
         public bool TryGetRate(decimal baseImporte, string clave, int ejercicio, string impuesto, ref decimal tasa)
         {
-            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+            const string query = "SELECT tasa FROM c_TasaRetencionServ WHERE c_TipoDeServ = ?tipo AND clave = ?clave AND ejercicio = ?ejercicio AND limite_inferior <= ?base AND (limite_superior IS NULL OR limite_superior >= ?base) LIMIT 1;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                 {
+                                                     new MySqlParameter("?tipo", impuesto),
+                                                     new MySqlParameter("?clave", clave),
+                                                     new MySqlParameter("?ejercicio", ejercicio),
+                                                     new MySqlParameter("?base", baseImporte)
+                                                 };
+            return LeeTasa(ExecuteScalar(query, CommandType.Text, parameters), ref tasa);
         }
 
+        // Tasa de retención del tipo de servicio (impuesto) vigente en la fecha (aaaammdd) para el ejercicio y el importe base.
         public bool TryGetRateForDate(decimal baseImporte, int ejercicio, int fecha, string impuesto, ref decimal tasa)
         {
-            throw new NotImplementedException("Jobs: Retenciones 1.0 with the Plataformas Tecnológicas complement (TaxReportValidator), seal, and stamp a Retenciones document");
+            const string query = "SELECT tasa FROM c_TasaRetencionServ WHERE c_TipoDeServ = ?tipo AND ejercicio = ?ejercicio AND limite_inferior <= ?base AND (limite_superior IS NULL OR limite_superior >= ?base) AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha) LIMIT 1;";
+            MySqlParameter[] parameters = new MySqlParameter[]
+                                                 {
+                                                     new MySqlParameter("?tipo", impuesto),
+                                                     new MySqlParameter("?ejercicio", ejercicio),
+                                                     new MySqlParameter("?base", baseImporte),
+                                                     new MySqlParameter("?Fecha", new DateTime(fecha / 10000, fecha / 100 % 100, fecha % 100))
+                                                 };
+            return LeeTasa(ExecuteScalar(query, CommandType.Text, parameters), ref tasa);
+        }
+
+        private static bool LeeTasa(object result, ref decimal tasa)
+        {
+            if (result == null || result == DBNull.Value)
+                return false;
+            tasa = Convert.ToDecimal(result);
+            return true;
         }
     }
 }

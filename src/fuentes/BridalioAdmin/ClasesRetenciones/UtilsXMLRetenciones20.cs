@@ -72,6 +72,18 @@ namespace MiteRia.ClasesRetenciones.Ver20
                 lReturnXML.IsXMLCreated = false;
             }
 
+            // Con el complemento de servicios de plataformas tecnológicas, sus reglas (TaxReportValidator)
+            if (lDocumento.GetElementsByTagName(StringTable.GetString2(138274), StringTable.GetString2(63514)).Count > 0)
+            {
+                lError = "";
+                TaxReportValidator lValidadorPlataformas = new TaxReportValidator(lDocumento, connString, tipoRedondeo);
+                if (!lValidadorPlataformas.TryValidate(ref lError))
+                {
+                    lReturnXML.ErrorDetalle = lReturnXML.ErrorDetalle + "\r\nNo se cumplieron las siguientes reglas: \r\n" + lError;
+                    lReturnXML.IsXMLCreated = false;
+                }
+            }
+
             return lReturnXML;
         }
     }

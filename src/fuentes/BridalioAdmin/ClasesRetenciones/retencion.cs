@@ -24,12 +24,12 @@ namespace MiteRia.ClasesRetenciones
         private string gPasswordBralador = "";
         private ServiceEndpoints.EndpointEnvironment gCURLTimbrado = ServiceEndpoints.EndpointEnvironment.Local;
 
-        private namespaces nsInternog10 = new namespaces("io", "http://www.timbrado.example/resources/catalogos/retenciones/internog10.xsd", "http://tempuri.org/internog10");
+        private namespaces nsInternog10 = new namespaces("retenciones", "http://www.sat.gob.mx/esquemas/retencionpago/1", "http://www.sat.gob.mx/esquemas/retencionpago/1/retencionpagov1.xsd");
         private namespaces nsInternog20 = new namespaces("retenciones", "http://www.sat.gob.mx/esquemas/retencionpago/2", "http://www.sat.gob.mx/esquemas/retencionpago/2/retencionpagov2.xsd");
         private List<namespaces> nsAdicionales = new List<namespaces>();
         
 
-        private namespaces nsPlataformasTecnologicas10 = new namespaces("plataformasTecnologicas10", "http://www.sat.gob.mx/PlataformasTecnologicas", "http://www.sat.gob.mx/sitio_internet/cfd/PlataformasTecnologicas/PlataformasTecnologicas.xsd");
+        private namespaces nsPlataformasTecnologicas10 = new namespaces("plataformasTecnologicas", "http://www.sat.gob.mx/esquemas/retencionpago/1/PlataformasTecnologicas10", "http://www.sat.gob.mx/esquemas/retencionpago/1/PlataformasTecnologicas10 http://www.sat.gob.mx/esquemas/retencionpago/1/PlataformasTecnologicas10/ServiciosPlataformasTecnologicas10.xsd");
         public enum tipoPago { Definitivo, Provisional }
         public enum tipoTasaOCuota { IVA_16, IVA_8}
 
@@ -409,8 +409,9 @@ namespace MiteRia.ClasesRetenciones
                 // Agregar el espacio de nombres que ya conocemos
                 nsmgr.AddNamespace(nsInternog10.Prefijo, nsInternog10.UrlNS);
                 nsmgr.AddNamespace(nsPlataformasTecnologicas10.Prefijo, nsPlataformasTecnologicas10.UrlNS);
+                nsmgr.AddNamespace("tfd", "http://www.sat.gob.mx/TimbreFiscalDigital");
                 // Guardamos la raiz de nuestro XML.
-                string lRaiz = lDocumento.DocumentElement.Attributes["schemaLocation"].Value.ToString();
+                string lRaiz = lDocumento.DocumentElement.Attributes["xsi:schemaLocation"].Value.ToString();
 
                 bool existeTag = lDocumento.DocumentElement.SelectNodes(@"//tfd:TimbreFiscalDigital", nsmgr).Count > 0;
 
@@ -466,7 +467,7 @@ namespace MiteRia.ClasesRetenciones
         public void Reten_AddNamespace(namespaces ns)
         {
             nsAdicionales.Add(ns);
-            Comprobante10.schemaLocation = Comprobante10.schemaLocation + ns.SchemaLocation;
+            Comprobante10.schemaLocation = Comprobante10.schemaLocation + " " + ns.SchemaLocation;
         }
 
         /// <summary>
@@ -1218,6 +1219,12 @@ namespace MiteRia.ClasesRetenciones
                 lStrError = "";
                 gXmlCreado = true;
             }
+
+            // Los totales se escriben con dos decimales al menos: TaxReportValidator compara su texto con 0.00.
+            this.PlatformServices.TotalIVATrasladado += 0.00m;
+            this.PlatformServices.TotalIVARetenido += 0.00m;
+            this.PlatformServices.TotalISRRetenido += 0.00m;
+            this.PlatformServices.DifIVAEntregadoPrestServ += 0.00m;
 
             ReturnXmlComplemento lReturnXmlComplemento = new ReturnXmlComplemento();
             XmlElement elemento = XmlHelper.CreaComplementoXmlFromObject(this.PlatformServices,
