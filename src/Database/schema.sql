@@ -99,11 +99,15 @@ CREATE TABLE c_RegimenFiscal (
     fecha_fin_de_vigencia DATE NULL
 );
 
+-- formato_de_codigo_postal / formato_de_reg_identidad_tributaria: patrones del SAT (expresiones regulares);
+-- validacion_del_reg_identidad_tributaria: 'Lista del SAT' si el NumRegIdTrib debe estar en lista_reg_identidad_tributaria.
 DROP TABLE IF EXISTS c_Pais;
 CREATE TABLE c_Pais (
     c_Pais VARCHAR(3) NOT NULL PRIMARY KEY,
     descripcion VARCHAR(255) NOT NULL DEFAULT '',
+    formato_de_codigo_postal VARCHAR(255) NULL,
     formato_de_reg_identidad_tributaria VARCHAR(255) NULL,
+    validacion_del_reg_identidad_tributaria VARCHAR(100) NULL,
     agrupaciones VARCHAR(100) NULL,
     fecha_inicio_de_vigencia DATE NOT NULL,
     fecha_fin_de_vigencia DATE NULL
@@ -455,6 +459,24 @@ DROP TABLE IF EXISTS c_TipoJornada;
 CREATE TABLE c_TipoJornada (
     c_TipoJornada VARCHAR(10) NOT NULL PRIMARY KEY,
     descripcion VARCHAR(255) NOT NULL DEFAULT '',
+    fecha_inicio_de_vigencia DATE NOT NULL,
+    fecha_fin_de_vigencia DATE NULL
+);
+
+-- Comercio Exterior: la lista de contribuyentes (registros de identidad tributaria) de los países que la publican.
+DROP TABLE IF EXISTS lista_reg_identidad_tributaria;
+CREATE TABLE lista_reg_identidad_tributaria (
+    num_reg_id_trib VARCHAR(40) NOT NULL,
+    c_Pais VARCHAR(3) NOT NULL,
+    PRIMARY KEY (num_reg_id_trib, c_Pais)
+);
+
+-- unidad_de_medida: la clave de c_UnidadAduana de la unidad de medida de la tarifa (UMT) de la fracción.
+DROP TABLE IF EXISTS c_FraccionArancelaria;
+CREATE TABLE c_FraccionArancelaria (
+    c_FraccionArancelaria VARCHAR(10) NOT NULL PRIMARY KEY,
+    descripcion VARCHAR(500) NOT NULL DEFAULT '',
+    unidad_de_medida VARCHAR(2) NOT NULL,
     fecha_inicio_de_vigencia DATE NOT NULL,
     fecha_fin_de_vigencia DATE NULL
 );

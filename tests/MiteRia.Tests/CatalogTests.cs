@@ -175,15 +175,15 @@ namespace MiteRia.Tests
             Assert.False(catalogs.HasEntries("TX"));
             Assert.True(catalogs.ContainsCode("TX", "USA"));
             Assert.False(catalogs.ContainsCode("AGU", "USA"));
-            Assert.True(catalogs.HasNonZeroCode("001", "AGU"));
-            Assert.False(catalogs.HasNonZeroCode("001", "TX"));
-            Assert.True(catalogs.ExistsByCode("01", "AGU"));
-            Assert.False(catalogs.ExistsByCode("02", "AGU"));
+            Assert.True(catalogs.HasNonZeroCode("01", "AGU"));
+            Assert.False(catalogs.HasNonZeroCode("01", "TX"));
+            Assert.True(catalogs.ExistsByCode("001", "AGU"));
+            Assert.False(catalogs.ExistsByCode("002", "AGU"));
             Assert.True(catalogs.ExistsWithValue("0001", "20000"));
             Assert.False(catalogs.ExistsWithValue("0001", "22000"));
-            Assert.True(catalogs.ExistsWithFilters("20000", "AGU", "001", "01"));
+            Assert.True(catalogs.ExistsWithFilters("20000", "AGU", "01", "001"));
             Assert.True(catalogs.ExistsWithFilters("20000", "AGU", null, null));
-            Assert.False(catalogs.ExistsWithFilters("20000", "AGU", "002", null));
+            Assert.False(catalogs.ExistsWithFilters("20000", "AGU", "02", null));
             Assert.False(catalogs.ExistsWithFilters("22000", "AGU", null, null));
         }
     }

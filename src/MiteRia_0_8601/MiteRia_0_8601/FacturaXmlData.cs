@@ -624,7 +624,7 @@ namespace Validation
                 }
                 else
                 {
-                    errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(453145), receiver.Attributes[StringTable.GetString2(453411)].Value));
+                    errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(453145), receiver.Attributes[StringTable.GetString2(452295)].Value));
                 }
             }
             string regime = receiver.Attributes[StringTable.GetString2(453432)].Value;

@@ -622,7 +622,7 @@ namespace Validation
         }
         public bool ExistsByCode(string numeroPedimento, string codigoRegimen)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_Localidad WHERE c_Localidad = ?Clave AND c_Estado = ?Regimen;";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Municipio WHERE c_Municipio = ?Clave AND c_Estado = ?Regimen;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?Clave", numeroPedimento),
@@ -639,7 +639,7 @@ namespace Validation
         }
         public bool HasNonZeroCode(string clavePedimento, string cveTipoPedimento)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_Municipio WHERE c_Estado = ?CveTipoPedimento AND c_Municipio = ?ClavePedimento;";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Localidad WHERE c_Estado = ?CveTipoPedimento AND c_Localidad = ?ClavePedimento;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?ClavePedimento", clavePedimento),
@@ -684,11 +684,11 @@ namespace Validation
             string query = "SELECT COUNT(*) AS cantidad FROM c_CodigoPostal WHERE c_CodigoPostal = ?ClaveAduana AND c_Estado = ?Impcodigo  ";
             if (!string.IsNullOrEmpty(tipoFactor))
             {
-                query += " AND c_Municipio = ?TipoFactor";
+                query += " AND c_Localidad = ?TipoFactor";
             }
             if (!string.IsNullOrEmpty(tipo))
             {
-                query += " AND c_Localidad = ?Tipo";
+                query += " AND c_Municipio = ?Tipo";
             }
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {

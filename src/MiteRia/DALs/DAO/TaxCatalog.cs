@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Text.RegularExpressions;
 using MySql.Data.MySqlClient;
 
 namespace Validation
@@ -184,14 +185,14 @@ namespace Validation
             return Domicilios.ExistsWithValue(colonia, codigoPostal);
         }
 
-        public bool ExistsByCode(string localidad, string estado)
+        public bool ExistsByCode(string municipio, string estado)
         {
-            return Domicilios.ExistsByCode(localidad, estado);
+            return Domicilios.ExistsByCode(municipio, estado);
         }
 
-        public bool HasNonZeroCode(string municipio, string estado)
+        public bool HasNonZeroCode(string localidad, string estado)
         {
-            return Domicilios.HasNonZeroCode(municipio, estado);
+            return Domicilios.HasNonZeroCode(localidad, estado);
         }
 
         public bool ContainsCode(string estado, string pais)
@@ -199,9 +200,9 @@ namespace Validation
             return Domicilios.ContainsCode(estado, pais);
         }
 
-        public bool ExistsWithFilters(string codigoPostal, string estado, string municipio, string localidad)
+        public bool ExistsWithFilters(string codigoPostal, string estado, string localidad, string municipio)
         {
-            return Domicilios.ExistsWithFilters(codigoPostal, estado, municipio, localidad);
+            return Domicilios.ExistsWithFilters(codigoPostal, estado, localidad, municipio);
         }
 
         public string Resolve(string clave)
@@ -209,29 +210,62 @@ namespace Validation
             throw new NotImplementedException("Jobs: Carta Porte CFDI (AttributeTextFormatter), Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento)");
         }
 
+        // Registro de identidad tributaria: si el país del catálogo c_Pais tiene validación ('Lista del SAT'),
+        // el NumRegIdTrib debe estar en la lista de contribuyentes de ese país.
         public bool IsCodeValid(string numRegIdTrib, string pais)
         {
-            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+            object validacion = ExecuteScalar(
+                "SELECT validacion_del_reg_identidad_tributaria FROM c_Pais WHERE c_Pais = ?pais AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
+                CommandType.Text,
+                new MySqlParameter[] { new MySqlParameter("?pais", pais), new MySqlParameter("?Fecha", validationDate.Date) });
+            if (validacion == null || validacion == DBNull.Value || string.IsNullOrEmpty(validacion.ToString().Trim()))
+            {
+                return true;
+            }
+            object result = ExecuteScalar(
+                "SELECT COUNT(*) FROM lista_reg_identidad_tributaria WHERE num_reg_id_trib = ?numRegIdTrib AND c_Pais = ?pais;",
+                CommandType.Text,
+                new MySqlParameter[] { new MySqlParameter("?numRegIdTrib", numRegIdTrib), new MySqlParameter("?pais", pais) });
+            return result != null && Convert.ToInt16(result) > 0;
         }
 
         public bool MatchesPattern(string numRegIdTrib, string pais, ref string patron)
         {
-            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+            return Domicilios.MatchesPattern(numRegIdTrib, pais, ref patron);
         }
 
+        // Código postal extranjero: el patrón de la columna formato_de_codigo_postal de c_Pais; sin patrón, cualquiera.
         public bool MatchesRule(string codigoPostal, string pais, ref string patron)
         {
-            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+            object result = ExecuteScalar(
+                "SELECT formato_de_codigo_postal FROM c_Pais WHERE c_Pais = ?pais AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
+                CommandType.Text,
+                new MySqlParameter[] { new MySqlParameter("?pais", pais), new MySqlParameter("?Fecha", validationDate.Date) });
+            patron = (result == null || result == DBNull.Value) ? "" : result.ToString().Trim();
+            if (patron == "")
+            {
+                return true;
+            }
+            return Regex.IsMatch(codigoPostal ?? "", "^(" + patron + ")$");
         }
 
         public bool IsValidAt(string fraccionArancelaria, DateTime fecha)
         {
-            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+            object result = ExecuteScalar(
+                "SELECT COUNT(*) FROM c_FraccionArancelaria WHERE c_FraccionArancelaria = ?fraccion AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
+                CommandType.Text,
+                new MySqlParameter[] { new MySqlParameter("?fraccion", fraccionArancelaria), new MySqlParameter("?Fecha", fecha.Date) });
+            return result != null && Convert.ToInt16(result) > 0;
         }
 
+        // La unidad de medida de la tarifa (clave de c_UnidadAduana) que el catálogo c_FraccionArancelaria da a la fracción.
         public bool IsCompatible(string unidadAduana, string fraccionArancelaria)
         {
-            throw new NotImplementedException("Jobs: payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior CFDI (XmlDocumentValidator)");
+            object result = ExecuteScalar(
+                "SELECT COUNT(*) FROM c_FraccionArancelaria WHERE c_FraccionArancelaria = ?fraccion AND unidad_de_medida = ?unidad AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
+                CommandType.Text,
+                new MySqlParameter[] { new MySqlParameter("?fraccion", fraccionArancelaria), new MySqlParameter("?unidad", unidadAduana), new MySqlParameter("?Fecha", validationDate.Date) });
+            return result != null && Convert.ToInt16(result) > 0;
         }
 
         public bool HasSubCodes(string tipoDeServ)

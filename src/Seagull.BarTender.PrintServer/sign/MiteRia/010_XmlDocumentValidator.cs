@@ -692,11 +692,6 @@ namespace Validation
                     && !(lowerBound <= declaredAmount && declaredAmount <= upperBound))
                     res += createStringValidateResult(StringTable.GetString2(375774), string.Format(StringTable.GetString2(426637), amount, lowerBound, upperBound, ratio, lineId));
 
-                if (ratio != 0 && ratio != 1
-                    && (signatureOriginAlgorithm == StringTable.GetString2(165167) || signatureOriginAlgorithm == StringTable.GetString2(295293))
-                    && !(declaredAmount >= lowerBound && declaredAmount <= upperBound))
-                    res += createStringValidateResult(StringTable.GetString2(376015), string.Format(StringTable.GetString2(427433), declaredAmount, amount, lineId, lowerBound, upperBound, ratio));
-
                 if ((hasQuantity || hasMode || hasPrice || lineCount > 1 || itemCount > 1) && extraCount > 0)
                     res += createStringValidateResult(StringTable.GetString2(369390), string.Format(StringTable.GetString2(428505), lineId));
 
