@@ -72,3 +72,4 @@ INSERT IGNORE INTO c_TipoPercepcion (c_TipoPercepcion, descripcion, fecha_inicio
 INSERT IGNORE INTO c_TipoDeduccion (c_TipoDeduccion, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('001', 'Seguridad social', '2017-01-01', NULL);
 INSERT IGNORE INTO c_TipoDeduccion (c_TipoDeduccion, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('002', 'ISR', '2017-01-01', NULL);
 INSERT IGNORE INTO c_TipoOtroPago (c_TipoOtroPago, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('002', 'Subsidio para el empleo (efectivamente entregado al trabajador).', '2017-01-01', NULL);
+INSERT IGNORE INTO c_ClaveProdServ (c_ClaveProdServ, descripcion, incluir_iva_trasladado, incluir_ieps_trasladado, complemento_que_debe_incluir, estimulo_franja_fronteriza, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES ('43211503', 'Computadores notebook', 'SI', 'SI', NULL, 1, '2017-01-01', NULL);
