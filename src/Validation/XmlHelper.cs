@@ -457,9 +457,13 @@ namespace Validation
             return c015d1e8ed5467ff3b0ba5d74240bd077(sello, cadenaOriginal, certificado);
         }
 
+        /// <summary>
+        /// Deja en el comprobante timbrado la declaración Xml de los documentos que se generan (versión 1.0, UTF-8),
+        /// en lugar de la que trae del PAC (standalone="no").
+        /// </summary>
         public static void c6eef7a979c8127ff64be3f6e0cdf5c75(ref XmlDocument documento)
         {
-            throw new NotImplementedException("Jobs: stamp a CFDI with the PAC, recover a stamp, global invoice — and the stand-in PAC in stubs/");
+            ValidarDocumentoXSD(ref documento, Constantes.XmlVersion, Constantes.XmlEncoding);
         }
 
         public static MiteRia.Returns.ReturnXML sellaRetencion(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Retenciones retenciones)
