@@ -58,7 +58,7 @@ namespace Validation {
             }
             if ((xmlDocument.DocumentElement.Attributes[StringTable.GetString2(32464)].Value != StringTable.GetString2(7609))) {
                 throw new System.Exception((StringTable.GetString2(339106) 
-                                + (xmlDocument.DocumentElement.Attributes[StringTable.GetString2(320178)].Value + StringTable.GetString2(232954))));
+                                + (xmlDocument.DocumentElement.Attributes[StringTable.GetString2(32464)].Value + StringTable.GetString2(232954))));
             }
             this.checker = new CatalogRepository(connectionString, System.Convert.ToDateTime(xmlDocument.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
             this.document = xmlDocument;
@@ -74,6 +74,10 @@ namespace Validation {
             this.namespaceManager.AddNamespace(StringTable.GetString2(14147), StringTable.GetString2(14164));
             this.namespaceManager.AddNamespace(StringTable.GetString2(14055), StringTable.GetString2(14066));
             this.namespaceManager.AddNamespace(StringTable.GetString2(16416), StringTable.GetString2(16429));
+            this.namespaceManager.AddNamespace("aerolineas", "http://www.sat.gob.mx/aerolineas");
+            this.namespaceManager.AddNamespace("donat", "http://www.sat.gob.mx/donat");
+            this.namespaceManager.AddNamespace("iedu", "http://www.sat.gob.mx/iedu");
+            this.namespaceManager.AddNamespace("obrasarte", "http://www.sat.gob.mx/arteantiguedades");
         }
         
         public bool TryProcess(ref string result) {
