@@ -1,7 +1,10 @@
 using System;
 using System.Xml;
-using Validation;
+using MiteRia.Returns;
+using MiteRia.Utils;
+using MiteRia.Version4_0;
 using Xunit;
+using static MiteRia.csEnums;
 
 namespace MiteRia.Tests
 {
@@ -13,7 +16,6 @@ namespace MiteRia.Tests
     {
         private const string Nomina12 = "http://www.sat.gob.mx/nomina12";
         private const string Cce11 = "http://www.sat.gob.mx/ComercioExterior11";
-        private const string Cfdi = "http://www.sat.gob.mx/cfd/4";
         private const string Clabe = "012180001183597198";
 
         private static XmlElement El(XmlDocument doc, string prefix, string ns, string name, string[] attrs, params XmlElement[] children)
@@ -70,75 +72,84 @@ namespace MiteRia.Tests
             return cce;
         }
 
-        // CFDI 4.0 written by hand around the complement, as the validators read it after the XSD check.
-        private static XmlDocument Comprobante(string comprobante, string emisor, string receptor, string conceptos, XmlElement complemento)
+        private static CFDI40 Encabezado(decimal subTotal, decimal? descuento, string moneda, decimal? tipoCambio, decimal total, string tipo, string exportacion, string formaPago)
         {
-            var doc = new XmlDocument();
-            doc.LoadXml("<cfdi:Comprobante xmlns:cfdi=\"" + Cfdi + "\" Version=\"4.0\" Fecha=\"2025-05-31T12:00:00\" LugarExpedicion=\"20000\" " + comprobante + ">"
-                + "<cfdi:Emisor " + emisor + " />" + "<cfdi:Receptor " + receptor + " />" + "<cfdi:Conceptos>" + conceptos + "</cfdi:Conceptos>"
-                + "<cfdi:Complemento /></cfdi:Comprobante>");
-            doc.DocumentElement["cfdi:Complemento"].AppendChild(doc.ImportNode(complemento, true));
-            return doc;
+            DateTime fecha = DateTime.Now;
+            fecha = fecha.AddTicks(-(fecha.Ticks % TimeSpan.TicksPerSecond));
+            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, tipo, "1", fecha, formaPago, null, subTotal, descuento, moneda, tipoCambio, total, tipo, exportacion, tipo == "T" ? null : "PUE", "20000", null, TestEnv.CerPath);
+            cfdi.setIdentificacionBralador("usuario", "password", tipoTimbrado.PruebasInternas);
+            cfdi.setEmisor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "601");
+            return cfdi;
         }
 
-        private static XmlDocument Payroll(XmlElement nomina)
+        private static ReturnXML Genera(CFDI40 cfdi, string prefijo, string ns, string xsd, XmlElement complemento)
         {
-            return Comprobante("SubTotal=\"10000.00\" Descuento=\"1500.00\" Moneda=\"MXN\" Total=\"8500.00\" TipoDeComprobante=\"N\" Exportacion=\"01\" MetodoPago=\"PUE\"",
-                "Rfc=\"EKU9003173C9\" Nombre=\"ESCUELA KEMPER URGATE\" RegimenFiscal=\"601\"",
-                "Rfc=\"XOJI740919U48\" Nombre=\"INGRID XODAR JIMENEZ\" DomicilioFiscalReceptor=\"20000\" RegimenFiscalReceptor=\"605\" UsoCFDI=\"CN01\"",
-                "<cfdi:Concepto ClaveProdServ=\"84111505\" Cantidad=\"1\" ClaveUnidad=\"ACT\" Descripcion=\"Pago de nómina\" ValorUnitario=\"10000.00\" Importe=\"10000.00\" Descuento=\"1500.00\" ObjetoImp=\"01\" />",
-                nomina);
+            cfdi.addNamespace(new namespaces(prefijo, ns, ns + " " + xsd));
+            cfdi.addComplementoComprobante(complemento);
+            return cfdi.generaXml(TestEnv.ConnectionString, true);
         }
 
-        private static XmlDocument Export(XmlElement cce, string tipo = "I")
+        // Quincena del 16 al 31 de mayo: percepciones 10000.00, deducciones 1500.00, subsidio causado 0.
+        private static ReturnXML Payroll(XmlElement nomina)
         {
-            return Comprobante("FormaPago=\"03\" SubTotal=\"500.00\" Moneda=\"USD\" TipoCambio=\"20.50\" Total=\"500.00\" TipoDeComprobante=\"" + tipo + "\" Exportacion=\"02\" MetodoPago=\"PUE\"",
-                "Rfc=\"EKU9003173C9\" Nombre=\"ESCUELA KEMPER URGATE\" RegimenFiscal=\"601\"",
-                "Rfc=\"XEXX010101000\" Nombre=\"APPLE INC\" DomicilioFiscalReceptor=\"20000\" ResidenciaFiscal=\"USA\" NumRegIdTrib=\"942404110\" RegimenFiscalReceptor=\"616\" UsoCFDI=\"S01\"",
-                "<cfdi:Concepto ClaveProdServ=\"43211503\" NoIdentificacion=\"LAP-01\" Cantidad=\"1\" ClaveUnidad=\"H87\" Unidad=\"Pieza\" Descripcion=\"Computadora portátil\" ValorUnitario=\"500.00\" Importe=\"500.00\" ObjetoImp=\"02\">"
-                + "<cfdi:Impuestos><cfdi:Traslados><cfdi:Traslado Base=\"500.00\" Impuesto=\"002\" TipoFactor=\"Tasa\" TasaOCuota=\"0.000000\" Importe=\"0.00\" /></cfdi:Traslados></cfdi:Impuestos></cfdi:Concepto>",
-                cce);
+            CFDI40 cfdi = Encabezado(10000.00m, 1500.00m, "MXN", null, 8500.00m, "N", "01", null);
+            cfdi.setReceptor("XOJI740919U48", "INGRID XODAR JIMENEZ", "20000", null, null, "605", "CN01");
+            cfdi.addConcepto("84111505", null, 1m, "ACT", null, "Pago de nómina", 10000.00m, 10000.00m, 1500.00m, "01");
+            return Genera(cfdi, "nomina12", Nomina12, "http://www.sat.gob.mx/sitio_internet/cfd/nomina/nomina12.xsd", nomina);
         }
 
-        private static string Nom(XmlDocument doc)
+        // Venta de una computadora portátil a un residente de Estados Unidos: 500.00 USD con IVA tasa 0.
+        private static ReturnXML Export(XmlElement cce)
         {
-            string errors = "";
-            new ReportValidator(doc, TestEnv.ConnectionString).Validate(ref errors);
-            return errors;
+            CFDI40 cfdi = Encabezado(500.00m, null, "USD", 20.50m, 500.00m, "I", "02", "03");
+            cfdi.setReceptor("XEXX010101000", "APPLE INC", "20000", "USA", "942404110", "616", "S01");
+            int c0 = cfdi.addConcepto("43211503", "LAP-01", 1m, "H87", "Pieza", "Computadora portátil", 500.00m, 500.00m, null, "02");
+            cfdi.addImpTrasladoToConcepto(c0, 500.00m, "002", "Tasa", 0.00m, 0.00m);
+            cfdi.setTotalImpuestos(null, 0.00m);
+            cfdi.addImpTraslado(500.00m, "002", "Tasa", 0.00m, 0.00m);
+            return Genera(cfdi, "cce11", Cce11, "http://www.sat.gob.mx/sitio_internet/cfd/ComercioExterior11/ComercioExterior11.xsd", cce);
         }
 
-        private static string Cce(XmlDocument doc)
+        // Traslado de la misma mercancía, con el emisor como receptor.
+        private static ReturnXML Transfer(XmlElement cce)
         {
-            string errors = "";
-            new XmlDocumentValidator(doc, TestEnv.ConnectionString).Validate(ref errors);
-            return errors;
+            CFDI40 cfdi = Encabezado(0m, null, "XXX", null, 0m, "T", "02", null);
+            cfdi.setReceptor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "20000", null, null, "601", "S01");
+            cfdi.addConcepto("43211503", "LAP-01", 1m, "H87", "Pieza", "Computadora portátil", 0m, 0m, null, "01");
+            cce.RemoveChild(cce["cce11:Receptor"]);
+            return Genera(cfdi, "cce11", Cce11, "http://www.sat.gob.mx/sitio_internet/cfd/ComercioExterior11/ComercioExterior11.xsd", cce);
         }
 
         [Fact]
-        public void PayrollCfdi_OneEmployee_Passes()
+        public void GeneraXml_PayrollCfdi_OneEmployee_PassesTheSatRules()
         {
-            Assert.Equal("", Nom(Payroll(Nomina())));
+            ReturnXML result = Payroll(Nomina());
+            Assert.True(result.IsXMLCreated, result.ErrorDetalle);
+            Assert.Equal(Nomina12, result.XML.DocumentElement["cfdi:Complemento"]["nomina12:Nomina"].NamespaceURI);
         }
 
         [Fact]
-        public void ComercioExteriorCfdi_Exportacion02_Passes()
+        public void GeneraXml_ComercioExteriorCfdi_Exportacion02_PassesTheSatRules()
         {
-            Assert.Equal("", Cce(Export(ComercioExterior())));
+            ReturnXML result = Export(ComercioExterior());
+            Assert.True(result.IsXMLCreated, result.ErrorDetalle);
+            Assert.Equal(Cce11, result.XML.DocumentElement["cfdi:Complemento"]["cce11:ComercioExterior"].NamespaceURI);
         }
 
         [Fact]
         public void Nomina_TotalsClabeAndAntiguedad_AreReported()
         {
-            Assert.Contains("NOM37", Nom(Payroll(Nomina(totalPercepciones: "9000.00"))));
-            Assert.Contains("NOM60", Nom(Payroll(Nomina(clabe: "012180001183597191"))));
-            Assert.Contains("NOM52", Nom(Payroll(Nomina(antiguedad: "P5Y4M0D"))));
+            Assert.Contains("NOM37", Payroll(Nomina(totalPercepciones: "9000.00")).ErrorDetalle);
+            Assert.Contains("NOM60", Payroll(Nomina(clabe: "012180001183597191")).ErrorDetalle);
+            Assert.Contains("NOM52", Payroll(Nomina(antiguedad: "P5Y4M0D")).ErrorDetalle);
+            Assert.Contains("Antigüedad (5 años) no cumple el formato", Payroll(Nomina(antiguedad: "5 años")).ErrorDetalle);
         }
 
         [Fact]
         public void ComercioExterior_PropietarioAndTotalUsd_AreReported()
         {
-            Assert.Contains("CCE117", Cce(Export(ComercioExterior(motivoTraslado: "05"), "T")));
-            Assert.Contains("CCE121", Cce(Export(ComercioExterior(totalUsd: "600.00"))));
+            Assert.Contains("CCE117", Transfer(ComercioExterior(motivoTraslado: "05")).ErrorDetalle);
+            Assert.Contains("CCE121", Export(ComercioExterior(totalUsd: "600.00")).ErrorDetalle);
         }
     }
 }
