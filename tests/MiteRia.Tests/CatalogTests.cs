@@ -159,7 +159,8 @@ namespace MiteRia.Tests
             Assert.False(catalogs.HasMatchingPair("0.160000", "002", "Cuota"));
 
             decimal minimo = -1, maximo = -1;
-            Assert.True(catalogs.TryGetAmounts("001", "Tasa", ref minimo, ref maximo));
+            Assert.False(catalogs.TryGetAmounts("001", "Tasa", ref minimo, ref maximo));
+            Assert.True(catalogs.TryGetAmounts2("001", "Tasa", ref minimo, ref maximo));
             Assert.Equal(0m, minimo);
             Assert.Equal(0.35m, maximo);
             Assert.True(catalogs.TryGetAmounts2("002", "Tasa", ref minimo, ref maximo));
@@ -175,15 +176,15 @@ namespace MiteRia.Tests
             Assert.False(catalogs.HasEntries("TX"));
             Assert.True(catalogs.ContainsCode("TX", "USA"));
             Assert.False(catalogs.ContainsCode("AGU", "USA"));
-            Assert.True(catalogs.HasNonZeroCode("001", "AGU"));
-            Assert.False(catalogs.HasNonZeroCode("001", "TX"));
-            Assert.True(catalogs.ExistsByCode("01", "AGU"));
-            Assert.False(catalogs.ExistsByCode("02", "AGU"));
+            Assert.True(catalogs.HasNonZeroCode("01", "AGU"));
+            Assert.False(catalogs.HasNonZeroCode("01", "TX"));
+            Assert.True(catalogs.ExistsByCode("001", "AGU"));
+            Assert.False(catalogs.ExistsByCode("002", "AGU"));
             Assert.True(catalogs.ExistsWithValue("0001", "20000"));
             Assert.False(catalogs.ExistsWithValue("0001", "22000"));
-            Assert.True(catalogs.ExistsWithFilters("20000", "AGU", "001", "01"));
+            Assert.True(catalogs.ExistsWithFilters("20000", "AGU", "01", "001"));
             Assert.True(catalogs.ExistsWithFilters("20000", "AGU", null, null));
-            Assert.False(catalogs.ExistsWithFilters("20000", "AGU", "002", null));
+            Assert.False(catalogs.ExistsWithFilters("20000", "AGU", "02", null));
             Assert.False(catalogs.ExistsWithFilters("22000", "AGU", null, null));
         }
     }

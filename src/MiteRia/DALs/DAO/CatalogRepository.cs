@@ -459,7 +459,7 @@ namespace Validation
                                                       string formaPagoRequiere)
         {
             const string query =
-                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere;";
+                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere AND traslado = 'Si';";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?codigoActual", formaPagoActual),
@@ -485,7 +485,7 @@ namespace Validation
         public bool TryGetAmounts(string codigoRiesgo, string pedimentoClave, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
-            string query = "SELECT c_TasaOCuota AS minimo, valor_maximo AS maximo FROM c_TasaOCuota WHERE impuesto = ?CodigoRiesgo AND factor = ?ClavePedimento AND rango_o_fijo = 'Rango' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            string query = "SELECT c_TasaOCuota AS minimo, valor_maximo AS maximo FROM c_TasaOCuota WHERE impuesto = ?CodigoRiesgo AND factor = ?ClavePedimento AND rango_o_fijo = 'Rango' AND traslado = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?CodigoRiesgo", codigoRiesgo),
@@ -520,7 +520,7 @@ namespace Validation
                                                       string periodoRequiere)
         {
             const string query =
-                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere;";
+                "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere AND retencion = 'Si';";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?codigoActual", periodoActual),
@@ -546,7 +546,7 @@ namespace Validation
         public bool TryGetAmounts2(string pedimentoClave, string cveTipoPedimento, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
-            string query = "Select c_TasaOCuota AS tolerancia_inferior, valor_maximo AS tolerancia_superior from  c_TasaOCuota where impuesto = ?ClavePedimento and factor = ?CveTipoPedimento and rango_o_fijo = 'Rango' and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
+            string query = "Select c_TasaOCuota AS tolerancia_inferior, valor_maximo AS tolerancia_superior from  c_TasaOCuota where impuesto = ?ClavePedimento and factor = ?CveTipoPedimento and rango_o_fijo = 'Rango' and retencion = 'Si' and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?ClavePedimento", pedimentoClave),
@@ -622,7 +622,7 @@ namespace Validation
         }
         public bool ExistsByCode(string numeroPedimento, string codigoRegimen)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_Localidad WHERE c_Localidad = ?Clave AND c_Estado = ?Regimen;";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Municipio WHERE c_Municipio = ?Clave AND c_Estado = ?Regimen;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?Clave", numeroPedimento),
@@ -639,7 +639,7 @@ namespace Validation
         }
         public bool HasNonZeroCode(string clavePedimento, string cveTipoPedimento)
         {
-            const string query = "SELECT COUNT(*) AS cantidad FROM c_Municipio WHERE c_Estado = ?CveTipoPedimento AND c_Municipio = ?ClavePedimento;";
+            const string query = "SELECT COUNT(*) AS cantidad FROM c_Localidad WHERE c_Estado = ?CveTipoPedimento AND c_Localidad = ?ClavePedimento;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
                                                                        new MySqlParameter("?ClavePedimento", clavePedimento),
@@ -684,11 +684,11 @@ namespace Validation
             string query = "SELECT COUNT(*) AS cantidad FROM c_CodigoPostal WHERE c_CodigoPostal = ?ClaveAduana AND c_Estado = ?Impcodigo  ";
             if (!string.IsNullOrEmpty(tipoFactor))
             {
-                query += " AND c_Municipio = ?TipoFactor";
+                query += " AND c_Localidad = ?TipoFactor";
             }
             if (!string.IsNullOrEmpty(tipo))
             {
-                query += " AND c_Localidad = ?Tipo";
+                query += " AND c_Municipio = ?Tipo";
             }
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
