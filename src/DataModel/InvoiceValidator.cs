@@ -225,99 +225,70 @@ namespace Validation
 
 		private void ValidateQuantityDetails(XmlNode node, int quantityDecimals)
 		{
-			string taxCode;
-			string factorType;
-			string rateText;
+			ValidateConceptTaxes(node, StringTable.GetString2(296270), true);
+		}
+
+		private void ValidateNodeDetails(XmlNode node)
+		{
+			ValidateConceptTaxes(node, StringTable.GetString2(296361), false);
+		}
+
+		// Traslados (CFDI40175 a CFDI40180) o Retenciones (CFDI40181 a CFDI40185) de un concepto.
+		private void ValidateConceptTaxes(XmlNode node, string xpath, bool traslado)
+		{
+			string tipo = traslado ? "Traslado" : "Retención";
 			decimal minRate = 0m;
 			decimal maxRate = 0m;
 			decimal lowerBound = 0m;
 			decimal upperBound = 0m;
 
-			foreach (XmlNode tax in node.SelectNodes(StringTable.GetString2(296270), namespaceManager))
+			foreach (XmlNode tax in node.SelectNodes(xpath, namespaceManager))
 			{
-				taxCode = GetAttributeValue(tax, StringTable.GetString2(112093));
-				factorType = GetAttributeValue(tax, StringTable.GetString2(112110));
-				rateText = GetAttributeValue(tax, StringTable.GetString2(112131));
+				string taxCode = GetAttributeValue(tax, StringTable.GetString2(112093));
+				string factorType = GetAttributeValue(tax, StringTable.GetString2(112110));
+				string rateText = GetAttributeValue(tax, StringTable.GetString2(112131));
+				string baseText = GetAttributeValue(tax, StringTable.GetString2(112427));
 
-				if (!(Convert.ToDecimal(GetAttributeValue(tax, StringTable.GetString2(112427))) > 0m))
+				if (!(Convert.ToDecimal(baseText) > 0m))
 				{
-					report += BuildLabel("CFDI40175", string.Format("El valor del campo Base que corresponde a Traslado debe ser mayor que cero, se registró: {0}.", GetAttributeValue(tax, StringTable.GetString2(112427))));
+					report += BuildLabel(traslado ? "CFDI40175" : "CFDI40181", string.Format("El valor del campo Base que corresponde a {0} debe ser mayor que cero, se registró: {1}.", tipo, baseText));
 				}
 
-				if (!checker.HasSegment(taxCode, CatalogRepository.Segment.Start))
+				if (!checker.HasSegment(taxCode, traslado ? CatalogRepository.Segment.Start : CatalogRepository.Segment.End))
 				{
-					report += BuildLabel("CFDI40176", string.Format("El valor del campo Impuesto ({0}) que corresponde a Traslado no contiene un valor del catálogo c_Impuesto que admita traslado.", taxCode));
+					report += BuildLabel(traslado ? "CFDI40176" : "CFDI40182", string.Format("El valor del campo Impuesto ({0}) que corresponde a {1} no contiene un valor del catálogo c_Impuesto que admita {2}.", taxCode, tipo, tipo.ToLowerInvariant()));
 				}
 
 				if (factorType == StringTable.GetString2(112832))
 				{
-					if (rateText != null || HasAttribute(tax, StringTable.GetString2(112152)))
+					if (!traslado)
+					{
+						report += BuildLabel("CFDI40183", string.Format("El valor del campo TipoFactor que corresponde a Retención debe ser distinto de {0}.", factorType));
+					}
+					else if (rateText != null || HasAttribute(tax, StringTable.GetString2(112152)))
 					{
 						report += BuildLabel("CFDI40177", string.Format("Si el valor registrado en el campo TipoFactor que corresponde a Traslado es {0}, no se deben registrar los campos TasaOCuota ni Importe.", factorType));
 					}
 					continue;
 				}
 
-				if (rateText == null || !HasAttribute(tax, StringTable.GetString2(112152)))
+				if (traslado && (rateText == null || !HasAttribute(tax, StringTable.GetString2(112152))))
 				{
 					report += BuildLabel("CFDI40178", string.Format("Si el valor registrado en el campo TipoFactor que corresponde a Traslado es {0}, es obligatorio registrar los campos TasaOCuota e Importe.", factorType));
 					continue;
 				}
 
-				if (!checker.ExistsForPair(rateText, taxCode, factorType)
-					&& !(checker.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate) && minRate <= Convert.ToDecimal(rateText) && Convert.ToDecimal(rateText) <= maxRate))
+				bool enCatalogo = traslado ? checker.ExistsForPair(rateText, taxCode, factorType) : checker.HasMatchingPair(rateText, taxCode, factorType);
+				if (!enCatalogo
+					&& !((traslado ? checker.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate) : checker.TryGetAmounts2(taxCode, factorType, ref minRate, ref maxRate))
+						&& minRate <= Convert.ToDecimal(rateText) && Convert.ToDecimal(rateText) <= maxRate))
 				{
-					report += BuildLabel("CFDI40179", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a Traslado no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType));
+					report += BuildLabel(traslado ? "CFDI40179" : "CFDI40184", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a {3} no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType, tipo));
 				}
 
 				if (!IsTaxAmountWithinBounds(tax, ref lowerBound, ref upperBound))
 				{
-					report += BuildLabel("CFDI40180", string.Format("El valor del campo Importe ({0}) que corresponde a Traslado no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound));
-				}
-			}
-		}
-
-		private void ValidateNodeDetails(XmlNode node)
-		{
-			string taxCode;
-			string factorType;
-			string rateText;
-			decimal minRate = 0m;
-			decimal maxRate = 0m;
-			decimal lowerBound = 0m;
-			decimal upperBound = 0m;
-
-			foreach (XmlNode tax in node.SelectNodes(StringTable.GetString2(296361), namespaceManager))
-			{
-				taxCode = GetAttributeValue(tax, StringTable.GetString2(112093));
-				factorType = GetAttributeValue(tax, StringTable.GetString2(112110));
-				rateText = GetAttributeValue(tax, StringTable.GetString2(112131));
-
-				if (!(Convert.ToDecimal(GetAttributeValue(tax, StringTable.GetString2(112427))) > 0m))
-				{
-					report += BuildLabel("CFDI40181", string.Format("El valor del campo Base que corresponde a Retención debe ser mayor que cero, se registró: {0}.", GetAttributeValue(tax, StringTable.GetString2(112427))));
-				}
-
-				if (!checker.HasSegment(taxCode, CatalogRepository.Segment.End))
-				{
-					report += BuildLabel("CFDI40182", string.Format("El valor del campo Impuesto ({0}) que corresponde a Retención no contiene un valor del catálogo c_Impuesto que admita retención.", taxCode));
-				}
-
-				if (factorType == StringTable.GetString2(112832))
-				{
-					report += BuildLabel("CFDI40183", string.Format("El valor del campo TipoFactor que corresponde a Retención debe ser distinto de {0}.", factorType));
-					continue;
-				}
-
-				if (!checker.HasMatchingPair(rateText, taxCode, factorType)
-					&& !(checker.TryGetAmounts2(taxCode, factorType, ref minRate, ref maxRate) && minRate <= Convert.ToDecimal(rateText) && Convert.ToDecimal(rateText) <= maxRate))
-				{
-					report += BuildLabel("CFDI40184", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a Retención no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType));
-				}
-
-				if (!IsTaxAmountWithinBounds(tax, ref lowerBound, ref upperBound))
-				{
-					report += BuildLabel("CFDI40185", string.Format("El valor del campo Importe ({0}) que corresponde a Retención no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound));
+					report += BuildLabel(traslado ? "CFDI40180" : "CFDI40185", string.Format("El valor del campo Importe ({0}) que corresponde a {3} no se encuentra entre el límite inferior {1} y el límite superior {2} permitidos.", GetAttributeValue(tax, StringTable.GetString2(112152)), lowerBound, upperBound, tipo));
 				}
 			}
 		}
