@@ -1115,7 +1115,7 @@ namespace Validation
             }
             return Convert.ToDecimal(result);
         }
-        private object ExecuteScalar(string commandText,
+        internal object ExecuteScalar(string commandText,
                                                 CommandType commandType,
                                                 MySqlParameter[] commandParameters)
         {

@@ -62,15 +62,12 @@ namespace Validation
             ObrasDeArteYAntiguedades = 6
         }
         private Dictionary<CatalogField33, string> catalogTables;
-        private string connectionString = "";
+        // Las consultas van por CatalogRepository, que lee además los catálogos de domicilios (estados, municipios, localidades, colonias y códigos postales).
+        private CatalogRepository repositorio;
         private DateTime validationDate = DateTime.Now.Date;
         public TaxCatalog(string connectionStr, DateTime pFechaValidar)
         {
-            if (string.IsNullOrEmpty(connectionStr))
-            {
-                throw new Exception("Conexion invalida");
-            }
-            connectionString = connectionStr;
+            repositorio = new CatalogRepository(connectionStr, pFechaValidar);
             validationDate = pFechaValidar;
             LoadCatalogTables();
         }
@@ -132,35 +129,12 @@ namespace Validation
                                                      new MySqlParameter("?clave", claveAValidar),
                                                      new MySqlParameter("?Fecha", validationDate.Date)
                                                  };
-            object result = ExecuteScalar(query, CommandType.Text, parameters);
+            object result = repositorio.ExecuteScalar(query, CommandType.Text, parameters);
             if (result != null)
             {
                 return Convert.ToInt16(result) > 0;
             }
             return false;
-        }
-        private object ExecuteScalar(string commandText, CommandType commandType, MySqlParameter[] commandParameters)
-        {
-            object result = null;
-            using (var connection = new MySqlConnection(connectionString))
-            {
-                using (var command = new MySqlCommand(commandText, connection))
-                {
-                    command.CommandType = commandType;
-                    if (commandParameters != null)
-                        command.Parameters.AddRange(commandParameters);
-                    connection.Open();
-                    try
-                    {
-                        result = command.ExecuteScalar();
-                    }
-                    catch (Exception)
-                    {
-                        result = null;
-                    }
-                }
-            }
-            return result;
         }
         public bool Contains(CatalogField33 enumCatalog, string claveAValidar)
         {
@@ -170,46 +144,40 @@ namespace Validation
                 return false;
             }
             string query = string.Format("SELECT COUNT(*) FROM {0} WHERE {0} = ?clave;", tableName);
-            object result = ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?clave", claveAValidar) });
+            object result = repositorio.ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?clave", claveAValidar) });
             return result != null && Convert.ToInt16(result) > 0;
-        }
-
-        // Domicilios: los mismos catálogos de estados, municipios, localidades, colonias y códigos postales que CatalogRepository.
-        private CatalogRepository Domicilios
-        {
-            get { return new CatalogRepository(connectionString, validationDate); }
         }
 
         public bool ExistsWithValue(string colonia, string codigoPostal)
         {
-            return Domicilios.ExistsWithValue(colonia, codigoPostal);
+            return repositorio.ExistsWithValue(colonia, codigoPostal);
         }
 
         public bool ExistsByCode(string municipio, string estado)
         {
-            return Domicilios.ExistsByCode(municipio, estado);
+            return repositorio.ExistsByCode(municipio, estado);
         }
 
         public bool HasNonZeroCode(string localidad, string estado)
         {
-            return Domicilios.HasNonZeroCode(localidad, estado);
+            return repositorio.HasNonZeroCode(localidad, estado);
         }
 
         public bool ContainsCode(string estado, string pais)
         {
-            return Domicilios.ContainsCode(estado, pais);
+            return repositorio.ContainsCode(estado, pais);
         }
 
         public bool ExistsWithFilters(string codigoPostal, string estado, string localidad, string municipio)
         {
-            return Domicilios.ExistsWithFilters(codigoPostal, estado, localidad, municipio);
+            return repositorio.ExistsWithFilters(codigoPostal, estado, localidad, municipio);
         }
 
         // Carta Porte: la columna Contenedor del catálogo c_TipoDeServicio ("1" si el servicio ferroviario lleva contenedores).
         public string Resolve(string clave)
         {
             string query = "SELECT contenedor FROM c_TipoDeServicio WHERE c_TipoDeServicio = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
-            object result = ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?clave", clave), new MySqlParameter("?Fecha", validationDate.Date) });
+            object result = repositorio.ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?clave", clave), new MySqlParameter("?Fecha", validationDate.Date) });
             return result == null || result is DBNull ? "" : Convert.ToInt32(result).ToString();
         }
 
@@ -217,7 +185,7 @@ namespace Validation
         // el NumRegIdTrib debe estar en la lista de contribuyentes de ese país.
         public bool IsCodeValid(string numRegIdTrib, string pais)
         {
-            object validacion = ExecuteScalar(
+            object validacion = repositorio.ExecuteScalar(
                 "SELECT validacion_del_reg_identidad_tributaria FROM c_Pais WHERE c_Pais = ?pais AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
                 CommandType.Text,
                 new MySqlParameter[] { new MySqlParameter("?pais", pais), new MySqlParameter("?Fecha", validationDate.Date) });
@@ -225,7 +193,7 @@ namespace Validation
             {
                 return true;
             }
-            object result = ExecuteScalar(
+            object result = repositorio.ExecuteScalar(
                 "SELECT COUNT(*) FROM lista_reg_identidad_tributaria WHERE num_reg_id_trib = ?numRegIdTrib AND c_Pais = ?pais;",
                 CommandType.Text,
                 new MySqlParameter[] { new MySqlParameter("?numRegIdTrib", numRegIdTrib), new MySqlParameter("?pais", pais) });
@@ -234,13 +202,13 @@ namespace Validation
 
         public bool MatchesPattern(string numRegIdTrib, string pais, ref string patron)
         {
-            return Domicilios.MatchesPattern(numRegIdTrib, pais, ref patron);
+            return repositorio.MatchesPattern(numRegIdTrib, pais, ref patron);
         }
 
         // Código postal extranjero: el patrón de la columna formato_de_codigo_postal de c_Pais; sin patrón, cualquiera.
         public bool MatchesRule(string codigoPostal, string pais, ref string patron)
         {
-            object result = ExecuteScalar(
+            object result = repositorio.ExecuteScalar(
                 "SELECT formato_de_codigo_postal FROM c_Pais WHERE c_Pais = ?pais AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
                 CommandType.Text,
                 new MySqlParameter[] { new MySqlParameter("?pais", pais), new MySqlParameter("?Fecha", validationDate.Date) });
@@ -254,7 +222,7 @@ namespace Validation
 
         public bool IsValidAt(string fraccionArancelaria, DateTime fecha)
         {
-            object result = ExecuteScalar(
+            object result = repositorio.ExecuteScalar(
                 "SELECT COUNT(*) FROM c_FraccionArancelaria WHERE c_FraccionArancelaria = ?fraccion AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
                 CommandType.Text,
                 new MySqlParameter[] { new MySqlParameter("?fraccion", fraccionArancelaria), new MySqlParameter("?Fecha", fecha.Date) });
@@ -264,7 +232,7 @@ namespace Validation
         // La unidad de medida de la tarifa (clave de c_UnidadAduana) que el catálogo c_FraccionArancelaria da a la fracción.
         public bool IsCompatible(string unidadAduana, string fraccionArancelaria)
         {
-            object result = ExecuteScalar(
+            object result = repositorio.ExecuteScalar(
                 "SELECT COUNT(*) FROM c_FraccionArancelaria WHERE c_FraccionArancelaria = ?fraccion AND unidad_de_medida = ?unidad AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);",
                 CommandType.Text,
                 new MySqlParameter[] { new MySqlParameter("?fraccion", fraccionArancelaria), new MySqlParameter("?unidad", unidadAduana), new MySqlParameter("?Fecha", validationDate.Date) });
@@ -274,7 +242,7 @@ namespace Validation
         public bool HasSubCodes(string tipoDeServ)
         {
             const string query = "SELECT COUNT(*) FROM c_SubTipoServ WHERE tipo_de_serv = ?tipo AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
-            object result = ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?tipo", tipoDeServ), new MySqlParameter("?Fecha", validationDate.Date) });
+            object result = repositorio.ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?tipo", tipoDeServ), new MySqlParameter("?Fecha", validationDate.Date) });
             return result != null && Convert.ToInt16(result) > 0;
         }
 
@@ -287,7 +255,7 @@ namespace Validation
                                                      new MySqlParameter("?tipo", tipoDeServ),
                                                      new MySqlParameter("?Fecha", validationDate.Date)
                                                  };
-            object result = ExecuteScalar(query, CommandType.Text, parameters);
+            object result = repositorio.ExecuteScalar(query, CommandType.Text, parameters);
             return result != null && Convert.ToInt16(result) > 0;
         }
 
@@ -302,7 +270,7 @@ namespace Validation
                                                      new MySqlParameter("?ejercicio", ejercicio),
                                                      new MySqlParameter("?base", baseImporte)
                                                  };
-            return LeeTasa(ExecuteScalar(query, CommandType.Text, parameters), ref tasa);
+            return LeeTasa(repositorio.ExecuteScalar(query, CommandType.Text, parameters), ref tasa);
         }
 
         // Tasa de retención del tipo de servicio (impuesto) vigente en la fecha (aaaammdd) para el ejercicio y el importe base.
@@ -316,7 +284,7 @@ namespace Validation
                                                      new MySqlParameter("?base", baseImporte),
                                                      new MySqlParameter("?Fecha", new DateTime(fecha / 10000, fecha / 100 % 100, fecha % 100))
                                                  };
-            return LeeTasa(ExecuteScalar(query, CommandType.Text, parameters), ref tasa);
+            return LeeTasa(repositorio.ExecuteScalar(query, CommandType.Text, parameters), ref tasa);
         }
 
         private static bool LeeTasa(object result, ref decimal tasa)
