@@ -21,14 +21,7 @@ namespace Validation
         private static readonly Regex uuid = Patron(PatronUuid);
         private static readonly Regex idDocumento = Patron("(" + PatronUuid + ")|([0-9]{3}-[0-9]{2}-[0-9]{9})");
         private static readonly Regex codigoPostal = Patron("[0-9]{5}");
-        private static readonly Regex serie = Patron("[^|]{1,25}");
-        private static readonly Regex folio = Patron("[^|]{1,40}");
-        private static readonly Regex condicionesDePago = Patron("[^|]{1,1000}");
         private static readonly Regex confirmacion = Patron("[0-9a-zA-Z]{5}");
-        private static readonly Regex nombre = Patron("[^|]{1,254}");
-        private static readonly Regex noIdentificacion = Patron("[^|]{1,100}");
-        private static readonly Regex unidad = Patron("[^|]{1,20}");
-        private static readonly Regex descripcion = Patron("[^|]{1,1000}");
         private static readonly Regex cuentaPredial33 = Patron("[0-9]{1,150}");
         private static readonly Regex cuentaPredial40 = Patron("[0-9a-zA-Z]{1,150}");
         private static readonly Regex numeroPedimento = Patron("[0-9]{2}  [0-9]{2}  [0-9]{4}  [0-9]{7}");
@@ -37,8 +30,6 @@ namespace Validation
         private static readonly Regex cantidadAduana = Patron("[0-9]{1,14}(\\.[0-9]{1,3})?");
         private static readonly Regex numero = Patron("[0-9]+");
         private static readonly Regex numParcialidad = Patron("[1-9][0-9]{0,2}");
-        private static readonly Regex numOperacion = Patron("[^|]{1,100}");
-        private static readonly Regex nomBancoOrdExt = Patron("[^|]{1,300}");
         private static readonly Regex cuentaBancaria = Patron("[A-Z0-9_]{10,50}");
         private static readonly Regex antiguedadSemanas = Patron("P(([1-9][0-9]{0,3})|0)W");
         private static readonly Regex antiguedadFecha = Patron("P([1-9][0-9]?Y)?(([1-9]|1[012])M)?(0|[1-9]|[12][0-9]|3[01])D");
@@ -52,6 +43,12 @@ namespace Validation
         private static bool Cumple(Regex patron, string valor)
         {
             return valor != null && patron.IsMatch(valor);
+        }
+
+        /// <summary>Texto del SAT sin el carácter |, de 1 a largo caracteres ([^|]{1,largo}).</summary>
+        private static bool EsTexto(string valor, int largo)
+        {
+            return !string.IsNullOrEmpty(valor) && valor.Length <= largo && valor.IndexOf('|') < 0;
         }
 
         /// <summary>RFC de persona física o moral, incluidos los genéricos (t_RFC).</summary>
@@ -95,17 +92,17 @@ namespace Validation
 
         public static bool IsValidSerie(string valor)
         {
-            return Cumple(serie, valor);
+            return EsTexto(valor, 25);
         }
 
         public static bool IsValidFolio(string valor)
         {
-            return Cumple(folio, valor);
+            return EsTexto(valor, 40);
         }
 
         public static bool IsValidCondicionesDePago(string valor)
         {
-            return Cumple(condicionesDePago, valor);
+            return EsTexto(valor, 1000);
         }
 
         public static bool IsValidConfirmacion(string valor)
@@ -116,22 +113,22 @@ namespace Validation
         /// <summary>Nombre o razón social (Emisor, Receptor, ACuentaTerceros).</summary>
         public static bool IsValidName(string valor)
         {
-            return Cumple(nombre, valor);
+            return EsTexto(valor, 254);
         }
 
         public static bool IsValidNoIdentificacion(string valor)
         {
-            return Cumple(noIdentificacion, valor);
+            return EsTexto(valor, 100);
         }
 
         public static bool IsValidUnidad(string valor)
         {
-            return Cumple(unidad, valor);
+            return EsTexto(valor, 20);
         }
 
         public static bool IsValidDescripcion(string valor)
         {
-            return Cumple(descripcion, valor);
+            return EsTexto(valor, 1000);
         }
 
         /// <summary>Número de cuenta predial del CFDI 3.3 (sólo dígitos).</summary>
@@ -182,12 +179,12 @@ namespace Validation
 
         public static bool IsValidOperationNumber(string valor)
         {
-            return Cumple(numOperacion, valor);
+            return EsTexto(valor, 100);
         }
 
         public static bool IsValidForeignBankName(string valor)
         {
-            return Cumple(nomBancoOrdExt, valor);
+            return EsTexto(valor, 300);
         }
 
         /// <summary>Cuenta bancaria de Pagos (CtaOrdenante, CtaBeneficiario).</summary>
