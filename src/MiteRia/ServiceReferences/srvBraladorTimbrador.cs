@@ -48,7 +48,7 @@ namespace MiteRia.srvBraladorTimbrador
     public partial class BRALADORClient : ClientBase<BRALADOR>, BRALADOR
     {
         public BRALADORClient() :
-                base(BRALADORClient.GetBindingForEndpoint(BRALADORClient.GetDefaultEndpointAddress()), BRALADORClient.GetDefaultEndpointAddress())
+                base(BRALADORClient.GetBindingForEndpoint(), BRALADORClient.GetDefaultEndpointAddress())
         {
         }
 
@@ -72,15 +72,13 @@ namespace MiteRia.srvBraladorTimbrador
             return base.Channel.getXML(usuario, password, hash);
         }
 
-        private static System.ServiceModel.Channels.Binding GetBindingForEndpoint(EndpointAddress address)
+        private static System.ServiceModel.Channels.Binding GetBindingForEndpoint()
         {
             BasicHttpBinding result = new BasicHttpBinding();
             result.MaxBufferSize = int.MaxValue;
             result.MaxReceivedMessageSize = int.MaxValue;
             result.ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max;
             result.AllowCookies = true;
-            if (address.Uri.Scheme == Uri.UriSchemeHttps)
-                result.Security.Mode = BasicHttpSecurityMode.Transport;
             return result;
         }
 
