@@ -44,6 +44,25 @@ namespace MiteRia.Complementos.cartaporte10
         [XmlAttribute] public string CveTransporte { get; set; }
     }
 
+    /// <summary>
+    /// Domicilio de las figuras de transporte: el mismo tipo t_Domicilio en Operador, Propietario, Arrendatario y Notificado.
+    /// </summary>
+    [Serializable]
+    [XmlType(Namespace = "http://www.sat.gob.mx/CartaPorte")]
+    public abstract class CartaPorteDomicilio
+    {
+        [XmlAttribute] public string Calle { get; set; }
+        [XmlAttribute] public string NumeroExterior { get; set; }
+        [XmlAttribute] public string NumeroInterior { get; set; }
+        [XmlAttribute] public string Colonia { get; set; }
+        [XmlAttribute] public string Localidad { get; set; }
+        [XmlAttribute] public string Referencia { get; set; }
+        [XmlAttribute] public string Municipio { get; set; }
+        [XmlAttribute] public string Estado { get; set; }
+        [XmlAttribute] public string Pais { get; set; }
+        [XmlAttribute] public string CodigoPostal { get; set; }
+    }
+
     [Serializable]
     [XmlType(AnonymousType = true, Namespace = "http://www.sat.gob.mx/CartaPorte")]
     public sealed class CartaPorteFiguraTransporteOperadoresOperador
@@ -59,18 +78,8 @@ namespace MiteRia.Complementos.cartaporte10
 
     [Serializable]
     [XmlType(AnonymousType = true, Namespace = "http://www.sat.gob.mx/CartaPorte")]
-    public sealed class CartaPorteFiguraTransporteOperadoresOperadorDomicilio
+    public sealed class CartaPorteFiguraTransporteOperadoresOperadorDomicilio : CartaPorteDomicilio
     {
-        [XmlAttribute] public string Calle { get; set; }
-        [XmlAttribute] public string NumeroExterior { get; set; }
-        [XmlAttribute] public string NumeroInterior { get; set; }
-        [XmlAttribute] public string Colonia { get; set; }
-        [XmlAttribute] public string Localidad { get; set; }
-        [XmlAttribute] public string Referencia { get; set; }
-        [XmlAttribute] public string Municipio { get; set; }
-        [XmlAttribute] public string Estado { get; set; }
-        [XmlAttribute] public string Pais { get; set; }
-        [XmlAttribute] public string CodigoPostal { get; set; }
     }
 
     [Serializable]
@@ -87,18 +96,8 @@ namespace MiteRia.Complementos.cartaporte10
 
     [Serializable]
     [XmlType(AnonymousType = true, Namespace = "http://www.sat.gob.mx/CartaPorte")]
-    public sealed class CartaPorteFiguraTransportePropietarioDomicilio
+    public sealed class CartaPorteFiguraTransportePropietarioDomicilio : CartaPorteDomicilio
     {
-        [XmlAttribute] public string Calle { get; set; }
-        [XmlAttribute] public string NumeroExterior { get; set; }
-        [XmlAttribute] public string NumeroInterior { get; set; }
-        [XmlAttribute] public string Colonia { get; set; }
-        [XmlAttribute] public string Localidad { get; set; }
-        [XmlAttribute] public string Referencia { get; set; }
-        [XmlAttribute] public string Municipio { get; set; }
-        [XmlAttribute] public string Estado { get; set; }
-        [XmlAttribute] public string Pais { get; set; }
-        [XmlAttribute] public string CodigoPostal { get; set; }
     }
 
     [Serializable]
@@ -115,18 +114,8 @@ namespace MiteRia.Complementos.cartaporte10
 
     [Serializable]
     [XmlType(AnonymousType = true, Namespace = "http://www.sat.gob.mx/CartaPorte")]
-    public sealed class CartaPorteFiguraTransporteArrendatarioDomicilio
+    public sealed class CartaPorteFiguraTransporteArrendatarioDomicilio : CartaPorteDomicilio
     {
-        [XmlAttribute] public string Calle { get; set; }
-        [XmlAttribute] public string NumeroExterior { get; set; }
-        [XmlAttribute] public string NumeroInterior { get; set; }
-        [XmlAttribute] public string Colonia { get; set; }
-        [XmlAttribute] public string Localidad { get; set; }
-        [XmlAttribute] public string Referencia { get; set; }
-        [XmlAttribute] public string Municipio { get; set; }
-        [XmlAttribute] public string Estado { get; set; }
-        [XmlAttribute] public string Pais { get; set; }
-        [XmlAttribute] public string CodigoPostal { get; set; }
     }
 
     [Serializable]
@@ -143,17 +132,7 @@ namespace MiteRia.Complementos.cartaporte10
 
     [Serializable]
     [XmlType(AnonymousType = true, Namespace = "http://www.sat.gob.mx/CartaPorte")]
-    public sealed class CartaPorteFiguraTransporteNotificadoDomicilio
+    public sealed class CartaPorteFiguraTransporteNotificadoDomicilio : CartaPorteDomicilio
     {
-        [XmlAttribute] public string Calle { get; set; }
-        [XmlAttribute] public string NumeroExterior { get; set; }
-        [XmlAttribute] public string NumeroInterior { get; set; }
-        [XmlAttribute] public string Colonia { get; set; }
-        [XmlAttribute] public string Localidad { get; set; }
-        [XmlAttribute] public string Referencia { get; set; }
-        [XmlAttribute] public string Municipio { get; set; }
-        [XmlAttribute] public string Estado { get; set; }
-        [XmlAttribute] public string Pais { get; set; }
-        [XmlAttribute] public string CodigoPostal { get; set; }
     }
 }
