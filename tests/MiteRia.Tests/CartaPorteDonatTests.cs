@@ -41,9 +41,7 @@ namespace MiteRia.Tests
         /// <summary>The traslado CFDI (Moneda XXX, UsoCFDI S01, Receptor = Emisor) carrying the given Carta Porte.</summary>
         public static CFDI40 Build(string connString, string cartaPorte, decimal subTotal = 0m)
         {
-            DateTime fecha = DateTime.Now;
-            fecha = fecha.AddTicks(-(fecha.Ticks % TimeSpan.TicksPerSecond));
-            CFDI40 cfdi = new CFDI40(connString, "CP", "1", fecha, null, null, subTotal, null, "XXX", null, subTotal, "T", "01", null, "20000", null, TestEnv.CerPath);
+            CFDI40 cfdi = new CFDI40(connString, "CP", "1", TestEnv.Ahora(), null, null, subTotal, null, "XXX", null, subTotal, "T", "01", null, "20000", null, TestEnv.CerPath);
             cfdi.setIdentificacionBralador("usuario", "password", tipoTimbrado.PruebasInternas);
             cfdi.setEmisor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "601");
             cfdi.setReceptor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "20000", null, null, "601", "S01");

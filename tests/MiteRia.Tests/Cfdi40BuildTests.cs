@@ -27,9 +27,7 @@ namespace MiteRia.Tests
         /// <summary>The invoice's header only (the CFDI40 constructor): Fecha is now, truncated to seconds.</summary>
         public static CFDI40 Encabezado(string connString, string exportacion = "01")
         {
-            DateTime fecha = DateTime.Now;
-            fecha = fecha.AddTicks(-(fecha.Ticks % TimeSpan.TicksPerSecond));
-            return new CFDI40(connString, "A", "1001", fecha, "03", null, SubTotal, null, "MXN", null, Total, "I", exportacion, "PUE", "20000", null, TestEnv.CerPath);
+            return new CFDI40(connString, "A", "1001", TestEnv.Ahora(), "03", null, SubTotal, null, "MXN", null, Total, "I", exportacion, "PUE", "20000", null, TestEnv.CerPath);
         }
 
         /// <summary>The whole invoice, ready for generaXml; the Bralador identification is for the stand-in PAC.</summary>

@@ -20,9 +20,7 @@ namespace MiteRia.Tests
             string usoCfdi = "G03", decimal valorUnitario = 1000.00m, bool conImpuestos = true, decimal importeIva = 160.00m,
             decimal? retencionIsr = null)
         {
-            DateTime fecha = DateTime.Now;
-            fecha = fecha.AddTicks(-(fecha.Ticks % TimeSpan.TicksPerSecond));
-            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, "A", "1002", fecha, formaPago, null, 1000.00m, null, "MXN", null, total, "I", "01", metodoPago, "20000", null, TestEnv.CerPath);
+            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, "A", "1002", TestEnv.Ahora(), formaPago, null, 1000.00m, null, "MXN", null, total, "I", "01", metodoPago, "20000", null, TestEnv.CerPath);
             cfdi.setIdentificacionBralador("usuario", "password", tipoTimbrado.PruebasInternas);
             cfdi.setEmisor(rfcEmisor, "ESCUELA KEMPER URGATE", "601");
             string domicilio = rfcReceptor.StartsWith("X") ? "20000" : "06600";

@@ -74,9 +74,7 @@ namespace MiteRia.Tests
 
         private static CFDI40 Encabezado(decimal subTotal, decimal? descuento, string moneda, decimal? tipoCambio, decimal total, string tipo, string exportacion, string formaPago)
         {
-            DateTime fecha = DateTime.Now;
-            fecha = fecha.AddTicks(-(fecha.Ticks % TimeSpan.TicksPerSecond));
-            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, tipo, "1", fecha, formaPago, null, subTotal, descuento, moneda, tipoCambio, total, tipo, exportacion, tipo == "T" ? null : "PUE", "20000", null, TestEnv.CerPath);
+            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, tipo, "1", TestEnv.Ahora(), formaPago, null, subTotal, descuento, moneda, tipoCambio, total, tipo, exportacion, tipo == "T" ? null : "PUE", "20000", null, TestEnv.CerPath);
             cfdi.setIdentificacionBralador("usuario", "password", tipoTimbrado.PruebasInternas);
             cfdi.setEmisor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "601");
             return cfdi;

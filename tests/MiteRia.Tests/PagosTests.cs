@@ -18,9 +18,7 @@ namespace MiteRia.Tests
 
         public static CFDI40 Receipt(string connString, decimal subTotal = 0m, string moneda = "XXX")
         {
-            DateTime fecha = DateTime.Now;
-            fecha = fecha.AddTicks(-(fecha.Ticks % TimeSpan.TicksPerSecond));
-            CFDI40 cfdi = new CFDI40(connString, "P", null, fecha, null, null, subTotal, null, moneda, null, 0m, "P", "01", null, "20000", null, TestEnv.CerPath);
+            CFDI40 cfdi = new CFDI40(connString, "P", null, TestEnv.Ahora(), null, null, subTotal, null, moneda, null, 0m, "P", "01", null, "20000", null, TestEnv.CerPath);
             cfdi.setIdentificacionBralador("usuario", "password", tipoTimbrado.PruebasInternas);
             cfdi.setEmisor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "601");
             cfdi.setReceptor(SampleInvoice.RfcReceptor, "BERENICE XIMO QUEZADA", "06600", null, null, "612", "CP01");

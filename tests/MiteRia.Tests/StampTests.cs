@@ -97,8 +97,8 @@ namespace MiteRia.Tests
         [Fact]
         public void DepositaFacturaGlobal_ThenRecuperaTimbreFacturaGlobal_StampsTheGlobalInvoice()
         {
-            DateTime fecha = DateTime.Now;
-            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, "G", "1", fecha.AddTicks(-(fecha.Ticks % TimeSpan.TicksPerSecond)), "01", null,
+            DateTime fecha = TestEnv.Ahora();
+            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, "G", "1", fecha, "01", null,
                 100.00m, null, "MXN", null, 116.00m, "I", "01", "PUE", "20000", null, TestEnv.CerPath);
             cfdi.setIdentificacionBralador(PacSuplente.Usuario, PacSuplente.Password, tipoTimbrado.PruebasInternas);
             cfdi.setInformacionGlobal("01", "12", (short)fecha.Year);

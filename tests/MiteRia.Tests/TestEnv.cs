@@ -16,5 +16,12 @@ namespace MiteRia.Tests
         public static readonly string KeyPath = Path.Combine(DataDir, "csd_EKU9003173C9.key");
         public const string KeyPassword = "12345678a";
         public const string RfcEmisor = "EKU9003173C9";
+
+        /// <summary>The current time to the second, for a document's Fecha.</summary>
+        public static DateTime Ahora()
+        {
+            DateTime ahora = DateTime.Now;
+            return ahora.AddTicks(-(ahora.Ticks % TimeSpan.TicksPerSecond));
+        }
     }
 }
