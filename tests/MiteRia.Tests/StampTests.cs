@@ -12,7 +12,7 @@ namespace MiteRia.Tests
 {
     /// <summary>
     /// The stand-in PAC (stubs/PacStandIn), started once for the whole test run on a free port of 127.0.0.1;
-    /// MITERIA_PAC_URL points tipoTimbrado.PruebasInternas at it.
+    /// MITERIA_PAC_URL points tipoTimbrado.PruebasInternas at it. Every test that reaches the PAC calls Inicia first.
     /// </summary>
     internal static class PacSuplente
     {
@@ -21,14 +21,26 @@ namespace MiteRia.Tests
 
         private static readonly Lazy<ServidorPac> servidor = new Lazy<ServidorPac>(() =>
         {
-            TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
-            libre.Start();
-            int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
-            libre.Stop();
-            ServidorPac pac = new ServidorPac(puerto, Usuario + ":" + Password);
-            pac.Start();
-            Environment.SetEnvironmentVariable("MITERIA_PAC_URL", pac.Url);
-            return pac;
+            // The free port can be taken by another process before the stand-in listens on it: then try another.
+            for (int intento = 1; ; intento++)
+            {
+                TcpListener libre = new TcpListener(IPAddress.Loopback, 0);
+                libre.Start();
+                int puerto = ((IPEndPoint)libre.LocalEndpoint).Port;
+                libre.Stop();
+                ServidorPac pac = new ServidorPac(puerto, Usuario + ":" + Password);
+                try
+                {
+                    pac.Start();
+                }
+                catch (HttpListenerException) when (intento < 5)
+                {
+                    pac.Dispose();
+                    continue;
+                }
+                Environment.SetEnvironmentVariable("MITERIA_PAC_URL", pac.Url);
+                return pac;
+            }
         });
 
         public static void Inicia()
