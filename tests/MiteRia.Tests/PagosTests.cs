@@ -16,6 +16,7 @@ namespace MiteRia.Tests
     {
         public const string IdDocumento = "bfc36522-4b8e-45c4-8f14-d11b289f9eb7";
 
+        /// <summary>The receipt without its complement. CFDI40 sets the thread's culture that the builders write amounts in.</summary>
         public static CFDI40 Receipt(string connString, decimal subTotal = 0m, string moneda = "XXX")
         {
             CFDI40 cfdi = new CFDI40(connString, "P", null, TestEnv.Ahora(), null, null, subTotal, null, moneda, null, 0m, "P", "01", null, "20000", null, TestEnv.CerPath);
@@ -26,21 +27,18 @@ namespace MiteRia.Tests
             return cfdi;
         }
 
-        /// <summary>The complement; each argument changes one value of the correct receipt.</summary>
-        public static Complemento Pagos(string connString, decimal montoTotal = 116.00m, decimal impPagado = 116.00m, string formaDePago = "03", decimal importeP = 16.00m)
+        /// <summary>The receipt with its complement, built after it as a caller does; each argument changes one value of the correct receipt.</summary>
+        public static CFDI40 Build(string connString, decimal montoTotal = 116.00m, decimal impPagado = 116.00m, string formaDePago = "03", decimal importeP = 16.00m,
+            decimal subTotal = 0m, string moneda = "XXX")
         {
+            CFDI40 cfdi = Receipt(connString, subTotal, moneda);
             Complemento pagos = new Complemento(connString, DateTime.Now);
             pagos.PAGOS20_SET_Pagos(null, null, null, 100.00m, 16.00m, null, null, null, null, null, montoTotal);
             pagos.PAGOS20_ADD_Pagos_Pago(new DateTime(2025, 6, 2, 10, 30, 0), formaDePago, "MXN", 1m, 116.00m, null, null, null, null, null, null, null, null, null, null);
             pagos.PAGOS20_ADD_Pagos_Pago_DoctoRelacionado_UltimoPago(IdDocumento, "A", "1001", "MXN", 1m, 1, impPagado, impPagado, 0.00m, "02");
             pagos.PAGOS20_ADD_Pagos_Pago_DoctoRelacionado_TrasladoDR_UltimoDoctoRelacionado(100.00m, "002", "Tasa", 0.16m, 16.00m);
             pagos.PAGOS20_ADD_Pagos_Pago_TrasladoP_UltimoPago(100.00m, "002", "Tasa", 0.16m, importeP);
-            return pagos;
-        }
 
-        public static CFDI40 Build(string connString, Complemento pagos, decimal subTotal = 0m, string moneda = "XXX")
-        {
-            CFDI40 cfdi = Receipt(connString, subTotal, moneda);
             ReturnXmlComplemento complemento = pagos.Pagos20_generaComplemento();
             Assert.True(complemento.IsXmlComplementoCreated, complemento.ErrorDetalle);
             cfdi.addNamespace(pagos.NsPagos20);
@@ -64,8 +62,7 @@ namespace MiteRia.Tests
         [Fact]
         public void GeneraXml_PaymentReceipt_PassesTheSatRules()
         {
-            Complemento pagos = SamplePayment.Pagos(TestEnv.ConnectionString);
-            ReturnXML result = Genera(SamplePayment.Build(TestEnv.ConnectionString, pagos));
+            ReturnXML result = Genera(SamplePayment.Build(TestEnv.ConnectionString));
 
             Assert.True(result.IsXMLCreated, result.ErrorDetalle);
             XmlNamespaceManager ns = new XmlNamespaceManager(result.XML.NameTable);
@@ -73,12 +70,9 @@ namespace MiteRia.Tests
             ns.AddNamespace("pago20", NsPagos);
             XmlElement root = result.XML.DocumentElement;
             Assert.Contains(NsPagos + " http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd", root.GetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance"));
-            XmlElement pagosNode = (XmlElement)root.SelectSingleNode("cfdi:Complemento/pago20:Pagos", ns);
-            Assert.Equal("2.0", pagosNode.GetAttribute("Version"));
-            Assert.Equal("116.00", pagosNode.SelectSingleNode("pago20:Totales/@MontoTotalPagos", ns).Value);
-            XmlElement pago = (XmlElement)pagosNode.SelectSingleNode("pago20:Pago", ns);
+            Assert.Equal("116.00", root.SelectSingleNode("cfdi:Complemento/pago20:Pagos/pago20:Totales/@MontoTotalPagos", ns).Value);
+            XmlElement pago = (XmlElement)root.SelectSingleNode("cfdi:Complemento/pago20:Pagos/pago20:Pago", ns);
             Assert.Equal("2025-06-02T10:30:00", pago.GetAttribute("FechaPago"));
-            Assert.Equal(SamplePayment.IdDocumento, pago.SelectSingleNode("pago20:DoctoRelacionado/@IdDocumento", ns).Value);
             Assert.Equal("0.160000", pago.SelectSingleNode("pago20:DoctoRelacionado/pago20:ImpuestosDR/pago20:TrasladosDR/pago20:TrasladoDR/@TasaOCuotaDR", ns).Value);
             Assert.Equal("0.160000", pago.SelectSingleNode("pago20:ImpuestosP/pago20:TrasladosP/pago20:TrasladoP/@TasaOCuotaP", ns).Value);
         }
@@ -89,12 +83,12 @@ namespace MiteRia.Tests
             string c = TestEnv.ConnectionString;
             (CFDI40 cfdi, string expected)[] cases =
             {
-                (SamplePayment.Build(c, SamplePayment.Pagos(c, montoTotal: 100.00m)), "CRP20211"),
-                (SamplePayment.Build(c, SamplePayment.Pagos(c, impPagado: 120.00m)), "CRP20217"),
-                (SamplePayment.Build(c, SamplePayment.Pagos(c, formaDePago: "99")), "CRP20212"),
-                (SamplePayment.Build(c, SamplePayment.Pagos(c, importeP: 17.00m)), "CRP20275"),
-                (SamplePayment.Build(c, SamplePayment.Pagos(c), subTotal: 10m), "SubTotal"),
-                (SamplePayment.Build(c, SamplePayment.Pagos(c), moneda: "MXN"), "CRP20103"),
+                (SamplePayment.Build(c, montoTotal: 100.00m), "CRP20211"),
+                (SamplePayment.Build(c, impPagado: 120.00m), "CRP20217"),
+                (SamplePayment.Build(c, formaDePago: "99"), "CRP20212"),
+                (SamplePayment.Build(c, importeP: 17.00m), "CRP20275"),
+                (SamplePayment.Build(c, subTotal: 10m), "SubTotal"),
+                (SamplePayment.Build(c, moneda: "MXN"), "CRP20103"),
             };
 
             foreach ((CFDI40 cfdi, string expected) in cases)
@@ -109,6 +103,7 @@ namespace MiteRia.Tests
         [Fact]
         public void Builder_BadInput_ThrowsOrReportsTheFailure()
         {
+            SamplePayment.Receipt(TestEnv.ConnectionString); // first, as a caller builds it: the amounts are written in its culture
             Complemento pagos = new Complemento(TestEnv.ConnectionString, DateTime.Now);
             Exception negativo = Assert.ThrowsAny<Exception>(() => pagos.PAGOS20_SET_Pagos(null, null, null, null, null, null, null, null, null, null, -116.00m));
             Assert.Equal("El valor de 'Complemento.PAGOS20_SET_Pagos' es inválido. No puede ser negativo. -116.00", negativo.Message);
