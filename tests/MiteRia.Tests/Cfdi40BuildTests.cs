@@ -48,6 +48,16 @@ namespace MiteRia.Tests
             cfdi.addImpTraslado(1000.00m, "002", "Tasa", 0.16m, 160.00m);
             return cfdi;
         }
+
+        /// <summary>generaXml, then sellaComprobante with the test CSD (Fecha set to now): the sealed document.</summary>
+        public static XmlDocument Sella(CFDI40 cfdi)
+        {
+            ReturnXML xml = cfdi.generaXml(TestEnv.ConnectionString, false);
+            Assert.True(xml.IsXMLCreated, xml.ErrorDetalle);
+            ReturnXML sellado = cfdi.sellaComprobante(xml.XML, TestEnv.CerPath, TestEnv.KeyPath, TestEnv.KeyPassword, true, true);
+            Assert.True(sellado.IsXMLCreated, sellado.ErrorDetalle);
+            return sellado.XML;
+        }
     }
 
     /// <summary>

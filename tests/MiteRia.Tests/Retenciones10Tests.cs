@@ -1,10 +1,6 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Xml;
-using System.Xml.Xsl;
 using MiteRia.ClasesRetenciones;
 using MiteRia.Returns;
 using Xunit;
@@ -67,17 +63,6 @@ namespace MiteRia.Tests
             return r;
         }
 
-        private static string Cadena(XmlDocument xml)
-        {
-            XslCompiledTransform t = new XslCompiledTransform();
-            t.Load(Path.Combine(AppContext.BaseDirectory, "Resources", "cadenaoriginal_retenciones_10_sat.xslt"));
-            using (StringWriter w = new StringWriter())
-            {
-                t.Transform(xml, null, w);
-                return w.ToString();
-            }
-        }
-
         private static XmlDocument Sella(retencion r)
         {
             ReturnXML xml = r.Reten_GeneraXML(true);
@@ -107,16 +92,12 @@ namespace MiteRia.Tests
 
             XmlElement sealedRoot = sellado.DocumentElement;
             Assert.Equal("30001000000500003416", sealedRoot.GetAttribute("NumCert"));
-            string cadena = Cadena(sellado);
+            string cadena = SelloDigital.Cadena(sellado, "cadenaoriginal_retenciones_10_sat.xslt");
             Assert.Equal("||1.0|R-10|30001000000500003416|2025-06-15T10:30:00|26|Servicios mediante plataformas tecnológicas|EKU9003173C9|ESCUELA KEMPER URGATE"
                 + "|Nacional|XIQB891116QE4|BERENICE XIMO QUEZADA|1|1|2024|1500.00|1500.00|0.00|151.50|1500.00|01|31.50|Pago provisional|240.00|02|120.00|Pago provisional"
                 + "|1.0|04|2|1500.00|240.00|120.00|31.50|120.00|150.00|03|01|01|2024-01-10|1000.00|1000.00|02|0.160000|160.00|100.00"
                 + "|03|01|01|2024-01-20|500.00|500.00|02|0.160000|80.00|50.00||", cadena);
-            using (X509Certificate2 cert = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(sealedRoot.GetAttribute("Cert"))))
-            using (RSA rsa = cert.GetRSAPublicKey())
-            {
-                Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes(cadena), Convert.FromBase64String(sealedRoot.GetAttribute("Sello")), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-            }
+            Assert.True(SelloDigital.Verifica(cadena, sealedRoot.GetAttribute("Sello")));
         }
 
         [Fact]

@@ -1,10 +1,6 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Xml;
-using System.Xml.Xsl;
 using MiteRia.ClasesRetenciones;
 using MiteRia.Returns;
 using MiteRia.ValidacionesRetenciones;
@@ -31,17 +27,6 @@ namespace MiteRia.Tests
             r.Reten20_Set_Totales(1000m, 1000m, 0m, montoTotRet, null, null);
             r.Reten20_Add_ImpRetenidos(1000m, "001", 100m, "02");
             return r;
-        }
-
-        private static string Cadena(XmlDocument xml)
-        {
-            XslCompiledTransform t = new XslCompiledTransform();
-            t.Load(Path.Combine(AppContext.BaseDirectory, "Resources", "cadenaoriginal_retenciones_20_sat.xslt"));
-            using (StringWriter w = new StringWriter())
-            {
-                t.Transform(xml, null, w);
-                return w.ToString();
-            }
         }
 
         private static string Reglas(XmlDocument xml)
@@ -79,14 +64,10 @@ namespace MiteRia.Tests
             Assert.True(sealedXml.IsXMLCreated, sealedXml.ErrorDetalle);
             XmlElement sealedRoot = sealedXml.XML.DocumentElement;
             Assert.Equal("30001000000500003416", sealedRoot.GetAttribute("NoCertificado"));
-            string cadena = Cadena(sealedXml.XML);
+            string cadena = SelloDigital.Cadena(sealedXml.XML, "cadenaoriginal_retenciones_20_sat.xslt");
             Assert.Equal("||2.0|R-100|30001000000500003416|2025-06-15T10:30:00|20000|25|Retención de ISR por otros conceptos|EKU9003173C9|ESCUELA KEMPER URGATE|601"
                 + "|Nacional|XIQB891116QE4|BERENICE XIMO QUEZADA|06600|01|12|2025|1000.00|1000.00|0.00|100.00|1000.00|001|100.00|02||", cadena);
-            using (X509Certificate2 cert = X509CertificateLoader.LoadCertificateFromFile(TestEnv.CerPath))
-            using (RSA rsa = cert.GetRSAPublicKey())
-            {
-                Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes(cadena), Convert.FromBase64String(sealedRoot.GetAttribute("Sello")), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-            }
+            Assert.True(SelloDigital.Verifica(cadena, sealedRoot.GetAttribute("Sello")));
 
             Assert.Equal("", Reglas(sealedXml.XML));
         }

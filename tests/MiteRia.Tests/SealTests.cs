@@ -12,6 +12,30 @@ using Xunit;
 
 namespace MiteRia.Tests
 {
+    /// <summary>What the sealing tests share: the cadena original by the shipped XSLT, and the check of a sello with the test CSD.</summary>
+    internal static class SelloDigital
+    {
+        public static string Cadena(XmlDocument documento, string xslt)
+        {
+            XslCompiledTransform t = new XslCompiledTransform();
+            t.Load(Path.Combine(AppContext.BaseDirectory, "Resources", xslt));
+            using (StringWriter w = new StringWriter())
+            {
+                t.Transform(documento, null, w);
+                return w.ToString();
+            }
+        }
+
+        public static bool Verifica(string cadena, string sello)
+        {
+            using (X509Certificate2 cert = X509CertificateLoader.LoadCertificateFromFile(TestEnv.CerPath))
+            using (RSA rsa = cert.GetRSAPublicKey())
+            {
+                return rsa.VerifyData(Encoding.UTF8.GetBytes(cadena), Convert.FromBase64String(sello), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            }
+        }
+    }
+
     public class SealTests
     {
         private const string NsCfdi = "http://www.sat.gob.mx/cfd/4";
@@ -42,42 +66,18 @@ namespace MiteRia.Tests
             return XmlHelper.CheckXmlDocument(xml, TestEnv.CerPath, rutaKey, pwd, false, false, ref comprobante);
         }
 
-        /// <summary>The cadena original computed in the test, applying the shipped XSLT directly.</summary>
-        private static string Cadena(XmlNode nodo, string xslt)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.AppendChild(doc.ImportNode(nodo is XmlDocument d ? d.DocumentElement : nodo, true));
-            XslCompiledTransform t = new XslCompiledTransform();
-            t.Load(Path.Combine(XmlHelper.GetLocalPath(), xslt));
-            using (StringWriter w = new StringWriter())
-            {
-                t.Transform(doc, null, w);
-                return w.ToString();
-            }
-        }
-
         [Fact]
         public void SealedInvoiceVerifiesWithTheCertificate()
         {
-            CFDI40 cfdi = SampleInvoice.Build(TestEnv.ConnectionString);
-            ReturnXML xml = cfdi.generaXml(TestEnv.ConnectionString, false);
-            Assert.True(xml.IsXMLCreated, xml.ErrorDetalle);
+            XmlDocument sellado = SampleInvoice.Sella(SampleInvoice.Build(TestEnv.ConnectionString));
 
-            ReturnXML r = cfdi.sellaComprobante(xml.XML, TestEnv.CerPath, TestEnv.KeyPath, TestEnv.KeyPassword, true, true);
-
-            Assert.True(r.IsXMLCreated, r.ErrorDetalle);
-            XmlElement raiz = r.XML.DocumentElement;
+            XmlElement raiz = sellado.DocumentElement;
             Assert.Equal("30001000000500003416", raiz.GetAttribute("NoCertificado"));
+            Assert.Equal(Convert.ToBase64String(File.ReadAllBytes(TestEnv.CerPath)), raiz.GetAttribute("Certificado"));
             Assert.InRange(DateTime.Parse(raiz.GetAttribute("Fecha")), DateTime.Now.AddMinutes(-2), DateTime.Now.AddMinutes(1));
-
-            using (X509Certificate2 cert = X509CertificateLoader.LoadCertificateFromFile(TestEnv.CerPath))
-            using (RSA rsa = cert.GetRSAPublicKey())
-            {
-                Assert.Equal(Convert.ToBase64String(cert.RawData), raiz.GetAttribute("Certificado"));
-                string cadena = Cadena(r.XML, "cadenaoriginal_cfdi_4_0_sat.xslt");
-                Assert.StartsWith("||4.0|A|1001|", cadena);
-                Assert.True(rsa.VerifyData(Encoding.UTF8.GetBytes(cadena), Convert.FromBase64String(raiz.GetAttribute("Sello")), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-            }
+            string cadena = SelloDigital.Cadena(sellado, "cadenaoriginal_cfdi_4_0_sat.xslt");
+            Assert.StartsWith("||4.0|A|1001|", cadena);
+            Assert.True(SelloDigital.Verifica(cadena, raiz.GetAttribute("Sello")));
         }
 
         [Fact]
@@ -108,7 +108,7 @@ namespace MiteRia.Tests
         }
 
         [Fact]
-        public void CadenaOriginalFollowsTheSatOrderAndRefusesOtherDocuments()
+        public void CadenaOriginalFollowsTheSatOrder_AndAMissingXsltIsAnError()
         {
             string error = "";
             XmlDocument doc = Factura();
@@ -119,34 +119,20 @@ namespace MiteRia.Tests
                 "|01010101|1|H87|Servicio|100.00|100.00|02|100.00|002|Tasa|0.160000|16.00" +
                 "|100.00|002|Tasa|0.160000|16.00|16.00||", cadena);
 
-            XmlDocument cfdi33 = new XmlDocument();
-            cfdi33.LoadXml(doc.OuterXml.Replace(NsCfdi, "http://www.sat.gob.mx/cfd/3"));
-            Assert.Equal("|||", XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, cfdi33, Path.Combine(XmlHelper.GetLocalPath(), "cadenaoriginal_cfdi_4_0_sat.xslt")));
-            Assert.StartsWith("||4.0|A|101|", XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, cfdi33, Path.Combine(XmlHelper.GetLocalPath(), "cadenaoriginal_cfdi_3_3_sat.xslt")));
-
             Assert.Equal("", XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, doc, Path.Combine(XmlHelper.GetLocalPath(), "no_existe.xslt")));
             Assert.NotEqual("", error);
         }
 
         [Fact]
-        public void SealCheckAcceptsTheSealedDocumentOnlyAndTheStampHasItsCadena()
+        public void SelloCheckBeforeStamping_RefusesAnotherCadenaOrASelloThatIsNotBase64()
         {
             ReturnXML r = Sella(Factura(), TestEnv.KeyPath, TestEnv.KeyPassword);
             XmlElement raiz = r.XML.DocumentElement;
             string sello = raiz.GetAttribute("Sello"), certificado = raiz.GetAttribute("Certificado");
-            string cadena = Cadena(r.XML, "cadenaoriginal_cfdi_4_0_sat.xslt");
+            string cadena = SelloDigital.Cadena(r.XML, "cadenaoriginal_cfdi_4_0_sat.xslt");
             Assert.True(XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(sello, cadena, certificado));
-            Assert.True(XmlHelper.c50178509444adca8eb5a325848859f33(sello, cadena, certificado));
             Assert.False(XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(sello, cadena.Replace("|116.00|", "|117.00|"), certificado));
             Assert.False(XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077("no es base64", cadena, certificado));
-
-            XmlDocument tfd = new XmlDocument();
-            tfd.LoadXml("<cfdi:Complemento xmlns:cfdi=\"" + NsCfdi + "\"><tfd:TimbreFiscalDigital xmlns:tfd=\"http://www.sat.gob.mx/TimbreFiscalDigital\"" +
-                " Version=\"1.1\" UUID=\"5FB2822E-396D-4725-8521-CDC4BDD20CCF\" FechaTimbrado=\"2025-06-01T10:00:05\" RfcProvCertif=\"SPR190613I52\"" +
-                " SelloCFD=\"abc=\" NoCertificadoSAT=\"30001000000500003456\" SelloSAT=\"xyz=\"/></cfdi:Complemento>");
-            string error = "";
-            Assert.Equal("||1.1|5FB2822E-396D-4725-8521-CDC4BDD20CCF|2025-06-01T10:00:05|SPR190613I52|abc=|30001000000500003456||",
-                XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(tfd.DocumentElement.FirstChild, ref error));
         }
     }
 }

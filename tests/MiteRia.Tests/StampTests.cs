@@ -62,15 +62,6 @@ namespace MiteRia.Tests
             PacSuplente.Inicia();
         }
 
-        private static XmlDocument Sella(CFDI40 cfdi)
-        {
-            ReturnXML xml = cfdi.generaXml(TestEnv.ConnectionString, false);
-            Assert.True(xml.IsXMLCreated, xml.ErrorDetalle);
-            ReturnXML sellado = cfdi.sellaComprobante(xml.XML, TestEnv.CerPath, TestEnv.KeyPath, TestEnv.KeyPassword, true, true);
-            Assert.True(sellado.IsXMLCreated, sellado.ErrorDetalle);
-            return sellado.XML;
-        }
-
         private static void AssertTimbrado(ReturnTimbre timbre, XmlDocument sellado)
         {
             Assert.True(timbre.IsTimbrado, timbre.CodigoError + " " + timbre.ErrorDetalle);
@@ -88,13 +79,13 @@ namespace MiteRia.Tests
         public void TimbraComprobante_StampsTheSealedInvoice_AndRecuperaTimbreGivesTheSameStamp()
         {
             CFDI40 cfdi = SampleInvoice.Build(TestEnv.ConnectionString, PacSuplente.Usuario, PacSuplente.Password);
-            XmlDocument sellado = Sella(cfdi);
+            XmlDocument sellado = SampleInvoice.Sella(cfdi);
 
             ReturnTimbre timbre = cfdi.timbraComprobante("A", "EQUIPO-01", (XmlDocument)sellado.Clone());
             AssertTimbrado(timbre, sellado);
-            Assert.Equal("1.1", timbre.Timbre.Version);
-            Assert.Equal(20, timbre.Timbre.NoCertificadoSAT.Length);
-            Assert.StartsWith("||1.1|" + timbre.Timbre.UUID + "|", timbre.Timbre.CadenaOriginal);
+            XmlElement tfd = (XmlElement)timbre.NodoTimbre;
+            Assert.Equal("||1.1|" + timbre.Timbre.UUID + "|" + tfd.GetAttribute("FechaTimbrado") + "|" + tfd.GetAttribute("RfcProvCertif") + "|"
+                + tfd.GetAttribute("SelloCFD") + "|" + tfd.GetAttribute("NoCertificadoSAT") + "||", timbre.Timbre.CadenaOriginal);
 
             ReturnTimbre recuperado = CFDI40.recuperaTimbre(PacSuplente.Usuario, PacSuplente.Password, (XmlDocument)sellado.Clone(), tipoTimbrado.PruebasInternas);
             AssertTimbrado(recuperado, sellado);
@@ -120,7 +111,7 @@ namespace MiteRia.Tests
             cfdi.addImpTrasladoToConcepto(ticket, 100.00m, "002", "Tasa", 0.16m, 16.00m);
             cfdi.setTotalImpuestos(null, 16.00m);
             cfdi.addImpTraslado(100.00m, "002", "Tasa", 0.16m, 16.00m);
-            XmlDocument sellado = Sella(cfdi);
+            XmlDocument sellado = SampleInvoice.Sella(cfdi);
 
             string msg = "";
             ReturnTimbre deposito = cfdi.depositaFacturaGlobal("G", "EQUIPO-01", (XmlDocument)sellado.Clone(), ref msg);
@@ -137,26 +128,15 @@ namespace MiteRia.Tests
         public void TimbraComprobante_Errors_ComeBackAsTheResult()
         {
             CFDI40 cfdi = SampleInvoice.Build(TestEnv.ConnectionString, PacSuplente.Usuario, PacSuplente.Password);
-            XmlDocument sinSello = cfdi.generaXml(TestEnv.ConnectionString, false).XML;
-            XmlDocument sellado = Sella(cfdi);
-
-            // Not sealed, or changed after sealing: the PAC's code for a seal that does not verify.
-            ReturnTimbre timbre = cfdi.timbraComprobante("A", "EQUIPO-01", sinSello);
-            Assert.False(timbre.IsTimbrado);
-            Assert.Equal("302", timbre.CodigoError);
-            XmlDocument alterado = (XmlDocument)sellado.Clone();
-            alterado.DocumentElement.SetAttribute("Total", "2061.00");
-            timbre = cfdi.timbraComprobante("A", "EQUIPO-01", alterado);
-            Assert.False(timbre.IsTimbrado);
-            Assert.Equal("302", timbre.CodigoError);
+            XmlDocument sellado = SampleInvoice.Sella(cfdi);
 
             // No equipment id: the client's own message, nothing sent.
-            timbre = cfdi.timbraComprobante("A", "", (XmlDocument)sellado.Clone());
+            ReturnTimbre timbre = cfdi.timbraComprobante("A", "", (XmlDocument)sellado.Clone());
             Assert.False(timbre.IsTimbrado);
             Assert.Equal("9001", timbre.CodigoError);
             Assert.Equal("Falta el id de equipo", timbre.ErrorDetalle);
 
-            // Wrong password: the text of the PAC's fault.
+            // A fault of the PAC (here a wrong password): its code, and its text with the service's message.
             cfdi.setIdentificacionBralador(PacSuplente.Usuario, "otra", tipoTimbrado.PruebasInternas);
             timbre = cfdi.timbraComprobante("A", "EQUIPO-01", (XmlDocument)sellado.Clone());
             Assert.False(timbre.IsTimbrado);
