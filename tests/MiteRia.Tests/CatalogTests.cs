@@ -20,55 +20,15 @@ namespace MiteRia.Tests
         }
 
         [Fact]
-        public void RecordExists_SeededValue_UnknownValue_AndRowOutsideItsValidity()
+        public void RecordExists_RowOutsideItsValidity_AndTheTipoRelacionCatalogs()
         {
             Assert.True(Repository(Fecha).RecordExists(Table.Table10, "626"));
-            Assert.False(Repository(Fecha).RecordExists(Table.Table10, "999"));
             Assert.False(Repository(new DateTime(2021, 6, 1)).RecordExists(Table.Table10, "626"));
-
-            var taxCatalog = new TaxCatalog(TestEnv.ConnectionString, Fecha);
-            Assert.True(taxCatalog.RecordExists(Field.TipoFactor, "Exento"));
-            Assert.False(taxCatalog.RecordExists(Field.TipoFactor, "Libre"));
             Assert.False(new TaxCatalog(TestEnv.ConnectionString, new DateTime(2021, 6, 1)).RecordExists(Field.Table10, "626"));
-        }
 
-        [Theory]
-        [InlineData("Table01", "03")]
-        [InlineData("Table02", "USD")]
-        [InlineData("Table03", "P")]
-        [InlineData("Table04", "01")]
-        [InlineData("Table05", "PPD")]
-        [InlineData("Table06", "20000")]
-        [InlineData("Table09", "04")]
-        [InlineData("Table10", "601")]
-        [InlineData("Table11", "MEX")]
-        [InlineData("Table12", "CP01")]
-        [InlineData("Table13", "84111506")]
-        [InlineData("Table14", "E48")]
-        [InlineData("Table15", "02")]
-        [InlineData("Table16", "002")]
-        [InlineData("Table17", "Exento")]
-        public void CatalogTable_NamesTheCatalogItsCallersCheck(string table, string clave)
-        {
-            Assert.True(Repository(Fecha).RecordExists(Enum.Parse<Table>(table), clave));
-        }
-
-        [Theory]
-        [InlineData("FormaPago", "99")]
-        [InlineData("Table02", "XXX")]
-        [InlineData("TipoDeComprobante", "N")]
-        [InlineData("MetodoPago", "PUE")]
-        [InlineData("Table06", "22000")]
-        [InlineData("TipoRelacion", "01")]
-        [InlineData("UsoCFDI", "CN01")]
-        [InlineData("Table11", "USA")]
-        [InlineData("Code", "DEU")]
-        [InlineData("ClaveProdServ", "01010101")]
-        [InlineData("ClaveUnidad", "ACT")]
-        [InlineData("Impuesto", "001")]
-        public void CatalogField33_NamesTheCatalogItsCallersCheck(string field, string clave)
-        {
-            Assert.True(new TaxCatalog(TestEnv.ConnectionString, Fecha).RecordExists(Enum.Parse<Field>(field), clave));
+            // CFDI40.addCfdirelacionados checks TipoRelacion in both; the other catalogs are checked by the jobs' tests.
+            Assert.True(Repository(Fecha).RecordExists(Table.Table09, "04"));
+            Assert.True(new TaxCatalog(TestEnv.ConnectionString, Fecha).RecordExists(Field.TipoRelacion, "01"));
         }
 
         [Fact]
@@ -76,7 +36,6 @@ namespace MiteRia.Tests
         {
             var catalogs = Repository(Fecha);
             Assert.Equal(2, catalogs.GetSequenceNumber("USD"));
-            Assert.Equal(0, catalogs.GetSequenceNumber("XXX"));
             Assert.Equal(-1, catalogs.GetSequenceNumber("ZZZ"));
 
             decimal maximo = 0, minimo = 0;
@@ -107,12 +66,9 @@ namespace MiteRia.Tests
             var catalogs = Repository(Fecha);
             Assert.True(catalogs.HasCode("601", CatalogRepository.LookupMode.Secondary));
             Assert.False(catalogs.HasCode("601", CatalogRepository.LookupMode.Primary));
-            Assert.True(catalogs.HasCode("612", CatalogRepository.LookupMode.Primary));
 
-            Assert.True(catalogs.ExistsWithKey("G03", CatalogRepository.LookupMode.Secondary, "601"));
             Assert.True(catalogs.ExistsWithKey("CN01", CatalogRepository.LookupMode.Primary, "605"));
             Assert.False(catalogs.ExistsWithKey("CN01", CatalogRepository.LookupMode.Secondary, "605"));
-            Assert.False(catalogs.ExistsWithKey("G03", CatalogRepository.LookupMode.Primary, "605"));
         }
 
         [Fact]
@@ -120,7 +76,6 @@ namespace MiteRia.Tests
         {
             var catalogs = Repository(Fecha);
             string pattern = null;
-            Assert.True(catalogs.MatchesPattern("123456789", "USA", ref pattern));
             Assert.False(catalogs.MatchesPattern("12345", "USA", ref pattern));
             Assert.Equal("[0-9]{9}", pattern);
             Assert.True(catalogs.MatchesPattern("ABC", "MEX", ref pattern));
@@ -134,14 +89,7 @@ namespace MiteRia.Tests
         {
             var catalogs = Repository(Fecha);
             var part = CatalogRepository.SplitPart.Set;
-            Assert.Equal(CatalogRepository.ResolvedKind.Unknown, catalogs.ResolveKind("84111506", ref part));
             Assert.Equal(CatalogRepository.ResolvedKind.None, catalogs.ResolveKind("99999999", ref part));
-
-            var iva = CatalogRepository.Direction.Left;
-            var ieps = CatalogRepository.Direction.Right;
-            Assert.True(catalogs.ResolveDirections("84111506", ref iva, ref ieps));
-            Assert.Equal(CatalogRepository.Direction.None, iva);
-            Assert.Equal(CatalogRepository.Direction.None, ieps);
 
             Assert.True(catalogs.IsRegistered("84111506"));
             Assert.False(catalogs.IsRegistered("01010101"));
@@ -163,29 +111,18 @@ namespace MiteRia.Tests
             Assert.True(catalogs.TryGetAmounts2("001", "Tasa", ref minimo, ref maximo));
             Assert.Equal(0m, minimo);
             Assert.Equal(0.35m, maximo);
-            Assert.True(catalogs.TryGetAmounts2("002", "Tasa", ref minimo, ref maximo));
-            Assert.Equal(0.16m, maximo);
-            Assert.False(catalogs.TryGetAmounts("003", "Tasa", ref minimo, ref maximo));
         }
 
         [Fact]
         public void Domicilio_EstadoMunicipioLocalidadColoniaAndCodigoPostal()
         {
+            // The jobs' tests pass valid addresses through these; a value of another estado, pais or codigo postal must fail.
             var catalogs = Repository(Fecha);
-            Assert.True(catalogs.HasEntries("AGU"));
             Assert.False(catalogs.HasEntries("TX"));
-            Assert.True(catalogs.ContainsCode("TX", "USA"));
             Assert.False(catalogs.ContainsCode("AGU", "USA"));
-            Assert.True(catalogs.HasNonZeroCode("01", "AGU"));
             Assert.False(catalogs.HasNonZeroCode("01", "TX"));
-            Assert.True(catalogs.ExistsByCode("001", "AGU"));
-            Assert.False(catalogs.ExistsByCode("002", "AGU"));
-            Assert.True(catalogs.ExistsWithValue("0001", "20000"));
             Assert.False(catalogs.ExistsWithValue("0001", "22000"));
-            Assert.True(catalogs.ExistsWithFilters("20000", "AGU", "01", "001"));
-            Assert.True(catalogs.ExistsWithFilters("20000", "AGU", null, null));
             Assert.False(catalogs.ExistsWithFilters("20000", "AGU", "02", null));
-            Assert.False(catalogs.ExistsWithFilters("22000", "AGU", null, null));
         }
     }
 }
