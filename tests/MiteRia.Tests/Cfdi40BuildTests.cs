@@ -124,6 +124,10 @@ namespace MiteRia.Tests
             Exception exportacion = Assert.ThrowsAny<Exception>(() => SampleInvoice.Encabezado(TestEnv.ConnectionString, ""));
             Assert.Equal("El campo Exportacion no puede ir vacio.", exportacion.Message);
 
+            Exception certificado = Assert.ThrowsAny<Exception>(() => new CFDI40(TestEnv.ConnectionString, "A", "1001", TestEnv.Ahora(), "03", null,
+                SampleInvoice.SubTotal, null, "MXN", null, SampleInvoice.Total, "I", "01", "PUE", "20000", null, TestEnv.KeyPath));
+            Assert.Equal("El certificado '" + TestEnv.KeyPath + "' no es un archivo .cer válido del SAT.", certificado.Message);
+
             Exception objetoImp = Assert.ThrowsAny<Exception>(() => cfdi.addConcepto("84111506", null, 1m, "E48", null, "Servicio", 10.00m, 10.00m, null, "09"));
             Assert.Equal("El objeto de impuesto '09' no se encuentran en los catálogos del SAT", objetoImp.Message);
         }
