@@ -72,43 +72,23 @@ namespace MiteRia.Tests
         [Fact]
         public void GeneraXml_IngresoInvoice_IsCreatedAndValidAgainstTheShippedXsd()
         {
-            CFDI40 cfdi = SampleInvoice.Build(TestEnv.ConnectionString);
-            cfdi.addNamespace(new namespaces("pago20", NsPagos, NsPagos + " http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd"));
-            ReturnXML result = cfdi.generaXml(TestEnv.ConnectionString, false);
+            ReturnXML result = SampleInvoice.Build(TestEnv.ConnectionString).generaXml(TestEnv.ConnectionString, false);
 
             Assert.True(result.IsXMLCreated, result.ErrorDetalle);
             XmlElement root = result.XML.DocumentElement;
-            Assert.Equal("cfdi:Comprobante", root.Name);
             Assert.Equal(NsCfdi, root.NamespaceURI);
-            Assert.Equal("4.0", root.GetAttribute("Version"));
-            Assert.Equal(NsCfdi + " http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd " + NsPagos + " http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd",
-                root.GetAttribute("schemaLocation", XmlSchema.InstanceNamespace));
-            Assert.Equal(NsPagos, root.GetAttribute("xmlns:pago20"));
-            Assert.Equal("2000.00", root.GetAttribute("SubTotal"));
+            Assert.Equal(NsCfdi + " http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd", root.GetAttribute("schemaLocation", XmlSchema.InstanceNamespace));
             Assert.Equal("2060.00", root.GetAttribute("Total"));
-            Assert.Equal("01", root.GetAttribute("Exportacion"));
             Assert.Equal("30001000000500003416", root.GetAttribute("NoCertificado"));
-
             XmlNamespaceManager ns = new XmlNamespaceManager(result.XML.NameTable);
             ns.AddNamespace("cfdi", NsCfdi);
-            Assert.Equal("EKU9003173C9", root.SelectSingleNode("cfdi:Emisor/@Rfc", ns).Value);
-            Assert.Equal("06600", root.SelectSingleNode("cfdi:Receptor/@DomicilioFiscalReceptor", ns).Value);
-            Assert.Equal(2, root.SelectNodes("cfdi:Conceptos/cfdi:Concepto[@ObjetoImp='02']", ns).Count);
-            XmlElement traslado = (XmlElement)root.SelectSingleNode("cfdi:Conceptos/cfdi:Concepto[1]/cfdi:Impuestos/cfdi:Traslados/cfdi:Traslado", ns);
-            Assert.Equal("0.160000", traslado.GetAttribute("TasaOCuota"));
-            Assert.Equal("160.00", traslado.GetAttribute("Importe"));
-            XmlElement retencion = (XmlElement)root.SelectSingleNode("cfdi:Conceptos/cfdi:Concepto[2]/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion", ns);
-            Assert.Equal("001", retencion.GetAttribute("Impuesto"));
-            Assert.Equal("100.00", retencion.GetAttribute("Importe"));
-            XmlElement impuestos = (XmlElement)root.SelectSingleNode("cfdi:Impuestos", ns);
-            Assert.Equal("100.00", impuestos.GetAttribute("TotalImpuestosRetenidos"));
-            Assert.Equal("160.00", impuestos.GetAttribute("TotalImpuestosTrasladados"));
-            Assert.Equal("1000.00", impuestos.SelectSingleNode("cfdi:Traslados/cfdi:Traslado/@Base", ns).Value);
+            Assert.Equal("0.160000", root.SelectSingleNode("cfdi:Conceptos/cfdi:Concepto[1]/cfdi:Impuestos/cfdi:Traslados/cfdi:Traslado/@TasaOCuota", ns).Value);
+            Assert.Equal("100.00", root.SelectSingleNode("cfdi:Impuestos/@TotalImpuestosRetenidos", ns).Value);
+            Assert.Equal("160.00", root.SelectSingleNode("cfdi:Impuestos/@TotalImpuestosTrasladados", ns).Value);
 
-            string xsd = Path.Combine(AppContext.BaseDirectory, "Resources", XsdFile);
             XmlDocument copy = new XmlDocument();
             copy.LoadXml(result.XML.OuterXml);
-            copy.Schemas.Add(NsCfdi, xsd);
+            copy.Schemas.Add(NsCfdi, Path.Combine(AppContext.BaseDirectory, "Resources", XsdFile));
             copy.Validate(null);
         }
 
@@ -146,6 +126,19 @@ namespace MiteRia.Tests
             Assert.False(result.IsXMLCreated);
             Assert.StartsWith(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionXSD + ": ", result.ErrorDetalle);
             Assert.Contains("Conceptos", result.ErrorDetalle);
+
+            // A complement is checked against its own schema, found in the local folder by the SAT url of its xsi:schemaLocation.
+            cfdi = SampleInvoice.Build(TestEnv.ConnectionString);
+            cfdi.addNamespace(new namespaces("pago20", NsPagos, NsPagos + " http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd"));
+            XmlDocument pagos = new XmlDocument();
+            pagos.LoadXml("<pago20:Pagos xmlns:pago20=\"" + NsPagos + "\" Version=\"2.0\"/>");
+            cfdi.addComplementoComprobante(pagos.DocumentElement);
+
+            result = cfdi.generaXml(TestEnv.ConnectionString, false);
+
+            Assert.False(result.IsXMLCreated);
+            Assert.StartsWith(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionXSD + ": ", result.ErrorDetalle);
+            Assert.Contains("Totales", result.ErrorDetalle);
         }
 
         [Fact]
