@@ -1,5 +1,4 @@
 using System;
-using System.Xml;
 using MiteRia.Utils;
 using Validation;
 using Xunit;
@@ -18,23 +17,18 @@ namespace MiteRia.Tests
         }
 
         [Fact]
-        public void ZipThenUnzipGivesTheSameXml()
+        public void UnzipOfAnEmptyAnswer_IsAnError()
         {
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml("<cfdi:Comprobante xmlns:cfdi=\"http://www.sat.gob.mx/cfd/4\" Version=\"4.0\"><cfdi:Emisor Rfc=\"EKU9003173C9\"/></cfdi:Comprobante>");
+            // The stamping tests zip every request and unzip every answer; an empty answer is the error left.
             string error = null;
-            XmlDocument back = XmlZipCodec.UnzipXml(XmlZipCodec.ZipXml(doc), ref error);
-            Assert.Null(error);
-            Assert.Equal(doc.OuterXml, back.OuterXml);
-
             Assert.Null(XmlZipCodec.UnzipXml(new byte[0], ref error));
             Assert.Equal("El contenido del Zip recibido está vacío.", error);
         }
 
         [Fact]
-        public void DateDifferenceWritesTheDuration()
+        public void DateDifference_LeavesOutZeroYearsAndMonths()
         {
-            Assert.Equal("P3Y2M0D", new DateDifference(new DateTime(2020, 1, 15), new DateTime(2023, 3, 14)).ToString());
+            // Years and months are taken by the Nómina test's Antigüedad.
             Assert.Equal("P10D", new DateDifference(new DateTime(2024, 2, 1), new DateTime(2024, 2, 10)).ToString());
         }
     }
