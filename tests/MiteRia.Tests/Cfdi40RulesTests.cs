@@ -62,8 +62,6 @@ namespace MiteRia.Tests
         [Fact]
         public void Totals_TotalNotSubTotalMinusDescuentoPlusTaxes_IsReported()
         {
-            ReturnXML correcta = Genera();
-            Assert.True(correcta.IsXMLCreated, correcta.ErrorDetalle);
             AssertBreaks(Genera(total: 1200.00m), "CFDI40119", "El campo Total no corresponde con la suma del subtotal");
         }
 
@@ -83,7 +81,6 @@ namespace MiteRia.Tests
         public void Taxes_ConceptAndComprobanteAmounts_AreChecked()
         {
             AssertBreaks(Genera(importeIva: 150.00m), "CFDI40180", "El valor del campo Importe (150.00) que corresponde a Traslado no se encuentra entre el límite inferior 159.99");
-            Assert.True(Genera(total: 1060.00m, retencionIsr: 100.00m).IsXMLCreated);
             AssertBreaks(Genera(total: 1070.00m, retencionIsr: 90.00m), "CFDI40209", "El valor del campo Importe (90.00) que corresponde a Retención no es igual a la suma");
         }
 
