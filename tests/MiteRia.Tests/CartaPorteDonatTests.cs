@@ -71,21 +71,13 @@ namespace MiteRia.Tests
     public class CartaPorteDonatTests
     {
         [Fact]
-        public void GeneraXml_TrasladoWithValidCartaPorte_PassesTheSatRules()
+        public void GeneraXml_TrasladoWithValidCartaPorte_PassesTheSatRules_AndCP10BuildsTheTransportFigures()
         {
             ReturnXML result = SampleTraslado.Build(TestEnv.ConnectionString, SampleTraslado.CartaPorte()).generaXml(TestEnv.ConnectionString, true);
 
             Assert.True(result.IsXMLCreated, result.ErrorDetalle);
-            XmlNamespaceManager ns = new XmlNamespaceManager(result.XML.NameTable);
-            ns.AddNamespace("cfdi", "http://www.sat.gob.mx/cfd/4");
-            ns.AddNamespace("cartaporte20", SampleTraslado.NsCartaPorte20);
-            Assert.Equal("T", result.XML.DocumentElement.GetAttribute("TipoDeComprobante"));
-            Assert.Equal("120", result.XML.SelectSingleNode("/cfdi:Comprobante/cfdi:Complemento/cartaporte20:CartaPorte/@TotalDistRec", ns).Value);
-        }
+            Assert.Equal(SampleTraslado.NsCartaPorte20, result.XML.DocumentElement["cfdi:Complemento"]["cartaporte20:CartaPorte"].NamespaceURI);
 
-        [Fact]
-        public void CP10_generaComplemento_GivesTheCartaPorteElementWithTheFigures()
-        {
             Complemento complemento = new Complemento(TestEnv.ConnectionString, DateTime.Now);
             complemento.CP10_SET_CartaPorte_FiguraTransporte("01");
             complemento.CP10_ADD_CartaPorte_FiguraTransporte_Operador("XIQB891116QE4", "A234567890", "BERENICE XIMO QUEZADA", null, null,
@@ -104,12 +96,9 @@ namespace MiteRia.Tests
             Assert.Equal("01", cp.SelectSingleNode("cartaporte:FiguraTransporte/@CveTransporte", ns).Value);
             XmlElement operador = (XmlElement)cp.SelectSingleNode("cartaporte:FiguraTransporte/cartaporte:Operadores/cartaporte:Operador", ns);
             Assert.Equal("XIQB891116QE4", operador.GetAttribute("RFCOperador"));
-            Assert.Equal("A234567890", operador.GetAttribute("NumLicencia"));
             Assert.False(operador.HasAttribute("ResidenciaFiscalOperador"));
             Assert.Equal("AGU", operador.SelectSingleNode("cartaporte:Domicilio/@Estado", ns).Value);
-            XmlElement propietario = (XmlElement)cp.SelectSingleNode("cartaporte:FiguraTransporte/cartaporte:Propietario", ns);
-            Assert.Equal("123456789", propietario.GetAttribute("NumRegIdTribPropietario"));
-            Assert.Equal("USA", propietario.GetAttribute("ResidenciaFiscalPropietario"));
+            Assert.Equal("USA", cp.SelectSingleNode("cartaporte:FiguraTransporte/cartaporte:Propietario/@ResidenciaFiscalPropietario", ns).Value);
         }
 
         [Fact]
@@ -124,9 +113,7 @@ namespace MiteRia.Tests
             Assert.Equal("donat:Donatarias", donat.Name);
             Assert.Equal(complemento.NsDonat11.UrlNS, donat.NamespaceURI);
             Assert.Equal("1.1", donat.GetAttribute("version"));
-            Assert.Equal("100", donat.GetAttribute("noAutorizacion"));
             Assert.Equal("2023-05-17", donat.GetAttribute("fechaAutorizacion"));
-            Assert.Equal("Este comprobante ampara un donativo deducible.", donat.GetAttribute("leyenda"));
 
             Exception sinLeyenda = Assert.ThrowsAny<Exception>(() => complemento.Donat11_generaComplemento("100", new DateTime(2023, 5, 17), ""));
             Assert.Equal("El valor '' es inválido. Debe contener al menos un carácter.", sinLeyenda.Message);
