@@ -49,11 +49,7 @@ namespace MiteRia.Tests
 
         private static retencion Build20(string mesFin = "01", decimal monTotServSIVA = 1500.00m, string subTipServ2 = "01")
         {
-            retencion r = new retencion(TestEnv.ConnectionString, new DateTime(2025, 6, 15));
-            r.setIdentificacionBralador(PacSuplente.Usuario, PacSuplente.Password, retencion.tipoTimbrado.PruebasInternas);
-            r.Reten20_Define_Retenciones(TestEnv.CerPath, "P-20", new DateTime(2025, 6, 15, 10, 30, 0), "20000", "26", "Servicios mediante plataformas tecnológicas");
-            r.Reten20_Set_Emisor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "601");
-            r.Reten20_Set_ReceptorNacional("XIQB891116QE4", "BERENICE XIMO QUEZADA", null, "06600");
+            retencion r = SampleRetencion20.Encabezado("P-20", "26", "Servicios mediante plataformas tecnológicas");
             r.Reten20_Set_Periodo("01", mesFin, "2025");
             r.Reten20_Set_Totales(1500.00m, 1500.00m, 0.00m, 151.50m, null, null);
             r.Reten20_Add_ImpRetenidos(1500.00m, "001", 31.50m, "05");
@@ -75,23 +71,16 @@ namespace MiteRia.Tests
         [Fact]
         public void GeneraXml_WithPlataformas_Sella_TheDocumentPassesXsdAndTheSelloVerifies()
         {
-            ReturnXML result = Build10().Reten_GeneraXML(true);
-
-            Assert.True(result.IsXMLCreated, result.ErrorDetalle);
-            XmlElement root = result.XML.DocumentElement;
-            Assert.Equal("retenciones:Retenciones", root.Name);
-            Assert.Equal(NsRetenciones10, root.NamespaceURI);
-            Assert.Equal(NsRetenciones10 + " http://www.sat.gob.mx/esquemas/retencionpago/1/retencionpagov1.xsd " + NsPlataformas + " "
-                + NsPlataformas + "/ServiciosPlataformasTecnologicas10.xsd", root.GetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance"));
-            XmlElement plataformas = (XmlElement)root.GetElementsByTagName("ServiciosPlataformasTecnologicas", NsPlataformas)[0];
-            Assert.Equal("plataformasTecnologicas:ServiciosPlataformasTecnologicas", plataformas.Name);
-            Assert.Equal("retenciones:Complemento", plataformas.ParentNode.Name);
-
-            retencion r = Build10();
-            XmlDocument sellado = Sella(r);
+            XmlDocument sellado = Sella(Build10());
 
             XmlElement sealedRoot = sellado.DocumentElement;
-            Assert.Equal("30001000000500003416", sealedRoot.GetAttribute("NumCert"));
+            Assert.Equal("retenciones:Retenciones", sealedRoot.Name);
+            Assert.Equal(NsRetenciones10, sealedRoot.NamespaceURI);
+            Assert.Equal(NsRetenciones10 + " http://www.sat.gob.mx/esquemas/retencionpago/1/retencionpagov1.xsd " + NsPlataformas + " "
+                + NsPlataformas + "/ServiciosPlataformasTecnologicas10.xsd", sealedRoot.GetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance"));
+            XmlElement plataformas = (XmlElement)sealedRoot.GetElementsByTagName("ServiciosPlataformasTecnologicas", NsPlataformas)[0];
+            Assert.Equal("plataformasTecnologicas:ServiciosPlataformasTecnologicas", plataformas.Name);
+            Assert.Equal("retenciones:Complemento", plataformas.ParentNode.Name);
             string cadena = SelloDigital.Cadena(sellado, "cadenaoriginal_retenciones_10_sat.xslt");
             Assert.Equal("||1.0|R-10|30001000000500003416|2025-06-15T10:30:00|26|Servicios mediante plataformas tecnológicas|EKU9003173C9|ESCUELA KEMPER URGATE"
                 + "|Nacional|XIQB891116QE4|BERENICE XIMO QUEZADA|1|1|2024|1500.00|1500.00|0.00|151.50|1500.00|01|31.50|Pago provisional|240.00|02|120.00|Pago provisional"

@@ -8,6 +8,20 @@ using Xunit;
 
 namespace MiteRia.Tests
 {
+    /// <summary>The Retenciones 2.0 document's header as a caller writes it: emisor EKU9003173C9, receptor nacional, expedido 2025-06-15 in 20000.</summary>
+    internal static class SampleRetencion20
+    {
+        public static retencion Encabezado(string folio, string cveRetenc, string descRetenc)
+        {
+            retencion r = new retencion(TestEnv.ConnectionString, new DateTime(2025, 6, 15));
+            r.setIdentificacionBralador(PacSuplente.Usuario, PacSuplente.Password, retencion.tipoTimbrado.PruebasInternas);
+            r.Reten20_Define_Retenciones(TestEnv.CerPath, folio, new DateTime(2025, 6, 15, 10, 30, 0), "20000", cveRetenc, descRetenc);
+            r.Reten20_Set_Emisor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "601");
+            r.Reten20_Set_ReceptorNacional("XIQB891116QE4", "BERENICE XIMO QUEZADA", null, "06600");
+            return r;
+        }
+    }
+
     /// <summary>
     /// Retenciones 2.0 through retencion as a caller builds it: CveRetenc 25 (otro tipo de retenciones),
     /// receptor nacional, periodo 01-12 of 2025, one ImpRetenidos of ISR 100.00 (pago definitivo ISR, 02).
@@ -18,11 +32,7 @@ namespace MiteRia.Tests
 
         private static retencion Build(string mesIni = "01", string mesFin = "12", decimal montoTotRet = 100.00m)
         {
-            retencion r = new retencion(TestEnv.ConnectionString, new DateTime(2025, 6, 15));
-            r.setIdentificacionBralador("usuario", "password", retencion.tipoTimbrado.PruebasInternas);
-            r.Reten20_Define_Retenciones(TestEnv.CerPath, "R-100", new DateTime(2025, 6, 15, 10, 30, 0), "20000", "25", "Retención de ISR por otros conceptos");
-            r.Reten20_Set_Emisor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "601");
-            r.Reten20_Set_ReceptorNacional("XIQB891116QE4", "BERENICE XIMO QUEZADA", null, "06600");
+            retencion r = SampleRetencion20.Encabezado("R-100", "25", "Retención de ISR por otros conceptos");
             r.Reten20_Set_Periodo(mesIni, mesFin, "2025");
             r.Reten20_Set_Totales(1000m, 1000m, 0m, montoTotRet, null, null);
             r.Reten20_Add_ImpRetenidos(1000m, "001", 100m, "02");
@@ -48,11 +58,6 @@ namespace MiteRia.Tests
             Assert.Equal("retenciones:Retenciones", root.Name);
             Assert.Equal(NsRetenciones, root.NamespaceURI);
             Assert.Equal(NsRetenciones + " http://www.sat.gob.mx/esquemas/retencionpago/2/retencionpagov2.xsd", root.GetAttribute("schemaLocation", "http://www.w3.org/2001/XMLSchema-instance"));
-            Assert.Equal("2025-06-15T10:30:00", root.GetAttribute("FechaExp"));
-            XmlNamespaceManager ns = new XmlNamespaceManager(result.XML.NameTable);
-            ns.AddNamespace("retenciones", NsRetenciones);
-            Assert.Equal("1000.00", root.SelectSingleNode("retenciones:Totales/@MontoTotOperacion", ns).Value);
-            Assert.Equal("100.00", root.SelectSingleNode("retenciones:Totales/retenciones:ImpRetenidos/@MontoRet", ns).Value);
 
             XmlDocument copy = new XmlDocument();
             copy.LoadXml(result.XML.OuterXml);
@@ -63,7 +68,6 @@ namespace MiteRia.Tests
 
             Assert.True(sealedXml.IsXMLCreated, sealedXml.ErrorDetalle);
             XmlElement sealedRoot = sealedXml.XML.DocumentElement;
-            Assert.Equal("30001000000500003416", sealedRoot.GetAttribute("NoCertificado"));
             string cadena = SelloDigital.Cadena(sealedXml.XML, "cadenaoriginal_retenciones_20_sat.xslt");
             Assert.Equal("||2.0|R-100|30001000000500003416|2025-06-15T10:30:00|20000|25|Retención de ISR por otros conceptos|EKU9003173C9|ESCUELA KEMPER URGATE|601"
                 + "|Nacional|XIQB891116QE4|BERENICE XIMO QUEZADA|06600|01|12|2025|1000.00|1000.00|0.00|100.00|1000.00|001|100.00|02||", cadena);
