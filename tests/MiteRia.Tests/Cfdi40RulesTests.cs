@@ -1,4 +1,3 @@
-using System;
 using MiteRia.Returns;
 using MiteRia.Version4_0;
 using Xunit;

@@ -1,4 +1,3 @@
-using System;
 using Validation;
 using Xunit;
 
