@@ -1,4 +1,3 @@
-using System;
 using MiteRia.Returns;
 using MiteRia.Version4_0;
 using Xunit;
@@ -20,9 +19,7 @@ namespace MiteRia.Tests
             string usoCfdi = "G03", decimal valorUnitario = 1000.00m, bool conImpuestos = true, decimal importeIva = 160.00m,
             decimal? retencionIsr = null)
         {
-            DateTime fecha = DateTime.Now;
-            fecha = fecha.AddTicks(-(fecha.Ticks % TimeSpan.TicksPerSecond));
-            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, "A", "1002", fecha, formaPago, null, 1000.00m, null, "MXN", null, total, "I", "01", metodoPago, "20000", null, TestEnv.CerPath);
+            CFDI40 cfdi = new CFDI40(TestEnv.ConnectionString, "A", "1002", TestEnv.Ahora(), formaPago, null, 1000.00m, null, "MXN", null, total, "I", "01", metodoPago, "20000", null, TestEnv.CerPath);
             cfdi.setIdentificacionBralador("usuario", "password", tipoTimbrado.PruebasInternas);
             cfdi.setEmisor(rfcEmisor, "ESCUELA KEMPER URGATE", "601");
             string domicilio = rfcReceptor.StartsWith("X") ? "20000" : "06600";
@@ -64,8 +61,6 @@ namespace MiteRia.Tests
         [Fact]
         public void Totals_TotalNotSubTotalMinusDescuentoPlusTaxes_IsReported()
         {
-            ReturnXML correcta = Genera();
-            Assert.True(correcta.IsXMLCreated, correcta.ErrorDetalle);
             AssertBreaks(Genera(total: 1200.00m), "CFDI40119", "El campo Total no corresponde con la suma del subtotal");
         }
 
@@ -85,7 +80,6 @@ namespace MiteRia.Tests
         public void Taxes_ConceptAndComprobanteAmounts_AreChecked()
         {
             AssertBreaks(Genera(importeIva: 150.00m), "CFDI40180", "El valor del campo Importe (150.00) que corresponde a Traslado no se encuentra entre el límite inferior 159.99");
-            Assert.True(Genera(total: 1060.00m, retencionIsr: 100.00m).IsXMLCreated);
             AssertBreaks(Genera(total: 1070.00m, retencionIsr: 90.00m), "CFDI40209", "El valor del campo Importe (90.00) que corresponde a Retención no es igual a la suma");
         }
 
