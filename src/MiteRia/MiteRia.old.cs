@@ -1421,7 +1421,7 @@ namespace Validation
                 return null;
             }
 
-            if (!XmlHelper.c50178509444adca8eb5a325848859f33(lcSello, lcPathTemporal, lcCertificado))
+            if (!XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(lcSello, lcPathTemporal, lcCertificado))
             {
                 MensajeError = StringTable.GetString2(108266);
                 return null;

@@ -452,14 +452,6 @@ namespace Validation
         }
 
         /// <summary>
-        /// Indica si el sello del documento de Retenciones corresponde a su cadena original: la misma revisión que la del CFDI.
-        /// </summary>
-        public static bool c50178509444adca8eb5a325848859f33(string sello, string cadenaOriginal, string certificado)
-        {
-            return c015d1e8ed5467ff3b0ba5d74240bd077(sello, cadenaOriginal, certificado);
-        }
-
-        /// <summary>
         /// Deja en el comprobante timbrado la declaración Xml de los documentos que se generan (versión 1.0, UTF-8),
         /// en lugar de la que trae del PAC (standalone="no").
         /// </summary>
