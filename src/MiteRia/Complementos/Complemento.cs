@@ -17,6 +17,8 @@ namespace MiteRia.Complementos
 
         public Complemento(string connString, DateTime pFecha)
         {
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("en-US", false);
+
             if (!string.IsNullOrEmpty(connString))
             {
                 catalogs = new CatalogRepository(connString, pFecha);
