@@ -1300,7 +1300,7 @@ namespace Validation
                 CodigoXML = CodigoXML.Replace(StringTable.GetString2(107281), "");
                 System.Xml.XmlNamespaceManager lcNsmgr = new System.Xml.XmlNamespaceManager(Documento.NameTable);
 
-                lcNsmgr.AddNamespace(StringTable.GetString2(63351), StringTable.GetString2(63374));
+                lcNsmgr.AddNamespace(StringTable.GetString2(63351), Documento.DocumentElement.NamespaceURI);
                 lcNsmgr.AddNamespace(StringTable.GetString2(106934), StringTable.GetString2(107390));
 
                 System.Xml.XmlNode lcNode = Documento.DocumentElement.SelectSingleNode(StringTable.GetString2(108983), lcNsmgr);
@@ -1308,7 +1308,7 @@ namespace Validation
                 if (lcNode == null)
                 {
                     //Creamos el nodo en caso de que no exista..
-                    lcNode = Documento.DocumentElement.AppendChild(Documento.CreateNode(XmlNodeType.Element, StringTable.GetString2(63351), StringTable.GetString2(107506), StringTable.GetString2(63374)));
+                    lcNode = Documento.DocumentElement.AppendChild(Documento.CreateNode(XmlNodeType.Element, StringTable.GetString2(63351), StringTable.GetString2(107506), Documento.DocumentElement.NamespaceURI));
                 }
 
                 XmlNameTable lcNameTable = new NameTable();
@@ -1326,7 +1326,7 @@ namespace Validation
                 }
 
                 //Con esta validacion evitamos agregar un timbre que no corresponde al documento
-                if (Documento.DocumentElement.Attributes[StringTable.GetString2(106941)].Value != Documento.DocumentElement[StringTable.GetString2(108983)][StringTable.GetString2(107088)].Attributes[StringTable.GetString2(109030)].Value)
+                if (Documento.DocumentElement.Attributes[StringTable.GetString2(106941)].Value != Documento.DocumentElement[StringTable.GetString2(108983)][StringTable.GetString2(107088)].Attributes[StringTable.GetString2(Documento.DocumentElement.GetAttribute(StringTable.GetString2(32464)) == StringTable.GetString2(7595) ? 107021 : 109030)].Value)
                 {
                     Documento = null;
                 }
@@ -1401,20 +1401,20 @@ namespace Validation
                 return null;
             }
 
-            if (!lcXmlElement.HasAttribute(StringTable.GetString2(109337)))
+            if (!lcXmlElement.HasAttribute(StringTable.GetString2(lcXmlElement.GetAttribute(StringTable.GetString2(32464)) == StringTable.GetString2(7595) ? 107820 : 109337)))
             {
                 MensajeError = StringTable.GetString2(109346);
                 return null;
             }
 
-            string lcCertificado = lcXmlElement.GetAttribute(StringTable.GetString2(109337));
+            string lcCertificado = lcXmlElement.GetAttribute(StringTable.GetString2(lcXmlElement.GetAttribute(StringTable.GetString2(32464)) == StringTable.GetString2(7595) ? 107820 : 109337));
             if (lcCertificado.Length == 0)
             {
                 MensajeError = StringTable.GetString2(109439);
                 return null;
             }
 
-            string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, DatosDocumento, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(109512)));
+            string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, DatosDocumento, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(DatosDocumento.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
             if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))
             {
                 MensajeError = StringTable.GetString2(108102);

@@ -114,6 +114,15 @@ namespace MiteRia.Tests
             ReturnTimbre repetido = r.timbraRetencion("A", "EQUIPO-01", (XmlDocument)sellado.Clone());
             Assert.True(repetido.IsTimbrado, repetido.CodigoError + " " + repetido.ErrorDetalle);
             Assert.Equal(timbre.Timbre.UUID, repetido.Timbre.UUID);
+
+            // A Retenciones 2.0 document: its stamp is recovered by hash with the 2.0 cadena original.
+            retencion r20 = Build20();
+            ReturnXML sellado20 = r20.sellaRetencion20(r20.Reten20_GeneraXML(true).XML, TestEnv.CerPath, TestEnv.KeyPath, TestEnv.KeyPassword, false, true);
+            ReturnTimbre timbre20 = r20.timbraRetencion("A", "EQUIPO-01", (XmlDocument)sellado20.XML.Clone());
+            Assert.True(timbre20.IsTimbrado, timbre20.CodigoError + " " + timbre20.ErrorDetalle);
+            ReturnTimbre recuperado20 = retencion.recuperaTimbreRetencion(PacSuplente.Usuario, PacSuplente.Password, (XmlDocument)sellado20.XML.Clone(), retencion.tipoTimbrado.PruebasInternas);
+            Assert.True(recuperado20.IsTimbrado, recuperado20.CodigoError + " " + recuperado20.ErrorDetalle);
+            Assert.Equal(timbre20.Timbre.UUID, recuperado20.Timbre.UUID);
         }
 
         [Fact]
