@@ -172,7 +172,6 @@ namespace Validation
             { 62955, "xsi" },
             { 63096, "http://www.w3.org/2001/XMLSchema-instance" },
             { 63351, "retenciones" },
-            { 63374, "http://www.sat.gob.mx/esquemas/retencionpago/1" },
             { 63467, "plataformasTecnologicas" },
             { 63514, "http://www.sat.gob.mx/esquemas/retencionpago/1/PlataformasTecnologicas10" },
             { 63660, "CveRetenc" },

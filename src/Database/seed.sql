@@ -683,39 +683,7 @@ INSERT IGNORE INTO c_Estado (c_Estado, c_Pais, descripcion, fecha_inicio_de_vige
 ('YT', 'CAN', 'Yukón', '2017-01-01', NULL),
 ('NU', 'CAN', 'Nunavut', '2017-01-01', NULL);
 
-INSERT IGNORE INTO c_EntidadesFederativas (c_EntidadesFederativas, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES
-('AGU', 'Aguascalientes', '2017-01-01', NULL),
-('BCN', 'Baja California', '2017-01-01', NULL),
-('BCS', 'Baja California Sur', '2017-01-01', NULL),
-('CAM', 'Campeche', '2017-01-01', NULL),
-('CHP', 'Chiapas', '2017-01-01', NULL),
-('CHH', 'Chihuahua', '2017-01-01', NULL),
-('COA', 'Coahuila', '2017-01-01', NULL),
-('COL', 'Colima', '2017-01-01', NULL),
-('CMX', 'Ciudad de México', '2017-01-01', NULL),
-('DUR', 'Durango', '2017-01-01', NULL),
-('GUA', 'Guanajuato', '2017-01-01', NULL),
-('GRO', 'Guerrero', '2017-01-01', NULL),
-('HID', 'Hidalgo', '2017-01-01', NULL),
-('JAL', 'Jalisco', '2017-01-01', NULL),
-('MEX', 'Estado de México', '2017-01-01', NULL),
-('MIC', 'Michoacán', '2017-01-01', NULL),
-('MOR', 'Morelos', '2017-01-01', NULL),
-('NAY', 'Nayarit', '2017-01-01', NULL),
-('NLE', 'Nuevo León', '2017-01-01', NULL),
-('OAX', 'Oaxaca', '2017-01-01', NULL),
-('PUE', 'Puebla', '2017-01-01', NULL),
-('QUE', 'Querétaro', '2017-01-01', NULL),
-('ROO', 'Quintana Roo', '2017-01-01', NULL),
-('SLP', 'San Luis Potosí', '2017-01-01', NULL),
-('SIN', 'Sinaloa', '2017-01-01', NULL),
-('SON', 'Sonora', '2017-01-01', NULL),
-('TAB', 'Tabasco', '2017-01-01', NULL),
-('TAM', 'Tamaulipas', '2017-01-01', NULL),
-('TLA', 'Tlaxcala', '2017-01-01', NULL),
-('VER', 'Veracruz', '2017-01-01', NULL),
-('YUC', 'Yucatán', '2017-01-01', NULL),
-('ZAC', 'Zacatecas', '2017-01-01', NULL);
+INSERT IGNORE INTO c_EntidadesFederativas (c_EntidadesFederativas, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) SELECT c_Estado, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia FROM c_Estado WHERE c_Pais = 'MEX';
 
 INSERT IGNORE INTO c_Aduana (c_Aduana, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES
 ('01', 'ACAPULCO, ACAPULCO DE JUAREZ, GUERRERO.', '2017-01-01', NULL),
@@ -872,19 +840,7 @@ INSERT IGNORE INTO c_CveRetenc (c_CveRetenc, descripcion, fecha_inicio_de_vigenc
 ('24', 'Operaciones Financieras Derivadas de Capital', '2022-01-01', NULL),
 ('25', 'Otro tipo de retenciones', '2022-01-01', NULL),
 ('26', 'Servicios mediante Plataformas Tecnológicas', '2022-01-01', NULL);
-INSERT IGNORE INTO c_Periodo (c_Periodo, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES
-('01', 'Enero', '2022-01-01', NULL),
-('02', 'Febrero', '2022-01-01', NULL),
-('03', 'Marzo', '2022-01-01', NULL),
-('04', 'Abril', '2022-01-01', NULL),
-('05', 'Mayo', '2022-01-01', NULL),
-('06', 'Junio', '2022-01-01', NULL),
-('07', 'Julio', '2022-01-01', NULL),
-('08', 'Agosto', '2022-01-01', NULL),
-('09', 'Septiembre', '2022-01-01', NULL),
-('10', 'Octubre', '2022-01-01', NULL),
-('11', 'Noviembre', '2022-01-01', NULL),
-('12', 'Diciembre', '2022-01-01', NULL);
+INSERT IGNORE INTO c_Periodo (c_Periodo, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) SELECT c_Meses, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia FROM c_Meses WHERE c_Meses <= '12';
 INSERT IGNORE INTO c_Ejercicio (c_Ejercicio, descripcion, fecha_inicio_de_vigencia, fecha_fin_de_vigencia) VALUES
 ('2019', '2019', '2022-01-01', NULL),
 ('2020', '2020', '2022-01-01', NULL),
