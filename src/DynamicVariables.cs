@@ -16,7 +16,7 @@ namespace Validation
         internal const string RetentionServiceLocalUrl = "http://192.168.16.251:8080/RETENCIONES/PAC?wsdl";
         internal const string SerialCertifServiceUrl = "https://cfd01.pac-provider.example/cfdipac/server_WS/WSSerieCertif.php?wsdl";
         internal const string SerialCertifDevServiceUrl = "https://devcfdi.pac-provider.example/cfdipac/server_WS/WSSerieCertif.php?wsdl";
-        internal const string SerialCertifLocalUrl = "http://192.168.16.101/cfdipac/server_WS/WSSerieCertif.php?wsdldl";
+        internal const string SerialCertifLocalUrl = "http://192.168.16.101/cfdipac/server_WS/WSSerieCertif.php?wsdl";
 
         /// <summary>
         /// Con la variable de entorno MITERIA_PAC_URL (url base, p. ej. http://127.0.0.1:8080), las url del PAC de pruebas internas

@@ -44,9 +44,9 @@ namespace Validation
             System.IO.Stream unzippedEntryStream;
             System.IO.Stream inputStream = new System.IO.MemoryStream(zippedBytes);
             ICSharpCode.SharpZipLib.Zip.ZipInputStream zipInStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(inputStream);
-            ICSharpCode.SharpZipLib.Zip.ZipEntry entry = zipInStream.GetNextEntry();
             try
             {
+                ICSharpCode.SharpZipLib.Zip.ZipEntry entry = zipInStream.GetNextEntry();
                 unzippedEntryStream = zipInStream;
 
                 byte[] data = new byte[4096];

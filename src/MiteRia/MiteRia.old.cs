@@ -16,8 +16,7 @@ namespace Validation
         public InvoiceStamper()
         {
             Console.WriteLine(StringTable.GetString2(5376) + System.Net.ServicePointManager.SecurityProtocol);
-            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls |
-                                                                System.Net.SecurityProtocolType.Tls12;
+            System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
             Console.WriteLine(StringTable.GetString2(5376) + System.Net.ServicePointManager.SecurityProtocol);
         }
 

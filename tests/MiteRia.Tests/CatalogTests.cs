@@ -29,6 +29,10 @@ namespace MiteRia.Tests
             // CFDI40.addCfdirelacionados checks TipoRelacion in both; the other catalogs are checked by the jobs' tests.
             Assert.True(Repository(Fecha).RecordExists(Table.Table09, "04"));
             Assert.True(new TaxCatalog(TestEnv.ConnectionString, Fecha).RecordExists(Field.TipoRelacion, "01"));
+
+            // A query that fails (here: a database without the catalogs) is an error, not a missing record.
+            string sinCatalogos = new MySql.Data.MySqlClient.MySqlConnectionStringBuilder(TestEnv.ConnectionString) { Database = "information_schema" }.ConnectionString;
+            Assert.Throws<MySql.Data.MySqlClient.MySqlException>(() => new CatalogRepository(sinCatalogos, Fecha).RecordExists(Table.Table10, "626"));
         }
 
         [Fact]

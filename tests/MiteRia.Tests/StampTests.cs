@@ -95,6 +95,9 @@ namespace MiteRia.Tests
             ReturnTimbre repetido = cfdi.timbraComprobante("A", "EQUIPO-01", (XmlDocument)sellado.Clone());
             AssertTimbrado(repetido, sellado);
             Assert.Equal(timbre.Timbre.UUID, repetido.Timbre.UUID);
+
+            // The stamper asks for TLS 1.2, and leaves TLS 1.0 off.
+            Assert.Equal(System.Net.SecurityProtocolType.Tls12, System.Net.ServicePointManager.SecurityProtocol & (System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls12));
         }
 
         [Fact]

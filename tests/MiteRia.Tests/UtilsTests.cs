@@ -17,12 +17,14 @@ namespace MiteRia.Tests
         }
 
         [Fact]
-        public void UnzipOfAnEmptyAnswer_IsAnError()
+        public void UnzipOfAnEmptyOrBrokenAnswer_IsAnError()
         {
-            // The stamping tests zip every request and unzip every answer; an empty answer is the error left.
+            // The stamping tests zip every request and unzip every answer; an empty or broken answer is the error left.
             string error = null;
             Assert.Null(XmlZipCodec.UnzipXml(new byte[0], ref error));
             Assert.Equal("El contenido del Zip recibido está vacío.", error);
+            Assert.Null(XmlZipCodec.UnzipXml(System.Text.Encoding.UTF8.GetBytes("<cfdi:Comprobante/>"), ref error));
+            Assert.StartsWith("Error al descomprimir el documento Xml del Zip: ", error);
         }
 
         [Fact]

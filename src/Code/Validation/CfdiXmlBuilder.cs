@@ -299,10 +299,10 @@ namespace Validation
                 ComprobanteImpuestosTraslado[] traslados_craft = impuestos_craft.Traslados;
                 foreach (ComprobanteImpuestosTraslado comprobanteImpuestosTraslado in traslados_craft)
                 {
-                    decimal importeBase;
-                    if (!dictImpTraslBase.TryGetValue(idImpuesto, out importeBase))
+                    decimal? importeBase = null;
+                    if (dictImpTraslBase.TryGetValue(idImpuesto, out decimal baseImpuesto))
                     {
-                        importeBase = -1;
+                        importeBase = baseImpuesto;
                     }
 
                     XElement comprobanteComplemento2_craft = GenerateImpuestosTraslado(comprobanteImpuestosTraslado, importeBase);
@@ -319,13 +319,13 @@ namespace Validation
             return comprobanteComplemento2;
         }
 
-        private static XElement GenerateImpuestosTraslado(ComprobanteImpuestosTraslado comprobanteImpuestosTraslado, decimal importeBase)
+        private static XElement GenerateImpuestosTraslado(ComprobanteImpuestosTraslado comprobanteImpuestosTraslado, decimal? importeBase)
         {
             if (comprobanteImpuestosTraslado == null) { return null; }
 
             XElement comprobanteImportTraslado = new XElement(xmlnsNsCfdi40 + "Traslado");
             
-            asignaValorConcepto(ref comprobanteImportTraslado, "Base", importeBase.ToString(CultureInfo.InvariantCulture));            
+            asignaValorConcepto(ref comprobanteImportTraslado, "Base", importeBase?.ToString(CultureInfo.InvariantCulture));            
             asignaValorConcepto(ref comprobanteImportTraslado, "Impuesto", comprobanteImpuestosTraslado.Impuesto);
             asignaValorConcepto(ref comprobanteImportTraslado, "TipoFactor", comprobanteImpuestosTraslado.TipoFactor);
             if (comprobanteImpuestosTraslado.TipoFactor != "Exento")

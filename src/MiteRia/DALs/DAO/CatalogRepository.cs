@@ -787,7 +787,7 @@ namespace Validation
                         if (reader.HasRows)
                         {
                             reader.Read();
-                            if (!string.IsNullOrEmpty(reader.GetString("primer_carac")))
+                            if (!reader.IsDBNull(reader.GetOrdinal("primer_carac")) && !string.IsNullOrEmpty(reader.GetString("primer_carac")))
                             {
                                 if (
                                     reader.GetString("primer_carac").Equals(
@@ -803,7 +803,7 @@ namespace Validation
                                         reader.GetString("primer_carac");
                                 }
                             }
-                            if (!string.IsNullOrEmpty(reader.GetString("ultimos_2carac")))
+                            if (!reader.IsDBNull(reader.GetOrdinal("ultimos_2carac")) && !string.IsNullOrEmpty(reader.GetString("ultimos_2carac")))
                             {
                                 if (
                                     reader.GetString("ultimos_2carac").Equals(
@@ -1128,14 +1128,7 @@ namespace Validation
                     if (commandParameters != null)
                         command.Parameters.AddRange(commandParameters);
                     connection.Open();
-                    try
-                    {
-                        result = command.ExecuteScalar();
-                    }
-                    catch (Exception)
-                    {
-                        result = null;
-                    }
+                    result = command.ExecuteScalar();
                 }
             }
             return result;
