@@ -304,7 +304,7 @@ namespace Validation
             decimal payAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137405)].Value);
             string lineExtensionAmountCurrencyID = xmlNode.Attributes[StringTable.GetString2(137430)].Value;
             decimal headerTaxAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137457)].Value);
-            decimal currencyRate = Convert.ToDecimal(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager).Attributes[StringTable.GetString2(122878)].Value);
+            decimal currencyRate = Convert.ToDecimal(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager)?.Attributes[StringTable.GetString2(122878)].Value);
             var headerTaxAmount_Control = xDoc.Element(documentNamespace + StringTable.GetString2(108960)).Element(documentNamespace + StringTable.GetString2(108910)).Elements(documentNamespace + StringTable.GetString2(137480)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(140859)).Value)).Sum();
             evalResult = xDoc.XPathEvaluate(string.Format(StringTable.GetString2(137505), StringTable.GetString2(67438)), namespaceManager);
             int countNoteCancel = evalResult == null ? 0 : Convert.ToInt32(evalResult);
@@ -358,10 +358,11 @@ namespace Validation
             if (additionalDocumentReferenceNode && countNotePositive != 1)
                 errors += FormatError(StringTable.GetString2(140672), string.Format(StringTable.GetString2(140685), countNotePositive));
 
-            foreach (XmlNode item in xmlNode.ChildNodes)
-            {
-                ValidateAllowance(item, monetaryAmount);
-            }
+            if (xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager) != null)
+                foreach (XmlNode item in xmlNode.ChildNodes)
+                {
+                    ValidateAllowance(item, monetaryAmount);
+                }
         }
 
         private void ValidateAllowance(XmlNode allowanceNode, decimal summaryAmount)

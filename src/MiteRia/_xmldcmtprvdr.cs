@@ -104,8 +104,8 @@ namespace Validation
 			{
 				report += FormatEntry(@"Error de version del xml", string.Format(@"La version del xml no es la correcta, se recibio: {0}, se esperaba: 4.0", version));
 			}
-			string folio = document.DocumentElement.HasAttribute(@"Folio") ? document.DocumentElement.Attributes[@"Folio"].Value : "";
-			if (!folio.Equals(""))
+			string folio = document.DocumentElement.HasAttribute(@"Folio") ? document.DocumentElement.Attributes[@"Folio"].Value : "0";
+			if (!folio.Equals("0"))
 			{
 				report += FormatEntry(@"Error en el folio del xml", string.Format(@"El folio del xml no es 0, se recibió {0}", folio));
 			}

@@ -60,9 +60,9 @@ namespace Validation
                 decimal expected = total / 1000m;
                 decimal rounded = RoundDecimal(expected, 3, rounding);
 
-                if (Convert.ToDecimal(node.Attributes[amountName].Value) != rounded)
+                if (Convert.ToDecimal(node.Attributes[amountName]?.Value) != rounded)
                 {
-                    errors += FormatMessage(StringTable.GetString2(192742), string.Format(StringTable.GetString2(268394), node.Attributes[amountName].Value, rounded));
+                    errors += FormatMessage(StringTable.GetString2(192742), string.Format(StringTable.GetString2(268394), node.Attributes[amountName]?.Value, rounded));
                 }
             }
             else
@@ -95,12 +95,12 @@ namespace Validation
             string childName = StringTable.GetString2(270170);
             XmlNode section = document.DocumentElement.SelectSingleNode(StringTable.GetString2(232389), namespaces);
 
-            if (hasSectionNode && section[childName] == null)
+            if (hasSectionNode && section?[childName] == null)
             {
                 errors += FormatMessage(StringTable.GetString2(193550), string.Format(StringTable.GetString2(270229), ""));
             }
 
-            if (section[childName] == null)
+            if (section?[childName] == null)
             {
                 return;
             }

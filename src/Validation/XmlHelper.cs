@@ -92,7 +92,7 @@ namespace Validation
             if (nodo == null || nodo.Name != nombreNodo)
                 return false;
 
-            string rutaXsd = ObtenerXsdDeNamespace(nodo.GetAttribute(atributoXmlns));
+            string rutaXsd = ObtenerXsdDeNamespace(nodo.NamespaceURI);
             if (rutaXsd == null)
                 return false;
 

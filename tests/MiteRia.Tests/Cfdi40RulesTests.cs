@@ -56,6 +56,12 @@ namespace MiteRia.Tests
 
             Assert.True(result.IsXMLCreated, result.ErrorDetalle);
             Assert.Equal("", result.ErrorDetalle ?? "");
+
+            // Generated where the culture writes decimals with a comma: the rules read the XML's amounts all the same.
+            cfdi = SampleInvoice.Build(TestEnv.ConnectionString);
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            result = cfdi.generaXml(TestEnv.ConnectionString, true);
+            Assert.True(result.IsXMLCreated, result.ErrorDetalle);
         }
 
         [Fact]

@@ -17,9 +17,9 @@ namespace MiteRia.Tests
         public const string IdDocumento = "bfc36522-4b8e-45c4-8f14-d11b289f9eb7";
 
         /// <summary>The receipt without its complement. CFDI40 sets the thread's culture that the builders write amounts in.</summary>
-        public static CFDI40 Receipt(string connString, decimal subTotal = 0m, string moneda = "XXX")
+        public static CFDI40 Receipt(string connString, decimal subTotal = 0m, string moneda = "XXX", string folio = null)
         {
-            CFDI40 cfdi = new CFDI40(connString, "P", null, TestEnv.Ahora(), null, null, subTotal, null, moneda, null, 0m, "P", "01", null, "20000", null, TestEnv.CerPath);
+            CFDI40 cfdi = new CFDI40(connString, "P", folio, TestEnv.Ahora(), null, null, subTotal, null, moneda, null, 0m, "P", "01", null, "20000", null, TestEnv.CerPath);
             cfdi.setIdentificacionBralador("usuario", "password", tipoTimbrado.PruebasInternas);
             cfdi.setEmisor(TestEnv.RfcEmisor, "ESCUELA KEMPER URGATE", "601");
             cfdi.setReceptor(SampleInvoice.RfcReceptor, "BERENICE XIMO QUEZADA", "06600", null, null, "612", "CP01");
@@ -29,9 +29,9 @@ namespace MiteRia.Tests
 
         /// <summary>The receipt with its complement, built after it as a caller does; each argument changes one value of the correct receipt.</summary>
         public static CFDI40 Build(string connString, decimal montoTotal = 116.00m, decimal impPagado = 116.00m, string formaDePago = "03", decimal importeP = 16.00m,
-            decimal subTotal = 0m, string moneda = "XXX")
+            decimal subTotal = 0m, string moneda = "XXX", string folio = null)
         {
-            CFDI40 cfdi = Receipt(connString, subTotal, moneda);
+            CFDI40 cfdi = Receipt(connString, subTotal, moneda, folio);
             Complemento pagos = new Complemento(connString, DateTime.Now);
             pagos.PAGOS20_SET_Pagos(null, null, null, 100.00m, 16.00m, null, null, null, null, null, montoTotal);
             pagos.PAGOS20_ADD_Pagos_Pago(new DateTime(2025, 6, 2, 10, 30, 0), formaDePago, "MXN", 1m, 116.00m, null, null, null, null, null, null, null, null, null, null);
@@ -75,6 +75,10 @@ namespace MiteRia.Tests
             Assert.Equal("2025-06-02T10:30:00", pago.GetAttribute("FechaPago"));
             Assert.Equal("0.160000", pago.SelectSingleNode("pago20:DoctoRelacionado/pago20:ImpuestosDR/pago20:TrasladosDR/pago20:TrasladoDR/@TasaOCuotaDR", ns).Value);
             Assert.Equal("0.160000", pago.SelectSingleNode("pago20:ImpuestosP/pago20:TrasladosP/pago20:TrasladoP/@TasaOCuotaP", ns).Value);
+
+            // A receipt's Folio may only be 0.
+            result = Genera(SamplePayment.Build(TestEnv.ConnectionString, folio: "0"));
+            Assert.True(result.IsXMLCreated, result.ErrorDetalle);
         }
 
         [Fact]
@@ -89,6 +93,7 @@ namespace MiteRia.Tests
                 (SamplePayment.Build(c, importeP: 17.00m), "CRP20275"),
                 (SamplePayment.Build(c, subTotal: 10m), "SubTotal"),
                 (SamplePayment.Build(c, moneda: "MXN"), "CRP20103"),
+                (SamplePayment.Build(c, folio: "7"), "El folio del xml no es 0"),
             };
 
             foreach ((CFDI40 cfdi, string expected) in cases)

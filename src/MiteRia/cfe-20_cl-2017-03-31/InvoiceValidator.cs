@@ -47,6 +47,7 @@ namespace Validation {
         
         public InvoiceValidator(System.Xml.XmlDocument xmlDocument, string connectionString, System.MidpointRounding rounding) {
             this.midpointRounding = rounding;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(StringTable.GetString2(16), false);
             this.report = "";
             if ((((xmlDocument == null) 
                         || (xmlDocument.InnerXml.Length == 0)) 

@@ -89,11 +89,11 @@ namespace Validation
                 res += createStringValidateResult(StringTable.GetString2(392779), string.Format(StringTable.GetString2(378315), ""));
 
             if ((signatureOriginAlgorithm != StringTable.GetString2(22118) || documentType != StringTable.GetString2(145776))
-                && typeNode[StringTable.GetString2(378267)] != null)
+                && typeNode?[StringTable.GetString2(378267)] != null)
                 res += createStringValidateResult(StringTable.GetString2(392919), string.Format(StringTable.GetString2(378624), signatureOriginAlgorithm, string.IsNullOrEmpty(documentType) ? StringTable.GetString2(303471) : documentType));
 
             if (signatureOriginAlgorithm == StringTable.GetString2(165167)
-                && (!string.IsNullOrEmpty(documentType) || typeNode[StringTable.GetString2(378267)] != null))
+                && (!string.IsNullOrEmpty(documentType) || typeNode?[StringTable.GetString2(378267)] != null))
                 res += createStringValidateResult(StringTable.GetString2(361547), string.Format(StringTable.GetString2(396927), ""));
 
             if (SourceDocument.DocumentElement.Attributes[StringTable.GetString2(112731)].Value == StringTable.GetString2(62341)
@@ -620,8 +620,8 @@ namespace Validation
                 {
                     foreach (XmlNode detailNode in detailNodes)
                     {
-                        if (!(Convert.ToDecimal(detailNode.Attributes[StringTable.GetString2(112211)].Value) >= 0.001m
-                            && DataValidator.IsQuantity(detailNode.Attributes[StringTable.GetString2(112211)].Value)))
+                        if (!(DataValidator.IsQuantity(detailNode.Attributes[StringTable.GetString2(112211)].Value)
+                            && Convert.ToDecimal(detailNode.Attributes[StringTable.GetString2(112211)].Value) >= 0.001m))
                             res += createStringValidateResult(StringTable.GetString2(373958), string.Format(StringTable.GetString2(424511), detailNode.Attributes[StringTable.GetString2(112211)].Value));
 
                         if (detailNode.Attributes[StringTable.GetString2(97202)] == null
@@ -631,8 +631,8 @@ namespace Validation
                             res += createStringValidateResult(StringTable.GetString2(374335), string.Format(StringTable.GetString2(425067), detailCode));
                         }
 
-                        if (Convert.ToDecimal(detailNode.Attributes[StringTable.GetString2(112251)].Value) >= 0m
-                            && DataValidator.IsValidAmount(detailNode.Attributes[StringTable.GetString2(112251)].Value))
+                        if (DataValidator.IsValidAmount(detailNode.Attributes[StringTable.GetString2(112251)].Value)
+                            && Convert.ToDecimal(detailNode.Attributes[StringTable.GetString2(112251)].Value) >= 0m)
                         {
                             if (sequence >= 0 && getDecimalPlaces(detailNode.Attributes[StringTable.GetString2(112251)].Value) > sequence)
                                 res += createStringValidateResult(StringTable.GetString2(374754), string.Format(StringTable.GetString2(425673), detailNode.Attributes[StringTable.GetString2(112251)].Value));
