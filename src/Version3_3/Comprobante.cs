@@ -84,7 +84,7 @@ namespace MiteRia.Version3_3
 				NoCertificado = CertificateHelper.GetCertificateNumber(certificado);
 				Certificado = CertificateHelper.GetCertificateContent(certificado);
 
-				if (string.IsNullOrEmpty(version))
+				if (string.IsNullOrEmpty(version) || version == StringTable.GetString2(7602))
 				{
 					Version = StringTable.GetString2(7602);
 				}
@@ -823,7 +823,7 @@ namespace MiteRia.Version3_3
 			{
 				if (numRegIdTrib.Length < 1 || numRegIdTrib.Length > 40)
 				{
-					throw new System.Exception(string.Format(StringTable.GetString2(8775), nombre, Version));
+					throw new System.Exception(string.Format(StringTable.GetString2(8775), numRegIdTrib, Version));
 				}
 			}
 			if (!string.IsNullOrEmpty(usoCFDI))
@@ -916,7 +916,7 @@ namespace MiteRia.Version3_3
 			}
 			else
 			{
-				throw new System.Exception(string.Format(StringTable.GetString2(9379), noIdentificacion, Version));
+				throw new System.Exception(string.Format(StringTable.GetString2(9379), cantidad, Version));
 			}
 
 			if (!string.IsNullOrEmpty(claveUnidad))

@@ -296,9 +296,9 @@ namespace MiteRia.Complementos
 
                 return retorna;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                throw new Exception(ex.Message);
+                throw;
             }
         }
         public enum Nomina12_pSiNoNoEspecificado

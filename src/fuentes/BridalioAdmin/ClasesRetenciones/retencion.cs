@@ -418,7 +418,7 @@ namespace MiteRia.ClasesRetenciones
 
                 if (lRaiz == StringTable.GetString2(63891) || existeTag)
                 {
-                    TaxReportValidator lValidador = new TaxReportValidator(lDocumento, this.gConexionSql, MidpointRounding.AwayFromZero);
+                    TaxReportValidator lValidador = new TaxReportValidator(lDocumento, this.gConexionSql, pTipoRedondeo);
                     lRaizXML = "";
                     if (!lValidador.TryValidate(ref lRaizXML))
                     {
