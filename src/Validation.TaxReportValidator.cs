@@ -304,7 +304,8 @@ namespace Validation
             decimal payAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137405)].Value);
             string lineExtensionAmountCurrencyID = xmlNode.Attributes[StringTable.GetString2(137430)].Value;
             decimal headerTaxAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137457)].Value);
-            decimal currencyRate = Convert.ToDecimal(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager)?.Attributes[StringTable.GetString2(122878)].Value);
+            XmlNode taxNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager);
+            decimal currencyRate = Convert.ToDecimal(taxNode?.Attributes[StringTable.GetString2(122878)].Value);
             var headerTaxAmount_Control = xDoc.Element(documentNamespace + StringTable.GetString2(108960)).Element(documentNamespace + StringTable.GetString2(108910)).Elements(documentNamespace + StringTable.GetString2(137480)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(140859)).Value)).Sum();
             evalResult = xDoc.XPathEvaluate(string.Format(StringTable.GetString2(137505), StringTable.GetString2(67438)), namespaceManager);
             int countNoteCancel = evalResult == null ? 0 : Convert.ToInt32(evalResult);
@@ -358,7 +359,7 @@ namespace Validation
             if (additionalDocumentReferenceNode && countNotePositive != 1)
                 errors += FormatError(StringTable.GetString2(140672), string.Format(StringTable.GetString2(140685), countNotePositive));
 
-            if (xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager) != null)
+            if (taxNode != null)
                 foreach (XmlNode item in xmlNode.ChildNodes)
                 {
                     ValidateAllowance(item, monetaryAmount);
