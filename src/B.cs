@@ -1,6 +1,6 @@
 namespace Validation {
-	internal sealed partial class AttributeTextFormatter {
-		private AttributeTextFormatter.ValidationMode format;
+	internal sealed partial class CartaPorteValidator {
+		private CartaPorteValidator.ValidationMode format;
 		private System.Xml.XmlDocument document;
 		private System.Xml.Linq.XDocument parsedDocument;
 		private System.Xml.XmlNamespaceManager namespaces;
@@ -17,7 +17,7 @@ namespace Validation {
 		private static System.Func<System.Xml.Linq.XElement,decimal> amountSelector2;
 		private string errors = "";
 		private System.MidpointRounding rounding = System.MidpointRounding.AwayFromZero;
-		public AttributeTextFormatter( System.Xml.XmlDocument xmlDocument, string connectionString, System.MidpointRounding midpointRounding ) {
+		public CartaPorteValidator( System.Xml.XmlDocument xmlDocument, string connectionString, System.MidpointRounding midpointRounding ) {
 			documentName = "";
 			this.rounding = midpointRounding;
 			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo( StringTable.GetString2( 16 ), false );
@@ -26,16 +26,16 @@ namespace Validation {
 				throw new System.Exception( StringTable.GetString2( 232168 ) );
 			}
 			if ( !xmlDocument.DocumentElement.HasAttribute( StringTable.GetString2( 32464 ) ) ) {
-				this.format = AttributeTextFormatter.ValidationMode.Ignore;
+				this.format = CartaPorteValidator.ValidationMode.Ignore;
 				throw new System.Exception( StringTable.GetString2( 232275 ) );
 			}
 			string version = xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 32464 ) ].Value;
 			if ( version == StringTable.GetString2( 7602 ) ) {
-				this.format = AttributeTextFormatter.ValidationMode.Warn;
+				this.format = CartaPorteValidator.ValidationMode.Warn;
 			} else if ( version == StringTable.GetString2( 7609 ) ) {
-				this.format = AttributeTextFormatter.ValidationMode.Fail;
+				this.format = CartaPorteValidator.ValidationMode.Fail;
 			} else {
-				this.format = AttributeTextFormatter.ValidationMode.Ignore;
+				this.format = CartaPorteValidator.ValidationMode.Ignore;
 				throw new System.Exception( StringTable.GetString2( 232275 ) );
 			}
 			this.caseSensitiveComparer = new TaxCatalog( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
@@ -50,12 +50,12 @@ namespace Validation {
 			this.namespaces = new System.Xml.XmlNamespaceManager(
 				this.document.NameTable );
 			switch ( this.format ) {
-			case AttributeTextFormatter.ValidationMode.Warn:
+			case CartaPorteValidator.ValidationMode.Warn:
 				this.namespaces.AddNamespace( StringTable
 				.GetString2( 13549 ), StringTable.GetString2( 13558 )
 				 );
 				break;
-			case AttributeTextFormatter.ValidationMode.Fail:
+			case CartaPorteValidator.ValidationMode.Fail:
 				this.namespaces.AddNamespace( StringTable
 				.GetString2( 13549 ), StringTable.GetString2( 16179 )
 				 );
@@ -73,7 +73,7 @@ namespace Validation {
 			.GetString2( 164383 ), StringTable.GetString2( 164400 )
 			 );
 		}
-		public bool ExtractText( ref string messages ) {
+		public bool Validate( ref string messages ) {
 			this.errors = "";
 			this.ReadRootFlags();
 			this.ValidateDocument2();

@@ -3,7 +3,7 @@ using System.Xml;
 
 namespace Validation
 {
-    internal sealed partial class XmlRuleValidator
+    internal sealed partial class PagosValidator
     {
         private void ValidateNumericAttributes(
             System.Xml.XmlNode taxNode,

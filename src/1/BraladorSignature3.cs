@@ -1,6 +1,6 @@
 namespace Validation
 {
-    internal sealed partial class XmlRuleValidator
+    internal sealed partial class PagosValidator
     {
         private void ValidateItemPrice(System.Xml.XmlNode paymentNode, System.Xml.XmlNode rootNode)
         {

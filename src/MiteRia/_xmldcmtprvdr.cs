@@ -7,7 +7,7 @@ using MySql.Data.MySqlClient;
 
 namespace Validation
 {
-	internal sealed partial class XmlRuleValidator
+	internal sealed partial class PagosValidator
 	{
 		private XmlDocument document;
 		private XDocument linqDocument;
@@ -17,7 +17,7 @@ namespace Validation
 		private CatalogRepository RuleEvaluator;
 		private MidpointRounding roundingMode = MidpointRounding.AwayFromZero;
 
-		public XmlRuleValidator(XmlDocument _doc, string cadpasswd, MidpointRounding modoRedondeo)
+		public PagosValidator(XmlDocument _doc, string cadpasswd, MidpointRounding modoRedondeo)
 		{
 			roundingMode = modoRedondeo;
 			Thread.CurrentThread.CurrentCulture = new CultureInfo(StringTable.GetString2(16), false);

@@ -1521,7 +1521,7 @@ namespace MiteRia.Version3_3
 
 						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, tipoComprobante, redondeo);
 						Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
-						if (!oValidarNodos.TryProcess(ref strError))
+						if (!oValidarNodos.Validate(ref strError))
 						{
 							Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
 							returnXML.errorGeneracionXML(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionReglasSAT, StringTable.GetString2(13942) + Environment.NewLine + strError);
@@ -1550,7 +1550,7 @@ namespace MiteRia.Version3_3
 							bool existeNodoNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
 							if (lsDocumentosRelacionados)
 							{
-								var valido = new ReportValidator(oXmlDocument, tipoComprobante);
+								var valido = new NominaValidator(oXmlDocument, tipoComprobante);
 								strError = "";
 								if (valido.Validate(ref strError))
 								{
@@ -1564,7 +1564,7 @@ namespace MiteRia.Version3_3
 							}
 							if (lsPagosRelacionados)
 							{
-								XmlDocumentValidator oValidarPagos = new XmlDocumentValidator(oXmlDocument, tipoComprobante);
+								ComercioExteriorValidator oValidarPagos = new ComercioExteriorValidator(oXmlDocument, tipoComprobante);
 								strError = "";
 								Console.WriteLine(string.Format(StringTable.GetString2(15401), DateTime.Now));
 								if (oValidarPagos.Validate(ref strError))
@@ -1581,7 +1581,7 @@ namespace MiteRia.Version3_3
 							}
 							if (exiteLeyendasFiscales || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
 							{
-								XmlRuleValidator oValidarLeyendasF = new XmlRuleValidator(oXmlDocument, tipoComprobante, redondeo);
+								PagosValidator oValidarLeyendasF = new PagosValidator(oXmlDocument, tipoComprobante, redondeo);
 								strError = "";
 								if (oValidarLeyendasF.Validate(ref strError))
 								{
@@ -1595,9 +1595,9 @@ namespace MiteRia.Version3_3
 							}
 							if (existeConsentimientoNomina)
 							{
-								AttributeTextFormatter consentimiento = new AttributeTextFormatter(oXmlDocument, tipoComprobante, redondeo);
+								CartaPorteValidator consentimiento = new CartaPorteValidator(oXmlDocument, tipoComprobante, redondeo);
 								strError = "";
-								if (consentimiento.ExtractText(ref strError))
+								if (consentimiento.Validate(ref strError))
 								{
 									validaConsentimiento = true;
 								}
@@ -1609,9 +1609,9 @@ namespace MiteRia.Version3_3
 							}
 							if (existeNodoNomina)
 							{
-								AttributeTextFormatter nomina = new AttributeTextFormatter(oXmlDocument, tipoComprobante, redondeo);
+								CartaPorteValidator nomina = new CartaPorteValidator(oXmlDocument, tipoComprobante, redondeo);
 								strError = "";
-								if (nomina.ExtractText(ref strError))
+								if (nomina.Validate(ref strError))
 								{
 									validaNomina = true;
 								}
@@ -1712,7 +1712,7 @@ namespace MiteRia.Version3_3
 						strError = "";
 
 						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, ambiente, redondeo);
-						if (!oValidarNodos.TryProcess(ref strError))
+						if (!oValidarNodos.Validate(ref strError))
 						{
 							Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
 							returnXML.errorGeneracionXML(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionReglasSAT, StringTable.GetString2(16303) + Environment.NewLine + strError);
@@ -1738,7 +1738,7 @@ namespace MiteRia.Version3_3
 							bool lsPagosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
 							if (lsDocumentosRelacionados)
 							{
-								var valido = new ReportValidator(oXmlDocument, ambiente);
+								var valido = new NominaValidator(oXmlDocument, ambiente);
 								strError = "";
 								if (valido.Validate(ref strError))
 								{
@@ -1752,9 +1752,9 @@ namespace MiteRia.Version3_3
 							}
 							if (existeNodoNomina)
 							{
-								AttributeTextFormatter nomina = new AttributeTextFormatter(oXmlDocument, ambiente, redondeo);
+								CartaPorteValidator nomina = new CartaPorteValidator(oXmlDocument, ambiente, redondeo);
 								strError = "";
-								if (nomina.ExtractText(ref strError))
+								if (nomina.Validate(ref strError))
 								{
 									validaNomina = true;
 								}
@@ -1767,7 +1767,7 @@ namespace MiteRia.Version3_3
 
 							if (exiteLeyendasFiscales || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
 							{
-								XmlRuleValidator oValidarLeyendasF = new XmlRuleValidator(oXmlDocument, ambiente, redondeo);
+								PagosValidator oValidarLeyendasF = new PagosValidator(oXmlDocument, ambiente, redondeo);
 								strError = "";
 								if (oValidarLeyendasF.Validate(ref strError))
 								{
@@ -1783,7 +1783,7 @@ namespace MiteRia.Version3_3
 							if (lsPagosRelacionados)
 							{
 
-								XmlDocumentValidator oValidarPagos = new XmlDocumentValidator(oXmlDocument, ambiente);
+								ComercioExteriorValidator oValidarPagos = new ComercioExteriorValidator(oXmlDocument, ambiente);
 								strError = "";
 								if (oValidarPagos.Validate(ref strError))
 								{

@@ -4,7 +4,7 @@ using System.Xml;
 
 namespace Validation
 {
-    internal sealed partial class XmlRuleValidator
+    internal sealed partial class PagosValidator
     {
         private void BuildPrefixReport()
         {

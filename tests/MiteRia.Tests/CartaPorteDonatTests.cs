@@ -53,20 +53,20 @@ namespace MiteRia.Tests
             return cfdi;
         }
 
-        /// <summary>The Carta Porte errors of the generated traslado (generaXml without the rule matrix, then AttributeTextFormatter).</summary>
+        /// <summary>The Carta Porte errors of the generated traslado (generaXml without the rule matrix, then CartaPorteValidator).</summary>
         public static string Errores(string cartaPorte, decimal subTotal = 0m)
         {
             ReturnXML result = Build(TestEnv.ConnectionString, cartaPorte, subTotal).generaXml(TestEnv.ConnectionString, false);
             Assert.True(result.IsXMLCreated, result.ErrorDetalle);
 
             string errores = "";
-            new AttributeTextFormatter(result.XML, TestEnv.ConnectionString, MidpointRounding.AwayFromZero).ExtractText(ref errores);
+            new CartaPorteValidator(result.XML, TestEnv.ConnectionString, MidpointRounding.AwayFromZero).Validate(ref errores);
             return errores;
         }
     }
 
     /// <summary>
-    /// Carta Porte CFDI (checked by AttributeTextFormatter), the Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento).
+    /// Carta Porte CFDI (checked by CartaPorteValidator), the Carta Porte 1.0 transport figures and Donatarias 1.1 (Complemento).
     /// </summary>
     public class CartaPorteDonatTests
     {

@@ -9,7 +9,7 @@ using static MiteRia.csEnums;
 namespace MiteRia.Tests
 {
     /// <summary>
-    /// Payroll CFDI with Nómina 1.2 (ReportValidator) and Comercio Exterior 1.1 (XmlDocumentValidator):
+    /// Payroll CFDI with Nómina 1.2 (NominaValidator) and Comercio Exterior 1.1 (ComercioExteriorValidator):
     /// the caller builds the complement element and adds it to the CFDI.
     /// </summary>
     public class NominaCceTests

@@ -10,7 +10,7 @@ namespace MiteRia.Tests
     /// Retenciones with the Plataformas Tecnológicas complement through retencion as a caller builds it: CveRetenc 26,
     /// receptor nacional, two transport services (SubTipServ 01) paid by transfer, 1000.00 + 500.00 with IVA 16%,
     /// commissions 100.00 + 50.00; ISR retained 2.1% of 1500.00 (31.50) and IVA 50% of 240.00 (120.00).
-    /// 1.0: generate, seal and stamp (the stand-in PAC); 2.0: the complement's rules (TaxReportValidator).
+    /// 1.0: generate, seal and stamp (the stand-in PAC); 2.0: the complement's rules (PlataformasTecnologicasValidator).
     /// </summary>
     public class Retenciones10Tests
     {

@@ -81,7 +81,7 @@ namespace Validation {
             this.namespaceManager.AddNamespace("obrasarte", "http://www.sat.gob.mx/arteantiguedades");
         }
         
-        public bool TryProcess(ref string result) {
+        public bool Validate(ref string result) {
             this.report = "";
             this.ReadHeader();
             this.ValidateDocument2();

@@ -3,7 +3,7 @@ using System.Xml;
 
 namespace Validation
 {
-    internal sealed partial class AttributeTextFormatter
+    internal sealed partial class CartaPorteValidator
     {
         private void AppendValueError(string node, string value, string code, string section, string textFormat)
         {

@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace Validation
 {
-    internal sealed partial class XmlRuleValidator
+    internal sealed partial class PagosValidator
     {
         #region Methods
         private void ValidateAttribute(XmlNode node, String code, XmlNode root, Int16 precision)

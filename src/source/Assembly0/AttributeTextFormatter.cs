@@ -7,7 +7,7 @@ using System.Xml.XPath;
 
 namespace Validation
 {
-    internal sealed partial class AttributeTextFormatter
+    internal sealed partial class CartaPorteValidator
     {
         // Methods
 

@@ -5,7 +5,7 @@ using System.Xml.XPath;
 
 namespace Validation
 {
-    internal sealed partial class XmlRuleValidator
+    internal sealed partial class PagosValidator
     {
         private void BuildSummary(XmlNode node)
         {

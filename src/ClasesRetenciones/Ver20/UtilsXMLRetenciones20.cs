@@ -72,12 +72,12 @@ namespace MiteRia.ClasesRetenciones.Ver20
                 lReturnXML.IsXMLCreated = false;
             }
 
-            // Con el complemento de servicios de plataformas tecnológicas, sus reglas (TaxReportValidator)
+            // Con el complemento de servicios de plataformas tecnológicas, sus reglas (PlataformasTecnologicasValidator)
             if (lDocumento.GetElementsByTagName(StringTable.GetString2(138274), StringTable.GetString2(63514)).Count > 0)
             {
                 lError = "";
-                TaxReportValidator lValidadorPlataformas = new TaxReportValidator(lDocumento, connString, tipoRedondeo);
-                if (!lValidadorPlataformas.TryValidate(ref lError))
+                PlataformasTecnologicasValidator lValidadorPlataformas = new PlataformasTecnologicasValidator(lDocumento, connString, tipoRedondeo);
+                if (!lValidadorPlataformas.Validate(ref lError))
                 {
                     lReturnXML.ErrorDetalle = lReturnXML.ErrorDetalle + "\r\nNo se cumplieron las siguientes reglas: \r\n" + lError;
                     lReturnXML.IsXMLCreated = false;

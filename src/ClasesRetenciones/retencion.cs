@@ -418,9 +418,9 @@ namespace MiteRia.ClasesRetenciones
 
                 if (lRaiz == StringTable.GetString2(63891) || existeTag)
                 {
-                    TaxReportValidator lValidador = new TaxReportValidator(lDocumento, this.gConexionSql, pTipoRedondeo);
+                    PlataformasTecnologicasValidator lValidador = new PlataformasTecnologicasValidator(lDocumento, this.gConexionSql, pTipoRedondeo);
                     lRaizXML = "";
-                    if (!lValidador.TryValidate(ref lRaizXML))
+                    if (!lValidador.Validate(ref lRaizXML))
                     {
                         lReturnXML.ErrorDetalle = lReturnXML.ErrorDetalle + "\r\nNo se cumplieron las siguientes reglas: \r\n" + lRaizXML;
                         lMostrarError = false;
@@ -1220,7 +1220,7 @@ namespace MiteRia.ClasesRetenciones
                 gXmlCreado = true;
             }
 
-            // Los totales se escriben con dos decimales al menos: TaxReportValidator compara su texto con 0.00.
+            // Los totales se escriben con dos decimales al menos: PlataformasTecnologicasValidator compara su texto con 0.00.
             this.PlatformServices.TotalIVATrasladado += 0.00m;
             this.PlatformServices.TotalIVARetenido += 0.00m;
             this.PlatformServices.TotalISRRetenido += 0.00m;

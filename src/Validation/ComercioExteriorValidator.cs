@@ -6,7 +6,7 @@ using System.Xml.XPath;
 
 namespace Validation
 {
-    internal sealed class XmlDocumentValidator
+    internal sealed class ComercioExteriorValidator
     {
         XmlDocument SourceDocument;
         XDocument _XDocumrnt;
@@ -18,7 +18,7 @@ namespace Validation
         DateTime _signatureDateTime=DateTime.Now;
 
         //初始化
-        public XmlDocumentValidator(XmlDocument document ,string xpathExpression)
+        public ComercioExteriorValidator(XmlDocument document ,string xpathExpression)
         {
            res = "";
            if ((document == null) || (document.InnerXml.Length == 0) || (string.IsNullOrEmpty(xpathExpression)))

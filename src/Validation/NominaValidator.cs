@@ -6,11 +6,11 @@ using System.Xml.XPath;
 
 namespace Validation
 {
-    internal sealed class ReportValidator
+    internal sealed class NominaValidator
     {
 
         private XmlDocument document;
-        private ReportValidator.ValidationMode mode;
+        private NominaValidator.ValidationMode mode;
         private XmlNamespaceManager namespaceManager;
         private decimal totalPerceptions;
         private decimal totalOtherPayments;
@@ -20,7 +20,7 @@ namespace Validation
         private Nullable<decimal> totalDeductions = null;
         private string errors = "";
 
-        public ReportValidator(XmlDocument xml, string connectionString)
+        public NominaValidator(XmlDocument xml, string connectionString)
         {
             String version = "";
             errors = "";
@@ -41,7 +41,7 @@ namespace Validation
             {
                 throw new Exception(StringTable.GetString2(232275));
             }
-            mode = ReportValidator.ValidationMode.Default;
+            mode = NominaValidator.ValidationMode.Default;
             InitializeNamespaces();
         }
 

@@ -9,7 +9,7 @@ using System.Xml.XPath;
 
 namespace Validation
 {
-    internal sealed class TaxReportValidator
+    internal sealed class PlataformasTecnologicasValidator
     {
         private bool useTruncation;
 
@@ -38,7 +38,7 @@ namespace Validation
 
         private MidpointRounding midpointRounding = MidpointRounding.AwayFromZero;
 
-        public TaxReportValidator(XmlDocument xmlDocument, string connectionString, MidpointRounding rounding = MidpointRounding.AwayFromZero)
+        public PlataformasTecnologicasValidator(XmlDocument xmlDocument, string connectionString, MidpointRounding rounding = MidpointRounding.AwayFromZero)
         {
             roundingLabel = calcMode == CalcMode.Standard ? StringTable.GetString2(129770) : calcMode == CalcMode.Legacy ? StringTable.GetString2(125728) : StringTable.GetString2(125707);
 
@@ -75,7 +75,7 @@ namespace Validation
             return string.Format(StringTable.GetString2(122677), code, message, LineBreak);
         }
 
-        public bool TryValidate(ref string errorMessage)
+        public bool Validate(ref string errorMessage)
         {
             errors = "";
 
