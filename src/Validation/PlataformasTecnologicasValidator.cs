@@ -98,123 +98,123 @@ namespace Validation
         {
             XmlNode xmlNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager);
 
-            string currencyID = xmlNode.Attributes[StringTable.GetString2(112789)].Value;
+            string periodicity = xmlNode.Attributes[StringTable.GetString2(112789)].Value;
 
             XElement xmlXEle = XElementConverter.ToXElement(xmlNode);
 
             evalResult = xmlXEle.XPathEvaluate(StringTable.GetString2(122704), namespaceManager);
-            int calculationSequenceNumeric = evalResult == null ? 0 : Convert.ToInt32(evalResult);
-            decimal headerTaxAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(122878)].Value);
+            int serviceCount = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            decimal servicesTotalWithoutVat = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(122878)].Value);
             decimal taxableAmount = xmlXEle.Element(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(132529)).Value)).Sum();
-            decimal taxTotal = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(122965)].Value);
-            decimal sumHeaderTaxAmount = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123002))
+            decimal totalVatTransferred = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(122965)].Value);
+            decimal transferredVatSum = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123002))
                 .Where(a => (string)a.Attribute(StringTable.GetString2(112093)) == StringTable.GetString2(62341)).Select(a => (decimal)a.Attribute(StringTable.GetString2(112152))).Sum();
             evalResult = xmlXEle.XPathEvaluate(StringTable.GetString2(123065), namespaceManager);
-            int exceptionCode = evalResult == null ? 0 : Convert.ToInt32(evalResult);
-            decimal item_TaxamountNet = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123351)].Value);
-            decimal item_TaxamountOver = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123384)].Value);
-            decimal item_TaxamountIngirim = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123417)].Value);
-            decimal returnAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123466)].Value);
-            decimal calculatedheaderTaxAmount = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123515))
+            int transferredTaxCount = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            decimal totalVatWithheld = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123351)].Value);
+            decimal totalIsrWithheld = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123384)].Value);
+            decimal vatDifference = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123417)].Value);
+            decimal platformFeeTotal = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(123466)].Value);
+            decimal commissionSum = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123515))
                .Select(a => (decimal)a.Attribute(StringTable.GetString2(112152))).Sum();
             evalResult = xmlXEle.XPathEvaluate(StringTable.GetString2(123554), namespaceManager);
-            int taxtypecode_6 = evalResult == null ? 0 : Convert.ToInt32(evalResult);
-            decimal taxtypecode_7 = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123828))
+            int contributionCount = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            decimal contributionSum = xmlXEle.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123828))
                 .Select(a => (decimal)a.Attribute(StringTable.GetString2(136216))).Sum();
             evalResult = xDoc.XPathEvaluate(StringTable.GetString2(123879), namespaceManager);
-            decimal taxTamount_8 = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
+            decimal vatWithheldSum = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
             evalResult = xDoc.XPathEvaluate(StringTable.GetString2(124097), namespaceManager);
-            decimal payableAmount_9 = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
+            decimal isrWithheldSum = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
             evalResult = xDoc.XPathEvaluate(StringTable.GetString2(124315), namespaceManager);
-            int isscheckExemp = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            int isrWithheldCount = evalResult == null ? 0 : Convert.ToInt32(evalResult);
             evalResult = xmlXEle.XPathEvaluate(StringTable.GetString2(124517), namespaceManager);
-            decimal isscheckExempAmount = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
-            string invTypeCode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(124867), namespaceManager).Attributes[StringTable.GetString2(108837)].Value;
+            decimal cashVatSum = evalResult == null ? 0 : Convert.ToDecimal(evalResult);
+            string nationality = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(124867), namespaceManager).Attributes[StringTable.GetString2(108837)].Value;
 
-            if (!catalog.RecordExists(TaxCatalog.CatalogField33.Currency, currencyID))
-                errors += FormatError(StringTable.GetString2(124958), string.Format(StringTable.GetString2(124971), currencyID));
+            if (!catalog.RecordExists(TaxCatalog.CatalogField33.Currency, periodicity))
+                errors += FormatError(StringTable.GetString2(124958), string.Format(StringTable.GetString2(124971), periodicity));
 
-            if (Convert.ToInt32(xmlNode.Attributes[StringTable.GetString2(125090)].Value) != calculationSequenceNumeric)
-                errors += FormatError(StringTable.GetString2(125105), string.Format(StringTable.GetString2(125118), xmlNode.Attributes[StringTable.GetString2(125090)].Value, calculationSequenceNumeric));
+            if (Convert.ToInt32(xmlNode.Attributes[StringTable.GetString2(125090)].Value) != serviceCount)
+                errors += FormatError(StringTable.GetString2(125105), string.Format(StringTable.GetString2(125118), xmlNode.Attributes[StringTable.GetString2(125090)].Value, serviceCount));
 
-            if (headerTaxAmount != (useTruncation ? TruncateDecimal(taxableAmount, 2) : RoundDecimal(taxableAmount, 2, midpointRounding)))
-                errors += FormatError(StringTable.GetString2(125336), string.Format(StringTable.GetString2(125349), headerTaxAmount, (useTruncation ? TruncateDecimal(taxableAmount, 2) : RoundDecimal(taxableAmount, 2, midpointRounding)), useTruncation ? StringTable.GetString2(125728) : StringTable.GetString2(125707)));
+            if (servicesTotalWithoutVat != (useTruncation ? TruncateDecimal(taxableAmount, 2) : RoundDecimal(taxableAmount, 2, midpointRounding)))
+                errors += FormatError(StringTable.GetString2(125336), string.Format(StringTable.GetString2(125349), servicesTotalWithoutVat, (useTruncation ? TruncateDecimal(taxableAmount, 2) : RoundDecimal(taxableAmount, 2, midpointRounding)), useTruncation ? StringTable.GetString2(125728) : StringTable.GetString2(125707)));
 
-            if (exceptionCode > 0)
+            if (transferredTaxCount > 0)
             {
-                if (taxTotal != sumHeaderTaxAmount)
-                    errors += FormatError(StringTable.GetString2(125745), string.Format(StringTable.GetString2(125758), taxTotal, TruncateDecimal(sumHeaderTaxAmount, 2)));
+                if (totalVatTransferred != transferredVatSum)
+                    errors += FormatError(StringTable.GetString2(125745), string.Format(StringTable.GetString2(125758), totalVatTransferred, TruncateDecimal(transferredVatSum, 2)));
             }
             else if (xmlNode.Attributes[StringTable.GetString2(122965)].Value != StringTable.GetString2(126204))
                 errors += FormatError(StringTable.GetString2(125745), string.Format(StringTable.GetString2(126213), xmlNode.Attributes[StringTable.GetString2(122965)].Value));
 
-            if (exceptionCode > 0)
+            if (transferredTaxCount > 0)
             {
-                if (item_TaxamountNet != taxTamount_8)
-                    errors += FormatError(StringTable.GetString2(126647), string.Format(StringTable.GetString2(126660), xmlNode.Attributes[StringTable.GetString2(123351)].Value, taxTamount_8));
+                if (totalVatWithheld != vatWithheldSum)
+                    errors += FormatError(StringTable.GetString2(126647), string.Format(StringTable.GetString2(126660), xmlNode.Attributes[StringTable.GetString2(123351)].Value, vatWithheldSum));
             }
             else if (xmlNode.Attributes[StringTable.GetString2(123351)].Value != StringTable.GetString2(126204))
                 errors += FormatError(StringTable.GetString2(126647), string.Format(StringTable.GetString2(127164), xmlNode.Attributes[StringTable.GetString2(123351)].Value));
 
-            if (isscheckExemp > 0)
+            if (isrWithheldCount > 0)
             {
-                if (item_TaxamountOver != payableAmount_9)
-                    errors += FormatError(StringTable.GetString2(127656), string.Format(StringTable.GetString2(127669), item_TaxamountOver, payableAmount_9));
+                if (totalIsrWithheld != isrWithheldSum)
+                    errors += FormatError(StringTable.GetString2(127656), string.Format(StringTable.GetString2(127669), totalIsrWithheld, isrWithheldSum));
             }
             else if (xmlNode.Attributes[StringTable.GetString2(123384)].Value != StringTable.GetString2(126204))
                 errors += FormatError(StringTable.GetString2(127656), string.Format(StringTable.GetString2(128135), xmlNode.Attributes[StringTable.GetString2(123384)].Value));
 
-            decimal calc_PayableAmount = taxTotal - isscheckExempAmount - item_TaxamountNet;
-            calc_PayableAmount = calcMode == CalcMode.Standard ? calc_PayableAmount : calcMode == CalcMode.Legacy ? TruncateDecimal(calc_PayableAmount, 2) : RoundDecimal(calc_PayableAmount, 2, midpointRounding);
+            decimal expectedVatDifference = totalVatTransferred - cashVatSum - totalVatWithheld;
+            expectedVatDifference = calcMode == CalcMode.Standard ? expectedVatDifference : calcMode == CalcMode.Legacy ? TruncateDecimal(expectedVatDifference, 2) : RoundDecimal(expectedVatDifference, 2, midpointRounding);
 
-            if (item_TaxamountIngirim != calc_PayableAmount)
-                errors += FormatError(StringTable.GetString2(128589), string.Format(StringTable.GetString2(128602), item_TaxamountIngirim, taxTotal, isscheckExempAmount, item_TaxamountNet, calc_PayableAmount));
+            if (vatDifference != expectedVatDifference)
+                errors += FormatError(StringTable.GetString2(128589), string.Format(StringTable.GetString2(128602), vatDifference, totalVatTransferred, cashVatSum, totalVatWithheld, expectedVatDifference));
 
-            if (invTypeCode == StringTable.GetString2(65740) && (xmlNode.Attributes[StringTable.GetString2(123417)].Value != StringTable.GetString2(126204)))
+            if (nationality == StringTable.GetString2(65740) && (xmlNode.Attributes[StringTable.GetString2(123417)].Value != StringTable.GetString2(126204)))
                 errors += FormatError(StringTable.GetString2(129256), string.Format(StringTable.GetString2(129269), xmlNode.Attributes[StringTable.GetString2(123417)].Value));
 
-            decimal expectedReturnAmount = calcMode == CalcMode.Standard ? calculatedheaderTaxAmount : calcMode == CalcMode.Legacy ? TruncateDecimal(calculatedheaderTaxAmount, 2) : RoundDecimal(calculatedheaderTaxAmount, 2, midpointRounding);
+            decimal expectedPlatformFee = calcMode == CalcMode.Standard ? commissionSum : calcMode == CalcMode.Legacy ? TruncateDecimal(commissionSum, 2) : RoundDecimal(commissionSum, 2, midpointRounding);
 
-            if (returnAmount != expectedReturnAmount)
-                errors += FormatError(StringTable.GetString2(129439), string.Format(StringTable.GetString2(129452), returnAmount, expectedReturnAmount, roundingLabel));
+            if (platformFeeTotal != expectedPlatformFee)
+                errors += FormatError(StringTable.GetString2(129439), string.Format(StringTable.GetString2(129452), platformFeeTotal, expectedPlatformFee, roundingLabel));
 
-            if (taxtypecode_6 > 0)
+            if (contributionCount > 0)
             {
                 if (xmlNode.Attributes[StringTable.GetString2(129787)] == null)
-                    errors += FormatError(StringTable.GetString2(129854), string.Format(StringTable.GetString2(129867), taxtypecode_6));
+                    errors += FormatError(StringTable.GetString2(129854), string.Format(StringTable.GetString2(129867), contributionCount));
                 else
                 {
-                    taxtypecode_7 = calcMode == CalcMode.Standard ? taxtypecode_7 : calcMode == CalcMode.Legacy ? TruncateDecimal(taxtypecode_7, 2) : RoundDecimal(taxtypecode_7, 2, midpointRounding);
+                    contributionSum = calcMode == CalcMode.Standard ? contributionSum : calcMode == CalcMode.Legacy ? TruncateDecimal(contributionSum, 2) : RoundDecimal(contributionSum, 2, midpointRounding);
 
-                    if (Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(129787)].Value) != taxtypecode_7)
-                        errors += FormatError(StringTable.GetString2(129854), string.Format(StringTable.GetString2(130617), xmlNode.Attributes[StringTable.GetString2(129787)].Value, taxtypecode_7, roundingLabel));
+                    if (Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(129787)].Value) != contributionSum)
+                        errors += FormatError(StringTable.GetString2(129854), string.Format(StringTable.GetString2(130617), xmlNode.Attributes[StringTable.GetString2(129787)].Value, contributionSum, roundingLabel));
                 }
             }
             else if (xmlNode.Attributes[StringTable.GetString2(129787)] != null)
                 errors += FormatError(StringTable.GetString2(129854), string.Format(StringTable.GetString2(131201), ""));
 
-            List<string> notaxs = new List<string>();
+            List<string> serviceTypes = new List<string>();
             foreach (XmlNode item in xmlNode.FirstChild.ChildNodes)
             {
-                ValidateLine(item, ref notaxs);
+                ValidateLine(item, ref serviceTypes);
             }
 
-            if (notaxs.Count > 1)
-                errors += FormatError(StringTable.GetString2(131951), string.Format(StringTable.GetString2(131964), string.Join(StringTable.GetString2(132180), notaxs.ToArray())));
+            if (serviceTypes.Count > 1)
+                errors += FormatError(StringTable.GetString2(131951), string.Format(StringTable.GetString2(131964), string.Join(StringTable.GetString2(132180), serviceTypes.ToArray())));
         }
 
-        private void ValidateLine(XmlNode line, ref List<string> taxNames)
+        private void ValidateLine(XmlNode line, ref List<string> serviceTypes)
         {
             XmlNode taxtypecode_Node = line[StringTable.GetString2(132185)];
             XmlNode item_N = line[StringTable.GetString2(132296)];
-            DateTime currencyDate = Convert.ToDateTime(line.Attributes[StringTable.GetString2(132395)].Value);
-            int invoicedate_month = Convert.ToInt32(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(132414), namespaceManager).Attributes[StringTable.GetString2(132503)].Value);
-            int invoicedate_monthEnd = Convert.ToInt32(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(132414), namespaceManager).Attributes[StringTable.GetString2(132516)].Value);
-            decimal item_TaxamountNet = Convert.ToDecimal(line.Attributes[StringTable.GetString2(132529)].Value);
-            decimal item_Rate_Portion = 0;
+            DateTime serviceDate = Convert.ToDateTime(line.Attributes[StringTable.GetString2(132395)].Value);
+            int monthFrom = Convert.ToInt32(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(132414), namespaceManager).Attributes[StringTable.GetString2(132503)].Value);
+            int monthTo = Convert.ToInt32(xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(132414), namespaceManager).Attributes[StringTable.GetString2(132516)].Value);
+            decimal priceWithoutVat = Convert.ToDecimal(line.Attributes[StringTable.GetString2(132529)].Value);
+            decimal taxBase = 0;
 
             if (taxtypecode_Node != null)
-                item_Rate_Portion = Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(112427)].Value);
+                taxBase = Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(112427)].Value);
 
             if (!catalog.RecordExists(TaxCatalog.CatalogField33.TaxType, line.Attributes[StringTable.GetString2(132562)].Value))
                 errors += FormatError(StringTable.GetString2(132589), string.Format(StringTable.GetString2(132602), line.Attributes[StringTable.GetString2(132562)].Value));
@@ -222,8 +222,8 @@ namespace Validation
             if (!catalog.RecordExists(TaxCatalog.CatalogField33.TaxName, line.Attributes[StringTable.GetString2(132836)].Value))
                 errors += FormatError(StringTable.GetString2(132857), string.Format(StringTable.GetString2(132870), line.Attributes[StringTable.GetString2(132836)].Value));
 
-            if (!taxNames.Contains(line.Attributes[StringTable.GetString2(132836)].Value))
-                taxNames.Add(line.Attributes[StringTable.GetString2(132836)].Value);
+            if (!serviceTypes.Contains(line.Attributes[StringTable.GetString2(132836)].Value))
+                serviceTypes.Add(line.Attributes[StringTable.GetString2(132836)].Value);
 
             if (catalog.HasSubCodes(line.Attributes[StringTable.GetString2(132836)].Value))
             {
@@ -238,8 +238,8 @@ namespace Validation
             if (line.Attributes[StringTable.GetString2(133928)] != null && (line.Attributes[StringTable.GetString2(133928)].Value == StringTable.GetString2(133969) || line.Attributes[StringTable.GetString2(133928)].Value == StringTable.GetString2(133996)))
                 errors += FormatError(StringTable.GetString2(134023), string.Format(StringTable.GetString2(134036), line.Attributes[StringTable.GetString2(133928)].Value));
 
-            if (currencyDate.Month != invoicedate_month || currencyDate.Month != invoicedate_monthEnd || currencyDate.Year != periodYear)
-                errors += FormatError(StringTable.GetString2(134312), string.Format(StringTable.GetString2(134325), line.Attributes[StringTable.GetString2(132395)].Value, periodYear, invoicedate_month, invoicedate_monthEnd));
+            if (serviceDate.Month != monthFrom || serviceDate.Month != monthTo || serviceDate.Year != periodYear)
+                errors += FormatError(StringTable.GetString2(134312), string.Format(StringTable.GetString2(134325), line.Attributes[StringTable.GetString2(132395)].Value, periodYear, monthFrom, monthTo));
 
             if (line.Attributes[StringTable.GetString2(132562)].Value == StringTable.GetString2(134683))
             {
@@ -249,26 +249,26 @@ namespace Validation
             else if (taxtypecode_Node == null)
                 errors += FormatError(StringTable.GetString2(134688), string.Format(StringTable.GetString2(134701), ""));
 
-            if (taxtypecode_Node != null && item_Rate_Portion != item_TaxamountNet)
-                errors += FormatError(StringTable.GetString2(135061), string.Format(StringTable.GetString2(135074), item_Rate_Portion, item_TaxamountNet));
+            if (taxtypecode_Node != null && taxBase != priceWithoutVat)
+                errors += FormatError(StringTable.GetString2(135061), string.Format(StringTable.GetString2(135074), taxBase, priceWithoutVat));
 
             if (taxtypecode_Node != null)
             {
                 decimal item_Taxamount = 0;
-                string troLog = "";
+                string roundingText = "";
                 if (useTruncation)
                 {
-                    item_Taxamount = TruncateDecimal(item_Rate_Portion * Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(135340)].Value), 6);
-                    troLog = StringTable.GetString2(125728);
+                    item_Taxamount = TruncateDecimal(taxBase * Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(135340)].Value), 6);
+                    roundingText = StringTable.GetString2(125728);
                 }
                 else
                 {
-                    item_Taxamount = RoundDecimal(item_Rate_Portion * Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(135340)].Value), 6, midpointRounding);
-                    troLog = StringTable.GetString2(125707);
+                    item_Taxamount = RoundDecimal(taxBase * Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(135340)].Value), 6, midpointRounding);
+                    roundingText = StringTable.GetString2(125707);
                 }
 
                 if (Convert.ToDecimal(taxtypecode_Node.Attributes[StringTable.GetString2(112152)].Value) != item_Taxamount)
-                    errors += FormatError(StringTable.GetString2(135359), string.Format(StringTable.GetString2(135372), taxtypecode_Node.Attributes[StringTable.GetString2(112152)].Value, item_Taxamount, troLog));
+                    errors += FormatError(StringTable.GetString2(135359), string.Format(StringTable.GetString2(135372), taxtypecode_Node.Attributes[StringTable.GetString2(112152)].Value, item_Taxamount, roundingText));
             }
 
             if (item_N != null)
