@@ -301,65 +301,65 @@ namespace Validation
         {
             XmlNode xmlNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(137316), namespaceManager);
             decimal monetaryAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(108925)].Value);
-            decimal payAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137405)].Value);
-            string lineExtensionAmountCurrencyID = xmlNode.Attributes[StringTable.GetString2(137430)].Value;
+            decimal taxedTotal = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137405)].Value);
+            string exemptTotal = xmlNode.Attributes[StringTable.GetString2(137430)].Value;
             decimal headerTaxAmount = Convert.ToDecimal(xmlNode.Attributes[StringTable.GetString2(137457)].Value);
-            XmlNode taxNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager);
-            decimal currencyRate = Convert.ToDecimal(taxNode?.Attributes[StringTable.GetString2(122878)].Value);
+            XmlNode platformNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager);
+            decimal servicesTotalWithoutVat = Convert.ToDecimal(platformNode?.Attributes[StringTable.GetString2(122878)].Value);
             var headerTaxAmount_Control = xDoc.Element(documentNamespace + StringTable.GetString2(108960)).Element(documentNamespace + StringTable.GetString2(108910)).Elements(documentNamespace + StringTable.GetString2(137480)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(140859)).Value)).Sum();
             evalResult = xDoc.XPathEvaluate(string.Format(StringTable.GetString2(137505), StringTable.GetString2(67438)), namespaceManager);
-            int countNoteCancel = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            int isrWithheldCount = evalResult == null ? 0 : Convert.ToInt32(evalResult);
             evalResult = xDoc.XPathEvaluate(string.Format(StringTable.GetString2(137505), StringTable.GetString2(67445)), namespaceManager);
-            int countNotePositive = evalResult == null ? 0 : Convert.ToInt32(evalResult);
-            string note = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(137705), namespaceManager).Attributes[StringTable.GetString2(108828)].Value;
-            decimal orderReferenceAmountSum = 0;
-            int orderReferenceCount = xmlDoc.DocumentElement.SelectNodes(StringTable.GetString2(137794), namespaceManager).Count;
-            if (orderReferenceCount > 0)
-                orderReferenceAmountSum = xDoc.Element(documentNamespace + StringTable.GetString2(108960)).Element(documentNamespace + StringTable.GetString2(107506)).Element(componentNamespace + StringTable.GetString2(138274)).Element(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123002)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(112152)).Value)).Sum();
+            int vatWithheldCount = evalResult == null ? 0 : Convert.ToInt32(evalResult);
+            string issuerRfc = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(137705), namespaceManager).Attributes[StringTable.GetString2(108828)].Value;
+            decimal transferredVatSum = 0;
+            int transferredTaxCount = xmlDoc.DocumentElement.SelectNodes(StringTable.GetString2(137794), namespaceManager).Count;
+            if (transferredTaxCount > 0)
+                transferredVatSum = xDoc.Element(documentNamespace + StringTable.GetString2(108960)).Element(documentNamespace + StringTable.GetString2(107506)).Element(componentNamespace + StringTable.GetString2(138274)).Element(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Elements(componentNamespace + StringTable.GetString2(123002)).Select(a => Decimal.Parse(a.Attribute(StringTable.GetString2(112152)).Value)).Sum();
 
-            bool additionalDocumentReferenceNode;
+            bool foreignReceiverWithTaxId;
             if (xmlDoc.DocumentElement.SelectNodes(StringTable.GetString2(138339), namespaceManager).Count == 1 && xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(138339), namespaceManager).Attributes[StringTable.GetString2(108883)] != null)
-                additionalDocumentReferenceNode = true;
+                foreignReceiverWithTaxId = true;
             else
-                additionalDocumentReferenceNode = false;
+                foreignReceiverWithTaxId = false;
 
-            if (monetaryAmount != currencyRate)
-                errors += FormatError(StringTable.GetString2(138477), string.Format(StringTable.GetString2(138490), monetaryAmount, currencyRate));
+            if (monetaryAmount != servicesTotalWithoutVat)
+                errors += FormatError(StringTable.GetString2(138477), string.Format(StringTable.GetString2(138490), monetaryAmount, servicesTotalWithoutVat));
 
-            if (payAmount != monetaryAmount)
-                errors += FormatError(StringTable.GetString2(138722), string.Format(StringTable.GetString2(138735), payAmount, monetaryAmount));
+            if (taxedTotal != monetaryAmount)
+                errors += FormatError(StringTable.GetString2(138722), string.Format(StringTable.GetString2(138735), taxedTotal, monetaryAmount));
 
-            if (!lineExtensionAmountCurrencyID.Equals(StringTable.GetString2(126204)))
-                errors += FormatError(StringTable.GetString2(138937), string.Format(StringTable.GetString2(138950), lineExtensionAmountCurrencyID));
+            if (!exemptTotal.Equals(StringTable.GetString2(126204)))
+                errors += FormatError(StringTable.GetString2(138937), string.Format(StringTable.GetString2(138950), exemptTotal));
 
             if (headerTaxAmount != headerTaxAmount_Control)
                 errors += FormatError(StringTable.GetString2(139077), string.Format(StringTable.GetString2(139090), headerTaxAmount, headerTaxAmount_Control));
 
-            if (note.Length == 13 && countNoteCancel != 0)
-                errors += FormatError(StringTable.GetString2(139328), string.Format(StringTable.GetString2(139341), countNoteCancel));
+            if (issuerRfc.Length == 13 && isrWithheldCount != 0)
+                errors += FormatError(StringTable.GetString2(139328), string.Format(StringTable.GetString2(139341), isrWithheldCount));
 
-            switch (countNotePositive)
+            switch (vatWithheldCount)
             {
                 case 0:
-                    if (orderReferenceAmountSum > 0)
-                        errors += FormatError(StringTable.GetString2(139669), string.Format(StringTable.GetString2(139682), countNotePositive));
+                    if (transferredVatSum > 0)
+                        errors += FormatError(StringTable.GetString2(139669), string.Format(StringTable.GetString2(139682), vatWithheldCount));
 
                     break;
                 case 1:
-                    if (orderReferenceAmountSum == 0)
-                        errors += FormatError(StringTable.GetString2(140052), string.Format(StringTable.GetString2(140065), countNotePositive));
+                    if (transferredVatSum == 0)
+                        errors += FormatError(StringTable.GetString2(140052), string.Format(StringTable.GetString2(140065), vatWithheldCount));
                     break;
                 default:
                     break;
             }
 
-            if (countNoteCancel > 1 || countNotePositive > 1)
-                errors += FormatError(StringTable.GetString2(140451), string.Format(StringTable.GetString2(140464), countNoteCancel, countNotePositive));
+            if (isrWithheldCount > 1 || vatWithheldCount > 1)
+                errors += FormatError(StringTable.GetString2(140451), string.Format(StringTable.GetString2(140464), isrWithheldCount, vatWithheldCount));
 
-            if (additionalDocumentReferenceNode && countNotePositive != 1)
-                errors += FormatError(StringTable.GetString2(140672), string.Format(StringTable.GetString2(140685), countNotePositive));
+            if (foreignReceiverWithTaxId && vatWithheldCount != 1)
+                errors += FormatError(StringTable.GetString2(140672), string.Format(StringTable.GetString2(140685), vatWithheldCount));
 
-            if (taxNode != null)
+            if (platformNode != null)
                 foreach (XmlNode item in xmlNode.ChildNodes)
                 {
                     ValidateAllowance(item, monetaryAmount);
@@ -372,80 +372,78 @@ namespace Validation
             monetaryAmount = new decimal();
             decimal allowPrice = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(140859)].Value);
 
-            decimal allowPrice_Bottom = 0;
-            XmlNode documentElement = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager);
-            XElement xmlLine = XElementConverter.ToXElement(documentElement);
-            allowPrice_Bottom = xmlLine.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926))
+            XmlNode platformNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(63679), namespaceManager);
+            XElement platformElement = XElementConverter.ToXElement(platformNode);
+            decimal cashServicesPriceSum = platformElement.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926))
                .Where(a => (string)a.Attribute(StringTable.GetString2(132562)) == StringTable.GetString2(62336)).Select(a => (decimal)a.Attribute(StringTable.GetString2(132529))).Sum();
-            decimal sumAmount_KDV = 0;
-            sumAmount_KDV = xmlLine.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Where(a => (string)a.Attribute(StringTable.GetString2(132562)) != StringTable.GetString2(62336)).Elements(componentNamespace + StringTable.GetString2(123002))
+            decimal nonCashVatSum = platformElement.Descendants(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Where(a => (string)a.Attribute(StringTable.GetString2(132562)) != StringTable.GetString2(62336)).Elements(componentNamespace + StringTable.GetString2(123002))
                 .Select(a => (decimal)a.Attribute(StringTable.GetString2(112152))).Sum();
 
-            IEnumerable<string> taxNamesHNK = xmlLine.Element(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Select(a => a.Attribute(StringTable.GetString2(132836)).Value);
-            string taxNameHNK = taxNamesHNK.FirstOrDefault();
+            IEnumerable<string> serviceTypes = platformElement.Element(componentNamespace + StringTable.GetString2(122907)).Elements(componentNamespace + StringTable.GetString2(122926)).Select(a => a.Attribute(StringTable.GetString2(132836)).Value);
+            string serviceType = serviceTypes.FirstOrDefault();
 
-            string allowanceChargeRate = "";
-            string allowanceChargeRateValue = "";
-            XmlNode nodeAllowanceRates = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(140876), namespaceManager);
-            if (nodeAllowanceRates != null)
-                allowanceChargeRate = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(140876), namespaceManager).Attributes[StringTable.GetString2(108869)].Value;
-            XmlNode nodeAdditionalDocumentReferenceNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(138339), namespaceManager);
-            if (nodeAdditionalDocumentReferenceNode != null)
-                allowanceChargeRateValue = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(138339), namespaceManager).Attributes[StringTable.GetString2(108883)].Value;
+            string receiverRfc = "";
+            string receiverTaxId = "";
+            XmlNode nationalNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(140876), namespaceManager);
+            if (nationalNode != null)
+                receiverRfc = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(140876), namespaceManager).Attributes[StringTable.GetString2(108869)].Value;
+            XmlNode foreignNode = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(138339), namespaceManager);
+            if (foreignNode != null)
+                receiverTaxId = xmlDoc.DocumentElement.SelectSingleNode(StringTable.GetString2(138339), namespaceManager).Attributes[StringTable.GetString2(108883)].Value;
 
             if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141033)] != null)
             {
                 monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
-                string lineAllowanceAmountSign = allowanceNode.Attributes[StringTable.GetString2(141010)].Value;
-                if (lineAllowanceAmountSign == StringTable.GetString2(67438))
+                string withheldTax = allowanceNode.Attributes[StringTable.GetString2(141010)].Value;
+                if (withheldTax == StringTable.GetString2(67438))
                 {
-                    if (monetaryAmount != TruncateDecimal(summaryAmount - allowPrice_Bottom, 2))
-                        errors += FormatError(StringTable.GetString2(141048), string.Format(StringTable.GetString2(141061), monetaryAmount, TruncateDecimal(summaryAmount - allowPrice_Bottom, 2)));
+                    if (monetaryAmount != TruncateDecimal(summaryAmount - cashServicesPriceSum, 2))
+                        errors += FormatError(StringTable.GetString2(141048), string.Format(StringTable.GetString2(141061), monetaryAmount, TruncateDecimal(summaryAmount - cashServicesPriceSum, 2)));
                 }
-                else if (lineAllowanceAmountSign == StringTable.GetString2(67445))
+                else if (withheldTax == StringTable.GetString2(67445))
                 {
-                    if (monetaryAmount != TruncateDecimal(sumAmount_KDV, 2))
-                        errors += FormatError(StringTable.GetString2(141657), string.Format(StringTable.GetString2(141670), monetaryAmount, TruncateDecimal(sumAmount_KDV, 2)));
+                    if (monetaryAmount != TruncateDecimal(nonCashVatSum, 2))
+                        errors += FormatError(StringTable.GetString2(141657), string.Format(StringTable.GetString2(141670), monetaryAmount, TruncateDecimal(nonCashVatSum, 2)));
                 }
             }
 
-            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141033)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67445) && !String.IsNullOrEmpty(allowanceChargeRate) && allowanceChargeRate != StringTable.GetString2(133969))
+            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141033)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67445) && !String.IsNullOrEmpty(receiverRfc) && receiverRfc != StringTable.GetString2(133969))
             {
                 monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
                 if (allowPrice != TruncateDecimal(monetaryAmount * 0.50M, 2))
-                    errors += FormatError(StringTable.GetString2(142270), string.Format(StringTable.GetString2(142283), allowPrice, TruncateDecimal(monetaryAmount * 0.50M, 2), allowanceChargeRate));
+                    errors += FormatError(StringTable.GetString2(142270), string.Format(StringTable.GetString2(142283), allowPrice, TruncateDecimal(monetaryAmount * 0.50M, 2), receiverRfc));
             }
 
-            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67438) && !String.IsNullOrEmpty(taxNameHNK))
+            if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67438) && !String.IsNullOrEmpty(serviceType))
             {
                 if (allowanceNode.Attributes[StringTable.GetString2(141033)] == null)
-                    errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(142722), allowPrice, taxNameHNK, periodYear));
+                    errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(142722), allowPrice, serviceType, periodYear));
                 else
                 {
                     monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
-                    decimal? optionalRate = repository.GetOptionalAmount(taxNameHNK, periodYear.ToString());
+                    decimal? optionalRate = repository.GetOptionalAmount(serviceType, periodYear.ToString());
                     if (optionalRate.HasValue && allowPrice != TruncateDecimal(monetaryAmount * optionalRate.Value, 2))
-                        errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(143478), allowPrice, monetaryAmount, optionalRate, taxNameHNK, periodYear));
+                        errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(143478), allowPrice, monetaryAmount, optionalRate, serviceType, periodYear));
                 }
             }
 
             if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141033)] != null)
             {
                 monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
-                string allowanceSign = allowanceNode.Attributes[StringTable.GetString2(141010)].Value;
-                if (allowanceSign == StringTable.GetString2(67445))
+                string withheldTax = allowanceNode.Attributes[StringTable.GetString2(141010)].Value;
+                if (withheldTax == StringTable.GetString2(67445))
                 {
-                    if (allowanceChargeRate == StringTable.GetString2(133969) && allowPrice != TruncateDecimal(monetaryAmount, 2))
+                    if (receiverRfc == StringTable.GetString2(133969) && allowPrice != TruncateDecimal(monetaryAmount, 2))
                         errors += FormatError(StringTable.GetString2(144244), string.Format(StringTable.GetString2(144257), allowPrice, TruncateDecimal(monetaryAmount, 2)));
                 }
-                else if (allowanceSign == StringTable.GetString2(67438))
+                else if (withheldTax == StringTable.GetString2(67438))
                 {
-                    if (allowanceChargeRate == StringTable.GetString2(133969) && allowPrice != TruncateDecimal(monetaryAmount * 0.20M, 2))
+                    if (receiverRfc == StringTable.GetString2(133969) && allowPrice != TruncateDecimal(monetaryAmount * 0.20M, 2))
                         errors += FormatError(StringTable.GetString2(144637), string.Format(StringTable.GetString2(144650), allowPrice, TruncateDecimal(monetaryAmount * 0.20M, 2)));
                 }
             }
 
-            if (!String.IsNullOrEmpty(allowanceChargeRateValue) && (taxNameHNK == StringTable.GetString2(145056) || taxNameHNK == StringTable.GetString2(145061) || taxNameHNK == StringTable.GetString2(134683)))
+            if (!String.IsNullOrEmpty(receiverTaxId) && (serviceType == StringTable.GetString2(145056) || serviceType == StringTable.GetString2(145061) || serviceType == StringTable.GetString2(134683)))
             {
                 if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67445) && allowanceNode.Attributes[StringTable.GetString2(141033)] != null)
                 {
@@ -463,11 +461,11 @@ namespace Validation
 
             if (allowanceNode.Attributes[StringTable.GetString2(141010)] != null && allowanceNode.Attributes[StringTable.GetString2(141010)].Value == StringTable.GetString2(67438))
             {
-                if (string.IsNullOrEmpty(taxNameHNK) || taxNameHNK == StringTable.GetString2(145056) || taxNameHNK == StringTable.GetString2(145061) || taxNameHNK == StringTable.GetString2(134683))
-                    errors += FormatError(StringTable.GetString2(125105), string.Format(StringTable.GetString2(145522), taxNameHNK));
+                if (string.IsNullOrEmpty(serviceType) || serviceType == StringTable.GetString2(145056) || serviceType == StringTable.GetString2(145061) || serviceType == StringTable.GetString2(134683))
+                    errors += FormatError(StringTable.GetString2(125105), string.Format(StringTable.GetString2(145522), serviceType));
 
-                if (!string.IsNullOrEmpty(allowanceChargeRateValue))
-                    errors += FormatError(StringTable.GetString2(145656), string.Format(StringTable.GetString2(145669), allowanceChargeRateValue));
+                if (!string.IsNullOrEmpty(receiverTaxId))
+                    errors += FormatError(StringTable.GetString2(145656), string.Format(StringTable.GetString2(145669), receiverTaxId));
             }
         }
 
