@@ -355,7 +355,7 @@ namespace MiteRia.ClasesRetenciones
 
             ReturnXML lReturnXML = new ReturnXML();
             bool lResultado = false;
-            bool lMostrarError = false;
+            bool lEsValido = false;
             string lRaizXML = "";
 
             try
@@ -411,30 +411,30 @@ namespace MiteRia.ClasesRetenciones
                 nsmgr.AddNamespace(nsPlataformasTecnologicas10.Prefijo, nsPlataformasTecnologicas10.UrlNS);
                 nsmgr.AddNamespace("tfd", "http://www.sat.gob.mx/TimbreFiscalDigital");
                 // Guardamos la raiz de nuestro XML.
-                string lRaiz = lDocumento.DocumentElement.Attributes["xsi:schemaLocation"].Value.ToString();
+                string lSchemaLocation = lDocumento.DocumentElement.Attributes["xsi:schemaLocation"].Value.ToString();
 
-                bool existeTag = lDocumento.DocumentElement.SelectNodes(@"//tfd:TimbreFiscalDigital", nsmgr).Count > 0;
+                bool existeTimbre = lDocumento.DocumentElement.SelectNodes(@"//tfd:TimbreFiscalDigital", nsmgr).Count > 0;
 
 
-                if (lRaiz == StringTable.GetString2(63891) || existeTag)
+                if (lSchemaLocation == StringTable.GetString2(63891) || existeTimbre)
                 {
                     PlataformasTecnologicasValidator lValidador = new PlataformasTecnologicasValidator(lDocumento, this.gConexionSql, pTipoRedondeo);
                     lRaizXML = "";
                     if (!lValidador.Validate(ref lRaizXML))
                     {
                         lReturnXML.ErrorDetalle = lReturnXML.ErrorDetalle + "\r\nNo se cumplieron las siguientes reglas: \r\n" + lRaizXML;
-                        lMostrarError = false;
+                        lEsValido = false;
                     }
                     else
                     {
-                        lMostrarError = true;
+                        lEsValido = true;
                     }
                 }
                 else
                 {
-                    lMostrarError = true;
+                    lEsValido = true;
                 }
-                lReturnXML.IsXMLCreated = lMostrarError;
+                lReturnXML.IsXMLCreated = lEsValido;
 
                 return lReturnXML;
             }
