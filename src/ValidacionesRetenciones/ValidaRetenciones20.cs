@@ -30,8 +30,7 @@ namespace MiteRia.ValidacionesRetenciones
         {
             Thread.CurrentThread.CurrentCulture = new CultureInfo(StringTable.GetString2(16), false);
             this._strMsgError = "";
-            XmlDocument CfdMisc10_08 = xml;
-            if (((CfdMisc10_08 == null) || (xml.InnerXml.Length == 0)) || string.IsNullOrEmpty(pCadConex))
+            if (((xml == null) || (xml.InnerXml.Length == 0)) || string.IsNullOrEmpty(pCadConex))
             {
                 throw new Exception(StringTable.GetString2(164128));
             }
