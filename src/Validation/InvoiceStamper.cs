@@ -25,17 +25,17 @@ namespace Validation
         /// </summary>
         /// <param name="Ambiente">El ambiente en el que deseamos trabajar</param>
         /// <param name="XmlFactura">El documento factura a depositar</param>
-        /// <param name="RfcEmisor">El RFC de quien esta emitiendo el documento</param>
         /// <param name="Usuario">El nombre de usuario con el que accedemos a los servicios</param>
         /// <param name="Password">La contraseña de acceso a los servicios</param>
-        /// <param name="Proxy">El proxy destino</param>
+        /// <param name="Serie">La serie del documento</param>
+        /// <param name="IdEquipo">El identificador del equipo</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <returns>Regresa un objeto con el identificador de la petición y un código de error</returns>
         public MiteRia.Returns.ReturnTimbre StampGlobalInvoice(
             ServiceEndpoints.EndpointEnvironment Ambiente
             , System.Xml.XmlDocument XmlFactura
-            , string RfcEmisor, string Usuario
-            , string Password, string Proxy
+            , string Usuario, string Password
+            , string Serie, string IdEquipo
             , ref string MensajeError)
         {
             if ((XmlFactura == null || XmlFactura.InnerXml.Length == 0))
@@ -44,19 +44,19 @@ namespace Validation
                 return null;
             }
 
-            if (string.IsNullOrEmpty(RfcEmisor))
+            if (string.IsNullOrEmpty(Usuario))
             {
                 MensajeError = StringTable.GetString2(104055);
                 return null;
             }
 
-            if (string.IsNullOrEmpty(Usuario))
+            if (string.IsNullOrEmpty(Password))
             {
                 MensajeError = StringTable.GetString2(104116);
                 return null;
             }
 
-            if (string.IsNullOrEmpty(Proxy))
+            if (string.IsNullOrEmpty(IdEquipo))
             {
                 MensajeError = StringTable.GetString2(104163);
                 return null;
@@ -131,7 +131,7 @@ namespace Validation
             {
                 //Invoke the web service.
                 Console.WriteLine(string.Format(StringTable.GetString2(104621), DateTime.Now));
-                string[] lcRespuestaWS = lcWS.getCFDIProcesa(RfcEmisor, Usuario, lcCadenaXML, Password, Proxy);
+                string[] lcRespuestaWS = lcWS.getCFDIProcesa(Usuario, Password, lcCadenaXML, Serie, IdEquipo);
                 Console.WriteLine(string.Format(StringTable.GetString2(104694), DateTime.Now));
 
                 if (lcRespuestaWS.Length == 2)
@@ -216,15 +216,15 @@ namespace Validation
         /// </summary>
         /// <param name="Ambiente">El ambiente en el que deseamos trabajar</param>
         /// <param name="UUID">El identificador de la petición de factura global</param>
-        /// <param name="RfcEmisor">El RFC de quien esta emitiendo el documento</param>
         /// <param name="Usuario">El nombre de usuario con el que accedemos a los servicios</param>
+        /// <param name="Password">La contraseña de acceso a los servicios</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <param name="Documento">El documento al que se agrega el timbre</param>
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
         public MiteRia.Returns.ReturnTimbre StampFolioBatch(
             ServiceEndpoints.EndpointEnvironment Ambiente,
             long UUID, 
-            string RfcEmisor, string Usuario,
+            string Usuario, string Password,
             ref string MensajeError,
             System.Xml.XmlDocument Documento)
         {
@@ -240,13 +240,13 @@ namespace Validation
                 return null;
             }
 
-            if (string.IsNullOrEmpty(RfcEmisor))
+            if (string.IsNullOrEmpty(Usuario))
             {
                 MensajeError = StringTable.GetString2(104055);
                 return null;
             }
 
-            if (string.IsNullOrEmpty(Usuario))
+            if (string.IsNullOrEmpty(Password))
             {
                 MensajeError = StringTable.GetString2(104116);
                 return null;
@@ -310,7 +310,7 @@ namespace Validation
             {
                 //Invoke the web service.
                 Console.WriteLine(string.Format(StringTable.GetString2(105280), DateTime.Now));
-                string[] lcRespuestaStatusWS = lcWS.getXMLProceso(RfcEmisor, Usuario, UUID);
+                string[] lcRespuestaStatusWS = lcWS.getXMLProceso(Usuario, Password, UUID);
                 
                 Console.WriteLine(string.Format(StringTable.GetString2(105351), DateTime.Now));
                 if (lcRespuestaStatusWS.Length == 2)
@@ -333,7 +333,7 @@ namespace Validation
                     }
                     else
                     {
-                        lcRespuesta = CheckTimbrado(lcPrevio, false, RfcEmisor, Ambiente);
+                        lcRespuesta = CheckTimbrado(lcPrevio, false, Usuario, Ambiente);
                         lcRespuesta.FoliosConsumidosFacturaGlobal = Convert.ToInt32(lcRespuestaStatusWS[1]);
                         return lcRespuesta;
                     }
@@ -400,17 +400,17 @@ namespace Validation
         /// </summary>
         /// <param name="Ambiente">El ambiente en el que deseamos trabajar</param>
         /// <param name="XmlFactura">El documento factura a timbrar</param>
-        /// <param name="RfcEmisor">El RFC de quien esta emitiendo el documento</param>
         /// <param name="Usuario">El nombre de usuario con el que accedemos a los servicios</param>
         /// <param name="Password">La contraseña de acceso a los servicios</param>
-        /// <param name="Proxy">El proxy destino</param>
+        /// <param name="Serie">La serie del documento</param>
+        /// <param name="IdEquipo">El identificador del equipo</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
         public MiteRia.Returns.ReturnTimbre StampInvoice(
             ServiceEndpoints.EndpointEnvironment Ambiente,
             System.Xml.XmlDocument XmlFactura,
-            string RfcEmisor, string Usuario,
-            string Password, string Proxy,
+            string Usuario, string Password,
+            string Serie, string IdEquipo,
             ref string MensajeError
         )
         {
@@ -424,7 +424,7 @@ namespace Validation
                 return lcRespuesta;
             }
 
-            if (string.IsNullOrEmpty(RfcEmisor))
+            if (string.IsNullOrEmpty(Usuario))
             {
                 MensajeError = StringTable.GetString2(104055);
                 lcRespuesta.IsTimbrado = false;
@@ -433,7 +433,7 @@ namespace Validation
                 return lcRespuesta;
             }
 
-            if (string.IsNullOrEmpty(Usuario))
+            if (string.IsNullOrEmpty(Password))
             {
                 MensajeError = StringTable.GetString2(104116);
                 lcRespuesta.IsTimbrado = false;
@@ -442,7 +442,7 @@ namespace Validation
                 return lcRespuesta;
             }
 
-            if (string.IsNullOrEmpty(Proxy))
+            if (string.IsNullOrEmpty(IdEquipo))
             {
                 MensajeError = StringTable.GetString2(104163);
                 lcRespuesta.IsTimbrado = false;
@@ -526,7 +526,7 @@ namespace Validation
                 {
                     //Invoke the web service.
                     Console.WriteLine(string.Format(StringTable.GetString2(105698), DateTime.Now));
-                    lcTimbreResultado = lcWS.getCFDI(RfcEmisor, Usuario, lcCadenaXML, Password, Proxy);
+                    lcTimbreResultado = lcWS.getCFDI(Usuario, Password, lcCadenaXML, Serie, IdEquipo);
                     Console.WriteLine(string.Format(StringTable.GetString2(105757), DateTime.Now));
                 }
                 catch (System.ServiceModel.FaultException<MiteRia.srvBraladorTimbrador.BraladorException> lcFex)
@@ -551,7 +551,7 @@ namespace Validation
                         else
                         {
                             Console.WriteLine(string.Format(StringTable.GetString2(106216), DateTime.Now));
-                            lcRespuesta = ConsumirTimbradoPorHash(RfcEmisor, Usuario, XmlFactura, lcPathTemporal, lcWS, lcAgregarSello, Ambiente);
+                            lcRespuesta = ConsumirTimbradoPorHash(Usuario, Password, XmlFactura, lcPathTemporal, lcWS, lcAgregarSello, Ambiente);
                             Console.WriteLine(string.Format(StringTable.GetString2(106287), DateTime.Now));
                         }
                     }
@@ -606,10 +606,10 @@ namespace Validation
                 return lcRespuesta;
             }
             Console.WriteLine(string.Format(StringTable.GetString2(106733), DateTime.Now));
-            return CheckTimbrado(lcXMLFinal, lcAgregarSello, RfcEmisor, Ambiente);
+            return CheckTimbrado(lcXMLFinal, lcAgregarSello, Usuario, Ambiente);
         }
 
-        private MiteRia.Returns.ReturnTimbre CheckTimbrado(System.Xml.XmlDocument doc, bool SelloAgregado, string RfcEmisor, ServiceEndpoints.EndpointEnvironment Ambiente)
+        private MiteRia.Returns.ReturnTimbre CheckTimbrado(System.Xml.XmlDocument doc, bool SelloAgregado, string Usuario, ServiceEndpoints.EndpointEnvironment Ambiente)
         {
             string lcErrorTemporal = "";
             MiteRia.Returns.ReturnTimbre lcRespuesta = new MiteRia.Returns.ReturnTimbre();
@@ -648,7 +648,7 @@ namespace Validation
             return lcRespuesta;
         }
 
-        private MiteRia.Returns.ReturnTimbre ConsumirTimbradoPorHash(string RfcEmisor, string Usuario, XmlDocument Documento, string PathTemporal, MiteRia.srvBraladorTimbrador.BRALADORClient Servicio, bool SelloAgregado, ServiceEndpoints.EndpointEnvironment Ambiente)
+        private MiteRia.Returns.ReturnTimbre ConsumirTimbradoPorHash(string Usuario, string Password, XmlDocument Documento, string PathTemporal, MiteRia.srvBraladorTimbrador.BRALADORClient Servicio, bool SelloAgregado, ServiceEndpoints.EndpointEnvironment Ambiente)
         {
             string lcBufferXml = "";
             MiteRia.Returns.ReturnTimbre lcRespuesta = new MiteRia.Returns.ReturnTimbre();
@@ -657,7 +657,7 @@ namespace Validation
 
             try
             {
-                lcBufferXml = Servicio.getXML(RfcEmisor, Usuario, CalcularHashSha256(PathTemporal));
+                lcBufferXml = Servicio.getXML(Usuario, Password, CalcularHashSha256(PathTemporal));
             }
             catch (System.ServiceModel.FaultException<MiteRia.srvBraladorTimbrador.BraladorException> lcFex)
             {
@@ -719,7 +719,7 @@ namespace Validation
                 return lcRespuesta;
             }
 
-            return CheckTimbrado(lcDatosRegresados, SelloAgregado, RfcEmisor, Ambiente);
+            return CheckTimbrado(lcDatosRegresados, SelloAgregado, Usuario, Ambiente);
         }        
 
         private XmlDocument AgregarComprobante(XmlDocument Documento, string CodigoXML, ref string MensajeError)
@@ -801,14 +801,14 @@ namespace Validation
         /// </summary>
         /// <param name="Ambiente">El ambiente en el que deseamos trabajar</param>
         /// <param name="XmlFactura">El documento factura ya sellado</param>
-        /// <param name="RfcEmisor">El RFC de quien esta emitiendo el documento</param>
         /// <param name="Usuario">El nombre de usuario con el que accedemos a los servicios</param>
+        /// <param name="Password">La contraseña de acceso a los servicios</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
         public MiteRia.Returns.ReturnTimbre StampInvoiceWithCertificate(
             ServiceEndpoints.EndpointEnvironment Ambiente
             , System.Xml.XmlDocument XmlFactura
-            , string RfcEmisor, string Usuario
+            , string Usuario, string Password
             , ref string MensajeError
         )
         {
@@ -819,13 +819,13 @@ namespace Validation
                 return null;
             }
 
-            if (string.IsNullOrEmpty(RfcEmisor))
+            if (string.IsNullOrEmpty(Usuario))
             {
                 MensajeError = StringTable.GetString2(104055);
                 return null;
             }
 
-            if (string.IsNullOrEmpty(Usuario))
+            if (string.IsNullOrEmpty(Password))
             {
                 MensajeError = StringTable.GetString2(104116);
                 return null;
@@ -940,7 +940,7 @@ namespace Validation
 
             try
             {
-                lcRespuesta = ConsumirTimbradoPorHash(RfcEmisor, Usuario, XmlFactura, lcPathTemporal, lcWS, true, Ambiente);
+                lcRespuesta = ConsumirTimbradoPorHash(Usuario, Password, XmlFactura, lcPathTemporal, lcWS, true, Ambiente);
             }
             finally
             {
@@ -1012,17 +1012,17 @@ namespace Validation
         /// </summary>
         /// <param name="Ambiente">El ambiente en el que deseamos trabajar</param>
         /// <param name="XmlFactura">El documento de retenciones a timbrar</param>
-        /// <param name="RfcEmisor">El RFC de quien esta emitiendo el documento</param>
         /// <param name="Usuario">El nombre de usuario con el que accedemos a los servicios</param>
         /// <param name="Password">La contraseña de acceso a los servicios</param>
-        /// <param name="Proxy">El proxy destino</param>
+        /// <param name="Serie">La serie del documento</param>
+        /// <param name="IdEquipo">El identificador del equipo</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
         public MiteRia.Returns.ReturnTimbre StampRetention(
             ServiceEndpoints.EndpointEnvironment Ambiente
             , System.Xml.XmlDocument XmlFactura
-            , string RfcEmisor, string Usuario
-            , string Password, string Proxy
+            , string Usuario, string Password
+            , string Serie, string IdEquipo
             , ref string MensajeError
         )
         {
@@ -1032,19 +1032,19 @@ namespace Validation
                 return null;
             }
 
-            if (string.IsNullOrEmpty(RfcEmisor))
+            if (string.IsNullOrEmpty(Usuario))
             {
                 MensajeError = StringTable.GetString2(104055);
                 return null;
             }
 
-            if (string.IsNullOrEmpty(Usuario))
+            if (string.IsNullOrEmpty(Password))
             {
                 MensajeError = StringTable.GetString2(104116);
                 return null;
             }
 
-            if (string.IsNullOrEmpty(Proxy))
+            if (string.IsNullOrEmpty(IdEquipo))
             {
                 MensajeError = StringTable.GetString2(104163);
                 return null;
@@ -1093,7 +1093,7 @@ namespace Validation
                 try
                 {
                     //Invoke the web service.
-                    lcTimbreResultado = lcWS.getRetencion(RfcEmisor, Usuario, lcCadenaXML, Password, Proxy);
+                    lcTimbreResultado = lcWS.getRetencion(Usuario, Password, lcCadenaXML, Serie, IdEquipo);
                 }
                 catch (System.ServiceModel.FaultException<MiteRia.srvBraladorTimbradorRetenciones.BraladorException> lcFex)
                 {
@@ -1117,7 +1117,7 @@ namespace Validation
                         else
                         {
                             Console.WriteLine(string.Format(StringTable.GetString2(106216), DateTime.Now));
-                            lcRespuesta = ConsumirTimbradoPorHashRetenciones(RfcEmisor, Usuario, XmlFactura, lcPathTemporal, lcWS, lcAgregarSello, Ambiente);
+                            lcRespuesta = ConsumirTimbradoPorHashRetenciones(Usuario, Password, XmlFactura, lcPathTemporal, lcWS, lcAgregarSello, Ambiente);
                             Console.WriteLine(string.Format(StringTable.GetString2(106287), DateTime.Now));
                         }
                     }
@@ -1167,10 +1167,10 @@ namespace Validation
                 return null;
             }
             Console.WriteLine(string.Format(StringTable.GetString2(106733), DateTime.Now));
-            return CheckTimbradoRetenciones(lcXMLFinal, lcAgregarSello, RfcEmisor, Ambiente);
+            return CheckTimbradoRetenciones(lcXMLFinal, lcAgregarSello, Usuario, Ambiente);
         }
 
-        private MiteRia.Returns.ReturnTimbre CheckTimbradoRetenciones(System.Xml.XmlDocument doc, bool SelloAgregado, string RfcEmisor, ServiceEndpoints.EndpointEnvironment Ambiente)
+        private MiteRia.Returns.ReturnTimbre CheckTimbradoRetenciones(System.Xml.XmlDocument doc, bool SelloAgregado, string Usuario, ServiceEndpoints.EndpointEnvironment Ambiente)
         {
             string lcErrorTemporal = "";
             MiteRia.Returns.ReturnTimbre lcRespuesta = new MiteRia.Returns.ReturnTimbre();
@@ -1220,7 +1220,7 @@ namespace Validation
             return lcRespuesta;
         }
 
-        private MiteRia.Returns.ReturnTimbre ConsumirTimbradoPorHashRetenciones(string RfcEmisor, string Usuario, XmlDocument Documento, string PathTemporal, MiteRia.srvBraladorTimbradorRetenciones.BRALADORClient Servicio, bool SelloAgregado, ServiceEndpoints.EndpointEnvironment Ambiente)
+        private MiteRia.Returns.ReturnTimbre ConsumirTimbradoPorHashRetenciones(string Usuario, string Password, XmlDocument Documento, string PathTemporal, MiteRia.srvBraladorTimbradorRetenciones.BRALADORClient Servicio, bool SelloAgregado, ServiceEndpoints.EndpointEnvironment Ambiente)
         {
             string lcBufferXml = "";
             MiteRia.Returns.ReturnTimbre lcRespuesta = new MiteRia.Returns.ReturnTimbre();
@@ -1229,7 +1229,7 @@ namespace Validation
 
             try
             {
-                lcBufferXml = Servicio.getTimbrePorHash(RfcEmisor, Usuario, CalcularHashSha256(PathTemporal));
+                lcBufferXml = Servicio.getTimbrePorHash(Usuario, Password, CalcularHashSha256(PathTemporal));
             }
             catch (System.ServiceModel.FaultException<MiteRia.srvBraladorTimbradorRetenciones.BraladorException> lcFex)
             {
@@ -1289,7 +1289,7 @@ namespace Validation
                 lcRespuesta.ErrorDetalle = StringTable.GetString2(107196) + MensajeError;
                 return lcRespuesta;
             }
-            return CheckTimbradoRetenciones(lcDatosRegresados, SelloAgregado, RfcEmisor, Ambiente);
+            return CheckTimbradoRetenciones(lcDatosRegresados, SelloAgregado, Usuario, Ambiente);
         }
 
         private XmlDocument AgregarComprobanteRetenciones(XmlDocument Documento, string CodigoXML, ref string MensajeError)
@@ -1343,14 +1343,14 @@ namespace Validation
         /// </summary>
         /// <param name="Ambiente">El ambiente en el que deseamos trabajar</param>
         /// <param name="DatosDocumento">El documento de retenciones ya sellado</param>
-        /// <param name="RfcEmisor">El RFC de quien esta emitiendo el documento</param>
         /// <param name="Usuario">El nombre de usuario con el que accedemos a los servicios</param>
+        /// <param name="Password">La contraseña de acceso a los servicios</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
         public MiteRia.Returns.ReturnTimbre StampRetentionWithCertificate(
             ServiceEndpoints.EndpointEnvironment Ambiente
             , System.Xml.XmlDocument DatosDocumento
-            , string RfcEmisor, string Usuario
+            , string Usuario, string Password
             , ref string MensajeError
         )
         {
@@ -1361,13 +1361,13 @@ namespace Validation
                 return null;
             }
 
-            if (string.IsNullOrEmpty(RfcEmisor))
+            if (string.IsNullOrEmpty(Usuario))
             {
                 MensajeError = StringTable.GetString2(104055);
                 return null;
             }
 
-            if (string.IsNullOrEmpty(Usuario))
+            if (string.IsNullOrEmpty(Password))
             {
                 MensajeError = StringTable.GetString2(104116);
                 return null;
@@ -1451,7 +1451,7 @@ namespace Validation
 
             try
             {
-                lcRespuesta = ConsumirTimbradoPorHashRetenciones(RfcEmisor, Usuario, DatosDocumento, lcPathTemporal, lcWS, true, Ambiente);
+                lcRespuesta = ConsumirTimbradoPorHashRetenciones(Usuario, Password, DatosDocumento, lcPathTemporal, lcWS, true, Ambiente);
             }
             finally
             {
