@@ -64,7 +64,7 @@ namespace Validation
 
             MiteRia.srvBraladorTimbrador.BRALADORClient lcWS = new MiteRia.srvBraladorTimbrador.BRALADORClient();
             byte[] lcCadenaXML = null;
-            bool lcAgregarSello = false;
+            bool lcSelloAgregado = false;
 
             MiteRia.Returns.ReturnTimbre lcRespuesta = new MiteRia.Returns.ReturnTimbre();
             switch (Ambiente)
@@ -117,7 +117,7 @@ namespace Validation
             }
 
             Console.WriteLine(string.Format(StringTable.GetString2(104406), DateTime.Now));
-            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcAgregarSello, false);
+            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcSelloAgregado, false);
             lcCadenaXML = XmlZipCodec.ZipXml(XmlFactura);
             Console.WriteLine(string.Format(StringTable.GetString2(104461), DateTime.Now));
 
@@ -215,7 +215,7 @@ namespace Validation
         /// Obtiene el resultado del proceso de una factura global depositada previamente y le agrega el timbre al documento
         /// </summary>
         /// <param name="Ambiente">El ambiente en el que deseamos trabajar</param>
-        /// <param name="UUID">El identificador de la petición de factura global</param>
+        /// <param name="IdPeticion">El identificador de la petición de factura global</param>
         /// <param name="Usuario">El nombre de usuario con el que accedemos a los servicios</param>
         /// <param name="Password">La contraseña de acceso a los servicios</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
@@ -223,12 +223,12 @@ namespace Validation
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
         public MiteRia.Returns.ReturnTimbre StampFolioBatch(
             ServiceEndpoints.EndpointEnvironment Ambiente,
-            long UUID, 
+            long IdPeticion, 
             string Usuario, string Password,
             ref string MensajeError,
             System.Xml.XmlDocument Documento)
         {
-            if (UUID <= 0)
+            if (IdPeticion <= 0)
             {
                 MensajeError = StringTable.GetString2(105241);
                 return null;
@@ -310,7 +310,7 @@ namespace Validation
             {
                 //Invoke the web service.
                 Console.WriteLine(string.Format(StringTable.GetString2(105280), DateTime.Now));
-                string[] lcRespuestaStatusWS = lcWS.getXMLProceso(Usuario, Password, UUID);
+                string[] lcRespuestaStatusWS = lcWS.getXMLProceso(Usuario, Password, IdPeticion);
                 
                 Console.WriteLine(string.Format(StringTable.GetString2(105351), DateTime.Now));
                 if (lcRespuestaStatusWS.Length == 2)
@@ -455,7 +455,7 @@ namespace Validation
             byte[] lcCadenaXML = null;
             byte[] lcTimbreResultado = null;
             System.Xml.XmlDocument lcXMLFinal = null;
-            bool lcAgregarSello = false;
+            bool lcSelloAgregado = false;
 
             switch (Ambiente)
             {
@@ -507,7 +507,7 @@ namespace Validation
             }
 
             Console.WriteLine(string.Format(StringTable.GetString2(104406), DateTime.Now));
-            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcAgregarSello, false);
+            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcSelloAgregado, false);
             lcCadenaXML = XmlZipCodec.ZipXml(XmlFactura);
             Console.WriteLine(string.Format(StringTable.GetString2(104461), DateTime.Now));
 
@@ -541,17 +541,17 @@ namespace Validation
                     if (lcRespuesta.CodigoError == StringTable.GetString2(734))
                     {
                         Console.WriteLine(string.Format(StringTable.GetString2(105818), DateTime.Now));
-                        string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7602) ? 105895 : 108037)));
+                        string lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7602) ? 105895 : 108037)));
                         Console.WriteLine(string.Format(StringTable.GetString2(105960), DateTime.Now));
 
-                        if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))
+                        if (lcCadenaOriginal == "" || lcCadenaOriginal == StringTable.GetString2(106039))
                         {
                             lcRespuesta.ErrorDetalle = lcRespuesta.ErrorDetalle + StringTable.GetString2(106046) + MensajeError;
                         }
                         else
                         {
                             Console.WriteLine(string.Format(StringTable.GetString2(106216), DateTime.Now));
-                            lcRespuesta = ConsumirTimbradoPorHash(Usuario, Password, XmlFactura, lcPathTemporal, lcWS, lcAgregarSello, Ambiente);
+                            lcRespuesta = ConsumirTimbradoPorHash(Usuario, Password, XmlFactura, lcCadenaOriginal, lcWS, lcSelloAgregado, Ambiente);
                             Console.WriteLine(string.Format(StringTable.GetString2(106287), DateTime.Now));
                         }
                     }
@@ -606,7 +606,7 @@ namespace Validation
                 return lcRespuesta;
             }
             Console.WriteLine(string.Format(StringTable.GetString2(106733), DateTime.Now));
-            return CheckTimbrado(lcXMLFinal, lcAgregarSello, Usuario, Ambiente);
+            return CheckTimbrado(lcXMLFinal, lcSelloAgregado, Usuario, Ambiente);
         }
 
         private MiteRia.Returns.ReturnTimbre CheckTimbrado(System.Xml.XmlDocument doc, bool SelloAgregado, string Usuario, ServiceEndpoints.EndpointEnvironment Ambiente)
@@ -623,13 +623,13 @@ namespace Validation
             XmlHelper.c6eef7a979c8127ff64be3f6e0cdf5c75(ref doc);
             lcRespuesta.Xml = doc;
 
-            string lcUUID = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106824), StringTable.GetString2(106837), StringTable.GetString2(13549));
-            string lcFechaTimbradoStr = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106844), StringTable.GetString2(106837), StringTable.GetString2(13549));
+            string lcRfcEmisor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106824), StringTable.GetString2(106837), StringTable.GetString2(13549));
+            string lcRfcReceptor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106844), StringTable.GetString2(106837), StringTable.GetString2(13549));
             string lcTotal = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106861), StringTable.GetString2(106884), StringTable.GetString2(13549));
-            string lcDatoTimbre = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
+            string lcUUID = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
             string lcSello = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106861), StringTable.GetString2(106941), StringTable.GetString2(13549));
 
-            lcRespuesta.Cbb = CbbBuilder.c8b65791c862bcb7463f7d70f9f979ec9(lcUUID, lcFechaTimbradoStr, Convert.ToDecimal(lcTotal), lcDatoTimbre, lcSello);
+            lcRespuesta.Cbb = CbbBuilder.c8b65791c862bcb7463f7d70f9f979ec9(lcRfcEmisor, lcRfcReceptor, Convert.ToDecimal(lcTotal), lcUUID, lcSello);
 
             lcRespuesta.Timbre = new MiteRia.Timbre11.TimbreBE(
                 XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(32464), StringTable.GetString2(106934))
@@ -648,7 +648,7 @@ namespace Validation
             return lcRespuesta;
         }
 
-        private MiteRia.Returns.ReturnTimbre ConsumirTimbradoPorHash(string Usuario, string Password, XmlDocument Documento, string PathTemporal, MiteRia.srvBraladorTimbrador.BRALADORClient Servicio, bool SelloAgregado, ServiceEndpoints.EndpointEnvironment Ambiente)
+        private MiteRia.Returns.ReturnTimbre ConsumirTimbradoPorHash(string Usuario, string Password, XmlDocument Documento, string CadenaOriginal, MiteRia.srvBraladorTimbrador.BRALADORClient Servicio, bool SelloAgregado, ServiceEndpoints.EndpointEnvironment Ambiente)
         {
             string lcBufferXml = "";
             MiteRia.Returns.ReturnTimbre lcRespuesta = new MiteRia.Returns.ReturnTimbre();
@@ -657,7 +657,7 @@ namespace Validation
 
             try
             {
-                lcBufferXml = Servicio.getXML(Usuario, Password, CalcularHashSha256(PathTemporal));
+                lcBufferXml = Servicio.getXML(Usuario, Password, CalcularHashSha256(CadenaOriginal));
             }
             catch (System.ServiceModel.FaultException<MiteRia.srvBraladorTimbrador.BraladorException> lcFex)
             {
@@ -872,27 +872,27 @@ namespace Validation
             }
 
             string lcVersion = XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value;
-            string lcPathTemporal = "";
+            string lcCadenaOriginal = "";
             if (lcVersion == StringTable.GetString2(7602))
             {
-                lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(105895)));
+                lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(105895)));
             }
             else if (lcVersion == StringTable.GetString2(7609))
             {
-                lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(108037)));
+                lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(108037)));
             }
             else
             {
                 throw new NotSupportedException(lcVersion);
             }
 
-            if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))
+            if (lcCadenaOriginal == "" || lcCadenaOriginal == StringTable.GetString2(106039))
             {
                 MensajeError = StringTable.GetString2(108102);
                 return null;
             }
 
-            if (!XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(lcSello, lcPathTemporal, lcCertificado))
+            if (!XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(lcSello, lcCadenaOriginal, lcCertificado))
             {
                 MensajeError = StringTable.GetString2(108266);
                 return null;
@@ -940,7 +940,7 @@ namespace Validation
 
             try
             {
-                lcRespuesta = ConsumirTimbradoPorHash(Usuario, Password, XmlFactura, lcPathTemporal, lcWS, true, Ambiente);
+                lcRespuesta = ConsumirTimbradoPorHash(Usuario, Password, XmlFactura, lcCadenaOriginal, lcWS, true, Ambiente);
             }
             finally
             {
@@ -1055,7 +1055,7 @@ namespace Validation
             byte[] lcTimbreResultado = null;
             System.Xml.XmlDocument lcXMLFinal = null;
             MiteRia.Returns.ReturnTimbre lcRespuesta = new MiteRia.Returns.ReturnTimbre();
-            bool lcAgregarSello = false;
+            bool lcSelloAgregado = false;
 
             switch (Ambiente)
             {
@@ -1079,7 +1079,7 @@ namespace Validation
                 lcWS.Endpoint.Binding = lcBase;
             }
 
-            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcAgregarSello, true);
+            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcSelloAgregado, true);
             lcCadenaXML = XmlZipCodec.ZipXml(XmlFactura);
 
             if (lcCadenaXML == null)
@@ -1107,17 +1107,17 @@ namespace Validation
                     if (lcRespuesta.CodigoError == StringTable.GetString2(734))
                     {
                         Console.WriteLine(string.Format(StringTable.GetString2(105818), DateTime.Now));
-                        string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
+                        string lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
                         Console.WriteLine(string.Format(StringTable.GetString2(105960), DateTime.Now));
 
-                        if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))
+                        if (lcCadenaOriginal == "" || lcCadenaOriginal == StringTable.GetString2(106039))
                         {
                             lcRespuesta.ErrorDetalle = lcRespuesta.ErrorDetalle + StringTable.GetString2(106046) + MensajeError;
                         }
                         else
                         {
                             Console.WriteLine(string.Format(StringTable.GetString2(106216), DateTime.Now));
-                            lcRespuesta = ConsumirTimbradoPorHashRetenciones(Usuario, Password, XmlFactura, lcPathTemporal, lcWS, lcAgregarSello, Ambiente);
+                            lcRespuesta = ConsumirTimbradoPorHashRetenciones(Usuario, Password, XmlFactura, lcCadenaOriginal, lcWS, lcSelloAgregado, Ambiente);
                             Console.WriteLine(string.Format(StringTable.GetString2(106287), DateTime.Now));
                         }
                     }
@@ -1167,7 +1167,7 @@ namespace Validation
                 return null;
             }
             Console.WriteLine(string.Format(StringTable.GetString2(106733), DateTime.Now));
-            return CheckTimbradoRetenciones(lcXMLFinal, lcAgregarSello, Usuario, Ambiente);
+            return CheckTimbradoRetenciones(lcXMLFinal, lcSelloAgregado, Usuario, Ambiente);
         }
 
         private MiteRia.Returns.ReturnTimbre CheckTimbradoRetenciones(System.Xml.XmlDocument doc, bool SelloAgregado, string Usuario, ServiceEndpoints.EndpointEnvironment Ambiente)
@@ -1184,7 +1184,7 @@ namespace Validation
             XmlHelper.c6eef7a979c8127ff64be3f6e0cdf5c75(ref doc);
             lcRespuesta.Xml = doc;
 
-            string lcUUID = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106824), StringTable.GetString2(108828), StringTable.GetString2(63351));
+            string lcRfcEmisor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106824), StringTable.GetString2(108828), StringTable.GetString2(63351));
             string lcIdReceptor = "";
             string lcEtiquetaReceptor = "";
             if (XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106844), StringTable.GetString2(108837), StringTable.GetString2(63351)) == StringTable.GetString2(64971))
@@ -1198,10 +1198,10 @@ namespace Validation
                 lcIdReceptor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(65740), StringTable.GetString2(108883), StringTable.GetString2(63351));
             }
             string lcTotal = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(108910), StringTable.GetString2(108925), StringTable.GetString2(63351));
-            string lcDatoTimbre = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
+            string lcUUID = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
             string lcSello = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(108960), StringTable.GetString2(106941), StringTable.GetString2(63351));
 
-            lcRespuesta.Cbb = CbbBuilder.c3231f79d994e53810c6480c8e6485dcd(lcUUID, lcEtiquetaReceptor, lcIdReceptor, Convert.ToDecimal(lcTotal), lcDatoTimbre, lcSello);
+            lcRespuesta.Cbb = CbbBuilder.c3231f79d994e53810c6480c8e6485dcd(lcRfcEmisor, lcEtiquetaReceptor, lcIdReceptor, Convert.ToDecimal(lcTotal), lcUUID, lcSello);
 
             lcRespuesta.Timbre = new MiteRia.Timbre11.TimbreBE(
                 XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(32464), StringTable.GetString2(106934))
@@ -1220,7 +1220,7 @@ namespace Validation
             return lcRespuesta;
         }
 
-        private MiteRia.Returns.ReturnTimbre ConsumirTimbradoPorHashRetenciones(string Usuario, string Password, XmlDocument Documento, string PathTemporal, MiteRia.srvBraladorTimbradorRetenciones.BRALADORClient Servicio, bool SelloAgregado, ServiceEndpoints.EndpointEnvironment Ambiente)
+        private MiteRia.Returns.ReturnTimbre ConsumirTimbradoPorHashRetenciones(string Usuario, string Password, XmlDocument Documento, string CadenaOriginal, MiteRia.srvBraladorTimbradorRetenciones.BRALADORClient Servicio, bool SelloAgregado, ServiceEndpoints.EndpointEnvironment Ambiente)
         {
             string lcBufferXml = "";
             MiteRia.Returns.ReturnTimbre lcRespuesta = new MiteRia.Returns.ReturnTimbre();
@@ -1229,7 +1229,7 @@ namespace Validation
 
             try
             {
-                lcBufferXml = Servicio.getTimbrePorHash(Usuario, Password, CalcularHashSha256(PathTemporal));
+                lcBufferXml = Servicio.getTimbrePorHash(Usuario, Password, CalcularHashSha256(CadenaOriginal));
             }
             catch (System.ServiceModel.FaultException<MiteRia.srvBraladorTimbradorRetenciones.BraladorException> lcFex)
             {
@@ -1413,14 +1413,14 @@ namespace Validation
                 return null;
             }
 
-            string lcPathTemporal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, DatosDocumento, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(DatosDocumento.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
-            if (lcPathTemporal == "" || lcPathTemporal == StringTable.GetString2(106039))
+            string lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, DatosDocumento, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(DatosDocumento.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
+            if (lcCadenaOriginal == "" || lcCadenaOriginal == StringTable.GetString2(106039))
             {
                 MensajeError = StringTable.GetString2(108102);
                 return null;
             }
 
-            if (!XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(lcSello, lcPathTemporal, lcCertificado))
+            if (!XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(lcSello, lcCadenaOriginal, lcCertificado))
             {
                 MensajeError = StringTable.GetString2(108266);
                 return null;
@@ -1451,7 +1451,7 @@ namespace Validation
 
             try
             {
-                lcRespuesta = ConsumirTimbradoPorHashRetenciones(Usuario, Password, DatosDocumento, lcPathTemporal, lcWS, true, Ambiente);
+                lcRespuesta = ConsumirTimbradoPorHashRetenciones(Usuario, Password, DatosDocumento, lcCadenaOriginal, lcWS, true, Ambiente);
             }
             finally
             {
