@@ -206,7 +206,7 @@ namespace Validation
             }
             return Convert.ToInt16(result);
         }
-        public decimal GetTaxRate(string claveAduana, ref decimal suma, ref decimal tipoCambio)
+        public decimal GetTaxRate(string moneda, ref decimal suma, ref decimal tipoCambio)
         {
             tipoCambio = 0;
             suma = 0;
@@ -216,7 +216,7 @@ namespace Validation
             string query = "SELECT tipo_cambio AS suma_valor, porcentaje_variacion AS tipo_cambio FROM c_Moneda WHERE c_Moneda = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?clave", claveAduana),
+                                                                       new MySqlParameter("?clave", moneda),
                                                                        new MySqlParameter("?Fecha",
                                                                                           validationDate.
                                                                                               Date)
@@ -257,15 +257,15 @@ namespace Validation
 
             return baseValue;
         }
-        public decimal GetAmountRange(string numeroPedimento, ref decimal suma, ref decimal tipoCambio)
+        public decimal GetAmountRange(string tipoDeComprobante, ref decimal valorMaximoNs, ref decimal valorMaximoNds)
         {
             decimal baseValue = 0;
-            suma = 0;
-            tipoCambio = 0;
+            valorMaximoNs = 0;
+            valorMaximoNds = 0;
             const string query = "SELECT valor_maximo AS suma_valor, valor_maximo_ns AS tipo_cambio, valor_maximo_nds AS moneda FROM c_TipoDeComprobante WHERE c_TipoDeComprobante = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
             {
-                new MySqlParameter("?clave", numeroPedimento),
+                new MySqlParameter("?clave", tipoDeComprobante),
                 new MySqlParameter("?Fecha",validationDate.Date)
             };
             using (var connection = new MySqlConnection(connectionString))
@@ -282,11 +282,11 @@ namespace Validation
                             reader.Read();
                             baseValue = reader.GetDecimal("suma_valor");
 
-                            suma = (Convert.IsDBNull(reader["tipo_cambio"])
+                            valorMaximoNs = (Convert.IsDBNull(reader["tipo_cambio"])
                                               ? 0
                                               : reader.GetDecimal("tipo_cambio"));
 
-                            tipoCambio = (Convert.IsDBNull(reader["moneda"])
+                            valorMaximoNds = (Convert.IsDBNull(reader["moneda"])
                                         ? 0
                                         : reader.GetDecimal("moneda"));
                         }
@@ -295,13 +295,13 @@ namespace Validation
             }
             return baseValue;
         }
-        public bool IsActive(string pedimentoNumero)
+        public bool IsActive(string codigoPostal)
         {
             string query =
                 "SELECT COUNT(*) AS cantidad FROM c_CodigoPostal WHERE c_CodigoPostal = ?patente AND estimulo_franja_fronteriza = 1;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?patente", pedimentoNumero)
+                                                                       new MySqlParameter("?patente", codigoPostal)
                                                                    };
             object result = ExecuteScalar(query,
                                                                                           CommandType.Text,
@@ -316,11 +316,11 @@ namespace Validation
             }
             return false;
         }
-        public bool HasCode(string impCodigo, LookupMode enumImpTR)
+        public bool HasCode(string regimenFiscal, LookupMode tipoPersona)
         {
             const string queryTemplate = "SELECT COUNT(*) AS cantidad FROM c_RegimenFiscal WHERE c_RegimenFiscal = ?codigo AND {0} = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             string column = "";
-            switch (enumImpTR)
+            switch (tipoPersona)
             {
                 case LookupMode.Primary:
                     {
@@ -336,7 +336,7 @@ namespace Validation
             string query = string.Format(queryTemplate, column);
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?codigo", impCodigo),
+                                                                       new MySqlParameter("?codigo", regimenFiscal),
                                                                        new MySqlParameter("?Fecha",
                                                                                           validationDate.
                                                                                               Date)
@@ -375,11 +375,11 @@ namespace Validation
             }
             return Regex.IsMatch(value, string.Format(StringTable.GetString2(77420), found));
         }
-        public bool ExistsWithKey(string impCodigo, LookupMode enumImpTR, string filter)
+        public bool ExistsWithKey(string usoCfdi, LookupMode tipoPersona, string filter)
         {
             string queryTemplate = StringTable.GetString2(77431);
             string column;
-            if (enumImpTR == LookupMode.Primary)
+            if (tipoPersona == LookupMode.Primary)
             {
                 column = "fisica";
             }
@@ -390,7 +390,7 @@ namespace Validation
             string query = string.Format(queryTemplate, column, filter);
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?codigo", impCodigo),
+                                                                       new MySqlParameter("?codigo", usoCfdi),
                                                                        new MySqlParameter("?Fecha", validationDate.Date)
                                                                    };
             object result = ExecuteScalar(query, CommandType.Text, parameters);
@@ -455,16 +455,16 @@ namespace Validation
             }
             return false;
         }
-        public bool ExistsForPair(string pedimentoClave, string formaPagoActual,
-                                                      string formaPagoRequiere)
+        public bool ExistsForPair(string tasaOCuota, string impuesto,
+                                                      string tipoFactor)
         {
             const string query =
                 "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere AND traslado = 'Si';";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?codigoActual", formaPagoActual),
-                                                                       new MySqlParameter("?codigoRequiere", formaPagoRequiere),
-                                                                       new MySqlParameter("?codigoPedimento", pedimentoClave),
+                                                                       new MySqlParameter("?codigoActual", impuesto),
+                                                                       new MySqlParameter("?codigoRequiere", tipoFactor),
+                                                                       new MySqlParameter("?codigoPedimento", tasaOCuota),
                                                                        new MySqlParameter("?Fecha",
                                                                                           validationDate.
                                                                                               Date)
@@ -482,14 +482,14 @@ namespace Validation
             }
             return false;
         }
-        public bool TryGetAmounts(string codigoRiesgo, string pedimentoClave, ref decimal minimo, ref decimal maximo)
+        public bool TryGetAmounts(string impuesto, string tipoFactor, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
             string query = "SELECT c_TasaOCuota AS minimo, valor_maximo AS maximo FROM c_TasaOCuota WHERE impuesto = ?CodigoRiesgo AND factor = ?ClavePedimento AND rango_o_fijo = 'Rango' AND traslado = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?CodigoRiesgo", codigoRiesgo),
-                                                                       new MySqlParameter("?ClavePedimento", pedimentoClave),
+                                                                       new MySqlParameter("?CodigoRiesgo", impuesto),
+                                                                       new MySqlParameter("?ClavePedimento", tipoFactor),
                                                                        new MySqlParameter("?Fecha",validationDate.
                                                                                               Date)
                                                                    };
@@ -516,16 +516,16 @@ namespace Validation
 
             return regresar;
         }
-        public bool HasMatchingPair(string pedimentoClave, string periodoActual,
-                                                      string periodoRequiere)
+        public bool HasMatchingPair(string tasaOCuota, string impuesto,
+                                                      string tipoFactor)
         {
             const string query =
                 "SELECT COUNT(*) AS cantidad FROM c_TasaOCuota WHERE impuesto = ?codigoActual AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_TasaOCuota = ?codigoPedimento AND factor = ?codigoRequiere AND retencion = 'Si';";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?codigoActual", periodoActual),
-                                                                       new MySqlParameter("?codigoRequiere", periodoRequiere),
-                                                                       new MySqlParameter("?codigoPedimento", pedimentoClave),
+                                                                       new MySqlParameter("?codigoActual", impuesto),
+                                                                       new MySqlParameter("?codigoRequiere", tipoFactor),
+                                                                       new MySqlParameter("?codigoPedimento", tasaOCuota),
                                                                        new MySqlParameter("?Fecha",
                                                                                           validationDate.
                                                                                               Date)
@@ -543,14 +543,14 @@ namespace Validation
             }
             return false;
         }
-        public bool TryGetAmounts2(string pedimentoClave, string cveTipoPedimento, ref decimal minimo, ref decimal maximo)
+        public bool TryGetAmounts2(string impuesto, string tipoFactor, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
             string query = "Select c_TasaOCuota AS tolerancia_inferior, valor_maximo AS tolerancia_superior from  c_TasaOCuota where impuesto = ?ClavePedimento and factor = ?CveTipoPedimento and rango_o_fijo = 'Rango' and retencion = 'Si' and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?ClavePedimento", pedimentoClave),
-                                                                       new MySqlParameter("?CveTipoPedimento", cveTipoPedimento),
+                                                                       new MySqlParameter("?ClavePedimento", impuesto),
+                                                                       new MySqlParameter("?CveTipoPedimento", tipoFactor),
                                                                        new MySqlParameter("?Fecha",validationDate.Date)
                                                                    };
             using (var connection = new MySqlConnection(connectionString))
@@ -574,14 +574,14 @@ namespace Validation
             }
             return regresar;
         }
-        public bool TryGetCount(string pedimentoClave, string productoCodigo, string pedimentoAduanaOrigen, ref int cantidadAduana)
+        public bool TryGetCount(string aduana, string patente, string ejercicio, ref int cantidadAduana)
         {
             const string query = "SELECT cantidad FROM c_NumPedimentoAduana WHERE patente = ?IdProduto AND ejercicio = ?PedimentoAduanaOrigen AND c_Aduana = ?PedimentoClave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?PedimentoClave", pedimentoClave),
-                                                                       new MySqlParameter("?PedimentoAduanaOrigen", pedimentoAduanaOrigen),
-                                                                       new MySqlParameter("?IdProduto", productoCodigo),
+                                                                       new MySqlParameter("?PedimentoClave", aduana),
+                                                                       new MySqlParameter("?PedimentoAduanaOrigen", ejercicio),
+                                                                       new MySqlParameter("?IdProduto", patente),
                                                                        new MySqlParameter("?Fecha",
                                                                                           validationDate.
                                                                                               Date)
@@ -599,12 +599,12 @@ namespace Validation
             }
             return false;
         }
-        public bool HasEntries(string clavePedimento)
+        public bool HasEntries(string estado)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Estado WHERE c_Estado = ?Clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_Pais = 'MEX';";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?Clave", clavePedimento),
+                                                                       new MySqlParameter("?Clave", estado),
                                                                        new MySqlParameter("?Fecha",validationDate.Date)
                                                                    };
             object result = ExecuteScalar(query,
@@ -620,13 +620,13 @@ namespace Validation
             }
             return false;
         }
-        public bool ExistsByCode(string numeroPedimento, string codigoRegimen)
+        public bool ExistsByCode(string municipio, string estado)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Municipio WHERE c_Municipio = ?Clave AND c_Estado = ?Regimen;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?Clave", numeroPedimento),
-                                                                       new MySqlParameter("?Regimen", codigoRegimen)
+                                                                       new MySqlParameter("?Clave", municipio),
+                                                                       new MySqlParameter("?Regimen", estado)
                                                                    };
             object result = ExecuteScalar(query,
                                                                                           CommandType.Text,
@@ -637,13 +637,13 @@ namespace Validation
             }
             return false;
         }
-        public bool HasNonZeroCode(string clavePedimento, string cveTipoPedimento)
+        public bool HasNonZeroCode(string localidad, string estado)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Localidad WHERE c_Estado = ?CveTipoPedimento AND c_Localidad = ?ClavePedimento;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?ClavePedimento", clavePedimento),
-                                                                       new MySqlParameter("?CveTipoPedimento", cveTipoPedimento)
+                                                                       new MySqlParameter("?ClavePedimento", localidad),
+                                                                       new MySqlParameter("?CveTipoPedimento", estado)
                                                                    };
             object result = ExecuteScalar(query,
                                                                                           CommandType.Text,
@@ -658,13 +658,13 @@ namespace Validation
             }
             return false;
         }
-        public bool ContainsCode(string clavePedimento, string cveTipoPedimento)
+        public bool ContainsCode(string estado, string pais)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Estado WHERE c_Pais = ?CveTipoPedimento AND c_Estado = ?ClavePedimento;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?CveTipoPedimento", cveTipoPedimento),
-                                                                       new MySqlParameter("?ClavePedimento", clavePedimento)
+                                                                       new MySqlParameter("?CveTipoPedimento", pais),
+                                                                       new MySqlParameter("?ClavePedimento", estado)
                                                                    };
             object result = ExecuteScalar(query,
                                                                                           CommandType.Text,
@@ -679,23 +679,23 @@ namespace Validation
             }
             return false;
         }
-        public bool ExistsWithFilters(string claveaduana, string impCodigo, string tipoFactor, string tipo)
+        public bool ExistsWithFilters(string codigoPostal, string estado, string localidad, string municipio)
         {
             string query = "SELECT COUNT(*) AS cantidad FROM c_CodigoPostal WHERE c_CodigoPostal = ?ClaveAduana AND c_Estado = ?Impcodigo  ";
-            if (!string.IsNullOrEmpty(tipoFactor))
+            if (!string.IsNullOrEmpty(localidad))
             {
                 query += " AND c_Localidad = ?TipoFactor";
             }
-            if (!string.IsNullOrEmpty(tipo))
+            if (!string.IsNullOrEmpty(municipio))
             {
                 query += " AND c_Municipio = ?Tipo";
             }
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?ClaveAduana", claveaduana),
-                                                                       new MySqlParameter("?Impcodigo", impCodigo),
-                                                                       new MySqlParameter("?TipoFactor", tipoFactor),
-                                                                       new MySqlParameter("?Tipo", tipo),
+                                                                       new MySqlParameter("?ClaveAduana", codigoPostal),
+                                                                       new MySqlParameter("?Impcodigo", estado),
+                                                                       new MySqlParameter("?TipoFactor", localidad),
+                                                                       new MySqlParameter("?Tipo", municipio),
                                                                    };
             object result = ExecuteScalar(query,
                                                                                           CommandType.Text,
@@ -763,7 +763,7 @@ namespace Validation
             }
             return regresar;
         }
-        public void LoadNames(string pedimentoClave, ref string firstChars, ref string lastChars)
+        public void LoadNames(string formaPago, ref string patronCuentaOrdenante, ref string patronCuentaBeneficiaria)
         {
             string first = null;
             string last = null;
@@ -771,7 +771,7 @@ namespace Validation
                 "SELECT patron_cuenta_ordenante AS primer_carac, patron_cuenta_beneficiaria AS ultimos_2carac FROM c_FormaPago WHERE c_FormaPago = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             MySqlParameter[] parameters = new MySqlParameter[]
             {
-                new MySqlParameter("?clave", pedimentoClave),
+                new MySqlParameter("?clave", formaPago),
                 new MySqlParameter("?Fecha",validationDate.Date)
             };
             using (var connection = new MySqlConnection(connectionString))
@@ -823,8 +823,8 @@ namespace Validation
                     }
                 }
             }
-            lastChars = last;
-            firstChars = first;
+            patronCuentaBeneficiaria = last;
+            patronCuentaOrdenante = first;
         }
         public enum ResolvedKind
         {
@@ -850,7 +850,7 @@ namespace Validation
             Left = 1,
             Right = 2
         }
-        public ResolvedKind ResolveKind(string pedimentoClave, ref SplitPart enumSentido)
+        public ResolvedKind ResolveKind(string claveProdServ, ref SplitPart enumSentido)
         {
             object result;
             string code = "";
@@ -858,7 +858,7 @@ namespace Validation
             const string query = "SELECT complemento_que_debe_incluir FROM c_ClaveProdServ WHERE c_ClaveProdServ = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha)";
             MySqlParameter[] parameters = new MySqlParameter[]
             {
-                new MySqlParameter("?clave", pedimentoClave),
+                new MySqlParameter("?clave", claveProdServ),
                 new MySqlParameter("?Fecha",validationDate.Date)
             };
             result = ExecuteScalar(query, CommandType.Text, parameters);
@@ -924,7 +924,7 @@ namespace Validation
             }
             return reotno;
         }
-        public bool ResolveDirections(string patenteCodigo, ref Direction enumTmpContiene, ref Direction enumOcns)
+        public bool ResolveDirections(string claveProdServ, ref Direction enumTmpContiene, ref Direction enumOcns)
         {
             bool regresar = false;
             const string query = "SELECT incluir_iva_trasladado AS optContieneEn, incluir_ieps_trasladado AS OptReqOCNS FROM c_ClaveProdServ WHERE c_ClaveProdServ = ?PatenteCodigo AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
@@ -932,7 +932,7 @@ namespace Validation
             string stringOCNS = "";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?PatenteCodigo", patenteCodigo),
+                                                                       new MySqlParameter("?PatenteCodigo", claveProdServ),
                                                                        new MySqlParameter("?Fecha",
                                                                                           validationDate.
                                                                                               Date)
@@ -1059,14 +1059,14 @@ namespace Validation
             }
             return baseValue;
         }
-        public bool ExistsWithValue(string clavePedimento, string tipo)
+        public bool ExistsWithValue(string colonia, string codigoPostal)
         {
 
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Colonia nom WHERE nom.c_Colonia = ?Clave and nom.c_CodigoPostal = ?Tipo;";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?Clave", clavePedimento),
-                                                                       new MySqlParameter("?Tipo", tipo)
+                                                                       new MySqlParameter("?Clave", colonia),
+                                                                       new MySqlParameter("?Tipo", codigoPostal)
                                                                    };
             object result = ExecuteScalar(query,
                                                                                           CommandType.Text,
@@ -1077,13 +1077,13 @@ namespace Validation
             }
             return false;
         }
-        public bool IsPresent(string clavePedimento, string tipo)
+        public bool IsPresent(string tipoPagoRet, string impuesto)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_TipoPagoRet nom WHERE nom.c_TipoPagoRet = ?Clave and (nom.impuesto = ?Tipo or ?Tipo = '');";
             MySqlParameter[] parameters = new MySqlParameter[]
                                                                    {
-                                                                       new MySqlParameter("?Clave", clavePedimento),
-                                                                       new MySqlParameter("?Tipo", tipo)
+                                                                       new MySqlParameter("?Clave", tipoPagoRet),
+                                                                       new MySqlParameter("?Tipo", impuesto)
                                                                    };
             object result = ExecuteScalar(query,
                                                                                           CommandType.Text,
