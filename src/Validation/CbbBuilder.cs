@@ -12,7 +12,7 @@ namespace Validation
         /// <summary>
         /// CBB de un CFDI: url de verificación con el UUID, los RFC del emisor y del receptor, el total y los últimos 8 caracteres del sello.
         /// </summary>
-        public static byte[] c8b65791c862bcb7463f7d70f9f979ec9(string rfcEmisor, string rfcReceptor, decimal total, string uuid, string sello)
+        public static byte[] CbbCfdi(string rfcEmisor, string rfcReceptor, decimal total, string uuid, string sello)
         {
             return CodigoQR(string.Format("https://verificacfdi.facturaelectronica.sat.gob.mx/default.aspx?id={0}&re={1}&rr={2}&tt={3}&fe={4}",
                 uuid, rfcEmisor, rfcReceptor, Total(total), FinSello(sello)));
@@ -21,7 +21,7 @@ namespace Validation
         /// <summary>
         /// CBB de un documento de retenciones: el receptor va con su etiqueta, rr (RFC del receptor nacional) o nr (NumRegIdTrib del extranjero).
         /// </summary>
-        public static byte[] c3231f79d994e53810c6480c8e6485dcd(string rfcEmisor, string etiquetaReceptor, string idReceptor, decimal total, string uuid, string sello)
+        public static byte[] CbbRetenciones(string rfcEmisor, string etiquetaReceptor, string idReceptor, decimal total, string uuid, string sello)
         {
             return CodigoQR(string.Format("https://prodretencionverificacion.clouda.sat.gob.mx/?id={0}&re={1}&{2}={3}&tt={4}&fe={5}",
                 uuid, rfcEmisor, etiquetaReceptor, idReceptor, Total(total), FinSello(sello)));

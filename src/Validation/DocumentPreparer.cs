@@ -14,7 +14,7 @@ namespace Validation
         /// <param name="documento">Comprobante a enviar.</param>
         /// <param name="selloAgregado">Se pone en true cuando el comprobante ya lleva su sello.</param>
         /// <param name="esRetencion">El comprobante es un documento de retenciones.</param>
-        public static void c067612688d07a069808020510ab236c3(ref XmlDocument documento, ref bool selloAgregado, bool esRetencion)
+        public static void RevisaSello(ref XmlDocument documento, ref bool selloAgregado, bool esRetencion)
         {
             selloAgregado = documento.DocumentElement != null && documento.DocumentElement.GetAttribute("Sello").Length > 0;
         }
@@ -25,7 +25,7 @@ namespace Validation
         /// </summary>
         /// <param name="documento">Comprobante timbrado.</param>
         /// <param name="esRetencion">El comprobante es un documento de retenciones.</param>
-        public static void c17a9b75f3873be4bb272588cf1c99cb5(ref XmlDocument documento, bool esRetencion)
+        public static void AgregaSelloDelTimbre(ref XmlDocument documento, bool esRetencion)
         {
             XmlElement timbre = documento.GetElementsByTagName("tfd:TimbreFiscalDigital")[0] as XmlElement;
             if (timbre == null || documento.DocumentElement.GetAttribute("Sello").Length > 0)

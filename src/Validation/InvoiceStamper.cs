@@ -117,7 +117,7 @@ namespace Validation
             }
 
             Console.WriteLine(string.Format(StringTable.GetString2(104406), DateTime.Now));
-            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcSelloAgregado, false);
+            DocumentPreparer.RevisaSello(ref XmlFactura, ref lcSelloAgregado, false);
             lcCadenaXML = XmlZipCodec.ZipXml(XmlFactura);
             Console.WriteLine(string.Format(StringTable.GetString2(104461), DateTime.Now));
 
@@ -507,7 +507,7 @@ namespace Validation
             }
 
             Console.WriteLine(string.Format(StringTable.GetString2(104406), DateTime.Now));
-            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcSelloAgregado, false);
+            DocumentPreparer.RevisaSello(ref XmlFactura, ref lcSelloAgregado, false);
             lcCadenaXML = XmlZipCodec.ZipXml(XmlFactura);
             Console.WriteLine(string.Format(StringTable.GetString2(104461), DateTime.Now));
 
@@ -541,7 +541,7 @@ namespace Validation
                     if (lcRespuesta.CodigoError == StringTable.GetString2(734))
                     {
                         Console.WriteLine(string.Format(StringTable.GetString2(105818), DateTime.Now));
-                        string lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7602) ? 105895 : 108037)));
+                        string lcCadenaOriginal = XmlHelper.ObtenerCadenaOriginal(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7602) ? 105895 : 108037)));
                         Console.WriteLine(string.Format(StringTable.GetString2(105960), DateTime.Now));
 
                         if (lcCadenaOriginal == "" || lcCadenaOriginal == StringTable.GetString2(106039))
@@ -618,9 +618,9 @@ namespace Validation
             lcRespuesta.CodigoError = null;
             if (!SelloAgregado)
             {
-                DocumentPreparer.c17a9b75f3873be4bb272588cf1c99cb5(ref doc, false);
+                DocumentPreparer.AgregaSelloDelTimbre(ref doc, false);
             }
-            XmlHelper.c6eef7a979c8127ff64be3f6e0cdf5c75(ref doc);
+            XmlHelper.NormalizaDeclaracionXml(ref doc);
             lcRespuesta.Xml = doc;
 
             string lcRfcEmisor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106824), StringTable.GetString2(106837), StringTable.GetString2(13549));
@@ -629,7 +629,7 @@ namespace Validation
             string lcUUID = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
             string lcSello = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106861), StringTable.GetString2(106941), StringTable.GetString2(13549));
 
-            lcRespuesta.Cbb = CbbBuilder.c8b65791c862bcb7463f7d70f9f979ec9(lcRfcEmisor, lcRfcReceptor, Convert.ToDecimal(lcTotal), lcUUID, lcSello);
+            lcRespuesta.Cbb = CbbBuilder.CbbCfdi(lcRfcEmisor, lcRfcReceptor, Convert.ToDecimal(lcTotal), lcUUID, lcSello);
 
             lcRespuesta.Timbre = new MiteRia.Timbre11.TimbreBE(
                 XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(32464), StringTable.GetString2(106934))
@@ -640,7 +640,7 @@ namespace Validation
                 , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107021), StringTable.GetString2(106934))
                 , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107038), StringTable.GetString2(106934))
                 , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107071), StringTable.GetString2(106934))
-                , XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(doc.GetElementsByTagName(StringTable.GetString2(107088))[0], ref lcErrorTemporal)
+                , XmlHelper.ObtenerCadenaOriginal(doc.GetElementsByTagName(StringTable.GetString2(107088))[0], ref lcErrorTemporal)
             );
 
             lcRespuesta.NodoTimbre = doc.GetElementsByTagName(StringTable.GetString2(107088))[0];
@@ -875,11 +875,11 @@ namespace Validation
             string lcCadenaOriginal = "";
             if (lcVersion == StringTable.GetString2(7602))
             {
-                lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(105895)));
+                lcCadenaOriginal = XmlHelper.ObtenerCadenaOriginal(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(105895)));
             }
             else if (lcVersion == StringTable.GetString2(7609))
             {
-                lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(108037)));
+                lcCadenaOriginal = XmlHelper.ObtenerCadenaOriginal(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(108037)));
             }
             else
             {
@@ -892,7 +892,7 @@ namespace Validation
                 return null;
             }
 
-            if (!XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(lcSello, lcCadenaOriginal, lcCertificado))
+            if (!XmlHelper.VerificaSello(lcSello, lcCadenaOriginal, lcCertificado))
             {
                 MensajeError = StringTable.GetString2(108266);
                 return null;
@@ -1079,7 +1079,7 @@ namespace Validation
                 lcWS.Endpoint.Binding = lcBase;
             }
 
-            DocumentPreparer.c067612688d07a069808020510ab236c3(ref XmlFactura, ref lcSelloAgregado, true);
+            DocumentPreparer.RevisaSello(ref XmlFactura, ref lcSelloAgregado, true);
             lcCadenaXML = XmlZipCodec.ZipXml(XmlFactura);
 
             if (lcCadenaXML == null)
@@ -1107,7 +1107,7 @@ namespace Validation
                     if (lcRespuesta.CodigoError == StringTable.GetString2(734))
                     {
                         Console.WriteLine(string.Format(StringTable.GetString2(105818), DateTime.Now));
-                        string lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
+                        string lcCadenaOriginal = XmlHelper.ObtenerCadenaOriginal(ref MensajeError, XmlFactura, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(XmlFactura.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
                         Console.WriteLine(string.Format(StringTable.GetString2(105960), DateTime.Now));
 
                         if (lcCadenaOriginal == "" || lcCadenaOriginal == StringTable.GetString2(106039))
@@ -1179,9 +1179,9 @@ namespace Validation
             lcRespuesta.CodigoError = null;
             if (!SelloAgregado)
             {
-                DocumentPreparer.c17a9b75f3873be4bb272588cf1c99cb5(ref doc, true);
+                DocumentPreparer.AgregaSelloDelTimbre(ref doc, true);
             }
-            XmlHelper.c6eef7a979c8127ff64be3f6e0cdf5c75(ref doc);
+            XmlHelper.NormalizaDeclaracionXml(ref doc);
             lcRespuesta.Xml = doc;
 
             string lcRfcEmisor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106824), StringTable.GetString2(108828), StringTable.GetString2(63351));
@@ -1201,7 +1201,7 @@ namespace Validation
             string lcUUID = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
             string lcSello = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(108960), StringTable.GetString2(106941), StringTable.GetString2(63351));
 
-            lcRespuesta.Cbb = CbbBuilder.c3231f79d994e53810c6480c8e6485dcd(lcRfcEmisor, lcEtiquetaReceptor, lcIdReceptor, Convert.ToDecimal(lcTotal), lcUUID, lcSello);
+            lcRespuesta.Cbb = CbbBuilder.CbbRetenciones(lcRfcEmisor, lcEtiquetaReceptor, lcIdReceptor, Convert.ToDecimal(lcTotal), lcUUID, lcSello);
 
             lcRespuesta.Timbre = new MiteRia.Timbre11.TimbreBE(
                 XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(32464), StringTable.GetString2(106934))
@@ -1212,7 +1212,7 @@ namespace Validation
                 , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107021), StringTable.GetString2(106934))
                 , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107038), StringTable.GetString2(106934))
                 , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107071), StringTable.GetString2(106934))
-                , XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(doc.GetElementsByTagName(StringTable.GetString2(107088))[0], ref lcErrorTemporal)
+                , XmlHelper.ObtenerCadenaOriginal(doc.GetElementsByTagName(StringTable.GetString2(107088))[0], ref lcErrorTemporal)
             );
 
             lcRespuesta.NodoTimbre = doc.GetElementsByTagName(StringTable.GetString2(107088))[0];
@@ -1413,14 +1413,14 @@ namespace Validation
                 return null;
             }
 
-            string lcCadenaOriginal = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref MensajeError, DatosDocumento, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(DatosDocumento.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
+            string lcCadenaOriginal = XmlHelper.ObtenerCadenaOriginal(ref MensajeError, DatosDocumento, System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(DatosDocumento.DocumentElement.Attributes[StringTable.GetString2(32464)].Value == StringTable.GetString2(7595) ? 108662 : 109512)));
             if (lcCadenaOriginal == "" || lcCadenaOriginal == StringTable.GetString2(106039))
             {
                 MensajeError = StringTable.GetString2(108102);
                 return null;
             }
 
-            if (!XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(lcSello, lcCadenaOriginal, lcCertificado))
+            if (!XmlHelper.VerificaSello(lcSello, lcCadenaOriginal, lcCertificado))
             {
                 MensajeError = StringTable.GetString2(108266);
                 return null;

@@ -365,7 +365,7 @@ namespace Validation
                     raiz.SetAttribute(atributoCertificado, Convert.ToBase64String(cert.RawData));
 
                     string error = "";
-                    string cadenaOriginal = cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, documento, Path.Combine(GetLocalPath(), archivoXslt));
+                    string cadenaOriginal = ObtenerCadenaOriginal(ref error, documento, Path.Combine(GetLocalPath(), archivoXslt));
                     if (cadenaOriginal == "" || cadenaOriginal == "|||")
                     {
                         returnXML.errorGeneracionXML(errorSello, "No fue posible obtener la cadena original del comprobante. " + error);
@@ -395,7 +395,7 @@ namespace Validation
         /// <param name="error">Texto del error cuando no se pudo aplicar la transformación.</param>
         /// <param name="documento">Documento Xml.</param>
         /// <param name="rutaXslt">Ruta de la transformación XSLT de la cadena original.</param>
-        public static string cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref string error, XmlDocument documento, string rutaXslt)
+        public static string ObtenerCadenaOriginal(ref string error, XmlDocument documento, string rutaXslt)
         {
             try
             {
@@ -419,7 +419,7 @@ namespace Validation
         /// </summary>
         /// <param name="timbre">Nodo tfd:TimbreFiscalDigital.</param>
         /// <param name="error">Texto del error cuando no se pudo obtener.</param>
-        public static string cdbdd5ba6d3b0e06f683baa4b8f9283d1(XmlNode timbre, ref string error)
+        public static string ObtenerCadenaOriginal(XmlNode timbre, ref string error)
         {
             if (timbre == null)
             {
@@ -429,13 +429,13 @@ namespace Validation
 
             XmlDocument documento = new XmlDocument();
             documento.AppendChild(documento.ImportNode(timbre, true));
-            return cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, documento, Path.Combine(GetLocalPath(), "cadenaoriginal_TFD_1_1.xslt"));
+            return ObtenerCadenaOriginal(ref error, documento, Path.Combine(GetLocalPath(), "cadenaoriginal_TFD_1_1.xslt"));
         }
 
         /// <summary>
         /// Indica si el sello (base64) es la firma SHA-256 con RSA de la cadena original hecha con la llave del certificado (base64 DER).
         /// </summary>
-        public static bool c015d1e8ed5467ff3b0ba5d74240bd077(string sello, string cadenaOriginal, string certificado)
+        public static bool VerificaSello(string sello, string cadenaOriginal, string certificado)
         {
             try
             {
@@ -455,7 +455,7 @@ namespace Validation
         /// Deja en el comprobante timbrado la declaración Xml de los documentos que se generan (versión 1.0, UTF-8),
         /// en lugar de la que trae del PAC (standalone="no").
         /// </summary>
-        public static void c6eef7a979c8127ff64be3f6e0cdf5c75(ref XmlDocument documento)
+        public static void NormalizaDeclaracionXml(ref XmlDocument documento)
         {
             ValidarDocumentoXSD(ref documento, Constantes.XmlVersion, Constantes.XmlEncoding);
         }

@@ -113,13 +113,13 @@ namespace MiteRia.Tests
             string error = "";
             XmlDocument doc = Factura();
             doc.DocumentElement.SetAttribute("NoCertificado", "30001000000500003416");
-            string cadena = XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, doc, Path.Combine(XmlHelper.GetLocalPath(), "cadenaoriginal_cfdi_4_0_sat.xslt"));
+            string cadena = XmlHelper.ObtenerCadenaOriginal(ref error, doc, Path.Combine(XmlHelper.GetLocalPath(), "cadenaoriginal_cfdi_4_0_sat.xslt"));
             Assert.Equal("||4.0|A|101|2025-06-01T10:00:00|01|30001000000500003416|100.00|MXN|116.00|I|01|PUE|42501" +
                 "|EKU9003173C9|ESCUELA KEMPER URGATE|601|XAXX010101000|PUBLICO EN GENERAL|42501|616|S01" +
                 "|01010101|1|H87|Servicio|100.00|100.00|02|100.00|002|Tasa|0.160000|16.00" +
                 "|100.00|002|Tasa|0.160000|16.00|16.00||", cadena);
 
-            Assert.Equal("", XmlHelper.cdbdd5ba6d3b0e06f683baa4b8f9283d1(ref error, doc, Path.Combine(XmlHelper.GetLocalPath(), "no_existe.xslt")));
+            Assert.Equal("", XmlHelper.ObtenerCadenaOriginal(ref error, doc, Path.Combine(XmlHelper.GetLocalPath(), "no_existe.xslt")));
             Assert.NotEqual("", error);
         }
 
@@ -130,9 +130,9 @@ namespace MiteRia.Tests
             XmlElement raiz = r.XML.DocumentElement;
             string sello = raiz.GetAttribute("Sello"), certificado = raiz.GetAttribute("Certificado");
             string cadena = SelloDigital.Cadena(r.XML, "cadenaoriginal_cfdi_4_0_sat.xslt");
-            Assert.True(XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(sello, cadena, certificado));
-            Assert.False(XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077(sello, cadena.Replace("|116.00|", "|117.00|"), certificado));
-            Assert.False(XmlHelper.c015d1e8ed5467ff3b0ba5d74240bd077("no es base64", cadena, certificado));
+            Assert.True(XmlHelper.VerificaSello(sello, cadena, certificado));
+            Assert.False(XmlHelper.VerificaSello(sello, cadena.Replace("|116.00|", "|117.00|"), certificado));
+            Assert.False(XmlHelper.VerificaSello("no es base64", cadena, certificado));
         }
     }
 }
