@@ -69,7 +69,7 @@ namespace MiteRia.Utils
         public static decimal CustomRound_0A5_RoundHalfDown(decimal valueToRound, int precision)
         {
             decimal retval = 0;
-            int log10 = 10;
+            int base10 = 10;
             decimal Redondeo5 = new decimal(0.5);
 
             if (precision < 0)
@@ -83,7 +83,7 @@ namespace MiteRia.Utils
             }
             else
             {
-                decimal factor = Convert.ToDecimal(Math.Pow(log10, precision));
+                decimal factor = Convert.ToDecimal(Math.Pow(base10, precision));
                 retval = Math.Ceiling(valueToRound * factor - Redondeo5) / factor;
             }
 

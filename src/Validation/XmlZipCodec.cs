@@ -14,12 +14,12 @@ namespace Validation
         /// <param name="xmlDocument">Documento Xml.</param>
         public static byte[] ZipXml(System.Xml.XmlDocument xmlDocument)
         {
-            string localPath = System.Guid.NewGuid().ToString() + StringTable.GetString2(0x1BA40);
+            string entryName = System.Guid.NewGuid().ToString() + StringTable.GetString2(0x1BA40);
             System.IO.MemoryStream msXml = new System.IO.MemoryStream(System.Text.Encoding.UTF8.GetBytes(xmlDocument.OuterXml));
             System.IO.MemoryStream ms = new System.IO.MemoryStream();
             ICSharpCode.SharpZipLib.Zip.ZipOutputStream os = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(ms);
             os.SetLevel(3);
-            ICSharpCode.SharpZipLib.Zip.ZipEntry entry = new ICSharpCode.SharpZipLib.Zip.ZipEntry(localPath);
+            ICSharpCode.SharpZipLib.Zip.ZipEntry entry = new ICSharpCode.SharpZipLib.Zip.ZipEntry(entryName);
             entry.DateTime = System.DateTime.Now;
             os.PutNextEntry(entry);
             ICSharpCode.SharpZipLib.Core.StreamUtils.Copy(msXml, os, new byte[4096]);
