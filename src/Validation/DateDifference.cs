@@ -56,9 +56,9 @@ namespace Validation
         public override string ToString()
         {
             string format = StringTable.GetString2(0x1BB42);
-            string arg = (this.GetYears() <= 0) ? "" : (this.GetYears().ToString() + StringTable.GetString2(0x1BB59));
-            string str3 = (this.GetMonths() <= 0) ? "" : (this.GetMonths().ToString() + StringTable.GetString2(0x17950));
-            return string.Format(format, arg, str3, this.GetDays().ToString());
+            string yearsPart = (this.GetYears() <= 0) ? "" : (this.GetYears().ToString() + StringTable.GetString2(0x1BB59));
+            string monthsPart = (this.GetMonths() <= 0) ? "" : (this.GetMonths().ToString() + StringTable.GetString2(0x17950));
+            return string.Format(format, yearsPart, monthsPart, this.GetDays().ToString());
         }
 
         public int GetYears()

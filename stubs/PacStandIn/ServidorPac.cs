@@ -1,5 +1,5 @@
 // Suplente (stand-in) del servicio web del PAC BRALADOR, para pruebas en 127.0.0.1: no es el PAC.
-// Habla el contrato de las referencias de servicio de la biblioteca (src/MiteRia/ServiceReferences): SOAP 1.1 por
+// Habla el contrato de las referencias de servicio de la biblioteca (src/ServiceReferences): SOAP 1.1 por
 // HTTP POST, espacio de nombres "urn:bralador:pac", <op> con un elemento por parámetro y <opResponse><opResult>;
 // las fallas llevan en detail un <BraladorException> con codigo, error y message.
 using System;
