@@ -1461,7 +1461,7 @@ namespace MiteRia.Version3_3
 			return lsNamespaces;
 		}
 
-        public ReturnXML BuildAndValidate(string tipoComprobante, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
+        public ReturnXML BuildAndValidate(string connString, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
 		{
 			string strError = "";
 			string strPathSchema = System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(12825));
@@ -1519,7 +1519,7 @@ namespace MiteRia.Version3_3
 					{
 						strError = "";
 
-						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, tipoComprobante, redondeo);
+						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, connString, redondeo);
 						Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
 						if (!oValidarNodos.Validate(ref strError))
 						{
@@ -1530,11 +1530,11 @@ namespace MiteRia.Version3_3
 						{
 							Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
 							strError = "";
-							bool validaDocumentosRelacionados = true;
-							bool validaPagosRelacionados = true;
-							bool validaLeyendasFiscales = true;
-							bool validaConsentimiento = true;
 							bool validaNomina = true;
+							bool validaComercioExterior = true;
+							bool validaPagos = true;
+							bool validaCartaPorte10 = true;
+							bool validaCartaPorte20 = true;
 							var oXmlNamespaceManager = new XmlNamespaceManager(oXmlDocument.NameTable);
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(13549), StringTable.GetString2(13558));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14055), StringTable.GetString2(14066));
@@ -1543,86 +1543,86 @@ namespace MiteRia.Version3_3
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14283), StringTable.GetString2(14296));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14351), StringTable.GetString2(14372));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14437), StringTable.GetString2(14462));
-							bool lsPagosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
-							bool lsDocumentosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14646), oXmlNamespaceManager).Count > 0;
-							var exiteLeyendasFiscales = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14868), oXmlNamespaceManager).Count > 0;
-							bool existeConsentimientoNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15000), oXmlNamespaceManager).Count > 0;
-							bool existeNodoNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
-							if (lsDocumentosRelacionados)
+							bool existeComercioExterior = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
+							bool existeNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14646), oXmlNamespaceManager).Count > 0;
+							var existePagos = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14868), oXmlNamespaceManager).Count > 0;
+							bool existeCartaPorte10 = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15000), oXmlNamespaceManager).Count > 0;
+							bool existeCartaPorte20 = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
+							if (existeNomina)
 							{
-								var valido = new NominaValidator(oXmlDocument, tipoComprobante);
+								var oValidarNomina = new NominaValidator(oXmlDocument, connString);
 								strError = "";
-								if (valido.Validate(ref strError))
-								{
-									validaDocumentosRelacionados = true;
-								}
-								else
-								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15304) + Environment.NewLine + strError;
-									validaDocumentosRelacionados = false;
-								}
-							}
-							if (lsPagosRelacionados)
-							{
-								ComercioExteriorValidator oValidarPagos = new ComercioExteriorValidator(oXmlDocument, tipoComprobante);
-								strError = "";
-								Console.WriteLine(string.Format(StringTable.GetString2(15401), DateTime.Now));
-								if (oValidarPagos.Validate(ref strError))
-								{
-									Console.WriteLine(string.Format(StringTable.GetString2(15476), DateTime.Now));
-									validaPagosRelacionados = true;
-								}
-								else
-								{
-									Console.WriteLine(string.Format(StringTable.GetString2(15476), DateTime.Now));
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15553) + Environment.NewLine + strError;
-									validaPagosRelacionados = false;
-								}
-							}
-							if (exiteLeyendasFiscales || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
-							{
-								PagosValidator oValidarLeyendasF = new PagosValidator(oXmlDocument, tipoComprobante, redondeo);
-								strError = "";
-								if (oValidarLeyendasF.Validate(ref strError))
-								{
-									validaLeyendasFiscales = true;
-								}
-								else
-								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15702) + Environment.NewLine + strError;
-									validaLeyendasFiscales = false;
-								}
-							}
-							if (existeConsentimientoNomina)
-							{
-								CartaPorteValidator consentimiento = new CartaPorteValidator(oXmlDocument, tipoComprobante, redondeo);
-								strError = "";
-								if (consentimiento.Validate(ref strError))
-								{
-									validaConsentimiento = true;
-								}
-								else
-								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
-									validaConsentimiento = false;
-								}
-							}
-							if (existeNodoNomina)
-							{
-								CartaPorteValidator nomina = new CartaPorteValidator(oXmlDocument, tipoComprobante, redondeo);
-								strError = "";
-								if (nomina.Validate(ref strError))
+								if (oValidarNomina.Validate(ref strError))
 								{
 									validaNomina = true;
 								}
 								else
 								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15304) + Environment.NewLine + strError;
 									validaNomina = false;
 								}
 							}
+							if (existeComercioExterior)
+							{
+								ComercioExteriorValidator oValidarComercioExterior = new ComercioExteriorValidator(oXmlDocument, connString);
+								strError = "";
+								Console.WriteLine(string.Format(StringTable.GetString2(15401), DateTime.Now));
+								if (oValidarComercioExterior.Validate(ref strError))
+								{
+									Console.WriteLine(string.Format(StringTable.GetString2(15476), DateTime.Now));
+									validaComercioExterior = true;
+								}
+								else
+								{
+									Console.WriteLine(string.Format(StringTable.GetString2(15476), DateTime.Now));
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15553) + Environment.NewLine + strError;
+									validaComercioExterior = false;
+								}
+							}
+							if (existePagos || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
+							{
+								PagosValidator oValidarPagos = new PagosValidator(oXmlDocument, connString, redondeo);
+								strError = "";
+								if (oValidarPagos.Validate(ref strError))
+								{
+									validaPagos = true;
+								}
+								else
+								{
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15702) + Environment.NewLine + strError;
+									validaPagos = false;
+								}
+							}
+							if (existeCartaPorte10)
+							{
+								CartaPorteValidator oValidarCartaPorte10 = new CartaPorteValidator(oXmlDocument, connString, redondeo);
+								strError = "";
+								if (oValidarCartaPorte10.Validate(ref strError))
+								{
+									validaCartaPorte10 = true;
+								}
+								else
+								{
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									validaCartaPorte10 = false;
+								}
+							}
+							if (existeCartaPorte20)
+							{
+								CartaPorteValidator oValidarCartaPorte20 = new CartaPorteValidator(oXmlDocument, connString, redondeo);
+								strError = "";
+								if (oValidarCartaPorte20.Validate(ref strError))
+								{
+									validaCartaPorte20 = true;
+								}
+								else
+								{
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									validaCartaPorte20 = false;
+								}
+							}
 
-							returnXML.IsXMLCreated = validaDocumentosRelacionados && validaPagosRelacionados && validaLeyendasFiscales && validaConsentimiento && validaNomina;
+							returnXML.IsXMLCreated = validaNomina && validaComercioExterior && validaPagos && validaCartaPorte10 && validaCartaPorte20;
 							if (!returnXML.IsXMLCreated)
 							{
 								returnXML.errorGeneracionXML(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionReglasSAT, returnXML.ErrorDetalle);
@@ -1652,7 +1652,7 @@ namespace MiteRia.Version3_3
 			}
 		}
 
-		public ReturnXML BuildAndValidate40(MiteRia.Version4_0.InformacionCfdi40 iComprobante, string ambiente, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
+		public ReturnXML BuildAndValidate40(MiteRia.Version4_0.InformacionCfdi40 iComprobante, string connString, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
 		{
 			string strError = "";
 			string strPathSchema = System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(16029));
@@ -1711,7 +1711,7 @@ namespace MiteRia.Version3_3
 
 						strError = "";
 
-						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, ambiente, redondeo);
+						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, connString, redondeo);
 						if (!oValidarNodos.Validate(ref strError))
 						{
 							Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
@@ -1721,10 +1721,10 @@ namespace MiteRia.Version3_3
 						else
 						{
 							strError = "";
-							bool validaDocumentosRelacionados = true;
 							bool validaNomina = true;
-							bool validaLeyendasFiscales = true;
-							bool validaPagosRelacionados = true;
+							bool validaCartaPorte20 = true;
+							bool validaPagos = true;
+							bool validaComercioExterior = true;
 							var oXmlNamespaceManager = new XmlNamespaceManager(oXmlDocument.NameTable);
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(13549), StringTable.GetString2(16179));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14147), StringTable.GetString2(14164));
@@ -1732,72 +1732,72 @@ namespace MiteRia.Version3_3
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14437), StringTable.GetString2(14462));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(16416), StringTable.GetString2(16429));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14055), StringTable.GetString2(14066));
-							bool lsDocumentosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14646), oXmlNamespaceManager).Count > 0;
-							bool existeNodoNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
-							var exiteLeyendasFiscales = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(16488), oXmlNamespaceManager).Count > 0;
-							bool lsPagosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
-							if (lsDocumentosRelacionados)
+							bool existeNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14646), oXmlNamespaceManager).Count > 0;
+							bool existeCartaPorte20 = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
+							var existePagos = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(16488), oXmlNamespaceManager).Count > 0;
+							bool existeComercioExterior = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
+							if (existeNomina)
 							{
-								var valido = new NominaValidator(oXmlDocument, ambiente);
+								var oValidarNomina = new NominaValidator(oXmlDocument, connString);
 								strError = "";
-								if (valido.Validate(ref strError))
-								{
-									validaDocumentosRelacionados = true;
-								}
-								else
-								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15304) + Environment.NewLine + strError;
-									validaDocumentosRelacionados = false;
-								}
-							}
-							if (existeNodoNomina)
-							{
-								CartaPorteValidator nomina = new CartaPorteValidator(oXmlDocument, ambiente, redondeo);
-								strError = "";
-								if (nomina.Validate(ref strError))
+								if (oValidarNomina.Validate(ref strError))
 								{
 									validaNomina = true;
 								}
 								else
 								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15304) + Environment.NewLine + strError;
 									validaNomina = false;
 								}
 							}
-
-							if (exiteLeyendasFiscales || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
+							if (existeCartaPorte20)
 							{
-								PagosValidator oValidarLeyendasF = new PagosValidator(oXmlDocument, ambiente, redondeo);
+								CartaPorteValidator oValidarCartaPorte20 = new CartaPorteValidator(oXmlDocument, connString, redondeo);
 								strError = "";
-								if (oValidarLeyendasF.Validate(ref strError))
+								if (oValidarCartaPorte20.Validate(ref strError))
 								{
-									validaLeyendasFiscales = true;
+									validaCartaPorte20 = true;
+								}
+								else
+								{
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									validaCartaPorte20 = false;
+								}
+							}
+
+							if (existePagos || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
+							{
+								PagosValidator oValidarPagos = new PagosValidator(oXmlDocument, connString, redondeo);
+								strError = "";
+								if (oValidarPagos.Validate(ref strError))
+								{
+									validaPagos = true;
 								}
 								else
 								{
 									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(16620) + Environment.NewLine + strError;
-									validaLeyendasFiscales = false;
+									validaPagos = false;
 								}
 							}
 
-							if (lsPagosRelacionados)
+							if (existeComercioExterior)
 							{
 
-								ComercioExteriorValidator oValidarPagos = new ComercioExteriorValidator(oXmlDocument, ambiente);
+								ComercioExteriorValidator oValidarComercioExterior = new ComercioExteriorValidator(oXmlDocument, connString);
 								strError = "";
-								if (oValidarPagos.Validate(ref strError))
+								if (oValidarComercioExterior.Validate(ref strError))
 								{
-									validaPagosRelacionados = true;
+									validaComercioExterior = true;
 								}
 								else
 								{
 									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15553) + Environment.NewLine + strError;
-									validaPagosRelacionados = false;
+									validaComercioExterior = false;
 								}
 
 							}
 
-							returnXML.IsXMLCreated = validaDocumentosRelacionados && validaNomina && validaLeyendasFiscales && validaPagosRelacionados;
+							returnXML.IsXMLCreated = validaNomina && validaCartaPorte20 && validaPagos && validaComercioExterior;
 							if (!returnXML.IsXMLCreated)
 							{
 								returnXML.errorGeneracionXML(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionReglasSAT, returnXML.ErrorDetalle);
