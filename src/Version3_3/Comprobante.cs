@@ -62,12 +62,12 @@ namespace MiteRia.Version3_3
 			this.versionField = StringTable.GetString2(7602);
 		}
 
-		public Comprobante(string ambiente, string serie, string folio, System.DateTime fecha, string formaPago, string condicionesPago, decimal subTotal, Nullable<decimal> descuento, string moneda, Nullable<decimal> tipoCambio, decimal total, string tipoComprobante, string metodoPago, string lugarExpedicion, string confirmacion, string certificado, string version = null)
+		public Comprobante(string connString, string serie, string folio, System.DateTime fecha, string formaPago, string condicionesPago, decimal subTotal, Nullable<decimal> descuento, string moneda, Nullable<decimal> tipoCambio, decimal total, string tipoComprobante, string metodoPago, string lugarExpedicion, string confirmacion, string certificado, string version = null)
 		{
-			if (!string.IsNullOrEmpty(ambiente))
+			if (!string.IsNullOrEmpty(connString))
 			{
-				catSat = new TaxCatalog(ambiente, fecha);
-				cat40Sat = new CatalogRepository(ambiente, fecha);
+				catSat = new TaxCatalog(connString, fecha);
+				cat40Sat = new CatalogRepository(connString, fecha);
 			}
 			else
 			{
@@ -1012,7 +1012,7 @@ namespace MiteRia.Version3_3
 
 		}
 
-		public ComprobanteConceptoImpuestosTraslado AddConceptoTraslado(int iConcepto, decimal importe, string impuesto, string tipoFactor, Nullable<decimal> tasaCuota, Nullable<decimal> baseImporte)
+		public ComprobanteConceptoImpuestosTraslado AddConceptoTraslado(int iConcepto, decimal base_, string impuesto, string tipoFactor, Nullable<decimal> tasaCuota, Nullable<decimal> importe)
 		{
 			if (this.Conceptos == null || iConcepto > this.Conceptos.Length - 1 || this.Conceptos[iConcepto] == null)
 			{
@@ -1050,19 +1050,19 @@ namespace MiteRia.Version3_3
 				TipoFactor = tipoFactor
 			};
 
-			if (!DataValidator.IsValidDecimal(importe.ToString()))
+			if (!DataValidator.IsValidDecimal(base_.ToString()))
 			{
-				throw new System.Exception(string.Format(StringTable.GetString2(10830), importe, Version));
+				throw new System.Exception(string.Format(StringTable.GetString2(10830), base_, Version));
 			}
 
 
-			if (importe >= 1E-06M)
+			if (base_ >= 1E-06M)
 			{
-				Traslado.Base = importe;
+				Traslado.Base = base_;
 			}
 			else
 			{
-				throw new System.Exception(string.Format(StringTable.GetString2(10945), importe, Version));
+				throw new System.Exception(string.Format(StringTable.GetString2(10945), base_, Version));
 			}
 
 			if (tasaCuota.HasValue)
@@ -1078,16 +1078,16 @@ namespace MiteRia.Version3_3
 				}
 			}
 
-			if (baseImporte.HasValue)
+			if (importe.HasValue)
 			{
-				if (DataValidator.IsValidDecimal(baseImporte.ToString()))
+				if (DataValidator.IsValidDecimal(importe.ToString()))
 				{
 					Traslado.ImporteSpecified = true;
-					Traslado.Importe = baseImporte.Value;
+					Traslado.Importe = importe.Value;
 				}
 				else
 				{
-					throw new System.Exception(string.Format(StringTable.GetString2(11231), baseImporte.Value, Version));
+					throw new System.Exception(string.Format(StringTable.GetString2(11231), importe.Value, Version));
 				}
 			}
 
@@ -1824,14 +1824,14 @@ namespace MiteRia.Version3_3
 			}
 		}
 
-		public ReturnXML ValidateXmlDocument(XmlDocument iXMLDocument, string usuarioPAC, string passwordPAC, string iCertificado, bool bTimbradoProductivo, bool bGenerarPDF, ref Comprobante oComprobante33)
+		public ReturnXML ValidateXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref Comprobante comprobante)
 		{
-			return XmlHelper.CheckXmlDocument(iXMLDocument, usuarioPAC, passwordPAC, iCertificado, bTimbradoProductivo, bGenerarPDF, ref oComprobante33);
+			return XmlHelper.CheckXmlDocument(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
 		}
 
-		public ReturnXML CheckXmlDocument(XmlDocument iXMLDocument, string userSecret, string secretKey, string iCertificado, bool bTimbradoProductivo, bool bGenerarPDF, ref Comprobante oComprobante33)
+		public ReturnXML CheckXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref Comprobante comprobante)
 		{
-			return XmlHelper.CheckXmlDocument(iXMLDocument, userSecret, secretKey, iCertificado, bTimbradoProductivo, bGenerarPDF, ref oComprobante33);
+			return XmlHelper.CheckXmlDocument(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
 		}
 	}
 
