@@ -705,7 +705,7 @@ namespace MiteRia.Version3_3
 
 			this.CfdiRelacionados = new ComprobanteCfdiRelacionados();
 			this.CfdiRelacionados.TipoRelacion = tipoRelacion;
-			ComprobanteCfdiRelacionadosCfdiRelacionado oComprobanteCfdiRelacionadosCfdiRelacionado = AddCfdiRelacionado(uuid);
+			AddCfdiRelacionado(uuid);
 			return this.CfdiRelacionados;
 		}
 
@@ -996,7 +996,7 @@ namespace MiteRia.Version3_3
 				}
 			}
 
-			ComprobanteConcepto[] Conceptos = Conceptos = this.Conceptos;
+			ComprobanteConcepto[] Conceptos = this.Conceptos;
 			if (this.Conceptos == null)
 			{
 				Array.Resize(ref Conceptos, 1);
@@ -1096,7 +1096,7 @@ namespace MiteRia.Version3_3
 				this.Conceptos[iConcepto].Impuestos = new ComprobanteConceptoImpuestos();
 			}
 
-			ComprobanteConceptoImpuestosTraslado[] Traslados = Traslados = this.Conceptos[iConcepto].Impuestos.Traslados;
+			ComprobanteConceptoImpuestosTraslado[] Traslados = this.Conceptos[iConcepto].Impuestos.Traslados;
 			if (Traslados == null)
 			{
 				Array.Resize(ref Traslados, 1);
@@ -1184,7 +1184,7 @@ namespace MiteRia.Version3_3
 				this.Conceptos[iConcepto].Impuestos = new ComprobanteConceptoImpuestos();
 			}
 
-			ComprobanteConceptoImpuestosRetencion[] Retenciones = Retenciones = this.Conceptos[iConcepto].Impuestos.Retenciones;
+			ComprobanteConceptoImpuestosRetencion[] Retenciones = this.Conceptos[iConcepto].Impuestos.Retenciones;
 			if (Retenciones == null)
 			{
 				Array.Resize(ref Retenciones, 1);
@@ -1218,7 +1218,7 @@ namespace MiteRia.Version3_3
 			}
 			;
 
-			ComprobanteConceptoInformacionAduanera[] InformacionAduanera = InformacionAduanera = this.Conceptos[iConcepto].InformacionAduanera;
+			ComprobanteConceptoInformacionAduanera[] InformacionAduanera = this.Conceptos[iConcepto].InformacionAduanera;
 			if (InformacionAduanera == null)
 			{
 				Array.Resize(ref InformacionAduanera, 1);
@@ -1232,7 +1232,7 @@ namespace MiteRia.Version3_3
 			return oInformacionAduanera;
 		}
 
-		public bool AddConceptoComplemento(int iConcepto, XmlElement fonAny)
+		public bool AddConceptoComplemento(int iConcepto, XmlElement complemento)
 		{
 			if (this.Conceptos == null || iConcepto > this.Conceptos.Length - 1 || this.Conceptos[iConcepto] == null)
 			{
@@ -1255,7 +1255,7 @@ namespace MiteRia.Version3_3
 				{
 					Array.Resize(ref nodoAny, nodoAny.Length + 1);
 				}
-				nodoAny[nodoAny.Length - 1] = fonAny;
+				nodoAny[nodoAny.Length - 1] = complemento;
 				this.Conceptos[iConcepto].ComplementoConcepto.Any = nodoAny;
 			}
 			return true;
@@ -1326,7 +1326,7 @@ namespace MiteRia.Version3_3
 				oRetencion.Importe = importe;
 			}
 
-			ComprobanteImpuestosRetencion[] Retenciones = Retenciones = this.Impuestos.Retenciones;
+			ComprobanteImpuestosRetencion[] Retenciones = this.Impuestos.Retenciones;
 			if (Retenciones == null)
 			{
 				Array.Resize(ref Retenciones, 1);
@@ -1387,7 +1387,7 @@ namespace MiteRia.Version3_3
 				oTraslado.Importe = importe;
 			}
 
-			ComprobanteImpuestosTraslado[] Traslados = Traslados = this.Impuestos.Traslados;
+			ComprobanteImpuestosTraslado[] Traslados = this.Impuestos.Traslados;
 			if (Traslados == null)
 			{
 				Array.Resize(ref Traslados, 1);
@@ -1401,10 +1401,10 @@ namespace MiteRia.Version3_3
 			return oTraslado;
 		}
 
-		public void AddComplemento(XmlElement fonAny)
+		public void AddComplemento(XmlElement complemento)
 		{
 
-			ComprobanteComplemento[] Complemento = Complemento = this.Complemento;
+			ComprobanteComplemento[] Complemento = this.Complemento;
 			if (this.Complemento == null)
 			{
 				Array.Resize(ref Complemento, 1);
@@ -1424,12 +1424,12 @@ namespace MiteRia.Version3_3
 			{
 				Array.Resize(ref nodoAny, nodoAny.Length + 1);
 			}
-			nodoAny[nodoAny.Length - 1] = fonAny;
+			nodoAny[nodoAny.Length - 1] = complemento;
 			Complemento[Complemento.Length - 1].Any = nodoAny;
 			this.Complemento = Complemento;
 		}
 
-		public void AddAddenda(XmlElement fonAny)
+		public void AddAddenda(XmlElement addenda)
 		{
 			if (this.Addenda == null)
 			{
@@ -1446,7 +1446,7 @@ namespace MiteRia.Version3_3
 			{
 				Array.Resize(ref nodoAny, nodoAny.Length + 1);
 			}
-			nodoAny[nodoAny.Length - 1] = fonAny;
+			nodoAny[nodoAny.Length - 1] = addenda;
 			this.Addenda.Any = nodoAny;
 		}
 
