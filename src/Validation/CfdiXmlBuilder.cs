@@ -28,22 +28,21 @@ namespace Validation
         /// </summary>
         /// <param name="comprobante"></param>
         /// <param name="informacionExtra"></param>
-        /// <param name="result"></param>
+        /// <param name="error"></param>
         /// <param name="lsNameSpaces"></param>
         /// <returns></returns>
-        public static XmlDocument BuildXmlDocument(Comprobante comprobante, InformacionCfdi40 informacionExtra, ref string result, List<namespaces> lsNameSpaces)
+        public static XmlDocument BuildXmlDocument(Comprobante comprobante, InformacionCfdi40 informacionExtra, ref string error, List<namespaces> lsNameSpaces)
 		{
 			XmlDocument document = new XmlDocument();
-			XElement comprobanteComplemento_craft = null;
+			XElement xComprobante = null;
 			XDocument document2 = new XDocument(
 				new XDeclaration("1.0", "UTF-8", null)
 			);
 
 			try {
-                comprobanteComplemento_craft = GenerateCfdi40ApiComplement(comprobante, lsNameSpaces, informacionExtra);
-                XElement comprobanteComplemento = comprobanteComplemento_craft;
-                if (comprobanteComplemento != null) {
-                    document2.Add(comprobanteComplemento_craft);
+                xComprobante = GenerateComprobante(comprobante, lsNameSpaces, informacionExtra);
+                if (xComprobante != null) {
+                    document2.Add(xComprobante);
                     using (XmlReader read = document2.CreateReader()) {
                         document.Load(read);
                         if (document2.Declaration != null)
@@ -57,14 +56,14 @@ namespace Validation
 				return null;
             }
 			catch (Exception ex) {
-				result = ex.Message;
+				error = ex.Message;
 				return null;
 			}
 
 		}
 
         
-        private static XElement GenerateCfdi40ApiComplement(Comprobante comprobante, List<namespaces> lsNamespaces, InformacionCfdi40 informacionCfdi40)
+        private static XElement GenerateComprobante(Comprobante comprobante, List<namespaces> lsNamespaces, InformacionCfdi40 informacionCfdi40)
         {            
             
             XName comprobanteComplemento_craft = xmlnsNsCfdi40 + "Comprobante";
@@ -225,21 +224,21 @@ namespace Validation
             return infoGlobal_craft;
         }
 
-        private static XElement GenerateComprobanteAdenda(ComprobanteAddenda comprobanteComplemento_craft)
+        private static XElement GenerateComprobanteAdenda(ComprobanteAddenda addenda)
         {
-            if (comprobanteComplemento_craft == null) { return null; }
+            if (addenda == null) { return null; }
 
-            XElement comprobanteComplemento = new XElement(xmlnsNsCfdi40 + "Addenda");            
-            if (comprobanteComplemento_craft.Any != null) {
-                XmlElement[] any = comprobanteComplemento_craft.Any;
+            XElement xAddenda = new XElement(xmlnsNsCfdi40 + "Addenda");            
+            if (addenda.Any != null) {
+                XmlElement[] any = addenda.Any;
                 foreach (XmlElement any2 in any) {
                     if (any2 != null) {
-                        comprobanteComplemento.Add(XElement.Parse(any2.OuterXml));
+                        xAddenda.Add(XElement.Parse(any2.OuterXml));
                     }
                         
                 }
             }
-            return comprobanteComplemento;
+            return xAddenda;
         }
 
         private static XElement GenerateComprobanteComplemento(ComprobanteComplemento comprobanteComplemento_craft)
@@ -341,11 +340,11 @@ namespace Validation
         {
             if (comprobanteImportRetencion == null) { return null; }
 
-            XElement comprobanteImportTraslado = new XElement(xmlnsNsCfdi40 + "Retencion");
-            asignaValorConcepto(ref comprobanteImportTraslado, "Impuesto", comprobanteImportRetencion.Impuesto);
-            asignaValorConcepto(ref comprobanteImportTraslado, "Importe", comprobanteImportRetencion.Importe.ToString(CultureInfo.InvariantCulture));
+            XElement retencion = new XElement(xmlnsNsCfdi40 + "Retencion");
+            asignaValorConcepto(ref retencion, "Impuesto", comprobanteImportRetencion.Impuesto);
+            asignaValorConcepto(ref retencion, "Importe", comprobanteImportRetencion.Importe.ToString(CultureInfo.InvariantCulture));
 
-            return comprobanteImportTraslado;
+            return retencion;
         }
 
 		
@@ -407,9 +406,9 @@ namespace Validation
 				}
 			}
 
-			XElement comprobanteConceptoAtributos_craft = GenerateAtributosAdi_craft_GenerateAtributosAdicionales(concepto_craft.ComplementoConcepto);
-			if (comprobanteConceptoAtributos_craft != null) {
-				concepto.Add(comprobanteConceptoAtributos_craft);
+			XElement complementoConcepto = GenerateComplementoConcepto(concepto_craft.ComplementoConcepto);
+			if (complementoConcepto != null) {
+				concepto.Add(complementoConcepto);
 			}
 
 			if (concepto_craft.Parte != null)
@@ -431,13 +430,13 @@ namespace Validation
             return ncuenta;
         }
 
-        private static XElement GenerateAtributosAdi_craft_GenerateAtributosAdicionales(ComprobanteConceptoComplementoConcepto comprobanteConceptoAtributos_craft)
+        private static XElement GenerateComplementoConcepto(ComprobanteConceptoComplementoConcepto complementoConcepto)
 		{
-			if (comprobanteConceptoAtributos_craft == null) { return null; }
+			if (complementoConcepto == null) { return null; }
 
             XElement comprobanteComplemento = new XElement(xmlnsNsCfdi40 + "ComplementoConcepto");
-			if (comprobanteConceptoAtributos_craft.Any != null) {
-				XmlElement[] any = comprobanteConceptoAtributos_craft.Any;
+			if (complementoConcepto.Any != null) {
+				XmlElement[] any = complementoConcepto.Any;
 				foreach (XmlElement any2 in any) {
 					if (any2 != null) {
 						comprobanteComplemento.Add(XElement.Parse(any2.OuterXml));
@@ -498,7 +497,7 @@ namespace Validation
                 ComprobanteConceptoImpuestosRetencion[] comprobanteImportesRetencion = comprobanteConceptoImpuestos.Retenciones;
                 foreach (ComprobanteConceptoImpuestosRetencion comprobanteConceptoImpuestosRetencion in comprobanteImportesRetencion)
                 {
-                    XElement comprobanteComplemento2_craft = GenerateImpuestosRetencion_Aux(comprobanteConceptoImpuestosRetencion);
+                    XElement comprobanteComplemento2_craft = GenerateImpuestosRetencion(comprobanteConceptoImpuestosRetencion);
                     if (comprobanteComplemento2_craft != null)
                     {
                         retenciones.Add(comprobanteComplemento2_craft);
@@ -510,7 +509,7 @@ namespace Validation
             return impuesto;
         }
 
-        private static XElement GenerateImpuestosRetencion_Aux(ComprobanteConceptoImpuestosRetencion importeRetencion)
+        private static XElement GenerateImpuestosRetencion(ComprobanteConceptoImpuestosRetencion importeRetencion)
         {
             if (importeRetencion == null) { return null; }
 
