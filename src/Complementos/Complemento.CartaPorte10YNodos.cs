@@ -206,7 +206,7 @@ namespace MiteRia.Complementos
         {
             get
             {
-                return namespaces;
+                return nsPagos20;
             }
         }
 
@@ -220,7 +220,7 @@ namespace MiteRia.Complementos
                 throw new Exception(string.Format(StringTable.GetString2(45197), ""));
 
             Returns.ReturnXmlComplemento ret = new Returns.ReturnXmlComplemento();
-            XmlElement nodeCP = XmlHelper.CreaComplementoXmlFromObject(pagos, namespaces.Prefijo, namespaces.UrlNS, typeof(Pagos20.Pagos), ref error);
+            XmlElement nodeCP = XmlHelper.CreaComplementoXmlFromObject(pagos, nsPagos20.Prefijo, nsPagos20.UrlNS, typeof(Pagos20.Pagos), ref error);
             if (nodeCP == null)
             {
                 ret.ErrorDetalle = error;

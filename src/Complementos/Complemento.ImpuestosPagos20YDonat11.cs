@@ -258,11 +258,11 @@ namespace MiteRia.Complementos
         /// <summary>
         /// Selecciona el prefijo y el namespace a utilizar en el complemento de donatarias Donat11
         /// </summary>
-        public namespaces NsDonat11 { get { return xmlNamespaces; } }
+        public namespaces NsDonat11 { get { return nsDonat11; } }
 
         public Returns.ReturnXmlComplemento Donat11_generaComplemento(string noAutorizacion, DateTime fechaAutorizacion, string leyenda)
         {
-            string contenido = "";
+            string error = "";
             ReturnXmlComplemento retorna = new ReturnXmlComplemento();
             XmlElement ele = null;
 
@@ -281,10 +281,10 @@ namespace MiteRia.Complementos
 
                 donatarias.leyenda = leyenda;
 
-                ele = XmlHelper.CreaComplementoXmlFromObject(donatarias, xmlNamespaces.Prefijo, xmlNamespaces.UrlNS, typeof(Donat11.Donatarias), ref contenido);
+                ele = XmlHelper.CreaComplementoXmlFromObject(donatarias, nsDonat11.Prefijo, nsDonat11.UrlNS, typeof(Donat11.Donatarias), ref error);
                 if (ele == null)
                 {
-                    retorna.ErrorDetalle = contenido;
+                    retorna.ErrorDetalle = error;
                     retorna.IsXmlComplementoCreated = false;
                     return retorna;
                 }

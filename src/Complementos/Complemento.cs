@@ -12,8 +12,8 @@ namespace MiteRia.Complementos
         private cartaporte10.CartaPorte CartaPorteDoc = new cartaporte10.CartaPorte();
         private CatalogRepository catalogs;
         private TaxCatalog paymentChainCatalog;
-        private MiteRia.Utils.namespaces namespaces = new MiteRia.Utils.namespaces("pago20", "http://www.sat.gob.mx/Pagos20", "http://www.sat.gob.mx/Pagos20 http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd");
-        private MiteRia.Utils.namespaces xmlNamespaces = new MiteRia.Utils.namespaces("donat", "http://www.sat.gob.mx/donat", "http://www.sat.gob.mx/sitio_internet/cfd/donat/donat11.xsd");
+        private MiteRia.Utils.namespaces nsPagos20 = new MiteRia.Utils.namespaces("pago20", "http://www.sat.gob.mx/Pagos20", "http://www.sat.gob.mx/Pagos20 http://www.sat.gob.mx/sitio_internet/cfd/Pagos/Pagos20.xsd");
+        private MiteRia.Utils.namespaces nsDonat11 = new MiteRia.Utils.namespaces("donat", "http://www.sat.gob.mx/donat", "http://www.sat.gob.mx/sitio_internet/cfd/donat/donat11.xsd");
 
         public Complemento(string connString, DateTime pFecha)
         {
