@@ -66,67 +66,66 @@ namespace Validation
         private static XElement GenerateComprobante(Comprobante comprobante, List<namespaces> lsNamespaces, InformacionCfdi40 informacionCfdi40)
         {            
             
-            XName comprobanteComplemento_craft = xmlnsNsCfdi40 + "Comprobante";
-            XElement comprobanteComplemento = new XElement(comprobanteComplemento_craft, new object[2] {
+            XElement xComprobante = new XElement(xmlnsNsCfdi40 + "Comprobante", new object[2] {
                 new XAttribute(XNamespace.Xmlns + "cfdi", nsCfdi40),
                 new XAttribute(XNamespace.Xmlns + "xsi", XmlSchema.InstanceNamespace)
             });
 
             HashSet<namespaces> lsNamepacecs = new HashSet<namespaces>(lsNamespaces);
             foreach (namespaces a in lsNamepacecs) {
-                comprobanteComplemento.Add(new XAttribute(XNamespace.Xmlns + a.Prefijo, a.UrlNS));
+                xComprobante.Add(new XAttribute(XNamespace.Xmlns + a.Prefijo, a.UrlNS));
             }            
 
             string schemaLocation = comprobante.schemaLocation;
             schemaLocation = schemaLocation.Replace("http://www.sat.gob.mx/cfd/3 http://www.sat.gob.mx/sitio_internet/cfd/3/cfdv33.xsd", "http://www.sat.gob.mx/cfd/4 http://www.sat.gob.mx/sitio_internet/cfd/4/cfdv40.xsd");                
-            comprobanteComplemento.Add(new XAttribute((XNamespace)XmlSchema.InstanceNamespace + "schemaLocation", schemaLocation));
+            xComprobante.Add(new XAttribute((XNamespace)XmlSchema.InstanceNamespace + "schemaLocation", schemaLocation));
 
 
             //COMPROBANTE
-            asignaValorConcepto(ref comprobanteComplemento, "Version", "4.0");
-            asignaValorConcepto(ref comprobanteComplemento, "Serie", comprobante.Serie);
-            asignaValorConcepto(ref comprobanteComplemento, "Folio", comprobante.Folio);
+            asignaValorConcepto(ref xComprobante, "Version", "4.0");
+            asignaValorConcepto(ref xComprobante, "Serie", comprobante.Serie);
+            asignaValorConcepto(ref xComprobante, "Folio", comprobante.Folio);
 
             string strcadFecha = "Fecha";
-            asignaValorConcepto(ref comprobanteComplemento, strcadFecha, comprobante.Fecha.ToString("s"));
-            asignaValorConcepto(ref comprobanteComplemento, "Sello", comprobante.Sello);
+            asignaValorConcepto(ref xComprobante, strcadFecha, comprobante.Fecha.ToString("s"));
+            asignaValorConcepto(ref xComprobante, "Sello", comprobante.Sello);
             if (comprobante.FormaPagoSpecified)
-                asignaValorConcepto(ref comprobanteComplemento, "FormaPago", comprobante.FormaPago);
-            asignaValorConcepto(ref comprobanteComplemento, "NoCertificado", comprobante.NoCertificado);
-            asignaValorConcepto(ref comprobanteComplemento, "Certificado", comprobante.Certificado);
-            asignaValorConcepto(ref comprobanteComplemento, "CondicionesDePago", comprobante.CondicionesDePago);
+                asignaValorConcepto(ref xComprobante, "FormaPago", comprobante.FormaPago);
+            asignaValorConcepto(ref xComprobante, "NoCertificado", comprobante.NoCertificado);
+            asignaValorConcepto(ref xComprobante, "Certificado", comprobante.Certificado);
+            asignaValorConcepto(ref xComprobante, "CondicionesDePago", comprobante.CondicionesDePago);
 
             string strcadSubTotal = "SubTotal";
-            asignaValorConcepto(ref comprobanteComplemento, strcadSubTotal, comprobante.SubTotal.ToString(CultureInfo.InvariantCulture));
+            asignaValorConcepto(ref xComprobante, strcadSubTotal, comprobante.SubTotal.ToString(CultureInfo.InvariantCulture));
             if (comprobante.DescuentoSpecified)
             {
                 string strcadDescuento = "Descuento";
-                asignaValorConcepto(ref comprobanteComplemento, strcadDescuento, comprobante.Descuento.ToString(CultureInfo.InvariantCulture));
+                asignaValorConcepto(ref xComprobante, strcadDescuento, comprobante.Descuento.ToString(CultureInfo.InvariantCulture));
             }            
-            asignaValorConcepto(ref comprobanteComplemento, "Moneda", comprobante.Moneda);
+            asignaValorConcepto(ref xComprobante, "Moneda", comprobante.Moneda);
             if (comprobante.TipoCambioSpecified)
             {
                 string strcadTipoCambio = "TipoCambio";
-                asignaValorConcepto(ref comprobanteComplemento, strcadTipoCambio, comprobante.TipoCambio.ToString(CultureInfo.InvariantCulture));
+                asignaValorConcepto(ref xComprobante, strcadTipoCambio, comprobante.TipoCambio.ToString(CultureInfo.InvariantCulture));
             }            
 
             string strcadTotal = "Total";
-            asignaValorConcepto(ref comprobanteComplemento, strcadTotal, comprobante.Total.ToString(CultureInfo.InvariantCulture));
-            asignaValorConcepto(ref comprobanteComplemento, "TipoDeComprobante", comprobante.TipoDeComprobante);
-            asignaValorConcepto(ref comprobanteComplemento, "Exportacion", informacionCfdi40.Exportacion);
+            asignaValorConcepto(ref xComprobante, strcadTotal, comprobante.Total.ToString(CultureInfo.InvariantCulture));
+            asignaValorConcepto(ref xComprobante, "TipoDeComprobante", comprobante.TipoDeComprobante);
+            asignaValorConcepto(ref xComprobante, "Exportacion", informacionCfdi40.Exportacion);
             if (comprobante.MetodoPagoSpecified)
             {                
-                asignaValorConcepto(ref comprobanteComplemento, "MetodoPago", comprobante.MetodoPago);
+                asignaValorConcepto(ref xComprobante, "MetodoPago", comprobante.MetodoPago);
             }
             
-            asignaValorConcepto(ref comprobanteComplemento, "LugarExpedicion", comprobante.LugarExpedicion);
-            asignaValorConcepto(ref comprobanteComplemento, "Confirmacion", comprobante.Confirmacion);
+            asignaValorConcepto(ref xComprobante, "LugarExpedicion", comprobante.LugarExpedicion);
+            asignaValorConcepto(ref xComprobante, "Confirmacion", comprobante.Confirmacion);
             
             //INFORMACION GLOBAL
             XElement infoGlobal = GenerateInformacionGlobal(informacionCfdi40);
             if(infoGlobal != null)
             {
-                comprobanteComplemento.Add(infoGlobal);
+                xComprobante.Add(infoGlobal);
             }
             
             //CFDI I RELACIONADOS
@@ -134,7 +133,7 @@ namespace Validation
                 foreach (Cfdi40_CfdisRelacionados cfdiRelacionado in informacionCfdi40.lsCfdisRelacionados) {
                     XElement cfdisRelacionado = GenerateCfdiRelacionado(cfdiRelacionado);
                     if (cfdisRelacionado != null) {
-                        comprobanteComplemento.Add(cfdisRelacionado);
+                        xComprobante.Add(cfdisRelacionado);
                     }    
                 }
             }
@@ -142,13 +141,13 @@ namespace Validation
             //EMISOR
             XElement emisor = GenerateEmisor(comprobante.Emisor, informacionCfdi40);
             if (emisor != null) {
-                comprobanteComplemento.Add(emisor);
+                xComprobante.Add(emisor);
             }
             
             //RECEPTOR
             XElement receptor = GenerateReceptor(comprobante.Receptor, informacionCfdi40);
             if (receptor != null) {
-                comprobanteComplemento.Add(receptor);
+                xComprobante.Add(receptor);
             }
 
             //CONCEPTOS
@@ -181,14 +180,14 @@ namespace Validation
                 }
 
                 //ASIGNAR COMPENTO
-                comprobanteComplemento.Add(conceptos);
+                xComprobante.Add(conceptos);
 
             }
 
             //IMPUESTOS
             XElement impuestos_craft = GenerateImpuestosTodos(comprobante.Impuestos, informacionCfdi40.dicImpTraslBase);
             if (impuestos_craft != null) {
-                comprobanteComplemento.Add(impuestos_craft);
+                xComprobante.Add(impuestos_craft);
             }
 
             // ---------- COMPLEMENTOS -
@@ -200,18 +199,18 @@ namespace Validation
                     XElement comprobanteComplemento_craft3 = GenerateComprobanteComplemento(comprobanteComplemento_craft2);
                     if (comprobanteComplemento_craft3 != null)
                     {
-                        comprobanteComplemento.Add(comprobanteComplemento_craft3);
+                        xComprobante.Add(comprobanteComplemento_craft3);
                     }
                 }
             }
 
             // ---------- ADDENDA -
-            XElement comprobanteComplemento_craft4 = GenerateComprobanteAdenda(comprobante.Addenda);
-            if (comprobanteComplemento_craft4 != null) {
-                comprobanteComplemento.Add(comprobanteComplemento_craft4);
+            XElement xAddenda = GenerateComprobanteAdenda(comprobante.Addenda);
+            if (xAddenda != null) {
+                xComprobante.Add(xAddenda);
             }            
 
-            return comprobanteComplemento;
+            return xComprobante;
         }
 
         private static XElement GenerateInformacionGlobal(InformacionCfdi40 informacionCfdi40)
@@ -261,17 +260,17 @@ namespace Validation
         {
             if (impuestos_craft == null) { return null; }
 
-            XElement comprobanteComplemento2 = new XElement(xmlnsNsCfdi40 + "Impuestos");
+            XElement xImpuestos = new XElement(xmlnsNsCfdi40 + "Impuestos");
             if (impuestos_craft.TotalImpuestosRetenidosSpecified)
             {
                 string strTotalImpuestosRetenidos = "TotalImpuestosRetenidos";
-                asignaValorConcepto(ref comprobanteComplemento2, strTotalImpuestosRetenidos, impuestos_craft.TotalImpuestosRetenidos.ToString(CultureInfo.InvariantCulture));
+                asignaValorConcepto(ref xImpuestos, strTotalImpuestosRetenidos, impuestos_craft.TotalImpuestosRetenidos.ToString(CultureInfo.InvariantCulture));
             }
 
             if (impuestos_craft.TotalImpuestosTrasladadosSpecified)
             {
                 string strTotalImpuestosTrasladados = "TotalImpuestosTrasladados";
-                asignaValorConcepto(ref comprobanteComplemento2, strTotalImpuestosTrasladados, impuestos_craft.TotalImpuestosTrasladados.ToString(CultureInfo.InvariantCulture));
+                asignaValorConcepto(ref xImpuestos, strTotalImpuestosTrasladados, impuestos_craft.TotalImpuestosTrasladados.ToString(CultureInfo.InvariantCulture));
             }
 
             if (impuestos_craft.Retenciones != null)
@@ -286,7 +285,7 @@ namespace Validation
                         comprobanteComplemento_craft.Add(comprobanteComplemento2_craft);
                     }
                 }
-                comprobanteComplemento2.Add(comprobanteComplemento_craft);
+                xImpuestos.Add(comprobanteComplemento_craft);
             }
 
             
@@ -312,10 +311,10 @@ namespace Validation
 
                     idImpuesto++;
                 }
-                comprobanteComplemento2.Add(comprobanteComplemento_craft);
+                xImpuestos.Add(comprobanteComplemento_craft);
             }
 
-            return comprobanteComplemento2;
+            return xImpuestos;
         }
 
         private static XElement GenerateImpuestosTraslado(ComprobanteImpuestosTraslado comprobanteImpuestosTraslado, decimal? importeBase)
