@@ -212,7 +212,7 @@ namespace MiteRia.Version4_0
             int indexAgregado = comprobante.AddConcepto(pCveProdServ, pNoIdentif, pCantidad, pCveUnidad, pUnidad, pDescripcion, pValorUnit, pImporte, pDescuento, null);
 
             //Agregamos la información del cfdi 4
-            if (indexAgregado <= (0 - 1))
+            if (indexAgregado <= -1)
                 throw new Exception(string.Format("ObjetoImp '{0}' incorrecto", pObjetoImp));
             if (string.IsNullOrEmpty(pObjetoImp) || oCatalogos != null && !oCatalogos.RecordExists(CatalogRepository.CatalogTable.Table15, pObjetoImp))
                 throw new Exception(string.Format("El objeto de impuesto '{0}' no se encuentran en los catálogos del SAT", pObjetoImp));
@@ -452,13 +452,13 @@ namespace MiteRia.Version4_0
         /// <returns></returns>
         public ReturnTimbre timbraComprobante(string serie, string idEquipo, XmlDocument cfdi)
         {
-            string attribute = "";
+            string mensajeError = "";
             InvoiceStamper t = new InvoiceStamper();
 
             if (string.IsNullOrEmpty(usuarioBralador))
                 throw new Exception("La identificación Bralador no se ha establecido, necesaria para realizar validaciones o estructura final, use el método: setIdentificacionBralador.");
 
-            return t.StampInvoice(idRolEquipo, cfdi, usuarioBralador, passwordBralador, serie, idEquipo, ref attribute);
+            return t.StampInvoice(idRolEquipo, cfdi, usuarioBralador, passwordBralador, serie, idEquipo, ref mensajeError);
         }
 
         /// <summary>
@@ -490,7 +490,7 @@ namespace MiteRia.Version4_0
         /// <returns></returns>
         public static ReturnTimbre recuperaTimbre(string usuario, string password, XmlDocument xml, tipoTimbrado TipoTimbrado)
         {
-            string attribute = "";
+            string mensajeError = "";
             InvoiceStamper t = new InvoiceStamper();
             ServiceEndpoints.EndpointEnvironment idRolEquipo = ServiceEndpoints.EndpointEnvironment.Production;
             switch (TipoTimbrado)
@@ -506,7 +506,7 @@ namespace MiteRia.Version4_0
                     break;
             }
 
-            return t.StampInvoiceWithCertificate(idRolEquipo, xml, usuario, password, ref attribute);
+            return t.StampInvoiceWithCertificate(idRolEquipo, xml, usuario, password, ref mensajeError);
         }
 
         /// <summary>
