@@ -1652,7 +1652,7 @@ namespace MiteRia.Version3_3
 			}
 		}
 
-		public ReturnXML BuildAndValidate40(MiteRia.Version4_0.InformacionCfdi40 iComprobante, string connString, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
+		public ReturnXML BuildAndValidate40(MiteRia.Version4_0.InformacionCfdi40 infCfdi, string connString, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
 		{
 			string strError = "";
 			string strPathSchema = System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(16029));
@@ -1661,7 +1661,7 @@ namespace MiteRia.Version3_3
 
 			try
 			{
-				XmlDocument oXmlDocument = CfdiXmlBuilder.BuildXmlDocument(this, iComprobante, ref strError, lsNamespaces);
+				XmlDocument oXmlDocument = CfdiXmlBuilder.BuildXmlDocument(this, infCfdi, ref strError, lsNamespaces);
 				Console.WriteLine(string.Format(StringTable.GetString2(16066), DateTime.Now));
 
 				if (oXmlDocument == null)
