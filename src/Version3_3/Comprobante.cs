@@ -62,12 +62,12 @@ namespace MiteRia.Version3_3
 			this.versionField = StringTable.GetString2(7602);
 		}
 
-		public Comprobante(string ambiente, string serie, string folio, System.DateTime fecha, string formaPago, string condicionesPago, decimal subTotal, Nullable<decimal> descuento, string moneda, Nullable<decimal> tipoCambio, decimal total, string tipoComprobante, string metodoPago, string lugarExpedicion, string confirmacion, string certificado, string version = null)
+		public Comprobante(string connString, string serie, string folio, System.DateTime fecha, string formaPago, string condicionesPago, decimal subTotal, Nullable<decimal> descuento, string moneda, Nullable<decimal> tipoCambio, decimal total, string tipoComprobante, string metodoPago, string lugarExpedicion, string confirmacion, string certificado, string version = null)
 		{
-			if (!string.IsNullOrEmpty(ambiente))
+			if (!string.IsNullOrEmpty(connString))
 			{
-				catSat = new TaxCatalog(ambiente, fecha);
-				cat40Sat = new CatalogRepository(ambiente, fecha);
+				catSat = new TaxCatalog(connString, fecha);
+				cat40Sat = new CatalogRepository(connString, fecha);
 			}
 			else
 			{
@@ -705,7 +705,7 @@ namespace MiteRia.Version3_3
 
 			this.CfdiRelacionados = new ComprobanteCfdiRelacionados();
 			this.CfdiRelacionados.TipoRelacion = tipoRelacion;
-			ComprobanteCfdiRelacionadosCfdiRelacionado oComprobanteCfdiRelacionadosCfdiRelacionado = AddCfdiRelacionado(uuid);
+			AddCfdiRelacionado(uuid);
 			return this.CfdiRelacionados;
 		}
 
@@ -996,7 +996,7 @@ namespace MiteRia.Version3_3
 				}
 			}
 
-			ComprobanteConcepto[] Conceptos = Conceptos = this.Conceptos;
+			ComprobanteConcepto[] Conceptos = this.Conceptos;
 			if (this.Conceptos == null)
 			{
 				Array.Resize(ref Conceptos, 1);
@@ -1012,7 +1012,7 @@ namespace MiteRia.Version3_3
 
 		}
 
-		public ComprobanteConceptoImpuestosTraslado AddConceptoTraslado(int iConcepto, decimal importe, string impuesto, string tipoFactor, Nullable<decimal> tasaCuota, Nullable<decimal> baseImporte)
+		public ComprobanteConceptoImpuestosTraslado AddConceptoTraslado(int iConcepto, decimal base_, string impuesto, string tipoFactor, Nullable<decimal> tasaCuota, Nullable<decimal> importe)
 		{
 			if (this.Conceptos == null || iConcepto > this.Conceptos.Length - 1 || this.Conceptos[iConcepto] == null)
 			{
@@ -1050,19 +1050,19 @@ namespace MiteRia.Version3_3
 				TipoFactor = tipoFactor
 			};
 
-			if (!DataValidator.IsValidDecimal(importe.ToString()))
+			if (!DataValidator.IsValidDecimal(base_.ToString()))
 			{
-				throw new System.Exception(string.Format(StringTable.GetString2(10830), importe, Version));
+				throw new System.Exception(string.Format(StringTable.GetString2(10830), base_, Version));
 			}
 
 
-			if (importe >= 1E-06M)
+			if (base_ >= 1E-06M)
 			{
-				Traslado.Base = importe;
+				Traslado.Base = base_;
 			}
 			else
 			{
-				throw new System.Exception(string.Format(StringTable.GetString2(10945), importe, Version));
+				throw new System.Exception(string.Format(StringTable.GetString2(10945), base_, Version));
 			}
 
 			if (tasaCuota.HasValue)
@@ -1078,16 +1078,16 @@ namespace MiteRia.Version3_3
 				}
 			}
 
-			if (baseImporte.HasValue)
+			if (importe.HasValue)
 			{
-				if (DataValidator.IsValidDecimal(baseImporte.ToString()))
+				if (DataValidator.IsValidDecimal(importe.ToString()))
 				{
 					Traslado.ImporteSpecified = true;
-					Traslado.Importe = baseImporte.Value;
+					Traslado.Importe = importe.Value;
 				}
 				else
 				{
-					throw new System.Exception(string.Format(StringTable.GetString2(11231), baseImporte.Value, Version));
+					throw new System.Exception(string.Format(StringTable.GetString2(11231), importe.Value, Version));
 				}
 			}
 
@@ -1096,7 +1096,7 @@ namespace MiteRia.Version3_3
 				this.Conceptos[iConcepto].Impuestos = new ComprobanteConceptoImpuestos();
 			}
 
-			ComprobanteConceptoImpuestosTraslado[] Traslados = Traslados = this.Conceptos[iConcepto].Impuestos.Traslados;
+			ComprobanteConceptoImpuestosTraslado[] Traslados = this.Conceptos[iConcepto].Impuestos.Traslados;
 			if (Traslados == null)
 			{
 				Array.Resize(ref Traslados, 1);
@@ -1184,7 +1184,7 @@ namespace MiteRia.Version3_3
 				this.Conceptos[iConcepto].Impuestos = new ComprobanteConceptoImpuestos();
 			}
 
-			ComprobanteConceptoImpuestosRetencion[] Retenciones = Retenciones = this.Conceptos[iConcepto].Impuestos.Retenciones;
+			ComprobanteConceptoImpuestosRetencion[] Retenciones = this.Conceptos[iConcepto].Impuestos.Retenciones;
 			if (Retenciones == null)
 			{
 				Array.Resize(ref Retenciones, 1);
@@ -1218,7 +1218,7 @@ namespace MiteRia.Version3_3
 			}
 			;
 
-			ComprobanteConceptoInformacionAduanera[] InformacionAduanera = InformacionAduanera = this.Conceptos[iConcepto].InformacionAduanera;
+			ComprobanteConceptoInformacionAduanera[] InformacionAduanera = this.Conceptos[iConcepto].InformacionAduanera;
 			if (InformacionAduanera == null)
 			{
 				Array.Resize(ref InformacionAduanera, 1);
@@ -1232,7 +1232,7 @@ namespace MiteRia.Version3_3
 			return oInformacionAduanera;
 		}
 
-		public bool AddConceptoComplemento(int iConcepto, XmlElement fonAny)
+		public bool AddConceptoComplemento(int iConcepto, XmlElement complemento)
 		{
 			if (this.Conceptos == null || iConcepto > this.Conceptos.Length - 1 || this.Conceptos[iConcepto] == null)
 			{
@@ -1255,7 +1255,7 @@ namespace MiteRia.Version3_3
 				{
 					Array.Resize(ref nodoAny, nodoAny.Length + 1);
 				}
-				nodoAny[nodoAny.Length - 1] = fonAny;
+				nodoAny[nodoAny.Length - 1] = complemento;
 				this.Conceptos[iConcepto].ComplementoConcepto.Any = nodoAny;
 			}
 			return true;
@@ -1326,7 +1326,7 @@ namespace MiteRia.Version3_3
 				oRetencion.Importe = importe;
 			}
 
-			ComprobanteImpuestosRetencion[] Retenciones = Retenciones = this.Impuestos.Retenciones;
+			ComprobanteImpuestosRetencion[] Retenciones = this.Impuestos.Retenciones;
 			if (Retenciones == null)
 			{
 				Array.Resize(ref Retenciones, 1);
@@ -1387,7 +1387,7 @@ namespace MiteRia.Version3_3
 				oTraslado.Importe = importe;
 			}
 
-			ComprobanteImpuestosTraslado[] Traslados = Traslados = this.Impuestos.Traslados;
+			ComprobanteImpuestosTraslado[] Traslados = this.Impuestos.Traslados;
 			if (Traslados == null)
 			{
 				Array.Resize(ref Traslados, 1);
@@ -1401,10 +1401,10 @@ namespace MiteRia.Version3_3
 			return oTraslado;
 		}
 
-		public void AddComplemento(XmlElement fonAny)
+		public void AddComplemento(XmlElement complemento)
 		{
 
-			ComprobanteComplemento[] Complemento = Complemento = this.Complemento;
+			ComprobanteComplemento[] Complemento = this.Complemento;
 			if (this.Complemento == null)
 			{
 				Array.Resize(ref Complemento, 1);
@@ -1424,12 +1424,12 @@ namespace MiteRia.Version3_3
 			{
 				Array.Resize(ref nodoAny, nodoAny.Length + 1);
 			}
-			nodoAny[nodoAny.Length - 1] = fonAny;
+			nodoAny[nodoAny.Length - 1] = complemento;
 			Complemento[Complemento.Length - 1].Any = nodoAny;
 			this.Complemento = Complemento;
 		}
 
-		public void AddAddenda(XmlElement fonAny)
+		public void AddAddenda(XmlElement addenda)
 		{
 			if (this.Addenda == null)
 			{
@@ -1446,7 +1446,7 @@ namespace MiteRia.Version3_3
 			{
 				Array.Resize(ref nodoAny, nodoAny.Length + 1);
 			}
-			nodoAny[nodoAny.Length - 1] = fonAny;
+			nodoAny[nodoAny.Length - 1] = addenda;
 			this.Addenda.Any = nodoAny;
 		}
 
@@ -1461,7 +1461,7 @@ namespace MiteRia.Version3_3
 			return lsNamespaces;
 		}
 
-        public ReturnXML BuildAndValidate(string tipoComprobante, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
+        public ReturnXML BuildAndValidate(string connString, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
 		{
 			string strError = "";
 			string strPathSchema = System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(12825));
@@ -1519,7 +1519,7 @@ namespace MiteRia.Version3_3
 					{
 						strError = "";
 
-						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, tipoComprobante, redondeo);
+						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, connString, redondeo);
 						Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
 						if (!oValidarNodos.Validate(ref strError))
 						{
@@ -1530,11 +1530,11 @@ namespace MiteRia.Version3_3
 						{
 							Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
 							strError = "";
-							bool validaDocumentosRelacionados = true;
-							bool validaPagosRelacionados = true;
-							bool validaLeyendasFiscales = true;
-							bool validaConsentimiento = true;
 							bool validaNomina = true;
+							bool validaComercioExterior = true;
+							bool validaPagos = true;
+							bool validaCartaPorte10 = true;
+							bool validaCartaPorte20 = true;
 							var oXmlNamespaceManager = new XmlNamespaceManager(oXmlDocument.NameTable);
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(13549), StringTable.GetString2(13558));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14055), StringTable.GetString2(14066));
@@ -1543,86 +1543,86 @@ namespace MiteRia.Version3_3
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14283), StringTable.GetString2(14296));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14351), StringTable.GetString2(14372));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14437), StringTable.GetString2(14462));
-							bool lsPagosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
-							bool lsDocumentosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14646), oXmlNamespaceManager).Count > 0;
-							var exiteLeyendasFiscales = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14868), oXmlNamespaceManager).Count > 0;
-							bool existeConsentimientoNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15000), oXmlNamespaceManager).Count > 0;
-							bool existeNodoNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
-							if (lsDocumentosRelacionados)
+							bool existeComercioExterior = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
+							bool existeNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14646), oXmlNamespaceManager).Count > 0;
+							var existePagos = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14868), oXmlNamespaceManager).Count > 0;
+							bool existeCartaPorte10 = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15000), oXmlNamespaceManager).Count > 0;
+							bool existeCartaPorte20 = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
+							if (existeNomina)
 							{
-								var valido = new NominaValidator(oXmlDocument, tipoComprobante);
+								var oValidarNomina = new NominaValidator(oXmlDocument, connString);
 								strError = "";
-								if (valido.Validate(ref strError))
-								{
-									validaDocumentosRelacionados = true;
-								}
-								else
-								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15304) + Environment.NewLine + strError;
-									validaDocumentosRelacionados = false;
-								}
-							}
-							if (lsPagosRelacionados)
-							{
-								ComercioExteriorValidator oValidarPagos = new ComercioExteriorValidator(oXmlDocument, tipoComprobante);
-								strError = "";
-								Console.WriteLine(string.Format(StringTable.GetString2(15401), DateTime.Now));
-								if (oValidarPagos.Validate(ref strError))
-								{
-									Console.WriteLine(string.Format(StringTable.GetString2(15476), DateTime.Now));
-									validaPagosRelacionados = true;
-								}
-								else
-								{
-									Console.WriteLine(string.Format(StringTable.GetString2(15476), DateTime.Now));
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15553) + Environment.NewLine + strError;
-									validaPagosRelacionados = false;
-								}
-							}
-							if (exiteLeyendasFiscales || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
-							{
-								PagosValidator oValidarLeyendasF = new PagosValidator(oXmlDocument, tipoComprobante, redondeo);
-								strError = "";
-								if (oValidarLeyendasF.Validate(ref strError))
-								{
-									validaLeyendasFiscales = true;
-								}
-								else
-								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15702) + Environment.NewLine + strError;
-									validaLeyendasFiscales = false;
-								}
-							}
-							if (existeConsentimientoNomina)
-							{
-								CartaPorteValidator consentimiento = new CartaPorteValidator(oXmlDocument, tipoComprobante, redondeo);
-								strError = "";
-								if (consentimiento.Validate(ref strError))
-								{
-									validaConsentimiento = true;
-								}
-								else
-								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
-									validaConsentimiento = false;
-								}
-							}
-							if (existeNodoNomina)
-							{
-								CartaPorteValidator nomina = new CartaPorteValidator(oXmlDocument, tipoComprobante, redondeo);
-								strError = "";
-								if (nomina.Validate(ref strError))
+								if (oValidarNomina.Validate(ref strError))
 								{
 									validaNomina = true;
 								}
 								else
 								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15304) + Environment.NewLine + strError;
 									validaNomina = false;
 								}
 							}
+							if (existeComercioExterior)
+							{
+								ComercioExteriorValidator oValidarComercioExterior = new ComercioExteriorValidator(oXmlDocument, connString);
+								strError = "";
+								Console.WriteLine(string.Format(StringTable.GetString2(15401), DateTime.Now));
+								if (oValidarComercioExterior.Validate(ref strError))
+								{
+									Console.WriteLine(string.Format(StringTable.GetString2(15476), DateTime.Now));
+									validaComercioExterior = true;
+								}
+								else
+								{
+									Console.WriteLine(string.Format(StringTable.GetString2(15476), DateTime.Now));
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15553) + Environment.NewLine + strError;
+									validaComercioExterior = false;
+								}
+							}
+							if (existePagos || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
+							{
+								PagosValidator oValidarPagos = new PagosValidator(oXmlDocument, connString, redondeo);
+								strError = "";
+								if (oValidarPagos.Validate(ref strError))
+								{
+									validaPagos = true;
+								}
+								else
+								{
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15702) + Environment.NewLine + strError;
+									validaPagos = false;
+								}
+							}
+							if (existeCartaPorte10)
+							{
+								CartaPorteValidator oValidarCartaPorte10 = new CartaPorteValidator(oXmlDocument, connString, redondeo);
+								strError = "";
+								if (oValidarCartaPorte10.Validate(ref strError))
+								{
+									validaCartaPorte10 = true;
+								}
+								else
+								{
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									validaCartaPorte10 = false;
+								}
+							}
+							if (existeCartaPorte20)
+							{
+								CartaPorteValidator oValidarCartaPorte20 = new CartaPorteValidator(oXmlDocument, connString, redondeo);
+								strError = "";
+								if (oValidarCartaPorte20.Validate(ref strError))
+								{
+									validaCartaPorte20 = true;
+								}
+								else
+								{
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									validaCartaPorte20 = false;
+								}
+							}
 
-							returnXML.IsXMLCreated = validaDocumentosRelacionados && validaPagosRelacionados && validaLeyendasFiscales && validaConsentimiento && validaNomina;
+							returnXML.IsXMLCreated = validaNomina && validaComercioExterior && validaPagos && validaCartaPorte10 && validaCartaPorte20;
 							if (!returnXML.IsXMLCreated)
 							{
 								returnXML.errorGeneracionXML(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionReglasSAT, returnXML.ErrorDetalle);
@@ -1652,7 +1652,7 @@ namespace MiteRia.Version3_3
 			}
 		}
 
-		public ReturnXML BuildAndValidate40(MiteRia.Version4_0.InformacionCfdi40 iComprobante, string ambiente, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
+		public ReturnXML BuildAndValidate40(MiteRia.Version4_0.InformacionCfdi40 infCfdi, string connString, bool validarNodos = true, MidpointRounding redondeo = MidpointRounding.AwayFromZero)
 		{
 			string strError = "";
 			string strPathSchema = System.IO.Path.Combine(XmlHelper.GetLocalPath(), StringTable.GetString2(16029));
@@ -1661,7 +1661,7 @@ namespace MiteRia.Version3_3
 
 			try
 			{
-				XmlDocument oXmlDocument = CfdiXmlBuilder.BuildXmlDocument(this, iComprobante, ref strError, lsNamespaces);
+				XmlDocument oXmlDocument = CfdiXmlBuilder.BuildXmlDocument(this, infCfdi, ref strError, lsNamespaces);
 				Console.WriteLine(string.Format(StringTable.GetString2(16066), DateTime.Now));
 
 				if (oXmlDocument == null)
@@ -1711,7 +1711,7 @@ namespace MiteRia.Version3_3
 
 						strError = "";
 
-						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, ambiente, redondeo);
+						InvoiceValidator oValidarNodos = new InvoiceValidator(oXmlDocument, connString, redondeo);
 						if (!oValidarNodos.Validate(ref strError))
 						{
 							Console.WriteLine(string.Format(StringTable.GetString2(13863), DateTime.Now));
@@ -1721,10 +1721,10 @@ namespace MiteRia.Version3_3
 						else
 						{
 							strError = "";
-							bool validaDocumentosRelacionados = true;
 							bool validaNomina = true;
-							bool validaLeyendasFiscales = true;
-							bool validaPagosRelacionados = true;
+							bool validaCartaPorte20 = true;
+							bool validaPagos = true;
+							bool validaComercioExterior = true;
 							var oXmlNamespaceManager = new XmlNamespaceManager(oXmlDocument.NameTable);
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(13549), StringTable.GetString2(16179));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14147), StringTable.GetString2(14164));
@@ -1732,72 +1732,72 @@ namespace MiteRia.Version3_3
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14437), StringTable.GetString2(14462));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(16416), StringTable.GetString2(16429));
 							oXmlNamespaceManager.AddNamespace(StringTable.GetString2(14055), StringTable.GetString2(14066));
-							bool lsDocumentosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14646), oXmlNamespaceManager).Count > 0;
-							bool existeNodoNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
-							var exiteLeyendasFiscales = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(16488), oXmlNamespaceManager).Count > 0;
-							bool lsPagosRelacionados = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
-							if (lsDocumentosRelacionados)
+							bool existeNomina = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14646), oXmlNamespaceManager).Count > 0;
+							bool existeCartaPorte20 = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(15150), oXmlNamespaceManager).Count > 0;
+							var existePagos = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(16488), oXmlNamespaceManager).Count > 0;
+							bool existeComercioExterior = oXmlDocument.DocumentElement.SelectNodes(StringTable.GetString2(14531), oXmlNamespaceManager).Count > 0;
+							if (existeNomina)
 							{
-								var valido = new NominaValidator(oXmlDocument, ambiente);
+								var oValidarNomina = new NominaValidator(oXmlDocument, connString);
 								strError = "";
-								if (valido.Validate(ref strError))
-								{
-									validaDocumentosRelacionados = true;
-								}
-								else
-								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15304) + Environment.NewLine + strError;
-									validaDocumentosRelacionados = false;
-								}
-							}
-							if (existeNodoNomina)
-							{
-								CartaPorteValidator nomina = new CartaPorteValidator(oXmlDocument, ambiente, redondeo);
-								strError = "";
-								if (nomina.Validate(ref strError))
+								if (oValidarNomina.Validate(ref strError))
 								{
 									validaNomina = true;
 								}
 								else
 								{
-									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15304) + Environment.NewLine + strError;
 									validaNomina = false;
 								}
 							}
-
-							if (exiteLeyendasFiscales || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
+							if (existeCartaPorte20)
 							{
-								PagosValidator oValidarLeyendasF = new PagosValidator(oXmlDocument, ambiente, redondeo);
+								CartaPorteValidator oValidarCartaPorte20 = new CartaPorteValidator(oXmlDocument, connString, redondeo);
 								strError = "";
-								if (oValidarLeyendasF.Validate(ref strError))
+								if (oValidarCartaPorte20.Validate(ref strError))
 								{
-									validaLeyendasFiscales = true;
+									validaCartaPorte20 = true;
+								}
+								else
+								{
+									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15815) + Environment.NewLine + strError;
+									validaCartaPorte20 = false;
+								}
+							}
+
+							if (existePagos || oXmlDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.Equals(StringTable.GetString2(15699)))
+							{
+								PagosValidator oValidarPagos = new PagosValidator(oXmlDocument, connString, redondeo);
+								strError = "";
+								if (oValidarPagos.Validate(ref strError))
+								{
+									validaPagos = true;
 								}
 								else
 								{
 									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(16620) + Environment.NewLine + strError;
-									validaLeyendasFiscales = false;
+									validaPagos = false;
 								}
 							}
 
-							if (lsPagosRelacionados)
+							if (existeComercioExterior)
 							{
 
-								ComercioExteriorValidator oValidarPagos = new ComercioExteriorValidator(oXmlDocument, ambiente);
+								ComercioExteriorValidator oValidarComercioExterior = new ComercioExteriorValidator(oXmlDocument, connString);
 								strError = "";
-								if (oValidarPagos.Validate(ref strError))
+								if (oValidarComercioExterior.Validate(ref strError))
 								{
-									validaPagosRelacionados = true;
+									validaComercioExterior = true;
 								}
 								else
 								{
 									returnXML.ErrorDetalle = returnXML.ErrorDetalle + StringTable.GetString2(15553) + Environment.NewLine + strError;
-									validaPagosRelacionados = false;
+									validaComercioExterior = false;
 								}
 
 							}
 
-							returnXML.IsXMLCreated = validaDocumentosRelacionados && validaNomina && validaLeyendasFiscales && validaPagosRelacionados;
+							returnXML.IsXMLCreated = validaNomina && validaCartaPorte20 && validaPagos && validaComercioExterior;
 							if (!returnXML.IsXMLCreated)
 							{
 								returnXML.errorGeneracionXML(ReturnXML.tipoErrorGeneracionXML.ErrorValidacionReglasSAT, returnXML.ErrorDetalle);
@@ -1824,14 +1824,14 @@ namespace MiteRia.Version3_3
 			}
 		}
 
-		public ReturnXML ValidateXmlDocument(XmlDocument iXMLDocument, string usuarioPAC, string passwordPAC, string iCertificado, bool bTimbradoProductivo, bool bGenerarPDF, ref Comprobante oComprobante33)
+		public ReturnXML ValidateXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref Comprobante comprobante)
 		{
-			return XmlHelper.CheckXmlDocument(iXMLDocument, usuarioPAC, passwordPAC, iCertificado, bTimbradoProductivo, bGenerarPDF, ref oComprobante33);
+			return XmlHelper.CheckXmlDocument(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
 		}
 
-		public ReturnXML CheckXmlDocument(XmlDocument iXMLDocument, string userSecret, string secretKey, string iCertificado, bool bTimbradoProductivo, bool bGenerarPDF, ref Comprobante oComprobante33)
+		public ReturnXML CheckXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref Comprobante comprobante)
 		{
-			return XmlHelper.CheckXmlDocument(iXMLDocument, userSecret, secretKey, iCertificado, bTimbradoProductivo, bGenerarPDF, ref oComprobante33);
+			return XmlHelper.CheckXmlDocument(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
 		}
 	}
 
