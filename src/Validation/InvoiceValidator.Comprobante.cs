@@ -7,7 +7,7 @@ using System.Xml.XPath;
 namespace Validation {
 
     internal sealed partial class InvoiceValidator {
-        private void ValidateDocument2() {
+        private void ValidateComprobante() {
             string produktkennung = (document.DocumentElement.HasAttribute(StringTable.GetString2(111744))) ? document.DocumentElement.Attributes[StringTable.GetString2(111744)].Value : null;
             X509Certificate2 certTmp;
             string pruefErgebnis = null;
@@ -276,7 +276,7 @@ namespace Validation {
                 case ReportKind.Option1:
                 case ReportKind.Option2:
                 case ReportKind.Option5:
-                    decimal maxBetrag = ComputeAmount(ersteBedingung, zweiteBedingung, dritteBedingung);
+                    decimal maxBetrag = GetMaxTotal(ersteBedingung, zweiteBedingung, dritteBedingung);
                     if (positionenBetrag > maxBetrag)
                     {
                         sumBruttoGesamtIstZahl = false;

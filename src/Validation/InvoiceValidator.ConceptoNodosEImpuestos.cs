@@ -7,7 +7,7 @@ namespace Validation
 {
 	internal sealed partial class InvoiceValidator
 	{
-		private void CheckEntryReferences(XmlNode node)
+		private void ValidateACuentaTerceros(XmlNode node)
 		{
 			XmlNode entry = node[ StringTable.GetString2( 335189 ) ];
 
@@ -38,7 +38,7 @@ namespace Validation
 			) );
 		}
 
-		private void ValidateEntries(XmlNode node, bool isPrimary)
+		private void ValidateInformacionAduanera(XmlNode node, bool isPrimary)
 		{
 			foreach ( XmlNode item in
 				node.SelectNodes( StringTable.GetString2( 297307 ), this.namespaceManager ) )
@@ -92,7 +92,7 @@ namespace Validation
 			}
 		}
 
-		private void ValidateAmounts(XmlNode node)
+		private void ValidatePartes(XmlNode node)
 		{
 			decimal epsilon = Convert.ToDecimal( Math.Pow( 10, -12 ) );
 
@@ -165,11 +165,11 @@ namespace Validation
 						}
 					}
 				}
-				ValidateEntries( item, false );
+				ValidateInformacionAduanera( item, false );
 			}
 		}
 
-		private void ValidateDocument()
+		private void ValidateImpuestos()
 		{
 			if ( this.mode == ReportKind.Default ||
 				this.mode == ReportKind.SSP_PL_Contracting ||
@@ -257,11 +257,11 @@ namespace Validation
 				}
 			}
 
-			this.RunFinalChecks();
-			this.Validate();
+			this.ValidateRetenciones();
+			this.ValidateTraslados();
 		}
 
-		private void RunFinalChecks()
+		private void ValidateRetenciones()
 		{
 			XmlNodeList items = document
 				.DocumentElement.SelectNodes( "/cfdi:Comprobante/cfdi:Impuestos/cfdi:Retenciones/cfdi:Retencion", namespaceManager );

@@ -7,7 +7,7 @@ namespace Validation
 {
 	internal sealed partial class InvoiceValidator
 	{
-		private void ValidateComplementNodes()
+		private void ValidateConceptos()
 		{
 			string code = "";
 			string unitCode = "";
@@ -215,20 +215,20 @@ namespace Validation
 					report += BuildLabel(StringTable.GetString2(334303), string.Format(StringTable.GetString2(296477), ""));
 				}
 
-				ValidateQuantityDetails(node, quantityDecimals);
-				ValidateNodeDetails(node);
-				CheckEntryReferences(node);
-				ValidateEntries(node, true);
-				ValidateAmounts(node);
+				ValidateConceptoTraslados(node, quantityDecimals);
+				ValidateConceptoRetenciones(node);
+				ValidateACuentaTerceros(node);
+				ValidateInformacionAduanera(node, true);
+				ValidatePartes(node);
 			}
 		}
 
-		private void ValidateQuantityDetails(XmlNode node, int quantityDecimals)
+		private void ValidateConceptoTraslados(XmlNode node, int quantityDecimals)
 		{
 			ValidateConceptTaxes(node, StringTable.GetString2(296270), true);
 		}
 
-		private void ValidateNodeDetails(XmlNode node)
+		private void ValidateConceptoRetenciones(XmlNode node)
 		{
 			ValidateConceptTaxes(node, StringTable.GetString2(296361), false);
 		}

@@ -9,7 +9,7 @@ namespace Validation
 {
     internal sealed partial class InvoiceValidator
     {
-        private void ValidateSettings()
+        private void ValidateInformacionGlobal()
         {
             string version = this.
             document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), this.namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
@@ -102,7 +102,7 @@ namespace Validation
             }
         }
 
-        private void ValidateEntries()
+        private void ValidateCfdiRelacionados()
         {
             System.Xml.XmlNodeList entries = this.
             document.DocumentElement.SelectNodes(StringTable.GetString2(166184), this.namespaceManager);
@@ -121,7 +121,7 @@ namespace Validation
             }
         }
 
-        private void ValidateKeyCode()
+        private void ValidateEmisor()
         {
             string code = this.
             document.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), this.namespaceManager).Attributes[StringTable.GetString2(112451)].Value;

@@ -17,7 +17,7 @@ namespace Validation
             SSP_PL_AdhocPayment = Option5,
         }
 
-        decimal ComputeAmount(bool first, bool second, bool third)
+        decimal GetMaxTotal(bool first, bool second, bool third)
         {
             decimal result = new decimal(0);
 

@@ -2,7 +2,7 @@ using System.Xml;
 
 namespace Validation {
     internal sealed partial class InvoiceValidator {
-        private void Validate2()
+        private void ValidateReceptor()
         {
             XmlNode node = this.document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), this.namespaceManager);
             string change = GetAttributeValue(node, StringTable.GetString2(106837));

@@ -6,7 +6,7 @@ namespace Validation {
    using System.Xml.Linq;
    using System.Xml.XPath;
    internal sealed partial class InvoiceValidator {
-      private void Validate() {
+      private void ValidateTraslados() {
          object countValue;
          int parsedCount;
          decimal minAmount, maxAmount;

@@ -84,16 +84,16 @@ namespace Validation {
         public bool Validate(ref string result) {
             this.report = "";
             this.ReadHeader();
-            this.ValidateDocument2();
+            this.ValidateComprobante();
             if ((this.mode 
                         != InvoiceValidator.ReportKind.Option4)) {
-                this.ValidateSettings();
+                this.ValidateInformacionGlobal();
             }
-            this.ValidateEntries();
-            this.ValidateKeyCode();
-            this.Validate2();
-            this.ValidateComplementNodes();
-            this.ValidateDocument();
+            this.ValidateCfdiRelacionados();
+            this.ValidateEmisor();
+            this.ValidateReceptor();
+            this.ValidateConceptos();
+            this.ValidateImpuestos();
             result = this.report;
             return (this.report == "");
         }
