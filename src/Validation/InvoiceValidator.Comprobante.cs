@@ -130,7 +130,7 @@ namespace Validation {
                 report += BuildLabel(
                     StringTable.GetString2(320964)
                     , string.Format(StringTable.GetString2(310214),
-                        fileName, lineNumber, sumBrutto));
+                        currency, currencyDecimals, sumBrutto));
             switch (mode)
             {
                 case ReportKind.Option1:
@@ -163,7 +163,7 @@ namespace Validation {
                 if (!IsSecondPartWithinPrecision(shop_Online_SignaturenGesamt))
                     report += BuildLabel(
                         StringTable.GetString2(321511)
-                        , string.Format(StringTable.GetString2(311178), shop_Online_SignaturenGesamt, fileName, lineNumber));
+                        , string.Format(StringTable.GetString2(311178), shop_Online_SignaturenGesamt, currency, currencyDecimals));
             }
             switch (mode)
             {
@@ -198,18 +198,18 @@ namespace Validation {
                             , string.Format(StringTable.GetString2(322523), GetKindName()));
                     break;
             }
-            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table02, fileName))
+            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table02, currency))
                 report += BuildLabel(
                     StringTable.GetString2(322691)
-                    , string.Format(StringTable.GetString2(312763), fileName));
-            if (fileName == StringTable.GetString2(312893))
+                    , string.Format(StringTable.GetString2(312763), currency));
+            if (currency == StringTable.GetString2(312893))
             {
                 if (summe != null && summe != StringTable.GetString2(198191))
                     report += BuildLabel(
                         StringTable.GetString2(322710)
                         , string.Format(StringTable.GetString2(313126), summe));
             }
-            else if (fileName == StringTable.GetString2(165449))
+            else if (currency == StringTable.GetString2(165449))
             {
                 if (summe != null)
                     report += BuildLabel(
@@ -221,7 +221,7 @@ namespace Validation {
                 if (summe == null)
                     report += BuildLabel(
                         StringTable.GetString2(322930)
-                        , string.Format(StringTable.GetString2(313301), fileName));
+                        , string.Format(StringTable.GetString2(313301), currency));
             }
             if (summe != null)
             {
@@ -229,13 +229,13 @@ namespace Validation {
                     report += BuildLabel(
                         StringTable.GetString2(322949)
                         , string.Format(StringTable.GetString2(313734), summe, StringTable.GetString2(322968)));
-                if (fileName == StringTable.GetString2(306953) ||
-                    fileName == StringTable.GetString2(306960) ||
-                    fileName == StringTable.GetString2(306967) ||
-                    fileName == StringTable.GetString2(306974)
+                if (currency == StringTable.GetString2(306953) ||
+                    currency == StringTable.GetString2(306960) ||
+                    currency == StringTable.GetString2(306967) ||
+                    currency == StringTable.GetString2(306974)
                     )
                 {
-                    checker.GetTaxRate(fileName, ref sumPositionenBrutto, ref sumPositionenTransfergebuehren);
+                    checker.GetTaxRate(currency, ref sumPositionenBrutto, ref sumPositionenTransfergebuehren);
                     if ((System.Convert.ToDecimal(summe) < sumPositionenTransfergebuehren) || (System.Convert.ToDecimal(summe) > sumPositionenBrutto))
                     {
                         positionenJaNein = false;
@@ -249,7 +249,7 @@ namespace Validation {
             if (!IsSecondPartWithinPrecision(positionenAnzahl))
                 report += BuildLabel(
                     StringTable.GetString2(320507)
-                    , string.Format(StringTable.GetString2(323038), positionenAnzahl, fileName, lineNumber));
+                    , string.Format(StringTable.GetString2(323038), positionenAnzahl, currency, currencyDecimals));
             if (mode == ReportKind.Option3 || mode == ReportKind.Option4)
             {
                 if (System.Convert.ToDecimal(positionenAnzahl) != 0)
@@ -336,10 +336,10 @@ namespace Validation {
             string salesPartnerSerialNr = GetAttributeValue(document.DocumentElement, StringTable.GetString2(112731));
             if (!checker.RecordExists(CatalogRepository.CatalogTable.Table04, salesPartnerSerialNr))
                 report += BuildLabel(StringTable.GetString2(324659), string.Format(StringTable.GetString2(324678), salesPartnerSerialNr));
-            if (salesPartnerSerialNr == StringTable.GetString2(62341) && !hasPrimaryNodes)
+            if (salesPartnerSerialNr == StringTable.GetString2(62341) && !hasComercioExterior)
                 report += BuildLabel(StringTable.GetString2(324828), StringTable.GetString2(324847));
             if (salesPartnerSerialNr == StringTable.GetString2(62336) || salesPartnerSerialNr == StringTable.GetString2(62346))
-                if (hasPrimaryNodes)
+                if (hasComercioExterior)
                     report += BuildLabel(StringTable.GetString2(325059), StringTable.GetString2(325078));
             if (HasAttribute(document.DocumentElement, StringTable.GetString2(111861)))
             {
@@ -364,7 +364,7 @@ namespace Validation {
             pruefErgebnis = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111882));
             if (!checker.RecordExists(CatalogRepository.CatalogTable.Table06, pruefErgebnis))
                 report += BuildLabel(StringTable.GetString2(326268), string.Format(StringTable.GetString2(319188), pruefErgebnis));
-            else if (hasRecords && !checker.IsActive(pruefErgebnis))
+            else if (hasIvaFronterizo && !checker.IsActive(pruefErgebnis))
                 report += BuildLabel(
                     StringTable.GetString2(320507)
                     , string.Format(StringTable.GetString2(326287), pruefErgebnis));

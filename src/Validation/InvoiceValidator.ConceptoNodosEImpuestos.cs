@@ -54,7 +54,7 @@ namespace Validation
 
 				var count = 0;
 
-				if ( this.hasPrimaryNodes )
+				if ( this.hasComercioExterior )
 				{
 					if ( item.Attributes[ StringTable.GetString2( 112396 ) ] != null )
 						this.report += BuildLabel( isPrimary ? StringTable.GetString2( 335739 ) : StringTable.GetString2( 335720 ), string.Format(
@@ -206,7 +206,7 @@ namespace Validation
 				if ( !IsSecondPartWithinPrecision( root.Attributes[ StringTable.GetString2( 111976 ) ].Value ) )
 					this.report += BuildLabel( StringTable.GetString2( 336456 ), string.Format(
 					    StringTable.GetString2( 283898 ),
-					    root.Attributes[ StringTable.GetString2( 111976 ) ].Value, this.fileName, this.lineNumber
+					    root.Attributes[ StringTable.GetString2( 111976 ) ].Value, this.currency, this.currencyDecimals
 					) );
 
 				result = element.XPathEvaluate( StringTable.GetString2( 284150 ), namespaceManager );
@@ -234,7 +234,7 @@ namespace Validation
 				if ( !IsSecondPartWithinPrecision( root.Attributes[ StringTable.GetString2( 112023 ) ].Value ) )
 					this.report += BuildLabel( StringTable.GetString2( 336494 ), string.Format(
 					    StringTable.GetString2( 284924 ),
-					    root.Attributes[ StringTable.GetString2( 112023 ) ].Value, this.fileName, this.lineNumber
+					    root.Attributes[ StringTable.GetString2( 112023 ) ].Value, this.currency, this.currencyDecimals
 					) );
 
 				result = element.XPathEvaluate( StringTable.GetString2( 336513 ), namespaceManager );
@@ -289,7 +289,7 @@ namespace Validation
 
 				if ( !IsSecondPartWithinPrecision( amountText ) )
 					this.report += BuildLabel( "CFDI40208", string.Format(
-					    "El valor del campo Importe ({0}) que corresponde a Retención excede la cantidad de decimales que soporta la moneda {1} ({2}).", amountText, this.fileName, this.lineNumber
+					    "El valor del campo Importe ({0}) que corresponde a Retención excede la cantidad de decimales que soporta la moneda {1} ({2}).", amountText, this.currency, this.currencyDecimals
 					) );
 
 				result = linqDocument.XPathEvaluate( string.Format(

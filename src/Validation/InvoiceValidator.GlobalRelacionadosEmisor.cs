@@ -11,16 +11,16 @@ namespace Validation
     {
         private void ValidateInformacionGlobal()
         {
-            string version = this.
+            string receiverTaxId = this.
             document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), this.namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
-            string type = this.
+            string receiverName = this.
             document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), this.namespaceManager).Attributes[StringTable.GetString2(73414)].Value;
             XmlNode settingsNode = this.
             document.DocumentElement.SelectSingleNode(StringTable.GetString2(326466), this.namespaceManager);
 
             if (this.mode == default(ReportKind)
-                && version == StringTable.GetString2(133969)
-                && type == StringTable.GetString2(326547))
+                && receiverTaxId == StringTable.GetString2(133969)
+                && receiverName == StringTable.GetString2(326547))
             {
                 if (settingsNode == null)
                 {
@@ -29,7 +29,7 @@ namespace Validation
             }
             else if (settingsNode != null)
             {
-                this.report += this.BuildLabel(StringTable.GetString2(326584), string.Format(StringTable.GetString2(327073), this.document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value, version, type));
+                this.report += this.BuildLabel(StringTable.GetString2(326584), string.Format(StringTable.GetString2(327073), this.document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value, receiverTaxId, receiverName));
             }
 
             if (settingsNode == null)
@@ -96,7 +96,7 @@ namespace Validation
                 }
             }
 
-            if (year != this.currentDate.Year && year != this.currentDate.Year - 1)
+            if (year != this.documentDate.Year && year != this.documentDate.Year - 1)
             {
                 this.report += this.BuildLabel(StringTable.GetString2(328587), string.Format(StringTable.GetString2(328606), year));
             }

@@ -122,7 +122,7 @@ namespace Validation
 
         decimal RoundValue(decimal value)
         {
-            return RoundDecimal(value, lineNumber, midpointRounding);
+            return RoundDecimal(value, currencyDecimals, midpointRounding);
         }
 
         static decimal RoundDecimal(decimal value, int decimals, System.MidpointRounding rounding)
@@ -137,12 +137,12 @@ namespace Validation
 
         bool IsSecondPartWithinPrecision(string value)
         {
-            if (lineNumber == -1)
+            if (currencyDecimals == -1)
             {
                 throw new System.ArgumentOutOfRangeException(StringTable.GetString2(319759));
             }
 
-            if (1 < value.Split('.').Count() && value.Split('.').ToList().ElementAt(1).Length > lineNumber)
+            if (1 < value.Split('.').Count() && value.Split('.').ToList().ElementAt(1).Length > currencyDecimals)
             {
                 return false;
             }
@@ -182,7 +182,7 @@ namespace Validation
 
         string BuildLabel(string first, string second)
         {
-            return string.Format(StringTable.GetString2(122677), first, second, Label);
+            return string.Format(StringTable.GetString2(122677), first, second, LineBreak);
         }
 
         string GetKindName()

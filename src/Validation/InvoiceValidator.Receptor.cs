@@ -38,7 +38,7 @@ namespace Validation {
             {
                 this.report = this.report + BuildLabel(StringTable.GetString2(329397), string.Format(StringTable.GetString2(304474), change, xmlcert));
             }
-            if ((change == StringTable.GetString2(150395)) && (this.hasPrimaryNodes || HasAttribute(node, StringTable.GetString2(111480))) && !HasAttribute(node, StringTable.GetString2(111677)))
+            if ((change == StringTable.GetString2(150395)) && (this.hasComercioExterior || HasAttribute(node, StringTable.GetString2(111480))) && !HasAttribute(node, StringTable.GetString2(111677)))
             {
                 this.report = this.report + BuildLabel(StringTable.GetString2(329416), string.Format(StringTable.GetString2(305040), ""));
             }
@@ -46,7 +46,7 @@ namespace Validation {
             {
                 this.report = this.report + BuildLabel(StringTable.GetString2(329435), string.Format(StringTable.GetString2(305363), change, str6));
             }
-            if ((change == StringTable.GetString2(150395)) && this.hasPrimaryNodes && !HasAttribute(node, StringTable.GetString2(111480)))
+            if ((change == StringTable.GetString2(150395)) && this.hasComercioExterior && !HasAttribute(node, StringTable.GetString2(111480)))
             {
                 this.report = this.report + BuildLabel(StringTable.GetString2(329454), string.Format(StringTable.GetString2(305682), ""));
             }
@@ -111,7 +111,7 @@ namespace Validation {
             }
             if (change == StringTable.GetString2(150395))
             {
-                if (this.allowsEmpty)
+                if (this.hasPagos)
                 {
                     if (xmlsign != StringTable.GetString2(331033))
                     {

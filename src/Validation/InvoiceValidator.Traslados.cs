@@ -73,7 +73,7 @@ namespace Validation {
                }
 
                if (!IsSecondPartWithinPrecision(declaredAmount)) {
-                  report += BuildLabel(StringTable.GetString2(337696), string.Format(StringTable.GetString2(337715), declaredAmount, fileName, lineNumber, attributeFilter.ExpectedName));
+                  report += BuildLabel(StringTable.GetString2(337696), string.Format(StringTable.GetString2(337715), declaredAmount, currency, currencyDecimals, attributeFilter.ExpectedName));
                }
 
                ns = StringTable.GetString2(16179);
@@ -119,7 +119,7 @@ namespace Validation {
 
                if (null != (context.Node.Attributes[StringTable.GetString2(112152)]) && null != (context.Node.Attributes[StringTable.GetString2(112131)])) {
                   if (!IsSecondPartWithinPrecision(context.Node.Attributes[StringTable.GetString2(112152)].Value)) {
-                     report += BuildLabel(StringTable.GetString2(339041), string.Format(StringTable.GetString2(287388), context.Node.Attributes[StringTable.GetString2(112152)].Value, fileName, lineNumber, attributeFilter.ExpectedName));
+                     report += BuildLabel(StringTable.GetString2(339041), string.Format(StringTable.GetString2(287388), context.Node.Attributes[StringTable.GetString2(112152)].Value, currency, currencyDecimals, attributeFilter.ExpectedName));
                   }
 
                   xpathResult = linqDocument.XPathEvaluate(string.Format(StringTable.GetString2(287674), attributeFilter.ExpectedName, context.Node.Attributes[StringTable.GetString2(112131)].Value), namespaceManager);

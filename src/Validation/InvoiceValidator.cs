@@ -19,25 +19,25 @@ namespace Validation {
         
         private InvoiceValidator.ReportKind mode;
         
-        private short lineNumber;
+        private short currencyDecimals;
         
         private string report = "";
         
         private CatalogRepository checker;
         
-        private string fileName = "";
+        private string currency = "";
         
         private System.Xml.Linq.XDocument linqDocument;
         
         private object xpathResult;
         
-        private bool hasPrimaryNodes;
+        private bool hasComercioExterior;
         
-        private bool hasRecords;
+        private bool hasIvaFronterizo;
         
-        private System.DateTime currentDate;
+        private System.DateTime documentDate;
         
-        private bool allowsEmpty;
+        private bool hasPagos;
         
         private System.MidpointRounding midpointRounding = System.MidpointRounding.AwayFromZero;
         
@@ -66,7 +66,7 @@ namespace Validation {
             this.linqDocument = System.Xml.Linq.XDocument.Load(new System.Xml.XmlNodeReader(this.document));
             this.RegisterNamespaces();
         }
-        internal static readonly string Label = Environment.NewLine;
+        internal static readonly string LineBreak = Environment.NewLine;
         
         private void RegisterNamespaces() {
             this.namespaceManager = new System.Xml.XmlNamespaceManager(this.document.NameTable);
@@ -99,33 +99,33 @@ namespace Validation {
         }
         
         private void ReadHeader() {
-            string version = this.document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.ToString();
-            if ((version == StringTable.GetString2(165167))) {
+            string tipoDeComprobante = this.document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value.ToString();
+            if ((tipoDeComprobante == StringTable.GetString2(165167))) {
                 this.mode = InvoiceValidator.ReportKind.Option1;
             }
-            else if ((version == StringTable.GetString2(295293))) {
+            else if ((tipoDeComprobante == StringTable.GetString2(295293))) {
                 this.mode = InvoiceValidator.ReportKind.Option2;
             }
-            else if ((version == StringTable.GetString2(22118))) {
+            else if ((tipoDeComprobante == StringTable.GetString2(22118))) {
                 this.mode = InvoiceValidator.ReportKind.Option3;
             }
-            else if ((version == StringTable.GetString2(283487))) {
+            else if ((tipoDeComprobante == StringTable.GetString2(283487))) {
                 this.mode = InvoiceValidator.ReportKind.Option5;
             }
-            else if ((version == StringTable.GetString2(15699))) {
+            else if ((tipoDeComprobante == StringTable.GetString2(15699))) {
                 this.mode = InvoiceValidator.ReportKind.Option4;
             }
             else {
                 throw new System.NotSupportedException();
             }
-            this.fileName = this.document.DocumentElement.Attributes[StringTable.GetString2(96920)].Value.ToString();
-            this.lineNumber = this.checker.GetSequenceNumber(this.fileName);
-            this.hasPrimaryNodes = (this.document.DocumentElement.SelectNodes(StringTable.GetString2(14531), this.namespaceManager).Count > 0);
-            this.allowsEmpty = (this.document.DocumentElement.SelectNodes(StringTable.GetString2(320193), this.namespaceManager).Count > 0);
+            this.currency = this.document.DocumentElement.Attributes[StringTable.GetString2(96920)].Value.ToString();
+            this.currencyDecimals = this.checker.GetSequenceNumber(this.currency);
+            this.hasComercioExterior = (this.document.DocumentElement.SelectNodes(StringTable.GetString2(14531), this.namespaceManager).Count > 0);
+            this.hasPagos = (this.document.DocumentElement.SelectNodes(StringTable.GetString2(320193), this.namespaceManager).Count > 0);
             this.xpathResult = this.linqDocument.XPathEvaluate(StringTable.GetString2(308796), this.namespaceManager);
-            this.hasRecords = ((xpathResult != null) 
+            this.hasIvaFronterizo = ((xpathResult != null) 
                         && ((System.Convert.ToInt16(xpathResult) > 0) == true));
-            this.currentDate = System.Xml.XmlConvert.ToDateTime(this.document.DocumentElement.Attributes[StringTable.GetString2(1619)].Value);
+            this.documentDate = System.Xml.XmlConvert.ToDateTime(this.document.DocumentElement.Attributes[StringTable.GetString2(1619)].Value);
         }
     }
 }
