@@ -8,9 +8,9 @@ namespace Validation {
 
     internal sealed partial class InvoiceValidator {
         private void ValidateComprobante() {
-            string produktkennung = (document.DocumentElement.HasAttribute(StringTable.GetString2(111744))) ? document.DocumentElement.Attributes[StringTable.GetString2(111744)].Value : null;
+            string formaPago = (document.DocumentElement.HasAttribute(StringTable.GetString2(111744))) ? document.DocumentElement.Attributes[StringTable.GetString2(111744)].Value : null;
             X509Certificate2 certTmp;
-            string pruefErgebnis = null;
+            string checkedValue = null;
             DateTime transactionTimestamp = System.Xml.XmlConvert.ToDateTime(document.DocumentElement.Attributes[StringTable.GetString2(1619)].Value);
             string transactionNumber = document.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
             string transactionNumberCalculated = "";
@@ -76,12 +76,12 @@ namespace Validation {
                     report += BuildLabel(StringTable.GetString2(320507), StringTable.GetString2(320526));
             }
             if (HasAttribute(document.DocumentElement, StringTable.GetString2(111744)))
-                if (!checker.RecordExists(CatalogRepository.CatalogTable.Table01, produktkennung))
-                    report += BuildLabel(StringTable.GetString2(320716), string.Format(StringTable.GetString2(310034), produktkennung)); //ProdukKennung prüfen
+                if (!checker.RecordExists(CatalogRepository.CatalogTable.Table01, formaPago))
+                    report += BuildLabel(StringTable.GetString2(320716), string.Format(StringTable.GetString2(310034), formaPago)); //ProdukKennung prüfen
             if (HasAttribute(document.DocumentElement, StringTable.GetString2(111861)))
                 if (GetAttributeValue(document.DocumentElement, StringTable.GetString2(111861)) == StringTable.GetString2(317836))
-                    if (produktkennung != StringTable.GetString2(317607))
-                        report += BuildLabel(StringTable.GetString2(320735), string.Format(StringTable.GetString2(320754), produktkennung));
+                    if (formaPago != StringTable.GetString2(317607))
+                        report += BuildLabel(StringTable.GetString2(320735), string.Format(StringTable.GetString2(320754), formaPago));
             if (GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763)) != StringTable.GetString2(320904))
             {
                 try
@@ -106,11 +106,11 @@ namespace Validation {
                 {
 
                     //Alle Serial Numbers in einen string packen und auf gleichheit pruefen
-                    pruefErgebnis = CertificateHelper.GetSerialNumbers(certTmp);
-                    if (pruefErgebnis == "" || pruefErgebnis != GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763)))
+                    checkedValue = CertificateHelper.GetSerialNumbers(certTmp);
+                    if (checkedValue == "" || checkedValue != GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763)))
                         report += BuildLabel(
                             StringTable.GetString2(320945)
-                            , string.Format(StringTable.GetString2(154085), pruefErgebnis, GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763))));
+                            , string.Format(StringTable.GetString2(154085), checkedValue, GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763))));
                     //Ist das zertifikat überhaupt gültig
                     if (!CertificateHelper.IsValidAt(certTmp, transactionTimestamp))
                         report += BuildLabel(
@@ -333,20 +333,20 @@ namespace Validation {
                         report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(324437), ""));
                     break;
             }
-            string salesPartnerSerialNr = GetAttributeValue(document.DocumentElement, StringTable.GetString2(112731));
-            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table04, salesPartnerSerialNr))
-                report += BuildLabel(StringTable.GetString2(324659), string.Format(StringTable.GetString2(324678), salesPartnerSerialNr));
-            if (salesPartnerSerialNr == StringTable.GetString2(62341) && !hasComercioExterior)
+            string code = GetAttributeValue(document.DocumentElement, StringTable.GetString2(112731));
+            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table04, code))
+                report += BuildLabel(StringTable.GetString2(324659), string.Format(StringTable.GetString2(324678), code));
+            if (code == StringTable.GetString2(62341) && !hasComercioExterior)
                 report += BuildLabel(StringTable.GetString2(324828), StringTable.GetString2(324847));
-            if (salesPartnerSerialNr == StringTable.GetString2(62336) || salesPartnerSerialNr == StringTable.GetString2(62346))
+            if (code == StringTable.GetString2(62336) || code == StringTable.GetString2(62346))
                 if (hasComercioExterior)
                     report += BuildLabel(StringTable.GetString2(325059), StringTable.GetString2(325078));
             if (HasAttribute(document.DocumentElement, StringTable.GetString2(111861)))
             {
-                salesPartnerSerialNr = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111861));
-                if (!checker.RecordExists(CatalogRepository.CatalogTable.Table05, salesPartnerSerialNr))
-                    report += BuildLabel(StringTable.GetString2(325388), string.Format(StringTable.GetString2(317096), salesPartnerSerialNr));
-                else if (salesPartnerSerialNr == StringTable.GetString2(317836) && produktkennung != StringTable.GetString2(317607))
+                code = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111861));
+                if (!checker.RecordExists(CatalogRepository.CatalogTable.Table05, code))
+                    report += BuildLabel(StringTable.GetString2(325388), string.Format(StringTable.GetString2(317096), code));
+                else if (code == StringTable.GetString2(317836) && formaPago != StringTable.GetString2(317607))
                     report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(325407), ""));
             }
             switch (mode)
@@ -361,13 +361,13 @@ namespace Validation {
                         report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(326004), GetKindName()));
                     break;
             }
-            pruefErgebnis = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111882));
-            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table06, pruefErgebnis))
-                report += BuildLabel(StringTable.GetString2(326268), string.Format(StringTable.GetString2(319188), pruefErgebnis));
-            else if (hasIvaFronterizo && !checker.IsActive(pruefErgebnis))
+            checkedValue = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111882));
+            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table06, checkedValue))
+                report += BuildLabel(StringTable.GetString2(326268), string.Format(StringTable.GetString2(319188), checkedValue));
+            else if (hasIvaFronterizo && !checker.IsActive(checkedValue))
                 report += BuildLabel(
                     StringTable.GetString2(320507)
-                    , string.Format(StringTable.GetString2(326287), pruefErgebnis));
+                    , string.Format(StringTable.GetString2(326287), checkedValue));
             if (sumBruttoGesamtIstZahl && positionenJaNein && document.DocumentElement.HasAttribute(StringTable.GetString2(111913)))
                 report += BuildLabel(
                     StringTable.GetString2(326447)
