@@ -97,7 +97,7 @@ namespace Validation
 							break;
 					}
 
-					if ((int)kind != 0 && (int)kind != 1 && (int)splitPart == 1 && !complementPresent)
+					if (kind != CatalogRepository.ResolvedKind.None && kind != CatalogRepository.ResolvedKind.Unknown && splitPart == CatalogRepository.SplitPart.Set && !complementPresent)
 					{
 						report += BuildLabel(StringTable.GetString2(331747), string.Format(StringTable.GetString2(293650), Enum.GetName(typeof(TaxCatalog.cfdiComplementos), kind), code));
 					}
@@ -108,12 +108,12 @@ namespace Validation
 					}
 					else
 					{
-						if ((int)firstDirection == 1 && node.SelectNodes(StringTable.GetString2(294010), namespaceManager).Count == 0)
+						if (firstDirection == CatalogRepository.Direction.Left && node.SelectNodes(StringTable.GetString2(294010), namespaceManager).Count == 0)
 						{
 							report += BuildLabel(StringTable.GetString2(331968), string.Format(StringTable.GetString2(294154), code));
 						}
 
-						if ((int)secondDirection == 2 && node.SelectNodes(StringTable.GetString2(294344), namespaceManager).Count > 0)
+						if (secondDirection == CatalogRepository.Direction.Right && node.SelectNodes(StringTable.GetString2(294344), namespaceManager).Count > 0)
 						{
 							report += BuildLabel(StringTable.GetString2(331968), string.Format(StringTable.GetString2(294469), code));
 						}
@@ -151,7 +151,7 @@ namespace Validation
 					report += BuildLabel(StringTable.GetString2(332758), string.Format(StringTable.GetString2(295143), unitCode));
 				}
 
-				if ((int)mode == 0 || (int)mode == 1 || (int)mode == 4)
+				if (mode == ReportKind.Option1 || mode == ReportKind.Option2 || mode == ReportKind.Option5)
 				{
 					if (!(Convert.ToDecimal(unitPriceText) > 0m))
 					{
@@ -159,7 +159,7 @@ namespace Validation
 					}
 				}
 
-				if ((int)mode == 3 && Convert.ToDecimal(unitPriceText) != 0m)
+				if (mode == ReportKind.Option4 && Convert.ToDecimal(unitPriceText) != 0m)
 				{
 					report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(333046), unitPriceText));
 				}
