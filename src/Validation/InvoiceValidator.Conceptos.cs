@@ -31,8 +31,8 @@ namespace Validation
 			bool complementPresent = false;
 			bool hasExpressionMatch;
 			XElement element;
-			string settingValue;
-			bool hasSettingNode;
+			string receiverTaxId;
+			bool hasInformacionGlobal;
 			string relatedCode;
 			string taxObject;
 
@@ -123,9 +123,9 @@ namespace Validation
 					{
 						if (code == StringTable.GetString2(294655))
 						{
-							settingValue = document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
-							hasSettingNode = document.DocumentElement.SelectSingleNode(StringTable.GetString2(326466), namespaceManager) != null;
-							if (settingValue != StringTable.GetString2(133969) || !hasSettingNode)
+							receiverTaxId = document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
+							hasInformacionGlobal = document.DocumentElement.SelectSingleNode(StringTable.GetString2(326466), namespaceManager) != null;
+							if (receiverTaxId != StringTable.GetString2(133969) || !hasInformacionGlobal)
 							{
 								report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(331987), code));
 							}
