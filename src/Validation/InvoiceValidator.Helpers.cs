@@ -209,7 +209,7 @@ namespace Validation
             return decimal.Parse(element.Attribute(StringTable.GetString2(112427)).Value);
         }
 
-        static decimal ParseBalance(System.Xml.Linq.XElement element)
+        static decimal ParseBase(System.Xml.Linq.XElement element)
         {
             return decimal.Parse(element.Attribute(StringTable.GetString2(112427)).Value);
         }

@@ -81,7 +81,7 @@ namespace Validation {
                if (matcher.ExpectedValue == StringTable.GetString2(112832)) {
                   total = linqDocument.Element(ns + StringTable.GetString2(106861)).Element(ns + StringTable.GetString2(111938)).Elements(ns + StringTable.GetString2(112167)).Elements(ns + StringTable.GetString2(111957)).Elements(ns + StringTable.GetString2(112074)).Elements(ns + StringTable.GetString2(80158)).Where(namePredicate ?? (namePredicate = new Func<XElement, bool>(attributeFilter.Matches))).Select(amountSelector ?? (amountSelector = new Func<XElement, decimal>(ParseAmount))).Sum();
                } else {
-                  total = linqDocument.Element(ns + StringTable.GetString2(106861)).Element(ns + StringTable.GetString2(111938)).Elements(ns + StringTable.GetString2(112167)).Elements(ns + StringTable.GetString2(111957)).Elements(ns + StringTable.GetString2(112074)).Elements(ns + StringTable.GetString2(80158)).Where(fieldPredicate ?? (fieldPredicate = new Func<XElement, bool>(matcher.MatchesElement))).Select(quantitySelector ?? (quantitySelector = new Func<XElement, decimal>(ParseBalance))).Sum();
+                  total = linqDocument.Element(ns + StringTable.GetString2(106861)).Element(ns + StringTable.GetString2(111938)).Elements(ns + StringTable.GetString2(112167)).Elements(ns + StringTable.GetString2(111957)).Elements(ns + StringTable.GetString2(112074)).Elements(ns + StringTable.GetString2(80158)).Where(fieldPredicate ?? (fieldPredicate = new Func<XElement, bool>(matcher.MatchesElement))).Select(baseSelector ?? (baseSelector = new Func<XElement, decimal>(ParseBase))).Sum();
                }
 
                computedAmount = RoundValue(total);

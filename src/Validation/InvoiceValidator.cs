@@ -43,7 +43,7 @@ namespace Validation {
         
         private static System.Func<System.Xml.Linq.XElement, decimal> amountSelector;
         
-        private static System.Func<System.Xml.Linq.XElement, decimal> quantitySelector;
+        private static System.Func<System.Xml.Linq.XElement, decimal> baseSelector;
         
         public InvoiceValidator(System.Xml.XmlDocument xmlDocument, string connectionString, System.MidpointRounding rounding) {
             this.midpointRounding = rounding;
