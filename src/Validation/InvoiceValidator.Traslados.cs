@@ -6,7 +6,7 @@ namespace Validation {
    using System.Xml.Linq;
    using System.Xml.XPath;
    internal sealed partial class InvoiceValidator {
-      private void Validate() {
+      private void ValidateTraslados() {
          object countValue;
          int parsedCount;
          decimal minAmount, maxAmount;
@@ -73,7 +73,7 @@ namespace Validation {
                }
 
                if (!IsSecondPartWithinPrecision(declaredAmount)) {
-                  report += BuildLabel(StringTable.GetString2(337696), string.Format(StringTable.GetString2(337715), declaredAmount, fileName, lineNumber, attributeFilter.ExpectedName));
+                  report += BuildLabel(StringTable.GetString2(337696), string.Format(StringTable.GetString2(337715), declaredAmount, currency, currencyDecimals, attributeFilter.ExpectedName));
                }
 
                ns = StringTable.GetString2(16179);
@@ -81,7 +81,7 @@ namespace Validation {
                if (matcher.ExpectedValue == StringTable.GetString2(112832)) {
                   total = linqDocument.Element(ns + StringTable.GetString2(106861)).Element(ns + StringTable.GetString2(111938)).Elements(ns + StringTable.GetString2(112167)).Elements(ns + StringTable.GetString2(111957)).Elements(ns + StringTable.GetString2(112074)).Elements(ns + StringTable.GetString2(80158)).Where(namePredicate ?? (namePredicate = new Func<XElement, bool>(attributeFilter.Matches))).Select(amountSelector ?? (amountSelector = new Func<XElement, decimal>(ParseAmount))).Sum();
                } else {
-                  total = linqDocument.Element(ns + StringTable.GetString2(106861)).Element(ns + StringTable.GetString2(111938)).Elements(ns + StringTable.GetString2(112167)).Elements(ns + StringTable.GetString2(111957)).Elements(ns + StringTable.GetString2(112074)).Elements(ns + StringTable.GetString2(80158)).Where(fieldPredicate ?? (fieldPredicate = new Func<XElement, bool>(matcher.MatchesElement))).Select(quantitySelector ?? (quantitySelector = new Func<XElement, decimal>(ParseBalance))).Sum();
+                  total = linqDocument.Element(ns + StringTable.GetString2(106861)).Element(ns + StringTable.GetString2(111938)).Elements(ns + StringTable.GetString2(112167)).Elements(ns + StringTable.GetString2(111957)).Elements(ns + StringTable.GetString2(112074)).Elements(ns + StringTable.GetString2(80158)).Where(fieldPredicate ?? (fieldPredicate = new Func<XElement, bool>(matcher.MatchesElement))).Select(baseSelector ?? (baseSelector = new Func<XElement, decimal>(ParseBase))).Sum();
                }
 
                computedAmount = RoundValue(total);
@@ -119,7 +119,7 @@ namespace Validation {
 
                if (null != (context.Node.Attributes[StringTable.GetString2(112152)]) && null != (context.Node.Attributes[StringTable.GetString2(112131)])) {
                   if (!IsSecondPartWithinPrecision(context.Node.Attributes[StringTable.GetString2(112152)].Value)) {
-                     report += BuildLabel(StringTable.GetString2(339041), string.Format(StringTable.GetString2(287388), context.Node.Attributes[StringTable.GetString2(112152)].Value, fileName, lineNumber, attributeFilter.ExpectedName));
+                     report += BuildLabel(StringTable.GetString2(339041), string.Format(StringTable.GetString2(287388), context.Node.Attributes[StringTable.GetString2(112152)].Value, currency, currencyDecimals, attributeFilter.ExpectedName));
                   }
 
                   xpathResult = linqDocument.XPathEvaluate(string.Format(StringTable.GetString2(287674), attributeFilter.ExpectedName, context.Node.Attributes[StringTable.GetString2(112131)].Value), namespaceManager);

@@ -7,7 +7,7 @@ namespace Validation
 {
 	internal sealed partial class InvoiceValidator
 	{
-		private void ValidateComplementNodes()
+		private void ValidateConceptos()
 		{
 			string code = "";
 			string unitCode = "";
@@ -31,8 +31,8 @@ namespace Validation
 			bool complementPresent = false;
 			bool hasExpressionMatch;
 			XElement element;
-			string settingValue;
-			bool hasSettingNode;
+			string receiverTaxId;
+			bool hasInformacionGlobal;
 			string relatedCode;
 			string taxObject;
 
@@ -97,7 +97,7 @@ namespace Validation
 							break;
 					}
 
-					if ((int)kind != 0 && (int)kind != 1 && (int)splitPart == 1 && !complementPresent)
+					if (kind != CatalogRepository.ResolvedKind.None && kind != CatalogRepository.ResolvedKind.Unknown && splitPart == CatalogRepository.SplitPart.Set && !complementPresent)
 					{
 						report += BuildLabel(StringTable.GetString2(331747), string.Format(StringTable.GetString2(293650), Enum.GetName(typeof(TaxCatalog.cfdiComplementos), kind), code));
 					}
@@ -108,12 +108,12 @@ namespace Validation
 					}
 					else
 					{
-						if ((int)firstDirection == 1 && node.SelectNodes(StringTable.GetString2(294010), namespaceManager).Count == 0)
+						if (firstDirection == CatalogRepository.Direction.Left && node.SelectNodes(StringTable.GetString2(294010), namespaceManager).Count == 0)
 						{
 							report += BuildLabel(StringTable.GetString2(331968), string.Format(StringTable.GetString2(294154), code));
 						}
 
-						if ((int)secondDirection == 2 && node.SelectNodes(StringTable.GetString2(294344), namespaceManager).Count > 0)
+						if (secondDirection == CatalogRepository.Direction.Right && node.SelectNodes(StringTable.GetString2(294344), namespaceManager).Count > 0)
 						{
 							report += BuildLabel(StringTable.GetString2(331968), string.Format(StringTable.GetString2(294469), code));
 						}
@@ -123,9 +123,9 @@ namespace Validation
 					{
 						if (code == StringTable.GetString2(294655))
 						{
-							settingValue = document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
-							hasSettingNode = document.DocumentElement.SelectSingleNode(StringTable.GetString2(326466), namespaceManager) != null;
-							if (settingValue != StringTable.GetString2(133969) || !hasSettingNode)
+							receiverTaxId = document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
+							hasInformacionGlobal = document.DocumentElement.SelectSingleNode(StringTable.GetString2(326466), namespaceManager) != null;
+							if (receiverTaxId != StringTable.GetString2(133969) || !hasInformacionGlobal)
 							{
 								report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(331987), code));
 							}
@@ -151,7 +151,7 @@ namespace Validation
 					report += BuildLabel(StringTable.GetString2(332758), string.Format(StringTable.GetString2(295143), unitCode));
 				}
 
-				if ((int)mode == 0 || (int)mode == 1 || (int)mode == 4)
+				if (mode == ReportKind.Option1 || mode == ReportKind.Option2 || mode == ReportKind.Option5)
 				{
 					if (!(Convert.ToDecimal(unitPriceText) > 0m))
 					{
@@ -159,7 +159,7 @@ namespace Validation
 					}
 				}
 
-				if ((int)mode == 3 && Convert.ToDecimal(unitPriceText) != 0m)
+				if (mode == ReportKind.Option4 && Convert.ToDecimal(unitPriceText) != 0m)
 				{
 					report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(333046), unitPriceText));
 				}
@@ -215,20 +215,20 @@ namespace Validation
 					report += BuildLabel(StringTable.GetString2(334303), string.Format(StringTable.GetString2(296477), ""));
 				}
 
-				ValidateQuantityDetails(node, quantityDecimals);
-				ValidateNodeDetails(node);
-				CheckEntryReferences(node);
-				ValidateEntries(node, true);
-				ValidateAmounts(node);
+				ValidateConceptoTraslados(node, quantityDecimals);
+				ValidateConceptoRetenciones(node);
+				ValidateACuentaTerceros(node);
+				ValidateInformacionAduanera(node, true);
+				ValidatePartes(node);
 			}
 		}
 
-		private void ValidateQuantityDetails(XmlNode node, int quantityDecimals)
+		private void ValidateConceptoTraslados(XmlNode node, int quantityDecimals)
 		{
 			ValidateConceptTaxes(node, StringTable.GetString2(296270), true);
 		}
 
-		private void ValidateNodeDetails(XmlNode node)
+		private void ValidateConceptoRetenciones(XmlNode node)
 		{
 			ValidateConceptTaxes(node, StringTable.GetString2(296361), false);
 		}

@@ -7,10 +7,10 @@ using System.Xml.XPath;
 namespace Validation {
 
     internal sealed partial class InvoiceValidator {
-        private void ValidateDocument2() {
-            string produktkennung = (document.DocumentElement.HasAttribute(StringTable.GetString2(111744))) ? document.DocumentElement.Attributes[StringTable.GetString2(111744)].Value : null;
+        private void ValidateComprobante() {
+            string formaPago = (document.DocumentElement.HasAttribute(StringTable.GetString2(111744))) ? document.DocumentElement.Attributes[StringTable.GetString2(111744)].Value : null;
             X509Certificate2 certTmp;
-            string pruefErgebnis = null;
+            string checkedValue = null;
             DateTime transactionTimestamp = System.Xml.XmlConvert.ToDateTime(document.DocumentElement.Attributes[StringTable.GetString2(1619)].Value);
             string transactionNumber = document.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), namespaceManager).Attributes[StringTable.GetString2(106837)].Value;
             string transactionNumberCalculated = "";
@@ -76,12 +76,12 @@ namespace Validation {
                     report += BuildLabel(StringTable.GetString2(320507), StringTable.GetString2(320526));
             }
             if (HasAttribute(document.DocumentElement, StringTable.GetString2(111744)))
-                if (!checker.RecordExists(CatalogRepository.CatalogTable.Table01, produktkennung))
-                    report += BuildLabel(StringTable.GetString2(320716), string.Format(StringTable.GetString2(310034), produktkennung)); //ProdukKennung prüfen
+                if (!checker.RecordExists(CatalogRepository.CatalogTable.Table01, formaPago))
+                    report += BuildLabel(StringTable.GetString2(320716), string.Format(StringTable.GetString2(310034), formaPago)); //ProdukKennung prüfen
             if (HasAttribute(document.DocumentElement, StringTable.GetString2(111861)))
                 if (GetAttributeValue(document.DocumentElement, StringTable.GetString2(111861)) == StringTable.GetString2(317836))
-                    if (produktkennung != StringTable.GetString2(317607))
-                        report += BuildLabel(StringTable.GetString2(320735), string.Format(StringTable.GetString2(320754), produktkennung));
+                    if (formaPago != StringTable.GetString2(317607))
+                        report += BuildLabel(StringTable.GetString2(320735), string.Format(StringTable.GetString2(320754), formaPago));
             if (GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763)) != StringTable.GetString2(320904))
             {
                 try
@@ -106,11 +106,11 @@ namespace Validation {
                 {
 
                     //Alle Serial Numbers in einen string packen und auf gleichheit pruefen
-                    pruefErgebnis = CertificateHelper.GetSerialNumbers(certTmp);
-                    if (pruefErgebnis == "" || pruefErgebnis != GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763)))
+                    checkedValue = CertificateHelper.GetSerialNumbers(certTmp);
+                    if (checkedValue == "" || checkedValue != GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763)))
                         report += BuildLabel(
                             StringTable.GetString2(320945)
-                            , string.Format(StringTable.GetString2(154085), pruefErgebnis, GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763))));
+                            , string.Format(StringTable.GetString2(154085), checkedValue, GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763))));
                     //Ist das zertifikat überhaupt gültig
                     if (!CertificateHelper.IsValidAt(certTmp, transactionTimestamp))
                         report += BuildLabel(
@@ -130,7 +130,7 @@ namespace Validation {
                 report += BuildLabel(
                     StringTable.GetString2(320964)
                     , string.Format(StringTable.GetString2(310214),
-                        fileName, lineNumber, sumBrutto));
+                        currency, currencyDecimals, sumBrutto));
             switch (mode)
             {
                 case ReportKind.Option1:
@@ -163,7 +163,7 @@ namespace Validation {
                 if (!IsSecondPartWithinPrecision(shop_Online_SignaturenGesamt))
                     report += BuildLabel(
                         StringTable.GetString2(321511)
-                        , string.Format(StringTable.GetString2(311178), shop_Online_SignaturenGesamt, fileName, lineNumber));
+                        , string.Format(StringTable.GetString2(311178), shop_Online_SignaturenGesamt, currency, currencyDecimals));
             }
             switch (mode)
             {
@@ -198,18 +198,18 @@ namespace Validation {
                             , string.Format(StringTable.GetString2(322523), GetKindName()));
                     break;
             }
-            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table02, fileName))
+            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table02, currency))
                 report += BuildLabel(
                     StringTable.GetString2(322691)
-                    , string.Format(StringTable.GetString2(312763), fileName));
-            if (fileName == StringTable.GetString2(312893))
+                    , string.Format(StringTable.GetString2(312763), currency));
+            if (currency == StringTable.GetString2(312893))
             {
                 if (summe != null && summe != StringTable.GetString2(198191))
                     report += BuildLabel(
                         StringTable.GetString2(322710)
                         , string.Format(StringTable.GetString2(313126), summe));
             }
-            else if (fileName == StringTable.GetString2(165449))
+            else if (currency == StringTable.GetString2(165449))
             {
                 if (summe != null)
                     report += BuildLabel(
@@ -221,7 +221,7 @@ namespace Validation {
                 if (summe == null)
                     report += BuildLabel(
                         StringTable.GetString2(322930)
-                        , string.Format(StringTable.GetString2(313301), fileName));
+                        , string.Format(StringTable.GetString2(313301), currency));
             }
             if (summe != null)
             {
@@ -229,13 +229,13 @@ namespace Validation {
                     report += BuildLabel(
                         StringTable.GetString2(322949)
                         , string.Format(StringTable.GetString2(313734), summe, StringTable.GetString2(322968)));
-                if (fileName == StringTable.GetString2(306953) ||
-                    fileName == StringTable.GetString2(306960) ||
-                    fileName == StringTable.GetString2(306967) ||
-                    fileName == StringTable.GetString2(306974)
+                if (currency == StringTable.GetString2(306953) ||
+                    currency == StringTable.GetString2(306960) ||
+                    currency == StringTable.GetString2(306967) ||
+                    currency == StringTable.GetString2(306974)
                     )
                 {
-                    checker.GetTaxRate(fileName, ref sumPositionenBrutto, ref sumPositionenTransfergebuehren);
+                    checker.GetTaxRate(currency, ref sumPositionenBrutto, ref sumPositionenTransfergebuehren);
                     if ((System.Convert.ToDecimal(summe) < sumPositionenTransfergebuehren) || (System.Convert.ToDecimal(summe) > sumPositionenBrutto))
                     {
                         positionenJaNein = false;
@@ -249,7 +249,7 @@ namespace Validation {
             if (!IsSecondPartWithinPrecision(positionenAnzahl))
                 report += BuildLabel(
                     StringTable.GetString2(320507)
-                    , string.Format(StringTable.GetString2(323038), positionenAnzahl, fileName, lineNumber));
+                    , string.Format(StringTable.GetString2(323038), positionenAnzahl, currency, currencyDecimals));
             if (mode == ReportKind.Option3 || mode == ReportKind.Option4)
             {
                 if (System.Convert.ToDecimal(positionenAnzahl) != 0)
@@ -276,7 +276,7 @@ namespace Validation {
                 case ReportKind.Option1:
                 case ReportKind.Option2:
                 case ReportKind.Option5:
-                    decimal maxBetrag = ComputeAmount(ersteBedingung, zweiteBedingung, dritteBedingung);
+                    decimal maxBetrag = GetMaxTotal(ersteBedingung, zweiteBedingung, dritteBedingung);
                     if (positionenBetrag > maxBetrag)
                     {
                         sumBruttoGesamtIstZahl = false;
@@ -333,20 +333,20 @@ namespace Validation {
                         report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(324437), ""));
                     break;
             }
-            string salesPartnerSerialNr = GetAttributeValue(document.DocumentElement, StringTable.GetString2(112731));
-            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table04, salesPartnerSerialNr))
-                report += BuildLabel(StringTable.GetString2(324659), string.Format(StringTable.GetString2(324678), salesPartnerSerialNr));
-            if (salesPartnerSerialNr == StringTable.GetString2(62341) && !hasPrimaryNodes)
+            string code = GetAttributeValue(document.DocumentElement, StringTable.GetString2(112731));
+            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table04, code))
+                report += BuildLabel(StringTable.GetString2(324659), string.Format(StringTable.GetString2(324678), code));
+            if (code == StringTable.GetString2(62341) && !hasComercioExterior)
                 report += BuildLabel(StringTable.GetString2(324828), StringTable.GetString2(324847));
-            if (salesPartnerSerialNr == StringTable.GetString2(62336) || salesPartnerSerialNr == StringTable.GetString2(62346))
-                if (hasPrimaryNodes)
+            if (code == StringTable.GetString2(62336) || code == StringTable.GetString2(62346))
+                if (hasComercioExterior)
                     report += BuildLabel(StringTable.GetString2(325059), StringTable.GetString2(325078));
             if (HasAttribute(document.DocumentElement, StringTable.GetString2(111861)))
             {
-                salesPartnerSerialNr = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111861));
-                if (!checker.RecordExists(CatalogRepository.CatalogTable.Table05, salesPartnerSerialNr))
-                    report += BuildLabel(StringTable.GetString2(325388), string.Format(StringTable.GetString2(317096), salesPartnerSerialNr));
-                else if (salesPartnerSerialNr == StringTable.GetString2(317836) && produktkennung != StringTable.GetString2(317607))
+                code = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111861));
+                if (!checker.RecordExists(CatalogRepository.CatalogTable.Table05, code))
+                    report += BuildLabel(StringTable.GetString2(325388), string.Format(StringTable.GetString2(317096), code));
+                else if (code == StringTable.GetString2(317836) && formaPago != StringTable.GetString2(317607))
                     report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(325407), ""));
             }
             switch (mode)
@@ -361,13 +361,13 @@ namespace Validation {
                         report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(326004), GetKindName()));
                     break;
             }
-            pruefErgebnis = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111882));
-            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table06, pruefErgebnis))
-                report += BuildLabel(StringTable.GetString2(326268), string.Format(StringTable.GetString2(319188), pruefErgebnis));
-            else if (hasRecords && !checker.IsActive(pruefErgebnis))
+            checkedValue = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111882));
+            if (!checker.RecordExists(CatalogRepository.CatalogTable.Table06, checkedValue))
+                report += BuildLabel(StringTable.GetString2(326268), string.Format(StringTable.GetString2(319188), checkedValue));
+            else if (hasIvaFronterizo && !checker.IsActive(checkedValue))
                 report += BuildLabel(
                     StringTable.GetString2(320507)
-                    , string.Format(StringTable.GetString2(326287), pruefErgebnis));
+                    , string.Format(StringTable.GetString2(326287), checkedValue));
             if (sumBruttoGesamtIstZahl && positionenJaNein && document.DocumentElement.HasAttribute(StringTable.GetString2(111913)))
                 report += BuildLabel(
                     StringTable.GetString2(326447)
