@@ -13,22 +13,22 @@ namespace Validation
         XmlNamespaceManager NamespaceResolver;
         TaxCatalog taxCatalog;
         CatalogRepository catalogRepository;
-        string signatureOriginAlgorithm;
+        string voucherType;
         string res = "";
-        DateTime _signatureDateTime=DateTime.Now;
+        DateTime _issueDate=DateTime.Now;
 
         //初始化
-        public ComercioExteriorValidator(XmlDocument document ,string xpathExpression)
+        public ComercioExteriorValidator(XmlDocument document ,string connectionString)
         {
            res = "";
-           if ((document == null) || (document.InnerXml.Length == 0) || (string.IsNullOrEmpty(xpathExpression)))
+           if ((document == null) || (document.InnerXml.Length == 0) || (string.IsNullOrEmpty(connectionString)))
                throw new System.Exception(StringTable.GetString2(232168));
            SourceDocument = document;
            _XDocumrnt = XDocument.Load(new XmlNodeReader(SourceDocument));
-           taxCatalog = new TaxCatalog(xpathExpression, Convert.ToDateTime(document.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
-           catalogRepository = new CatalogRepository(xpathExpression, Convert.ToDateTime(document.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
-           signatureOriginAlgorithm = SourceDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value;
-           _signatureDateTime = Convert.ToDateTime(SourceDocument.DocumentElement.Attributes[StringTable.GetString2(1619)].Value);
+           taxCatalog = new TaxCatalog(connectionString, Convert.ToDateTime(document.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
+           catalogRepository = new CatalogRepository(connectionString, Convert.ToDateTime(document.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
+           voucherType = SourceDocument.DocumentElement.Attributes[StringTable.GetString2(15664)].Value;
+           _issueDate = Convert.ToDateTime(SourceDocument.DocumentElement.Attributes[StringTable.GetString2(1619)].Value);
            _freshNameSpaceManager();
         }
         internal static readonly string NewLine = Environment.NewLine;
@@ -76,23 +76,23 @@ namespace Validation
             if (typeNode != null && typeNode.Attributes[StringTable.GetString2(110783)] != null)
                 documentType = typeNode.Attributes[StringTable.GetString2(110783)].Value;
 
-            if (signatureOriginAlgorithm != StringTable.GetString2(165167)
-                && signatureOriginAlgorithm != StringTable.GetString2(295293)
-                && signatureOriginAlgorithm != StringTable.GetString2(22118))
-                res += createStringValidateResult(StringTable.GetString2(396504), string.Format(StringTable.GetString2(377774), signatureOriginAlgorithm));
+            if (voucherType != StringTable.GetString2(165167)
+                && voucherType != StringTable.GetString2(295293)
+                && voucherType != StringTable.GetString2(22118))
+                res += createStringValidateResult(StringTable.GetString2(396504), string.Format(StringTable.GetString2(377774), voucherType));
 
-            if (signatureOriginAlgorithm == StringTable.GetString2(22118) && string.IsNullOrEmpty(documentType))
+            if (voucherType == StringTable.GetString2(22118) && string.IsNullOrEmpty(documentType))
                 res += createStringValidateResult(StringTable.GetString2(361547), string.Format(StringTable.GetString2(396647), ""));
 
-            if (signatureOriginAlgorithm == StringTable.GetString2(22118) && !string.IsNullOrEmpty(documentType)
+            if (voucherType == StringTable.GetString2(22118) && !string.IsNullOrEmpty(documentType)
                 && documentType == StringTable.GetString2(145776) && typeNode[StringTable.GetString2(378267)] == null)
                 res += createStringValidateResult(StringTable.GetString2(392779), string.Format(StringTable.GetString2(378315), ""));
 
-            if ((signatureOriginAlgorithm != StringTable.GetString2(22118) || documentType != StringTable.GetString2(145776))
+            if ((voucherType != StringTable.GetString2(22118) || documentType != StringTable.GetString2(145776))
                 && typeNode?[StringTable.GetString2(378267)] != null)
-                res += createStringValidateResult(StringTable.GetString2(392919), string.Format(StringTable.GetString2(378624), signatureOriginAlgorithm, string.IsNullOrEmpty(documentType) ? StringTable.GetString2(303471) : documentType));
+                res += createStringValidateResult(StringTable.GetString2(392919), string.Format(StringTable.GetString2(378624), voucherType, string.IsNullOrEmpty(documentType) ? StringTable.GetString2(303471) : documentType));
 
-            if (signatureOriginAlgorithm == StringTable.GetString2(165167)
+            if (voucherType == StringTable.GetString2(165167)
                 && (!string.IsNullOrEmpty(documentType) || typeNode?[StringTable.GetString2(378267)] != null))
                 res += createStringValidateResult(StringTable.GetString2(361547), string.Format(StringTable.GetString2(396927), ""));
 
@@ -119,11 +119,11 @@ namespace Validation
             XmlNode versionNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), NamespaceResolver);
             string expectedVersion = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), NamespaceResolver).Attributes[StringTable.GetString2(106837)].Value;
 
-            if (signatureOriginAlgorithm == StringTable.GetString2(165167)
+            if (voucherType == StringTable.GetString2(165167)
                 && versionNode.Attributes[StringTable.GetString2(106837)].Value == StringTable.GetString2(133969))
                 res += createStringValidateResult(StringTable.GetString2(393664), string.Format(StringTable.GetString2(397765), versionNode.Attributes[StringTable.GetString2(106837)].Value));
 
-            if (signatureOriginAlgorithm == StringTable.GetString2(22118)
+            if (voucherType == StringTable.GetString2(22118)
                 && versionNode.Attributes[StringTable.GetString2(106837)].Value != expectedVersion)
                 res += createStringValidateResult(StringTable.GetString2(393965), string.Format(StringTable.GetString2(398133), versionNode.Attributes[StringTable.GetString2(106837)].Value, expectedVersion));
         }
@@ -136,7 +136,7 @@ namespace Validation
                     && itemNode[StringTable.GetString2(282635)] == null)
                     res += createStringValidateResult(StringTable.GetString2(394437), string.Format(StringTable.GetString2(398449), ""));
 
-                if (signatureOriginAlgorithm == StringTable.GetString2(22118)
+                if (voucherType == StringTable.GetString2(22118)
                     && itemNode.Attributes[StringTable.GetString2(112845)].Value != StringTable.GetString2(62336))
                     res += createStringValidateResult(StringTable.GetString2(394650), string.Format(StringTable.GetString2(398695), itemNode.Attributes[StringTable.GetString2(112845)].Value));
 
@@ -249,7 +249,7 @@ namespace Validation
                 res += createStringValidateResult(StringTable.GetString2(396295), string.Format(StringTable.GetString2(399645), prefixes));
             }
 
-            if (!string.IsNullOrEmpty(documentType) && signatureOriginAlgorithm != StringTable.GetString2(22118))
+            if (!string.IsNullOrEmpty(documentType) && voucherType != StringTable.GetString2(22118))
                 res += createStringValidateResult(StringTable.GetString2(361547), string.Format(StringTable.GetString2(400037), ""));
 
             if (documentType == StringTable.GetString2(62336) && referenceNode == null)
@@ -458,9 +458,9 @@ namespace Validation
 
         void validateGroups()
         {
-            if (signatureOriginAlgorithm == StringTable.GetString2(22118)
+            if (voucherType == StringTable.GetString2(22118)
                 && SourceDocument.DocumentElement.SelectNodes(StringTable.GetString2(339426), NamespaceResolver).Count > 1)
-                res += createStringValidateResult(StringTable.GetString2(378018), string.Format(StringTable.GetString2(413835), signatureOriginAlgorithm));
+                res += createStringValidateResult(StringTable.GetString2(378018), string.Format(StringTable.GetString2(413835), voucherType));
 
             foreach (XmlNode groupNode in SourceDocument.DocumentElement.SelectNodes(StringTable.GetString2(339426), NamespaceResolver))
             {
@@ -579,7 +579,7 @@ namespace Validation
 
                 if (!string.IsNullOrEmpty(taxCode))
                 {
-                    if (!taxCatalog.IsValidAt(taxCode, _signatureDateTime))
+                    if (!taxCatalog.IsValidAt(taxCode, _issueDate))
                         res += createStringValidateResult(StringTable.GetString2(368268), string.Format(StringTable.GetString2(422135), taxCode));
 
                     if (lineNode.Attributes[StringTable.GetString2(111251)] != null)
@@ -616,7 +616,7 @@ namespace Validation
                     }
                 }
 
-                if (signatureOriginAlgorithm == StringTable.GetString2(22118) && lineNode.Attributes[StringTable.GetString2(111222)] == null)
+                if (voucherType == StringTable.GetString2(22118) && lineNode.Attributes[StringTable.GetString2(111222)] == null)
                 {
                     foreach (XmlNode detailNode in detailNodes)
                     {
@@ -688,7 +688,7 @@ namespace Validation
                 }
 
                 if (ratio != 0 && ratio != 1
-                    && (signatureOriginAlgorithm == StringTable.GetString2(165167) || signatureOriginAlgorithm == StringTable.GetString2(295293))
+                    && (voucherType == StringTable.GetString2(165167) || voucherType == StringTable.GetString2(295293))
                     && !(lowerBound <= declaredAmount && declaredAmount <= upperBound))
                     res += createStringValidateResult(StringTable.GetString2(375774), string.Format(StringTable.GetString2(426637), amount, lowerBound, upperBound, ratio, lineId));
 
