@@ -42,9 +42,9 @@ namespace Validation
         }
 
         //验证结果==>返回值
-        string createStringValidateResult(string elementType, string packetName) {
+        string createStringValidateResult(string code, string message) {
 
-            return string.Format(StringTable.GetString2(122677), elementType, packetName, NewLine);
+            return string.Format(StringTable.GetString2(122677), code, message, NewLine);
        
         }
 
@@ -52,8 +52,8 @@ namespace Validation
         public bool Validate(ref string ret) {
             res = "";
             validateHeader();
-            XmlNode signatureNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(339225), NamespaceResolver);
-            if (signatureNode != null)
+            XmlNode complementNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(339225), NamespaceResolver);
+            if (complementNode != null)
                 validateBody();
             ret = res;
             return res == "";
@@ -70,30 +70,30 @@ namespace Validation
 
         void validateOrigin()
         {
-            XmlNode typeNode = null;
-            string documentType = null;
-            typeNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(14531), NamespaceResolver);
-            if (typeNode != null && typeNode.Attributes[StringTable.GetString2(110783)] != null)
-                documentType = typeNode.Attributes[StringTable.GetString2(110783)].Value;
+            XmlNode complementNode = null;
+            string transferReason = null;
+            complementNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(14531), NamespaceResolver);
+            if (complementNode != null && complementNode.Attributes[StringTable.GetString2(110783)] != null)
+                transferReason = complementNode.Attributes[StringTable.GetString2(110783)].Value;
 
             if (voucherType != StringTable.GetString2(165167)
                 && voucherType != StringTable.GetString2(295293)
                 && voucherType != StringTable.GetString2(22118))
                 res += createStringValidateResult(StringTable.GetString2(396504), string.Format(StringTable.GetString2(377774), voucherType));
 
-            if (voucherType == StringTable.GetString2(22118) && string.IsNullOrEmpty(documentType))
+            if (voucherType == StringTable.GetString2(22118) && string.IsNullOrEmpty(transferReason))
                 res += createStringValidateResult(StringTable.GetString2(361547), string.Format(StringTable.GetString2(396647), ""));
 
-            if (voucherType == StringTable.GetString2(22118) && !string.IsNullOrEmpty(documentType)
-                && documentType == StringTable.GetString2(145776) && typeNode[StringTable.GetString2(378267)] == null)
+            if (voucherType == StringTable.GetString2(22118) && !string.IsNullOrEmpty(transferReason)
+                && transferReason == StringTable.GetString2(145776) && complementNode[StringTable.GetString2(378267)] == null)
                 res += createStringValidateResult(StringTable.GetString2(392779), string.Format(StringTable.GetString2(378315), ""));
 
-            if ((voucherType != StringTable.GetString2(22118) || documentType != StringTable.GetString2(145776))
-                && typeNode?[StringTable.GetString2(378267)] != null)
-                res += createStringValidateResult(StringTable.GetString2(392919), string.Format(StringTable.GetString2(378624), voucherType, string.IsNullOrEmpty(documentType) ? StringTable.GetString2(303471) : documentType));
+            if ((voucherType != StringTable.GetString2(22118) || transferReason != StringTable.GetString2(145776))
+                && complementNode?[StringTable.GetString2(378267)] != null)
+                res += createStringValidateResult(StringTable.GetString2(392919), string.Format(StringTable.GetString2(378624), voucherType, string.IsNullOrEmpty(transferReason) ? StringTable.GetString2(303471) : transferReason));
 
             if (voucherType == StringTable.GetString2(165167)
-                && (!string.IsNullOrEmpty(documentType) || typeNode?[StringTable.GetString2(378267)] != null))
+                && (!string.IsNullOrEmpty(transferReason) || complementNode?[StringTable.GetString2(378267)] != null))
                 res += createStringValidateResult(StringTable.GetString2(361547), string.Format(StringTable.GetString2(396927), ""));
 
             if (SourceDocument.DocumentElement.Attributes[StringTable.GetString2(112731)].Value == StringTable.GetString2(62341)
@@ -109,23 +109,23 @@ namespace Validation
 
         void validateForbiddenAttribute()
         {
-            XmlNode headerNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), NamespaceResolver);
-            if (headerNode.Attributes[StringTable.GetString2(113183)] != null)
+            XmlNode emisorNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), NamespaceResolver);
+            if (emisorNode.Attributes[StringTable.GetString2(113183)] != null)
                 res += createStringValidateResult(StringTable.GetString2(393493), string.Format(StringTable.GetString2(397597), ""));
         }
 
         void validateVersion()
         {
-            XmlNode versionNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), NamespaceResolver);
-            string expectedVersion = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), NamespaceResolver).Attributes[StringTable.GetString2(106837)].Value;
+            XmlNode receptorNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), NamespaceResolver);
+            string emisorRfc = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), NamespaceResolver).Attributes[StringTable.GetString2(106837)].Value;
 
             if (voucherType == StringTable.GetString2(165167)
-                && versionNode.Attributes[StringTable.GetString2(106837)].Value == StringTable.GetString2(133969))
-                res += createStringValidateResult(StringTable.GetString2(393664), string.Format(StringTable.GetString2(397765), versionNode.Attributes[StringTable.GetString2(106837)].Value));
+                && receptorNode.Attributes[StringTable.GetString2(106837)].Value == StringTable.GetString2(133969))
+                res += createStringValidateResult(StringTable.GetString2(393664), string.Format(StringTable.GetString2(397765), receptorNode.Attributes[StringTable.GetString2(106837)].Value));
 
             if (voucherType == StringTable.GetString2(22118)
-                && versionNode.Attributes[StringTable.GetString2(106837)].Value != expectedVersion)
-                res += createStringValidateResult(StringTable.GetString2(393965), string.Format(StringTable.GetString2(398133), versionNode.Attributes[StringTable.GetString2(106837)].Value, expectedVersion));
+                && receptorNode.Attributes[StringTable.GetString2(106837)].Value != emisorRfc)
+                res += createStringValidateResult(StringTable.GetString2(393965), string.Format(StringTable.GetString2(398133), receptorNode.Attributes[StringTable.GetString2(106837)].Value, emisorRfc));
         }
 
         void validateItems()
@@ -188,10 +188,10 @@ namespace Validation
         {
             object result;
             string prefixes = "";
-            string documentType = null;
-            string mainKind;
-            string category = null;
-            XmlNode signatureNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(339225), NamespaceResolver);
+            string transferReason = null;
+            string operationType;
+            string originCertificate = null;
+            XmlNode complementNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(339225), NamespaceResolver);
             XmlNode mainNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(14531), NamespaceResolver);
             XmlNode referenceNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(371748), NamespaceResolver);
             XmlNode linesNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(339580), NamespaceResolver);
@@ -211,17 +211,17 @@ namespace Validation
                 res += createStringValidateResult(StringTable.GetString2(395433), string.Format(StringTable.GetString2(399511), ""));
                 return;
             }
-            if (signatureNode.ParentNode.Name != StringTable.GetString2(107473))
+            if (complementNode.ParentNode.Name != StringTable.GetString2(107473))
             {
-                res += createStringValidateResult(StringTable.GetString2(395778), string.Format(StringTable.GetString2(372099), signatureNode.ParentNode.Name));
+                res += createStringValidateResult(StringTable.GetString2(395778), string.Format(StringTable.GetString2(372099), complementNode.ParentNode.Name));
                 return;
             }
 
             if (mainNode.Attributes[StringTable.GetString2(110783)] != null)
-                documentType = mainNode.Attributes[StringTable.GetString2(110783)].Value;
-            mainKind = mainNode.Attributes[StringTable.GetString2(110812)].Value;
+                transferReason = mainNode.Attributes[StringTable.GetString2(110783)].Value;
+            operationType = mainNode.Attributes[StringTable.GetString2(110812)].Value;
             if (mainNode.Attributes[StringTable.GetString2(110872)] != null)
-                category = mainNode.Attributes[StringTable.GetString2(110872)].Value;
+                originCertificate = mainNode.Attributes[StringTable.GetString2(110872)].Value;
             declaredText = mainNode.Attributes[StringTable.GetString2(111093)] != null ? mainNode.Attributes[StringTable.GetString2(111093)].Value : null;
             declaredValue = mainNode.Attributes[StringTable.GetString2(111093)] != null ? (decimal?)Convert.ToDecimal(mainNode.Attributes[StringTable.GetString2(111093)].Value) : null;
             if (mainNode[StringTable.GetString2(372408)] != null)
@@ -249,22 +249,22 @@ namespace Validation
                 res += createStringValidateResult(StringTable.GetString2(396295), string.Format(StringTable.GetString2(399645), prefixes));
             }
 
-            if (!string.IsNullOrEmpty(documentType) && voucherType != StringTable.GetString2(22118))
+            if (!string.IsNullOrEmpty(transferReason) && voucherType != StringTable.GetString2(22118))
                 res += createStringValidateResult(StringTable.GetString2(361547), string.Format(StringTable.GetString2(400037), ""));
 
-            if (documentType == StringTable.GetString2(62336) && referenceNode == null)
+            if (transferReason == StringTable.GetString2(62336) && referenceNode == null)
                 res += createStringValidateResult(StringTable.GetString2(385876), string.Format(StringTable.GetString2(400279), ""));
 
-            bool hasAttachments = mainNode.SelectNodes(StringTable.GetString2(400723), NamespaceResolver).Count > 0;
-            if (documentType == StringTable.GetString2(145776))
+            bool hasPropietario = mainNode.SelectNodes(StringTable.GetString2(400723), NamespaceResolver).Count > 0;
+            if (transferReason == StringTable.GetString2(145776))
             {
-                if (!hasAttachments)
+                if (!hasPropietario)
                     res += createStringValidateResult(StringTable.GetString2(388995), string.Format(StringTable.GetString2(400762), ""));
             }
-            else if (hasAttachments)
-                res += createStringValidateResult(StringTable.GetString2(388995), string.Format(StringTable.GetString2(401032), documentType));
+            else if (hasPropietario)
+                res += createStringValidateResult(StringTable.GetString2(388995), string.Format(StringTable.GetString2(401032), transferReason));
 
-            if (mainKind == StringTable.GetString2(373955))
+            if (operationType == StringTable.GetString2(373955))
             {
                 foreach (string attributeName in requiredAttributes)
                 {
@@ -275,7 +275,7 @@ namespace Validation
                     res += createStringValidateResult(StringTable.GetString2(386067), string.Format(StringTable.GetString2(401292), StringTable.GetString2(401770)));
             }
 
-            if (category == StringTable.GetString2(198564) && mainNode.Attributes[StringTable.GetString2(110907)] != null)
+            if (originCertificate == StringTable.GetString2(198564) && mainNode.Attributes[StringTable.GetString2(110907)] != null)
                 res += createStringValidateResult(StringTable.GetString2(389176), string.Format(StringTable.GetString2(401801), mainNode.Attributes[StringTable.GetString2(110907)].Value));
 
             if (mainNode.Attributes[StringTable.GetString2(110948)] != null)
@@ -310,16 +310,16 @@ namespace Validation
         void validateIdentifier()
         {
             XmlNode partyNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(367448), NamespaceResolver);
-            string identifier = SourceDocument.SelectSingleNode(StringTable.GetString2(360457), NamespaceResolver).Value;
-            switch (identifier.Length)
+            string emisorRfc = SourceDocument.SelectSingleNode(StringTable.GetString2(360457), NamespaceResolver).Value;
+            switch (emisorRfc.Length)
             {
                 case 12:
                     if (partyNode != null && partyNode.Attributes[StringTable.GetString2(111710)] != null)
-                        res += createStringValidateResult(StringTable.GetString2(387440), string.Format(StringTable.GetString2(403894), partyNode.Attributes[StringTable.GetString2(111710)].Value, identifier));
+                        res += createStringValidateResult(StringTable.GetString2(387440), string.Format(StringTable.GetString2(403894), partyNode.Attributes[StringTable.GetString2(111710)].Value, emisorRfc));
                     break;
                 case 13:
                     if (partyNode == null || partyNode.Attributes[StringTable.GetString2(111710)] == null)
-                        res += createStringValidateResult(StringTable.GetString2(390519), string.Format(StringTable.GetString2(404192), identifier));
+                        res += createStringValidateResult(StringTable.GetString2(390519), string.Format(StringTable.GetString2(404192), emisorRfc));
                     break;
                 default:
                     break;
@@ -530,7 +530,7 @@ namespace Validation
 
         void validateLines()
         {
-            short sequence = catalogRepository.GetSequenceNumber(SourceDocument.DocumentElement.Attributes[StringTable.GetString2(96920)].Value);
+            short currencyDecimals = catalogRepository.GetSequenceNumber(SourceDocument.DocumentElement.Attributes[StringTable.GetString2(96920)].Value);
             string rate = SourceDocument.DocumentElement.Attributes[StringTable.GetString2(75597)] != null ? SourceDocument.DocumentElement.Attributes[StringTable.GetString2(75597)].Value : null;
             string baseValue = null;
             XmlNode baseNode = SourceDocument.SelectSingleNode(StringTable.GetString2(339821), NamespaceResolver);
@@ -602,16 +602,16 @@ namespace Validation
                     if (taxCode == StringTable.GetString2(346386))
                     {
                         result = _XDocumrnt.XPathEvaluate(string.Format(StringTable.GetString2(341749), lineId), NamespaceResolver);
-                        decimal taxAmount = result != null ? Convert.ToDecimal(result) : 0m;
+                        decimal discountTotal = result != null ? Convert.ToDecimal(result) : 0m;
                         result = _XDocumrnt.XPathEvaluate(string.Format(StringTable.GetString2(341929), lineId), NamespaceResolver);
-                        decimal netAmount = result != null ? Convert.ToDecimal(result) : 0m;
-                        if (netAmount > 0 && rate != null && Convert.ToDecimal(rate) > 0
+                        decimal dollarTotal = result != null ? Convert.ToDecimal(result) : 0m;
+                        if (dollarTotal > 0 && rate != null && Convert.ToDecimal(rate) > 0
                             && baseValue != null && Convert.ToDecimal(baseValue) > 0)
                         {
-                            decimal product = netAmount * Convert.ToDecimal(baseValue);
+                            decimal product = dollarTotal * Convert.ToDecimal(baseValue);
                             decimal minimum = product / Convert.ToDecimal(rate);
-                            if (taxAmount < minimum)
-                                res += createStringValidateResult(StringTable.GetString2(369043), string.Format(StringTable.GetString2(424095), taxAmount, lineNode.Attributes[StringTable.GetString2(111150)].Value, netAmount));
+                            if (discountTotal < minimum)
+                                res += createStringValidateResult(StringTable.GetString2(369043), string.Format(StringTable.GetString2(424095), discountTotal, lineNode.Attributes[StringTable.GetString2(111150)].Value, dollarTotal));
                         }
                     }
                 }
@@ -634,7 +634,7 @@ namespace Validation
                         if (DataValidator.IsValidAmount(detailNode.Attributes[StringTable.GetString2(112251)].Value)
                             && Convert.ToDecimal(detailNode.Attributes[StringTable.GetString2(112251)].Value) >= 0m)
                         {
-                            if (sequence >= 0 && getDecimalPlaces(detailNode.Attributes[StringTable.GetString2(112251)].Value) > sequence)
+                            if (currencyDecimals >= 0 && getDecimalPlaces(detailNode.Attributes[StringTable.GetString2(112251)].Value) > currencyDecimals)
                                 res += createStringValidateResult(StringTable.GetString2(374754), string.Format(StringTable.GetString2(425673), detailNode.Attributes[StringTable.GetString2(112251)].Value));
                         }
                         else
@@ -647,13 +647,13 @@ namespace Validation
         void validateLineAmounts()
         {
             object result;
-            int limit = 0;
+            int linesWithoutCustomsQuantity = 0;
             int lineTotal = 0;
             string rate = SourceDocument.DocumentElement.Attributes[StringTable.GetString2(75597)] != null ? SourceDocument.DocumentElement.Attributes[StringTable.GetString2(75597)].Value : null;
             string baseValue = null;
 
             result = _XDocumrnt.XPathEvaluate(StringTable.GetString2(339967), NamespaceResolver);
-            limit = result != null ? Convert.ToInt16(result) : 0;
+            linesWithoutCustomsQuantity = result != null ? Convert.ToInt16(result) : 0;
             lineTotal = SourceDocument.SelectNodes(StringTable.GetString2(340283), NamespaceResolver).Count;
             XmlNode baseNode = SourceDocument.SelectSingleNode(StringTable.GetString2(339821), NamespaceResolver);
             baseValue = baseNode != null ? baseNode.Value : null;
@@ -661,7 +661,7 @@ namespace Validation
             foreach (XmlNode lineNode in SourceDocument.DocumentElement.SelectNodes(StringTable.GetString2(340283), NamespaceResolver))
             {
                 string lineId = lineNode.Attributes[StringTable.GetString2(111150)].Value;
-                decimal ratio = Convert.ToDecimal(lineNode.Attributes[StringTable.GetString2(111315)].Value);
+                decimal dollarValue = Convert.ToDecimal(lineNode.Attributes[StringTable.GetString2(111315)].Value);
                 bool hasQuantity = lineNode.Attributes[StringTable.GetString2(111222)] != null;
                 bool hasMode = lineNode.Attributes[StringTable.GetString2(111251)] != null;
                 bool hasPrice = lineNode.Attributes[StringTable.GetString2(111276)] != null;
@@ -687,10 +687,10 @@ namespace Validation
                     upperBound = getUpperQuotient(amount, rate, baseValue);
                 }
 
-                if (ratio != 0 && ratio != 1
+                if (dollarValue != 0 && dollarValue != 1
                     && (voucherType == StringTable.GetString2(165167) || voucherType == StringTable.GetString2(295293))
                     && !(lowerBound <= declaredAmount && declaredAmount <= upperBound))
-                    res += createStringValidateResult(StringTable.GetString2(375774), string.Format(StringTable.GetString2(426637), amount, lowerBound, upperBound, ratio, lineId));
+                    res += createStringValidateResult(StringTable.GetString2(375774), string.Format(StringTable.GetString2(426637), amount, lowerBound, upperBound, dollarValue, lineId));
 
                 if ((hasQuantity || hasMode || hasPrice || lineCount > 1 || itemCount > 1) && extraCount > 0)
                     res += createStringValidateResult(StringTable.GetString2(369390), string.Format(StringTable.GetString2(428505), lineId));
@@ -712,26 +712,26 @@ namespace Validation
                     decimal lowerProduct = getLowerProduct(quantity, price, 2);
                     decimal upperProduct = getUpperProduct(quantity, price, 2);
 
-                    if (!(ratio >= lowerProduct && ratio <= upperProduct) && ratio != 1)
-                        res += createStringValidateResult(StringTable.GetString2(366578), string.Format(StringTable.GetString2(348948), ratio, lowerProduct, upperProduct));
+                    if (!(dollarValue >= lowerProduct && dollarValue <= upperProduct) && dollarValue != 1)
+                        res += createStringValidateResult(StringTable.GetString2(366578), string.Format(StringTable.GetString2(348948), dollarValue, lowerProduct, upperProduct));
 
-                    if (ratio != 0 && ratio != 1 && !(ratio >= lowerProduct && ratio <= upperProduct))
-                        res += createStringValidateResult(StringTable.GetString2(360886), string.Format(StringTable.GetString2(429655), ratio, lowerProduct, upperProduct));
+                    if (dollarValue != 0 && dollarValue != 1 && !(dollarValue >= lowerProduct && dollarValue <= upperProduct))
+                        res += createStringValidateResult(StringTable.GetString2(360886), string.Format(StringTable.GetString2(429655), dollarValue, lowerProduct, upperProduct));
                 }
 
                 if (!hasQuantity && rate != null && Convert.ToDecimal(rate) > 0
                     && baseValue != null && Convert.ToDecimal(baseValue) > 0
                     && lineCount == 1 && itemCount == 1
-                    && !(ratio >= lowerBound && ratio <= upperBound)
-                    && ratio != 1)
+                    && !(dollarValue >= lowerBound && dollarValue <= upperBound)
+                    && dollarValue != 1)
                 {
                     bool exempt = (hasMode && lineNode.Attributes[StringTable.GetString2(111251)].Value == StringTable.GetString2(317607)) || exemptCount > 0;
-                    if (!(exempt && ratio == 0))
-                        res += createStringValidateResult(StringTable.GetString2(361328), string.Format(StringTable.GetString2(430133), ratio, lineId));
+                    if (!(exempt && dollarValue == 0))
+                        res += createStringValidateResult(StringTable.GetString2(361328), string.Format(StringTable.GetString2(430133), dollarValue, lineId));
                 }
             }
 
-            if (limit >= 1 && lineTotal > limit)
+            if (linesWithoutCustomsQuantity >= 1 && lineTotal > linesWithoutCustomsQuantity)
                 res += createStringValidateResult(StringTable.GetString2(369859), string.Format(StringTable.GetString2(431243), ""));
         }
 
