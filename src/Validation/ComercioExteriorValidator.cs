@@ -61,14 +61,14 @@ namespace Validation
 
         void validateHeader()
         {
-            validateOrigin();
+            validateVoucherType();
             validateForbiddenNodes();
             validateForbiddenAttribute();
-            validateVersion();
+            validateReceptorRfc();
             validateItems();
         }
 
-        void validateOrigin()
+        void validateVoucherType()
         {
             XmlNode complementNode = null;
             string transferReason = null;
@@ -114,7 +114,7 @@ namespace Validation
                 res += createStringValidateResult(StringTable.GetString2(393493), string.Format(StringTable.GetString2(397597), ""));
         }
 
-        void validateVersion()
+        void validateReceptorRfc()
         {
             XmlNode receptorNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), NamespaceResolver);
             string emisorRfc = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), NamespaceResolver).Attributes[StringTable.GetString2(106837)].Value;
@@ -154,12 +154,12 @@ namespace Validation
         void validateBody()
         {
             validateMainNode();
-            validateIdentifier();
+            validateEmisor();
             if (SourceDocument.DocumentElement.SelectNodes(StringTable.GetString2(339274), NamespaceResolver).Count > 0)
-                validateCodes();
-            validateParties();
+                validatePropietarios();
+            validateReceptor();
             if (SourceDocument.DocumentElement.SelectNodes(StringTable.GetString2(339426), NamespaceResolver).Count > 0)
-                validateGroups();
+                validateDestinatarios();
 
             bool found = false;
             foreach (XmlNode itemNode in SourceDocument.DocumentElement.SelectNodes(StringTable.GetString2(280798), NamespaceResolver))
@@ -307,7 +307,7 @@ namespace Validation
                 res += createStringValidateResult(StringTable.GetString2(361547), string.Format(StringTable.GetString2(403742), mainNode.Attributes[StringTable.GetString2(111016)].Value));
         }
 
-        void validateIdentifier()
+        void validateEmisor()
         {
             XmlNode partyNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(367448), NamespaceResolver);
             string emisorRfc = SourceDocument.SelectSingleNode(StringTable.GetString2(360457), NamespaceResolver).Value;
@@ -328,10 +328,10 @@ namespace Validation
             if (partyNode == null || partyNode[StringTable.GetString2(355507)] == null)
                 res += createStringValidateResult(StringTable.GetString2(387955), string.Format(StringTable.GetString2(404446), ""));
             else
-                validateIdentifierDetails();
+                validateEmisorDomicilio();
         }
 
-        void validateIdentifierDetails()
+        void validateEmisorDomicilio()
         {
             XmlNode detailNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(368678), NamespaceResolver);
 
@@ -364,7 +364,7 @@ namespace Validation
                     catalogCode ?? StringTable.GetString2(303471)));
         }
 
-        void validateCodes()
+        void validatePropietarios()
         {
             foreach (XmlNode codeNode in SourceDocument.DocumentElement.SelectNodes(StringTable.GetString2(339274), NamespaceResolver))
             {
@@ -378,7 +378,7 @@ namespace Validation
             }
         }
 
-        void validateParties()
+        void validateReceptor()
         {
             XmlNode partyNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(360206), NamespaceResolver);
             XmlNode sellerNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(360457), NamespaceResolver);
@@ -414,10 +414,10 @@ namespace Validation
             }
 
             if (partyNode != null && partyNode[StringTable.GetString2(355507)] != null)
-                validatePartyDetails();
+                validateReceptorDomicilio();
         }
 
-        void validatePartyDetails()
+        void validateReceptorDomicilio()
         {
             XmlNode detailNode = SourceDocument.DocumentElement.SelectSingleNode(StringTable.GetString2(362644), NamespaceResolver);
             string kind = detailNode.Attributes[StringTable.GetString2(73245)].Value;
@@ -456,7 +456,7 @@ namespace Validation
                     catalogCode ?? StringTable.GetString2(303471)));
         }
 
-        void validateGroups()
+        void validateDestinatarios()
         {
             if (voucherType == StringTable.GetString2(22118)
                 && SourceDocument.DocumentElement.SelectNodes(StringTable.GetString2(339426), NamespaceResolver).Count > 1)
@@ -490,11 +490,11 @@ namespace Validation
                 }
 
                 foreach (XmlNode entryNode in groupNode.SelectNodes(StringTable.GetString2(356480), NamespaceResolver))
-                    validateGroupEntry(entryNode);
+                    validateDestinatarioDomicilio(entryNode);
             }
         }
 
-        void validateGroupEntry(XmlNode entryNode)
+        void validateDestinatarioDomicilio(XmlNode entryNode)
         {
             string category = entryNode.Attributes[StringTable.GetString2(73690)].Value;
             string kind = entryNode.Attributes[StringTable.GetString2(73245)].Value;
