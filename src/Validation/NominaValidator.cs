@@ -220,11 +220,11 @@ namespace Validation
             XElement deductionsElement = XElementConverter.ToXElement(deductions);
             XElement payrollElement = XElementConverter.ToXElement(payroll);
             object result = deductionsElement.XPathEvaluate(StringTable.GetString2(435542), namespaceManager);
-            int itemCount = result == null ? 0 : Convert.ToInt16(result);
+            int incapacityDeductionCount = result == null ? 0 : Convert.ToInt16(result);
             result = deductionsElement.XPathEvaluate(StringTable.GetString2(435641), namespaceManager);
-            decimal itemTotal = result == null ? 0m : Convert.ToDecimal(result);
+            decimal incapacityDeductionTotal = result == null ? 0m : Convert.ToDecimal(result);
             result = payrollElement.XPathEvaluate(StringTable.GetString2(435762), namespaceManager);
-            decimal declaredTotal = result == null ? 0m : Convert.ToDecimal(result);
+            decimal incapacityTotal = result == null ? 0m : Convert.ToDecimal(result);
             if (deductions.Attributes[StringTable.GetString2(111976)] != null)
             {
                 result = deductionsElement.XPathEvaluate(StringTable.GetString2(435902), namespaceManager);
@@ -248,15 +248,15 @@ namespace Validation
                     errors += FormatError(StringTable.GetString2(473193), string.Format(StringTable.GetString2(473204)));
                 }
             }
-            if (itemCount > 0)
+            if (incapacityDeductionCount > 0)
             {
                 if (payroll.SelectSingleNode(StringTable.GetString2(436806), namespaceManager) == null)
                 {
                     errors += FormatError(StringTable.GetString2(473824), string.Format(StringTable.GetString2(436868), ""));
                 }
-                else if (itemTotal != declaredTotal)
+                else if (incapacityDeductionTotal != incapacityTotal)
                 {
-                    errors += FormatError(StringTable.GetString2(473835), string.Format(StringTable.GetString2(473846), itemTotal, declaredTotal));
+                    errors += FormatError(StringTable.GetString2(473835), string.Format(StringTable.GetString2(473846), incapacityDeductionTotal, incapacityTotal));
                 }
             }
             foreach (XmlNode deduction in deductions.SelectNodes(StringTable.GetString2(437487), namespaceManager))
@@ -296,7 +296,7 @@ namespace Validation
             {
                 declaredSum += Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438065)].Value);
             }
-            decimal taxedSum = Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438122)].Value) + Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438147)].Value);
+            decimal taxedPlusExemptSum = Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438122)].Value) + Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438147)].Value);
             object result = perceptionsElement.XPathEvaluate(StringTable.GetString2(438170), namespaceManager);
             decimal salaryTotal = result == null ? 0m : Convert.ToDecimal(result);
             result = perceptionsElement.XPathEvaluate(StringTable.GetString2(438956), namespaceManager);
@@ -314,14 +314,14 @@ namespace Validation
             result = perceptionsElement.XPathEvaluate(StringTable.GetString2(440642), namespaceManager);
             int retirementCount = result == null ? 0 : Convert.ToInt16(result);
             result = perceptionsElement.XPathEvaluate(StringTable.GetString2(440814), namespaceManager);
-            int deductionItemCount = result == null ? 0 : Convert.ToInt16(result);
+            int incapacityPerceptionCount = result == null ? 0 : Convert.ToInt16(result);
             result = perceptionsElement.XPathEvaluate(StringTable.GetString2(440927), namespaceManager);
-            decimal deductionItemTotal = result == null ? 0m : Convert.ToDecimal(result);
+            decimal incapacityPerceptionTotal = result == null ? 0m : Convert.ToDecimal(result);
             result = payrollElement.XPathEvaluate(StringTable.GetString2(435762), namespaceManager);
-            decimal declaredDeductionTotal = result == null ? 0m : Convert.ToDecimal(result);
-            if (declaredSum != taxedSum)
+            decimal incapacityTotal = result == null ? 0m : Convert.ToDecimal(result);
+            if (declaredSum != taxedPlusExemptSum)
             {
-                errors += FormatError(StringTable.GetString2(474646), string.Format(StringTable.GetString2(441226), declaredSum, taxedSum));
+                errors += FormatError(StringTable.GetString2(474646), string.Format(StringTable.GetString2(441226), declaredSum, taxedPlusExemptSum));
             }
             if (perceptions.Attributes[StringTable.GetString2(437983)] != null && Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(437983)].Value) != salaryTotal)
             {
@@ -385,15 +385,15 @@ namespace Validation
                     errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(476379), ""));
                 }
             }
-            if (deductionItemCount > 0)
+            if (incapacityPerceptionCount > 0)
             {
                 if (payroll.SelectSingleNode(StringTable.GetString2(436806), namespaceManager) == null)
                 {
                     errors += FormatError(StringTable.GetString2(476765), string.Format(StringTable.GetString2(476776), ""));
                 }
-                else if (deductionItemTotal != declaredDeductionTotal)
+                else if (incapacityPerceptionTotal != incapacityTotal)
                 {
-                    errors += FormatError(StringTable.GetString2(477040), string.Format(StringTable.GetString2(477051), declaredDeductionTotal, deductionItemTotal));
+                    errors += FormatError(StringTable.GetString2(477040), string.Format(StringTable.GetString2(477051), incapacityTotal, incapacityPerceptionTotal));
                 }
             }
             foreach (XmlNode perception in perceptions.SelectNodes(StringTable.GetString2(446891), namespaceManager))
@@ -563,19 +563,19 @@ namespace Validation
             };
             decimal percentage = 0m;
             XElement receiverElement = XElementConverter.ToXElement(receiver);
-            bool hasFirstKind = false;
-            bool hasSecondKind = false;
-            bool hasThirdKind = false;
+            bool hasIsrAdjustment = false;
+            bool hasUndueSubsidy = false;
+            bool hasEmploymentSubsidy = false;
             object result;
             if (payroll[StringTable.GetString2(451142)] != null)
             {
                 XElement otherPaymentsElement = XElementConverter.ToXElement(payroll[StringTable.GetString2(451142)]);
                 result = otherPaymentsElement.XPathEvaluate(StringTable.GetString2(451181), namespaceManager);
-                hasFirstKind = result != null && Convert.ToInt16(result) > 0;
+                hasIsrAdjustment = result != null && Convert.ToInt16(result) > 0;
                 result = otherPaymentsElement.XPathEvaluate(StringTable.GetString2(451276), namespaceManager);
-                hasSecondKind = result != null && Convert.ToInt16(result) > 0;
+                hasUndueSubsidy = result != null && Convert.ToInt16(result) > 0;
                 result = otherPaymentsElement.XPathEvaluate(StringTable.GetString2(451371), namespaceManager);
-                hasThirdKind = result != null && Convert.ToInt16(result) > 0;
+                hasEmploymentSubsidy = result != null && Convert.ToInt16(result) > 0;
             }
             if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.ContractType, receiver.Attributes[StringTable.GetString2(451466)].Value))
             {
@@ -651,19 +651,19 @@ namespace Validation
                 }
                 if (regime.ToString() == StringTable.GetString2(62341))
                 {
-                    if (hasFirstKind || hasSecondKind)
+                    if (hasIsrAdjustment || hasUndueSubsidy)
                     {
-                        if (hasThirdKind)
+                        if (hasEmploymentSubsidy)
                         {
                             errors += FormatError(StringTable.GetString2(466679), string.Format(StringTable.GetString2(481123), regime));
                         }
                     }
-                    else if (!hasThirdKind)
+                    else if (!hasEmploymentSubsidy)
                     {
                         errors += FormatError(StringTable.GetString2(466679), string.Format(StringTable.GetString2(481465), regime));
                     }
                 }
-                else if (hasThirdKind || hasFirstKind || hasSecondKind)
+                else if (hasEmploymentSubsidy || hasIsrAdjustment || hasUndueSubsidy)
                 {
                     errors += FormatError(StringTable.GetString2(466801), string.Format(StringTable.GetString2(481919), regime));
                 }
