@@ -649,7 +649,7 @@ namespace Validation
                 {
                     errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(480931), regime));
                 }
-                if (regime.ToString() == StringTable.GetString2(62341))
+                if (regime == StringTable.GetString2(62341))
                 {
                     if (hasIsrAdjustment || hasUndueSubsidy)
                     {
@@ -899,7 +899,7 @@ namespace Validation
             string payrollType = payroll.Attributes[StringTable.GetString2(459900)].Value;
             if (payrollType != null && payrollType == StringTable.GetString2(459921))
             {
-                if (receiver.Attributes[StringTable.GetString2(455442)].Value.ToString() == StringTable.GetString2(317607))
+                if (receiver.Attributes[StringTable.GetString2(455442)].Value == StringTable.GetString2(317607))
                 {
                     errors += FormatError(StringTable.GetString2(483966), string.Format(StringTable.GetString2(459937), receiver.Attributes[StringTable.GetString2(455442)].Value));
                 }
@@ -1247,17 +1247,17 @@ namespace Validation
 
         private void ValidateVoucher()
         {
-            string value = document.DocumentElement.Attributes[StringTable.GetString2(96920)].Value;
-            string value2 = document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value;
-            string value3 = document.DocumentElement.Attributes[StringTable.GetString2(112731)].Value;
-            string text = null;
+            string currency = document.DocumentElement.Attributes[StringTable.GetString2(96920)].Value;
+            string voucherType = document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value;
+            string exportType = document.DocumentElement.Attributes[StringTable.GetString2(112731)].Value;
+            string paymentMethod = null;
             if (document.DocumentElement.HasAttribute(StringTable.GetString2(111861)))
             {
-                text = document.DocumentElement.Attributes[StringTable.GetString2(111861)].Value;
+                paymentMethod = document.DocumentElement.Attributes[StringTable.GetString2(111861)].Value;
             }
-            if (value == null || !value.Equals(StringTable.GetString2(312893)))
+            if (currency == null || !currency.Equals(StringTable.GetString2(312893)))
             {
-                string shown = value;
+                string shown = currency;
                 if (shown == null)
                 {
                     shown = StringTable.GetString2(163245);
@@ -1268,21 +1268,21 @@ namespace Validation
             {
                 errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(487966), document.DocumentElement.Attributes[StringTable.GetString2(75597)].Value));
             }
-            if (value2 != StringTable.GetString2(283487))
+            if (voucherType != StringTable.GetString2(283487))
             {
-                errors += FormatError(StringTable.GetString2(488100), string.Format(StringTable.GetString2(488109), value2));
+                errors += FormatError(StringTable.GetString2(488100), string.Format(StringTable.GetString2(488109), voucherType));
             }
-            if (value3 != StringTable.GetString2(62336))
+            if (exportType != StringTable.GetString2(62336))
             {
-                errors += FormatError(StringTable.GetString2(488275), string.Format(StringTable.GetString2(488284), value3));
+                errors += FormatError(StringTable.GetString2(488275), string.Format(StringTable.GetString2(488284), exportType));
             }
             if (document.DocumentElement.HasAttribute(StringTable.GetString2(111790)))
             {
                 errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(488418), document.DocumentElement.Attributes[StringTable.GetString2(111790)].Value));
             }
-            if (text == null || !text.Equals(StringTable.GetString2(317242)))
+            if (paymentMethod == null || !paymentMethod.Equals(StringTable.GetString2(317242)))
             {
-                string shown = text;
+                string shown = paymentMethod;
                 if (shown == null)
                 {
                     shown = StringTable.GetString2(163245);
