@@ -220,11 +220,11 @@ namespace Validation
             XElement deductionsElement = XElementConverter.ToXElement(deductions);
             XElement payrollElement = XElementConverter.ToXElement(payroll);
             object result = deductionsElement.XPathEvaluate(StringTable.GetString2(435542), namespaceManager);
-            int itemCount = result == null ? 0 : Convert.ToInt16(result);
+            int incapacityDeductionCount = result == null ? 0 : Convert.ToInt16(result);
             result = deductionsElement.XPathEvaluate(StringTable.GetString2(435641), namespaceManager);
-            decimal itemTotal = result == null ? 0m : Convert.ToDecimal(result);
+            decimal incapacityDeductionTotal = result == null ? 0m : Convert.ToDecimal(result);
             result = payrollElement.XPathEvaluate(StringTable.GetString2(435762), namespaceManager);
-            decimal declaredTotal = result == null ? 0m : Convert.ToDecimal(result);
+            decimal incapacityTotal = result == null ? 0m : Convert.ToDecimal(result);
             if (deductions.Attributes[StringTable.GetString2(111976)] != null)
             {
                 result = deductionsElement.XPathEvaluate(StringTable.GetString2(435902), namespaceManager);
@@ -248,15 +248,15 @@ namespace Validation
                     errors += FormatError(StringTable.GetString2(473193), string.Format(StringTable.GetString2(473204)));
                 }
             }
-            if (itemCount > 0)
+            if (incapacityDeductionCount > 0)
             {
                 if (payroll.SelectSingleNode(StringTable.GetString2(436806), namespaceManager) == null)
                 {
                     errors += FormatError(StringTable.GetString2(473824), string.Format(StringTable.GetString2(436868), ""));
                 }
-                else if (itemTotal != declaredTotal)
+                else if (incapacityDeductionTotal != incapacityTotal)
                 {
-                    errors += FormatError(StringTable.GetString2(473835), string.Format(StringTable.GetString2(473846), itemTotal, declaredTotal));
+                    errors += FormatError(StringTable.GetString2(473835), string.Format(StringTable.GetString2(473846), incapacityDeductionTotal, incapacityTotal));
                 }
             }
             foreach (XmlNode deduction in deductions.SelectNodes(StringTable.GetString2(437487), namespaceManager))
@@ -296,7 +296,7 @@ namespace Validation
             {
                 declaredSum += Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438065)].Value);
             }
-            decimal taxedSum = Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438122)].Value) + Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438147)].Value);
+            decimal taxedPlusExemptSum = Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438122)].Value) + Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(438147)].Value);
             object result = perceptionsElement.XPathEvaluate(StringTable.GetString2(438170), namespaceManager);
             decimal salaryTotal = result == null ? 0m : Convert.ToDecimal(result);
             result = perceptionsElement.XPathEvaluate(StringTable.GetString2(438956), namespaceManager);
@@ -314,14 +314,14 @@ namespace Validation
             result = perceptionsElement.XPathEvaluate(StringTable.GetString2(440642), namespaceManager);
             int retirementCount = result == null ? 0 : Convert.ToInt16(result);
             result = perceptionsElement.XPathEvaluate(StringTable.GetString2(440814), namespaceManager);
-            int deductionItemCount = result == null ? 0 : Convert.ToInt16(result);
+            int incapacityPerceptionCount = result == null ? 0 : Convert.ToInt16(result);
             result = perceptionsElement.XPathEvaluate(StringTable.GetString2(440927), namespaceManager);
-            decimal deductionItemTotal = result == null ? 0m : Convert.ToDecimal(result);
+            decimal incapacityPerceptionTotal = result == null ? 0m : Convert.ToDecimal(result);
             result = payrollElement.XPathEvaluate(StringTable.GetString2(435762), namespaceManager);
-            decimal declaredDeductionTotal = result == null ? 0m : Convert.ToDecimal(result);
-            if (declaredSum != taxedSum)
+            decimal incapacityTotal = result == null ? 0m : Convert.ToDecimal(result);
+            if (declaredSum != taxedPlusExemptSum)
             {
-                errors += FormatError(StringTable.GetString2(474646), string.Format(StringTable.GetString2(441226), declaredSum, taxedSum));
+                errors += FormatError(StringTable.GetString2(474646), string.Format(StringTable.GetString2(441226), declaredSum, taxedPlusExemptSum));
             }
             if (perceptions.Attributes[StringTable.GetString2(437983)] != null && Convert.ToDecimal(perceptions.Attributes[StringTable.GetString2(437983)].Value) != salaryTotal)
             {
@@ -385,15 +385,15 @@ namespace Validation
                     errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(476379), ""));
                 }
             }
-            if (deductionItemCount > 0)
+            if (incapacityPerceptionCount > 0)
             {
                 if (payroll.SelectSingleNode(StringTable.GetString2(436806), namespaceManager) == null)
                 {
                     errors += FormatError(StringTable.GetString2(476765), string.Format(StringTable.GetString2(476776), ""));
                 }
-                else if (deductionItemTotal != declaredDeductionTotal)
+                else if (incapacityPerceptionTotal != incapacityTotal)
                 {
-                    errors += FormatError(StringTable.GetString2(477040), string.Format(StringTable.GetString2(477051), declaredDeductionTotal, deductionItemTotal));
+                    errors += FormatError(StringTable.GetString2(477040), string.Format(StringTable.GetString2(477051), incapacityTotal, incapacityPerceptionTotal));
                 }
             }
             foreach (XmlNode perception in perceptions.SelectNodes(StringTable.GetString2(446891), namespaceManager))
@@ -563,19 +563,19 @@ namespace Validation
             };
             decimal percentage = 0m;
             XElement receiverElement = XElementConverter.ToXElement(receiver);
-            bool hasFirstKind = false;
-            bool hasSecondKind = false;
-            bool hasThirdKind = false;
+            bool hasIsrAdjustment = false;
+            bool hasUndueSubsidy = false;
+            bool hasEmploymentSubsidy = false;
             object result;
             if (payroll[StringTable.GetString2(451142)] != null)
             {
                 XElement otherPaymentsElement = XElementConverter.ToXElement(payroll[StringTable.GetString2(451142)]);
                 result = otherPaymentsElement.XPathEvaluate(StringTable.GetString2(451181), namespaceManager);
-                hasFirstKind = result != null && Convert.ToInt16(result) > 0;
+                hasIsrAdjustment = result != null && Convert.ToInt16(result) > 0;
                 result = otherPaymentsElement.XPathEvaluate(StringTable.GetString2(451276), namespaceManager);
-                hasSecondKind = result != null && Convert.ToInt16(result) > 0;
+                hasUndueSubsidy = result != null && Convert.ToInt16(result) > 0;
                 result = otherPaymentsElement.XPathEvaluate(StringTable.GetString2(451371), namespaceManager);
-                hasThirdKind = result != null && Convert.ToInt16(result) > 0;
+                hasEmploymentSubsidy = result != null && Convert.ToInt16(result) > 0;
             }
             if (!taxCatalog.RecordExists(TaxCatalog.CatalogField33.ContractType, receiver.Attributes[StringTable.GetString2(451466)].Value))
             {
@@ -649,21 +649,21 @@ namespace Validation
                 {
                     errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(480931), regime));
                 }
-                if (regime.ToString() == StringTable.GetString2(62341))
+                if (regime == StringTable.GetString2(62341))
                 {
-                    if (hasFirstKind || hasSecondKind)
+                    if (hasIsrAdjustment || hasUndueSubsidy)
                     {
-                        if (hasThirdKind)
+                        if (hasEmploymentSubsidy)
                         {
                             errors += FormatError(StringTable.GetString2(466679), string.Format(StringTable.GetString2(481123), regime));
                         }
                     }
-                    else if (!hasThirdKind)
+                    else if (!hasEmploymentSubsidy)
                     {
                         errors += FormatError(StringTable.GetString2(466679), string.Format(StringTable.GetString2(481465), regime));
                     }
                 }
-                else if (hasThirdKind || hasFirstKind || hasSecondKind)
+                else if (hasEmploymentSubsidy || hasIsrAdjustment || hasUndueSubsidy)
                 {
                     errors += FormatError(StringTable.GetString2(466801), string.Format(StringTable.GetString2(481919), regime));
                 }
@@ -899,7 +899,7 @@ namespace Validation
             string payrollType = payroll.Attributes[StringTable.GetString2(459900)].Value;
             if (payrollType != null && payrollType == StringTable.GetString2(459921))
             {
-                if (receiver.Attributes[StringTable.GetString2(455442)].Value.ToString() == StringTable.GetString2(317607))
+                if (receiver.Attributes[StringTable.GetString2(455442)].Value == StringTable.GetString2(317607))
                 {
                     errors += FormatError(StringTable.GetString2(483966), string.Format(StringTable.GetString2(459937), receiver.Attributes[StringTable.GetString2(455442)].Value));
                 }
@@ -1247,17 +1247,17 @@ namespace Validation
 
         private void ValidateVoucher()
         {
-            string value = document.DocumentElement.Attributes[StringTable.GetString2(96920)].Value;
-            string value2 = document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value;
-            string value3 = document.DocumentElement.Attributes[StringTable.GetString2(112731)].Value;
-            string text = null;
+            string currency = document.DocumentElement.Attributes[StringTable.GetString2(96920)].Value;
+            string voucherType = document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value;
+            string exportType = document.DocumentElement.Attributes[StringTable.GetString2(112731)].Value;
+            string paymentMethod = null;
             if (document.DocumentElement.HasAttribute(StringTable.GetString2(111861)))
             {
-                text = document.DocumentElement.Attributes[StringTable.GetString2(111861)].Value;
+                paymentMethod = document.DocumentElement.Attributes[StringTable.GetString2(111861)].Value;
             }
-            if (value == null || !value.Equals(StringTable.GetString2(312893)))
+            if (currency == null || !currency.Equals(StringTable.GetString2(312893)))
             {
-                string shown = value;
+                string shown = currency;
                 if (shown == null)
                 {
                     shown = StringTable.GetString2(163245);
@@ -1268,21 +1268,21 @@ namespace Validation
             {
                 errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(487966), document.DocumentElement.Attributes[StringTable.GetString2(75597)].Value));
             }
-            if (value2 != StringTable.GetString2(283487))
+            if (voucherType != StringTable.GetString2(283487))
             {
-                errors += FormatError(StringTable.GetString2(488100), string.Format(StringTable.GetString2(488109), value2));
+                errors += FormatError(StringTable.GetString2(488100), string.Format(StringTable.GetString2(488109), voucherType));
             }
-            if (value3 != StringTable.GetString2(62336))
+            if (exportType != StringTable.GetString2(62336))
             {
-                errors += FormatError(StringTable.GetString2(488275), string.Format(StringTable.GetString2(488284), value3));
+                errors += FormatError(StringTable.GetString2(488275), string.Format(StringTable.GetString2(488284), exportType));
             }
             if (document.DocumentElement.HasAttribute(StringTable.GetString2(111790)))
             {
                 errors += FormatError(StringTable.GetString2(467227), string.Format(StringTable.GetString2(488418), document.DocumentElement.Attributes[StringTable.GetString2(111790)].Value));
             }
-            if (text == null || !text.Equals(StringTable.GetString2(317242)))
+            if (paymentMethod == null || !paymentMethod.Equals(StringTable.GetString2(317242)))
             {
-                string shown = text;
+                string shown = paymentMethod;
                 if (shown == null)
                 {
                     shown = StringTable.GetString2(163245);
