@@ -13,7 +13,7 @@ namespace Validation
             Int16 decimals = 0;
             decimal difference = Convert.ToDecimal(node.Attributes[StringTable.GetString2(494112)].Value) - Convert.ToDecimal(node.Attributes[StringTable.GetString2(489659)].Value);
             string exportValue = node.Attributes[StringTable.GetString2(527948)].Value;
-            decimals = RuleEvaluator.GetSequenceNumber(node.Attributes[StringTable.GetString2(489617)].Value);
+            decimals = catalogRepository.GetSequenceNumber(node.Attributes[StringTable.GetString2(489617)].Value);
             //Validaciones de Concepto Iva
             if (node.Attributes[StringTable.GetString2(489617)].Value.Equals(StringTable.GetString2(165449)))
             {
@@ -89,7 +89,7 @@ namespace Validation
             }
 
             //validación del atributo Exportacion 3.3
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.Table15, exportValue))
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table15, exportValue))
             {
                 report += FormatEntry(StringTable.GetString2(529164), string.Format(StringTable.GetString2(529181), exportValue));
             }
@@ -151,7 +151,7 @@ namespace Validation
             string factorType = node.Attributes[StringTable.GetString2(530328)].Value;
 
             //validacion tipo factor
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.Table16, factorType))
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table16, factorType))
             {
                 report += FormatEntry(StringTable.GetString2(530349), String.Format(StringTable.GetString2(530366), factorType));
 
@@ -170,7 +170,7 @@ namespace Validation
 
             //validacion del tipo impuesto
             string taxType = node.Attributes[StringTable.GetString2(530994)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.Table17, taxType))
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table17, taxType))
             {
                 report += FormatEntry(StringTable.GetString2(531019), String.Format(StringTable.GetString2(531036), taxType));
 
@@ -183,11 +183,11 @@ namespace Validation
             //validacion tasa o cuota
             string rateText = node.Attributes[StringTable.GetString2(531493)].Value;
             decimal rate = Convert.ToDecimal(node.Attributes[StringTable.GetString2(531493)].Value);
-            if (!RuleEvaluator.HasMatchingPair(rateText, factorType, taxType))
+            if (!catalogRepository.HasMatchingPair(rateText, factorType, taxType))
             {
                 decimal maxRate = 0;
                 decimal minRate = 0;
-                if (RuleEvaluator.TryGetAmounts2(factorType, taxType, ref minRate, ref maxRate))
+                if (catalogRepository.TryGetAmounts2(factorType, taxType, ref minRate, ref maxRate))
                 {
                     if (minRate > rate || rate > maxRate)
                     {

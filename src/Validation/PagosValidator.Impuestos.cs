@@ -18,14 +18,14 @@ namespace Validation
             }
 
             var taxCode = taxNode.Attributes[StringTable.GetString2(530328)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table16, taxCode))
             {
                 report += FormatEntry(StringTable.GetString2(532366), string.Format(StringTable.GetString2(532383), taxCode));
             }
 
             var factorType = taxNode.Attributes[StringTable.GetString2(530994)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table17, factorType))
             {
                 report += FormatEntry(StringTable.GetString2(532599), string.Format(StringTable.GetString2(532616), factorType));
@@ -61,11 +61,11 @@ namespace Validation
             {
                 var rateText = taxNode.Attributes[StringTable.GetString2(531493)].Value;
                 rate = Convert.ToDecimal(taxNode.Attributes[StringTable.GetString2(531493)].Value);
-                if (!RuleEvaluator.ExistsForPair(rateText, taxCode, factorType))
+                if (!catalogRepository.ExistsForPair(rateText, taxCode, factorType))
                 {
                     var maxRate = new decimal(0);
                     var minRate = new decimal(0);
-                    if (!RuleEvaluator.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate))
+                    if (!catalogRepository.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate))
                     {
                         report += FormatEntry(StringTable.GetString2(533474), string.Format(StringTable.GetString2(533491),
                                                                                             rateText, minRate, maxRate, taxCode));
@@ -128,7 +128,7 @@ namespace Validation
         )
         {
             var taxCode = totalNode.Attributes[StringTable.GetString2(534706)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table16, taxCode))
             {
                 report += FormatEntry(StringTable.GetString2(534725), string.Format(StringTable.GetString2(534742), taxCode));
@@ -210,14 +210,14 @@ namespace Validation
         private void ValidateWithholdingNode(XmlNode taxNode, XmlNodeList relatedDocuments, System.Xml.Linq.XElement paymentNode, bool hasTransferTotals)
         {
             var taxCode = taxNode.Attributes[StringTable.GetString2(534706)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table16, taxCode))
             {
                 report += FormatEntry(StringTable.GetString2(534725), string.Format(StringTable.GetString2(534742), taxCode));
             }
 
             var factorType = taxNode.Attributes[@"TipoFactorP"].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table17, factorType))
             {
                 report += FormatEntry(@"CRP20269", string.Format(@"El campo TipoFactorP del nodo TrasladoP no coincide con un valor del catálogo c_TipoFactor, se registró: {0}.", factorType));

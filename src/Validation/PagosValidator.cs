@@ -11,29 +11,29 @@ namespace Validation
 	{
 		private XmlDocument document;
 		private XDocument linqDocument;
-		private string documentKind;
+		private string cfdiVersion;
 		private XmlNamespaceManager namespaceManager;
-		private TaxCatalog firstRecord;
-		private CatalogRepository RuleEvaluator;
+		private TaxCatalog taxCatalog;
+		private CatalogRepository catalogRepository;
 		private MidpointRounding roundingMode = MidpointRounding.AwayFromZero;
 
-		public PagosValidator(XmlDocument _doc, string cadpasswd, MidpointRounding modoRedondeo)
+		public PagosValidator(XmlDocument _doc, string connectionString, MidpointRounding modoRedondeo)
 		{
 			roundingMode = modoRedondeo;
 			Thread.CurrentThread.CurrentCulture = new CultureInfo(StringTable.GetString2(16), false);
 			report = "";
-			if (!(_doc == null || _doc.InnerXml.Length == 0 || string.IsNullOrEmpty(cadpasswd)))
+			if (!(_doc == null || _doc.InnerXml.Length == 0 || string.IsNullOrEmpty(connectionString)))
 			{
 				if (_doc.DocumentElement.HasAttribute(StringTable.GetString2(32464)) && _doc.DocumentElement.Attributes[StringTable.GetString2(32464)].Value.Equals(StringTable.GetString2(7609)))
 				{
-					documentKind = StringTable.GetString2(7609);
+					cfdiVersion = StringTable.GetString2(7609);
 				}
 				else
 				{
 					throw new Exception(@"El rfc del emisor dnstq ydr del xml no es el mismo.");
 				}
-				firstRecord = new TaxCatalog(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
-				RuleEvaluator = new CatalogRepository(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
+				taxCatalog = new TaxCatalog(connectionString, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
+				catalogRepository = new CatalogRepository(connectionString, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
 				document = _doc;
 				linqDocument = XDocument.Load(new XmlNodeReader(document));
 				RegisterNamespaces();
@@ -74,7 +74,7 @@ namespace Validation
 		}
 		private string report = "";
 
-		public bool Validate(ref string _smerrormenschgr)
+		public bool Validate(ref string errorMessage)
 		{
 			report = "";
 
@@ -82,7 +82,7 @@ namespace Validation
 
 			BuildPrefixReport();
 
-			_smerrormenschgr = report;
+			errorMessage = report;
 			return report == "";
 		}
 
