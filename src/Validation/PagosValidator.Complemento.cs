@@ -6,7 +6,7 @@ namespace Validation
 {
     internal sealed partial class PagosValidator
     {
-        private void BuildPrefixReport()
+        private void ValidateComplemento()
         {
             int count = this.document.DocumentElement.SelectNodes(StringTable.GetString2(320193), namespaceManager).Count;
             if (count != 1)
@@ -54,10 +54,10 @@ namespace Validation
                 this.report += this.FormatEntry(StringTable.GetString2(500521), string.Format(StringTable.GetString2(489162), other));
             }
             XmlNode xmlNode3 = this.document.DocumentElement.SelectSingleNode(StringTable.GetString2(320193), namespaceManager);
-            this.BuildSummary(xmlNode3);
+            this.ValidateTotales(xmlNode3);
             foreach (XmlNode xmlNode4 in this.document.DocumentElement.SelectNodes(StringTable.GetString2(501697), namespaceManager))
             {
-                this.ValidateItemPrice(xmlNode4, xmlNode3[StringTable.GetString2(501816)]);
+                this.ValidatePago(xmlNode4, xmlNode3[StringTable.GetString2(501816)]);
             }
         }
     }

@@ -7,7 +7,7 @@ namespace Validation
     internal sealed partial class PagosValidator
     {
         #region Methods
-        private void ValidateAttribute(XmlNode node, String code, XmlNode root, Int16 precision)
+        private void ValidateDoctoRelacionado(XmlNode node, String code, XmlNode root, Int16 precision)
         {
 
             Int16 decimals = 0;
@@ -111,11 +111,11 @@ namespace Validation
 
             if (node.HasChildNodes)
             {
-                ValidateChildren(node.FirstChild, root);
+                ValidateImpuestosDR(node.FirstChild, root);
             }
         }
 
-        private void ValidateChildren(XmlNode node, XmlNode root)
+        private void ValidateImpuestosDR(XmlNode node, XmlNode root)
         {
             if (!node.HasChildNodes)
             {
@@ -127,18 +127,18 @@ namespace Validation
             foreach (XmlNode child in nodes)
             {
                 //Validaciones de Conceptos con Impuestos
-                ValidateItem(child, root);
+                ValidateRetencionDR(child, root);
             }
 
             nodes = node.SelectNodes(StringTable.GetString2(530053), namespaceManager);
             foreach (XmlNode child in nodes)
             {
                 //Validaciones de Retenciones de Concepto
-                ValidateNumericAttributes(child, root);
+                ValidateTrasladoDR(child, root);
             }
         }
 
-        private void ValidateItem(XmlNode node, XmlNode root)
+        private void ValidateRetencionDR(XmlNode node, XmlNode root)
         {
             string baseText = node.Attributes[StringTable.GetString2(530130)].Value;
             decimal baseAmount = Convert.ToDecimal(node.Attributes[StringTable.GetString2(530130)].Value);

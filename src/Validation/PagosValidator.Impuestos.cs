@@ -5,7 +5,7 @@ namespace Validation
 {
     internal sealed partial class PagosValidator
     {
-        private void ValidateNumericAttributes(
+        private void ValidateTrasladoDR(
             System.Xml.XmlNode taxNode,
             System.Xml.XmlNode parentNode
         )
@@ -122,7 +122,7 @@ namespace Validation
             }
         }
 
-        private void ValidateSumOfChildren(
+        private void ValidateRetencionP(
             System.Xml.XmlNode totalNode,
             System.Xml.XmlNodeList children
         )
@@ -207,7 +207,7 @@ namespace Validation
             return Math.Ceiling(value * factor) / factor;
         }
 
-        private void ValidateWithholdingNode(XmlNode taxNode, XmlNodeList relatedDocuments, System.Xml.Linq.XElement paymentNode, bool hasTransferTotals)
+        private void ValidateTrasladoP(XmlNode taxNode, XmlNodeList relatedDocuments, System.Xml.Linq.XElement paymentNode, bool hasTransferTotals)
         {
             var taxCode = taxNode.Attributes[StringTable.GetString2(534706)].Value;
             if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.

@@ -2,7 +2,7 @@ namespace Validation
 {
     internal sealed partial class PagosValidator
     {
-        private void ValidateItemPrice(System.Xml.XmlNode paymentNode, System.Xml.XmlNode rootNode)
+        private void ValidatePago(System.Xml.XmlNode paymentNode, System.Xml.XmlNode rootNode)
         {
             string currency = paymentNode.Attributes[StringTable.GetString2(489492)].Value;
             decimal maxRate = new decimal(0);
@@ -224,7 +224,7 @@ namespace Validation
 
             foreach (System.Xml.XmlNode relatedDocument in relatedDocuments)
             {
-                ValidateAttribute(relatedDocument, currency, paymentNode, decimals);
+                ValidateDoctoRelacionado(relatedDocument, currency, paymentNode, decimals);
             }
 
             if (paymentNode.SelectNodes(StringTable.GetString2(526098), namespaceManager).Count == 1)
@@ -262,7 +262,7 @@ namespace Validation
 
                             foreach (System.Xml.XmlNode taxNode in taxNodes)
                             {
-                                ValidateSumOfChildren(taxNode, relatedDocuments);
+                                ValidateRetencionP(taxNode, relatedDocuments);
                             }
                         }
                     }
@@ -289,7 +289,7 @@ namespace Validation
 
                             foreach (System.Xml.XmlNode taxNode in taxNodes)
                             {
-                                ValidateWithholdingNode(taxNode, relatedDocuments, XElementConverter.ToXElement(paymentNode), hasTransferTotals);
+                                ValidateTrasladoP(taxNode, relatedDocuments, XElementConverter.ToXElement(paymentNode), hasTransferTotals);
                             }
                         }
                     }

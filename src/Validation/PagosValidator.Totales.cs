@@ -7,7 +7,7 @@ namespace Validation
 {
     internal sealed partial class PagosValidator
     {
-        private void BuildSummary(XmlNode node)
+        private void ValidateTotales(XmlNode node)
         {
             XmlNode totals = node[StringTable.GetString2(501816)];
 

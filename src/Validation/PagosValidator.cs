@@ -80,7 +80,7 @@ namespace Validation
 
 			RunChecks();
 
-			BuildPrefixReport();
+			ValidateComplemento();
 
 			errorMessage = report;
 			return report == "";
@@ -89,12 +89,12 @@ namespace Validation
 		private void RunChecks()
 		{
 			CheckRootAttributes();
-			CheckOptionalNode();
-			CheckNamedNodes();
-			CheckNodeAttribute();
-			CheckAttributeValue();
-			CheckChildNodes();
-			CheckFinalNode();
+			CheckInformacionGlobal();
+			CheckCfdiRelacionados();
+			CheckEmisor();
+			CheckReceptor();
+			CheckConcepto();
+			CheckImpuestos();
 		}
 
 		private void CheckRootAttributes()
@@ -143,7 +143,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckOptionalNode()
+		private void CheckInformacionGlobal()
 		{
 			System.Xml.XmlNode nodo = document.DocumentElement.SelectSingleNode(StringTable.GetString2(326466), namespaceManager);
 			if (nodo != null)
@@ -152,7 +152,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckNamedNodes()
+		private void CheckCfdiRelacionados()
 		{
 			XmlNodeList nodos = document.DocumentElement.SelectNodes(StringTable.GetString2(166184), namespaceManager);
 			if (nodos != null && nodos.Count > 0)
@@ -167,7 +167,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckNodeAttribute()
+		private void CheckEmisor()
 		{
 			XmlNode nodo = document.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), namespaceManager);
 			if (nodo.Attributes[StringTable.GetString2(113183)] != null)
@@ -176,7 +176,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckAttributeValue()
+		private void CheckReceptor()
 		{
 			XmlNode nodo = document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), namespaceManager);
 			if (!nodo.Attributes[StringTable.GetString2(112436)].Value.Equals(StringTable.GetString2(331033)))
@@ -185,7 +185,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckChildNodes()
+		private void CheckConcepto()
 		{
 			XmlNodeList conceptos = document.DocumentElement.SelectNodes(StringTable.GetString2(280798), namespaceManager);
 			if (conceptos == null || conceptos.Count == 0 || conceptos.Count > 1)
@@ -246,7 +246,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckFinalNode()
+		private void CheckImpuestos()
 		{
 			XmlNode nodo = document.DocumentElement.SelectSingleNode(StringTable.GetString2(283490), namespaceManager);
 			if (nodo != null)
