@@ -7,12 +7,12 @@ namespace Validation
     internal sealed partial class PagosValidator
     {
         #region Methods
-        private void ValidateDoctoRelacionado(XmlNode node, String code, XmlNode root, Int16 precision)
+        private void ValidateDoctoRelacionado(XmlNode node, String paymentCurrency, XmlNode paymentNode, Int16 precision)
         {
 
             Int16 decimals = 0;
             decimal difference = Convert.ToDecimal(node.Attributes[StringTable.GetString2(494112)].Value) - Convert.ToDecimal(node.Attributes[StringTable.GetString2(489659)].Value);
-            string exportValue = node.Attributes[StringTable.GetString2(527948)].Value;
+            string taxObject = node.Attributes[StringTable.GetString2(527948)].Value;
             decimals = catalogRepository.GetSequenceNumber(node.Attributes[StringTable.GetString2(489617)].Value);
             //Validaciones de Concepto Iva
             if (node.Attributes[StringTable.GetString2(489617)].Value.Equals(StringTable.GetString2(165449)))
@@ -20,7 +20,7 @@ namespace Validation
                 report += FormatEntry(StringTable.GetString2(527971), String.Format(StringTable.GetString2(494148), node.Attributes[StringTable.GetString2(489617)].Value));
 
             }
-            if (node.Attributes[StringTable.GetString2(489617)].Value.Equals(code))
+            if (node.Attributes[StringTable.GetString2(489617)].Value.Equals(paymentCurrency))
             {
                 if (node.Attributes[StringTable.GetString2(525138)] == null || node.Attributes[StringTable.GetString2(525138)].Value != StringTable.GetString2(198191))
                 {
@@ -29,7 +29,7 @@ namespace Validation
             }
             else if (node.Attributes[StringTable.GetString2(525138)] == null)
             {
-                report += FormatEntry(StringTable.GetString2(528118), String.Format(StringTable.GetString2(528135), node.Attributes[StringTable.GetString2(489617)].Value, code));
+                report += FormatEntry(StringTable.GetString2(528118), String.Format(StringTable.GetString2(528135), node.Attributes[StringTable.GetString2(489617)].Value, paymentCurrency));
             }
 
             if (Convert.ToDecimal(node.Attributes[StringTable.GetString2(494112)].Value) <= 0)
@@ -56,7 +56,7 @@ namespace Validation
 
             }
 
-            if (!node.Attributes[StringTable.GetString2(489617)].Value.Equals(code) && node.Attributes[StringTable.GetString2(489659)] != null && node.Attributes[StringTable.GetString2(525138)] != null)
+            if (!node.Attributes[StringTable.GetString2(489617)].Value.Equals(paymentCurrency) && node.Attributes[StringTable.GetString2(489659)] != null && node.Attributes[StringTable.GetString2(525138)] != null)
             {
                 decimal numerator = Convert.ToDecimal(node.Attributes[StringTable.GetString2(489659)].Value);
                 decimal denominator = Convert.ToDecimal(node.Attributes[StringTable.GetString2(525138)].Value);
@@ -89,33 +89,33 @@ namespace Validation
             }
 
             //validación del atributo Exportacion 3.3
-            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table15, exportValue))
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table15, taxObject))
             {
-                report += FormatEntry(StringTable.GetString2(529164), string.Format(StringTable.GetString2(529181), exportValue));
+                report += FormatEntry(StringTable.GetString2(529164), string.Format(StringTable.GetString2(529181), taxObject));
             }
 
-            if (exportValue == StringTable.GetString2(62341))
+            if (taxObject == StringTable.GetString2(62341))
             {
                 if (!node.HasChildNodes)
                 {
-                    report += FormatEntry(StringTable.GetString2(529325), string.Format(StringTable.GetString2(529342), exportValue));
+                    report += FormatEntry(StringTable.GetString2(529325), string.Format(StringTable.GetString2(529342), taxObject));
                 }
             }
-            else if (exportValue == StringTable.GetString2(62336) || exportValue == StringTable.GetString2(62346) || exportValue == StringTable.GetString2(100664))
+            else if (taxObject == StringTable.GetString2(62336) || taxObject == StringTable.GetString2(62346) || taxObject == StringTable.GetString2(100664))
             {
                 if (node.HasChildNodes)
                 {
-                    report += FormatEntry(StringTable.GetString2(529512), string.Format(StringTable.GetString2(529529), exportValue));
+                    report += FormatEntry(StringTable.GetString2(529512), string.Format(StringTable.GetString2(529529), taxObject));
                 }
             }
 
             if (node.HasChildNodes)
             {
-                ValidateImpuestosDR(node.FirstChild, root);
+                ValidateImpuestosDR(node.FirstChild, paymentNode);
             }
         }
 
-        private void ValidateImpuestosDR(XmlNode node, XmlNode root)
+        private void ValidateImpuestosDR(XmlNode node, XmlNode paymentNode)
         {
             if (!node.HasChildNodes)
             {
@@ -127,18 +127,18 @@ namespace Validation
             foreach (XmlNode child in nodes)
             {
                 //Validaciones de Conceptos con Impuestos
-                ValidateRetencionDR(child, root);
+                ValidateRetencionDR(child, paymentNode);
             }
 
             nodes = node.SelectNodes(StringTable.GetString2(530053), namespaceManager);
             foreach (XmlNode child in nodes)
             {
                 //Validaciones de Retenciones de Concepto
-                ValidateTrasladoDR(child, root);
+                ValidateTrasladoDR(child, paymentNode);
             }
         }
 
-        private void ValidateRetencionDR(XmlNode node, XmlNode root)
+        private void ValidateRetencionDR(XmlNode node, XmlNode paymentNode)
         {
             string baseText = node.Attributes[StringTable.GetString2(530130)].Value;
             decimal baseAmount = Convert.ToDecimal(node.Attributes[StringTable.GetString2(530130)].Value);
@@ -148,56 +148,56 @@ namespace Validation
 
             }
 
-            string factorType = node.Attributes[StringTable.GetString2(530328)].Value;
+            string taxCode = node.Attributes[StringTable.GetString2(530328)].Value;
 
             //validacion tipo factor
-            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table16, factorType))
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table16, taxCode))
             {
-                report += FormatEntry(StringTable.GetString2(530349), String.Format(StringTable.GetString2(530366), factorType));
+                report += FormatEntry(StringTable.GetString2(530349), String.Format(StringTable.GetString2(530366), taxCode));
 
             }
             else
             {
                 object result = null;
-                XElement rootElement = XElementConverter.ToXElement(root);
-                result = System.Xml.XPath.Extensions.XPathEvaluate(rootElement, string.Format(StringTable.GetString2(530584), factorType), namespaceManager);
+                XElement paymentElement = XElementConverter.ToXElement(paymentNode);
+                result = System.Xml.XPath.Extensions.XPathEvaluate(paymentElement, string.Format(StringTable.GetString2(530584), taxCode), namespaceManager);
                 if (result == null || Convert.ToInt16(result) == 0)
                 {
-                    report += FormatEntry(StringTable.GetString2(500521), string.Format(StringTable.GetString2(530756), factorType));
+                    report += FormatEntry(StringTable.GetString2(500521), string.Format(StringTable.GetString2(530756), taxCode));
 
                 }
             }
 
             //validacion del tipo impuesto
-            string taxType = node.Attributes[StringTable.GetString2(530994)].Value;
-            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table17, taxType))
+            string factorType = node.Attributes[StringTable.GetString2(530994)].Value;
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table17, factorType))
             {
-                report += FormatEntry(StringTable.GetString2(531019), String.Format(StringTable.GetString2(531036), taxType));
+                report += FormatEntry(StringTable.GetString2(531019), String.Format(StringTable.GetString2(531036), factorType));
 
             }
-            if (taxType == StringTable.GetString2(112832))
+            if (factorType == StringTable.GetString2(112832))
             {
-                report += FormatEntry(StringTable.GetString2(531262), String.Format(StringTable.GetString2(531279), taxType));
+                report += FormatEntry(StringTable.GetString2(531262), String.Format(StringTable.GetString2(531279), factorType));
             }
 
             //validacion tasa o cuota
             string rateText = node.Attributes[StringTable.GetString2(531493)].Value;
             decimal rate = Convert.ToDecimal(node.Attributes[StringTable.GetString2(531493)].Value);
-            if (!catalogRepository.HasMatchingPair(rateText, factorType, taxType))
+            if (!catalogRepository.HasMatchingPair(rateText, taxCode, factorType))
             {
                 decimal maxRate = 0;
                 decimal minRate = 0;
-                if (catalogRepository.TryGetAmounts2(factorType, taxType, ref minRate, ref maxRate))
+                if (catalogRepository.TryGetAmounts2(taxCode, factorType, ref minRate, ref maxRate))
                 {
                     if (minRate > rate || rate > maxRate)
                     {
-                        report += FormatEntry(StringTable.GetString2(531518), String.Format(StringTable.GetString2(531535), rateText, minRate, maxRate, factorType));
+                        report += FormatEntry(StringTable.GetString2(531518), String.Format(StringTable.GetString2(531535), rateText, minRate, maxRate, taxCode));
 
                     }
                 }
                 else
                 {
-                    report += FormatEntry(StringTable.GetString2(531518), String.Format(StringTable.GetString2(531535), rateText, minRate, maxRate, factorType));
+                    report += FormatEntry(StringTable.GetString2(531518), String.Format(StringTable.GetString2(531535), rateText, minRate, maxRate, taxCode));
 
                 }
             }
@@ -213,7 +213,7 @@ namespace Validation
             decimal upperBound = CeilingDecimal(((baseAmount + (baseStep / 2) - epsilon) * rate), amountDecimals);
             if (lowerBound > amount || amount > upperBound)
             {
-                report += FormatEntry(StringTable.GetString2(531880), String.Format(StringTable.GetString2(531897), amount, lowerBound, upperBound, factorType));
+                report += FormatEntry(StringTable.GetString2(531880), String.Format(StringTable.GetString2(531897), amount, lowerBound, upperBound, taxCode));
 
             }
         }

@@ -7,7 +7,7 @@ namespace Validation
     {
         private void ValidateTrasladoDR(
             System.Xml.XmlNode taxNode,
-            System.Xml.XmlNode parentNode
+            System.Xml.XmlNode paymentNode
         )
         {
             var amountText = taxNode.Attributes[StringTable.GetString2(530130)].Value;
@@ -99,7 +99,7 @@ namespace Validation
             }
 
             object result = null;
-            var element = XElementConverter.ToXElement(parentNode);
+            var element = XElementConverter.ToXElement(paymentNode);
             var path = string.Format(StringTable.GetString2(534116), taxCode, factorType);
             if (factorType != StringTable.GetString2(112832))
             {

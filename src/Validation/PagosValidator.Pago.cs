@@ -2,7 +2,7 @@ namespace Validation
 {
     internal sealed partial class PagosValidator
     {
-        private void ValidatePago(System.Xml.XmlNode paymentNode, System.Xml.XmlNode rootNode)
+        private void ValidatePago(System.Xml.XmlNode paymentNode, System.Xml.XmlNode totalsNode)
         {
             string currency = paymentNode.Attributes[StringTable.GetString2(489492)].Value;
             decimal maxRate = new decimal(0);
@@ -255,7 +255,7 @@ namespace Validation
                                 report += FormatEntry(StringTable.GetString2(526768), string.Format(StringTable.GetString2(290354), (object)secondCount, (object)thirdCount, (object)firstCount));
                             }
 
-                            if (rootNode.Attributes[StringTable.GetString2(507129)] == null && rootNode.Attributes[StringTable.GetString2(508689)] == null && rootNode.Attributes[StringTable.GetString2(510249)] == null)
+                            if (totalsNode.Attributes[StringTable.GetString2(507129)] == null && totalsNode.Attributes[StringTable.GetString2(508689)] == null && totalsNode.Attributes[StringTable.GetString2(510249)] == null)
                             {
                                 report += FormatEntry(StringTable.GetString2(526785), string.Format(StringTable.GetString2(526802), (object)""));
                             }
@@ -276,13 +276,13 @@ namespace Validation
                             evaluation = System.Xml.XPath.Extensions.XPathEvaluate(element, StringTable.GetString2(527117), (System.Xml.IXmlNamespaceResolver)namespaceManager);
                             secondCount = ((evaluation == null) ? 0 : System.Convert.ToInt16(evaluation));
 
-                            if (secondCount > 0 && rootNode.Attributes[StringTable.GetString2(511821)] == null && rootNode.Attributes[StringTable.GetString2(515523)] == null && rootNode.Attributes[StringTable.GetString2(519211)] == null && rootNode.Attributes[StringTable.GetString2(522899)] == null)
+                            if (secondCount > 0 && totalsNode.Attributes[StringTable.GetString2(511821)] == null && totalsNode.Attributes[StringTable.GetString2(515523)] == null && totalsNode.Attributes[StringTable.GetString2(519211)] == null && totalsNode.Attributes[StringTable.GetString2(522899)] == null)
                             {
                                 report += FormatEntry(StringTable.GetString2(527283), string.Format(StringTable.GetString2(527300), (object)""));
                             }
 
                             bool hasTransferTotals = false;
-                            if (rootNode.Attributes[StringTable.GetString2(513655)] != null || rootNode.Attributes[StringTable.GetString2(517349)] != null || rootNode.Attributes[StringTable.GetString2(521037)] != null)
+                            if (totalsNode.Attributes[StringTable.GetString2(513655)] != null || totalsNode.Attributes[StringTable.GetString2(517349)] != null || totalsNode.Attributes[StringTable.GetString2(521037)] != null)
                             {
                                 hasTransferTotals = true;
                             }
