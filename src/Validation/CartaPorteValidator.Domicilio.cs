@@ -10,7 +10,7 @@ namespace Validation
             if (string.IsNullOrEmpty(code))
                 return;
 
-            if (node == StringTable.GetString2(175765) && !caseSensitiveComparer.ExistsWithValue(code, value))
+            if (node == StringTable.GetString2(175765) && !taxCatalog.ExistsWithValue(code, value))
                 errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231042), code, value));
         }
 
@@ -22,11 +22,11 @@ namespace Validation
             switch (format)
             {
                 case ValidationMode.Warn:
-                    if (!string.IsNullOrEmpty(code) && !caseSensitiveComparer.ExistsByCode(code, value))
+                    if (!string.IsNullOrEmpty(code) && !taxCatalog.ExistsByCode(code, value))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231360), code, value));
                     break;
                 case ValidationMode.Fail:
-                    if (!string.IsNullOrEmpty(code) && !caseInsensitiveComparer.ExistsByCode(code, value))
+                    if (!string.IsNullOrEmpty(code) && !catalogRepository.ExistsByCode(code, value))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231360), code, value));
                     break;
             }
@@ -43,11 +43,11 @@ namespace Validation
             switch (format)
             {
                 case ValidationMode.Warn:
-                    if (!caseSensitiveComparer.HasNonZeroCode(code, value))
+                    if (!taxCatalog.HasNonZeroCode(code, value))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231609), code, value));
                     break;
                 case ValidationMode.Fail:
-                    if (!caseInsensitiveComparer.HasNonZeroCode(code, value))
+                    if (!catalogRepository.HasNonZeroCode(code, value))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231609), code, value));
                     break;
             }
@@ -60,11 +60,11 @@ namespace Validation
                 switch (format)
                 {
                     case ValidationMode.Warn:
-                        if (!caseSensitiveComparer.ContainsCode(value, node))
+                        if (!taxCatalog.ContainsCode(value, node))
                             errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(276795), node, value));
                         break;
                     case ValidationMode.Fail:
-                        if (!caseInsensitiveComparer.ContainsCode(value, node))
+                        if (!catalogRepository.ContainsCode(value, node))
                             errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(276795), node, value));
                         break;
                 }
@@ -87,12 +87,12 @@ namespace Validation
             switch (format)
             {
                 case ValidationMode.Warn:
-                    if (!caseSensitiveComparer.ExistsWithFilters(value, filter1, filter2, filter3))
+                    if (!taxCatalog.ExistsWithFilters(value, filter1, filter2, filter3))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(232028),
                             value, filter1, filter2 ?? StringTable.GetString2(163245), filter3 ?? StringTable.GetString2(163245)));
                     break;
                 case ValidationMode.Fail:
-                    if (!caseInsensitiveComparer.ExistsWithFilters(value, filter1, filter2, filter3))
+                    if (!catalogRepository.ExistsWithFilters(value, filter1, filter2, filter3))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(232028),
                             value, filter1, filter2 ?? StringTable.GetString2(163245), filter3 ?? StringTable.GetString2(163245)));
                     break;
@@ -102,13 +102,13 @@ namespace Validation
         private void ReadRootFlags()
         {
             XmlNode node = document.DocumentElement.SelectSingleNode(StringTable.GetString2(232389), namespaces);
-            documentName = document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value;
+            tipoDeComprobante = document.DocumentElement.Attributes[StringTable.GetString2(15664)].Value;
             if (node != null)
             {
-                hasSectionNode = node.SelectSingleNode(StringTable.GetString2(276894), namespaces) != null;
-                hasHeader = node.SelectSingleNode(StringTable.GetString2(277001), namespaces) != null;
-                hasFooter = node.SelectSingleNode(StringTable.GetString2(277122), namespaces) != null;
-                hasFilterNode = node.SelectSingleNode(StringTable.GetString2(277237), namespaces) != null;
+                hasAutotransporte = node.SelectSingleNode(StringTable.GetString2(276894), namespaces) != null;
+                hasFerroviario = node.SelectSingleNode(StringTable.GetString2(277001), namespaces) != null;
+                hasMaritimo = node.SelectSingleNode(StringTable.GetString2(277122), namespaces) != null;
+                hasAereo = node.SelectSingleNode(StringTable.GetString2(277237), namespaces) != null;
             }
         }
 
@@ -124,7 +124,7 @@ namespace Validation
             string value = document.DocumentElement.Attributes[StringTable.GetString2(96920)].Value;
             decimal amount = Convert.ToDecimal(document.DocumentElement.Attributes[StringTable.GetString2(106884)].Value);
 
-            if (documentName == StringTable.GetString2(22118))
+            if (tipoDeComprobante == StringTable.GetString2(22118))
             {
                 if (Convert.ToDecimal(document.DocumentElement.Attributes[StringTable.GetString2(111825)].Value) != 0m)
                     errors += FormatMessage(StringTable.GetString2(165170), string.Format(StringTable.GetString2(277346), document.DocumentElement.Attributes[StringTable.GetString2(111825)].Value));
@@ -135,14 +135,14 @@ namespace Validation
                 if (amount != 0m)
                     errors += FormatMessage(StringTable.GetString2(165609), string.Format(StringTable.GetString2(278052), amount));
             }
-            else if (documentName == StringTable.GetString2(165167))
+            else if (tipoDeComprobante == StringTable.GetString2(165167))
             {
                 if (value == StringTable.GetString2(165449))
                     errors += FormatMessage(StringTable.GetString2(165882), string.Format(StringTable.GetString2(278368), value));
             }
             else
             {
-                errors += FormatMessage(StringTable.GetString2(165170), string.Format(StringTable.GetString2(278656), documentName));
+                errors += FormatMessage(StringTable.GetString2(165170), string.Format(StringTable.GetString2(278656), tipoDeComprobante));
             }
         }
 
@@ -152,7 +152,7 @@ namespace Validation
             string reference = document.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), namespaces).Attributes[StringTable.GetString2(106837)].Value;
             string expected;
 
-            if (documentName == StringTable.GetString2(22118))
+            if (tipoDeComprobante == StringTable.GetString2(22118))
             {
                 if (node.Attributes[StringTable.GetString2(106837)].Value != reference)
                     errors += FormatMessage(StringTable.GetString2(167373), string.Format(StringTable.GetString2(278984), node.Attributes[StringTable.GetString2(106837)].Value, reference));
@@ -169,11 +169,11 @@ namespace Validation
                 }
 
                 if (node.Attributes[StringTable.GetString2(112436)].Value != expected)
-                    errors += FormatMessage(StringTable.GetString2(168136), string.Format(StringTable.GetString2(279389), documentName, node.Attributes[StringTable.GetString2(112436)].Value));
+                    errors += FormatMessage(StringTable.GetString2(168136), string.Format(StringTable.GetString2(279389), tipoDeComprobante, node.Attributes[StringTable.GetString2(112436)].Value));
             }
-            else if (documentName != StringTable.GetString2(165167))
+            else if (tipoDeComprobante != StringTable.GetString2(165167))
             {
-                errors += FormatMessage(StringTable.GetString2(235960), string.Format(StringTable.GetString2(279909), documentName));
+                errors += FormatMessage(StringTable.GetString2(235960), string.Format(StringTable.GetString2(279909), tipoDeComprobante));
             }
         }
     }

@@ -13,10 +13,10 @@ namespace Validation
 
         private void ProcessNode(XmlNode node)
         {
-            string metadataURI = node.Attributes[StringTable.GetString2(73245)].Value;
-            string uri = node.Attributes[StringTable.GetString2(111629)].Value;
-            string str3 = (node.Attributes[StringTable.GetString2(111593)] != null) ? node.Attributes[StringTable.GetString2(111593)].Value : null;
-            this.AppendValueError(metadataURI, uri, str3, StringTable.GetString2(188511), StringTable.GetString2(249217));
+            string pais = node.Attributes[StringTable.GetString2(73245)].Value;
+            string codigoPostal = node.Attributes[StringTable.GetString2(111629)].Value;
+            string colonia = (node.Attributes[StringTable.GetString2(111593)] != null) ? node.Attributes[StringTable.GetString2(111593)].Value : null;
+            this.AppendValueError(pais, codigoPostal, colonia, StringTable.GetString2(188511), StringTable.GetString2(249217));
             string str4 = node.Attributes[StringTable.GetString2(73245)].Value;
             string str5 = node.Attributes[StringTable.GetString2(73690)].Value;
             string str6 = (node.Attributes[StringTable.GetString2(96901)] != null) ? node.Attributes[StringTable.GetString2(96901)].Value : null;
@@ -36,19 +36,19 @@ namespace Validation
 
         private void ValidateTotals()
         {
-            XmlNode documentElement = this.document.DocumentElement.SelectSingleNode(StringTable.GetString2(232389), this.namespaces);
+            XmlNode cartaPorte = this.document.DocumentElement.SelectSingleNode(StringTable.GetString2(232389), this.namespaces);
             XmlNode node2 = this.document.DocumentElement.SelectSingleNode(StringTable.GetString2(251478), this.namespaces);
 
             decimal num = Convert.ToDecimal(node2.Attributes[StringTable.GetString2(190073)].Value);
             decimal? content = (node2.Attributes[StringTable.GetString2(190102)] != null) ? new decimal?(Convert.ToDecimal(node2.Attributes[StringTable.GetString2(190102)].Value)) : ((decimal?) null);
 
             if ((node2[StringTable.GetString2(251644)] == null) ||
-                !((this.hasSectionNode || this.hasFooter) ||
-                (this.hasFilterNode || this.hasHeader)))
+                !((this.hasAutotransporte || this.hasMaritimo) ||
+                (this.hasAereo || this.hasFerroviario)))
             {
                 this.errors = this.errors + this.FormatMessage(StringTable.GetString2(251689), string.Format(StringTable.GetString2(251700), ""));
             }
-            if ((this.hasFilterNode || this.hasHeader) || this.hasSectionNode)
+            if ((this.hasAereo || this.hasFerroviario) || this.hasAutotransporte)
             {
                 XNamespace pN;
                 switch (this.format)
@@ -76,7 +76,7 @@ namespace Validation
                     this.errors = this.errors + this.FormatMessage(StringTable.GetString2(252236), string.Format(StringTable.GetString2(252247), num, sum));
                 }
             }
-            if (this.hasFooter)
+            if (this.hasMaritimo)
             {
                 object result = XPathExtensions(node2, StringTable.GetString2(252569));
                 decimal footerSum = (result != null) ? Convert.ToDecimal(result) : 0m;
@@ -85,7 +85,7 @@ namespace Validation
                     this.errors = this.errors + this.FormatMessage(StringTable.GetString2(180819), string.Format(StringTable.GetString2(252711), num, footerSum));
                 }
             }
-            if (this.hasFooter)
+            if (this.hasMaritimo)
             {
                 object result = XPathExtensions(node2, StringTable.GetString2(253121));
                 decimal footerContent = (result != null) ? Convert.ToDecimal(result) : 0m;
@@ -94,7 +94,7 @@ namespace Validation
                     this.errors = this.errors + this.FormatMessage(StringTable.GetString2(253261), string.Format(StringTable.GetString2(253272), content.HasValue ? content.Value.ToString() : StringTable.GetString2(191676), footerContent));
                 }
             }
-            if (this.hasHeader)
+            if (this.hasFerroviario)
             {
                 object result = XPathExtensions(node2, StringTable.GetString2(253676));
                 decimal headerContent = (result != null) ? Convert.ToDecimal(result) : 0m;
@@ -113,20 +113,20 @@ namespace Validation
             {
                 this.ProcessChildNode(node3);
             }
-            if (this.hasSectionNode)
+            if (this.hasAutotransporte)
             {
-                this.CheckSectionNode(node2[StringTable.GetString2(254569)], documentElement);
+                this.CheckSectionNode(node2[StringTable.GetString2(254569)], cartaPorte);
             }
-            if (this.hasFilterNode)
+            if (this.hasAereo)
             {
                 this.AppendAttributeRange(node2[StringTable.GetString2(254624)]);
             }
-            if (this.hasHeader)
+            if (this.hasFerroviario)
             {
-                string transformAlgorithm = this.caseSensitiveComparer.Resolve(node2[StringTable.GetString2(254681)].Attributes[StringTable.GetString2(254750)].Value);
+                string contenedor = this.taxCatalog.Resolve(node2[StringTable.GetString2(254681)].Attributes[StringTable.GetString2(254750)].Value);
                 foreach (XmlNode node4 in node2[StringTable.GetString2(254681)].SelectNodes(StringTable.GetString2(254779), this.namespaces))
                 {
-                    this.AppendValueElement(node4, transformAlgorithm);
+                    this.ValidateCarro(node4, contenedor);
                 }
             }
         }
@@ -144,11 +144,11 @@ namespace Validation
             switch (this.format)
             {
                 case ValidationMode.Warn:
-                    existe = this.caseSensitiveComparer.RecordExists(TaxCatalog.CatalogField33.ClaveUnidad, claveUnidad);
+                    existe = this.taxCatalog.RecordExists(TaxCatalog.CatalogField33.ClaveUnidad, claveUnidad);
                     break;
 
                 case ValidationMode.Fail:
-                    existe = this.caseInsensitiveComparer.RecordExists(CatalogRepository.CatalogTable.Table14, claveUnidad);
+                    existe = this.catalogRepository.RecordExists(CatalogRepository.CatalogTable.Table14, claveUnidad);
                     break;
 
                 default:
@@ -179,7 +179,7 @@ namespace Validation
                     this.errors = this.errors + this.FormatMessage("CP139", string.Format("El valor del atributo Mercancia.Cantidad ({0}) no es igual a la suma de los valores del atributo Cantidad de sus nodos CantidadTransporta ({1}).", node.Attributes["Cantidad"].Value, cantidadTransporta));
                 }
             }
-            if (this.hasFooter && (node.SelectSingleNode("./cartaporte20:DetalleMercancia", this.namespaces) == null))
+            if (this.hasMaritimo && (node.SelectSingleNode("./cartaporte20:DetalleMercancia", this.namespaces) == null))
             {
                 this.errors = this.errors + this.FormatMessage("CP140", string.Format("El nodo Mercancia.DetalleMercancia debe existir en la mercancía {0}, pues existe el nodo TransporteMaritimo.", node.Attributes["BienesTransp"].Value));
             }
@@ -189,13 +189,13 @@ namespace Validation
             }
         }
 
-        private void CheckSectionNode(XmlNode section, XmlNode documentElement)
+        private void CheckSectionNode(XmlNode section, XmlNode cartaPorte)
         {
-            if (documentElement.Attributes["TotalDistRec"] == null)
+            if (cartaPorte.Attributes["TotalDistRec"] == null)
             {
                 this.errors = this.errors + this.FormatMessage("CP134", "El atributo CartaPorte.TotalDistRec debe registrarse, ya que existe el nodo Autotransporte.");
             }
-            foreach (XmlNode ubicacion in documentElement.SelectNodes("./cartaporte20:Ubicaciones/cartaporte20:Ubicacion", this.namespaces))
+            foreach (XmlNode ubicacion in cartaPorte.SelectNodes("./cartaporte20:Ubicaciones/cartaporte20:Ubicacion", this.namespaces))
             {
                 if ((ubicacion.Attributes[StringTable.GetString2(247205)].Value == StringTable.GetString2(247232)) && (ubicacion.Attributes[StringTable.GetString2(176461)] == null))
                 {

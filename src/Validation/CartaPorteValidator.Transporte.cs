@@ -35,7 +35,7 @@ namespace Validation
             {
                 codeInvalid = code == null
                     || code.Value == StringTable.GetString2(175765)
-                    || !caseSensitiveComparer.Contains(TaxCatalog.CatalogField33.Code, code.Value);
+                    || !taxCatalog.Contains(TaxCatalog.CatalogField33.Code, code.Value);
             }
             else
             {
@@ -48,7 +48,7 @@ namespace Validation
             }
         }
 
-        private void AppendValueElement(XmlNode node, string value)
+        private void ValidateCarro(XmlNode node, string value)
         {
             string elementName = StringTable.GetString2(268248);
             string amountName = StringTable.GetString2(208035);
@@ -90,12 +90,12 @@ namespace Validation
             }
         }
 
-        private void RenderDocument()
+        private void ValidateFiguraTransporte()
         {
             string childName = StringTable.GetString2(270170);
             XmlNode section = document.DocumentElement.SelectSingleNode(StringTable.GetString2(232389), namespaces);
 
-            if (hasSectionNode && section?[childName] == null)
+            if (hasAutotransporte && section?[childName] == null)
             {
                 errors += FormatMessage(StringTable.GetString2(193550), string.Format(StringTable.GetString2(270229), ""));
             }
@@ -107,7 +107,7 @@ namespace Validation
 
             XmlNode child = section[childName];
 
-            if (hasSectionNode)
+            if (hasAutotransporte)
             {
                 object result = XElementConverter.ToXElement(section).XPathEvaluate(StringTable.GetString2(270383), namespaces);
                 short count = result != null ? Convert.ToInt16(result) : (short)0;
@@ -150,7 +150,7 @@ namespace Validation
             {
                 residenciaInvalida = residencia == null
                     || residencia.Value == StringTable.GetString2(175765)
-                    || !caseSensitiveComparer.Contains(TaxCatalog.CatalogField33.Code, residencia.Value);
+                    || !taxCatalog.Contains(TaxCatalog.CatalogField33.Code, residencia.Value);
             }
             else
             {

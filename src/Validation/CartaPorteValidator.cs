@@ -4,21 +4,21 @@ namespace Validation {
 		private System.Xml.XmlDocument document;
 		private System.Xml.Linq.XDocument parsedDocument;
 		private System.Xml.XmlNamespaceManager namespaces;
-		private TaxCatalog caseSensitiveComparer;
-		private CatalogRepository caseInsensitiveComparer;
-		private string documentName;
-		private bool hasSectionNode;
-		private bool hasHeader;
-		private bool hasFooter;
-		private bool hasFilterNode;
-		private bool foundMatch;
+		private TaxCatalog taxCatalog;
+		private CatalogRepository catalogRepository;
+		private string tipoDeComprobante;
+		private bool hasAutotransporte;
+		private bool hasFerroviario;
+		private bool hasMaritimo;
+		private bool hasAereo;
+		private bool hasIntermodalClave;
 		private static System.Func<System.Xml.Linq.XElement,bool> isTotalRow;
 		private static System.Func<System.Xml.Linq.XElement,decimal> amountSelector;
 		private static System.Func<System.Xml.Linq.XElement,decimal> amountSelector2;
 		private string errors = "";
 		private System.MidpointRounding rounding = System.MidpointRounding.AwayFromZero;
 		public CartaPorteValidator( System.Xml.XmlDocument xmlDocument, string connectionString, System.MidpointRounding midpointRounding ) {
-			documentName = "";
+			tipoDeComprobante = "";
 			this.rounding = midpointRounding;
 			System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo( StringTable.GetString2( 16 ), false );
 			this.errors = "";
@@ -38,8 +38,8 @@ namespace Validation {
 				this.format = CartaPorteValidator.ValidationMode.Ignore;
 				throw new System.Exception( StringTable.GetString2( 232275 ) );
 			}
-			this.caseSensitiveComparer = new TaxCatalog( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
-			this.caseInsensitiveComparer = new CatalogRepository( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
+			this.taxCatalog = new TaxCatalog( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
+			this.catalogRepository = new CatalogRepository( connectionString, System.Convert.ToDateTime( xmlDocument.DocumentElement.Attributes[ StringTable.GetString2( 1619 ) ].Value ) );
 			this.document = xmlDocument;
 			this.parsedDocument = System.Xml.Linq.XDocument.Load( new System.Xml.XmlNodeReader(
 				this.document ) );
@@ -85,7 +85,7 @@ namespace Validation {
 			this.RunFirstCheck();
 			this.RunSecondCheck();
 			this.ValidateTotals();
-			this.RenderDocument();
+			this.ValidateFiguraTransporte();
 		}
 		private void RunFirstCheck() {
 			System.Xml.XmlNode cartaPorte = this.document.DocumentElement.SelectSingleNode( StringTable.GetString2( 232389 ), this.namespaces );
