@@ -39,9 +39,9 @@ namespace Validation {
     private string FormatMessage(string name, string value){return string.Format(StringTable.GetString2(283030), name, value, LineBreak);}
     private static decimal RoundDecimal(decimal value, int decimals, MidpointRounding mode){if (decimals < 0) throw new ArgumentOutOfRangeException(StringTable.GetString2(113405));return Math.Round(value, decimals, mode);}
     private static decimal TruncateDecimal(decimal value,int decimals){decimal result = new decimal(0);if (decimals < 0) throw new ArgumentOutOfRangeException(StringTable.GetString2(113405));try {if (value != new decimal(0)) {decimal factor = (decimal)Math.Pow(10, decimals);decimal scaled = Math.Truncate(factor * value);result = scaled / factor;}} catch (Exception) { throw; }return result;}
-    private static bool IsActive(XElement element) {return ((string)element.Attribute(StringTable.GetString2(247205))) == StringTable.GetString2(247232) && element.Attribute(StringTable.GetString2(176461)) != null;}
-    private static decimal ParseValue(System.Xml.Linq.XElement element) { return decimal.Parse(element.Attribute(StringTable.GetString2(176461)).Value); }
-    private static decimal ParseLimit(System.Xml.Linq.XElement element) { return decimal.Parse(element.Attribute(StringTable.GetString2(283055)).Value); }
+    private static bool IsDestinoConDistancia(XElement element) {return ((string)element.Attribute(StringTable.GetString2(247205))) == StringTable.GetString2(247232) && element.Attribute(StringTable.GetString2(176461)) != null;}
+    private static decimal ParseDistancia(System.Xml.Linq.XElement element) { return decimal.Parse(element.Attribute(StringTable.GetString2(176461)).Value); }
+    private static decimal ParsePesoEnKg(System.Xml.Linq.XElement element) { return decimal.Parse(element.Attribute(StringTable.GetString2(283055)).Value); }
     private enum Toggle{Disabled = 0, Enabled = 1}
     private enum ValidationMode{Ignore = 0, Warn = 1, Fail = 2}
   }

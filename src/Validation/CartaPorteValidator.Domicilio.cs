@@ -5,7 +5,7 @@ namespace Validation
 {
     internal sealed partial class CartaPorteValidator
     {
-        private void AppendValueError(string node, string value, string code, string section, string textFormat)
+        private void CheckColonia(string node, string value, string code, string section, string textFormat)
         {
             if (string.IsNullOrEmpty(code))
                 return;

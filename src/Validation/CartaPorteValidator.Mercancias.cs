@@ -11,12 +11,12 @@ namespace Validation
     {
         // Methods
 
-        private void ProcessNode(XmlNode node)
+        private void ValidateDomicilio(XmlNode node)
         {
             string pais = node.Attributes[StringTable.GetString2(73245)].Value;
             string codigoPostal = node.Attributes[StringTable.GetString2(111629)].Value;
             string colonia = (node.Attributes[StringTable.GetString2(111593)] != null) ? node.Attributes[StringTable.GetString2(111593)].Value : null;
-            this.AppendValueError(pais, codigoPostal, colonia, StringTable.GetString2(188511), StringTable.GetString2(249217));
+            this.CheckColonia(pais, codigoPostal, colonia, StringTable.GetString2(188511), StringTable.GetString2(249217));
             string str4 = node.Attributes[StringTable.GetString2(73245)].Value;
             string str5 = node.Attributes[StringTable.GetString2(73690)].Value;
             string str6 = (node.Attributes[StringTable.GetString2(96901)] != null) ? node.Attributes[StringTable.GetString2(96901)].Value : null;
@@ -66,11 +66,11 @@ namespace Validation
                 }
                 XNamespace namespace1 = StringTable.GetString2(14462);
                 IEnumerable<XElement> enumerable = this.parsedDocument.Element(pN + StringTable.GetString2(106861)).Element(pN + StringTable.GetString2(107506)).Element(namespace1 + StringTable.GetString2(115753)).Element(namespace1 + StringTable.GetString2(111110)).Elements(namespace1 + StringTable.GetString2(111131));
-                if (amountSelector2 == null)
+                if (weightSelector == null)
                 {
-                    amountSelector2 = new Func<XElement, decimal>(ParseLimit);
+                    weightSelector = new Func<XElement, decimal>(ParsePesoEnKg);
                 }
-                decimal sum = enumerable.Select(amountSelector2).Sum();
+                decimal sum = enumerable.Select(weightSelector).Sum();
                 if (num != sum)
                 {
                     this.errors = this.errors + this.FormatMessage(StringTable.GetString2(252236), string.Format(StringTable.GetString2(252247), num, sum));
@@ -109,13 +109,13 @@ namespace Validation
                 this.errors = this.errors + this.FormatMessage(StringTable.GetString2(181711),
                     string.Format(StringTable.GetString2(254311), node2.Attributes[StringTable.GetString2(193468)].Value, node2.SelectNodes(StringTable.GetString2(254262), this.namespaces).Count));
             }
-            foreach (XmlNode node3 in node2.SelectNodes(StringTable.GetString2(254262), this.namespaces))
+            foreach (XmlNode mercancia in node2.SelectNodes(StringTable.GetString2(254262), this.namespaces))
             {
-                this.ProcessChildNode(node3);
+                this.ValidateMercancia(mercancia);
             }
             if (this.hasAutotransporte)
             {
-                this.CheckSectionNode(node2[StringTable.GetString2(254569)], cartaPorte);
+                this.ValidateAutotransporte(node2[StringTable.GetString2(254569)], cartaPorte);
             }
             if (this.hasAereo)
             {
@@ -136,7 +136,7 @@ namespace Validation
             return System.Xml.XPath.Extensions.XPathEvaluate(XElementConverter.ToXElement(node), expression, this.namespaces);
         }
 
-        private void ProcessChildNode(XmlNode node)
+        private void ValidateMercancia(XmlNode node)
         {
             XmlNode cartaPorte = node.ParentNode.ParentNode;
             string claveUnidad = node.Attributes["ClaveUnidad"].Value;
@@ -189,7 +189,7 @@ namespace Validation
             }
         }
 
-        private void CheckSectionNode(XmlNode section, XmlNode cartaPorte)
+        private void ValidateAutotransporte(XmlNode autotransporte, XmlNode cartaPorte)
         {
             if (cartaPorte.Attributes["TotalDistRec"] == null)
             {
@@ -202,9 +202,9 @@ namespace Validation
                     this.errors = this.errors + this.FormatMessage("CP135", string.Format("El atributo Ubicacion.DistanciaRecorrida debe registrarse en la ubicación de destino {0}, ya que existe el nodo Autotransporte.", (ubicacion.Attributes["IDUbicacion"] != null) ? ubicacion.Attributes["IDUbicacion"].Value : ""));
                 }
             }
-            if (section.ParentNode.SelectNodes("./cartaporte20:Mercancia[@MaterialPeligroso = 'Sí']", this.namespaces).Count > 0)
+            if (autotransporte.ParentNode.SelectNodes("./cartaporte20:Mercancia[@MaterialPeligroso = 'Sí']", this.namespaces).Count > 0)
             {
-                XmlNode seguros = section.SelectSingleNode("./cartaporte20:Seguros", this.namespaces);
+                XmlNode seguros = autotransporte.SelectSingleNode("./cartaporte20:Seguros", this.namespaces);
                 if ((seguros == null) || (seguros.Attributes["AseguraMedAmbiente"] == null) || (seguros.Attributes["PolizaMedAmbiente"] == null))
                 {
                     this.errors = this.errors + this.FormatMessage("CP136", "Los atributos Seguros.AseguraMedAmbiente y Seguros.PolizaMedAmbiente del nodo Autotransporte deben registrarse, ya que existe una mercancía con el atributo MaterialPeligroso igual a Sí.");

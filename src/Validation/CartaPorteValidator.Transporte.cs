@@ -119,11 +119,11 @@ namespace Validation
 
             foreach (XmlNode item in child.ChildNodes)
             {
-                ValidateChildNode(item);
+                ValidateTiposFigura(item);
             }
         }
 
-        private void ValidateChildNode(XmlNode node)
+        private void ValidateTiposFigura(XmlNode node)
         {
             if (node.NodeType != XmlNodeType.Element)
             {
@@ -175,7 +175,7 @@ namespace Validation
             XmlNode domicilio = node.SelectSingleNode("./cartaporte20:Domicilio", namespaces);
             if (domicilio != null)
             {
-                ProcessNode(domicilio);
+                ValidateDomicilio(domicilio);
             }
         }
     }

@@ -12,9 +12,9 @@ namespace Validation {
 		private bool hasMaritimo;
 		private bool hasAereo;
 		private bool hasIntermodalClave;
-		private static System.Func<System.Xml.Linq.XElement,bool> isTotalRow;
-		private static System.Func<System.Xml.Linq.XElement,decimal> amountSelector;
-		private static System.Func<System.Xml.Linq.XElement,decimal> amountSelector2;
+		private static System.Func<System.Xml.Linq.XElement,bool> destinoFilter;
+		private static System.Func<System.Xml.Linq.XElement,decimal> distanceSelector;
+		private static System.Func<System.Xml.Linq.XElement,decimal> weightSelector;
 		private string errors = "";
 		private System.MidpointRounding rounding = System.MidpointRounding.AwayFromZero;
 		public CartaPorteValidator( System.Xml.XmlDocument xmlDocument, string connectionString, System.MidpointRounding midpointRounding ) {
@@ -82,12 +82,12 @@ namespace Validation {
 			return string.IsNullOrEmpty( this.errors.Trim() );
 		}
 		private void RunAllSteps() {
-			this.RunFirstCheck();
-			this.RunSecondCheck();
+			this.CheckTranspInternac();
+			this.CheckUbicaciones();
 			this.ValidateTotals();
 			this.ValidateFiguraTransporte();
 		}
-		private void RunFirstCheck() {
+		private void CheckTranspInternac() {
 			System.Xml.XmlNode cartaPorte = this.document.DocumentElement.SelectSingleNode( StringTable.GetString2( 232389 ), this.namespaces );
 			bool internacional = cartaPorte.Attributes[ "TranspInternac" ] != null && cartaPorte.Attributes[ "TranspInternac" ].Value == "Sí";
 			foreach ( string name in new string[] { "EntradaSalidaMerc", "PaisOrigenDestino", "ViaEntradaSalida" } ) {
@@ -98,7 +98,7 @@ namespace Validation {
 				}
 			}
 		}
-		private void RunSecondCheck() {
+		private void CheckUbicaciones() {
 			System.Xml.XmlNode cartaPorte = this.document.DocumentElement.SelectSingleNode( StringTable.GetString2( 232389 ), this.namespaces );
 			System.Xml.XmlNode ubicaciones = cartaPorte.SelectSingleNode( "./cartaporte20:Ubicaciones", this.namespaces );
 			int origenes = 0;
@@ -117,21 +117,21 @@ namespace Validation {
 				}
 				System.Xml.XmlNode domicilio = ubicacion.SelectSingleNode( "./cartaporte20:Domicilio", this.namespaces );
 				if ( domicilio != null ) {
-					this.ProcessNode( domicilio );
+					this.ValidateDomicilio( domicilio );
 				}
 			}
 			if ( origenes == 0 || destinos == 0 ) {
 				this.errors += this.FormatMessage( "CP131", string.Format( "El nodo Ubicaciones debe contener al menos un nodo Ubicacion con TipoUbicacion Origen y uno con TipoUbicacion Destino; se registraron {0} de origen y {1} de destino.", origenes, destinos ) );
 			}
 			if ( cartaPorte.Attributes[ "TotalDistRec" ] != null ) {
-				if ( isTotalRow == null ) {
-					isTotalRow = new System.Func<System.Xml.Linq.XElement,bool>( IsActive );
+				if ( destinoFilter == null ) {
+					destinoFilter = new System.Func<System.Xml.Linq.XElement,bool>( IsDestinoConDistancia );
 				}
-				if ( amountSelector == null ) {
-					amountSelector = new System.Func<System.Xml.Linq.XElement,decimal>( ParseValue );
+				if ( distanceSelector == null ) {
+					distanceSelector = new System.Func<System.Xml.Linq.XElement,decimal>( ParseDistancia );
 				}
-				System.Collections.Generic.IEnumerable<System.Xml.Linq.XElement> destinosConDistancia = System.Linq.Enumerable.Where( XElementConverter.ToXElement( ubicaciones ).Elements( System.Xml.Linq.XName.Get( "Ubicacion", StringTable.GetString2( 14462 ) ) ), isTotalRow );
-				decimal suma = System.Linq.Enumerable.Sum( System.Linq.Enumerable.Select( destinosConDistancia, amountSelector ) );
+				System.Collections.Generic.IEnumerable<System.Xml.Linq.XElement> destinosConDistancia = System.Linq.Enumerable.Where( XElementConverter.ToXElement( ubicaciones ).Elements( System.Xml.Linq.XName.Get( "Ubicacion", StringTable.GetString2( 14462 ) ) ), destinoFilter );
+				decimal suma = System.Linq.Enumerable.Sum( System.Linq.Enumerable.Select( destinosConDistancia, distanceSelector ) );
 				if ( System.Convert.ToDecimal( cartaPorte.Attributes[ "TotalDistRec" ].Value ) != suma ) {
 					this.errors += this.FormatMessage( "CP133", string.Format( "El valor del atributo CartaPorte.TotalDistRec ({0}) no es igual a la suma de los valores del atributo DistanciaRecorrida de los nodos Ubicacion de tipo Destino ({1}).", cartaPorte.Attributes[ "TotalDistRec" ].Value, suma ) );
 				}
