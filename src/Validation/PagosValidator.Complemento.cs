@@ -53,11 +53,11 @@ namespace Validation
                 other = other.Remove(other.Length - 2);
                 this.report += this.FormatEntry(StringTable.GetString2(500521), string.Format(StringTable.GetString2(489162), other));
             }
-            XmlNode xmlNode3 = this.document.DocumentElement.SelectSingleNode(StringTable.GetString2(320193), namespaceManager);
-            this.ValidateTotales(xmlNode3);
-            foreach (XmlNode xmlNode4 in this.document.DocumentElement.SelectNodes(StringTable.GetString2(501697), namespaceManager))
+            XmlNode paymentsNode = this.document.DocumentElement.SelectSingleNode(StringTable.GetString2(320193), namespaceManager);
+            this.ValidateTotales(paymentsNode);
+            foreach (XmlNode paymentNode in this.document.DocumentElement.SelectNodes(StringTable.GetString2(501697), namespaceManager))
             {
-                this.ValidatePago(xmlNode4, xmlNode3[StringTable.GetString2(501816)]);
+                this.ValidatePago(paymentNode, paymentsNode[StringTable.GetString2(501816)]);
             }
         }
     }

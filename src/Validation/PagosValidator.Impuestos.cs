@@ -141,10 +141,10 @@ namespace Validation
             {
                 var element = XElementConverter.ToXElement(child);
                 object result = null;
-                var quantity = new decimal(1);
+                var equivalence = new decimal(1);
                 if (child.Attributes[StringTable.GetString2(525138)] != null)
                 {
-                    quantity = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
+                    equivalence = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
                 }
 
                 result = System.Xml.XPath.Extensions.XPathEvaluate(
@@ -164,7 +164,7 @@ namespace Validation
                     namespaceManager);
                 if (!sum.HasValue)
                     sum = 0;
-                sum = sum + Convert.ToDecimal(result) / quantity;
+                sum = sum + Convert.ToDecimal(result) / equivalence;
             }
 
             if (sum != null)
@@ -258,10 +258,10 @@ namespace Validation
             foreach (System.Xml.XmlNode child in relatedDocuments)
             {
                 var element = XElementConverter.ToXElement(child);
-                var quantity = new decimal(1);
+                var equivalence = new decimal(1);
                 if (child.Attributes[StringTable.GetString2(525138)] != null)
                 {
-                    quantity = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
+                    equivalence = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
                 }
 
                 result = System.Xml.XPath.Extensions.XPathEvaluate(element, @"count(" + path + @")", namespaceManager);
@@ -270,10 +270,10 @@ namespace Validation
                     continue;
                 }
 
-                baseSum = baseSum.GetValueOrDefault() + Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@BaseDR)", namespaceManager)) / quantity;
+                baseSum = baseSum.GetValueOrDefault() + Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@BaseDR)", namespaceManager)) / equivalence;
                 if (importAttribute != null)
                 {
-                    importSum += Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@ImporteDR)", namespaceManager)) / quantity;
+                    importSum += Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@ImporteDR)", namespaceManager)) / equivalence;
                 }
             }
 

@@ -21,7 +21,7 @@ namespace Validation
             bool sameCurrency = true;
             if (currency == StringTable.GetString2(306953) || currency == StringTable.GetString2(306960) || currency == StringTable.GetString2(306967) || currency == StringTable.GetString2(306974))
             {
-                decimal rateLimit = catalogRepository.GetTaxRate(currency, ref maxRate, ref minRate);
+                catalogRepository.GetTaxRate(currency, ref maxRate, ref minRate);
             }
             if (paymentNode.Attributes[StringTable.GetString2(489569)] != null)
             {

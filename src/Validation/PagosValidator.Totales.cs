@@ -7,9 +7,9 @@ namespace Validation
 {
     internal sealed partial class PagosValidator
     {
-        private void ValidateTotales(XmlNode node)
+        private void ValidateTotales(XmlNode paymentsNode)
         {
-            XmlNode totals = node[StringTable.GetString2(501816)];
+            XmlNode totals = paymentsNode[StringTable.GetString2(501816)];
 
             int[] countKeys = { 501845, 502225, 502605, 502985, 503589, 504205, 504809, 505425, 506029, 506645 };
             int[] amountKeys = { 502037, 502417, 502797, 503289, 503899, 504509, 505119, 505729, 506339, 506889 };
@@ -25,15 +25,15 @@ namespace Validation
             foreach (XmlNode item in items)
             {
                 XElement element = XElementConverter.ToXElement(item);
-                decimal quantity = new decimal(1);
-                XmlAttribute quantityAttribute = item.Attributes[StringTable.GetString2(489569)];
-                if (quantityAttribute != null)
-                    quantity = Convert.ToDecimal(quantityAttribute.Value);
+                decimal exchangeRate = new decimal(1);
+                XmlAttribute exchangeRateAttribute = item.Attributes[StringTable.GetString2(489569)];
+                if (exchangeRateAttribute != null)
+                    exchangeRate = Convert.ToDecimal(exchangeRateAttribute.Value);
 
                 for (int i = 0; i < sums.Length; i++)
-                    sums[i] = AddWhenPresent(element, quantity, sums[i], countKeys[i], amountKeys[i]);
+                    sums[i] = AddWhenPresent(element, exchangeRate, sums[i], countKeys[i], amountKeys[i]);
 
-                total += Convert.ToDecimal(item.Attributes[StringTable.GetString2(489507)].Value) * quantity;
+                total += Convert.ToDecimal(item.Attributes[StringTable.GetString2(489507)].Value) * exchangeRate;
             }
 
             for (int i = 0; i < sums.Length; i++)
@@ -47,13 +47,13 @@ namespace Validation
             }
         }
 
-        private decimal? AddWhenPresent(XElement element, decimal quantity, decimal? sum, int countKey, int amountKey)
+        private decimal? AddWhenPresent(XElement element, decimal exchangeRate, decimal? sum, int countKey, int amountKey)
         {
             object result = element.XPathEvaluate(StringTable.GetString2(countKey), namespaceManager);
             if (Convert.ToInt16(result) > 0)
             {
                 result = element.XPathEvaluate(StringTable.GetString2(amountKey), namespaceManager);
-                sum = sum.GetValueOrDefault() + quantity * Convert.ToDecimal(result);
+                sum = sum.GetValueOrDefault() + exchangeRate * Convert.ToDecimal(result);
             }
             return sum;
         }
