@@ -11,29 +11,29 @@ namespace Validation
 	{
 		private XmlDocument document;
 		private XDocument linqDocument;
-		private string documentKind;
+		private string cfdiVersion;
 		private XmlNamespaceManager namespaceManager;
-		private TaxCatalog firstRecord;
-		private CatalogRepository RuleEvaluator;
+		private TaxCatalog taxCatalog;
+		private CatalogRepository catalogRepository;
 		private MidpointRounding roundingMode = MidpointRounding.AwayFromZero;
 
-		public PagosValidator(XmlDocument _doc, string cadpasswd, MidpointRounding modoRedondeo)
+		public PagosValidator(XmlDocument _doc, string connectionString, MidpointRounding modoRedondeo)
 		{
 			roundingMode = modoRedondeo;
 			Thread.CurrentThread.CurrentCulture = new CultureInfo(StringTable.GetString2(16), false);
 			report = "";
-			if (!(_doc == null || _doc.InnerXml.Length == 0 || string.IsNullOrEmpty(cadpasswd)))
+			if (!(_doc == null || _doc.InnerXml.Length == 0 || string.IsNullOrEmpty(connectionString)))
 			{
 				if (_doc.DocumentElement.HasAttribute(StringTable.GetString2(32464)) && _doc.DocumentElement.Attributes[StringTable.GetString2(32464)].Value.Equals(StringTable.GetString2(7609)))
 				{
-					documentKind = StringTable.GetString2(7609);
+					cfdiVersion = StringTable.GetString2(7609);
 				}
 				else
 				{
 					throw new Exception(@"El rfc del emisor dnstq ydr del xml no es el mismo.");
 				}
-				firstRecord = new TaxCatalog(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
-				RuleEvaluator = new CatalogRepository(cadpasswd, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
+				taxCatalog = new TaxCatalog(connectionString, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
+				catalogRepository = new CatalogRepository(connectionString, Convert.ToDateTime(_doc.DocumentElement.Attributes[StringTable.GetString2(1619)].Value));
 				document = _doc;
 				linqDocument = XDocument.Load(new XmlNodeReader(document));
 				RegisterNamespaces();
@@ -74,27 +74,27 @@ namespace Validation
 		}
 		private string report = "";
 
-		public bool Validate(ref string _smerrormenschgr)
+		public bool Validate(ref string errorMessage)
 		{
 			report = "";
 
 			RunChecks();
 
-			BuildPrefixReport();
+			ValidateComplemento();
 
-			_smerrormenschgr = report;
+			errorMessage = report;
 			return report == "";
 		}
 
 		private void RunChecks()
 		{
 			CheckRootAttributes();
-			CheckOptionalNode();
-			CheckNamedNodes();
-			CheckNodeAttribute();
-			CheckAttributeValue();
-			CheckChildNodes();
-			CheckFinalNode();
+			CheckInformacionGlobal();
+			CheckCfdiRelacionados();
+			CheckEmisor();
+			CheckReceptor();
+			CheckConcepto();
+			CheckImpuestos();
 		}
 
 		private void CheckRootAttributes()
@@ -143,7 +143,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckOptionalNode()
+		private void CheckInformacionGlobal()
 		{
 			System.Xml.XmlNode nodo = document.DocumentElement.SelectSingleNode(StringTable.GetString2(326466), namespaceManager);
 			if (nodo != null)
@@ -152,7 +152,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckNamedNodes()
+		private void CheckCfdiRelacionados()
 		{
 			XmlNodeList nodos = document.DocumentElement.SelectNodes(StringTable.GetString2(166184), namespaceManager);
 			if (nodos != null && nodos.Count > 0)
@@ -167,7 +167,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckNodeAttribute()
+		private void CheckEmisor()
 		{
 			XmlNode nodo = document.DocumentElement.SelectSingleNode(StringTable.GetString2(178419), namespaceManager);
 			if (nodo.Attributes[StringTable.GetString2(113183)] != null)
@@ -176,7 +176,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckAttributeValue()
+		private void CheckReceptor()
 		{
 			XmlNode nodo = document.DocumentElement.SelectSingleNode(StringTable.GetString2(167310), namespaceManager);
 			if (!nodo.Attributes[StringTable.GetString2(112436)].Value.Equals(StringTable.GetString2(331033)))
@@ -185,7 +185,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckChildNodes()
+		private void CheckConcepto()
 		{
 			XmlNodeList conceptos = document.DocumentElement.SelectNodes(StringTable.GetString2(280798), namespaceManager);
 			if (conceptos == null || conceptos.Count == 0 || conceptos.Count > 1)
@@ -246,7 +246,7 @@ namespace Validation
 			}
 		}
 
-		private void CheckFinalNode()
+		private void CheckImpuestos()
 		{
 			XmlNode nodo = document.DocumentElement.SelectSingleNode(StringTable.GetString2(283490), namespaceManager);
 			if (nodo != null)

@@ -5,9 +5,9 @@ namespace Validation
 {
     internal sealed partial class PagosValidator
     {
-        private void ValidateNumericAttributes(
+        private void ValidateTrasladoDR(
             System.Xml.XmlNode taxNode,
-            System.Xml.XmlNode parentNode
+            System.Xml.XmlNode paymentNode
         )
         {
             var amountText = taxNode.Attributes[StringTable.GetString2(530130)].Value;
@@ -18,14 +18,14 @@ namespace Validation
             }
 
             var taxCode = taxNode.Attributes[StringTable.GetString2(530328)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table16, taxCode))
             {
                 report += FormatEntry(StringTable.GetString2(532366), string.Format(StringTable.GetString2(532383), taxCode));
             }
 
             var factorType = taxNode.Attributes[StringTable.GetString2(530994)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table17, factorType))
             {
                 report += FormatEntry(StringTable.GetString2(532599), string.Format(StringTable.GetString2(532616), factorType));
@@ -61,11 +61,11 @@ namespace Validation
             {
                 var rateText = taxNode.Attributes[StringTable.GetString2(531493)].Value;
                 rate = Convert.ToDecimal(taxNode.Attributes[StringTable.GetString2(531493)].Value);
-                if (!RuleEvaluator.ExistsForPair(rateText, taxCode, factorType))
+                if (!catalogRepository.ExistsForPair(rateText, taxCode, factorType))
                 {
                     var maxRate = new decimal(0);
                     var minRate = new decimal(0);
-                    if (!RuleEvaluator.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate))
+                    if (!catalogRepository.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate))
                     {
                         report += FormatEntry(StringTable.GetString2(533474), string.Format(StringTable.GetString2(533491),
                                                                                             rateText, minRate, maxRate, taxCode));
@@ -99,7 +99,7 @@ namespace Validation
             }
 
             object result = null;
-            var element = XElementConverter.ToXElement(parentNode);
+            var element = XElementConverter.ToXElement(paymentNode);
             var path = string.Format(StringTable.GetString2(534116), taxCode, factorType);
             if (factorType != StringTable.GetString2(112832))
             {
@@ -122,13 +122,13 @@ namespace Validation
             }
         }
 
-        private void ValidateSumOfChildren(
+        private void ValidateRetencionP(
             System.Xml.XmlNode totalNode,
             System.Xml.XmlNodeList children
         )
         {
             var taxCode = totalNode.Attributes[StringTable.GetString2(534706)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table16, taxCode))
             {
                 report += FormatEntry(StringTable.GetString2(534725), string.Format(StringTable.GetString2(534742), taxCode));
@@ -141,10 +141,10 @@ namespace Validation
             {
                 var element = XElementConverter.ToXElement(child);
                 object result = null;
-                var quantity = new decimal(1);
+                var equivalence = new decimal(1);
                 if (child.Attributes[StringTable.GetString2(525138)] != null)
                 {
-                    quantity = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
+                    equivalence = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
                 }
 
                 result = System.Xml.XPath.Extensions.XPathEvaluate(
@@ -164,7 +164,7 @@ namespace Validation
                     namespaceManager);
                 if (!sum.HasValue)
                     sum = 0;
-                sum = sum + Convert.ToDecimal(result) / quantity;
+                sum = sum + Convert.ToDecimal(result) / equivalence;
             }
 
             if (sum != null)
@@ -207,17 +207,17 @@ namespace Validation
             return Math.Ceiling(value * factor) / factor;
         }
 
-        private void ValidateWithholdingNode(XmlNode taxNode, XmlNodeList relatedDocuments, System.Xml.Linq.XElement paymentNode, bool hasTransferTotals)
+        private void ValidateTrasladoP(XmlNode taxNode, XmlNodeList relatedDocuments, System.Xml.Linq.XElement paymentNode, bool hasTransferTotals)
         {
             var taxCode = taxNode.Attributes[StringTable.GetString2(534706)].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table16, taxCode))
             {
                 report += FormatEntry(StringTable.GetString2(534725), string.Format(StringTable.GetString2(534742), taxCode));
             }
 
             var factorType = taxNode.Attributes[@"TipoFactorP"].Value;
-            if (!RuleEvaluator.RecordExists(CatalogRepository.CatalogTable.
+            if (!catalogRepository.RecordExists(CatalogRepository.CatalogTable.
                 Table17, factorType))
             {
                 report += FormatEntry(@"CRP20269", string.Format(@"El campo TipoFactorP del nodo TrasladoP no coincide con un valor del catálogo c_TipoFactor, se registró: {0}.", factorType));
@@ -258,10 +258,10 @@ namespace Validation
             foreach (System.Xml.XmlNode child in relatedDocuments)
             {
                 var element = XElementConverter.ToXElement(child);
-                var quantity = new decimal(1);
+                var equivalence = new decimal(1);
                 if (child.Attributes[StringTable.GetString2(525138)] != null)
                 {
-                    quantity = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
+                    equivalence = Convert.ToDecimal(child.Attributes[StringTable.GetString2(525138)].Value);
                 }
 
                 result = System.Xml.XPath.Extensions.XPathEvaluate(element, @"count(" + path + @")", namespaceManager);
@@ -270,10 +270,10 @@ namespace Validation
                     continue;
                 }
 
-                baseSum = baseSum.GetValueOrDefault() + Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@BaseDR)", namespaceManager)) / quantity;
+                baseSum = baseSum.GetValueOrDefault() + Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@BaseDR)", namespaceManager)) / equivalence;
                 if (importAttribute != null)
                 {
-                    importSum += Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@ImporteDR)", namespaceManager)) / quantity;
+                    importSum += Convert.ToDecimal(System.Xml.XPath.Extensions.XPathEvaluate(element, @"sum(" + path + @"/@ImporteDR)", namespaceManager)) / equivalence;
                 }
             }
 

@@ -2,7 +2,7 @@ namespace Validation
 {
     internal sealed partial class PagosValidator
     {
-        private void ValidateItemPrice(System.Xml.XmlNode paymentNode, System.Xml.XmlNode rootNode)
+        private void ValidatePago(System.Xml.XmlNode paymentNode, System.Xml.XmlNode totalsNode)
         {
             string currency = paymentNode.Attributes[StringTable.GetString2(489492)].Value;
             decimal maxRate = new decimal(0);
@@ -21,15 +21,15 @@ namespace Validation
             bool sameCurrency = true;
             if (currency == StringTable.GetString2(306953) || currency == StringTable.GetString2(306960) || currency == StringTable.GetString2(306967) || currency == StringTable.GetString2(306974))
             {
-                decimal rateLimit = RuleEvaluator.GetTaxRate(currency, ref maxRate, ref minRate);
+                catalogRepository.GetTaxRate(currency, ref maxRate, ref minRate);
             }
             if (paymentNode.Attributes[StringTable.GetString2(489569)] != null)
             {
                 exchangeRate = paymentNode.Attributes[StringTable.GetString2(489569)].Value;
             }
-            decimals = RuleEvaluator.GetSequenceNumber(currency);
-            maxAmount = RuleEvaluator.GetAmountRange(StringTable.GetString2(15699), ref lowerBound, ref upperBound);
-            RuleEvaluator.LoadNames(paymentNode.Attributes[StringTable.GetString2(489592)].Value, ref payerAccountPattern, ref payeeAccountPattern);
+            decimals = catalogRepository.GetSequenceNumber(currency);
+            maxAmount = catalogRepository.GetAmountRange(StringTable.GetString2(15699), ref lowerBound, ref upperBound);
+            catalogRepository.LoadNames(paymentNode.Attributes[StringTable.GetString2(489592)].Value, ref payerAccountPattern, ref payeeAccountPattern);
             paidTotal = new decimal(0);
             foreach (System.Xml.XmlNode relatedDocument in relatedDocuments)
             {
@@ -224,7 +224,7 @@ namespace Validation
 
             foreach (System.Xml.XmlNode relatedDocument in relatedDocuments)
             {
-                ValidateAttribute(relatedDocument, currency, paymentNode, decimals);
+                ValidateDoctoRelacionado(relatedDocument, currency, paymentNode, decimals);
             }
 
             if (paymentNode.SelectNodes(StringTable.GetString2(526098), namespaceManager).Count == 1)
@@ -255,14 +255,14 @@ namespace Validation
                                 report += FormatEntry(StringTable.GetString2(526768), string.Format(StringTable.GetString2(290354), (object)secondCount, (object)thirdCount, (object)firstCount));
                             }
 
-                            if (rootNode.Attributes[StringTable.GetString2(507129)] == null && rootNode.Attributes[StringTable.GetString2(508689)] == null && rootNode.Attributes[StringTable.GetString2(510249)] == null)
+                            if (totalsNode.Attributes[StringTable.GetString2(507129)] == null && totalsNode.Attributes[StringTable.GetString2(508689)] == null && totalsNode.Attributes[StringTable.GetString2(510249)] == null)
                             {
                                 report += FormatEntry(StringTable.GetString2(526785), string.Format(StringTable.GetString2(526802), (object)""));
                             }
 
                             foreach (System.Xml.XmlNode taxNode in taxNodes)
                             {
-                                ValidateSumOfChildren(taxNode, relatedDocuments);
+                                ValidateRetencionP(taxNode, relatedDocuments);
                             }
                         }
                     }
@@ -276,20 +276,20 @@ namespace Validation
                             evaluation = System.Xml.XPath.Extensions.XPathEvaluate(element, StringTable.GetString2(527117), (System.Xml.IXmlNamespaceResolver)namespaceManager);
                             secondCount = ((evaluation == null) ? 0 : System.Convert.ToInt16(evaluation));
 
-                            if (secondCount > 0 && rootNode.Attributes[StringTable.GetString2(511821)] == null && rootNode.Attributes[StringTable.GetString2(515523)] == null && rootNode.Attributes[StringTable.GetString2(519211)] == null && rootNode.Attributes[StringTable.GetString2(522899)] == null)
+                            if (secondCount > 0 && totalsNode.Attributes[StringTable.GetString2(511821)] == null && totalsNode.Attributes[StringTable.GetString2(515523)] == null && totalsNode.Attributes[StringTable.GetString2(519211)] == null && totalsNode.Attributes[StringTable.GetString2(522899)] == null)
                             {
                                 report += FormatEntry(StringTable.GetString2(527283), string.Format(StringTable.GetString2(527300), (object)""));
                             }
 
                             bool hasTransferTotals = false;
-                            if (rootNode.Attributes[StringTable.GetString2(513655)] != null || rootNode.Attributes[StringTable.GetString2(517349)] != null || rootNode.Attributes[StringTable.GetString2(521037)] != null)
+                            if (totalsNode.Attributes[StringTable.GetString2(513655)] != null || totalsNode.Attributes[StringTable.GetString2(517349)] != null || totalsNode.Attributes[StringTable.GetString2(521037)] != null)
                             {
                                 hasTransferTotals = true;
                             }
 
                             foreach (System.Xml.XmlNode taxNode in taxNodes)
                             {
-                                ValidateWithholdingNode(taxNode, relatedDocuments, XElementConverter.ToXElement(paymentNode), hasTransferTotals);
+                                ValidateTrasladoP(taxNode, relatedDocuments, XElementConverter.ToXElement(paymentNode), hasTransferTotals);
                             }
                         }
                     }
