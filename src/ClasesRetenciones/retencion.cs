@@ -383,7 +383,7 @@ namespace MiteRia.ClasesRetenciones
                 else
                 {
                     lRaizXML = "";
-                    lResultado = XmlHelper.ValidarDocumentoXSD(ref lDocumento, Constantes.XmlVersion, Constantes.XmlEncoding);
+                    lResultado = XmlHelper.AsignaDeclaracionXml(ref lDocumento, Constantes.XmlVersion, Constantes.XmlEncoding);
                     gXmlCreado = true;
                     lReturnXML.XML = lDocumento;
                     lReturnXML.IsXMLCreated = true;
@@ -538,7 +538,7 @@ namespace MiteRia.ClasesRetenciones
                     break;
             }
 
-            return timbradoBralador.StampRetentionWithCertificate(lCURLtimbrado, xml, usuario, password, ref lStrError);
+            return timbradoBralador.RecoverRetentionStamp(lCURLtimbrado, xml, usuario, password, ref lStrError);
         }
 
         #region Elementos de la retención e pagos 2.0
@@ -1240,7 +1240,7 @@ namespace MiteRia.ClasesRetenciones
             }
             else
             {
-                bool lResultado = XmlHelper.ValidarDocumentoXSD(ref elemento, Constantes.XmlVersion, Constantes.XmlEncoding);
+                bool lResultado = XmlHelper.AsignaDeclaracionXml(ref elemento, Constantes.XmlVersion, Constantes.XmlEncoding);
                 lReturnXmlComplemento.IsXmlComplementoCreated = true;
                 lReturnXmlComplemento.XMLComplemento = elemento;
                 this.PlatformServices = null;

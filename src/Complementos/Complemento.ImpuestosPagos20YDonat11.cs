@@ -34,7 +34,7 @@ namespace MiteRia.Complementos
                 throw new Exception(String.Format(UtilsValidacionesDefault.Pagos20BaseNulo, ""));
 
             if (pagos.Pago == null || pagos.Pago.Length == 0 || (pagos.Pago[pagos.Pago.Length - 1] == null))
-                throw new Exception(String.Format(UtilsValidacionesDefault.PagosSinCuentaParaDoctoRelacionado, ""));
+                throw new Exception(String.Format(UtilsValidacionesDefault.PagosSinPagoParaDoctoRelacionado, ""));
 
             if (pagos.Pago[pagos.Pago.Length - 1].DoctoRelacionado == null || pagos.Pago[pagos.Pago.Length - 1].DoctoRelacionado.Length == 0 ||
                 pagos.Pago[pagos.Pago.Length - 1].DoctoRelacionado[pagos.Pago[pagos.Pago.Length - 1].DoctoRelacionado.Length - 1] == null)
@@ -46,7 +46,7 @@ namespace MiteRia.Complementos
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pBaseDR));
 
             if (pBaseDR < 0.000001M)
-                throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pBaseDR));
+                throw new Exception(String.Format(UtilsValidacionesDefault.PagosValorPorDebajoDelMinimo, pBaseDR));
 
             retDR.BaseDR = pBaseDR;
 
@@ -67,7 +67,7 @@ namespace MiteRia.Complementos
             retDR.TipoFactorDR = pTipoFactorDR;
 
             if (pTasaOCuotaDR < 0M)
-                throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pTasaOCuotaDR));
+                throw new Exception(String.Format(UtilsValidacionesDefault.PagosValorPorDebajoDelMinimo, pTasaOCuotaDR));
 
             retDR.TasaOCuotaDR = decimal.Parse(pTasaOCuotaDR.ToString("0.000000"));
 
@@ -94,7 +94,7 @@ namespace MiteRia.Complementos
                 throw new Exception(String.Format(UtilsValidacionesDefault.Pagos20BaseNulo, ""));
 
             if (pagos.Pago == null || pagos.Pago.Length == 0 || (pagos.Pago[pagos.Pago.Length - 1] == null))
-                throw new Exception(String.Format(UtilsValidacionesDefault.PagosSinCuentaParaDoctoRelacionado, ""));
+                throw new Exception(String.Format(UtilsValidacionesDefault.PagosSinPagoParaDoctoRelacionado, ""));
 
             if (pagos.Pago[pagos.Pago.Length - 1].DoctoRelacionado == null || pagos.Pago[pagos.Pago.Length - 1].DoctoRelacionado.Length == 0 ||
                 pagos.Pago[pagos.Pago.Length - 1].DoctoRelacionado[pagos.Pago[pagos.Pago.Length - 1].DoctoRelacionado.Length - 1] == null)
@@ -106,7 +106,7 @@ namespace MiteRia.Complementos
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pBaseDR));
 
             if (pBaseDR < 0.000001M)
-                throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pBaseDR));
+                throw new Exception(String.Format(UtilsValidacionesDefault.PagosValorPorDebajoDelMinimo, pBaseDR));
 
             trasDR.BaseDR = pBaseDR;
 
@@ -129,7 +129,7 @@ namespace MiteRia.Complementos
             if (pTasaOCuotaDR.HasValue)
             {
                 if (pTasaOCuotaDR.Value < 0M)
-                    throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pTasaOCuotaDR.Value));
+                    throw new Exception(String.Format(UtilsValidacionesDefault.PagosValorPorDebajoDelMinimo, pTasaOCuotaDR.Value));
 
                 trasDR.TasaOCuotaDR = decimal.Parse(pTasaOCuotaDR.Value.ToString("0.000000"));
                 trasDR.TasaOCuotaDRSpecified = true;
@@ -203,7 +203,7 @@ namespace MiteRia.Complementos
                 throw new Exception(String.Format(UtilsValidacionesDefault.PagosDecimal, pBaseP));
 
             if (pBaseP < 0M)
-                throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pBaseP));
+                throw new Exception(String.Format(UtilsValidacionesDefault.PagosValorPorDebajoDelMinimo, pBaseP));
 
             trasP.BaseP = pBaseP;
 
@@ -226,7 +226,7 @@ namespace MiteRia.Complementos
             if (pTasaOCuotaP.HasValue)
             {
                 if (pTasaOCuotaP.Value < 0M)
-                    throw new Exception(String.Format(UtilsValidacionesDefault.PagosRegimenFiscalNoPermitidoConSeccionLey, pTasaOCuotaP.Value));
+                    throw new Exception(String.Format(UtilsValidacionesDefault.PagosValorPorDebajoDelMinimo, pTasaOCuotaP.Value));
 
                 trasP.TasaOCuotaP = decimal.Parse(pTasaOCuotaP.Value.ToString("0.000000"));
                 trasP.TasaOCuotaPSpecified = true;

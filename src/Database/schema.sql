@@ -370,7 +370,7 @@ CREATE TABLE c_TasaRetencionServ (
 );
 
 -- Tasa de retención de ISR del tipo de servicio (Clave = c_TipoDeServ) en el ejercicio (Tipo), que lee
--- CatalogRepository.GetOptionalAmount para PlataformasTecnologicasValidator (LISR art. 113-A): direccion_porcentual es la tasa.
+-- CatalogRepository.GetIsrRetentionRate para PlataformasTecnologicasValidator (LISR art. 113-A): direccion_porcentual es la tasa.
 DROP TABLE IF EXISTS c_nompedimentoaduana;
 CREATE TABLE c_nompedimentoaduana (
     Clave VARCHAR(10) NOT NULL,

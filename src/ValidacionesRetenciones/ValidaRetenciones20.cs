@@ -123,7 +123,7 @@ namespace MiteRia.ValidacionesRetenciones
             }
             if (cert != null)
             {
-                strNumCertRef = CertificateHelper.GetSerialNumbers(cert);
+                strNumCertRef = CertificateHelper.GetNoCertificado(cert);
                 if (strNumCertRef == "" || strNumCertRef != this._xml.DocumentElement.Attributes[StringTable.GetString2(111763)].Value.ToString())
                 {
                     this._strMsgError += getError(StringTable.GetString2(153824), string.Format(StringTable.GetString2(154085), strNumCertRef, this._xml.DocumentElement.Attributes[StringTable.GetString2(111763)].Value));
@@ -132,7 +132,7 @@ namespace MiteRia.ValidacionesRetenciones
                 {
                     this._strMsgError += getError(StringTable.GetString2(153824), string.Format(StringTable.GetString2(154449), dtRetFecha));
                 }
-                if (!CertificateHelper.CheckTransactionNumber(cert, strRfcEmisor, ref strValorBuscado))
+                if (!CertificateHelper.CheckRfc(cert, strRfcEmisor, ref strValorBuscado))
                 {
                     this._strMsgError += getError(StringTable.GetString2(153824), string.Format(StringTable.GetString2(154695), strRfcEmisor, strValorBuscado));
                 }

@@ -10,7 +10,7 @@ namespace Validation
             if (string.IsNullOrEmpty(code))
                 return;
 
-            if (node == StringTable.GetString2(175765) && !taxCatalog.ExistsWithValue(code, value))
+            if (node == StringTable.GetString2(175765) && !taxCatalog.ColoniaExists(code, value))
                 errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231042), code, value));
         }
 
@@ -22,11 +22,11 @@ namespace Validation
             switch (format)
             {
                 case ValidationMode.Warn:
-                    if (!string.IsNullOrEmpty(code) && !taxCatalog.ExistsByCode(code, value))
+                    if (!string.IsNullOrEmpty(code) && !taxCatalog.MunicipioExists(code, value))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231360), code, value));
                     break;
                 case ValidationMode.Fail:
-                    if (!string.IsNullOrEmpty(code) && !catalogRepository.ExistsByCode(code, value))
+                    if (!string.IsNullOrEmpty(code) && !catalogRepository.MunicipioExists(code, value))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231360), code, value));
                     break;
             }
@@ -43,11 +43,11 @@ namespace Validation
             switch (format)
             {
                 case ValidationMode.Warn:
-                    if (!taxCatalog.HasNonZeroCode(code, value))
+                    if (!taxCatalog.LocalidadExists(code, value))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231609), code, value));
                     break;
                 case ValidationMode.Fail:
-                    if (!catalogRepository.HasNonZeroCode(code, value))
+                    if (!catalogRepository.LocalidadExists(code, value))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(231609), code, value));
                     break;
             }
@@ -60,11 +60,11 @@ namespace Validation
                 switch (format)
                 {
                     case ValidationMode.Warn:
-                        if (!taxCatalog.ContainsCode(value, node))
+                        if (!taxCatalog.EstadoExists(value, node))
                             errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(276795), node, value));
                         break;
                     case ValidationMode.Fail:
-                        if (!catalogRepository.ContainsCode(value, node))
+                        if (!catalogRepository.EstadoExists(value, node))
                             errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(276795), node, value));
                         break;
                 }
@@ -87,12 +87,12 @@ namespace Validation
             switch (format)
             {
                 case ValidationMode.Warn:
-                    if (!taxCatalog.ExistsWithFilters(value, filter1, filter2, filter3))
+                    if (!taxCatalog.CodigoPostalExists(value, filter1, filter2, filter3))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(232028),
                             value, filter1, filter2 ?? StringTable.GetString2(163245), filter3 ?? StringTable.GetString2(163245)));
                     break;
                 case ValidationMode.Fail:
-                    if (!catalogRepository.ExistsWithFilters(value, filter1, filter2, filter3))
+                    if (!catalogRepository.CodigoPostalExists(value, filter1, filter2, filter3))
                         errors += FormatMessage(section, string.Format(textFormat + StringTable.GetString2(232028),
                             value, filter1, filter2 ?? StringTable.GetString2(163245), filter3 ?? StringTable.GetString2(163245)));
                     break;

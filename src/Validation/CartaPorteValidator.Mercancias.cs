@@ -78,7 +78,7 @@ namespace Validation
             }
             if (this.hasMaritimo)
             {
-                object result = XPathExtensions(node2, StringTable.GetString2(252569));
+                object result = EvaluateXPath(node2, StringTable.GetString2(252569));
                 decimal footerSum = (result != null) ? Convert.ToDecimal(result) : 0m;
                 if (num != footerSum)
                 {
@@ -87,7 +87,7 @@ namespace Validation
             }
             if (this.hasMaritimo)
             {
-                object result = XPathExtensions(node2, StringTable.GetString2(253121));
+                object result = EvaluateXPath(node2, StringTable.GetString2(253121));
                 decimal footerContent = (result != null) ? Convert.ToDecimal(result) : 0m;
                 if (!content.HasValue || (content.Value != footerContent))
                 {
@@ -96,7 +96,7 @@ namespace Validation
             }
             if (this.hasFerroviario)
             {
-                object result = XPathExtensions(node2, StringTable.GetString2(253676));
+                object result = EvaluateXPath(node2, StringTable.GetString2(253676));
                 decimal headerContent = (result != null) ? Convert.ToDecimal(result) : 0m;
                 if (!content.HasValue || (content.Value != headerContent))
                 {
@@ -123,7 +123,7 @@ namespace Validation
             }
             if (this.hasFerroviario)
             {
-                string contenedor = this.taxCatalog.Resolve(node2[StringTable.GetString2(254681)].Attributes[StringTable.GetString2(254750)].Value);
+                string contenedor = this.taxCatalog.GetContenedor(node2[StringTable.GetString2(254681)].Attributes[StringTable.GetString2(254750)].Value);
                 foreach (XmlNode node4 in node2[StringTable.GetString2(254681)].SelectNodes(StringTable.GetString2(254779), this.namespaces))
                 {
                     this.ValidateCarro(node4, contenedor);
@@ -131,7 +131,7 @@ namespace Validation
             }
         }
 
-        private object XPathExtensions(XmlNode node, string expression)
+        private object EvaluateXPath(XmlNode node, string expression)
         {
             return System.Xml.XPath.Extensions.XPathEvaluate(XElementConverter.ToXElement(node), expression, this.namespaces);
         }
@@ -172,7 +172,7 @@ namespace Validation
             }
             if (node.SelectNodes("./cartaporte20:CantidadTransporta", this.namespaces).Count > 0)
             {
-                object result = XPathExtensions(node, "sum(./cartaporte20:CantidadTransporta/@Cantidad)");
+                object result = EvaluateXPath(node, "sum(./cartaporte20:CantidadTransporta/@Cantidad)");
                 decimal cantidadTransporta = (result != null) ? Convert.ToDecimal(result) : 0m;
                 if (Convert.ToDecimal(node.Attributes["Cantidad"].Value) != cantidadTransporta)
                 {

@@ -186,7 +186,7 @@ namespace Validation
             }
             return regresar;
         }
-        public short GetSequenceNumber(string recordCode)
+        public short GetCurrencyDecimals(string recordCode)
         {
             const string query =
                 "SELECT decimales AS cantidad FROM c_Moneda WHERE c_Moneda = ?code AND ( fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha));";
@@ -206,7 +206,7 @@ namespace Validation
             }
             return Convert.ToInt16(result);
         }
-        public decimal GetTaxRate(string moneda, ref decimal suma, ref decimal tipoCambio)
+        public decimal GetExchangeRate(string moneda, ref decimal suma, ref decimal tipoCambio)
         {
             tipoCambio = 0;
             suma = 0;
@@ -257,7 +257,7 @@ namespace Validation
 
             return baseValue;
         }
-        public decimal GetAmountRange(string tipoDeComprobante, ref decimal valorMaximoNs, ref decimal valorMaximoNds)
+        public decimal GetMaxAmounts(string tipoDeComprobante, ref decimal valorMaximoNs, ref decimal valorMaximoNds)
         {
             decimal baseValue = 0;
             valorMaximoNs = 0;
@@ -295,7 +295,7 @@ namespace Validation
             }
             return baseValue;
         }
-        public bool IsActive(string codigoPostal)
+        public bool IsBorderZonePostalCode(string codigoPostal)
         {
             string query =
                 "SELECT COUNT(*) AS cantidad FROM c_CodigoPostal WHERE c_CodigoPostal = ?patente AND estimulo_franja_fronteriza = 1;";
@@ -400,7 +400,7 @@ namespace Validation
             }
             return false;
         }
-        public bool IsRegistered(string clave)
+        public bool IsBorderZoneProduct(string clave)
         {
             string query = StringTable.GetString2(79331);
             MySqlParameter[] parameters = new MySqlParameter[]
@@ -455,7 +455,7 @@ namespace Validation
             }
             return false;
         }
-        public bool ExistsForPair(string tasaOCuota, string impuesto,
+        public bool IsTrasladoRate(string tasaOCuota, string impuesto,
                                                       string tipoFactor)
         {
             const string query =
@@ -482,7 +482,7 @@ namespace Validation
             }
             return false;
         }
-        public bool TryGetAmounts(string impuesto, string tipoFactor, ref decimal minimo, ref decimal maximo)
+        public bool TryGetTrasladoRateRange(string impuesto, string tipoFactor, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
             string query = "SELECT c_TasaOCuota AS minimo, valor_maximo AS maximo FROM c_TasaOCuota WHERE impuesto = ?CodigoRiesgo AND factor = ?ClavePedimento AND rango_o_fijo = 'Rango' AND traslado = 'Si' AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
@@ -516,7 +516,7 @@ namespace Validation
 
             return regresar;
         }
-        public bool HasMatchingPair(string tasaOCuota, string impuesto,
+        public bool IsRetencionRate(string tasaOCuota, string impuesto,
                                                       string tipoFactor)
         {
             const string query =
@@ -543,7 +543,7 @@ namespace Validation
             }
             return false;
         }
-        public bool TryGetAmounts2(string impuesto, string tipoFactor, ref decimal minimo, ref decimal maximo)
+        public bool TryGetRetencionRateRange(string impuesto, string tipoFactor, ref decimal minimo, ref decimal maximo)
         {
             bool regresar = false;
             string query = "Select c_TasaOCuota AS tolerancia_inferior, valor_maximo AS tolerancia_superior from  c_TasaOCuota where impuesto = ?ClavePedimento and factor = ?CveTipoPedimento and rango_o_fijo = 'Rango' and retencion = 'Si' and fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha);";
@@ -599,7 +599,7 @@ namespace Validation
             }
             return false;
         }
-        public bool HasEntries(string estado)
+        public bool IsMexicanState(string estado)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Estado WHERE c_Estado = ?Clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR  fecha_fin_de_vigencia >= ?Fecha) AND c_Pais = 'MEX';";
             MySqlParameter[] parameters = new MySqlParameter[]
@@ -620,7 +620,7 @@ namespace Validation
             }
             return false;
         }
-        public bool ExistsByCode(string municipio, string estado)
+        public bool MunicipioExists(string municipio, string estado)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Municipio WHERE c_Municipio = ?Clave AND c_Estado = ?Regimen;";
             MySqlParameter[] parameters = new MySqlParameter[]
@@ -637,7 +637,7 @@ namespace Validation
             }
             return false;
         }
-        public bool HasNonZeroCode(string localidad, string estado)
+        public bool LocalidadExists(string localidad, string estado)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Localidad WHERE c_Estado = ?CveTipoPedimento AND c_Localidad = ?ClavePedimento;";
             MySqlParameter[] parameters = new MySqlParameter[]
@@ -658,7 +658,7 @@ namespace Validation
             }
             return false;
         }
-        public bool ContainsCode(string estado, string pais)
+        public bool EstadoExists(string estado, string pais)
         {
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Estado WHERE c_Pais = ?CveTipoPedimento AND c_Estado = ?ClavePedimento;";
             MySqlParameter[] parameters = new MySqlParameter[]
@@ -679,7 +679,7 @@ namespace Validation
             }
             return false;
         }
-        public bool ExistsWithFilters(string codigoPostal, string estado, string localidad, string municipio)
+        public bool CodigoPostalExists(string codigoPostal, string estado, string localidad, string municipio)
         {
             string query = "SELECT COUNT(*) AS cantidad FROM c_CodigoPostal WHERE c_CodigoPostal = ?ClaveAduana AND c_Estado = ?Impcodigo  ";
             if (!string.IsNullOrEmpty(localidad))
@@ -763,7 +763,7 @@ namespace Validation
             }
             return regresar;
         }
-        public void LoadNames(string formaPago, ref string patronCuentaOrdenante, ref string patronCuentaBeneficiaria)
+        public void GetAccountPatterns(string formaPago, ref string patronCuentaOrdenante, ref string patronCuentaBeneficiaria)
         {
             string first = null;
             string last = null;
@@ -1013,7 +1013,7 @@ namespace Validation
             }
             return regresar;
         }
-        public bool HasDefaultFlag(string clave)
+        public bool IsEuropeanUnionCountry(string clave)
         {
             string query = StringTable.GetString2(86212);
             MySqlParameter[] parameters = new MySqlParameter[]
@@ -1032,7 +1032,7 @@ namespace Validation
             }
             return false;
         }
-        public decimal GetTaxRate(string clave)
+        public decimal GetExchangeRate(string clave)
         {
             decimal baseValue = 0;
             string query = StringTable.GetString2(86746);
@@ -1059,7 +1059,7 @@ namespace Validation
             }
             return baseValue;
         }
-        public bool ExistsWithValue(string colonia, string codigoPostal)
+        public bool ColoniaExists(string colonia, string codigoPostal)
         {
 
             const string query = "SELECT COUNT(*) AS cantidad FROM c_Colonia nom WHERE nom.c_Colonia = ?Clave and nom.c_CodigoPostal = ?Tipo;";
@@ -1094,7 +1094,7 @@ namespace Validation
             }
             return false;
         }
-        public decimal? GetOptionalAmount(string clavePedimento, string tipo)
+        public decimal? GetIsrRetentionRate(string clavePedimento, string tipo)
         {
             const string query = "Select direccion_porcentual from c_nompedimentoaduana nom where nom.Clave = ?Clave and nom.Tipo = ?Tipo";
             MySqlParameter[] parameters = new MySqlParameter[]

@@ -26,7 +26,7 @@ namespace Validation
         {
             using (X509Certificate2 cert = X509CertificateLoader.LoadCertificateFromFile(rutaCertificado))
             {
-                return GetSerialNumbers(cert);
+                return GetNoCertificado(cert);
             }
         }
 
@@ -40,7 +40,7 @@ namespace Validation
         }
 
         /// <summary>Número de certificado: cada byte del número de serie es un dígito en ASCII.</summary>
-        public static string GetSerialNumbers(X509Certificate2 cert)
+        public static string GetNoCertificado(X509Certificate2 cert)
         {
             return Encoding.ASCII.GetString(cert.SerialNumberBytes.Span);
         }
@@ -54,7 +54,7 @@ namespace Validation
         /// <summary>
         /// El RFC es el del titular del certificado; rfcCertificado recibe el RFC que trae el certificado.
         /// </summary>
-        public static bool CheckTransactionNumber(X509Certificate2 cert, string rfc, ref string rfcCertificado)
+        public static bool CheckRfc(X509Certificate2 cert, string rfc, ref string rfcCertificado)
         {
             rfcCertificado = "";
             foreach (X500RelativeDistinguishedName rdn in cert.SubjectName.EnumerateRelativeDistinguishedNames())

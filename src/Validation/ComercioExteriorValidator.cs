@@ -281,13 +281,13 @@ namespace Validation
             if (mainNode.Attributes[StringTable.GetString2(110948)] != null)
             {
                 XmlNode flagNode = mainNode.SelectSingleNode(StringTable.GetString2(372331), NamespaceResolver);
-                if (flagNode != null && !catalogRepository.HasDefaultFlag(flagNode.Value))
+                if (flagNode != null && !catalogRepository.IsEuropeanUnionCountry(flagNode.Value))
                     res += createStringValidateResult(StringTable.GetString2(386408), string.Format(StringTable.GetString2(402075), mainNode.Attributes[StringTable.GetString2(110948)].Value, flagNode.Value));
 
                 foreach (XmlNode entryNode in mainNode.SelectNodes(StringTable.GetString2(402569), NamespaceResolver))
                 {
                     string entryKind = entryNode.Attributes[StringTable.GetString2(73245)].Value;
-                    if (!catalogRepository.HasDefaultFlag(entryKind))
+                    if (!catalogRepository.IsEuropeanUnionCountry(entryKind))
                         res += createStringValidateResult(StringTable.GetString2(386408), string.Format(StringTable.GetString2(402642), mainNode.Attributes[StringTable.GetString2(110948)].Value, entryKind));
                 }
             }
@@ -338,25 +338,25 @@ namespace Validation
             if (detailNode.Attributes[StringTable.GetString2(73245)].Value != StringTable.GetString2(175765))
                 res += createStringValidateResult(StringTable.GetString2(391024), string.Format(StringTable.GetString2(404630), detailNode.Attributes[StringTable.GetString2(73245)].Value));
 
-            if (!catalogRepository.HasEntries(detailNode.Attributes[StringTable.GetString2(73690)].Value))
+            if (!catalogRepository.IsMexicanState(detailNode.Attributes[StringTable.GetString2(73690)].Value))
                 res += createStringValidateResult(StringTable.GetString2(392023), string.Format(StringTable.GetString2(404830), detailNode.Attributes[StringTable.GetString2(73690)].Value));
 
             if (detailNode.Attributes[StringTable.GetString2(97026)] != null
-                && !catalogRepository.HasNonZeroCode(detailNode.Attributes[StringTable.GetString2(97026)].Value, detailNode.Attributes[StringTable.GetString2(73690)].Value))
+                && !catalogRepository.LocalidadExists(detailNode.Attributes[StringTable.GetString2(97026)].Value, detailNode.Attributes[StringTable.GetString2(73690)].Value))
                 res += createStringValidateResult(StringTable.GetString2(392200), string.Format(StringTable.GetString2(405166), detailNode.Attributes[StringTable.GetString2(97026)].Value, detailNode.Attributes[StringTable.GetString2(73690)].Value));
 
             if (detailNode.Attributes[StringTable.GetString2(96901)] != null
-                && !catalogRepository.ExistsByCode(detailNode.Attributes[StringTable.GetString2(96901)].Value, detailNode.Attributes[StringTable.GetString2(73690)].Value))
+                && !catalogRepository.MunicipioExists(detailNode.Attributes[StringTable.GetString2(96901)].Value, detailNode.Attributes[StringTable.GetString2(73690)].Value))
                 res += createStringValidateResult(StringTable.GetString2(379272), string.Format(StringTable.GetString2(405624), detailNode.Attributes[StringTable.GetString2(96901)].Value, detailNode.Attributes[StringTable.GetString2(73690)].Value));
 
             if (detailNode.Attributes[StringTable.GetString2(111593)] != null
                 && DataValidator.IsNumber(detailNode.Attributes[StringTable.GetString2(111593)].Value)
-                && !catalogRepository.ExistsWithValue(detailNode.Attributes[StringTable.GetString2(111593)].Value, detailNode.Attributes[StringTable.GetString2(111629)].Value))
+                && !catalogRepository.ColoniaExists(detailNode.Attributes[StringTable.GetString2(111593)].Value, detailNode.Attributes[StringTable.GetString2(111629)].Value))
                 res += createStringValidateResult(StringTable.GetString2(406082), string.Format(StringTable.GetString2(406095), detailNode.Attributes[StringTable.GetString2(111593)].Value, detailNode.Attributes[StringTable.GetString2(111629)].Value));
 
             string nonZeroCode = detailNode.Attributes[StringTable.GetString2(97026)] != null ? detailNode.Attributes[StringTable.GetString2(97026)].Value : null;
             string catalogCode = detailNode.Attributes[StringTable.GetString2(96901)] != null ? detailNode.Attributes[StringTable.GetString2(96901)].Value : null;
-            if (!catalogRepository.ExistsWithFilters(detailNode.Attributes[StringTable.GetString2(111629)].Value, detailNode.Attributes[StringTable.GetString2(73690)].Value, nonZeroCode, catalogCode))
+            if (!catalogRepository.CodigoPostalExists(detailNode.Attributes[StringTable.GetString2(111629)].Value, detailNode.Attributes[StringTable.GetString2(73690)].Value, nonZeroCode, catalogCode))
                 res += createStringValidateResult(StringTable.GetString2(379681), string.Format(StringTable.GetString2(406555),
                     detailNode.Attributes[StringTable.GetString2(111629)].Value,
                     detailNode.Attributes[StringTable.GetString2(73690)].Value,
@@ -433,22 +433,22 @@ namespace Validation
             nonZeroCode = detailNode.Attributes[StringTable.GetString2(97026)] != null ? detailNode.Attributes[StringTable.GetString2(97026)].Value : null;
 
             if (kind == StringTable.GetString2(175765) && valueCode != null
-                && (!DataValidator.IsNumber(valueCode) || !catalogRepository.ExistsWithValue(valueCode, code)))
+                && (!DataValidator.IsNumber(valueCode) || !catalogRepository.ColoniaExists(valueCode, code)))
                 res += createStringValidateResult(StringTable.GetString2(382636), string.Format(StringTable.GetString2(410187), valueCode, code));
 
-            if (kind == StringTable.GetString2(175765) && catalogCode != null && !catalogRepository.ExistsByCode(catalogCode, category))
+            if (kind == StringTable.GetString2(175765) && catalogCode != null && !catalogRepository.MunicipioExists(catalogCode, category))
                 res += createStringValidateResult(StringTable.GetString2(383819), string.Format(StringTable.GetString2(410827), catalogCode, category));
 
-            if (kind == StringTable.GetString2(175765) && nonZeroCode != null && !catalogRepository.HasNonZeroCode(nonZeroCode, category))
+            if (kind == StringTable.GetString2(175765) && nonZeroCode != null && !catalogRepository.LocalidadExists(nonZeroCode, category))
                 res += createStringValidateResult(StringTable.GetString2(384276), string.Format(StringTable.GetString2(411381), nonZeroCode, category));
 
-            if (!catalogRepository.ContainsCode(category, kind))
+            if (!catalogRepository.EstadoExists(category, kind))
                 res += createStringValidateResult(StringTable.GetString2(384731), string.Format(StringTable.GetString2(411925), category, kind));
 
             if (kind != StringTable.GetString2(175765) && !taxCatalog.MatchesRule(code, kind, ref expected))
                 res += createStringValidateResult(StringTable.GetString2(385176), string.Format(StringTable.GetString2(412399), code, expected, kind));
 
-            if (kind == StringTable.GetString2(175765) && !catalogRepository.ExistsWithFilters(code, category, nonZeroCode, catalogCode))
+            if (kind == StringTable.GetString2(175765) && !catalogRepository.CodigoPostalExists(code, category, nonZeroCode, catalogCode))
                 res += createStringValidateResult(StringTable.GetString2(377761), string.Format(StringTable.GetString2(412967),
                     code,
                     category,
@@ -505,22 +505,22 @@ namespace Validation
             string nonZeroCode = entryNode.Attributes[StringTable.GetString2(97026)] != null ? entryNode.Attributes[StringTable.GetString2(97026)].Value : null;
 
             if (valueCode != null && kind == StringTable.GetString2(175765)
-                && (!DataValidator.IsNumber(valueCode) || !catalogRepository.ExistsWithValue(valueCode, code)))
+                && (!DataValidator.IsNumber(valueCode) || !catalogRepository.ColoniaExists(valueCode, code)))
                 res += createStringValidateResult(StringTable.GetString2(377627), string.Format(StringTable.GetString2(415677), valueCode, code));
 
-            if (kind == StringTable.GetString2(175765) && catalogCode != null && !catalogRepository.ExistsByCode(catalogCode, category))
+            if (kind == StringTable.GetString2(175765) && catalogCode != null && !catalogRepository.MunicipioExists(catalogCode, category))
                 res += createStringValidateResult(StringTable.GetString2(376527), string.Format(StringTable.GetString2(416321), catalogCode, category));
 
-            if (kind == StringTable.GetString2(175765) && nonZeroCode != null && !catalogRepository.HasNonZeroCode(nonZeroCode, category))
+            if (kind == StringTable.GetString2(175765) && nonZeroCode != null && !catalogRepository.LocalidadExists(nonZeroCode, category))
                 res += createStringValidateResult(StringTable.GetString2(376920), string.Format(StringTable.GetString2(416885), nonZeroCode, category));
 
-            if (kind != StringTable.GetString2(358202) && !catalogRepository.ContainsCode(category, kind))
+            if (kind != StringTable.GetString2(358202) && !catalogRepository.EstadoExists(category, kind))
                 res += createStringValidateResult(StringTable.GetString2(377309), string.Format(StringTable.GetString2(417437), category, kind));
 
             if (kind != StringTable.GetString2(175765) && !taxCatalog.MatchesRule(code, kind, ref expected))
                 res += createStringValidateResult(StringTable.GetString2(371939), string.Format(StringTable.GetString2(417919), code, expected, kind));
 
-            if (kind == StringTable.GetString2(175765) && !catalogRepository.ExistsWithFilters(code, category, nonZeroCode, catalogCode))
+            if (kind == StringTable.GetString2(175765) && !catalogRepository.CodigoPostalExists(code, category, nonZeroCode, catalogCode))
                 res += createStringValidateResult(StringTable.GetString2(372086), string.Format(StringTable.GetString2(418501),
                     code,
                     category,
@@ -530,7 +530,7 @@ namespace Validation
 
         void validateLines()
         {
-            short currencyDecimals = catalogRepository.GetSequenceNumber(SourceDocument.DocumentElement.Attributes[StringTable.GetString2(96920)].Value);
+            short currencyDecimals = catalogRepository.GetCurrencyDecimals(SourceDocument.DocumentElement.Attributes[StringTable.GetString2(96920)].Value);
             string rate = SourceDocument.DocumentElement.Attributes[StringTable.GetString2(75597)] != null ? SourceDocument.DocumentElement.Attributes[StringTable.GetString2(75597)].Value : null;
             string baseValue = null;
             XmlNode baseNode = SourceDocument.SelectSingleNode(StringTable.GetString2(339821), NamespaceResolver);

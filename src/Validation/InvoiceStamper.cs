@@ -221,7 +221,7 @@ namespace Validation
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <param name="Documento">El documento al que se agrega el timbre</param>
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
-        public MiteRia.Returns.ReturnTimbre StampFolioBatch(
+        public MiteRia.Returns.ReturnTimbre RecoverGlobalInvoiceStamp(
             ServiceEndpoints.EndpointEnvironment Ambiente,
             long IdPeticion, 
             string Usuario, string Password,
@@ -623,23 +623,23 @@ namespace Validation
             XmlHelper.NormalizaDeclaracionXml(ref doc);
             lcRespuesta.Xml = doc;
 
-            string lcRfcEmisor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106824), StringTable.GetString2(106837), StringTable.GetString2(13549));
-            string lcRfcReceptor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106844), StringTable.GetString2(106837), StringTable.GetString2(13549));
-            string lcTotal = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106861), StringTable.GetString2(106884), StringTable.GetString2(13549));
-            string lcUUID = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
-            string lcSello = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106861), StringTable.GetString2(106941), StringTable.GetString2(13549));
+            string lcRfcEmisor = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106824), StringTable.GetString2(106837), StringTable.GetString2(13549));
+            string lcRfcReceptor = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106844), StringTable.GetString2(106837), StringTable.GetString2(13549));
+            string lcTotal = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106861), StringTable.GetString2(106884), StringTable.GetString2(13549));
+            string lcUUID = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
+            string lcSello = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106861), StringTable.GetString2(106941), StringTable.GetString2(13549));
 
             lcRespuesta.Cbb = CbbBuilder.CbbCfdi(lcRfcEmisor, lcRfcReceptor, Convert.ToDecimal(lcTotal), lcUUID, lcSello);
 
             lcRespuesta.Timbre = new MiteRia.Timbre11.TimbreBE(
-                XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(32464), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(106952), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(106979), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107006), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107021), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107038), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107071), StringTable.GetString2(106934))
+                XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(32464), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(106952), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(106979), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(107006), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(107021), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(107038), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(107071), StringTable.GetString2(106934))
                 , XmlHelper.ObtenerCadenaOriginal(doc.GetElementsByTagName(StringTable.GetString2(107088))[0], ref lcErrorTemporal)
             );
 
@@ -805,7 +805,7 @@ namespace Validation
         /// <param name="Password">La contraseña de acceso a los servicios</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
-        public MiteRia.Returns.ReturnTimbre StampInvoiceWithCertificate(
+        public MiteRia.Returns.ReturnTimbre RecoverInvoiceStamp(
             ServiceEndpoints.EndpointEnvironment Ambiente
             , System.Xml.XmlDocument XmlFactura
             , string Usuario, string Password
@@ -1184,34 +1184,34 @@ namespace Validation
             XmlHelper.NormalizaDeclaracionXml(ref doc);
             lcRespuesta.Xml = doc;
 
-            string lcRfcEmisor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106824), StringTable.GetString2(108828), StringTable.GetString2(63351));
+            string lcRfcEmisor = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106824), StringTable.GetString2(108828), StringTable.GetString2(63351));
             string lcIdReceptor = "";
             string lcEtiquetaReceptor = "";
-            if (XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106844), StringTable.GetString2(108837), StringTable.GetString2(63351)) == StringTable.GetString2(64971))
+            if (XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106844), StringTable.GetString2(108837), StringTable.GetString2(63351)) == StringTable.GetString2(64971))
             {
                 lcEtiquetaReceptor = StringTable.GetString2(108864);
-                lcIdReceptor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(64971), StringTable.GetString2(108869), StringTable.GetString2(63351));
+                lcIdReceptor = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(64971), StringTable.GetString2(108869), StringTable.GetString2(63351));
             }
             else
             {
                 lcEtiquetaReceptor = StringTable.GetString2(108878);
-                lcIdReceptor = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(65740), StringTable.GetString2(108883), StringTable.GetString2(63351));
+                lcIdReceptor = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(65740), StringTable.GetString2(108883), StringTable.GetString2(63351));
             }
-            string lcTotal = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(108910), StringTable.GetString2(108925), StringTable.GetString2(63351));
-            string lcUUID = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
-            string lcSello = XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(108960), StringTable.GetString2(106941), StringTable.GetString2(63351));
+            string lcTotal = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(108910), StringTable.GetString2(108925), StringTable.GetString2(63351));
+            string lcUUID = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934));
+            string lcSello = XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(108960), StringTable.GetString2(106941), StringTable.GetString2(63351));
 
             lcRespuesta.Cbb = CbbBuilder.CbbRetenciones(lcRfcEmisor, lcEtiquetaReceptor, lcIdReceptor, Convert.ToDecimal(lcTotal), lcUUID, lcSello);
 
             lcRespuesta.Timbre = new MiteRia.Timbre11.TimbreBE(
-                XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(32464), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(106952), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(106979), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107006), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107021), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107038), StringTable.GetString2(106934))
-                , XmlHelper.c90e5dbccc6fde2ed505cf081f2e58c36(doc, StringTable.GetString2(106895), StringTable.GetString2(107071), StringTable.GetString2(106934))
+                XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(32464), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(1683), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(106952), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(106979), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(107006), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(107021), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(107038), StringTable.GetString2(106934))
+                , XmlHelper.ObtenerAtributo(doc, StringTable.GetString2(106895), StringTable.GetString2(107071), StringTable.GetString2(106934))
                 , XmlHelper.ObtenerCadenaOriginal(doc.GetElementsByTagName(StringTable.GetString2(107088))[0], ref lcErrorTemporal)
             );
 
@@ -1347,7 +1347,7 @@ namespace Validation
         /// <param name="Password">La contraseña de acceso a los servicios</param>
         /// <param name="MensajeError">En caso de error se recibe la descripción del error</param>
         /// <returns>Regresa un objeto con los datos del timbrado y un código de error</returns>
-        public MiteRia.Returns.ReturnTimbre StampRetentionWithCertificate(
+        public MiteRia.Returns.ReturnTimbre RecoverRetentionStamp(
             ServiceEndpoints.EndpointEnvironment Ambiente
             , System.Xml.XmlDocument DatosDocumento
             , string Usuario, string Password

@@ -106,7 +106,7 @@ namespace Validation {
                 {
 
                     //Alle Serial Numbers in einen string packen und auf gleichheit pruefen
-                    checkedValue = CertificateHelper.GetSerialNumbers(certTmp);
+                    checkedValue = CertificateHelper.GetNoCertificado(certTmp);
                     if (checkedValue == "" || checkedValue != GetAttributeValue(document.DocumentElement, StringTable.GetString2(111763)))
                         report += BuildLabel(
                             StringTable.GetString2(320945)
@@ -116,7 +116,7 @@ namespace Validation {
                         report += BuildLabel(
                             StringTable.GetString2(320945)
                             , string.Format(StringTable.GetString2(154449), transactionTimestamp));
-                    if (!CertificateHelper.CheckTransactionNumber(certTmp, transactionNumber, ref transactionNumberCalculated))
+                    if (!CertificateHelper.CheckRfc(certTmp, transactionNumber, ref transactionNumberCalculated))
                         report += BuildLabel(
                             StringTable.GetString2(320945)
                             , string.Format(StringTable.GetString2(154695), transactionNumber, transactionNumberCalculated));
@@ -235,7 +235,7 @@ namespace Validation {
                     currency == StringTable.GetString2(306974)
                     )
                 {
-                    checker.GetTaxRate(currency, ref sumPositionenBrutto, ref sumPositionenTransfergebuehren);
+                    checker.GetExchangeRate(currency, ref sumPositionenBrutto, ref sumPositionenTransfergebuehren);
                     if ((System.Convert.ToDecimal(summe) < sumPositionenTransfergebuehren) || (System.Convert.ToDecimal(summe) > sumPositionenBrutto))
                     {
                         positionenJaNein = false;
@@ -364,7 +364,7 @@ namespace Validation {
             checkedValue = GetAttributeValue(document.DocumentElement, StringTable.GetString2(111882));
             if (!checker.RecordExists(CatalogRepository.CatalogTable.Table06, checkedValue))
                 report += BuildLabel(StringTable.GetString2(326268), string.Format(StringTable.GetString2(319188), checkedValue));
-            else if (hasIvaFronterizo && !checker.IsActive(checkedValue))
+            else if (hasIvaFronterizo && !checker.IsBorderZonePostalCode(checkedValue))
                 report += BuildLabel(
                     StringTable.GetString2(320507)
                     , string.Format(StringTable.GetString2(326287), checkedValue));

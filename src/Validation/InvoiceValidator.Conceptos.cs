@@ -130,7 +130,7 @@ namespace Validation
 								report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(331987), code));
 							}
 						}
-						else if (!checker.IsRegistered(code))
+						else if (!checker.IsBorderZoneProduct(code))
 						{
 							report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(332231), code));
 						}
@@ -138,7 +138,7 @@ namespace Validation
 						if (node.SelectNodes(StringTable.GetString2(332435), namespaceManager).Count > 0)
 						{
 							relatedCode = node.SelectSingleNode(StringTable.GetString2(332435), namespaceManager).Attributes[StringTable.GetString2(113032)].Value;
-							if (!checker.IsActive(relatedCode))
+							if (!checker.IsBorderZonePostalCode(relatedCode))
 							{
 								report += BuildLabel(StringTable.GetString2(320507), string.Format(StringTable.GetString2(332480), relatedCode));
 							}
@@ -278,9 +278,9 @@ namespace Validation
 					continue;
 				}
 
-				bool enCatalogo = traslado ? checker.ExistsForPair(rateText, taxCode, factorType) : checker.HasMatchingPair(rateText, taxCode, factorType);
+				bool enCatalogo = traslado ? checker.IsTrasladoRate(rateText, taxCode, factorType) : checker.IsRetencionRate(rateText, taxCode, factorType);
 				if (!enCatalogo
-					&& !((traslado ? checker.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate) : checker.TryGetAmounts2(taxCode, factorType, ref minRate, ref maxRate))
+					&& !((traslado ? checker.TryGetTrasladoRateRange(taxCode, factorType, ref minRate, ref maxRate) : checker.TryGetRetencionRateRange(taxCode, factorType, ref minRate, ref maxRate))
 						&& minRate <= Convert.ToDecimal(rateText) && Convert.ToDecimal(rateText) <= maxRate))
 				{
 					report += BuildLabel(traslado ? "CFDI40179" : "CFDI40184", string.Format("El valor del campo TasaOCuota ({0}) que corresponde a {3} no contiene un valor del catálogo c_TasaOCuota para el impuesto {1} con TipoFactor {2} o se encuentra fuera de rango.", rateText, taxCode, factorType, tipo));

@@ -24,7 +24,7 @@ namespace Validation
             decimal firstAmount = new decimal(0);
             decimal secondAmount = new decimal(0);
 
-            result = checker.GetAmountRange(GetKindName(), ref firstAmount, ref secondAmount);
+            result = checker.GetMaxAmounts(GetKindName(), ref firstAmount, ref secondAmount);
             switch (mode)
             {
             case InvoiceValidator.ReportKind.Option5:

@@ -108,8 +108,8 @@ namespace Validation {
                }
 
                if (null != (context.Node.Attributes[StringTable.GetString2(112131)])) {
-                  if (!checker.ExistsForPair(context.Node.Attributes[StringTable.GetString2(112131)].Value, attributeFilter.ExpectedName, context.Node.Attributes[StringTable.GetString2(112110)].Value)) {
-                     if (!checker.TryGetAmounts(context.Node.Attributes[StringTable.GetString2(112093)].Value, context.Node.Attributes[StringTable.GetString2(112110)].Value, ref minAmount, ref maxAmount)) {
+                  if (!checker.IsTrasladoRate(context.Node.Attributes[StringTable.GetString2(112131)].Value, attributeFilter.ExpectedName, context.Node.Attributes[StringTable.GetString2(112110)].Value)) {
+                     if (!checker.TryGetTrasladoRateRange(context.Node.Attributes[StringTable.GetString2(112093)].Value, context.Node.Attributes[StringTable.GetString2(112110)].Value, ref minAmount, ref maxAmount)) {
                         report += BuildLabel(StringTable.GetString2(339022), string.Format(StringTable.GetString2(286877), context.Node.Attributes[StringTable.GetString2(112131)].Value, attributeFilter.ExpectedName, context.Node.Attributes[StringTable.GetString2(112110)].Value));
                      } else if (!(minAmount <= Convert.ToDecimal(context.Node.Attributes[StringTable.GetString2(112131)].Value) && Convert.ToDecimal(context.Node.Attributes[StringTable.GetString2(112131)].Value) <= maxAmount)) {
                         report += BuildLabel(StringTable.GetString2(339022), string.Format(StringTable.GetString2(286877), context.Node.Attributes[StringTable.GetString2(112131)].Value, attributeFilter.ExpectedName, context.Node.Attributes[StringTable.GetString2(112110)].Value));

@@ -119,7 +119,7 @@ namespace Validation {
                 throw new System.NotSupportedException();
             }
             this.currency = this.document.DocumentElement.Attributes[StringTable.GetString2(96920)].Value.ToString();
-            this.currencyDecimals = this.checker.GetSequenceNumber(this.currency);
+            this.currencyDecimals = this.checker.GetCurrencyDecimals(this.currency);
             this.hasComercioExterior = (this.document.DocumentElement.SelectNodes(StringTable.GetString2(14531), this.namespaceManager).Count > 0);
             this.hasPagos = (this.document.DocumentElement.SelectNodes(StringTable.GetString2(320193), this.namespaceManager).Count > 0);
             this.xpathResult = this.linqDocument.XPathEvaluate(StringTable.GetString2(308796), this.namespaceManager);

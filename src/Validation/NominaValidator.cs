@@ -720,7 +720,7 @@ namespace Validation
                         break;
                 }
             }
-            if (!catalogRepository.HasEntries(receiver.Attributes[StringTable.GetString2(456674)].Value))
+            if (!catalogRepository.IsMexicanState(receiver.Attributes[StringTable.GetString2(456674)].Value))
             {
                 errors += FormatError(StringTable.GetString2(482691), string.Format(StringTable.GetString2(456710), receiver.Attributes[StringTable.GetString2(456674)].Value));
             }

@@ -13,7 +13,7 @@ namespace Validation
             Int16 decimals = 0;
             decimal difference = Convert.ToDecimal(node.Attributes[StringTable.GetString2(494112)].Value) - Convert.ToDecimal(node.Attributes[StringTable.GetString2(489659)].Value);
             string taxObject = node.Attributes[StringTable.GetString2(527948)].Value;
-            decimals = catalogRepository.GetSequenceNumber(node.Attributes[StringTable.GetString2(489617)].Value);
+            decimals = catalogRepository.GetCurrencyDecimals(node.Attributes[StringTable.GetString2(489617)].Value);
             //Validaciones de Concepto Iva
             if (node.Attributes[StringTable.GetString2(489617)].Value.Equals(StringTable.GetString2(165449)))
             {
@@ -183,11 +183,11 @@ namespace Validation
             //validacion tasa o cuota
             string rateText = node.Attributes[StringTable.GetString2(531493)].Value;
             decimal rate = Convert.ToDecimal(node.Attributes[StringTable.GetString2(531493)].Value);
-            if (!catalogRepository.HasMatchingPair(rateText, taxCode, factorType))
+            if (!catalogRepository.IsRetencionRate(rateText, taxCode, factorType))
             {
                 decimal maxRate = 0;
                 decimal minRate = 0;
-                if (catalogRepository.TryGetAmounts2(taxCode, factorType, ref minRate, ref maxRate))
+                if (catalogRepository.TryGetRetencionRateRange(taxCode, factorType, ref minRate, ref maxRate))
                 {
                     if (minRate > rate || rate > maxRate)
                     {

@@ -61,11 +61,11 @@ namespace Validation
             {
                 var rateText = taxNode.Attributes[StringTable.GetString2(531493)].Value;
                 rate = Convert.ToDecimal(taxNode.Attributes[StringTable.GetString2(531493)].Value);
-                if (!catalogRepository.ExistsForPair(rateText, taxCode, factorType))
+                if (!catalogRepository.IsTrasladoRate(rateText, taxCode, factorType))
                 {
                     var maxRate = new decimal(0);
                     var minRate = new decimal(0);
-                    if (!catalogRepository.TryGetAmounts(taxCode, factorType, ref minRate, ref maxRate))
+                    if (!catalogRepository.TryGetTrasladoRateRange(taxCode, factorType, ref minRate, ref maxRate))
                     {
                         report += FormatEntry(StringTable.GetString2(533474), string.Format(StringTable.GetString2(533491),
                                                                                             rateText, minRate, maxRate, taxCode));

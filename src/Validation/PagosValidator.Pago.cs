@@ -21,15 +21,15 @@ namespace Validation
             bool sameCurrency = true;
             if (currency == StringTable.GetString2(306953) || currency == StringTable.GetString2(306960) || currency == StringTable.GetString2(306967) || currency == StringTable.GetString2(306974))
             {
-                catalogRepository.GetTaxRate(currency, ref maxRate, ref minRate);
+                catalogRepository.GetExchangeRate(currency, ref maxRate, ref minRate);
             }
             if (paymentNode.Attributes[StringTable.GetString2(489569)] != null)
             {
                 exchangeRate = paymentNode.Attributes[StringTable.GetString2(489569)].Value;
             }
-            decimals = catalogRepository.GetSequenceNumber(currency);
-            maxAmount = catalogRepository.GetAmountRange(StringTable.GetString2(15699), ref lowerBound, ref upperBound);
-            catalogRepository.LoadNames(paymentNode.Attributes[StringTable.GetString2(489592)].Value, ref payerAccountPattern, ref payeeAccountPattern);
+            decimals = catalogRepository.GetCurrencyDecimals(currency);
+            maxAmount = catalogRepository.GetMaxAmounts(StringTable.GetString2(15699), ref lowerBound, ref upperBound);
+            catalogRepository.GetAccountPatterns(paymentNode.Attributes[StringTable.GetString2(489592)].Value, ref payerAccountPattern, ref payeeAccountPattern);
             paidTotal = new decimal(0);
             foreach (System.Xml.XmlNode relatedDocument in relatedDocuments)
             {

@@ -421,7 +421,7 @@ namespace Validation
                 else
                 {
                     monetaryAmount = Convert.ToDecimal(allowanceNode.Attributes[StringTable.GetString2(141033)].Value);
-                    decimal? optionalRate = repository.GetOptionalAmount(serviceType, periodYear.ToString());
+                    decimal? optionalRate = repository.GetIsrRetentionRate(serviceType, periodYear.ToString());
                     if (optionalRate.HasValue && allowPrice != TruncateDecimal(monetaryAmount * optionalRate.Value, 2))
                         errors += FormatError(StringTable.GetString2(142709), string.Format(StringTable.GetString2(143478), allowPrice, monetaryAmount, optionalRate, serviceType, periodYear));
                 }

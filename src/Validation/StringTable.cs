@@ -685,7 +685,7 @@ namespace Validation
             { 163850, "La clave del atributo TipoPagoRet ({0}) no corresponde con el impuesto expresado en el atributo ImpuestoRet ({1}) de su nodo ImpRetenidos." },
             { 164128, "El documento XML de retenciones o la cadena de conexión carecen de valor." },
             { 164276, "El comprobante de retenciones no es de la versión 2.0." },
-            { 164383, "terceros" }, // B.cs RegisterNamespaces: the call is split over two lines
+            { 164383, "terceros" }, // CartaPorteValidator.RegisterNamespaces: the call is split over two lines
             { 164400, "http://www.sat.gob.mx/terceros" },
             { 165167, "I" },
             { 165170, "CP101" },

@@ -148,33 +148,33 @@ namespace Validation
             return result != null && Convert.ToInt16(result) > 0;
         }
 
-        public bool ExistsWithValue(string colonia, string codigoPostal)
+        public bool ColoniaExists(string colonia, string codigoPostal)
         {
-            return repositorio.ExistsWithValue(colonia, codigoPostal);
+            return repositorio.ColoniaExists(colonia, codigoPostal);
         }
 
-        public bool ExistsByCode(string municipio, string estado)
+        public bool MunicipioExists(string municipio, string estado)
         {
-            return repositorio.ExistsByCode(municipio, estado);
+            return repositorio.MunicipioExists(municipio, estado);
         }
 
-        public bool HasNonZeroCode(string localidad, string estado)
+        public bool LocalidadExists(string localidad, string estado)
         {
-            return repositorio.HasNonZeroCode(localidad, estado);
+            return repositorio.LocalidadExists(localidad, estado);
         }
 
-        public bool ContainsCode(string estado, string pais)
+        public bool EstadoExists(string estado, string pais)
         {
-            return repositorio.ContainsCode(estado, pais);
+            return repositorio.EstadoExists(estado, pais);
         }
 
-        public bool ExistsWithFilters(string codigoPostal, string estado, string localidad, string municipio)
+        public bool CodigoPostalExists(string codigoPostal, string estado, string localidad, string municipio)
         {
-            return repositorio.ExistsWithFilters(codigoPostal, estado, localidad, municipio);
+            return repositorio.CodigoPostalExists(codigoPostal, estado, localidad, municipio);
         }
 
         // Carta Porte: la columna Contenedor del catálogo c_TipoDeServicio ("1" si el servicio ferroviario lleva contenedores).
-        public string Resolve(string clave)
+        public string GetContenedor(string clave)
         {
             string query = "SELECT contenedor FROM c_TipoDeServicio WHERE c_TipoDeServicio = ?clave AND fecha_inicio_de_vigencia <= ?Fecha AND (fecha_fin_de_vigencia IS NULL OR fecha_fin_de_vigencia >= ?Fecha);";
             object result = repositorio.ExecuteScalar(query, CommandType.Text, new MySqlParameter[] { new MySqlParameter("?clave", clave), new MySqlParameter("?Fecha", validationDate.Date) });

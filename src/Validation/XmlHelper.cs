@@ -119,7 +119,7 @@ namespace Validation
         /// <summary>
         /// Asigna al documento la declaración Xml con la versión y la codificación indicadas.
         /// </summary>
-        public static bool ValidarDocumentoXSD(ref XmlDocument documento, string version, string codificacion)
+        public static bool AsignaDeclaracionXml(ref XmlDocument documento, string version, string codificacion)
         {
             if (documento == null || documento.DocumentElement == null)
                 return false;
@@ -135,13 +135,13 @@ namespace Validation
         /// <summary>
         /// Asigna al documento del elemento (del que es raíz) la declaración Xml con la versión y la codificación indicadas.
         /// </summary>
-        public static bool ValidarDocumentoXSD(ref XmlElement elemento, string version, string codificacion)
+        public static bool AsignaDeclaracionXml(ref XmlElement elemento, string version, string codificacion)
         {
             XmlDocument documento = elemento == null ? null : elemento.OwnerDocument;
             if (documento == null || documento.DocumentElement != elemento)
                 return false;
 
-            return ValidarDocumentoXSD(ref documento, version, codificacion);
+            return AsignaDeclaracionXml(ref documento, version, codificacion);
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace Validation
         /// <param name="elemento">Nombre local del elemento, p. ej. TimbreFiscalDigital.</param>
         /// <param name="atributo">Nombre del atributo, p. ej. UUID.</param>
         /// <param name="prefijo">Prefijo del elemento, p. ej. tfd.</param>
-        public static string c90e5dbccc6fde2ed505cf081f2e58c36(XmlDocument documento, string elemento, string atributo, string prefijo)
+        public static string ObtenerAtributo(XmlDocument documento, string elemento, string atributo, string prefijo)
         {
             XmlNodeList nodos = documento.GetElementsByTagName(prefijo + ":" + elemento);
             if (nodos.Count == 0 || nodos[0].Attributes[atributo] == null)
@@ -267,7 +267,7 @@ namespace Validation
         /// <param name="asignaFechaEmisionActual">Asigna a Fecha la fecha y hora actuales antes de sellar.</param>
         /// <param name="validaXsds">Valida el comprobante sellado contra su esquema XSD.</param>
         /// <param name="comprobante">Recibe la Fecha, NoCertificado, Certificado y Sello del comprobante sellado.</param>
-        public static MiteRia.Returns.ReturnXML CheckXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.Version3_3.Comprobante comprobante)
+        public static MiteRia.Returns.ReturnXML SellaComprobante(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.Version3_3.Comprobante comprobante)
         {
             string version = xml == null || xml.DocumentElement == null ? "" : xml.DocumentElement.GetAttribute("Version");
             int idXslt, idXsd;
@@ -333,7 +333,7 @@ namespace Validation
                         return returnXML;
                     }
 
-                    string noCertificado = CertificateHelper.GetSerialNumbers(cert);
+                    string noCertificado = CertificateHelper.GetNoCertificado(cert);
                     using (RSA llavePublica = cert.GetRSAPublicKey())
                     {
                         if (llavePublica == null || !llavePublica.ExportSubjectPublicKeyInfo().AsSpan().SequenceEqual(llave.ExportSubjectPublicKeyInfo()))
@@ -355,7 +355,7 @@ namespace Validation
                     XmlElement emisor = (XmlElement)documento.GetElementsByTagName("Emisor", raiz.NamespaceURI)[0];
                     string rfcEmisor = emisor == null ? "" : emisor.GetAttribute(atributoRfc);
                     string rfcCertificado = "";
-                    if (!CertificateHelper.CheckTransactionNumber(cert, rfcEmisor, ref rfcCertificado))
+                    if (!CertificateHelper.CheckRfc(cert, rfcEmisor, ref rfcCertificado))
                     {
                         returnXML.errorGeneracionXML(errorSello, string.Format("El RFC del emisor ({0}) no corresponde al del certificado {1} ({2}).", rfcEmisor, noCertificado, rfcCertificado));
                         return returnXML;
@@ -457,11 +457,11 @@ namespace Validation
         /// </summary>
         public static void NormalizaDeclaracionXml(ref XmlDocument documento)
         {
-            ValidarDocumentoXSD(ref documento, Constantes.XmlVersion, Constantes.XmlEncoding);
+            AsignaDeclaracionXml(ref documento, Constantes.XmlVersion, Constantes.XmlEncoding);
         }
 
         /// <summary>
-        /// Sella el comprobante de Retenciones 1.0 con el certificado de sello digital del emisor, como CheckXmlDocument el CFDI.
+        /// Sella el comprobante de Retenciones 1.0 con el certificado de sello digital del emisor, como SellaComprobante el CFDI.
         /// </summary>
         /// <param name="retenciones">Recibe la FechaExp, NumCert, Cert y Sello del comprobante sellado.</param>
         public static MiteRia.Returns.ReturnXML sellaRetencion(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Retenciones retenciones)
@@ -479,7 +479,7 @@ namespace Validation
         }
 
         /// <summary>
-        /// Sella el comprobante de Retenciones 2.0 con el certificado de sello digital del emisor, como CheckXmlDocument el CFDI.
+        /// Sella el comprobante de Retenciones 2.0 con el certificado de sello digital del emisor, como SellaComprobante el CFDI.
         /// </summary>
         /// <param name="retenciones">Recibe la FechaExp, NoCertificado, Certificado y Sello del comprobante sellado.</param>
         public static MiteRia.Returns.ReturnXML sellaRetencion20(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref MiteRia.ClasesRetenciones.Ver20.Retenciones retenciones)

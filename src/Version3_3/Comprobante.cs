@@ -1826,12 +1826,12 @@ namespace MiteRia.Version3_3
 
 		public ReturnXML ValidateXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref Comprobante comprobante)
 		{
-			return XmlHelper.CheckXmlDocument(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
+			return XmlHelper.SellaComprobante(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
 		}
 
-		public ReturnXML CheckXmlDocument(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref Comprobante comprobante)
+		public ReturnXML SellaComprobante(XmlDocument xml, string rutaCert, string rutaKey, string pwdCert, bool asignaFechaEmisionActual, bool validaXsds, ref Comprobante comprobante)
 		{
-			return XmlHelper.CheckXmlDocument(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
+			return XmlHelper.SellaComprobante(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
 		}
 	}
 

@@ -440,7 +440,7 @@ namespace MiteRia.Version4_0
                 flagSellado = true;
             }
 
-            return comprobante.CheckXmlDocument(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
+            return comprobante.SellaComprobante(xml, rutaCert, rutaKey, pwdCert, asignaFechaEmisionActual, validaXsds, ref comprobante);
         }
 
         /// <summary>
@@ -506,7 +506,7 @@ namespace MiteRia.Version4_0
                     break;
             }
 
-            return t.StampInvoiceWithCertificate(idRolEquipo, xml, usuario, password, ref mensajeError);
+            return t.RecoverInvoiceStamp(idRolEquipo, xml, usuario, password, ref mensajeError);
         }
 
         /// <summary>
@@ -537,7 +537,7 @@ namespace MiteRia.Version4_0
                     break;
             }
 
-            return operacionesFacGlobal.StampFolioBatch(idRolEquipo, idPeticion, usuario, password, ref msg, xml);
+            return operacionesFacGlobal.RecoverGlobalInvoiceStamp(idRolEquipo, idPeticion, usuario, password, ref msg, xml);
         }
         #endregion
     }

@@ -39,19 +39,19 @@ namespace MiteRia.Tests
         public void Currency_DecimalsExchangeRateRangeAndMaximumAmount()
         {
             var catalogs = Repository(Fecha);
-            Assert.Equal(2, catalogs.GetSequenceNumber("USD"));
-            Assert.Equal(-1, catalogs.GetSequenceNumber("ZZZ"));
+            Assert.Equal(2, catalogs.GetCurrencyDecimals("USD"));
+            Assert.Equal(-1, catalogs.GetCurrencyDecimals("ZZZ"));
 
             decimal maximo = 0, minimo = 0;
-            Assert.Equal(20m, catalogs.GetTaxRate("USD", ref maximo, ref minimo));
+            Assert.Equal(20m, catalogs.GetExchangeRate("USD", ref maximo, ref minimo));
             Assert.Equal(27m, maximo);
             Assert.Equal(13m, minimo);
 
             decimal sueldos = 0, noSueldos = 0;
-            Assert.Equal(999999999999999999.999999m, catalogs.GetAmountRange("N", ref sueldos, ref noSueldos));
+            Assert.Equal(999999999999999999.999999m, catalogs.GetMaxAmounts("N", ref sueldos, ref noSueldos));
             Assert.Equal(999999999999999999.999999m, sueldos);
             Assert.Equal(400000m, noSueldos);
-            Assert.Equal(0m, catalogs.GetAmountRange("T", ref sueldos, ref noSueldos));
+            Assert.Equal(0m, catalogs.GetMaxAmounts("T", ref sueldos, ref noSueldos));
             Assert.Equal(0m, noSueldos);
         }
 
@@ -59,7 +59,7 @@ namespace MiteRia.Tests
         public void FormaPago_AccountPatterns()
         {
             string ordenante = null, beneficiaria = null;
-            Repository(Fecha).LoadNames("03", ref ordenante, ref beneficiaria);
+            Repository(Fecha).GetAccountPatterns("03", ref ordenante, ref beneficiaria);
             Assert.Equal("[0-9]{10}|[0-9]{16}|[0-9]{18}", ordenante);
             Assert.Equal("[0-9]{10}|[0-9]{18}", beneficiaria);
         }
@@ -84,8 +84,8 @@ namespace MiteRia.Tests
             Assert.Equal("[0-9]{9}", pattern);
             Assert.True(catalogs.MatchesPattern("ABC", "MEX", ref pattern));
 
-            Assert.True(catalogs.HasDefaultFlag("DEU"));
-            Assert.False(catalogs.HasDefaultFlag("USA"));
+            Assert.True(catalogs.IsEuropeanUnionCountry("DEU"));
+            Assert.False(catalogs.IsEuropeanUnionCountry("USA"));
         }
 
         [Fact]
@@ -95,24 +95,24 @@ namespace MiteRia.Tests
             var part = CatalogRepository.SplitPart.Set;
             Assert.Equal(CatalogRepository.ResolvedKind.None, catalogs.ResolveKind("99999999", ref part));
 
-            Assert.True(catalogs.IsRegistered("84111506"));
-            Assert.False(catalogs.IsRegistered("01010101"));
-            Assert.True(catalogs.IsActive("22000"));
-            Assert.False(catalogs.IsActive("20000"));
+            Assert.True(catalogs.IsBorderZoneProduct("84111506"));
+            Assert.False(catalogs.IsBorderZoneProduct("01010101"));
+            Assert.True(catalogs.IsBorderZonePostalCode("22000"));
+            Assert.False(catalogs.IsBorderZonePostalCode("20000"));
         }
 
         [Fact]
         public void TasaOCuota_FixedValuesAndRanges()
         {
             var catalogs = Repository(Fecha);
-            Assert.True(catalogs.ExistsForPair("0.160000", "002", "Tasa"));
-            Assert.False(catalogs.ExistsForPair("0.100000", "002", "Tasa"));
-            Assert.True(catalogs.HasMatchingPair("0.000000", "002", "Tasa"));
-            Assert.False(catalogs.HasMatchingPair("0.160000", "002", "Cuota"));
+            Assert.True(catalogs.IsTrasladoRate("0.160000", "002", "Tasa"));
+            Assert.False(catalogs.IsTrasladoRate("0.100000", "002", "Tasa"));
+            Assert.True(catalogs.IsRetencionRate("0.000000", "002", "Tasa"));
+            Assert.False(catalogs.IsRetencionRate("0.160000", "002", "Cuota"));
 
             decimal minimo = -1, maximo = -1;
-            Assert.False(catalogs.TryGetAmounts("001", "Tasa", ref minimo, ref maximo));
-            Assert.True(catalogs.TryGetAmounts2("001", "Tasa", ref minimo, ref maximo));
+            Assert.False(catalogs.TryGetTrasladoRateRange("001", "Tasa", ref minimo, ref maximo));
+            Assert.True(catalogs.TryGetRetencionRateRange("001", "Tasa", ref minimo, ref maximo));
             Assert.Equal(0m, minimo);
             Assert.Equal(0.35m, maximo);
         }
@@ -122,11 +122,11 @@ namespace MiteRia.Tests
         {
             // The jobs' tests pass valid addresses through these; a value of another estado, pais or codigo postal must fail.
             var catalogs = Repository(Fecha);
-            Assert.False(catalogs.HasEntries("TX"));
-            Assert.False(catalogs.ContainsCode("AGU", "USA"));
-            Assert.False(catalogs.HasNonZeroCode("01", "TX"));
-            Assert.False(catalogs.ExistsWithValue("0001", "22000"));
-            Assert.False(catalogs.ExistsWithFilters("20000", "AGU", "02", null));
+            Assert.False(catalogs.IsMexicanState("TX"));
+            Assert.False(catalogs.EstadoExists("AGU", "USA"));
+            Assert.False(catalogs.LocalidadExists("01", "TX"));
+            Assert.False(catalogs.ColoniaExists("0001", "22000"));
+            Assert.False(catalogs.CodigoPostalExists("20000", "AGU", "02", null));
         }
     }
 }

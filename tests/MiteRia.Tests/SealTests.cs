@@ -63,7 +63,7 @@ namespace MiteRia.Tests
         private static ReturnXML Sella(XmlDocument xml, string rutaKey, string pwd)
         {
             MiteRia.Version3_3.Comprobante comprobante = null;
-            return XmlHelper.CheckXmlDocument(xml, TestEnv.CerPath, rutaKey, pwd, false, false, ref comprobante);
+            return XmlHelper.SellaComprobante(xml, TestEnv.CerPath, rutaKey, pwd, false, false, ref comprobante);
         }
 
         [Fact]

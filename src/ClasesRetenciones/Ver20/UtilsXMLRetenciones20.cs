@@ -47,7 +47,7 @@ namespace MiteRia.ClasesRetenciones.Ver20
                 return lReturnXML;
             }
 
-            XmlHelper.ValidarDocumentoXSD(ref lDocumento, Constantes.XmlVersion, Constantes.XmlEncoding);
+            XmlHelper.AsignaDeclaracionXml(ref lDocumento, Constantes.XmlVersion, Constantes.XmlEncoding);
             lReturnXML.XML = lDocumento;
             lReturnXML.IsXMLCreated = true;
 
