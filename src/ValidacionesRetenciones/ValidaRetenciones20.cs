@@ -444,19 +444,19 @@ namespace MiteRia.ValidacionesRetenciones
             {
                 foreach (XmlNode xnImpuesto in xnTotales.ChildNodes)
                 {
-                    string strImpuesto = xnImpuesto.Attributes[StringTable.GetString2(163635)].Value;
-                    string strTipoPago = "";
+                    string strTipoPago = xnImpuesto.Attributes[StringTable.GetString2(163635)].Value;
+                    string strImpuesto = "";
                     if (xnImpuesto.Attributes[StringTable.GetString2(141010)] != null)
                     {
-                        strTipoPago = xnImpuesto.Attributes[StringTable.GetString2(141010)].Value;
+                        strImpuesto = xnImpuesto.Attributes[StringTable.GetString2(141010)].Value;
                     }
-                    if (!this._catsTablasRel.RecordExists(CatalogRepository.CatalogTable.Table26, strImpuesto))
+                    if (!this._catsTablasRel.RecordExists(CatalogRepository.CatalogTable.Table26, strTipoPago))
                     {
-                        this._strMsgError += getError(StringTable.GetString2(163658), string.Format(StringTable.GetString2(163679), strImpuesto));
+                        this._strMsgError += getError(StringTable.GetString2(163658), string.Format(StringTable.GetString2(163679), strTipoPago));
                     }
-                    if (!this._catsTablasRel.IsPresent(strImpuesto, strTipoPago))
+                    if (!this._catsTablasRel.IsPresent(strTipoPago, strImpuesto))
                     {
-                        this._strMsgError += getError(StringTable.GetString2(163829), string.Format(StringTable.GetString2(163850), strImpuesto, strTipoPago));
+                        this._strMsgError += getError(StringTable.GetString2(163829), string.Format(StringTable.GetString2(163850), strTipoPago, strImpuesto));
                     }
                 }
             }

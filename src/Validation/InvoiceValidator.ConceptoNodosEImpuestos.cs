@@ -46,8 +46,8 @@ namespace Validation
 				string id = item.Attributes[ StringTable.GetString2( 112396 ) ].Value;
 
 				string yearPart = id.Substring( 0, 2 );
-				string monthPart = id.Substring( 4, 2 );
-				string codePart = id.Substring( 8, 4 );
+				string aduanaPart = id.Substring( 4, 2 );
+				string patentePart = id.Substring( 8, 4 );
 				string sequencePart = id.Substring( 15, 6 );
 
 				short currentYear = Convert.ToInt16( DateTime.Now.ToString( StringTable.GetString2( 275904 ) ) );
@@ -68,25 +68,25 @@ namespace Validation
 					) );
 
 				if ( false == this.checker
-					.RecordExists( CatalogRepository.CatalogTable.Table18, monthPart ) )
+					.RecordExists( CatalogRepository.CatalogTable.Table18, aduanaPart ) )
 					this.report += BuildLabel( isPrimary ? StringTable.GetString2( 335777 ) : StringTable.GetString2( 335758 ), string.Format(
-						StringTable.GetString2( 298312 ), monthPart, isPrimary ? "" : StringTable.GetString2( 298257 )
+						StringTable.GetString2( 298312 ), aduanaPart, isPrimary ? "" : StringTable.GetString2( 298257 )
 					) );
 
 				if ( false == this.checker
-					.RecordExists( CatalogRepository.CatalogTable.Table19, codePart ) )
+					.RecordExists( CatalogRepository.CatalogTable.Table19, patentePart ) )
 					this.report += BuildLabel( isPrimary ? StringTable.GetString2( 335777 ) : StringTable.GetString2( 335758 ), string.Format(
-						StringTable.GetString2( 298652 ), codePart, isPrimary ? "" : StringTable.GetString2( 298257 )
+						StringTable.GetString2( 298652 ), patentePart, isPrimary ? "" : StringTable.GetString2( 298257 )
 					) );
 
 				if ( false == this.checker
-					.TryGetCount( monthPart, codePart, StringTable.GetString2( 156102 ) + yearPart, ref count )
+					.TryGetCount( aduanaPart, patentePart, StringTable.GetString2( 156102 ) + yearPart, ref count )
 					|| ( false == ( 1 <= Convert.ToInt32( sequencePart ) && Convert.ToInt32( sequencePart ) <= count ) ) )
 					this.report += BuildLabel( isPrimary ? StringTable.GetString2( 335777 ) : StringTable.GetString2( 335758 ), string.Format(
 						StringTable.GetString2( 299016 ),
 						sequencePart,
 						count,
-						monthPart, StringTable.GetString2( 156102 ) + yearPart, codePart,
+						aduanaPart, StringTable.GetString2( 156102 ) + yearPart, patentePart,
 						isPrimary ? "" : StringTable.GetString2( 298257 )
 					) );
 			}
