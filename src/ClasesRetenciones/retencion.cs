@@ -22,7 +22,7 @@ namespace MiteRia.ClasesRetenciones
 
         private string gUsuarioBralador = "";
         private string gPasswordBralador = "";
-        private ServiceEndpoints.EndpointEnvironment gCURLTimbrado = ServiceEndpoints.EndpointEnvironment.Local;
+        private ServiceEndpoints.EndpointEnvironment gAmbienteTimbrado = ServiceEndpoints.EndpointEnvironment.Local;
 
         private namespaces nsInternog10 = new namespaces("retenciones", "http://www.sat.gob.mx/esquemas/retencionpago/1", "http://www.sat.gob.mx/esquemas/retencionpago/1/retencionpagov1.xsd");
         private namespaces nsInternog20 = new namespaces("retenciones", "http://www.sat.gob.mx/esquemas/retencionpago/2", "http://www.sat.gob.mx/esquemas/retencionpago/2/retencionpagov2.xsd");
@@ -63,13 +63,13 @@ namespace MiteRia.ClasesRetenciones
             switch (pTipo)
             {
                 case tipoTimbrado.Productivo:
-                    gCURLTimbrado = ServiceEndpoints.EndpointEnvironment.Production;
+                    gAmbienteTimbrado = ServiceEndpoints.EndpointEnvironment.Production;
                     break;
                 case tipoTimbrado.Pruebas:
-                    gCURLTimbrado = ServiceEndpoints.EndpointEnvironment.Development;
+                    gAmbienteTimbrado = ServiceEndpoints.EndpointEnvironment.Development;
                     break;
                 case tipoTimbrado.PruebasInternas:
-                    gCURLTimbrado = ServiceEndpoints.EndpointEnvironment.Local;
+                    gAmbienteTimbrado = ServiceEndpoints.EndpointEnvironment.Local;
                     break;
                 default:
                     {
@@ -504,7 +504,7 @@ namespace MiteRia.ClasesRetenciones
 
             InvoiceStamper timbradoBralador = new InvoiceStamper();
 
-            return timbradoBralador.StampRetention(this.gCURLTimbrado, retencion, this.gUsuarioBralador, this.gPasswordBralador, serie, idEquipo, ref lStrError);
+            return timbradoBralador.StampRetention(this.gAmbienteTimbrado, retencion, this.gUsuarioBralador, this.gPasswordBralador, serie, idEquipo, ref lStrError);
 
         }
 
@@ -521,24 +521,24 @@ namespace MiteRia.ClasesRetenciones
             string lStrError = "";
 
             InvoiceStamper timbradoBralador = new InvoiceStamper();
-            ServiceEndpoints.EndpointEnvironment lCURLtimbrado = ServiceEndpoints.EndpointEnvironment.Production;
+            ServiceEndpoints.EndpointEnvironment lAmbienteTimbrado = ServiceEndpoints.EndpointEnvironment.Production;
 
             switch (TipoTimbrado)
             {
                 case tipoTimbrado.Productivo:
-                    lCURLtimbrado = ServiceEndpoints.EndpointEnvironment.Production;
+                    lAmbienteTimbrado = ServiceEndpoints.EndpointEnvironment.Production;
                     break;
                 case tipoTimbrado.Pruebas:
-                    lCURLtimbrado = ServiceEndpoints.EndpointEnvironment.Development;
+                    lAmbienteTimbrado = ServiceEndpoints.EndpointEnvironment.Development;
                     break;
                 case tipoTimbrado.PruebasInternas:
-                    lCURLtimbrado = ServiceEndpoints.EndpointEnvironment.Local;
+                    lAmbienteTimbrado = ServiceEndpoints.EndpointEnvironment.Local;
                     break;
                 default:
                     break;
             }
 
-            return timbradoBralador.RecoverRetentionStamp(lCURLtimbrado, xml, usuario, password, ref lStrError);
+            return timbradoBralador.RecoverRetentionStamp(lAmbienteTimbrado, xml, usuario, password, ref lStrError);
         }
 
         #region Elementos de la retención e pagos 2.0

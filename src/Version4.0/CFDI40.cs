@@ -17,7 +17,7 @@ namespace MiteRia.Version4_0
         #region "VARIABLES PRIVADAS"
         bool flagSellado = false;
 
-        ServiceEndpoints.EndpointEnvironment idRolEquipo;
+        ServiceEndpoints.EndpointEnvironment ambiente;
 
         internal Comprobante comprobante;
 
@@ -81,13 +81,13 @@ namespace MiteRia.Version4_0
             switch (pTipo)
             {
                 case tipoTimbrado.Productivo:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Production;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Production;
                     break;
                 case tipoTimbrado.Pruebas:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Development;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Development;
                     break;
                 case tipoTimbrado.PruebasInternas:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Local;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Local;
                     break;
                 default:
                     flagSellado = false;
@@ -458,7 +458,7 @@ namespace MiteRia.Version4_0
             if (string.IsNullOrEmpty(usuarioBralador))
                 throw new Exception("La identificación Bralador no se ha establecido, necesaria para realizar validaciones o estructura final, use el método: setIdentificacionBralador.");
 
-            return t.StampInvoice(idRolEquipo, cfdi, usuarioBralador, passwordBralador, serie, idEquipo, ref mensajeError);
+            return t.StampInvoice(ambiente, cfdi, usuarioBralador, passwordBralador, serie, idEquipo, ref mensajeError);
         }
 
         /// <summary>
@@ -477,7 +477,7 @@ namespace MiteRia.Version4_0
             if (string.IsNullOrEmpty(usuarioBralador))
                 throw new Exception("La identificación Bralador no se ha establecido, necesaria para realizar validaciones o estructura final, use el método: setIdentificacionBralador.");
 
-            return operacionesFacGlobal.StampGlobalInvoice(idRolEquipo, cfdi, usuarioBralador, passwordBralador, serie, idEquipo, ref msg);
+            return operacionesFacGlobal.StampGlobalInvoice(ambiente, cfdi, usuarioBralador, passwordBralador, serie, idEquipo, ref msg);
         }
 
         /// <summary>
@@ -492,21 +492,21 @@ namespace MiteRia.Version4_0
         {
             string mensajeError = "";
             InvoiceStamper t = new InvoiceStamper();
-            ServiceEndpoints.EndpointEnvironment idRolEquipo = ServiceEndpoints.EndpointEnvironment.Production;
+            ServiceEndpoints.EndpointEnvironment ambiente = ServiceEndpoints.EndpointEnvironment.Production;
             switch (TipoTimbrado)
             {
                 case tipoTimbrado.Productivo:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Production;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Production;
                     break;
                 case tipoTimbrado.Pruebas:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Development;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Development;
                     break;
                 case tipoTimbrado.PruebasInternas:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Local;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Local;
                     break;
             }
 
-            return t.RecoverInvoiceStamp(idRolEquipo, xml, usuario, password, ref mensajeError);
+            return t.RecoverInvoiceStamp(ambiente, xml, usuario, password, ref mensajeError);
         }
 
         /// <summary>
@@ -523,21 +523,21 @@ namespace MiteRia.Version4_0
         {
             msg = "";
             InvoiceStamper operacionesFacGlobal = new InvoiceStamper();
-            ServiceEndpoints.EndpointEnvironment idRolEquipo = ServiceEndpoints.EndpointEnvironment.Production;
+            ServiceEndpoints.EndpointEnvironment ambiente = ServiceEndpoints.EndpointEnvironment.Production;
             switch (tipoTimbrado)
             {
                 case tipoTimbrado.Productivo:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Production;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Production;
                     break;
                 case tipoTimbrado.Pruebas:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Development;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Development;
                     break;
                 case tipoTimbrado.PruebasInternas:
-                    idRolEquipo = ServiceEndpoints.EndpointEnvironment.Local;
+                    ambiente = ServiceEndpoints.EndpointEnvironment.Local;
                     break;
             }
 
-            return operacionesFacGlobal.RecoverGlobalInvoiceStamp(idRolEquipo, idPeticion, usuario, password, ref msg, xml);
+            return operacionesFacGlobal.RecoverGlobalInvoiceStamp(ambiente, idPeticion, usuario, password, ref msg, xml);
         }
         #endregion
     }
